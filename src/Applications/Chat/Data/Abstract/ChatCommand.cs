@@ -1,0 +1,7 @@
+namespace Applications.Chat.Data.Abstract
+{
+	public abstract class ChatCommand
+	{
+		public string OriginatorTag;
+	}
+}

@@ -1,0 +1,8 @@
+using Applications.Chat.Data.Abstract;
+
+namespace Applications.Chat.Data.Dashboard
+{
+	public class RepositoryBucket : DashboardBucket
+	{
+	}
+}

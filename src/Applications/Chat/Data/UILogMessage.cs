@@ -1,0 +1,9 @@
+namespace Applications.Chat.Data
+{
+	public class UILogMessage
+	{
+		public string Message;
+
+		public int Severity;
+	}
+}

@@ -1,0 +1,6 @@
+namespace Applications.Chat.Data
+{
+	public class UILogResult
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace Applications.Chat.Data.URIs
+{
+	public class RepositoryUri : UriItem
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Applications.Chat.Data
+{
+	public class VoucherSchemeInfo
+	{
+		public string SchemeURI;
+
+		public string SchemeRID;
+	}
+}

@@ -1,0 +1,6 @@
+namespace Applications.Chat.Data.Wallet.Abstract
+{
+	public abstract class WalletTransferForwardReport : WalletElement
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace Applications.Chat.Data.Wallet
+{
+	public class TransferInquiryRequest
+	{
+		public string Coin;
+	}
+}

@@ -1,0 +1,9 @@
+namespace Applications.Chat.Data
+{
+	public class WalletStatusResult
+	{
+		public bool IsInstalled;
+
+		public bool IsAccountAvailable;
+	}
+}

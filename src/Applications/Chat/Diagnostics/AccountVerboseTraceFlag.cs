@@ -1,0 +1,11 @@
+using Common;
+
+namespace Applications.Chat.Diagnostics
+{
+    class AccountVerboseTraceFlag : ChatTraceFlag
+    {
+        public AccountVerboseTraceFlag():base()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using BRIVOTEC.Network.Logical.Runtime;
+
+namespace BRIVOTEC.Network.Abstract
+{
+    /// <summary>
+    /// Lets a route decide whether to relay a message.
+    /// </summary>
+    interface ILogicalRouteOptions
+    {
+        bool WantRelay(Message message);
+    }
+}

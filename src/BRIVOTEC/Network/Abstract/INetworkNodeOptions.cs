@@ -1,0 +1,12 @@
+using BRIVOTEC.Network.Logical.Runtime;
+
+namespace BRIVOTEC.Network.Abstract
+{
+    /// <summary>
+    /// Lets a node decide whether to relay a message.
+    /// </summary>
+    public interface INetworkNodeOptions
+    {
+        bool WantRelay(Message message);
+    }
+}

@@ -1,0 +1,9 @@
+using BRIVOTEC.Security;
+
+namespace BRIVOTEC.Security.Store
+{
+    /// <summary>
+    /// Handler for certificate store events.
+    /// </summary>
+    public delegate void CertificateStoreEventHandler(object sender, CertificateStoreEventArgs args);
+}

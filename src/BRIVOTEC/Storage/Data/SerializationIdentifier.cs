@@ -1,0 +1,13 @@
+namespace BRIVOTEC.Storage.Data
+{
+    /// <summary>
+    /// Commands use 0x01 and 0x02; results mirror them at 0x41 and 0x42.
+    /// </summary>
+    enum SerializationIdentifier
+    {
+        PutCommand = 0x01,
+        GetCommand = 0x02,
+        PutResult = 0x41,
+        GetResult = 0x42
+    }
+}

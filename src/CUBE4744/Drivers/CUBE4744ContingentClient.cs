@@ -1,0 +1,205 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
+
+using BRIVOTEC.Consensus.Client;
+using BRIVOTEC.Consensus.Data;
+using BRIVOTEC.Consensus.Factory;
+using BRIVOTEC.Consensus.Messages;
+using BRIVOTEC.Consensus.Client.Operations;
+using BRIVOTEC.Consensus.Client.Operations.Abstract;
+using DRATAVEL.Data;
+using DRATAVEL.Network;
+using DRATAVEL.Security;
+
+using DRATAVEL;
+using Common;
+
+namespace CUBE4744.Drivers
+{
+  public class CUBE4744ContingentClient : ICUBE4365Client, IDisposable
+  {
+    private readonly Lazy<IClientSecurityContext> _security;
+
+    public IAccessTokenFactory TokenFactory { get; set; }
+
+    public string Location { get; set; }
+
+    public bool UseWebSocket { get; set; }
+
+    protected IContingentClientNode Node { get; }
+
+    public X509Certificate2 UserCredential { get; }
+
+    public IClientSecurityContext Security => _security.Value;
+
+    public object Credential { get; set; }
+
+    internal CUBE4744ContingentClient(IContingentClientNode node, X509Certificate2 cred)
+    {
+      Node = node ?? throw new ArgumentNullException(nameof(node));
+      UserCredential = cred;
+      _security = new Lazy<IClientSecurityContext>(ValidateSecurityContext);
+    }
+
+    private IClientSecurityContext ValidateSecurityContext()
+    {
+      return UserCredential != null ? new ClientSecurityContext(UserCredential) : null;
+    }
+
+    public void Dispose()
+    {
+    }
+
+    public async Task<AttachResponse> Attach(byte[] anchorkey, params AttachParameters[] parameters)
+    {
+      List<Exception> errors = new List<Exception>();
+      ConsensusKey key = ConsensusKeyFactory.FromBytes(anchorkey);
+      AttachResponse result = new AttachResponse();
+      result.AnchorKey = anchorkey;
+      result.Results = new List<AttachResult>();
+      foreach (AttachParameters p in parameters)
+      {
+        using (AttachOperation attach = new AttachOperation(key, p) { Security = Security })
+        {
+          await Node.Execute(attach);
+          AttachMessage response = attach.AttachResponse;
+          if (response == null)
+          {
+            errors.Add(new ApplicationException("E4769-14: attach response not received."));
+            continue;
+          }
+          if (1 != (response.Results?.Count ?? 0))
+          {
+            errors.Add(new ApplicationException("E4771-01: attach response incomplete."));
+            continue;
+          }
+          var ar = response.Results.First();
+          if (ar.Disposition == AttachDisposition.Failed)
+          {
+            string errmsg = ar.ErrorMessage ?? "E4771-02: attach result unspecified error.";
+            errors.Add(new ApplicationException(errmsg)); continue;
+          }
+          result.Results.Add(ar);
+        }      
+      }
+      if (0 < errors.Count)
+      {
+        throw new AggregateException(errors);
+      }
+      return result;
+    }
+
+    public Task<INotificationListener> CreateNotificationListener(string instance)
+    {
+      throw new NotImplementedException();
+    }
+
+    public async Task<Stream> Get(byte[] streamkey, Object parameter = null)
+    {
+      ConsensusKey ckey = ConsensusKeyFactory.FromBytes(streamkey);
+      using (GetOperation get = new GetOperation(ckey))
+      {
+        MemoryStream result = new MemoryStream();
+        get.Content = result;
+        await Node.Execute(get);
+        return result;
+      }
+    }
+
+    public Task<bool> Head(byte[] streamkey, Object parameter = null)
+    {
+      throw new NotImplementedException();
+    }
+
+    public Task<IEnumerable<byte[]>> Head(IEnumerable<byte[]> keys)
+    {
+      throw new NotImplementedException();
+    }
+
+    public Task<StreamKeySet> Head(StreamKeySet argument)
+    {
+      throw new NotImplementedException();
+    }
+
+    public Task<ManifestResponse> Manifest(ManifestRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public Task<PullResult> Pull(PullParameters parameters)
+    {
+      throw new NotImplementedException();
+    }
+
+    public Task<PushResult> Push(PushRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public async Task<byte[]> Put(Stream source, PutParameters parameter = null)
+    {
+      source.Position = 0;
+      ConsensusKey contentkey = ConsensusKeyFactory.FromBytes(source.ToSHA256());
+      source.Position = 0;
+      PutOperation put = new PutOperation(contentkey);
+      using (put)
+      {
+        put.ContentSource = source;
+        await Node.Execute(put);
+      }
+      byte[] result = put.Key.Bytes;
+      return result;
+    }
+
+    public async Task<QueryResponse> Query(QueryRequest request)
+    {
+      ConsensusKey anchor = ConsensusKeyFactory.FromBytes(request.AnchorKey);
+      using (QueryOperation query = new QueryOperation(anchor))
+      {
+        query.Security = Security;
+        await Node.Execute(query);
+        QueryResponse response = new QueryResponse();
+        response.AnchorKey = request.AnchorKey;
+        response.Attachments = query.QueryResponse.Attachments;
+        return response;
+      }
+    }
+
+    public Task<RetentionResponse> Retain(RetentionRequest request)
+    {
+      throw new NotImplementedException();
+    }
+
+    public async Task<StatusResponse> Status(StatusRequest request = null)
+    { 
+      StatusOperation operation = new StatusOperation();
+      operation.Security = Security;
+      await Node.Execute(operation);
+      StatusResponse response = operation.Responses.FirstOrDefault();
+      return response;
+    }
+
+    public Task<SubscribeResponse> Subscribe(SubscribeRequest request = null)
+    {
+      throw new NotImplementedException();
+    }
+
+    public async Task<ControlResponse> Control(ControlRequest request)
+    {
+      using (ControlOperation control = new ControlOperation())
+      {
+        control.Security = Security;
+        control.Action = request.Action;
+        await Node.Execute(control);
+        ControlResponse response = new ControlResponse();
+        response.ContentType = control.OutputContentType;
+        response.Content = control.Output.ToArray();
+        return response;
+      }
+    }
+  }
+}

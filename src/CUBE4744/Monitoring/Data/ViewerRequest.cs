@@ -1,0 +1,11 @@
+using System;
+
+namespace CUBE4744.Monitoring.Data
+{
+    public class ViewerRequest
+    {
+        public string Action;
+
+        public string ContingentName;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Common.Diagnostics
+{
+    /// <summary>
+    /// Empty marker class; its type alone is what matters.
+    /// </summary>
+    public class EventStateMachineWarningsTraceFlag
+    {
+        public EventStateMachineWarningsTraceFlag()
+        {
+        }
+    }
+}

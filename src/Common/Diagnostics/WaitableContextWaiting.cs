@@ -1,0 +1,12 @@
+namespace Common.Diagnostics
+{
+    /// <summary>
+    /// Carries no state; only its type holds meaning.
+    /// </summary>
+    public class WaitableContextWaiting
+    {
+        public WaitableContextWaiting()
+        {
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.Collections.Generic;
+using System.IO;
+
+
+
+namespace Common
+{
+	public static class PathBuilderExtensions
+	{
+		public static string[] SplitPath(this string s)
+		{
+			return PathBuilder.Parse(s).ToArray();
+		}
+
+		public static string CombinePath(this IEnumerable<string> elist)
+		{
+			return PathBuilder.CombineNames(elist, "/");
+		}
+
+		public static string MakeAbsolutePath(this string path)
+		{
+			// Relative paths are taken against the current working directory, so the result
+			// depends on process state.
+			if( Path.IsPathRooted(path) == false )
+			{
+				path = Path.Combine(Directory.GetCurrentDirectory(), path);
+			}
+
+			// Also collapses "." and ".." segments.
+			return Path.GetFullPath(path);
+		}
+	}
+}

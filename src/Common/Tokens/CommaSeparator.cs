@@ -1,0 +1,17 @@
+namespace Common.Tokens
+{
+    using Extensions;
+    using Tokenization.Attributes;
+
+    /// <summary>
+    /// Derives from Atomic, not Separator, so commas never combine tokens.
+    /// </summary>
+    [RegularExpression( @"\,", Priority.Normal )]
+    public sealed class CommaSeparator : Atomic, Interpunction
+    {
+        protected override void SetDefaultText()
+        {
+            _text = @",";
+        }
+    }
+}

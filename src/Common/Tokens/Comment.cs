@@ -1,0 +1,13 @@
+using Common.Tokenization.Attributes;
+
+namespace Common.Tokens
+{
+  /// <summary>
+  /// Comment derives from Composite, unlike the separator tokens, which derive directly from Token.
+  /// </summary>
+  public abstract class Comment : Composite
+  {
+
+  }
+
+}

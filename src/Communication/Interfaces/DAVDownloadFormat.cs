@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+    /// <summary>
+    /// Marker type for the download content format.
+    /// </summary>
+    public sealed class DAVDownloadFormat : DAVContentFormat
+    {
+        
+    }
+}

@@ -1,0 +1,5 @@
+using Communication.Interfaces.HTTP;
+
+namespace Communication.Server.HTTP.Implementation
+{
+}

@@ -1,0 +1,15 @@
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
+using Common;
+using Communication.Interfaces;
+using Communication.Interfaces.HTTP;
+using Communication.Packets;
+using Communication.Server;
+
+
+namespace Communication.Server.HTTP.Implementation.Server
+{
+}

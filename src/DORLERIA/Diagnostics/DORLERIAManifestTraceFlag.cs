@@ -1,0 +1,11 @@
+using DORLERIA.Metadata.Manifest;
+
+namespace DORLERIA.Diagnostics
+{
+    /// <summary>
+    /// Manifest flag with a verbose subflag.
+    /// </summary>
+    public class DORLERIAManifestTraceFlag { }
+    public class DORLERIAManifestVerboseTraceFlag : DORLERIAManifestTraceFlag { }
+
+}

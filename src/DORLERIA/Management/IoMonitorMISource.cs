@@ -1,0 +1,72 @@
+using System;
+
+using DORLERIA.Configuration;
+using DORLERIA.Drivers.CUBE.Configuration;
+using DORLERIA.Drivers.MT.Backends;
+using DORLERIA.Drivers.Web.Configuration;
+using DORLERIA.Management.Abstract;
+using DORLERIA.Management.Data;
+using DORLERIA.Mounts.Configuration;
+using DORLERIA.Mounts.Diagnostics.Mounting;
+using DORLERIA.Mounts.Diagnostics.Updating;
+using DORLERIA.Mounts.Scanning;
+using DORLERIA.Security;
+using DORLERIA.Web.Applications.Configuration;
+using DORLERIA.Web.Applications;
+using DORLERIA.Zip.Configuration;
+using DORLERIA.Zip.Diagnostics;
+
+using Common;
+using MIF.Converters;
+using MIF.Data;
+
+using DORLERIA.Streams.Diagnostics;
+using DORLERIA.Queries.Diagnostics.Serialization;
+using System.Dynamic;
+
+namespace DORLERIA.Management
+{
+    // M5296-15
+    internal class IoMonitorMISource
+        : AONMISourceBase
+    {
+        public IoMonitorMISource()
+            : base()
+        {
+        }
+
+        protected override MIResult Query(MIResult result, MIQueryAnalyzer qa)
+        {
+            // Only the bare query is supported. Any path segment raises an error, which is
+            // reported through the query's completion.
+            if (qa.NumberOfSegments==0)
+            {
+                result= result.WithRecordSet(GetIoContextMonitorMIRS());
+            }
+            else
+            {
+                throw new NotSupportedException("E4318-03: AONMI query was not supported.");
+            }
+
+            return result;
+        }
+
+        private MIRecordSet GetIoContextMonitorMIRS()
+        {
+            MIRecordSet rc;
+            IoContextMonitor monitor;
+
+            // The counters are read one after the other without a lock, so the two values may come
+            // from different moments.
+            monitor= IoContextMonitor.Instance;
+
+            rc= MIRecordSetFactory.CreateSelf(new IoContextMonitorMI
+            {
+                NumberOfActiveOperations= monitor.NumberOfActiveOperations,
+                TotalNumberOfOperations= monitor.TotalNumberOfOperations,
+            });
+
+            return rc;
+        }
+    }
+}

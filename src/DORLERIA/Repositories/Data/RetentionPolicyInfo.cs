@@ -1,0 +1,6 @@
+namespace DORLERIA.Repositories.Data {
+
+    /// <summary>Describes a retention policy.</summary>
+    public class RetentionPolicyInfo {
+    }
+}

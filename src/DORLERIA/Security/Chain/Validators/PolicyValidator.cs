@@ -1,0 +1,11 @@
+namespace DORLERIA.Security.Chain.Validators;
+
+using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
+
+internal class PolicyValidator
+{
+	internal static void Validate( List<X509Certificate2> chain, ChainPolicy policy, List<X509ChainStatusFlags> status )
+	{
+	}
+}

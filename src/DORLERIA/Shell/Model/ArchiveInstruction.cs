@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using Common;
+using DORLERIA.Shell.Abstract;
+
+namespace DORLERIA.Shell.Model
+{
+    public partial class ArchiveInstruction : InstructionModelAsync
+    {
+        public PathSpecModel Output { get; set; }
+        public List<PathSpecModel> Inputs { get; set; }
+
+        /// <summary>
+        /// Single-pass state machine. In state 1 a token is checked for options, and in state 2 the
+        /// token is taken as the output path.
+        /// </summary>
+        public static ArchiveInstruction Parse(IEnumerable<string> tokens)
+        {
+            var rs = default(bool);
+            var instruction = new ArchiveInstruction();
+
+            var state = 1; // expect key
+
+            foreach (var t in tokens)
+            {
+                switch (state)
+                {
+                    case 1: // expect token
+                        // Tokens not starting with "-" are skipped in state 1, so plain arguments
+                        // are not collected into Inputs.
+                        if (t.StartsWith("-") == true)
+                        {
+                            switch (t)
+                            {
+                                case "-l":
+                                    // "-l" marks the next -o path as local. The flag is cleared
+                                    // once it is used, so it applies to that one output only.
+                                    rs = true;
+                                    break;
+
+                                case "-o":
+                                    state = 2;
+                                    break;
+
+                                default:
+                                    // Any other dash-prefixed token, including "--", fails the
+                                    // whole parse.
+                                    throw new ArgumentException("E5050-01: option " + t.Quote() + " was not supported.");
+                            }
+                        }
+
+                        break;
+
+                    case 2:
+                        // If "-o" is the last token, the loop ends in state 2 and Output stays
+                        // null.
+                        instruction.Output = new PathSpecModel(t, rs);
+                        rs = false;
+                        state = 1;
+                        break;
+
+                }
+            }
+
+            return instruction;
+        }
+    }
+}

@@ -1,0 +1,66 @@
+using System;
+using System.Threading.Tasks;
+
+using DORLERIA.Collections;
+using DORLERIA.Database;
+using DORLERIA.External.Data;
+using DORLERIA.Publications;
+using DORLERIA.Replication.Data;
+using DORLERIA.Shell.Abstract;
+using DORLERIA.Shell.Attributes;
+using DORLERIA.Streams;
+using DORLERIA.Streams.Abstract;
+using DORLERIA.Streams.Data;
+using DORLERIA.Streams.IO.Contexts;
+
+using Common;
+using Common.Data;
+using Common.Extensions;
+using Common.Extensions.Wily;
+
+using Gateway.Data.AstralData;
+using Gateway.Extensions;
+using Gateway.Grid;
+using Gateway.P1363.MSC;
+
+using Newtonsoft.Json;
+
+using Security;
+using Security.Context;
+using Security.P4536;
+using Security.P4536.Archives;
+using Security.P4536.Data;
+
+using static Common.StringExtensions;
+
+
+namespace DORLERIA.Shell.Model
+{
+    /// <summary>
+    /// Shell command that registers a contact's security context with the workspace.
+    /// </summary>
+    [CommandName("contact-import")]
+    public class ContactImportInstruction : InstructionModelAsync
+    {
+        /// <summary>
+        /// Has no Parse method here, so it must be set by the caller; when null the command does
+        /// nothing.
+        /// </summary>
+        public ISecurityContext User { get; set; }
+
+
+        public override async Task ExecuteAsync(IInstructionContext ic)
+        {
+            if (null != User)
+            {
+                await RegisterUser(ic, User);
+            }
+        }
+
+        private Task RegisterUser(IInstructionContext ic, ISecurityContext security)
+        {
+            // Registration goes through the IWorkspace service of the collection manager.
+            return ic.Collections.GetService<IWorkspace>().Register(security);
+        }
+    }
+}

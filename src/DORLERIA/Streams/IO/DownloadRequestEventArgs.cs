@@ -1,0 +1,24 @@
+using DORLERIA.Diagnostics;
+using DORLERIA.Repositories.Data;
+using DORLERIA.Streams.Abstract;
+using DORLERIA.Streams.Common;
+using DORLERIA.Streams.Data;
+using DORLERIA.Streams.Diagnostics;
+using DORLERIA.Streams.IO.Contexts;
+using Common;
+
+namespace DORLERIA.Streams.IO
+{
+    public class DownloadRequestEventArgs
+    {
+        public RepositoryLocatorList Repositories { get; }
+
+        public byte[] StreamKey { get; }
+
+        public DownloadRequestEventArgs(byte[] streamkey)
+        {
+            StreamKey = streamkey;
+            Repositories = new RepositoryLocatorList(true);
+        }
+    }
+}

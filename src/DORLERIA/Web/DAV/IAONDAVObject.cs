@@ -1,0 +1,20 @@
+using DORLERIA.Collections;
+using DORLERIA.FileSystems;
+using Communication.Interfaces;
+
+namespace DORLERIA.Web.DAV
+{
+    /// <summary>
+    /// A DAV object tied to a collection, with its projector and its path inside that collection.
+    /// </summary>
+    public interface IAONDAVObject : IDAVObject
+    {
+        ICollectionManagerEntry Collection { get; }
+        string CollectionURI { get; }
+        IFileSystemProjector Projector { get; }
+        /// <summary>
+        /// Settable. Holds the path as separate segments.
+        /// </summary>
+        string[] RelativePath { get; set; }        
+    }
+}

@@ -1,0 +1,14 @@
+namespace DRATAVEL.Data
+{
+	/// <summary>
+	/// Job ID returned, or an error message.
+	/// </summary>
+	public class JobResult
+	{
+		public int JobID;
+		public string ErrorMessage;
+		
+		public JobResult()
+		{ }
+	}
+}

@@ -1,0 +1,8 @@
+namespace MIBEVIA.Security;
+
+public enum ConsensusKeyUsage
+{
+	Registration,
+
+	CoinBackup
+}

@@ -1,0 +1,9 @@
+namespace QUASADEX.Attributes.HTML
+{
+    public enum HorizontalContentAlignment
+    {
+        Left,
+        Center,
+        Right
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace QUASADEX.Attributes.HTML
+{
+  public abstract class HtmlRenderingAttribute : Attribute
+  {
+    protected HtmlRenderingAttribute()
+      {
+      }
+    }
+}

@@ -1,0 +1,9 @@
+namespace QUASADEX.Attributes.HTML
+{
+  public abstract class HtmlWrapperRenderingAttribute : HtmlRenderingAttribute
+  {
+    protected HtmlWrapperRenderingAttribute()
+      {
+      }
+    }
+}

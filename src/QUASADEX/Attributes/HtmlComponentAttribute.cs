@@ -1,0 +1,20 @@
+using System;
+
+using QUASADEX.Commands;
+
+namespace QUASADEX.Attributes
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple=true)]
+    public class HtmlComponentAttribute : Attribute
+    {
+        public readonly string ComponentName;
+
+        /// <summary>
+        /// Several components may be declared on one class.
+        /// </summary>
+        public HtmlComponentAttribute(string componentname)
+        {
+            ComponentName = componentname;
+        }
+    }
+}

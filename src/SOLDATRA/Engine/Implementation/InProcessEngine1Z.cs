@@ -1,0 +1,18 @@
+using Common;
+using SOLDATRA.Interop;
+using SOLDATRA.Op;
+using SOLDATRA.Plan.Execution;
+using SOLDATRA.Tests;
+
+namespace SOLDATRA.Engine.Implementation
+{
+    internal abstract class InProcessEngine1Z : InProcessEngine15Installation
+    {
+        public LibraryStatus CheckInstallation()
+        {
+            // Blocks until the queued installation check completes; WaitAndValidate sees any error
+            // it recorded.
+            return this.QueueEvent(new CheckInstallationEvent()).WaitAndValidate().Status;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.Language.Queries;
+using SOLDATRA.Language.Statements.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Startup;
+
+namespace SOLDATRA.Language.DQL
+{
+    using Diagnostics;
+	using Exceptions;
+    using Expressions;
+    using Extensions;
+    
+    /// <summary>
+    /// A top-level SELECT; all of its behaviour comes from DataQueryStatement.
+    /// </summary>
+    sealed class SelectStatement : DataQueryStatement
+    {
+        #region constructor
+        
+        public SelectStatement()
+        {
+        }
+	
+        #endregion
+    }
+}

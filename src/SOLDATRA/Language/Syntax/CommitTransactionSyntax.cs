@@ -1,0 +1,15 @@
+using SOLDATRA.Language.Statements.Transactions;
+
+namespace SOLDATRA.Language.Syntax
+{
+  class CommitTransactionSyntax : ISQLSyntax
+  {
+    /// <summary>
+    /// COMMIT consumes no tokens; committed: true tells the shared statement apart from a rollback.
+    /// </summary>
+    public object Parse( ISQLParserContext pc )
+    {
+      return new CompleteTransactionStatement( committed: true );
+    }
+  }
+}

@@ -1,0 +1,43 @@
+using SOLDATRA.DataTypes;
+using SOLDATRA.Diagnostics;
+using SOLDATRA.Extensions;
+using SOLDATRA.Factory;
+using SOLDATRA.Interfaces;
+using SOLDATRA.JIT;
+using SOLDATRA.PhysicalSchema;
+using System;
+
+namespace SOLDATRA.Op.Load
+{
+    /// <summary>
+    /// Pushes a date-time constant as a 64-bit tick offset.
+    /// </summary>
+    [Opcode(OpcodeClass.Variable, false)]
+    class LoadDateTime : LoadInstruction
+    {
+        private DateTime _time;
+
+        public override string StringValue => _time.ToString();
+
+        public LoadDateTime(DateTime time)
+        {
+            _dt = new DATETIME();
+            _time = time;
+        }
+
+        public override void Emit(IInstructionWriter writer)
+        {
+            writer.WriteType(DataTypeIdentifier.DATETIME, false);
+
+            // Times whose ticks fall below the threshold are written as 0.
+            var r = (Int64)0;
+            if (_time.Ticks >= 504911232000000000)
+            {
+                // Example: a time 10 ticks past the threshold is written as 10.
+                r = (_time.Ticks - 504911232000000000);
+            }
+
+            WriteInt64(writer, r);
+        }
+    }
+} // eof SOLDATRA.Op.Load

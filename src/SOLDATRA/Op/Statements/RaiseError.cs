@@ -1,0 +1,21 @@
+using System;
+using SOLDATRA.Diagnostics;
+using SOLDATRA.Sql.Server.Managed.Interop;
+using SOLDATRA.Op.Abstract;
+using SOLDATRA.Interfaces;
+
+namespace SOLDATRA.Op.Statements
+{
+	[Opcode(OpcodeClass.Single)]
+	internal class RaiseError : Instruction
+	{
+		/// <summary>
+		/// Uses the default encoding and a stack balance of 0.
+		/// </summary>
+		public RaiseError():
+			base()
+		{
+			// nothing
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System;
+using SOLDATRA.Diagnostics;
+using SOLDATRA.Sql.Server.Managed.Interop;
+using SOLDATRA.Interfaces;
+
+namespace SOLDATRA.Op.Statements
+{
+	/// <summary>
+	/// Marked output-only through the attribute.
+	/// </summary>
+	[Opcode(OpcodeClass.Single, true)]
+	internal class StatementCompleted: Instruction
+	{		
+		public StatementCompleted() : 
+			base()
+		{
+			// nothing
+		}		
+	}
+}

@@ -1,0 +1,11 @@
+namespace Security.ECAP.States;
+
+/// <summary>
+/// Starting state for the authority role.
+/// </summary>
+internal class AuthorityInitial : Initial
+{
+    public AuthorityInitial()
+    {
+    }
+}

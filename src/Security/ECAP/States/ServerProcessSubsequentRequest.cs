@@ -1,0 +1,11 @@
+namespace Security.ECAP.States;
+
+/// <summary>
+/// Accepts validation of the elements of a later request.
+/// </summary>
+internal class ServerProcessSubsequentRequest : Pending, AcceptValidation
+{
+    public ServerProcessSubsequentRequest()
+    {
+    }
+}

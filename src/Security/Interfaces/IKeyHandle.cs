@@ -1,0 +1,9 @@
+namespace Security.Interfaces
+{
+	/// <remarks>
+	/// Base interface for key secrets.
+	/// </remarks>
+	public interface IKeyHandle
+	{
+	}
+}

@@ -1,0 +1,6 @@
+namespace Security.Interfaces
+{
+    public interface ITicket
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Security.Interfaces.KeyStores
+{
+    public class KeyStoreImplementationStatus
+    {
+        public object DriverVersion;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Security.Interfaces
+{
+    public class StreamProtectOptions
+    {
+        public bool OmitIV;
+        public bool OmitTag;
+    }
+}

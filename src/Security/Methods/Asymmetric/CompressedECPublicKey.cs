@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public class CompressedECPublicKey : EllipticCurveMethod
+    {
+        public CompressedECPublicKey()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public class ECDSAPublicKey : ECDSAMethod, IAsymmetricPublicKey
+	{
+		public ECDSAPublicKey () : base ()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public abstract class EllipticCurveMethod : AsymmetricMethod
+	{
+        protected EllipticCurveMethod () : base ()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public sealed class GenericPublicKey : AsymmetricMethod, IAsymmetricPublicKey
+    {
+        public GenericPublicKey() : base()
+        {
+        }
+    }
+}

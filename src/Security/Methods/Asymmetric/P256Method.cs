@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public abstract class P256Method : EllipticCurveMethod
+	{
+		protected P256Method () : base ()
+		{
+		}
+	}
+}

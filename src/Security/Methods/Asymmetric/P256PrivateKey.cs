@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public class P256PrivateKey : P256Method, IAsymmetricPrivateKey
+	{
+		public P256PrivateKey () : base ()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public abstract class RSAMethod : AsymmetricMethod
+    {
+        protected RSAMethod() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+	public class RSAPublicKey : RSAMethod, IAsymmetricPublicKey
+	{
+        public RSAPublicKey () : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Asymmetric
+{
+    public class UncompressedECPublicKey : EllipticCurveMethod
+    {
+        public UncompressedECPublicKey()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public abstract class CredentialMethod : SecurityMethod
+	{
+        protected CredentialMethod() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public class DotNetX509CertificateMethod : X509CertificateMethod
+    {
+        public DotNetX509CertificateMethod() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public abstract class ECICertificateMethod : CertificateMethod
+    {
+        protected ECICertificateMethod() : base()
+        {
+        }
+    }
+}

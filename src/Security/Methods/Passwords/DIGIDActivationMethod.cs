@@ -1,0 +1,9 @@
+namespace Security.Methods.Passwords
+{
+    public class DIGIDActivationMethod : PasswordMethod
+	{
+		public DIGIDActivationMethod () : base ()
+		{
+		}
+	}
+}

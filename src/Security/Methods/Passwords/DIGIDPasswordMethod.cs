@@ -1,0 +1,9 @@
+namespace Security.Methods.Passwords
+{
+    public class DIGIDPasswordMethod : PasswordMethod
+	{
+		public DIGIDPasswordMethod () : base ()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public abstract class ProtectionMethod : SecurityMethod
+	{
+        protected ProtectionMethod() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Signature
+{
+    internal abstract class ECDSASignatureMethod : SignatureMethod
+    {
+        protected ECDSASignatureMethod() : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Signature
+{
+    public class ECICSignatureMethod : SignatureMethod
+    {
+        public ECICSignatureMethod() : base()
+        {
+        }
+    }
+}

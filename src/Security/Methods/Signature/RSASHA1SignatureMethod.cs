@@ -1,0 +1,9 @@
+namespace Security.Methods.Signature
+{
+    public class RSASHA1SignatureMethod : RSASignatureMethod
+	{
+		public RSASHA1SignatureMethod () : base ()
+		{
+		}
+	}
+}

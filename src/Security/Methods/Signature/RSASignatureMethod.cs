@@ -1,0 +1,9 @@
+namespace Security.Methods.Signature
+{
+    public abstract class RSASignatureMethod : SignatureMethod
+    {
+        protected RSASignatureMethod() : base()
+        {
+        }
+    }
+}

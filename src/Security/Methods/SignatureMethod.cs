@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public abstract class SignatureMethod : SecurityMethod
+	{
+        protected SignatureMethod() : base()
+		{
+		}
+	}
+}

@@ -1,0 +1,9 @@
+namespace Security.Methods.Storage
+{
+	public class FileStorageMethod : StorageMethod
+	{
+		public FileStorageMethod () : base ()
+		{
+		}
+	}
+}

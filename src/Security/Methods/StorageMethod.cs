@@ -1,0 +1,9 @@
+namespace Security.Methods
+{
+    public abstract class StorageMethod : SecurityMethod
+	{
+        protected StorageMethod() : base()
+		{
+		}
+	}
+}

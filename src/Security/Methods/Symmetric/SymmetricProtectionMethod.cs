@@ -1,0 +1,12 @@
+namespace Security.Methods.Symmetric
+{
+    public abstract class SymmetricProtectionMethod : ProtectionMethod
+	{
+        /// <summary>
+        /// A parameterless constructor. 
+        /// </summary>
+		protected SymmetricProtectionMethod () : base ()
+		{
+		}
+	}
+}

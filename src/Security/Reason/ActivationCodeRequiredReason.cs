@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Reason
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.ActivationCodeRequiredReason)]
+	public class ActivationCodeRequiredReason : SecurityReason
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Reason
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.CertificateIssueReason)]
+	public class CertificateIssueReason : SecurityReason
+	{
+	}
+}

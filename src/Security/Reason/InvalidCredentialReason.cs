@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Reason
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.InvalidCredentialReason)]
+	public class InvalidCredentialReason : SecurityReason
+	{
+	}
+}

@@ -1,0 +1,9 @@
+using Security.Serialization;
+
+namespace Security.Reason
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.InvalidSubscriberNameReason)]
+	public class InvalidSubscriberNameReason : SecurityReason
+	{
+	}
+}

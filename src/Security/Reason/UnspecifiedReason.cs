@@ -1,0 +1,8 @@
+using Security.Serialization;
+
+namespace Security.Reason
+{
+    public class UnspecifiedReason : SecurityReason
+	{
+	}
+}

@@ -1,0 +1,12 @@
+namespace Security
+{
+    /// <summary>
+    /// Base type for reason objects; it carries no state.
+    /// </summary>
+    public abstract class SecurityReason
+    {
+        protected SecurityReason()
+        {
+        }
+    }
+}

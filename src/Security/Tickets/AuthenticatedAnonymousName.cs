@@ -1,0 +1,15 @@
+using Security.Serialization;
+
+namespace Security.Tickets
+{
+    [BERProtocolSerialization(SecuritySerializationIdentifier.AuthenticatedAnonymousName)]
+    public class AuthenticatedAnonymousName : AuthenticatedName
+	{
+        /// <summary>
+        /// A default constructor for an AuthenticatedAnonymousName.
+        /// </summary>
+        public AuthenticatedAnonymousName() : base()
+		{
+		}
+	}
+}

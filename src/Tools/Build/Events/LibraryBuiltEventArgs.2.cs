@@ -1,0 +1,4 @@
+namespace Tools.Build.Events
+{
+    public delegate void LibraryBuiltEventHandler(object sender, LibraryBuiltEventArgs args);
+}

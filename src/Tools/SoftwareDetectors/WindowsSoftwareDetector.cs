@@ -1,0 +1,8 @@
+namespace Tools.SoftwareDetectors;
+
+/// <summary>
+/// Marks detectors that only apply on Windows.
+/// </summary>
+public abstract class WindowsSoftwareDetector : SoftwareDetector
+{
+}
