@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Common;
-using Common.Time;
 
 namespace Common {
     /// <summary>Manages a collection of entries registered under two or more plurarl tag values, matching either of two planes.</summary>

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+
 namespace Common;
 
 public class SparseMatrixMultiply<E>
