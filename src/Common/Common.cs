@@ -27,6 +27,8 @@ namespace Common
         /// </summary>
         protected override void SetupIO()
         {
+            Process.StartInfo.RedirectStandardInput = true;
+            Process.StartInfo.RedirectStandardOutput = true;
         }
 
         /// <summary>Abstract method to allow classes implement deferred <c>StdIO</c> initialization.</summary>
