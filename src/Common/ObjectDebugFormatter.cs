@@ -12,11 +12,11 @@ namespace Common
 	/// Renders an object graph as indented text, one member per line: name padded to ENTRY_WIDTH,
 	/// then type name, then value. An explicit stack replaces recursion.
 	/// </summary>
-	public class ObjectDebugFormatter
+	public static class ObjectDebugFormatter
 	{
 		private const int ENTRY_WIDTH = 40;
 
-		public static string ToDebugString ( object argument )
+		public static string ToDebugString ( this object argument )
 		{
 			StringBuilder result = new StringBuilder();
 			Stack<StackEntry> stack = new Stack<StackEntry>();
