@@ -85,6 +85,66 @@ namespace Common
         }
 
         /// <summary>
+        /// Merges several errors into one: none gives null, one gives itself, several an
+        /// <see cref="AggregateException"/> of them. Null entries are skipped.
+        /// </summary>
+        public static Exception CombineToOne(this IEnumerable<Exception> errors)
+        {
+            var list = errors?.Where(e => null != e).ToList() ?? new List<Exception>();
+            switch (list.Count)
+            {
+                case 0: return null;
+                case 1: return list[0];
+                default: return new AggregateException(list);
+            }
+        }
+
+        /// <summary>
+        /// Rebuilds an exception chain from a summary string that <see cref="ToSummaryString"/> made
+        /// (an error message received from a peer) and puts it under <paramref name="outer"/>.
+        /// </summary>
+        /// <param name="outer">The local exception to carry the parsed chain as its inner exception, or null.</param>
+        /// <param name="summary">The summary string; null or empty gives <paramref name="outer"/> unchanged.</param>
+        /// <param name="type">The type of the outermost parsed exception, <see cref="Exception"/> by default; the
+        /// inner ones are plain exceptions.</param>
+        /// <returns>A copy of <paramref name="outer"/> (same type and message) with the parsed chain inside,
+        /// or the parsed chain itself when <paramref name="outer"/> is null.</returns>
+        public static Exception ParseSummaryErrorMessage(this Exception outer, string summary, Type type = null)
+        {
+            if (string.IsNullOrEmpty(summary))
+            {
+                return outer;
+            }
+
+            var messages = summary.Split(new string[] { SummarySeparator }, StringSplitOptions.None);
+            Exception parsed = null;
+            for (int i = messages.Length - 1; 0 < i; i--)
+            {
+                parsed = new Exception(messages[i], parsed);
+            }
+            parsed = CreateException(type ?? typeof(Exception), messages[0], parsed);
+
+            return null == outer ? parsed : CreateException(outer.GetType(), outer.Message, parsed);
+        }
+
+        /// <summary>
+        /// Creates an exception of <paramref name="type"/> through its (message, inner) constructor;
+        /// a type with a message constructor only gets the inner summary appended to its message.
+        /// </summary>
+        static Exception CreateException(Type type, string message, Exception inner)
+        {
+            if (null != type.GetConstructor(new Type[] { typeof(string), typeof(Exception) }))
+            {
+                return (Exception)Activator.CreateInstance(type, message, inner);
+            }
+            if (null != type.GetConstructor(new Type[] { typeof(string) }))
+            {
+                return (Exception)Activator.CreateInstance(type, null == inner ? message : message + SummarySeparator + inner.ToSummaryString());
+            }
+            throw new ArgumentException("E4474-12: exception type [" + type + "] has no message constructor.");
+        }
+
+        /// <summary>
         /// Keeps the stack trace the exception has gathered so far when it is thrown again, as in
         /// <c>throw x.PreserveStackTrace();</c>.
         /// </summary>

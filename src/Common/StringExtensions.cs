@@ -120,6 +120,70 @@ namespace Common
             return string.Join(delimiter ?? ", ", list.Select(e => e?.ToString()));
         }
 
+        /// <summary>
+        /// Joins the strings without a delimiter.
+        /// </summary>
+        public static string StringConcat(this IEnumerable<string> list)
+        {
+            return string.Concat(list);
+        }
+
+        #endregion
+
+        #region Paths
+
+        /// <summary>
+        /// Joins path names with slashes: a, b gives "a/b", no names an empty string.
+        /// </summary>
+        public static string ToPath(this IEnumerable<string> path)
+        {
+            return PathBuilder.CombineNames(path, "/");
+        }
+
+        /// <summary>
+        /// Joins path names with slashes after a leading slash: a, b gives "/a/b", no names "/".
+        /// </summary>
+        public static string ToRootedPath(this IEnumerable<string> path)
+        {
+            return "/" + path.ToPath();
+        }
+
+        /// <summary>
+        /// Splits a path (see <see cref="PathBuilder.Parse"/>) into its last name and its container.
+        /// </summary>
+        public static PathInfo SplitPathInfo(this string path)
+        {
+            return new PathInfo(PathBuilder.Parse(path));
+        }
+
+        #endregion
+
+        #region Trimming and encoding
+
+        /// <summary>
+        /// Removes <paramref name="suffix"/> once from the end of the text when the text ends with it.
+        /// </summary>
+        public static string TrimSuffix(this string argument, string suffix)
+        {
+            return argument.EndsWith(suffix, StringComparison.Ordinal) ? argument.Substring(0, argument.Length - suffix.Length) : argument;
+        }
+
+        /// <summary>
+        /// Removes <paramref name="prefix"/> once from the start of the text when the text starts with it.
+        /// </summary>
+        public static string TrimPrefix(this string argument, string prefix)
+        {
+            return argument.StartsWith(prefix, StringComparison.Ordinal) ? argument.Substring(prefix.Length) : argument;
+        }
+
+        /// <summary>
+        /// Encodes the text as UTF-8, without byte order mark.
+        /// </summary>
+        public static byte[] ToUTF8(this string argument)
+        {
+            return Encoding.UTF8.GetBytes(argument);
+        }
+
         #endregion
     }
 }

@@ -32,6 +32,29 @@ namespace Security.Tests.Common
         }
 
         [Fact]
+        public void SummaryParsedBackUnderTheLocalException()
+        {
+            var remote = new ApplicationException("E2-01: remote.", new IOException("E2-02: disk.")).ToSummaryString();
+            var x = new ApplicationException("E2-03: local.").ParseSummaryErrorMessage(remote);
+            Assert.IsType<ApplicationException>(x);
+            Assert.Equal("E2-03: local.\n ---> E2-01: remote.\n ---> E2-02: disk.", x.ToSummaryString());
+
+            // A type with a message constructor only keeps the whole summary as its message.
+            var y = ExceptionExtensions.ParseSummaryErrorMessage(null, remote, typeof(System.Security.SecurityException));
+            Assert.IsType<System.Security.SecurityException>(y);
+            Assert.Null(ExceptionExtensions.ParseSummaryErrorMessage(null, null));
+        }
+
+        [Fact]
+        public void CombineToOneGivesNullTheSingleErrorOrAnAggregate()
+        {
+            var a = new Exception("E2-04: a.");
+            Assert.Null(new Exception[] { null }.CombineToOne());
+            Assert.Same(a, new[] { a, null }.CombineToOne());
+            Assert.Equal(2, Assert.IsType<AggregateException>(new[] { a, a }.CombineToOne()).InnerExceptions.Count);
+        }
+
+        [Fact]
         public void RethrownExceptionKeepsItsFirstStackTrace()
         {
             Exception caught = null;

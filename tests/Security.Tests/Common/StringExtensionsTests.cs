@@ -40,5 +40,20 @@ namespace Security.Tests.Common
             Assert.Equal("a\nb", StringExtensions.ToSeparatorList(new[] { "a", "b" }, "\n"));
             Assert.Equal("", Enumerable.Empty<string>().ToSeparatorList(delimiter: " "));
         }
+        [Fact]
+        public void TrimmingRemovesOnlyAnAffixThatIsPresent()
+        {
+            Assert.Equal("READ", "ChatReadOperation".TrimPrefix("Chat").TrimSuffix("Operation").ToUpper());
+            Assert.Equal("Stage", "Stage".TrimPrefix("Lock").TrimSuffix("Function"));
+            Assert.Equal("aa", "aaa".TrimSuffix("a"));
+        }
+
+        [Fact]
+        public void TheOneAndOnlyRejectsNoneAndSeveral()
+        {
+            Assert.Equal(7, new[] { 7 }.TheOneAndOnly());
+            Assert.Throws<InvalidOperationException>(() => new int[0].TheOneAndOnly());
+            Assert.Throws<InvalidOperationException>(() => new[] { 1, 2 }.TheOneAndOnly());
+        }
     }
 }
