@@ -8,7 +8,7 @@ namespace Common
     /// <summary>
     /// Quoting, joining and trimming helpers for strings.
     /// </summary>
-    public static class StringExtensions
+    public static partial class StringExtensions
     {
         #region Quoting
 

@@ -4,7 +4,6 @@ using System.Text;
 using System.Threading.Tasks;
 using DORLERIA.Streams.Abstract;
 
-using LinqEx = Common.Linq.EnumerableExtensions;
 
 namespace DORLERIA.Streams.IO.Read
 {
