@@ -71,11 +71,11 @@ namespace Common {
         /// <summary>
         /// Creates a new non-shared <see cref="WaitableContext"/>.
         /// </summary>
-        /// <param name="canwait">Whether threads are allowed to block while this context is current.</param>
-        /// <param name="context">The operation-specific context-data for this context.</param>
-        public WaitableContext(bool canwait = true, object context = null) {
-            _context = context;
-            _canwait = canwait;
+        /// <param name="interactive">Whether threads are allowed to block while this context is current.</param>
+        /// <param name="api">The operation-specific context-data for this context.</param>
+        public WaitableContext(bool interactive = true, object api = null) {
+            _context = api;
+            _canwait = interactive;
 
             _previous = _current.Value;
             // The context becomes current as soon as it is constructed, so creation and Dispose
