@@ -10,11 +10,11 @@ namespace Common.Tokenization
         {
             TokenizerExpression expression;
 
-            // Types without the attribute are dropped. Lower Priority values come first, and since
-            // OrderBy is stable, equal priorities keep their input order.
+            // Types without the attribute are dropped. Higher Priority values come first, and since
+            // the ordering is stable, equal priorities keep their input order.
             IEnumerable<TokenTypeInfo> infos = tokentypes.Select(t => new TokenTypeInfo(t))
                                                 .Where(e => e.Attribute != null)
-                                                .OrderBy(e => e.Attribute.Priority);
+                                                .OrderByDescending(e => e.Attribute.Priority);
 
             List<TokenTypeInfo> ordered = infos.ToList();
 

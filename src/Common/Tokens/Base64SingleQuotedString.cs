@@ -2,9 +2,6 @@ using System.Collections.Generic;
 
 namespace Common.Tokens
 {
-    using Parser;
-    using Tokenization;
-    using Tokenization.Patterns;
 
     /// <summary>
     /// Never returned by QuotedString.Create, so it must be constructed directly.

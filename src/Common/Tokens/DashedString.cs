@@ -11,5 +11,10 @@ namespace Common.Tokens
             : base( tokens )
         {
         }
+
+        public DashedString( params Token[] tokens )
+            : base( tokens )
+        {
+        }
     }
 }

@@ -40,6 +40,11 @@ namespace Common.Tokens
             throw new ArgumentException( "expected quote, got " + doublequote + "." );
         }
 
+        /// <summary>
+        /// The quoted string opened by the given tokens, usually the opening quote alone.
+        /// </summary>
+        public static QuotedString Create( params Token[] tokens ) => Create( (System.Collections.Generic.IEnumerable<Token>)tokens );
+
         protected override void UpdateText( TypeSelector expand = null )
         {
             // Drops the opening and closing quote; with only the two quotes, the text becomes
