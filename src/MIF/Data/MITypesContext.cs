@@ -1,17 +1,10 @@
 namespace MIF.Data
 {
     using System.Collections.Generic;
-    using Common;
-    using Common.Arguments;
-    using Common.Extraction;
-    using Common.Logging;
-    using Common.Parsing;
-    using Common.Stateful;
 
     using MIF.Data.Attributes;
-    using MIF.Writers;
 
-    using ColumnHidden = MIF.Data.Attributes.MIColumnHidden;
+    using ColumnHidden = MIF.Data.Attributes.MIColumnHiddenAttribute;
 
     /// <summary>
     /// Settings passed to an MI adapter.
