@@ -33,6 +33,8 @@ namespace MIF.Converters
                 rs = new MIRecordSet();
                 rs.Path = argument.Path;
                 rs.Flags = argument.Flags;
+                rs.TotalCount = argument.TotalCount;
+                rs.Offset = argument.Offset;
                 rs.Items = new System.Collections.Generic.List<object>();
                 MIRecordDescriptor utDescriptor = new MIRecordDescriptor();
                 utDescriptor.TypeIdentifier = d.TypeIdentifier;
