@@ -7,7 +7,6 @@ using MIF.Provider;
 using MIF.Abstract;
 using MIF.Converters;
 using MIF.Data;
-using MIF.Management.Collections;
 using MIF.Logging;
 using MIF.Data.RecordSets;
 

@@ -8,7 +8,6 @@ namespace MIF.Provider
     using System.Security.Principal;
     using System.Threading.Tasks;
     using Common;
-    using Common.Asynchronous;
     using Common.Stateful;
     using Converters;
     using Diagnostics;
@@ -458,7 +457,8 @@ namespace MIF.Provider
         private NamedPipeServerStream CreatePipe()
         {
             // Up to 10 instances of this name, byte mode, async I/O, and default buffer sizes (0
-            // in, 0 out).
+            // in, 0 out). Mono has no PipeSecurity (it throws PlatformNotSupportedException), so
+            // elsewhere than on Windows the pipe is made without an access list.
             NamedPipeServerStream pipe = new NamedPipeServerStream(
                 this.PipeName,
                 PipeDirection.InOut,
@@ -467,7 +467,7 @@ namespace MIF.Provider
                 PipeOptions.Asynchronous,
                 0,
                 0,
-                this.CreatePipeSecurity());
+                Environment.OSVersion.Platform == PlatformID.Win32NT ? this.CreatePipeSecurity() : null);
 
             return pipe;
         }
