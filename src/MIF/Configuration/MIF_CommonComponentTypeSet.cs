@@ -24,7 +24,6 @@ namespace MIF.Configuration
         private static readonly Type[] _types =
         {
             typeof(IMISource),
-            typeof(IMIEnumerator),
             typeof(MIConnector),
             typeof(MIDestination),
             typeof(MIEnumerator),
