@@ -147,7 +147,10 @@ namespace Tools.Build
 			if (!distribution.EndsWith("/"))
 				distribution += "/";
 
-			installfile = Path.Combine(installdir, project);
+			// Installed under the platform's extension, where the detector looks for it: .dll on
+			// Windows, .so elsewhere.
+			installfile = Path.ChangeExtension(Path.Combine(installdir, project),
+				OperatingSystemDetector.IsWindows ? ".dll" : ".so");
 
 			try
 			{
