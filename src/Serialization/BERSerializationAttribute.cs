@@ -41,7 +41,6 @@ namespace Serialization {
             // Types are listed explicitly, and this sequence is the full set this type set
             // exposes.
             yield return typeof(Serialization.MIME.MimeReadStream);
-            yield return typeof(Serialization.MIME.MimeWriteStream);
         }
     }
 }
