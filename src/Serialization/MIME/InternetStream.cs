@@ -266,6 +266,13 @@ namespace Serialization.MIME
         }
 
         /// <summary>
+        /// Marks a state on entering which a headered stream discards the headers read so far.
+        /// </summary>
+        protected interface IHeadersReset
+        {
+        }
+
+        /// <summary>
         /// Represents the initial state in the machine.
         /// </summary>
         protected class Initial : StateBase
