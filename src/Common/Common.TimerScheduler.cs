@@ -1,5 +1,8 @@
 namespace Common;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 
 /// <summary>

@@ -1,5 +1,7 @@
 namespace Common;
 
+using System;
+using System.Collections.Generic;
 using Common.CodeGeneration;
 using System.Reflection;
 using System.Security;

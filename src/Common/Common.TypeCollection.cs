@@ -1,6 +1,9 @@
 namespace Common;
 
+using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 
 using RTC = System.Runtime.CompilerServices;
 

@@ -257,13 +257,34 @@ namespace Common
     public int Priority { get; }
     public ObjectFactoryMode Mode { get; }
 
+    /// <summary>
+    /// The interface the class is built for, where the attribute names one.
+    /// </summary>
+    public Type InterfaceType { get; }
+
+    public ObjectFactoryTier? Tier { get; }
+
     public ObjectFactoryAttribute()
     {
     }
 
-    public ObjectFactoryAttribute(int priority)
+    /// <summary>
+    /// The lowest priority wins the election among several implementations; importance counts
+    /// against it, so the more important implementation wins.
+    /// </summary>
+    public ObjectFactoryAttribute(int priority = 0, int importance = 0)
     {
-      Priority = priority;
+      Priority = priority - importance;
+    }
+
+    public ObjectFactoryAttribute(Type interfacetype)
+    {
+      InterfaceType = interfacetype;
+    }
+
+    public ObjectFactoryAttribute(ObjectFactoryTier tier)
+    {
+      Tier = tier;
     }
 
     public ObjectFactoryAttribute(ObjectFactoryMode mode, int priority = 0)

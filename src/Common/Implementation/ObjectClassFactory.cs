@@ -1,5 +1,4 @@
 using Common.Exceptions;
-using Common.Syntax;
 using System;
 using System.Reflection;
 
