@@ -1,0 +1,42 @@
+using System.Threading;
+
+using Common;
+
+using Xunit;
+
+namespace Security.Tests.Common
+{
+    public class TimerSchedulerTests
+    {
+        [Fact]
+        public void ATimeoutRunsOnceAndRescheduleReplacesIt()
+        {
+            using (var timers = new TimerScheduler())
+            using (var fired = new SemaphoreSlim(0))
+            {
+                string ran = null;
+                timers.SetTimeout("key", 0.05, () => { ran = "first"; fired.Release(); });
+                timers.SetTimeout("key", 0.05, () => { ran = "second"; fired.Release(); });
+
+                Assert.True(fired.Wait(5000));
+                Assert.Equal("second", ran);
+                Assert.False(fired.Wait(200));
+            }
+        }
+
+        [Fact]
+        public void ACancelledTimeoutDoesNotRun()
+        {
+            using (var timers = new TimerScheduler())
+            {
+                var ran = false;
+                timers.SetTimeout(this, 0.05, () => ran = true);
+
+                Assert.True(timers.CancelTimeout(this));
+                Assert.False(timers.CancelTimeout(this));
+                Thread.Sleep(200);
+                Assert.False(ran);
+            }
+        }
+    }
+}
