@@ -12,7 +12,7 @@ namespace Common {
             bool result = false;
             // The timestamp is taken before the lock. Clear compares it with the StartCapture
             // mark.
-            DateTime now = Common.Time.UniqueTimeSource.GetUniqueTime();
+            DateTime now = UniqueTimeSource.GetUniqueTime();
             lock (_lockobj) {
                 if (enable) {
                     // Types are keyed by FullName. Enabling a type that is already traced keeps
@@ -62,7 +62,7 @@ namespace Common {
         /// <summary>A conceptual marker indicating that the next block of terms is new.</summary>
         public static void StartCapture() {
             lock (_lockobj) {
-                _tfirst = Common.Time.UniqueTimeSource.GetUniqueTime();
+                _tfirst = UniqueTimeSource.GetUniqueTime();
             }
         }
         /// <summary>Removes any types added since the last StartCapture call.</summary>

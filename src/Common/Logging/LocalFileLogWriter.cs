@@ -4,7 +4,6 @@ namespace Common.Logging
     using System.Text;
     using System.Text.RegularExpressions;
     using System.Threading;
-    using Common.Stateful;
 
     public class LocalFileLogWriter : ILogFollower
     {

@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using Common.Specialized;
-using System.IO.Compression;
 
 namespace Common.Logging
 {

@@ -38,10 +38,10 @@ namespace Common.Logging
 
 		public override Object Content => this.Text;
 
-		public LogMessageTextContent(String text, String contenttype = "text/plain")
+		public LogMessageTextContent(String data, String contenttype = "text/plain")
 			: base(contenttype)
 		{
-			this.Text = text;
+			this.Text = data;
 		}
 	}
 

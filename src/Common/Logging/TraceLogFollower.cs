@@ -58,6 +58,7 @@ namespace Common.Logging
 					{
 						builder.Append(log.Header);
 					}
+					System.Diagnostics.Trace.WriteLine(builder.ToString());
 				}
 				else
 				{
@@ -69,6 +70,7 @@ namespace Common.Logging
 						message += ": ";
 					}
 					message += log.Header;
+					System.Diagnostics.Trace.WriteLine(message);
 				}
 			}
 		}

@@ -8,7 +8,7 @@ using System.Text;
 using Common.CodeGeneration;
 
 using Microsoft.CSharp;
-using static Common.Diagnostics.LogMessageExtensions;
+using static Common.LogMessageExtensions;
 
 namespace Common.Implementation.TypeResolver {
     /// <summary>

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Common.Diagnostics;
-using static Common.Diagnostics.LogMessageExtensions;
+using static Common.LogMessageExtensions;
 
 namespace Common.Implementation.TypeResolver {
     /// <summary>
