@@ -101,7 +101,10 @@ namespace Common {
                 item.Dispose();
             }
             catch (Exception ex) {
-                System.Diagnostics.Trace.TraceWarning("W4474-31: disposal of [{0}] failed: {1}", item, ex);
+                Log.CreateWarning()
+                    .WithHeader("W4474-31: disposal of [{0}] failed:", item)
+                    .WithExceptionData(ex)
+                    .Submit();
             }
         }
 
