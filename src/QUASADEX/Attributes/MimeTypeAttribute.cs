@@ -1,7 +1,5 @@
 using System;
 
-using QUASADEX.Services;
-
 namespace QUASADEX.Attributes
 {
     [AttributeUsage(AttributeTargets.Class, AllowMultiple=true)]

@@ -1,5 +1,4 @@
 using QUASADEX.Attributes;
-using QUASADEX.Language;
 using QUASADEX.Language.Syntax;
 using System.Collections;
 using System.Collections.Generic;

@@ -2,8 +2,6 @@ using System;
 
 using Common;
 
-using QUASADEX.Data;
-
 namespace QUASADEX.Configuration.Components
 {
     public class QUASADEX_DATA_ComponentTypeSet

@@ -1,5 +1,4 @@
 using QUASADEX.Attributes;
-using QUASADEX.Serialization;
 
 namespace QUASADEX.Language.Syntax
 {

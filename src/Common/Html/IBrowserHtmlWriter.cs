@@ -1,0 +1,9 @@
+namespace Common.Html
+{
+    /// <summary>
+    /// A writer producing HTML for a browser.
+    /// </summary>
+    public interface IBrowserHtmlWriter : IHtmlWriter, IHtmlWriterShape
+    {
+    }
+}
