@@ -75,7 +75,7 @@ namespace SOLDATRA.Language.Queries
 
 		public override void GetReparseableString(IRewriteContext sb)
 		{
-			// Both parts are quoted as identifiers, giving output such as "A"."ID".
+			// Both parts are quoted as identifiers, giving output such as [A].[ID].
 			sb.Append(Alias.Name.SQLIDQuote());
 			sb.Append(".");
 			sb.Append( Name.SQLIDQuote() );
