@@ -1,0 +1,9 @@
+namespace Security.Interfaces.Authentication
+{
+	/// <summary>
+	/// Describes the session an authentication context established.
+	/// </summary>
+	public class AuthenticationSessionInfo
+	{
+	}
+}

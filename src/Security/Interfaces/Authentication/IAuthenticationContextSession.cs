@@ -1,0 +1,10 @@
+namespace Security.Interfaces.Authentication
+{
+	/// <summary>
+	/// An authentication context that establishes a session.
+	/// </summary>
+	public interface IAuthenticationContextSession
+	{
+		AuthenticationSessionInfo SessionInfo { get; }
+	}
+}
