@@ -44,6 +44,19 @@ namespace Common
         }
 
         /// <summary>
+        /// Adds the object's members, one a line, as <see cref="ObjectDebugFormatter"/> renders
+        /// them; a null object adds nothing.
+        /// </summary>
+        public static ILogMessageTemplate WithFormattedData(this ILogMessageTemplate template, Object data)
+        {
+            if (data != null)
+            {
+                template.AddData(data.ToDebugString());
+            }
+            return template;
+        }
+
+        /// <summary>
         /// Adds the stack of the caller to the body.
         /// </summary>
         public static ILogMessageTemplate WithStackTrace(this ILogMessageTemplate template)
