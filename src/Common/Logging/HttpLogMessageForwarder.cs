@@ -7,11 +7,9 @@ namespace Common.Logging
     using System.Linq;
     using System.Net;
     using System.Net.Security;
-    using System.Net.Sockets;
     using System.Security.Cryptography.X509Certificates;
     using System.Threading;
     using System.Threading.Tasks;
-    using Common.Specialized;
     using Common.Stateful;
 
     /// <summary>
