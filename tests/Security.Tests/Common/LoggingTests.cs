@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Common;
 using Common.Logging;
@@ -92,6 +93,38 @@ namespace Security.Tests.Common
         {
             Assert.Contains("E2065-02", Assert.Throws<ArgumentException>(() => Log.CreateWarning().WithData("x").Submit()).Message);
             Assert.Throws<ArgumentException>(() => Log.CreateWarning().WithHeader(" ").Commit());
+        }
+
+        [Fact]
+        public void TheConsoleFollowerPrintsTheBodyOnlyInExtendedFormat()
+        {
+            var output = new StringWriter();
+            var saved = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                var follower = new ConsoleLogFollower { Format = LogPrinterFormat.extended };
+                follower.Submit(Log.CreateWarning().WithHeader("W0005-01: extended").WithData("line1\nline2").Commit(), new LogMessageSubmitOptions());
+                follower.Format = LogPrinterFormat.minimal;
+                follower.Submit(Log.CreateWarning().WithHeader("W0005-02: minimal").WithData("hidden").Commit(), new LogMessageSubmitOptions());
+            }
+            finally
+            {
+                Console.SetOut(saved);
+            }
+            var text = output.ToString();
+            Assert.Contains("W0005-01: extended" + Environment.NewLine, text);
+            Assert.Contains("line1" + Environment.NewLine + "line2" + Environment.NewLine, text);
+            Assert.Contains("W0005-02: minimal", text);
+            Assert.DoesNotContain("hidden", text);
+        }
+
+        [Fact]
+        public void TheBinaryFormatRefusesAMessageWithoutApplication()
+        {
+            var message = new ArchivedLogMessage { Header = "M0006-01: no application" };
+            var error = Assert.Throws<ApplicationException>(() => new LogMessageBinarySerializer().SerializeToStream(new MemoryStream(), new[] { message }));
+            Assert.Contains("E4284-04", error.Message);
         }
 
         [Fact]
