@@ -2,6 +2,7 @@ namespace Common;
 
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Common.CodeGeneration;
 using System.Reflection;
 using System.Security;
