@@ -195,9 +195,12 @@ namespace Common.ParserFramework
             do
             {
                 applied = false;
-                foreach (var rule in Top.Select(this, lookahead))
+                var rules = Top;
+                foreach (var rule in rules.Select(this, lookahead))
                 {
-                    if (rule.Apply(this, lookahead))
+                    // A rule that changed the rules in force starts the round again, even when it
+                    // reports no reduction.
+                    if (rule.Apply(this, lookahead) || rules != Top)
                     {
                         applied = true;
                         break;

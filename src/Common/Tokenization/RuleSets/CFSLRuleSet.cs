@@ -12,8 +12,8 @@ namespace Common.Tokenization.RuleSets
     {
         private static readonly List<ReductionRule> _rules = new List<ReductionRule>()
         {
-            new CommentStartRule(),
             new UrlSeparatorRule(),
+            new CommentStartRule(),
             new SeparatorCoercionRule(),
             new WildcardCombinationRule(),
             new QuoteStartRule()
