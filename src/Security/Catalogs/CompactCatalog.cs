@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using Common;
 using Common.Testing;
-using Serialization.BER;
+using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;
 using Security.Interfaces;

@@ -9,7 +9,7 @@ using System.Linq;
 using Common;
 using Common.Data;
 using Common.Testing;
-using Serialization.BER;
+using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;
 using Security.Interfaces;

@@ -6,7 +6,7 @@ using System.IO;
 using System.Security.Cryptography;
 using Common;
 using Common.Testing;
-using Serialization.BER;
+using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;
 using Security.Interfaces;

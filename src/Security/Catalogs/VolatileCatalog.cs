@@ -1,6 +1,6 @@
 namespace Security.Catalogs
 {
-using Serialization.BER;
+using global::Serialization.BER;
 using System.Collections.Generic;
 using Security.Serialization;
 using Security.Exceptions;

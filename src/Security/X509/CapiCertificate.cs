@@ -4,7 +4,7 @@ namespace Security.X509
 	using Security.Cryptography;
 	using Security.Exceptions;
 	using Security.Interfaces.Certificates;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;

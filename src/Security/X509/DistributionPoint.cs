@@ -1,6 +1,6 @@
 namespace Security.X509
 {
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using Security.X500;
 
 	/// <summary>

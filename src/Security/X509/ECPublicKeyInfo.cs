@@ -2,7 +2,7 @@ namespace Security.X509
 {
 	using Security.Converters;
 	using Security.Methods.Asymmetric;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Security.Cryptography;
 	using Security.X500;

@@ -2,7 +2,7 @@ namespace Security.X509
 {
 	using Security.X500;
 	using Security.X509.Extensions;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Collections.Generic;
 

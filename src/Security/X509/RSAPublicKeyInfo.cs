@@ -3,7 +3,7 @@ namespace Security.X509
 	using Security.Converters;
 	using Security.Methods;
 	using Security.Methods.Asymmetric;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Security.Cryptography;
 	using System.Security.Cryptography.X509Certificates;

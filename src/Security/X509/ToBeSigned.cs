@@ -4,7 +4,7 @@ namespace Security.X509
 	using Security.Exceptions;
 	using Security.Interfaces.Certificates;
 	using Security.X500;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Collections.Generic;
 	using System.Linq;

@@ -3,7 +3,7 @@ namespace Security.X509
 	using Common;
 	using Security.Converters;
 	using Security.X500;
-	using Serialization.BER;
+	using global::Serialization.BER;
 	using System;
 	using System.Security.Cryptography.X509Certificates;
 

@@ -18,7 +18,7 @@ namespace Security.X509
         public SignatureMethod Algorithm { get; set; }
         public IX509Certificate AuthorityCertificate { get; set; }
         public IX509Certificate Certificate { get; set; }
-        public List<Serialization.BER.ObjectIdentifier> ExtendedKeyUsage { get; }
+        public List<global::Serialization.BER.ObjectIdentifier> ExtendedKeyUsage { get; }
         public List<Interfaces.Certificates.ICertificateExtension> Extensions { get; }
         public bool IsServer { get; set; }
         public string KeyContainerName { get; set; }
@@ -31,7 +31,7 @@ namespace Security.X509
         public X509CertificateBuilder()
         {
             Algorithm = new Methods.Signature.RSASHA256SignatureMethod();
-            ExtendedKeyUsage = new List<Serialization.BER.ObjectIdentifier>();
+            ExtendedKeyUsage = new List<global::Serialization.BER.ObjectIdentifier>();
             Extensions = new List<Interfaces.Certificates.ICertificateExtension>();
             NotBefore = GetDefaultDateTime();
             NumberOfBits = 2048;

@@ -16,14 +16,14 @@ namespace Security.X509.Extensions
         /// </summary>
         public BERNode ToNode()
         {
-            var node = Serialization.BER.BERNode.CreateSequence();
+            var node = global::Serialization.BER.BERNode.CreateSequence();
 
-            node.Nodes.Add(Serialization.BER.BERNode.CreateObjectIdentifier(ID));
+            node.Nodes.Add(global::Serialization.BER.BERNode.CreateObjectIdentifier(ID));
 
             if (Critical)
                 node.Nodes.Add(BERNode.CreateBoolean(true));
 
-            node.Nodes.Add(Serialization.BER.BERNode.CreateOctetString(RawData, null));
+            node.Nodes.Add(global::Serialization.BER.BERNode.CreateOctetString(RawData, null));
 
             return node;
         }

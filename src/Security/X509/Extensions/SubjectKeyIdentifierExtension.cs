@@ -18,7 +18,7 @@ namespace Security.X509.Extensions
 
         protected override void WriteNode()
         {
-            Node = Serialization.BER.BERNode.CreateOctetString(KeyId, null);
+            Node = global::Serialization.BER.BERNode.CreateOctetString(KeyId, null);
         }
     }
 }

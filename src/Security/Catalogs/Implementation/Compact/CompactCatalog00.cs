@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Common;
-using Serialization.BER;
+using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;
 using Security.Interfaces;
