@@ -134,5 +134,23 @@ namespace Security.Tests.Serialization
             Assert.Throws<BERException>(() => BERNode.Parse(der.Concat(new byte[] { 0 }).ToArray()));
             Assert.Throws<BERException>(() => BERNode.Parse(Hex("3080020105")));
         }
+
+        [Fact]
+        public void EcKeysEncodeAsRfc5480AndRfc5915AndDecodeBack()
+        {
+            var point = Enumerable.Range(0, 65).Select(i => (byte)(i == 0 ? 4 : i)).ToArray();
+            var spki = global::Security.Serialization.Rfc5480Encoding.EncodePublicKey("1.2.840.10045.3.1.7", point);
+            Assert.Equal(Hex("3059301306072A8648CE3D020106082A8648CE3D030107034200"), spki.Take(26).ToArray());
+            Assert.Equal(point, spki.Skip(26).ToArray());
+
+            var privatekey = Enumerable.Repeat((byte)0xA5, 32).ToArray();
+            var domain = ObjectIdentifier.Parse("1.2.840.10045.3.1.7");
+            var encoded = global::Security.Serialization.Rfc5915Encoding.EncodePrivateKey(domain, privatekey, point);
+            Assert.Equal(privatekey, global::Security.Serialization.Rfc5915Encoding.DecodePrivateKey(encoded, out var decoded));
+            Assert.Equal(domain, decoded);
+
+            Assert.Throws<global::Security.Exceptions.KeyStoreFormatException>(
+                () => global::Security.Serialization.Rfc5915Encoding.DecodePrivateKey(encoded.Take(40).ToArray(), out _));
+        }
     }
 }
