@@ -9,8 +9,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Communication.Interfaces;
 using Communication.Interfaces.HTTP;
-using Communication.Packets;
-using Communication.Server;
 using Communication.Server.HTTP.Abstract;
 
 

@@ -4,8 +4,6 @@ using Common;
 using Common.Logging;
 using Communication.Interfaces;
 using Communication.Exceptions;
-using Communication.Server.Services;
-using Communication.Server.Session;
 
 namespace Communication.Server.HTTP.Implementation.Context;
 

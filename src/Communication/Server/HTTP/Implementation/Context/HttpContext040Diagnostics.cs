@@ -7,13 +7,9 @@ using Common.Statistics;
 using Common.Logging;
 using Communication.Interfaces;
 using Communication.Exceptions;
-using Communication.Server.Session;
 
 namespace Communication.Server.HTTP.Implementation.Context;
 
-using IoState = Communication.Server.HTTP.Implementation.Context.HttpContext000Abstract.IoState;
-using ReadHeader = Communication.Server.HTTP.Implementation.Context.HttpContext000Abstract.ReadHeader;
-using Completed = Communication.Server.HTTP.Implementation.Context.HttpContext000Abstract.Completed;
 
 public abstract class HttpContext040Diagnostics : HttpContext030Errors, IServerSessionObject
 {

@@ -5,7 +5,6 @@ using System.Web;
 
 using Communication.Diagnostics;
 using Communication.Server.HTTP.Abstract;
-using Communication.Server.TCP.Abstract;
 using Common;
 
 namespace Communication.Server.HTTP.Implementation.Response

@@ -6,8 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Communication.Interfaces;
 using Communication.Interfaces.HTTP;
-using Communication.Packets;
-using Communication.Server;
 
 
 namespace Communication.Server.HTTP.Implementation.Server

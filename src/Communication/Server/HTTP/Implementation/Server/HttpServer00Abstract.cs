@@ -40,14 +40,14 @@ namespace Communication.Server.HTTP.Implementation.Server
 		public bool UseCertificateReload { get; set; }
 
 		#region HTTP server debugging
-		public virtual bool Verbose => IsTraceEnabled(typeof(HttpServerVerboseTraceFlag));
+		public virtual bool Verbose => ClassTrace.IsTraceEnabled(typeof(HttpServerVerboseTraceFlag));
 		/// <summary>
 		/// Verbose tracing always implies warnings, so enabling the verbose flag alone also shows
 		/// warnings.
 		/// </summary>
-		public virtual bool ShowWarnings => Verbose || IsTraceEnabled(typeof(HttpServerWarningsTraceFlag));
-		protected virtual bool ShowState => IsTraceEnabled(typeof(HttpServerStateTraceFlag));
-		protected virtual bool ShowEvents => IsTraceEnabled(typeof(HttpServerEventsTraceFlag));
+		public virtual bool ShowWarnings => Verbose || ClassTrace.IsTraceEnabled(typeof(HttpServerWarningsTraceFlag));
+		protected virtual bool ShowState => ClassTrace.IsTraceEnabled(typeof(HttpServerStateTraceFlag));
+		protected virtual bool ShowEvents => ClassTrace.IsTraceEnabled(typeof(HttpServerEventsTraceFlag));
 
 		public bool DisableTrace { get; set; }
 

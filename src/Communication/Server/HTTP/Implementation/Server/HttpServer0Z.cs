@@ -1,7 +1,6 @@
 using Communication.Diagnostics;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Implementation.Context;
-using Communication.Server.TCP.Abstract;
 using Common;
 
 namespace Communication.Server.HTTP.Implementation.Server

@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Web;
+
+using Communication.Server.HTTP;
+
+using Xunit;
+
+namespace Security.Tests.Communication
+{
+    public class HttpServerTests : IDisposable
+    {
+        /// <summary>
+        /// Answers with the method, the path and the body it received.
+        /// </summary>
+        private class EchoHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                var body = new StreamReader(context.Request.InputStream).ReadToEnd();
+                context.Response.ContentType = "text/plain";
+                context.Response.Write(context.Request.HttpMethod + " " + context.Request.Path + " " + body);
+            }
+        }
+
+        private readonly HttpServer _server;
+
+        public HttpServerTests()
+        {
+            _server = new HttpServer { Address = IPAddress.Loopback, Port = 0 };
+            _server.Start();
+            _server.AddHandlerMapping("/echo", new EchoHandler());
+        }
+
+        public void Dispose() => _server.Dispose();
+
+        private TcpClient Connect()
+        {
+            var client = new TcpClient();
+            client.ReceiveTimeout = 5000;
+            client.Connect(IPAddress.Loopback, _server.Port);
+            return client;
+        }
+
+        private static void Send(TcpClient client, string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>
+        /// Reads one response: the status line, and the body by its Content-Length.
+        /// </summary>
+        private static (int status, string body) Receive(TcpClient client)
+        {
+            var s = client.GetStream();
+            var header = new StringBuilder();
+            while (!header.ToString().EndsWith("\r\n\r\n"))
+            {
+                var b = s.ReadByte();
+                Assert.NotEqual(-1, b);
+                header.Append((char)b);
+            }
+            var lines = header.ToString().Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            var status = int.Parse(lines[0].Split(' ')[1]);
+            var length = 0;
+            foreach (var line in lines)
+                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+            var body = new byte[length];
+            for (int n = 0; n < length;) n += s.Read(body, n, length - n);
+            return (status, Encoding.UTF8.GetString(body));
+        }
+
+        [Fact]
+        public void MappedGetIsAnsweredAndTheConnectionKeptForAPost()
+        {
+            using (var client = Connect())
+            {
+                Send(client, "GET /echo/a HTTP/1.1\r\nHost: x\r\n\r\n");
+                Assert.Equal((200, "GET /echo/a "), Receive(client));
+
+                Send(client, "POST /echo HTTP/1.1\r\nHost: x\r\nContent-Length: 5\r\n\r\nhello");
+                Assert.Equal((200, "POST /echo hello"), Receive(client));
+            }
+        }
+
+        [Fact]
+        public void ChunkedBodyIsReadWhole()
+        {
+            using (var client = Connect())
+            {
+                Send(client, "POST /echo HTTP/1.1\r\nHost: x\r\nTransfer-Encoding: chunked\r\n\r\n3\r\nabc\r\n2\r\nde\r\n0\r\n\r\n");
+                Assert.Equal((200, "POST /echo abcde"), Receive(client));
+            }
+        }
+
+        [Fact]
+        public void UnmappedPathIs404()
+        {
+            using (var client = Connect())
+            {
+                Send(client, "GET /nothing HTTP/1.1\r\nHost: x\r\n\r\n");
+                Assert.Equal(404, Receive(client).status);
+            }
+        }
+    }
+}
