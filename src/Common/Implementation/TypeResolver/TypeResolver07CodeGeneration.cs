@@ -19,7 +19,7 @@ namespace Common.Implementation.TypeResolver {
             base.OnStateChanged(sold,snew);
             // Runs only after an actual load, so a run served from the cache does not rebuild it.
             if(EnableCodeGeneration&&WasLoaded&&snew is Ready) {
-                this.Log.CreateStatus().WithHeader($"R3344-03: generate type-resolver cache assembly {TypeCacheAssemblyName.Quote()} ...").Submit();
+                Log.CreateStatus().WithHeader($"R3344-03: generate type-resolver cache assembly {TypeCacheAssemblyName.Quote()} ...").Submit();
                 GenerateTypeCacheAssembly();
             }
         }
@@ -36,7 +36,7 @@ namespace Common.Implementation.TypeResolver {
                 Directory.Delete(tmppath,true);
             }
             catch(Exception ex) {
-                this.Log.CreateWarning().WithHeader($"E3427-01: PTR temporary directory {tmppath.Quote()} was not deleted [{ex.GetType().Name}]:").WithExceptionData(ex).Submit();
+                Log.CreateWarning().WithHeader($"E3427-01: PTR temporary directory {tmppath.Quote()} was not deleted [{ex.GetType().Name}]:").WithExceptionData(ex).Submit();
             }
         }
         string GenerateGetTypeCall(Type type) => @"TypeCacheBase.GetType(" + type.FullName.CQuote() + @", " + type.Assembly.GetName().Name.CQuote() + @")";
