@@ -29,10 +29,10 @@ namespace Common.Tokenization
         /// <summary>
         /// Reads the whole text. A quote or block comment left open throws a TokenizerException.
         /// </summary>
-        public IEnumerable<Token> Read(string text, string baseuri = null)
+        public IEnumerable<Token> Read(string text)
         {
             var result = new List<Token>();
-            var tracker = new LocationTracker(baseuri);
+            var tracker = new LocationTracker(null);
             var stack = new TokenizerReductionStack(_rules);
 
             result.Add(new StartOfFile().WithLocation(tracker));

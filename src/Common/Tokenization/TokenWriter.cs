@@ -15,8 +15,6 @@ namespace Common.Tokenization
 
         public string Text => _buffer.ToString();
 
-        public int IndentLevel => _level;
-
         public void Write(string text)
         {
             if (string.IsNullOrEmpty(text))
