@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace Communication.Interfaces
@@ -5,7 +6,7 @@ namespace Communication.Interfaces
 	/// <summary>
 	/// An HTTP server: handlers mapped by path prefix.
 	/// </summary>
-	public interface IHttpServer : IServerServiceControl
+	public interface IHttpServer : IServerServiceControl, IDisposable
 	{
 		string Location { get; }
 

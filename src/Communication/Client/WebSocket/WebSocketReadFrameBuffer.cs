@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using Communication.Client.Http;
 using Communication.Client.WebSocket.Abstract;
 
 namespace Communication.Client.WebSocket {

@@ -1,3 +1,5 @@
+using System.Net.WebSockets;
+
 namespace Communication.Client.WebSocket {
     /// <summary>Completion information returned from a Receive() operation.</summary>
 

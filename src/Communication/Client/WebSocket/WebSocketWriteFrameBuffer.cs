@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 
 using Common;
 using Communication.Client.WebSocket.Abstract;
-using Communication.Client.Http;
 
 namespace Communication.Client.WebSocket {
     /// <summary>Holds the bytes to transmit over a WebSocket.</summary>

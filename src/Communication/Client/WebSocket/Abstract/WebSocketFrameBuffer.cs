@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 
 using Common;
-using Communication.Client.Http;
 using Communication.Diagnostics;
 
 namespace Communication.Client.WebSocket.Abstract

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -683,9 +684,9 @@ namespace Communication.Server.HTTP.WebSockets
             // put in a pong with the data we have received
             // encryption is ignored
 
-            var tosend = new byte[] {0x8A, 0x00}.Concat(content);
-            // Bytes 0x8A 0x00 start an unmasked final pong frame with a zero length byte, and the
-            // ping content is appended after it.
+            var tosend = new byte[] {0x8A, (byte)content.Length}.Concat(content).ToArray();
+            // Byte 0x8A starts an unmasked final pong frame, then the length byte (a control frame
+            // carries at most 125 bytes), and the ping content is appended after it.
             WriteSocket(new ArraySegment<byte>(tosend), null);
             SchedulePingTimer();
         }

@@ -1,0 +1,98 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+
+using Communication.Server.HTTP;
+using Communication.Server.HTTP.Abstract;
+using Communication.Server.HTTP.WebSockets;
+
+using Xunit;
+
+namespace Security.Tests.Communication
+{
+    public class WebSocketTests
+    {
+        /// <summary>
+        /// Upgrades the request (as CHAT_GET does) and hands the connection to an echo service.
+        /// </summary>
+        private class UpgradeHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                var connect = context.ConnectExtract();
+                Assert.True(connect.IsValid);
+                ((IRawSocketContext)context).SwitchToRawMode(new EchoService());
+                context.ConnectConfirm(connect);
+            }
+        }
+
+        /// <summary>
+        /// Answers one text frame with its content in upper case.
+        /// </summary>
+        private class EchoService : IRawSocketService
+        {
+            public event EventHandler Closed;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var ws = new WebSocketProtocol(context);
+                    var frame = await ws.WaitForFrame();
+                    var buffer = new byte[frame.PayloadLength];
+                    var count = await ws.ReadAsync(buffer, 0, buffer.Length);
+                    var answer = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(buffer, 0, count).ToUpperInvariant());
+                    await ws.WriteAsync(answer, 0, answer.Length);
+                    await ws.FlushAsync();
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void UpgradeAnswersTheAcceptKeyAndFramesGoBothWays()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/ws", new UpgradeHandler());
+
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 5000;
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var s = client.GetStream();
+
+                    const string key = "dGhlIHNhbXBsZSBub25jZQ==";
+                    var request = Encoding.ASCII.GetBytes("GET /ws HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: " + key + "\r\nSec-WebSocket-Version: 13\r\n\r\n");
+                    s.Write(request, 0, request.Length);
+
+                    var header = new StringBuilder();
+                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
+                    Assert.StartsWith("HTTP/1.1 101 ", header.ToString());
+                    Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", header.ToString());
+
+                    // A masked client text frame "hello" (RFC 6455 5.7).
+                    var mask = new byte[] { 0x37, 0xfa, 0x21, 0x3d };
+                    var payload = Encoding.ASCII.GetBytes("hello").Select((b, i) => (byte)(b ^ mask[i % 4]));
+                    var frame = new byte[] { 0x81, 0x85 }.Concat(mask).Concat(payload).ToArray();
+                    s.Write(frame, 0, frame.Length);
+
+                    Assert.Equal(0x81, s.ReadByte());
+                    var length = s.ReadByte();
+                    var answer = new byte[length];
+                    for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
+                    Assert.Equal("HELLO", Encoding.ASCII.GetString(answer));
+                }
+            }
+        }
+    }
+}
