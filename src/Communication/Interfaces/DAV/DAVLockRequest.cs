@@ -53,10 +53,10 @@ namespace Communication.Interfaces.DAV {
 		public override string ToString () => "DAVLockToken(" + this.Key + ")";
 
 		/// <summary>
-		/// Accepts only "quasadex:" followed by 52 uppercase letters or digits.
+		/// Accepts the keys this class makes: "quasadex:dav-lock:" followed by 52 uppercase letters or digits.
 		/// </summary>
 		public static bool Validate (string key) {
-			return new Regex (@"^quasadex\:[A-Z0-9]{52}$").IsMatch (key);
+			return new Regex (@"^quasadex\:dav-lock\:[A-Z0-9]{52}$").IsMatch (key);
 		}
 	}
 }

@@ -5,6 +5,7 @@ namespace Communication.Server.DAV.Factory
     using Communication.Server.DAV.Abstract;
     using System;
     using System.IO;
+    using System.Linq;
     using System.Web;
 
     using Common;

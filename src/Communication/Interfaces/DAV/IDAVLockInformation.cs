@@ -1,0 +1,10 @@
+namespace Communication.Interfaces.DAV
+{
+	/// <summary>
+	/// What a file system tells of a lock it holds.
+	/// </summary>
+	public interface IDAVLockInformation
+	{
+		object Handle { get; }
+	}
+}

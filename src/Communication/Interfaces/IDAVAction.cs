@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+	/// <summary>
+	/// The handling of one DAV request method.
+	/// </summary>
+	public interface IDAVAction
+	{
+		void Execute();
+	}
+}
