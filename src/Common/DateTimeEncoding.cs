@@ -103,8 +103,8 @@ namespace Common {
         #endregion
 
         /// <summary>
-        /// Reads a time in any of the forms: U10 (digits with at most 11 before an optional
-        /// fraction), Base36, or an ISO 8601 text. Null, blank or unreadable text gives null.
+        /// Reads a time in any of the forms: U10 (a fraction, or at most 11 digits and a sign),
+        /// Base36, or an ISO 8601 text. Null, blank or unreadable text gives null.
         /// </summary>
         public static DateTime? DecodeDetect(string s) {
             if (string.IsNullOrWhiteSpace(s)) {
@@ -114,7 +114,7 @@ namespace Common {
             var dot = s.IndexOf('.');
             var integral = 0 > dot ? s : s.Substring(0, dot);
             DateTime result;
-            if ((0 <= dot || integral.Length <= 11) && TryDecodeU10(s, out result)) {
+            if ((0 <= dot || integral.TrimStart('-').Length <= 11) && TryDecodeU10(s, out result)) {
                 return result;
             }
             if (TryDecodeBase36(s, out result)) {

@@ -36,6 +36,7 @@ namespace Security.Tests.Common
             Assert.Equal(Time, DateTimeEncoding.DecodeDetect(DateTimeEncoding.EncodeU10(Time)));
             Assert.Equal(Time, DateTimeEncoding.DecodeDetect(Time.EncodeBase36()));
             Assert.Equal(Time, DateTimeEncoding.DecodeDetect(Time.ToString("O")));
+            Assert.Equal(DateTime.MinValue, DateTimeEncoding.DecodeDetect(DateTimeEncoding.EncodeU10(DateTime.MinValue)));
             Assert.Null(DateTimeEncoding.DecodeDetect(null));
             Assert.Null(DateTimeEncoding.DecodeDetect("not a time!"));
         }
