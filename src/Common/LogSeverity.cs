@@ -21,11 +21,13 @@ namespace Common
 
         trace = 10,
         Trace = trace,
-        debug5 = 20,
-        debug2 = 30,
         debug = 40,
         Debug = debug,
         DEBUG = debug,
+        // Numbered debug levels, the lower number the more important; both above debug, so a
+        // debug filter lets them through.
+        debug5 = 41,
+        debug2 = 42,
         /// <summary>Debug output of exclusive (stronger) operations, just above debug.</summary>
         debugx = 45,
         SemiDebug = debugx,
