@@ -28,19 +28,4 @@ namespace Serialization {
         /// <remarks>if not true, this will be interpreted as a standard tag, per BER encoding.</remarks>
         public bool IsContext { get; private set; }
     }
-
-    /// <summary>
-    /// Lists all known serializable types.
-    /// </summary>
-    /// <seealso cref="ITypeSet" />
-    internal class MimeSerializationTypeSet : Common.ITypeSet {
-        /// <summary>
-        /// Gets all serializable types available in this assembly.
-        /// </summary>
-        public IEnumerable<Type> GetTypes() {
-            // Types are listed explicitly, and this sequence is the full set this type set
-            // exposes.
-            yield return typeof(Serialization.MIME.MimeReadStream);
-        }
-    }
 }

@@ -16,7 +16,6 @@ namespace Serialization {
             yield return typeof(Serialization.NBCompact.NBCompactSerializer);
             yield return typeof(Serialization.NBCompact.NBCompactDeserializer);
             yield return typeof(Serialization.NBCompact.NBCompactTypeMapBuilder);
-            yield return typeof(Serialization.BER.BERTypeSet);
             yield return typeof(Serialization.HTML.BrowserHtmlWriter);
             yield return typeof(Serialization.MIME.MailHeaderNames);
             yield return typeof(Serialization.MIME.MimeHeaderFactory);
