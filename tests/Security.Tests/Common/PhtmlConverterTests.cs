@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 
 using Presentation.PHTML;
 
@@ -27,6 +30,36 @@ namespace Security.Tests.Common
             Assert.Contains("src=\"http://127.0.0.1/i.png\"", html);
             Assert.Equal(new[] { "A", "IMG" }, links.Select(e => e.HtmlTag));
             Assert.Equal(new[] { true, false }, links.Select(e => e.WasModified));
+        }
+
+        [Fact]
+        public async Task ReadsSiteInfoFromTheMetaElementsOfTheHead()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                var serve = listener.GetContextAsync().ContinueWith(t =>
+                {
+                    var page = Encoding.UTF8.GetBytes("<html><head><title>t</title><meta property=\"og:title\" content=\"Fish &amp; Chips\">"
+                        + "<meta name=\"description\" content=\"plain\"></head><body><meta property=\"og:image\" content=\"x.png\"></body></html>");
+                    t.Result.Response.ContentType = "text/html";
+                    t.Result.Response.OutputStream.Write(page, 0, page.Length);
+                    t.Result.Response.Close();
+                });
+
+                var info = await SiteInfoReader.GetSiteInfo(new Uri($"http://127.0.0.1:{port}/page"));
+                await serve;
+
+                Assert.Equal("Fish & Chips", info.title);
+                Assert.Equal("plain", info.description);
+                Assert.Null(info.image);
+            }
         }
 
         [Fact]
