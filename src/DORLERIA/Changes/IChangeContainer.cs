@@ -1,0 +1,6 @@
+namespace DORLERIA.Changes
+{
+    public interface IChangeContainer
+    {
+    }
+}

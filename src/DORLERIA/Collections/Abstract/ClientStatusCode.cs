@@ -1,0 +1,9 @@
+namespace DORLERIA.Collections.Abstract
+{
+    public enum ClientStatusCode
+    {
+        Unspecified = 0,
+        ClientConnected,
+        NotOperational
+    }
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace DORLERIA.Collections.Abstract
+{
+    public delegate void ClientStatusEventHandler(object sender, ClientStatusEventArgs e);
+}

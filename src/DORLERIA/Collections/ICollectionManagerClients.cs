@@ -1,0 +1,6 @@
+namespace DORLERIA.Collections
+{
+    public interface ICollectionManagerClients
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace DORLERIA.Collections.Inventory
+{
+    public enum InventoryStatus
+    {
+        Closed = 0,
+        Ready,
+        Closing
+    }
+}

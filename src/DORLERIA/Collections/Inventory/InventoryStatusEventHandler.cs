@@ -1,0 +1,6 @@
+using System;
+
+namespace DORLERIA.Collections.Inventory
+{
+    public delegate void InventoryStatusEventHandler(object sender, InventoryStatusEventArgs e);
+}

@@ -1,0 +1,8 @@
+namespace DORLERIA.Collections
+{
+    public enum LockDomain
+    {
+        Local = 0,
+        Master
+    }
+}

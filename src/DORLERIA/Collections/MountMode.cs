@@ -1,0 +1,9 @@
+namespace DORLERIA.Collections
+{
+    public enum MountMode
+    {
+        Automatic = 0,
+        OnDemand,
+        Disabled
+    }
+}

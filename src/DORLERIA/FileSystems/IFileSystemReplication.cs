@@ -1,0 +1,6 @@
+namespace DORLERIA.FileSystems
+{
+    public interface IFileSystemReplication
+    {
+    }
+}

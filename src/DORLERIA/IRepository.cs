@@ -1,0 +1,6 @@
+namespace DORLERIA
+{
+    public interface IRepository
+    {
+    }
+}

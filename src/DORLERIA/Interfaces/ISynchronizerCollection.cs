@@ -1,0 +1,6 @@
+namespace DORLERIA.Interfaces
+{
+    public interface ISynchronizerCollection
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace DORLERIA.Interfaces
+{
+    public enum TransferStatus
+    {
+        initial = 0,
+        progress,
+        completed
+    }
+}

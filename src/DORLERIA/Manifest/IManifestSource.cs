@@ -1,0 +1,6 @@
+namespace DORLERIA.Manifest
+{
+    public interface IManifestSource
+    {
+    }
+}

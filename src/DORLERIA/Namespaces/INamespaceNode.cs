@@ -1,0 +1,6 @@
+namespace DORLERIA.Namespaces
+{
+    public interface INamespaceNode
+    {
+    }
+}

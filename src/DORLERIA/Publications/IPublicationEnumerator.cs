@@ -1,0 +1,6 @@
+namespace DORLERIA.Publications
+{
+    public interface IPublicationEnumerator
+    {
+    }
+}

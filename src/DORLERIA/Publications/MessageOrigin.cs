@@ -1,0 +1,7 @@
+namespace DORLERIA.Publications
+{
+    public enum MessageOrigin
+    {
+        Publication = 0
+    }
+}

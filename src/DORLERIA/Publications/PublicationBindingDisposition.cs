@@ -1,0 +1,13 @@
+namespace DORLERIA.Publications
+{
+    public enum PublicationBindingDisposition
+    {
+        Unspecified = 0,
+        Found,
+        Generated,
+        Published,
+        Attached,
+        Detached,
+        Failed
+    }
+}

@@ -1,0 +1,9 @@
+namespace DORLERIA.Publications
+{
+    public enum PublicationEventKind
+    {
+        Mounted = 0,
+        UnMounted,
+        Honored
+    }
+}

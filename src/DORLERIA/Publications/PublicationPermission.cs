@@ -1,0 +1,9 @@
+namespace DORLERIA.Publications
+{
+    public enum PublicationPermission
+    {
+        read = 0,
+        write,
+        owner
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORLERIA.Publications
+{
+    public enum SignatureDisposition
+    {
+        Unvalidated = 0,
+        NotPresent,
+        Valid,
+        Rejected,
+        Failed
+    }
+}

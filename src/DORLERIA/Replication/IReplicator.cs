@@ -1,0 +1,6 @@
+namespace DORLERIA.Replication
+{
+    public interface IReplicator
+    {
+    }
+}

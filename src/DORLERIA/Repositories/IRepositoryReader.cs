@@ -1,0 +1,6 @@
+namespace DORLERIA.Repositories
+{
+    public interface IRepositoryReader
+    {
+    }
+}

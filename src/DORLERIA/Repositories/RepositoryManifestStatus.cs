@@ -1,0 +1,9 @@
+namespace DORLERIA.Repositories
+{
+    public enum RepositoryManifestStatus
+    {
+        Unavailable = 0,
+        Available,
+        Error
+    }
+}

@@ -1,0 +1,6 @@
+namespace DORLERIA.Security
+{
+    public interface ICertificateStore
+    {
+    }
+}

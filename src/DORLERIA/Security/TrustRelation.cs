@@ -1,0 +1,10 @@
+namespace DORLERIA.Security
+{
+    public enum TrustRelation
+    {
+        Unspecified = 0,
+        Generic,
+        Repository,
+        User
+    }
+}

@@ -1,0 +1,6 @@
+namespace DORLERIA.Streams
+{
+    public interface IStreamRepositoryEnumerable
+    {
+    }
+}
