@@ -1,5 +1,3 @@
-using Security.Interfaces.Workflow;
-
 namespace Security.Interfaces
 {
     public class DelegationValidationParameters
