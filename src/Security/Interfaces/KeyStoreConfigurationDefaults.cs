@@ -11,6 +11,6 @@ namespace Security.Interfaces
 		/// The key store implementation a configuration uses unless it names another: the managed
 		/// elliptic curve key store.
 		/// </summary>
-		public static Type DefaultImplementation => typeof(KeyStores.Managed.ECManagedKeyStore);
+		public static Type DefaultImplementation => typeof(global::Security.KeyStores.Managed.ECManagedKeyStore);
 	}
 }
