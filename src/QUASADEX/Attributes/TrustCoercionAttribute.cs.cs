@@ -1,5 +1,4 @@
 using System;
-using QUASADEX;
 
 namespace QUASADEX.Attributes
 {
