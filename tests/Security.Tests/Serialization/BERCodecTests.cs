@@ -50,6 +50,7 @@ namespace Security.Tests.Serialization
             var node = BERNode.Parse(der);
             Assert.Equal(new byte[] { 4 }, node.Nodes[3].Nodes[0].GetBitString());
             Assert.Equal(der, node.GetOuterBytes());
+            Assert.Contains("1.2.840.10045.3.1.7", node.ToPrettyString());
         }
 
         [Theory]
