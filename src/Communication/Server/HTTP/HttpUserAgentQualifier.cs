@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Web;
+using Common;
+using Communication.Interfaces;
 
 namespace Communication.Server.HTTP
 {

@@ -1,0 +1,10 @@
+namespace Communication.Interfaces
+{
+	/// <summary>
+	/// Adds the CORS headers a cross-origin request needs to its response.
+	/// </summary>
+	public interface ICORSWebHandlerSupport
+	{
+		void SetCORSResponseHeaders(object session, object context);
+	}
+}
