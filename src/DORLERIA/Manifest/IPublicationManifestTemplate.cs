@@ -1,6 +1,7 @@
 namespace DORLERIA.Manifest
 {
-    public interface IPublicationManifestTemplate
+    /// <summary>A manifest that is being built from a template before it is published.</summary>
+    public interface IPublicationManifestTemplate : IPublicationManifest
     {
     }
 }

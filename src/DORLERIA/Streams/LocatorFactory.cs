@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Repositories;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Segments;

@@ -1,4 +1,4 @@
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Repositories;
 using DORLERIA.Streams.Data;
 

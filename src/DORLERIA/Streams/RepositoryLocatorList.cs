@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Extensions;
 using DORLERIA.Repositories;
 

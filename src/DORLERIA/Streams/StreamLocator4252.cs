@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Text;
-using DORLERIA.Common;
+using Common;
 using DORLERIA.Diagnostics;
 using DORLERIA.Repositories;
 

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
-using DORLERIA.Common;
-using DORLERIA.Common.Segmentation;
+using Common;
+using Common.Segmentation;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Segments;
 

@@ -1,6 +1,6 @@
 using System.Linq;
-using DORLERIA.Common;
-using DORLERIA.Common.Segmentation;
+using Common;
+using Common.Segmentation;
 using DORLERIA.Streams.Segments;
 
 namespace DORLERIA.Streams
