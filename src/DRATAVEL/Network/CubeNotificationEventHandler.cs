@@ -1,0 +1,7 @@
+namespace DRATAVEL.Network
+{
+	/// <summary>
+	/// Handles a notification that an anchor received an attachment.
+	/// </summary>
+	public delegate void CubeNotificationEventHandler(object sender, CubeNotificationEventArgs args);
+}
