@@ -5,14 +5,12 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml;
 
-using Common.IO;
 using Common;
 using Common.Xml;
 
 using DRATAVEL.Exceptions;
 using DRATAVEL.Data;
 
-using Security.Checkpoint4286;
 
 namespace DRATAVEL.Converters
 {

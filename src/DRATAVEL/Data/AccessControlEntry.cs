@@ -1,7 +1,6 @@
 using System;
 
 using Common;
-using Common.Serialization;
 
 namespace DRATAVEL.Data
 {

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 using Common;
-using Common.Serialization;
 
 namespace DRATAVEL.Data
 {

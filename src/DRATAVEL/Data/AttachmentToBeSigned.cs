@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Common;
-using Common.Crypto;
 
 namespace DRATAVEL.Data
 {

@@ -2,7 +2,6 @@ using System;
 using System.Net.NetworkInformation;
 using DRATAVEL.Data;
 using DRATAVEL.Exceptions;
-using DRATAVEL.Network.Abstract;
 using Common;
 using Communication.Server.HTTP;
 using DRATAVEL.Configuration;
@@ -160,7 +159,7 @@ namespace DRATAVEL.Serialization
 		}
 
 
-		void IBinarySerializerMethod.Serialize(SerializationContext context, TagMap.Element e, object value)
+		void IBinarySerializerMethod.Serialize(SerializationContext context, global::Serialization.OBTANOR.TagMap.Element e, object value)
 		{
 			if (value is System.Collections.Generic.List<byte[]> streamset)
 			{
@@ -180,7 +179,7 @@ namespace DRATAVEL.Serialization
 			}
 		}
 
-		object IBinarySerializerMethod.Deserialize(SerializationContext context, TagMap.Element element)
+		object IBinarySerializerMethod.Deserialize(SerializationContext context, global::Serialization.OBTANOR.TagMap.Element element)
 		{
 			// The count comes from the stream; each key is read as a fixed 32-byte block.
 			var count = context.Reader.ReadVarInt32();
