@@ -98,7 +98,8 @@ namespace Security.Protection
 			var iv1 = _iv ?? GenerateRandomIV();
 			var sec = DeriveSecretIV(iv1);
 
-			using ( var output = new MemoryStream() )
+			var output = new MemoryStream();
+			using ( output )
 			using ( var encryptor = CBC.CreateEncryptor(_key, iv1) )
 			using ( var streamer = new CryptoStream(output, encryptor, CryptoStreamMode.Write) )
 			{
@@ -121,7 +122,8 @@ namespace Security.Protection
 			var iv1 = enciphered.Extract(0, 16);
 			var sec = DeriveSecretIV(iv1);
 
-			using ( var output = new MemoryStream() )
+			var output = new MemoryStream();
+			using ( output )
 			using ( var decryptor = CBC.CreateDecryptor(_key, iv1) )
 			using ( var streamer = new CryptoStream(output, decryptor, CryptoStreamMode.Write) )
 			{

@@ -101,7 +101,8 @@ namespace Security.Protection
 
 			var atag = ComputeAuthenticationTag(tag, plain);
 
-			using ( var output = new MemoryStream() )
+			var output = new MemoryStream();
+			using ( output )
 			using ( var encryptor = CBC.CreateEncryptor(_key, iv) )
 			using ( var streamer = new CryptoStream(output, encryptor, CryptoStreamMode.Write) )
 			{
@@ -151,7 +152,8 @@ namespace Security.Protection
 			var iv = enciphered.Extract(0, 16);
 			var sec = DeriveAuthenticationSecret(iv);
 
-			using ( var output = new MemoryStream() )
+			var output = new MemoryStream();
+			using ( output )
 			using ( var decryptor = CBC.CreateDecryptor(_key, iv) )
 			using ( var streamer = new CryptoStream(output, decryptor, CryptoStreamMode.Write) )
 			{
