@@ -153,5 +153,24 @@ namespace Security.Tests.Serialization
             Assert.Throws<global::Security.Exceptions.KeyStoreFormatException>(
                 () => global::Security.Serialization.Rfc5915Encoding.DecodePrivateKey(encoded.Take(40).ToArray(), out _));
         }
+
+        /// <summary>
+        /// A self-signed P-256 certificate (CN=test.example, O=Example) made by openssl.
+        /// </summary>
+        const string Certificate = "MIIB0TCCAXagAwIBAgIUcDZ0mETLgVUJzuaDvRFYcJvaHkYwCgYIKoZIzj0EAwIwKTEVMBMGA1UEAwwMdGVzdC5leGFtcGxlMRAwDgYDVQQKDAdFeGFtcGxlMB4XDTI2MTIxMzExMzQ0MFoXDTM2MTIxMDExMzQ0MFowKTEVMBMGA1UEAwwMdGVzdC5leGFtcGxlMRAwDgYDVQQKDAdFeGFtcGxlMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAErFeZ6Usay+5nbG8oF1BTGq4Rnrm/dlGfi3P39DoOBqnCmh1hui8GFdHSao3r1x6fFZ743Vjo4kV+X0iD6cRu8qN8MHowHQYDVR0OBBYEFBTGaA07hzzRk6VnEm2aqQigDZ0CMB8GA1UdIwQYMBaAFBTGaA07hzzRk6VnEm2aqQigDZ0CMA8GA1UdEwEB/wQFMAMBAf8wJwYDVR0RBCAwHoIMdGVzdC5leGFtcGxlgQ5hQHRlc3QuZXhhbXBsZTAKBggqhkjOPQQDAgNJADBGAiEAu3wbbXTMOStG/pHsTfWEUgDeTLZlrPQtusFn4lBpSG8CIQCSQTSatDjXFolTRdJahWtkY/3WYzjXqx304wI6jJWx3w==";
+
+        [Fact]
+        public void AnX509CertificateParsesAndReencodesByteForByte()
+        {
+            var der = Convert.FromBase64String(Certificate);
+            var certificate = BERNode.Parse(der);
+            Assert.Equal(der, certificate.GetOuterBytes());
+
+            var tbs = certificate.Nodes[0];
+            Assert.Equal(der.Skip(4).Take(tbs.GetOuterBytes().Length).ToArray(), tbs.GetOuterBytes());
+            Assert.Equal("test.example", new global::Security.X500.DistinguishedName(tbs.Nodes[5]).GetFirstOccurenceOf("CN"));
+            Assert.Equal(new System.Security.Cryptography.X509Certificates.X509Certificate2(der).NotBefore.ToUniversalTime(), tbs.Nodes[4].Nodes[0].GetUTCTime());
+            Assert.Equal("1.2.840.10045.2.1", tbs.Nodes[6].Nodes[0].Nodes[0].GetObjectIdentifier().ToString());
+        }
     }
 }
