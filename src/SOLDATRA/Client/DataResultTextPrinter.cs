@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using SOLDATRA.Interfaces;
-using SOLDATRA.ClientLib;
 using System.Net.Http;
 using Common;
 using System.Net.Http.Headers;

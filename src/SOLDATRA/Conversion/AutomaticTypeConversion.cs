@@ -3,7 +3,6 @@ using SOLDATRA.DataTypes;
 using SOLDATRA.Language;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.Metadata;
 
 namespace SOLDATRA.Conversion
 {

@@ -1,4 +1,3 @@
-using VdbTraceFlags = SOLDATRA.Interop.BlockDeviceTraceFlags;
 
 namespace SOLDATRA.Diagnostics
 {

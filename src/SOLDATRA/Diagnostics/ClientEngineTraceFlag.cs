@@ -1,4 +1,3 @@
-using VdbTraceFlags = SOLDATRA.Interop.VdbClientTraceFlags;
 
 namespace SOLDATRA.Diagnostics
 {

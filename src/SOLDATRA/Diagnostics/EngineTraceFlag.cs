@@ -1,4 +1,3 @@
-using VdbTraceFlags = SOLDATRA.Interop.VdbTraceFlags;
 
 namespace SOLDATRA.Diagnostics
 {

@@ -1,4 +1,3 @@
-using VdbTraceFlags = SOLDATRA.Interop.SQLCompilerTraceFlags;
 
 namespace SOLDATRA.Diagnostics
 {

@@ -5,6 +5,18 @@ using SOLDATRA.Tokens;
 
 namespace SOLDATRA.Exceptions
 {
+    /// <summary>
+    /// A syntax error, with the place in the SQL text where it was found.
+    /// </summary>
+    internal class ParserSyntaxErrorException : ParserStatusException
+    {
+        public ParserSyntaxErrorException(SOLDATRA.Parser.SourceLocation sloc, string message)
+            : base(DB_STATUS.E_SYNTAX_ERROR, (sloc != null ? sloc + ": " : "") + message)
+        {
+            this.Location = sloc;
+        }
+    }
+
     internal partial class ParserExpectedTokenErrorException : ParserSyntaxErrorException
     {
 

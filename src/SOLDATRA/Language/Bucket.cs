@@ -6,14 +6,13 @@ using SOLDATRA.Language.Relations;
 using SOLDATRA.Language;
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Columns;
 using SOLDATRA.Parser;
 using SOLDATRA.PhysicalSchema;
 using System.Diagnostics;
 
 namespace SOLDATRA.Language
 {
-    internal class Bucket : ISQLRewriteElement, ISQLResolutionElement, ISQLRewriteable
+    internal class Bucket : ISQLRewriteElement, ISQLResolutionElement, ISQLRewriteable, IAllocateVariables
     {
         protected IDataType _dt;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using SOLDATRA.Language.Bytecode;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Language.Expressions;

@@ -1,4 +1,5 @@
 using System;
+using SOLDATRA.Language.Abstract;
 using System.Collections.Generic;
 using System.Linq;
 using SOLDATRA.LogicalSchema;

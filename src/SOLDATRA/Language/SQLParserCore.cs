@@ -1,5 +1,4 @@
 using Common;
-using Common.Language;
 using SOLDATRA.Diagnostics;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Interfaces;

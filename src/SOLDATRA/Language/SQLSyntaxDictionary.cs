@@ -1,6 +1,5 @@
 using Common;
 using Common.Commands;
-using Common.Language;
 using System;
 using System.Linq;
 

@@ -26,7 +26,6 @@ using SOLDATRA.Op.Record;
 using SOLDATRA.Op.Spooler;
 using SOLDATRA.Op.Stack;
 using SOLDATRA.Op.Variables;
-using SOLDATRA.Op.Writer;
 using SOLDATRA.Parser;
 
 namespace SOLDATRA.Language

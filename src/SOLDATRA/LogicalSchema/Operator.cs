@@ -1,13 +1,11 @@
 using Common;
 using SOLDATRA.Factory;
 using SOLDATRA.Interfaces;
-using SOLDATRA.Language.Bytecode;
 using SOLDATRA.Language;
 using SOLDATRA.Language.DQL;
 using SOLDATRA.Language.Queries.Conditions;
 using SOLDATRA.PhysicalSchema;
 using SOLDATRA.QueryPlanning;
-using SOLDATRA.StackMachine;
 
 namespace SOLDATRA.LogicalSchema
 {

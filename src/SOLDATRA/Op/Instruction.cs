@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using SOLDATRA.Interfaces;
 using Common;
-using MSG = SOLDATRA.Interop.RuntimeMessage;
 
 namespace SOLDATRA.Op
 {

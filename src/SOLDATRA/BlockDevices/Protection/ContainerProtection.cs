@@ -9,7 +9,7 @@ using SOLDATRA.BlockDevices.Serialization;
 using SOLDATRA.Diagnostics;
 using SOLDATRA.Exceptions;
 using SOLDATRA.PhysicalSchema;
-using SOLDATRA.Security.P4363;
+using Security.P4363;
 
 namespace SOLDATRA.BlockDevices.Protection
 {

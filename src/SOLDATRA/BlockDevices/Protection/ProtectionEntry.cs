@@ -1,6 +1,6 @@
 using System;
 using SOLDATRA.BlockDevices.Data;
-using SOLDATRA.Security.P4363;
+using Security.P4363;
 
 namespace SOLDATRA.BlockDevices.Protection
 {

@@ -7,7 +7,6 @@ using Common;
 using SOLDATRA.Diagnostics;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.PhysicalSchema;
-using SOLDATRA.PhysicalAccess;
 using SOLDATRA.Interfaces;
 using SOLDATRA.Parser;
 

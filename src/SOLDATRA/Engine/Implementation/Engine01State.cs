@@ -1,7 +1,6 @@
 using System;
 using Common;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.ObjectExchange;
 using SOLDATRA.Interfaces;
 using SOLDATRA.Exceptions;
 

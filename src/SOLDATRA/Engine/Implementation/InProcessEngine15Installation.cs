@@ -1,9 +1,8 @@
 using Common;
 using SOLDATRA.Engine;
-using SOLDATRA.Engine.Backend;
 using SOLDATRA.Engine.Implementation;
 using System;
-using static SOLDATRA.Engine.Engine00Abstract;
+using static SOLDATRA.Engine.Implementation.Engine00Abstract;
 
 namespace SOLDATRA.Engine.Implementation
 {

@@ -1,8 +1,6 @@
 using Common;
 using SOLDATRA.Interop;
 using SOLDATRA.Op;
-using SOLDATRA.Plan.Execution;
-using SOLDATRA.Tests;
 
 namespace SOLDATRA.Engine.Implementation
 {

@@ -2,7 +2,6 @@ using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.Language.Statements.Abstract;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.Startup;
 
 namespace SOLDATRA.Language.DQL
 {

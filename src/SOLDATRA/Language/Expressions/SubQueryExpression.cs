@@ -1,9 +1,9 @@
 using SOLDATRA.Language.Statements.Abstract;
+using SOLDATRA.Language.Abstract;
 
 namespace SOLDATRA.Language.Expressions
 {
     using LogicalSchema;
-    using Startup;
 	using System;
     using Op;
     using Extensions;

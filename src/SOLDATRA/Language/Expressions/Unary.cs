@@ -1,10 +1,10 @@
 using SOLDATRA.Language.Queries;
+using SOLDATRA.Language.Abstract;
 
 namespace SOLDATRA.Language.Expressions
 {
 	using LogicalSchema;
 	using Op.Stack;
-    using Startup;
 	using System.Linq;
     using Extensions;
     

@@ -2,7 +2,6 @@ using SOLDATRA.Extensions;
 
 namespace SOLDATRA.Language.ParserStates
 {
-    using ProcedureDefinitions;
 
     /// <summary>
     /// Parser states; each type marks what the parser is reading, and none holds data of its own.

@@ -1,5 +1,4 @@
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.Parser.SQL2K;
 
 
 namespace SOLDATRA.Language.Procedures

@@ -121,7 +121,7 @@ namespace SOLDATRA.Language.Procedures
         IEnumerable<Bucket> IBucketContainer.GetDescendants()
         {
             foreach (var v in Variables)
-                yield return v;
+                yield return (Bucket)v;
 
             foreach (var s in this.Statements.OfType<Bucket>())
                 yield return s;

@@ -1,6 +1,4 @@
 using Common;
-using Common.Calculations;
-using Common.Serialization;
 using SOLDATRA.Extensions;
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Queries;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Expressions;
 
 namespace SOLDATRA.Language.Queries
 {

@@ -1,7 +1,6 @@
 using SOLDATRA.Extensions;
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Expressions;
 using SOLDATRA.Tokens;
 
 namespace SOLDATRA.Language.Queries

@@ -7,7 +7,6 @@ using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.Language.Procedures;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Expressions;
 using SOLDATRA.Op.Cursor;
 
 namespace SOLDATRA.Language.Queries

@@ -200,7 +200,7 @@ namespace SOLDATRA.Language.Queries
 				// Locks are registered right after the table is resolved, because the lock request
 				// reads Table.ID and Table.Schema.ID.
 				if(nc.GetProcedure(null) is Procedure p)
-					p.RegisterLocks(this);
+					p.RegisterLocks(new ILockRequest[] { this });
 				else
 					throw new NotSupportedException($"E4415-03: cannot resolve in [{nc}].");
 			}

@@ -1,7 +1,6 @@
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Procedures;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Expressions;
 using SOLDATRA.Op.Stack;
 using SOLDATRA.Op.Variables;
 using System.Collections.Generic;

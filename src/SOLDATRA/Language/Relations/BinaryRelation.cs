@@ -20,7 +20,7 @@ namespace SOLDATRA.Language.Relations
     /// Represent a binary relational operator
     /// </summary>
     internal class BinaryRelation
-       : Relation, ISearchArgumentSource, IBucketContainer
+       : Relation, ISearchArgumentSource, IBucketContainer, QueryPlanning.Plans.ISearchArgumentOrigin
     {
         private Bucket
           Left;

@@ -1,4 +1,5 @@
 using SOLDATRA.Language.Queries;
+using SOLDATRA.Language.Abstract;
 
 namespace SOLDATRA.Language.Relations
 {

@@ -5,7 +5,6 @@ using SOLDATRA.Exceptions;
 using Common;
 using SOLDATRA.Factory;
 using SOLDATRA.Extensions;
-using SOLDATRA.Logging;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.PhysicalSchema;
 using SOLDATRA.Diagnostics;

@@ -8,6 +8,7 @@ using SOLDATRA.Extensions;
 using SOLDATRA.Language.Constraints;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.LogicalSchema;
+using SOLDATRA.PhysicalSchema;
 using SOLDATRA.Language.Abstract;
 using Common;
 

@@ -1,4 +1,3 @@
-using SOLDATRA.Language.DataTypes;
 using SOLDATRA.PhysicalSchema;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Language.Schemas;

@@ -5,11 +5,11 @@ namespace SOLDATRA.Language.Syntax
   class CommitTransactionSyntax : ISQLSyntax
   {
     /// <summary>
-    /// COMMIT consumes no tokens; committed: true tells the shared statement apart from a rollback.
+    /// COMMIT consumes no tokens; commit: true tells the shared statement apart from a rollback.
     /// </summary>
     public object Parse( ISQLParserContext pc )
     {
-      return new CompleteTransactionStatement( committed: true );
+      return new CompleteTransactionStatement( commit: true );
     }
   }
 }

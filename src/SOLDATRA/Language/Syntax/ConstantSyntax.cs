@@ -1,7 +1,5 @@
 using System;
-using SOLDATRA.Common;
 using SOLDATRA.DataTypes.Abstract;
-using SOLDATRA.DataTypes.Classes;
 using SOLDATRA.Factory;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.LogicalSchema;

@@ -1,4 +1,3 @@
-using SOLDATRA.Common;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Language.Schemas;
 using SOLDATRA.LogicalSchema;

@@ -10,7 +10,7 @@ namespace SOLDATRA.Language.Syntax
     {
       // FROM is optional; if it is absent, the name is read from the current token.
       reader.Read( typeof( FROM ) );
-      var statement = new DeleteStatement( name: reader.ParseQualifiedName() );
+      var statement = new DeleteStatement( tablename: reader.ParseQualifiedName() );
       try
       {
         // The statement is pushed so that clause parsing can reach it, and it is always popped,

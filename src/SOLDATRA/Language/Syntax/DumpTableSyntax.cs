@@ -30,8 +30,8 @@ namespace SOLDATRA.Language.Syntax
       }
 
       return new DumpTableStatement(
-        tableAlias: alias,
-        hexIndex: index );
+        table: alias,
+        index: index );
     }
   }
 }

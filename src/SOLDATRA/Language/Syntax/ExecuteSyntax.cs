@@ -1,7 +1,7 @@
 using SOLDATRA.Exceptions;
 using SOLDATRA.Language.Procedures;
 using SOLDATRA.Tokens;
-using static SOLDATRA.Language.Syntax.ISQLParserContextExtensions;
+using static SOLDATRA.Language.ISQLParserContextExtensions;
 
 namespace SOLDATRA.Language.Syntax
 {
@@ -35,7 +35,7 @@ namespace SOLDATRA.Language.Syntax
       {
         if ( ! (reader.Current is Keyword) || reader.Current is NULL)
         {
-          statement.Arguments = ParseQueryResultList( reader, disallowAssignment: false, selectInto: false );
+          statement.Arguments = ParseQueryResultList( reader, supportwildcard: false, isupdate: false );
         }
       }
       return statement;

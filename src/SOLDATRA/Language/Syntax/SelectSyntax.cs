@@ -2,7 +2,6 @@ using System.Linq;
 using SOLDATRA.Language.DQL;
 using SOLDATRA.Language.Syntax;
 using SOLDATRA.Tokens;
-using SOLDATRA.Language.Expressions.Scalar;
 using SOLDATRA.Language.Statements.Abstract;
 using SOLDATRA.Language.ParserStates;
 

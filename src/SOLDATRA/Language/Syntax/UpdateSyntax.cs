@@ -1,4 +1,3 @@
-using SOLDATRA.Language.Statements.DML;
 using SOLDATRA.Language.DML;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.Language.Syntax;

@@ -1,6 +1,5 @@
 using System;
 using SOLDATRA.Op.Cursor;
-using SOLDATRA.Module;
 using SOLDATRA.Interfaces;
 
 namespace SOLDATRA.Op.Abstract

@@ -2,7 +2,6 @@ using System;
 using SOLDATRA.CodeGeneration;
 using SOLDATRA.Interfaces;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.Module.Cursor;
 using SOLDATRA.Op.Abstract;
 using SOLDATRA.Op.Cursor;
 using SOLDATRA.PhysicalSchema;

@@ -1,7 +1,6 @@
 using System;
 using SOLDATRA.PhysicalSchema;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.StackMachine;
 using SOLDATRA.Op.Abstract;
 using SOLDATRA.Interfaces;
 

@@ -1,6 +1,5 @@
 using SOLDATRA.Op.Abstract;
 using SOLDATRA.Op.Execute;
-using SOLDATRA.Machines.Procedures;
 using SOLDATRA.JIT;
 
 namespace SOLDATRA.Op.Execute

@@ -1,6 +1,5 @@
 using System;
 using SOLDATRA.Diagnostics;
-using SOLDATRA.Sql.Server.Managed.Interop;
 using SOLDATRA.Interfaces;
 
 namespace SOLDATRA.Op.Statements

@@ -23,7 +23,6 @@ using SOLDATRA.Op.Variables;
 using SOLDATRA.Op.Record;
 using SOLDATRA.Parser.Generate.Abstract;
 using SOLDATRA.QueryPlanning;
-using SOLDATRA.QueryPlanning.Abstract;
 using SOLDATRA.QueryPlanning.Plans;
 
 namespace SOLDATRA.Parser.Generate {

@@ -1,22 +1,17 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using SOLDATRA.Language.Datasources;
 using SOLDATRA.Language.DML;
-using SOLDATRA.Language.DML.ControlFlow;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.Language.Queries.Conditions;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Builder;
 using SOLDATRA.Op.Cursor;
 using SOLDATRA.Op.Spooler;
 using SOLDATRA.Op.Variables;
 using SOLDATRA.PhysicalSchema;
 using SOLDATRA.QueryPlanning;
 using SOLDATRA.QueryPlanning.Plans;
-using SOLDATRA.QueryPlanning.Plans.Relational;
-using SOLDATRA.QueryPlanning.Plans.Relational.Joins;
-using SOLDATRA.StatementOptimizer;
+using SOLDATRA.Language;
 using Bucket = SOLDATRA.Language.Bucket;
 
 namespace SOLDATRA.Parser.Generate

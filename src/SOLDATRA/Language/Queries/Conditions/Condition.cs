@@ -6,7 +6,6 @@ using SOLDATRA.Factory;
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Op.Stack;
-using SOLDATRA.Tokens.Operators;
 using SOLDATRA.Diagnostics;
 
 namespace SOLDATRA.Language.Queries.Conditions

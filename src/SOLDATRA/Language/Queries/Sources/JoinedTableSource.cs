@@ -1,10 +1,8 @@
-using Common.Calculations;
 using SOLDATRA.Extensions;
 using SOLDATRA.Factory;
 using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Queries.Conditions;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.LogicalSchema.Expressions;
 using SOLDATRA.LogicalSchema.Operators;
 using System;
 using System.Collections.Generic;

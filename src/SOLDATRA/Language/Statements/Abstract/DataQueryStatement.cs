@@ -6,7 +6,6 @@ using SOLDATRA.Language.Abstract;
 using SOLDATRA.Extensions;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Language.Queries;
-using SOLDATRA.Language.Clauses;
 
 namespace SOLDATRA.Language.Statements.Abstract
 {

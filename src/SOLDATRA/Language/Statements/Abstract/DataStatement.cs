@@ -375,7 +375,7 @@ namespace SOLDATRA.Language.Statements.Abstract
             }
             else
             {
-                ret = new IndexSelector4197().WithTables(Tables).WithSources(Sources).WithCondition(Condition).WithGrouping(Grouping).WithOrdering(Ordering).Plan;
+                ret = new IndexSelector().WithTables(Tables).WithSources(Sources).WithCondition(Condition).WithGrouping(Grouping).WithOrdering(Ordering).Plan;
                 this.TracePlan("M2138-02: generated query plan for [" + this + "]:", GetReparseableString(), ret.ToDebugString());
                 ret = this.ValidatePlan(ret);
             }

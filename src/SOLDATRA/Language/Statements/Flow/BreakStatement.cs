@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using SOLDATRA.Language.Statements.Abstract;
-using SOLDATRA.Language.Flow;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Extensions;
 using SOLDATRA.LogicalSchema;

@@ -1,7 +1,6 @@
 using SOLDATRA.Language.Statements.Abstract;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Tokens;
-using SOLDATRA.Language.Flow;
 using SOLDATRA.Op.Flow;
 
 namespace SOLDATRA.Language.Statements.Flow

@@ -1,5 +1,4 @@
 using SOLDATRA.Language.Statements.Abstract;
-using SOLDATRA.Language.Flow;
 using SOLDATRA.Tokens;
 
 namespace SOLDATRA.Language.Statements.Flow

@@ -1,4 +1,5 @@
 using SOLDATRA;
+using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.Language.Statements.Abstract;

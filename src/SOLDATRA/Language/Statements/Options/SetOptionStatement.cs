@@ -18,7 +18,7 @@ namespace SOLDATRA.Language.Statements.Options
       this.Value = value;
     }
 
-    public override void Emit(SOLDATRA.Language.Statements.Abstract.StatementContext context)
+    public override void Emit(SOLDATRA.Language.StatementContext context)
     {
       context.Emit(OptionSet.Create(this.Name, this.Value));
     }

@@ -1,0 +1,24 @@
+using System;
+using System.Collections.Generic;
+using SOLDATRA.Interfaces;
+using SOLDATRA.Language;
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Op;
+using SOLDATRA.Op.Load;
+using SOLDATRA.Parser;
+using SOLDATRA.PhysicalSchema;
+using SOLDATRA.Records;
+using SOLDATRA.DataTypes.Abstract;
+
+namespace SOLDATRA.Interfaces
+{
+	/// <summary>
+	/// A token that names a built-in function; aggregates name the type that implements them.
+	/// </summary>
+	public interface IBuiltInFunctionName
+	{
+		bool IsAggregate { get; }
+		System.Type AggregateType { get; }
+	}
+}

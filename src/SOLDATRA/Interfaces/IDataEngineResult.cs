@@ -1,0 +1,25 @@
+using System;
+using System.Collections.Generic;
+using SOLDATRA.Interfaces;
+using SOLDATRA.Language;
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Op;
+using SOLDATRA.Op.Load;
+using SOLDATRA.Parser;
+using SOLDATRA.PhysicalSchema;
+using SOLDATRA.Records;
+using SOLDATRA.DataTypes.Abstract;
+
+namespace SOLDATRA.Interfaces
+{
+	/// <summary>
+	/// Engine contract: IDataEngineResult.
+	/// </summary>
+	public interface IDataEngineResult
+	{
+		IReadOnlyList<RecordSet> RecordSets { get; set; }
+		Exception Error { get; set; }
+		IReadOnlyList<IDataEngineMessage> Messages { get; set; }
+	}
+}

@@ -1,0 +1,10 @@
+namespace SOLDATRA.Language.Syntax
+{
+	/// <summary>
+	/// A statement syntax: parses the tokens after its keywords.
+	/// </summary>
+	internal interface ISQLSyntax
+	{
+		object Parse(ISQLParserContext reader);
+	}
+}

@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+using SOLDATRA.Interfaces;
+using SOLDATRA.Language;
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Op;
+using SOLDATRA.Op.Load;
+using SOLDATRA.Parser;
+using SOLDATRA.PhysicalSchema;
+using SOLDATRA.Records;
+using SOLDATRA.DataTypes.Abstract;
+
+namespace SOLDATRA.LogicalSchema
+{
+	/// <summary>
+	/// Logical schema contract: ICatalog.
+	/// </summary>
+	public interface ICatalog : ISQLContainer, ISQLTableResolutionContext
+	{
+		IEnumerable<ISchema> Schemas { get; }
+		IEnumerable<ITableDefinition> Tables { get; }
+		IEnumerable<IProcedure> Procedures { get; }
+		ITableDefinition GetTable(object argument);
+		void Validate(ISQLResolutionContext nc);
+	}
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using SOLDATRA.Interfaces;
+using SOLDATRA.Language;
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Op;
+using SOLDATRA.Op.Load;
+using SOLDATRA.Parser;
+using SOLDATRA.PhysicalSchema;
+using SOLDATRA.Records;
+using SOLDATRA.DataTypes.Abstract;
+
+namespace SOLDATRA.LogicalSchema
+{
+	/// <summary>
+	/// Logical schema contract: IColumnDefinition.
+	/// </summary>
+	public interface IColumnDefinition : IColumn
+	{
+		string Name { get; }
+		IDataType DataType { get; }
+		ITableDefinition Table { get; }
+		int ColumnId { get; }
+		bool IsNullable { get; }
+		bool IsIdentity { get; }
+	}
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using SOLDATRA.Interfaces;
+using SOLDATRA.Language;
+using SOLDATRA.Language.Abstract;
+using SOLDATRA.LogicalSchema;
+using SOLDATRA.Op;
+using SOLDATRA.Op.Load;
+using SOLDATRA.Parser;
+using SOLDATRA.PhysicalSchema;
+using SOLDATRA.Records;
+using SOLDATRA.DataTypes.Abstract;
+
+namespace SOLDATRA.LogicalSchema
+{
+	/// <summary>
+	/// Logical schema contract: ITableDefinition.
+	/// </summary>
+	public interface ITableDefinition : ICatalogObject, ICatalogSchemaObject
+	{
+		string Name { get; }
+		int ID { get; }
+		ISchema Schema { get; }
+		string QualifiedName { get; }
+		IEnumerable<IColumnDefinition> Columns { get; }
+		IConstraint PrimaryKey { get; }
+		IEnumerable<IConstraint> Indexes { get; }
+		bool HasIdentity { get; }
+		bool HasImageData { get; }
+		int IdentityColumnID { get; }
+		IColumnDefinition GetColumn(object argument);
+		IEnumerable<IColumnDefinition> GetColumns(IEnumerable<object> names);
+	}
+}

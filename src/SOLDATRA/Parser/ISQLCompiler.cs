@@ -1,0 +1,9 @@
+namespace SOLDATRA.Parser
+{
+	/// <summary>
+	/// The SQL compiler an engine uses.
+	/// </summary>
+	public interface ISQLCompiler
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace SOLDATRA.Parser
+{
+	/// <summary>
+	/// What the parser asks of the engine that runs it.
+	/// </summary>
+	public interface ISQLParserEngineCallback
+	{
+	}
+}
