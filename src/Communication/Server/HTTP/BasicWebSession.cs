@@ -8,11 +8,9 @@ using HtmlAgilityPack;
 using Common;
 using Common.Stateful;
 
-using Communication.Host;
 using Communication.Interfaces;
 using Communication.Server.HTTP.Implementation.Manager;
 using Communication.Server.HTTP.Implementation.Session;
-using Communication.Server.WSP4590.AsyncClient;
 
 namespace Communication.Server.HTTP
 {

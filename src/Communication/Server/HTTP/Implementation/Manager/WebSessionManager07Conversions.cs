@@ -19,7 +19,7 @@ namespace Communication.Server.HTTP.Implementation.Manager
 
 			m.UniqueRandom = random;
 
-			m.CreationTimeStamp = UniqueTimeSource.GetUniqueTime().EncodeU10();
+			m.CreationTimeStamp = DateTimeEncoding.EncodeU10(UniqueTimeSource.GetUniqueTime());
 
 			var cx = context as System.Web.HttpContextBase;
 

@@ -56,7 +56,7 @@ namespace Communication.Server.HTTP.Implementation.Session
 		protected abstract IWebSessionManagerToSession SessionManager { get; }
 		public abstract ISecurityPrincipal Principal { get; }
 		protected abstract Int32 Sequence { get; }
-		public abstract Byte[] SessionIdentifier { get; set; }
+		public abstract Byte[] SessionIdentifier { get; }
 		public abstract String UPN { get; }
 		public abstract Object GetItem (String key);
 		public virtual Double InitialSessionTimeout => WebSessionSettings.DefaultSessionTimeout;

@@ -7,12 +7,11 @@ using Common;
 using Communication.Exceptions;
 using Communication.Interfaces;
 using Communication.Server.Authentication;
-using Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
+using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Security;
 using Security.Extensions;
 using Security.Interfaces;
 using Security.Interfaces.Authentication;
-using Security.Protocol.Vouchers;
 
 namespace Communication.Server.HTTP.Implementation.Session
 {

@@ -1,7 +1,7 @@
 using System;
 
 using Communication.Interfaces;
-using Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
+using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Security;
 using Common;
 

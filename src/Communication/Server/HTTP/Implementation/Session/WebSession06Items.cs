@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Communication.Interfaces;
 using Communication.Diagnostics;
-using Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
+using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Common;
 using Security;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
+using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Common;
 using Communication.Diagnostics;
 using Communication.Interfaces;

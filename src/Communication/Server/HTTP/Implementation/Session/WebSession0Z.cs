@@ -7,9 +7,8 @@ using Security.Interfaces;
 using Security.Interfaces.Authentication;
 using System;
 using System.Threading;
-using Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
+using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Communication.Server.Authentication;
-using Communication.Server.Endpoint.Implementation.Sender;
 
 namespace Communication.Server.HTTP.Implementation.Session
 {

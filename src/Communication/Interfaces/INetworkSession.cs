@@ -1,0 +1,9 @@
+namespace Communication.Interfaces
+{
+	/// <summary>
+	/// Marks sessions of a network server.
+	/// </summary>
+	public interface INetworkSession
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Communication.Interfaces
+{
+	/// <summary>
+	/// Marks the authentication data a session stores.
+	/// </summary>
+	public interface IWebSessionAuthenticationData
+	{
+	}
+}
