@@ -100,6 +100,19 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
+        public void ExpectContinueIsAnsweredBeforeTheBody()
+        {
+            using (var client = Connect())
+            {
+                Send(client, "POST /echo HTTP/1.1\r\nHost: x\r\nExpect: 100-continue\r\nContent-Length: 2\r\n\r\n");
+                Assert.Equal(100, Receive(client).status);
+
+                Send(client, "ok");
+                Assert.Equal((200, "POST /echo ok"), Receive(client));
+            }
+        }
+
+        [Fact]
         public void UnmappedPathIs404()
         {
             using (var client = Connect())

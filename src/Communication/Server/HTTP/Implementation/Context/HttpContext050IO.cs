@@ -182,6 +182,14 @@ namespace Communication.Server.HTTP.Implementation.Context
       _io.Flush();
     }
 
+    /// <summary>Sends the interim answer "100 Continue" (RFC 7231 5.1.1).</summary>
+    protected void SendContinue()
+    {
+      var bytes = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
+      Send(bytes, bytes.Length);
+      _io.Flush();
+    }
+
     private static int Read(Action<byte[], Action<int, Exception>> read, byte[] buffer)
     {
       var tcs = new System.Threading.Tasks.TaskCompletionSource<int>();

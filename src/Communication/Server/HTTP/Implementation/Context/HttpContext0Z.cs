@@ -98,6 +98,9 @@ namespace Communication.Server.HTTP.Implementation.Context
           TraceReadHeaders();
           _content = _request.CreateContentReader();
           SetState(new ReadContent());
+          // A client that asks first (Expect: 100-continue) sends its body only after the interim answer.
+          if (!IsContentReaderCompleted && string.Equals(_request.Headers["Expect"], "100-continue", StringComparison.OrdinalIgnoreCase))
+            SendContinue();
         }
       }
 
