@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using DORLERIA.Shell.InstructionContextExtensions;
 
 namespace DORLERIA.Shell.Abstract
 {

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using DORLERIA.Repositories;
-using DORLERIA.Shell.InstructionContextExtensions;
 using Common;
 using Security;
 

@@ -4,7 +4,6 @@ using DORLERIA.Repositories;
 using DORLERIA.Repositories.ExecutionContextExtensions;
 using DORLERIA.Replication;
 using DORLERIA.Shell.Commands;
-using DORLERIA.Shell.InstructionContextExtensions;
 using Common;
 using Security.Context;
 using System.Collections.Generic;

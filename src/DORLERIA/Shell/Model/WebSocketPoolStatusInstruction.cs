@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using DORLERIA.Shell.InstructionContextExtensions;
 using Common;
 using Communication.Client.WebSocket;
 
