@@ -6,6 +6,7 @@ using Common;
 using Common.Data;
 using DRATAVEL.Data;
 using DRATAVEL.Diagnostics;
+using DRATAVEL.Exceptions;
 using DRATAVEL.Security;
 using Security.Context;
 
