@@ -397,7 +397,7 @@ namespace DRATAVEL.Jobs
         /// <summary>
         /// These fields are filled in per job before Execute is called.
         /// </summary>
-        public DRATAVEL.SQL.IDRATAVELDA Database;
+        public DRATAVEL.IDRATAVELDA Database;
         public IWebDispatcher Dispatcher;
         public JobStatus Status;
     }

@@ -1,5 +1,4 @@
 using Common;
-using DRATAVEL.Configuration.Implementation;
 using DRATAVEL.Converters;
 using DRATAVEL.Data;
 using Security.Context;

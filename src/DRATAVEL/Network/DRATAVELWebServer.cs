@@ -2,7 +2,6 @@ using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
-using DRATAVEL.Serialization.Protocols;
 using Communication.Server.HTTP;
 using Communication.Server.HTTP.Data;
 using Common;
@@ -12,8 +11,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.X509Certificates;
-using DRATAVEL.Serialization.Extensions;
-using DRATAVEL.Serialization.Data;
 
 
 namespace DRATAVEL.Network

@@ -7,7 +7,6 @@ using Common.Stateful;
 using Common.Diagnostics;
 
 using DRATAVEL.Data;
-using DRATAVEL.Network.Data;
 using DRATAVEL.Diagnostics;
 
 namespace DRATAVEL.Network

@@ -15,7 +15,6 @@ using DRATAVEL.Exceptions;
 using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 using DRATAVEL.Network.Abstract;
-using DRATAVEL.Network.Data;
 
 namespace DRATAVEL.Network
 {

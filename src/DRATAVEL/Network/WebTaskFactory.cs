@@ -3,7 +3,6 @@ using System.Web;
 using System.Linq;
 
 using Common;
-using Common.Settings;
 using Communication.Interfaces.HTTP;
 
 using DORLERIA.Streams.Abstract;

@@ -8,7 +8,6 @@ using Security.P4536.Data;
 using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Security;
-using DRATAVEL.Service;
 using DRATAVEL.Publisher;
 using DRATAVEL.Converters;
 using DRATAVEL.Diagnostics;

@@ -19,7 +19,6 @@ using DRATAVEL.Data;
 using DRATAVEL.Diagnostics;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Serialization;
-using DRATAVEL.Service;
 
 namespace DRATAVEL.Network.WS
 {
