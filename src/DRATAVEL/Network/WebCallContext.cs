@@ -7,7 +7,6 @@ using Communication.Interfaces.HTTP;
 
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Access;
 using DORLERIA.Streams.Abstract;
 
 using DRATAVEL.Data;

@@ -24,6 +24,7 @@ namespace DRATAVEL.Network.Abstract
 		ILocalStreamRepository LSR { get; }
 		CUBE4453JobManager JobManager { get; }
 		ICUBE4981PublisherService Publisher { get; }
+		INotificationManager Notifications { get; }
 
 		/// <summary>
 		/// The server names the host offers its CUBE services to.
