@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Common;
-using Common.Testing;
 using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;

@@ -8,7 +8,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using Common;
 using Common.Data;
-using Common.Testing;
 using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using Common;
-using Common.Testing;
 using global::Serialization.BER;
 using Security.Serialization;
 using Security.Exceptions;

@@ -2,7 +2,6 @@ namespace Security.Certificates
 {
 using System;
 using Common;
-using Common.Testing;
 using Security.Interfaces.Certificates;
 using Security.Interfaces.KeyStores;
 using Security.ECIC;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Common;
 using Security.Diagnostics;
 using Security.Interfaces;
 

@@ -410,6 +410,38 @@ namespace Security.KeyStores
             this.SetPersistState(new KeyDeleteFromCatalog());
         }
 
+        internal KeyExportPermission ExportPermission => this._export;
+
+        internal void SetExportPermission(KeyExportPermission permission) => this.SetExportAllowed(permission);
+
+        /// <summary>
+        /// Length of the key in bits, where the kind of key tells it.
+        /// </summary>
+        public virtual int BitLength => 0;
+
+        /// <summary>
+        /// Takes labels, qualifiers and attributes of a catalog record while loading, so nothing is
+        /// queued; the key is then persisted.
+        /// </summary>
+        internal void LoadRecord(CatalogKeyRecord record)
+        {
+            this.SetPersistState(new KeyLoadingState());
+            foreach (string label in record.Labels ?? new string[0])
+            {
+                this._labels.Add(label);
+                this.Store.LabelUpdate(this, label);
+            }
+            foreach (string qualifier in record.Qualifiers ?? new string[0])
+            {
+                this._qualifiers.Add(qualifier);
+            }
+            foreach (CatalogAttribute attribute in record.Attributes ?? new CatalogAttribute[0])
+            {
+                this._attributes[attribute.Kind] = attribute.Value;
+            }
+            this.SetPersistState(new KeyPersisted());
+        }
+
         /// <summary>
         /// Only available keys requeue for insert; loading is tolerated, other states throw.
         /// </summary>

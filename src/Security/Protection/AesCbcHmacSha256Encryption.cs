@@ -10,7 +10,7 @@ using Security.Interfaces;
 
 namespace Security.Protection
 {
-    public class AesCbcHmacSha256Encryption : ProtectionBase, IProtocolProtection, ISecurityStreamProtection
+    public class AesCbcHmacSha256Encryption : ProtectionBase, IProtocolProtection, ISecurityStreamProtectionSetup
     {
         Aes _aes;
         byte[] _key;

@@ -14,7 +14,7 @@ using Security.Protection.Streams;
 namespace Security.Protection
 {
     [ObjectFactory(Algorithm.Protection_AES_GCM)]
-    public class AesGcmEncryption : ProtectionBase, IProtocolProtection, IStreamProtectionSupport, ISecurityStreamProtection, IKeyStreamFactory
+    public class AesGcmEncryption : ProtectionBase, IProtocolProtection, IStreamProtectionSupport, ISecurityStreamProtectionSetup, IKeyStreamFactory
     {
         readonly Aes _aes;
 

@@ -677,7 +677,7 @@ namespace Security.KeyStores.Managed
 
 				rout = BigIntegerEncoding.EncodeOctetString(r, this.Domain.Group);
 
-				sout = BigIntegerEncoding.EncodeOctetString(s);
+				sout = BigIntegerEncoding.EncodeOctetString(s, this.Domain.Group);
 			}
 		}
 

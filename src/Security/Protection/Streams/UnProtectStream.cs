@@ -32,6 +32,7 @@ namespace Security.Protection.Streams
         private bool _eof;
         private bool _finished;
         private long _position;
+        private readonly long _inputstart;
 
         /// <exception cref="ArgumentException">the factory is no stream protection.</exception>
         /// <exception cref="NotSupportedException">the options omit the IV.</exception>
@@ -48,12 +49,26 @@ namespace Security.Protection.Streams
                 throw new ArgumentException($"E2290-14: [{factory}] does not support stream protection.");
             _blocksize = _support.BlockSize;
             _tagsize = _options.OmitTag ? 0 : _blocksize;
+            _inputstart = _input.CanSeek ? _input.Position : 0;
         }
 
         public override bool CanRead => true;
         public override bool CanSeek => false;
         public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
+        /// <summary>
+        /// The length of the plain content, where the input can tell its own length.
+        /// </summary>
+        public override long Length
+        {
+            get
+            {
+                if (!_input.CanSeek)
+                {
+                    throw new NotSupportedException();
+                }
+                return Math.Max(0, _input.Length - _inputstart - _blocksize - _tagsize);
+            }
+        }
         public override long Position
         {
             get => _position;
