@@ -8,7 +8,9 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
 
+using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP;
+using Communication.Server.HTTP.Data;
 
 using Xunit;
 
@@ -20,11 +22,22 @@ namespace Security.Tests.Communication
         {
             public bool IsReusable => true;
 
-            public void ProcessRequest(HttpContextBase context) => context.Response.Write(context.Request.Url.Scheme);
+            public void ProcessRequest(HttpContextBase context) => context.Response.Write(context.Request.Url.Scheme + " " + ((IHttpContextSecurity)context).SecurityContext);
+        }
+
+        /// <summary>
+        /// Requires a client certificate and accepts it with its subject as security context.
+        /// </summary>
+        private class ClientCertificateServer : HttpServer
+        {
+            public ClientCertificateServer() { RequireClientCertificate = true; }
+
+            protected override CertificateValidationResult OnValidateClientCertificate(CertificateValidationParameters p)
+                => new CertificateValidationResult { Accepted = true, SecurityContext = p.Certificate.Subject };
         }
 
         [Fact]
-        public void ServerCertificateWrapsTheConnectionInTls()
+        public void ServerCertificateWrapsTheConnectionInTlsAndTheClientCertificateIsChecked()
         {
             // A self-signed test certificate for CN=127.0.0.1 (PKCS#12, password "x").
             var certificate = new X509Certificate2(Convert.FromBase64String(""
@@ -58,7 +71,7 @@ namespace Security.Tests.Communication
             + "0liArferfjuf1BuX6mKFo1OB0C60DVBw0aogGZqctgkiRDCup/+FV8C/MKmmhiO8wFR+HoOuSVz5ROwfCPsAYxJTAjBgkqhkiG9w0BCRUxFgQU"
             + "LYn+260qMDnaqx8ERm9v0YfDLSEwMTAhMAkGBSsOAwIaBQAEFKa1LXoO6/OVgXXzPCvAo3dRmpCBBAhiEgEC8eK7cAICCAA="), "x");
 
-            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0, ServerCertificate = certificate })
+            using (var server = new ClientCertificateServer { Address = IPAddress.Loopback, Port = 0, ServerCertificate = certificate })
             {
                 server.Start();
                 server.AddHandlerMapping("/", new HelloHandler());
@@ -70,12 +83,12 @@ namespace Security.Tests.Communication
                     client.Connect(IPAddress.Loopback, server.Port);
                     using (var ssl = new SslStream(client.GetStream(), false, (s, c, ch, e) => true))
                     {
-                        ssl.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls12, false);
+                        ssl.AuthenticateAsClient("127.0.0.1", new X509CertificateCollection { certificate }, SslProtocols.Tls12, false);
                         var bytes = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n");
                         ssl.Write(bytes, 0, bytes.Length);
                         var text = new StreamReader(ssl).ReadToEnd();
                         Assert.StartsWith("HTTP/1.1 200 ", text);
-                        Assert.EndsWith("\r\n\r\nhttps", text);
+                        Assert.EndsWith("\r\n\r\nhttps CN=127.0.0.1", text);
                     }
                 }
             }

@@ -4,12 +4,13 @@ using System.Net.Security;
 using System.Net.Sockets;
 
 using Common;
+using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP.Abstract;
 
 namespace Communication.Server.HTTP.Implementation.Context
 {
   /// <summary>Defines the network I/O layer: the connection's stream (plain or SSL), receiving and sending.</summary>
-  public abstract class HttpContext050IO : HttpContext040Diagnostics
+  public abstract class HttpContext050IO : HttpContext040Diagnostics, IHttpContextSecurity
   {
     /// <summary>Defines the completion of the SSL negotiation.</summary>
     protected class SecurityCompleteEvent : HttpContextEventBase
@@ -28,6 +29,7 @@ namespace Communication.Server.HTTP.Implementation.Context
     private bool _reading;
     private long _received;
     private long _sent;
+    private object _securitycontext;
 
     /// <summary>The receive buffer.</summary>
     protected readonly byte[] ReceiveBuffer = new byte[BufferSize];
@@ -53,6 +55,8 @@ namespace Communication.Server.HTTP.Implementation.Context
     public override Stream IO => _io;
     /// <summary>Gets if this instance is executing over a secure socket.</summary>
     public override bool IsSecure => _ssl != null;
+    /// <summary>Gets what the server's client certificate check gave for this connection.</summary>
+    public object SecurityContext => _securitycontext;
 
     public override long BytesReceived => _received;
     public override long BytesSent => _sent;
@@ -86,7 +90,7 @@ namespace Communication.Server.HTTP.Implementation.Context
       try
       {
         RemoteCertificateValidationCallback validate = null;
-        if (S.RequireClientCertificate) validate = S.ValidateClientCertificate;
+        if (S.RequireClientCertificate) validate = ValidateClientCertificate;
 
         _ssl = new SslStream(_io, false, validate);
         SwitchToIOStream(_ssl);
@@ -97,6 +101,22 @@ namespace Communication.Server.HTTP.Implementation.Context
       {
         QueueEvent(new TerminalErrorEvent(ex));
       }
+    }
+
+    /// <summary>Checks the client's certificate: the server's own check first, else its validator event.</summary>
+    private bool ValidateClientCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, SslPolicyErrors errors)
+    {
+      if (certificate == null) return false;
+      CertificateChain = chain;
+
+      var result = S.CheckClientCertificate(certificate, chain, ClientIP);
+      if (result != null)
+      {
+        _securitycontext = result.SecurityContext;
+        TraceDebug(ShowCertificates, "M4554-21: client certificate " + certificate.Subject + (result.Accepted ? " accepted." : " refused."));
+        return result.Accepted;
+      }
+      return S.ValidateClientCertificate(sender, certificate, chain, errors);
     }
 
     private void ProcessSecurityComplete(SecurityCompleteEvent e)

@@ -1,5 +1,8 @@
 using System;
+using System.Net;
 using System.Security.Cryptography.X509Certificates;
+
+using Communication.Server.HTTP.Data;
 
 namespace Communication.Server.HTTP.Implementation.Server
 {
@@ -19,6 +22,15 @@ namespace Communication.Server.HTTP.Implementation.Server
 		{
 			get { return _certificate; }
 			set { _certificate = value; _loaded = null; }
+		}
+
+		/// <summary>
+		/// Asks the subclass's check about a client certificate; null when it gives no verdict.
+		/// </summary>
+		internal CertificateValidationResult CheckClientCertificate(X509Certificate certificate, X509Chain chain, EndPoint client)
+		{
+			var p = new CertificateValidationParameters { Certificate = certificate, Chain = chain, ClientIP = (client as IPEndPoint)?.Address.ToString() ?? client?.ToString() };
+			return OnValidateClientCertificate(p);
 		}
 
 		/// <summary>
