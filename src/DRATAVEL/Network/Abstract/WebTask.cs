@@ -13,6 +13,8 @@ using DRATAVEL.Exceptions.Abstract;
 using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 
+using Serialization.OBTANOR;
+
 namespace DRATAVEL.Network.Abstract
 {
 	/// <summary>
