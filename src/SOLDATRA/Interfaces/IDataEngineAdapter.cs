@@ -14,9 +14,13 @@ using SOLDATRA.DataTypes.Abstract;
 namespace SOLDATRA.Interfaces
 {
 	/// <summary>
-	/// Engine contract: IDataEngineAdapter.
+	/// An engine as its clients use it: it runs commands and compiles SQL and procedures into code.
 	/// </summary>
-	public interface IDataEngineAdapter
+	public interface IDataEngineAdapter : IEngine
 	{
+		IDataEngineCodelet GenerateDynamicCode(IEnumerable<IParameterInfo> parameters, string sql, SQLParserOptions options);
+		IDataEngineCodelet GetProcedureCodelet(string name);
+		void SetOption(string name, string value);
+		void SetTraceOption(string name, int value);
 	}
 }

@@ -14,9 +14,12 @@ using SOLDATRA.DataTypes.Abstract;
 namespace SOLDATRA.Interfaces
 {
 	/// <summary>
-	/// Engine contract: IInProcessDataEngineAdapter.
+	/// An engine that runs in this process on a files directory or a block-device container.
 	/// </summary>
-	public interface IInProcessDataEngineAdapter
+	public interface IInProcessDataEngineAdapter : IDataEngineAdapter
 	{
+		string BlockDeviceDriver { get; set; }
+		string SchemaDLL { get; set; }
+		BlockDevices.ProtectionParameters Protection { get; set; }
 	}
 }

@@ -18,5 +18,6 @@ namespace SOLDATRA.Interfaces
 	/// </summary>
 	public interface IVirtualMachineCodeGenerator
 	{
+		IDataEngineCodelet Generate(object bucket, params object[] parameters);
 	}
 }

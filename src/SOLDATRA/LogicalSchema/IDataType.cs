@@ -19,6 +19,7 @@ namespace SOLDATRA.LogicalSchema
 	public interface IDataType
 	{
 		DataTypeIdentifier TypeID { get; }
+		DataTypeIdentifier SerializeAsTypeID { get; }
 		string TypeName { get; }
 		Int32 FixedPartLength { get; }
 		Int32 MaximumLength { get; }

@@ -16,7 +16,7 @@ namespace SOLDATRA.LogicalSchema
 	/// <summary>
 	/// Logical schema contract: IProcedure.
 	/// </summary>
-	public interface IProcedure : ICatalogSchemaObject
+	public interface IProcedure : ICatalogObject, ICatalogSchemaObject
 	{
 		string Name { get; }
 		IEnumerable<ILockRequest> Locks { get; }

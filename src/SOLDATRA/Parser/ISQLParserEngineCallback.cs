@@ -5,5 +5,6 @@ namespace SOLDATRA.Parser
 	/// </summary>
 	public interface ISQLParserEngineCallback
 	{
+		Interfaces.IDataEngineCodelet GenerateDynamicCode(System.Collections.Generic.IEnumerable<Interfaces.IParameterInfo> parameters, string sql, SQLParserOptions options);
 	}
 }

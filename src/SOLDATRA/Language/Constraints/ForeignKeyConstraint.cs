@@ -13,5 +13,10 @@ namespace SOLDATRA.Language.Constraints
         public ForeignKeyConstraint(string name) : base(name)
         {
         }
+
+        /// <summary>
+        /// The referencing columns as written.
+        /// </summary>
+        public override System.Collections.Generic.IEnumerable<IColumnName> LeafColumns => Columns;
     }
 }

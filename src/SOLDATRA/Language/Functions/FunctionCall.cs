@@ -1,4 +1,5 @@
 using SOLDATRA.DataTypes;
+using SOLDATRA.Language.Abstract;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Op.Flow;

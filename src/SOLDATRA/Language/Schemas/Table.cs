@@ -246,7 +246,7 @@ namespace SOLDATRA.Language.Schemas
             {
                 sb.Write(c.Name.PadRight(30));
                 sb.Write(" ");
-                sb.Write(c.DataType);
+                sb.Write(c.BucketDataType);
                 if (c.IsIdentity) sb.Write(" identity");
                 sb.Write(c.IsNullable ? " null" : " not null");
                 sb.AppendLine();

@@ -1,3 +1,4 @@
+using Common;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Language.Schemas;
 using SOLDATRA.LogicalSchema;

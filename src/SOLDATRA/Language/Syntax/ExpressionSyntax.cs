@@ -545,7 +545,7 @@ namespace SOLDATRA.Language.Syntax
 					reader.ReadExpect<AND>();
 					Bucket right_value = reader.ParseExpression();
 
-					var condition = new AllCondition(null);
+					var condition = new AllCondition();
 					condition.AddRelation(new BinaryRelation(left, left_value, new CompareGreaterEqualOperator()));
 					condition.AddRelation(new BinaryRelation(left, right_value, new CompareLessEqualOperator()));
 

@@ -101,7 +101,7 @@ namespace SOLDATRA.Language.Syntax
     /// </summary>
     protected static void ParseQueryClauses(ISQLParserContext reader, DataStatement statement)
     {
-      AllCondition condition = new AllCondition(null);
+      AllCondition condition = new AllCondition();
       if (reader.Read<FROM>())
       {
         statement.AddTableSource(FromSyntax.Parse(reader));

@@ -272,13 +272,13 @@ namespace SOLDATRA.Parser.Generate {
 					// Spooled groups are sorted ascending on the grouping values so that equal
 					// groups end up next to each other, which the control-break loop requires. An
 					// expression missing from the previous stage's values throws.
-					yield return new SortColumn(group, SortOrder.Ascending, stage.PreviousStage.Values.FindFieldId(group, throws: true));
+					yield return new SortColumn(group, SortOrder.Ascending, stage.PreviousStage.Values.FindFieldId(group, failifnot: true));
 				}
 				break;
 			}
 			case SortingStage sorting: {
 				foreach(var order in sorting.Sorting.Ordering) {
-					yield return new SortColumn(order.Expression, order.Order, stage.PreviousStage.Values.FindFieldId(order.Expression, throws: true));
+					yield return new SortColumn(order.Expression, order.Order, stage.PreviousStage.Values.FindFieldId(order.Expression, failifnot: true));
 				}
 				break;
 			}

@@ -34,8 +34,16 @@ namespace SOLDATRA.QueryPlanning.Plans {
                 step = new IndexRangeScan();
             step.Table = table;
             step.Pivot = pivot;
+            step.EstimatedRowCount = (pivot?.IsUnique ?? false) ? 1 : table.EstimatedRowCount;
             _entries.Add(step);
             return step;
+        }
+
+        /// <summary>
+        /// The loop over the given table, or null when the table is not in this plan.
+        /// </summary>
+        public Iteration QueryScan(ITableAlias table) {
+            return _entries.FirstOrDefault(e => e.Table == table);
         }
 
         public override string ToDebugString() {

@@ -1,0 +1,15 @@
+using Security.P4363;
+
+namespace SOLDATRA.BlockDevices
+{
+    /// <summary>
+    /// How a container is protected: the protection method, the identifier of its key and the
+    /// credential that opens the key.
+    /// </summary>
+    public class ProtectionParameters
+    {
+        public string Method;
+        public string KeyIdentifier;
+        public ICredential Credential;
+    }
+}
