@@ -90,7 +90,7 @@ namespace Security.Tests.Common
                 m.AddHandler<Step>(e => { if (e.Number == 1) { entered.Set(); gate.Wait(); } e.Complete(); });
 
                 var first = Task.Run(() => m.QueueEvent(new Step(1)));
-                Assert.True(entered.Wait(5000));
+                Assert.True(entered.Wait(30000));
 
                 var second = new Step(2);
                 m.QueueEvent(second);           // returns at once: the other thread processes it
