@@ -1,7 +1,6 @@
 namespace Security.X509
 {
 	using Common;
-	using Security.Cryptography;
 	using Security.Exceptions;
 	using Security.Interfaces.Certificates;
 	using global::Serialization.BER;

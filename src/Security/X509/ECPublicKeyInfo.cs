@@ -1,6 +1,7 @@
 namespace Security.X509
 {
 	using Security.Converters;
+	using Security.Methods;
 	using Security.Methods.Asymmetric;
 	using global::Serialization.BER;
 	using System;

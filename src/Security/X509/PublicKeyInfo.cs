@@ -9,6 +9,7 @@ namespace Security.X509
 	using System.Security.Cryptography.X509Certificates;
 	using Common;
 	using Security.X500;
+	using Security.Exceptions;
 
 	/// <summary>
 	/// Defines an X.509 subject public key info.

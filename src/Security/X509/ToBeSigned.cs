@@ -4,6 +4,7 @@ namespace Security.X509
 	using Security.Exceptions;
 	using Security.Interfaces.Certificates;
 	using Security.X500;
+	using Common;
 	using global::Serialization.BER;
 	using System;
 	using System.Collections.Generic;

@@ -1,0 +1,59 @@
+using Common;
+using Security.Configuration;
+using Security.Exceptions;
+using Security.Interfaces.Certificates;
+using Security.Interfaces.KeyStores;
+using Security.KeyStores;
+
+using Xunit;
+
+namespace Security.Tests.Security
+{
+    public class CertificateTests
+    {
+        static IKeyStore Volatile(string label) =>
+            new KeyStoreFactory().CreateKeyStore(new KeyStoreParameters(new DefaultVolatileKeyStoreConfiguration()) { Label = label });
+
+        [Fact]
+        public void ASelfSignedEcicCertificateIsReadBackAndVerifiedElsewhere()
+        {
+            byte[] encoded;
+            Key key;
+            using (var store = Volatile("device"))
+            {
+                key = store.CreateStatic("device-key");
+                var cert = (IECICertificate)CertificateFactory.CreateSelfSignedECICertificate(store, key, "host-1");
+                Assert.Equal("host-1", cert.UPN);
+                Assert.Equal(key.ID.ToBase32(), cert.KeyID);
+                encoded = cert.GetBytes();
+            }
+
+            using (var other = Volatile("verifier"))
+            {
+                var read = (IECICertificateTemplate)CertificateFactory.LoadCertificate(encoded);
+                var chain = read.Validate(other);
+                Assert.Equal(key.ID, chain[0].ID);
+                Assert.Equal("host-1", read.UPN);
+                Assert.Equal(encoded, read.GetBytes());
+            }
+        }
+
+        [Fact]
+        public void ATamperedOrTruncatedEcicCertificateIsRefused()
+        {
+            using (var store = Volatile("device"))
+            {
+                var key = store.CreateStatic("device-key");
+                var encoded = CertificateFactory.CreateSelfSignedECICertificate(store, key, "host-1").GetBytes();
+
+                var tampered = (byte[])encoded.Clone();
+                tampered[System.Array.IndexOf(tampered, (byte)'h')] = (byte)'g';
+                Assert.Throws<SecurityValidationException>(() => CertificateFactory.LoadCertificate(tampered).Validate(store));
+
+                var truncated = new byte[encoded.Length - 3];
+                System.Array.Copy(encoded, truncated, truncated.Length);
+                Assert.Throws<CertificateFormatException>(() => CertificateFactory.LoadCertificate(truncated));
+            }
+        }
+    }
+}
