@@ -10,7 +10,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using BRIVOTEC;
-using BRIVOTEC.Consensus.Client.Operations.Data;
 using BRIVOTEC.Security;
 using Common;
 
@@ -104,7 +103,7 @@ namespace CUBE4744
         /// The name is used as given, without normalization, so "CUBE:Foo" and "foo" reach
         /// different entries here but the same one through OpenContingent.
         /// </summary>
-        public void JoinNetwork(string contingent, Network.INetworkAdapter adapter, params string[] endpoints)
+        public void JoinNetwork(string contingent, BRIVOTEC.Network.INetworkAdapter adapter, params string[] endpoints)
         {
             var entry = GetEntry(contingent, true);
 

@@ -19,7 +19,6 @@ using Common.Stateful;
 using Common;
 using BRIVOTEC.Network;
 using BRIVOTEC.Security;
-using BRIVOTEC.Consensus.Client.Operations.Data;
 
 namespace CUBE4744
 {

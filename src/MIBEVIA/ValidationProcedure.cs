@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Abstract;
 using MIBEVIA.Exceptions;
-using MIBEVIA.Models;
 using MIBEVIA.Services;
-using MIBEVIA.Data.Descriptors.Payload;
 
 namespace MIBEVIA
 {

@@ -9,6 +9,7 @@ namespace BRIVOTEC.Consensus
     using DRATAVEL.Data;
     using BRIVOTEC.Consensus.Abstract;
     using BRIVOTEC.Consensus.Data;
+    using CongregationStates = BRIVOTEC.Consensus.Data.CongregationStates;
     using BRIVOTEC.Consensus.Factory;
     using BRIVOTEC.Consensus.Messages;
     using BRIVOTEC.Network;
@@ -95,7 +96,7 @@ namespace BRIVOTEC.Consensus
         /// Outbound messages collect here until Release hands them over. The field is null whenever
         /// nothing is queued.
         /// </summary>
-        private List<Network.Message> _outgoingmessages;
+        private List<BRIVOTEC.Network.Message> _outgoingmessages;
 
         /// <summary>
         /// Absolute expiry time in UTC. IsExpired compares it against DateTime.UtcNow, so both
@@ -260,9 +261,9 @@ namespace BRIVOTEC.Consensus
         /// The queue is handed over and reset, so each message is returned exactly once. An empty
         /// list is returned rather than null.
         /// </summary>
-        public List<Network.Message> Release()
+        public List<BRIVOTEC.Network.Message> Release()
         {
-            var result = _outgoingmessages ?? new List<Network.Message>();
+            var result = _outgoingmessages ?? new List<BRIVOTEC.Network.Message>();
             _outgoingmessages = null;
             return result;
         }
@@ -1121,9 +1122,9 @@ namespace BRIVOTEC.Consensus
             _expires = DateTime.UtcNow.AddSeconds(ttl);
         }
 
-        private void SendMessage(Network.Message message)
+        private void SendMessage(BRIVOTEC.Network.Message message)
         {
-            _outgoingmessages = _outgoingmessages ?? new List<Network.Message>();
+            _outgoingmessages = _outgoingmessages ?? new List<BRIVOTEC.Network.Message>();
             _outgoingmessages.Add(message);
         }
 

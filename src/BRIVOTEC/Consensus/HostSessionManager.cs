@@ -7,7 +7,6 @@ using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
 using Common;
 using Common.Stateful;
-using DocDatumXMod.SchCon;
 using System;
 using System.Collections.Generic;
 using Serialization.OBTANOR;

@@ -1,17 +1,12 @@
 using DORLERIA.Streams.Abstract;
 using BRIVOTEC.Consensus.Abstract;
 using BRIVOTEC.Consensus.Data;
-using BRIVOTEC.Consensus.Data.Composite;
-using BRIVOTEC.Consensus.Delegates;
 using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Contingent;
-using BRIVOTEC.Database;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Abstract;
-using BRIVOTEC.Network.Managed;
 using DRATAVEL.Network.Abstract;
 using Common;
-using DocDatumXMod.SchCon;
 using DRATAVEL.Data;
 
 

@@ -8,7 +8,6 @@ using BRIVOTEC.Consensus.Statistics;
 using BRIVOTEC.Network;
 using Common;
 using Common.Collections;
-using Common.Events;
 using Common.Stateful;
 
 

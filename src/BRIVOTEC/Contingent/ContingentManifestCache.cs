@@ -1,5 +1,5 @@
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.Stateful;
+using Common;
+using Common.Stateful;
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

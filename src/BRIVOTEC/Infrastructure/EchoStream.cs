@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 
-using BRIVOTEC.Common;
-using BRIVOTEC.Common.Stateful;
+using Common;
+using Common.Stateful;
 
 namespace BRIVOTEC.Infrastructure
 {

@@ -5,15 +5,12 @@ using System.Net;
 using System.Net.Sockets;
 using Common;
 using Common.Stateful;
-using Common.Stateful.Extensions;
-using BRIVOTEC.Data;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Services;
 using BRIVOTEC.Network.Services.Abstract;
-using BRIVOTEC.Network.Services.Abstract.DTO;
 
 namespace BRIVOTEC.Network
 {

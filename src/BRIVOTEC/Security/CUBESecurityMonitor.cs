@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Common;
-using MethodWorx;
 using BRIVOTEC.Security.Data;
 
 namespace BRIVOTEC.Security

@@ -1,4 +1,4 @@
-using MIBEVIA.Common;
+using Common;
 using MIBEVIA.Security;
 namespace MIBEVIA.Schemes
 {

@@ -3,7 +3,6 @@ using Common;
 using Serialization.BER;
 using MIBEVIA.Serialization;
 using MIBEVIA.Data.Validation;
-using MIBEVIA.Data.Blocks;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Coins;
 using MIBEVIA.Data.Abstract;

@@ -8,7 +8,6 @@ using MIBEVIA.Data;
 using MIBEVIA.Data.Coins;
 using MIBEVIA.Serialization;
 using MIBEVIA.Data.Validation;
-using MIBEVIA.Data.Blocks;
 
 using OBTANOR = global::Serialization.OBTANOR;
 

@@ -12,7 +12,6 @@ using MIBEVIA.Data.Credentials;
 using MIBEVIA.Exceptions;
 using MIBEVIA.Diagnostics;
 using MIBEVIA.Data.Abstract;
-using MIBEVIA.Data.Descriptors;
 using MIBEVIA.Converters;
 
 using Serialization.BER;

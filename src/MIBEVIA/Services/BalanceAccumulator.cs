@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using MIBEVIA.Data;
-using MIBEVIA.Models;
 using MIBEVIA.Data.Abstract;
 
 namespace MIBEVIA.Services

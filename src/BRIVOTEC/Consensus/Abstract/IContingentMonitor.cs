@@ -7,7 +7,6 @@ using BRIVOTEC.Network.Physical.Connections;
 using BRIVOTEC.Security;
 using BRIVOTEC.Security.Abstract;
 using BRIVOTEC.Security.Data;
-using DRATAVEL.Data.Comparison;
 using System.Collections.Generic;
 
 namespace BRIVOTEC.Consensus.Abstract

@@ -214,7 +214,7 @@ namespace BRIVOTEC.Consensus.Contingent
         /// </summary>
         /// <param name="message"></param>
         /// <returns>True if the pending request was cleared, otherwise false.</returns>
-        public bool ClearPending_STATUS(Network.Message message)
+        public bool ClearPending_STATUS(BRIVOTEC.Network.Message message)
         {
             bool acquired = false;
 

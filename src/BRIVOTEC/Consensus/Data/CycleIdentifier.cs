@@ -21,10 +21,10 @@ namespace BRIVOTEC.Consensus.Data
         /// <summary>
         ///  The address for the cycle nodes.
         /// </summary>
-        public Network.NetworkAddress[] Members { get; }
+        public BRIVOTEC.Network.NetworkAddress[] Members { get; }
 
 
-        public CycleIdentifier(IEnumerable<Network.NetworkAddress> members)
+        public CycleIdentifier(IEnumerable<BRIVOTEC.Network.NetworkAddress> members)
         {
             Members = members.ToArray();
             // Example: members A, B and C produce the ID "A:B:C". Reordering the members changes

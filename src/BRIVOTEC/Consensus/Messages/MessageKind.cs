@@ -1,8 +1,6 @@
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Sockets.Abstract;
-using BRIVOTEC.Storage.Data.Commands;
-using BRIVOTEC.Consensus.Database.Commands;
 
 namespace BRIVOTEC.Consensus.Messages
 {

@@ -1,4 +1,3 @@
-using BRIVOTEC.Network.Logical.Runtime;
 
 namespace BRIVOTEC.Network.Abstract
 {

@@ -1,5 +1,5 @@
 using System;
-using BRIVOTEC.Common;
+using Common;
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Security;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using BRIVOTEC.Common;
+using Common;
 
 namespace BRIVOTEC.Network.Logical
 {

@@ -1,4 +1,3 @@
-using BRIVOTEC.Network.Specializations;
 using System;
 using System.Collections.Generic;
 using System.Linq;

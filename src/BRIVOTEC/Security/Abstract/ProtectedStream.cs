@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using Common;
 using Common.Stateful;
-using Common.Stateful.Extensions;
 
 namespace BRIVOTEC.Security.Abstract
 {

@@ -1,4 +1,3 @@
-using BRIVOTEC.Security.Credential;
 using BRIVOTEC.Security.Data;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -1,5 +1,4 @@
 using BRIVOTEC.Security.Data;
-using MethodWorx;
 
 namespace BRIVOTEC.Security.Store
 {

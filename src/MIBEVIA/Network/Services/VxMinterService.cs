@@ -11,7 +11,6 @@ using MIBEVIA.Data;
 using MIBEVIA.Data.Abstract;
 using MIBEVIA.Data.Consensus;
 using MIBEVIA.Data.Network;
-using MIBEVIA.Data.Schemes;
 using MIBEVIA.Data.Services;
 using MIBEVIA.Exceptions;
 using MIBEVIA.Messages;

@@ -1,5 +1,4 @@
 using BRIVOTEC.Network;
-using BRIVOTEC.Node.Metrics;
 
 namespace BRIVOTEC.Consensus.Client.Collection
 {

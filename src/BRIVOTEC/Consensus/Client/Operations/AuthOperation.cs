@@ -3,11 +3,9 @@ using System.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 
 using Common;
-using Common.Serialization;
 using Common.Diagnostics;
 
 using BRIVOTEC.Diagnostics;
-using BRIVOTEC.Data.Serialization;
 
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Physical;

@@ -13,10 +13,7 @@ using Common;
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Common.Query;
 using DRATAVEL.Data;
-using DRATAVEL.Data.Comparison.Abstract;
-using DRATAVEL.Querying.Results;
 
 namespace BRIVOTEC.Consensus.Database.Abstract
 {

@@ -14,6 +14,17 @@ namespace BRIVOTEC.Network.Logical.Data
 
         public static MessageType Bare => new MessageType { TypeID = 0x0000 };
 
+        /// <summary>
+        /// Type identifiers of relays that carry no serialized message.
+        /// </summary>
+        public static class UniqueTypeID
+        {
+            /// <summary>
+            /// A plain data relay; same as Bare, so it is delivered undecoded.
+            /// </summary>
+            public const ushort Generic = 0x0000;
+        }
+
         public MessageType() { }
 
         public MessageType(ushort typeid)

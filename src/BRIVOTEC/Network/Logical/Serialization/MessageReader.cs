@@ -7,7 +7,6 @@ using BRIVOTEC.Network.Physical.Elements;
 using BRIVOTEC.Network.Logical.Serialization;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Security.Data;
-using BRIVOTEC.Security.Serialization;
 using BRIVOTEC.Security.Abstract;
 
 namespace BRIVOTEC.Network.Logical.Serialization

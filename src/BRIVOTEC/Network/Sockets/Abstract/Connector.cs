@@ -17,7 +17,6 @@ using BRIVOTEC.Network.Routing;
 
 using Common;
 using Common.Buffering;
-using Common.Debugging;
 using Common.Statistics;
 using Common.Stateful;
 

@@ -1,7 +1,6 @@
 using Common;
 using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Physical;
-using BRIVOTEC.Network.Specializations;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Diagnostics;
 

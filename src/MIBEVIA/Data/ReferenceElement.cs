@@ -1,0 +1,13 @@
+namespace MIBEVIA.Data
+{
+    /// <summary>
+    /// A payload reference of a financial record: a type identifier and its text content.
+    /// </summary>
+    public class ReferenceElement
+    {
+        public int TypeID;              // What the reference is (its kind)
+        public string TextContent;      // The reference text
+
+        public override string ToString() => "REF(" + TypeID + "," + TextContent + ")";
+    }
+}
