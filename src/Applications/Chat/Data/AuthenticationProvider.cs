@@ -1,6 +1,3 @@
-using PluginsClient.ThinAir;
-using PluginsClient.ThinAir.Commands;
-
 namespace Applications.Chat.Data
 {
 	/// <summary> Container for information about an external authentication provider. </summary>

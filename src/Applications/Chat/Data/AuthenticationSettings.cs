@@ -1,5 +1,3 @@
-using Security.Cryptography.X509Certificates;
-
 namespace Applications.Chat.Data
 {
 	/// <summary> Container for authentication settings. </summary>

@@ -4,18 +4,15 @@ using System.Web;
 using QUASADEX.Commands.Database.Results;
 using DORLERIA.Publications.Data;
 using QUASADEX.Commands.Errors;
-using News;
 using DORLERIA.Collections.Data;
 using System.ComponentModel.DataAnnotations;
 
 using Applications.Chat.Data;
-using Applications.Chat.Data.Common;
+using Common;
 using Applications.Chat.Data.Wallet;
 using QUASADEX.Commands.Database.Parameters;
-using Applications.Chat.Data.Resources;
 using Applications.Chat.Data.Abstract;
 using QUASADEX.Commands;
-using Applications.Chat.Service;
 
 namespace Applications.Chat.Data
 {
