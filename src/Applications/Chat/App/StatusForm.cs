@@ -40,6 +40,7 @@ internal class StatusForm : Form {
       AddRow(table, 2, "Browser:", browserName);
       Controls.Add(table);
 
+      _ = Handle;
       foreach (var text in new Control[] { appVersion, appurl, browserName }) {
          _ = text.Handle;
          }

@@ -122,8 +122,8 @@ internal class SyroTixApplicationContext : ApplicationContext {
       }
 
    /// <summary>
-   /// May be raised from the host's pool thread, yet it writes to Status controls and launches the
-   /// browser without marshalling to the UI thread.
+   /// May be raised from the host's pool thread: the Status texts marshal their writes to the UI
+   /// thread themselves (StatusText), and the browser is launched from the host's thread.
    /// </summary>
    void OnHostStateChanged (object? sender, EventArgs e) {
       if (Host.IsConfiguring) {
