@@ -86,7 +86,14 @@ namespace Security.Tests.Communication
 
                 Send(client, "POST /echo HTTP/1.1\r\nHost: x\r\nContent-Length: 5\r\n\r\nhello");
                 Assert.Equal((200, "POST /echo hello"), Receive(client));
+                Assert.Equal(1, _server.ConnectionCount);
+                Assert.Equal(2, _server.CallCount);
             }
+
+            // The closed connection is dropped by the server.
+            var until = DateTime.UtcNow.AddSeconds(5);
+            while (_server.ConnectionCount != 0 && DateTime.UtcNow < until) System.Threading.Thread.Sleep(20);
+            Assert.Equal(0, _server.ConnectionCount);
         }
 
         [Fact]
