@@ -4,9 +4,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 
+using Communication.Client.WebSocket;
 using Communication.Server.HTTP;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.WebSockets;
@@ -91,6 +93,30 @@ namespace Security.Tests.Communication
                     var answer = new byte[length];
                     for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
                     Assert.Equal("HELLO", Encoding.ASCII.GetString(answer));
+                }
+            }
+        }
+
+        [Fact]
+        public void ClientWebSocketTalksToTheServer()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                // The client always asks for "/".
+                server.AddHandlerMapping("/", new UpgradeHandler());
+
+                using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + server.Port + "/" }))
+                {
+                    Assert.True(ws.ConnectAsync().Wait(5000));
+                    var hello = Encoding.UTF8.GetBytes("hello");
+                    Assert.True(ws.SendAsync(new ArraySegment<byte>(hello), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000));
+
+                    var buffer = new byte[64];
+                    var receive = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    Assert.True(receive.Wait(5000));
+                    Assert.Equal(System.Net.WebSockets.WebSocketMessageType.Text, receive.Result.MessageType);
+                    Assert.Equal("HELLO", Encoding.UTF8.GetString(buffer, 0, receive.Result.Count));
                 }
             }
         }

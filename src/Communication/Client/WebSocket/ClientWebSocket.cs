@@ -353,7 +353,7 @@ namespace Communication.Client.WebSocket
             {
                 CheckConnected();
 
-                var frame = new Frame(content, (WebSocketCode)messagetype, endofmessage);
+                var frame = new Frame(content, messagetype == WebSocketMessageType.Binary ? WebSocketCode.Binary : messagetype == WebSocketMessageType.Close ? WebSocketCode.Close : WebSocketCode.Text, endofmessage);
                       
                 // Sending is asynchronous: the frame is queued, and the caller resumes only once
                 // SendFlush has written it or recorded its failure.
@@ -449,7 +449,7 @@ namespace Communication.Client.WebSocket
                     // the frame is cleared only when its payload has been read to the end.
                     result.Count = ReadBuffer.Read(buffer.Array, buffer.Offset, buffer.Count);
                     result.EndOfMessage = ReadBuffer.IsAtEof;
-                    result.MessageType = (WebSocketMessageType)frame.Code;
+                    result.MessageType = frame.Code == WebSocketCode.Binary ? WebSocketMessageType.Binary : frame.Code == WebSocketCode.Close ? WebSocketMessageType.Close : WebSocketMessageType.Text;
                     if (ReadBuffer.IsAtEof)
                     {
                         ReadBuffer.ClearFrame();
