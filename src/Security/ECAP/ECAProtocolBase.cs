@@ -370,7 +370,7 @@ namespace Security.ECAP
         /// before it, and returns the verified signature bytes, or null when there was no
         /// signature.
         /// </summary>
-        protected byte[] Validate(IEnumerable<object> elements, byte[] s2)
+        protected byte[] Validate(IEnumerable<object> elements, byte[] s2 = null)
         {
             var validated = new List<object>();
             byte[] S2R = null;

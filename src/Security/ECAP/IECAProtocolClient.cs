@@ -1,0 +1,9 @@
+namespace Security.ECAP
+{
+    /// <summary>
+    /// Marks the client role of the ECAP protocol.
+    /// </summary>
+    internal interface IECAProtocolClient
+    {
+    }
+}
