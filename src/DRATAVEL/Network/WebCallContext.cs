@@ -7,7 +7,6 @@ using Communication.Interfaces.HTTP;
 
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Access;
 using DORLERIA.Streams.Abstract;
 
 using DRATAVEL.Data;
@@ -15,7 +14,6 @@ using DRATAVEL.Exceptions;
 using DRATAVEL.Security;
 using DRATAVEL.Serialization;
 using DRATAVEL.Network.Abstract;
-using DRATAVEL.Network.Data;
 
 namespace DRATAVEL.Network
 {
