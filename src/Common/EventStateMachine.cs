@@ -79,8 +79,9 @@ namespace Common
         }
 
         /// <summary>
-        /// Switches to <paramref name="snew"/> and signals <see cref="OnAfterStateChange"/>; the
-        /// state is switched before the hook runs.
+        /// Switches to <paramref name="snew"/> and signals <see cref="OnAfterStateChange"/> unless
+        /// <see cref="AreStatesEqual"/> finds it unchanged; the state is switched before the hook
+        /// runs.
         /// </summary>
         public void SetState(TState snew)
         {
@@ -92,7 +93,19 @@ namespace Common
                 _state = snew;
             }
 
-            OnAfterStateChange(sold, snew);
+            if (!AreStatesEqual(sold, snew))
+            {
+                OnAfterStateChange(sold, snew);
+            }
+        }
+
+        /// <summary>
+        /// Whether <paramref name="snew"/> is the state the machine already had, so that
+        /// <see cref="SetState"/> signals no change; by default only the same instance is.
+        /// </summary>
+        protected virtual bool AreStatesEqual(TState sold, TState snew)
+        {
+            return ReferenceEquals(sold, snew);
         }
 
         /// <summary>
@@ -171,7 +184,8 @@ namespace Common
         }
 
         /// <summary>
-        /// Called after every <see cref="SetState"/>, with the state already switched.
+        /// Called after every <see cref="SetState"/> that changes the state, with the state already
+        /// switched.
         /// </summary>
         protected virtual void OnAfterStateChange(TState sold, TState snew)
         {
