@@ -8,6 +8,7 @@ using SOLDATRA.Extensions;
 using SOLDATRA.Language.Constraints;
 using SOLDATRA.Language.Queries;
 using SOLDATRA.LogicalSchema;
+using SOLDATRA.PhysicalSchema;
 using SOLDATRA.Language.Abstract;
 using Common;
 
@@ -245,7 +246,7 @@ namespace SOLDATRA.Language.Schemas
             {
                 sb.Write(c.Name.PadRight(30));
                 sb.Write(" ");
-                sb.Write(c.DataType);
+                sb.Write(c.BucketDataType);
                 if (c.IsIdentity) sb.Write(" identity");
                 sb.Write(c.IsNullable ? " null" : " not null");
                 sb.AppendLine();

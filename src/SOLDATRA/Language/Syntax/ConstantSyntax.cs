@@ -1,7 +1,6 @@
+using Common;
 using System;
-using SOLDATRA.Common;
 using SOLDATRA.DataTypes.Abstract;
-using SOLDATRA.DataTypes.Classes;
 using SOLDATRA.Factory;
 using SOLDATRA.Language.Expressions;
 using SOLDATRA.LogicalSchema;

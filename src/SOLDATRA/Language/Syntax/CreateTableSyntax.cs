@@ -1,4 +1,4 @@
-using SOLDATRA.Common;
+using Common;
 using SOLDATRA.Exceptions;
 using SOLDATRA.Language.Schemas;
 using SOLDATRA.LogicalSchema;
