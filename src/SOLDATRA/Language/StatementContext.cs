@@ -549,8 +549,9 @@ namespace SOLDATRA.Language
 				case VariableReference vref:
 					EmitVariableValue(vref);
 					break;
-				// Constants emit no code here.
-				case Language.Expressions.Constant _:
+				// A constant loads its value.
+				case Language.Expressions.Constant c:
+					Emit(c.GetLoadInstruction());
 					break;
 				case Language.Queries.ColumnReference _:
 					throw new CodeGenerationException("E2619-18: unexpected [" + bucket.GetType().Name + "] in evaluation argument, did you forget to validate?");

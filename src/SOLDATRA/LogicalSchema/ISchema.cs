@@ -16,7 +16,7 @@ namespace SOLDATRA.LogicalSchema
 	/// <summary>
 	/// Logical schema contract: ISchema.
 	/// </summary>
-	public interface ISchema : ISQLCatalogElement
+	public interface ISchema : ISQLCatalogElement, ISQLContainer, ISQLResolutionElement
 	{
 		int ID { get; }
 		string Name { get; }

@@ -16,7 +16,7 @@ namespace SOLDATRA.LogicalSchema
 	/// <summary>
 	/// Logical schema contract: ITableDefinition.
 	/// </summary>
-	public interface ITableDefinition : ICatalogObject, ICatalogSchemaObject
+	public interface ITableDefinition : ICatalogObject, ICatalogSchemaObject, ISQLContainer
 	{
 		string Name { get; }
 		int ID { get; }

@@ -16,7 +16,7 @@ namespace SOLDATRA.Language.Abstract
 	/// <summary>
 	/// Name resolution contract: ISQLProcedureResolutionContext.
 	/// </summary>
-	public interface ISQLProcedureResolutionContext : ISQLResolutionContext
+	public interface ISQLProcedureResolutionContext : ISQLTableResolutionContext
 	{
 		IProcedure GetProcedure(string procname);
 	}

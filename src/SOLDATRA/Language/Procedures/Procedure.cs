@@ -23,7 +23,7 @@ namespace SOLDATRA.Language.Procedures
     /// Compiled procedure body: owns variables, statements and requested locks, and resolves names
     /// through its parent context.
     /// </summary>
-    internal abstract class Procedure : SchemaElement, LogicalSchema.IProcedure, ISQLResolutionContext, ISQLProcedureResolutionContext, IBucketContainer
+    internal abstract class Procedure : SchemaElement, LogicalSchema.IProcedure, ISQLResolutionContext, ISQLProcedureResolutionContext, IBucketContainer, ISQLContainer
     {
         private readonly Dictionary<string, Variable> _varmap;
         private readonly List<Variable> _varlist;
