@@ -11,6 +11,7 @@ using BRIVOTEC.Network.Logical;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Services;
 using BRIVOTEC.Network.Services.Abstract;
+using BRIVOTEC.Network.Sockets;
 
 namespace BRIVOTEC.Network
 {

@@ -569,6 +569,12 @@ namespace BRIVOTEC.Network.Logical
 
     #region methods - internal event handlers
 
+    // a queued dispatch event runs its message like Dispatch does
+    private void ProcessDispatch(DispatchEvent e)
+    {
+      ProcessContext(ContextCreate(e.Message, e.Source));
+    }
+
     private void ProcessDiscard(DiscardEvent e)
     {
       // discard the context

@@ -350,11 +350,11 @@ namespace BRIVOTEC.Security.Abstract
                         read.CopyTo(_readbuffer);
                     }
                 }
-            }
 
             // reset the position of read stream
             // in case the source stream is used for something else
             source.Position = preadstream.BasePosition + preadstream.Length;
+            }
 
             // queue the bytes available event to push to waitable events
 

@@ -10,6 +10,7 @@ namespace BRIVOTEC.Network.Logical.Data
         Lookup = 0,
         Publication,
         Revoke,
+        Revocation = Revoke,
         Response = 0x80,
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Common;
 
 using BRIVOTEC.Network.Abstract;
 using BRIVOTEC.Network.Exceptions;
