@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+
+using BRIVOTEC.Network;
+using BRIVOTEC.Network.Logical;
+using BRIVOTEC.Network.Logical.Data;
+using BRIVOTEC.Network.Physical;
+
+using Xunit;
+
+namespace Security.Tests.BRIVOTEC
+{
+    public class AdapterTests
+    {
+        internal class RecordingNode : INetworkNode
+        {
+            public NetworkAddress Address { get; } = NetworkAddressManager.AllocateAddress("N");
+            public BlockingCollection<Message> Received { get; } = new BlockingCollection<Message>();
+            public Func<Message, IEnumerable<Message>> Reply = m => new Message[0];
+
+            public IEnumerable<Message> Transact(Message message)
+            {
+                Received.Add(message);
+                return Reply(message);
+            }
+        }
+
+        internal static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void TwoAdaptersExchangeARelayMessage()
+        {
+            var ep = new IPEndPoint(IPAddress.Loopback, FreePort());
+            using (var server = new InternetNetworkAdapter())
+            using (var client = new InternetNetworkAdapter())
+            {
+                var service = new RecordingNode();
+                var caller = new RecordingNode();
+                service.Reply = m =>
+                {
+                    var request = (RelayMessage)m;
+                    var text = new StreamReader(request.Body).ReadToEnd();
+                    var response = RelayMessage.CreateResponse(request);
+                    var bytes = Encoding.UTF8.GetBytes("echo:" + text);
+                    response.Body.Write(bytes, 0, bytes.Length);
+                    response.Body.Flush();
+                    return new[] { response };
+                };
+                server.Start();
+                client.Start();
+                server.Bind(service);
+                client.Bind(caller);
+                server.Bind(ep, BindAction.Bind);
+                client.Bind(ep, BindAction.Connect);
+
+                var message = new RelayMessage { Sender = caller.Address, Recipient = service.Address, Timestamp = DateTime.UtcNow };
+                var body = Encoding.UTF8.GetBytes("ping");
+                message.Body.Write(body, 0, body.Length);
+                message.Body.Flush();
+                client.Dispatch(message);
+
+                Assert.True(caller.Received.TryTake(out var reply, 30000), "no reply");
+                var relay = Assert.IsType<RelayMessage>(reply);
+                Assert.Equal(message.Timestamp, relay.RequestTimestamp);
+                Assert.Equal("echo:ping", new StreamReader(relay.Body).ReadToEnd());
+            }
+        }
+    
+        [Fact]
+        public void ConnectionIsRefusedWhenNobodyListens()
+        {
+            var ep = new IPEndPoint(IPAddress.Loopback, FreePort());
+            using (var client = new InternetNetworkAdapter())
+            {
+                client.Start();
+                client.Bind(ep, BindAction.Connect);
+                Exception error = null;
+                for (int i = 0; i < 100 && error == null; i++)
+                {
+                    Thread.Sleep(100);
+                    foreach (var connector in client.Connections)
+                    {
+                        error = error ?? connector.Error;
+                    }
+                }
+                var refused = Assert.IsType<SocketException>(error is SocketException ? error : error?.GetBaseException());
+                Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
+                Assert.False(client.IsRouteAvailable(NetworkAddressManager.AllocateAddress("X")));
+            }
+        }
+    }
+}
