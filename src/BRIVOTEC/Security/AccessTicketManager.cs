@@ -10,6 +10,7 @@ using Common;
 
 using X509Cert2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
 using BRIVOTEC.Security.Converters;
+using Security.X509;
 
 namespace BRIVOTEC.Security
 {

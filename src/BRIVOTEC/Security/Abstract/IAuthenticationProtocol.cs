@@ -23,7 +23,7 @@ namespace BRIVOTEC.Security.Abstract
         /// <summary>
         /// options is an int whose meaning depends on the implementation.
         /// </summary>
-        AccessTokenInfo Register(IContingentAccessTicket ticket, AccessTokenInfo token, int options);
+        AccessTokenInfo Register(IContingentAccessTicket ticket, AccessTokenInfo token, int options = 0);
         bool Validate(X509Certificate2 cert, string purpose);
     }
 }
