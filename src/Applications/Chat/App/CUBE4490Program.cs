@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Threading.Tasks;
-using DORLERIA.Chat.Handlers;
 using DORLERIA.Shell;
 using Common;
 using Common.Logging;

@@ -1,5 +1,4 @@
 using DORLERIA;
-using DORLERIA.Directory;
 using DORLERIA.Publications;
 using Applications.Chat.Data;
 using Security.Context;

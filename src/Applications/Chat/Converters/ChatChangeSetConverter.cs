@@ -1,7 +1,6 @@
 using QUASADEX.Commands.Database.Parameters;
 using QUASADEX.Commands.Database.Results;
 using Security.Context;
-using Security.Policies.Authorization;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,5 +1,4 @@
 using Applications.Chat.Data;
-using Applications.Chat.Manifest.Data;
 using Applications.Chat.Manifest.Presentations;
 using DORLERIA;
 using DORLERIA.Changes;

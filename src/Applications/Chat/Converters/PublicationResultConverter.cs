@@ -6,13 +6,11 @@ using System.Linq;
 using Common;
 
 using DORLERIA.Changes;
-using DORLERIA.Consensus;
 
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 
 using QUASADEX.Commands.Database;
-using QUASADEX.Commands.Database.Serialization;
 
 using Applications.Chat.Data;
 using Applications.Chat.Manifest;

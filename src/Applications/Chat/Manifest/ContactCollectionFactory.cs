@@ -1,25 +1,18 @@
 using DORLERIA;
 using DORLERIA.Collections.Abstract;
 using DORLERIA.Collections.Data;
-using DORLERIA.Commands.Database;
-using DORLERIA.Data;
-using DORLERIA.Data.Abstract;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;
-using DORLERIA.Manifest.Abstract;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Security.Data;
-using DORLERIA.Unsecured;
 using DORLERIA.Web;
 using DORLERIA.Web.DAV;
 using Communication;
-using Communication.Data;
 using Communication.Interfaces;
 using Applications.Chat.Data;
 using Applications.Chat.Data.Abstract;
 using Applications.Chat.Services;
-using Applications.Chat.Tokens;
 using QUASADEX.Commands.Database;
 using QUASADEX.Commands.Database.Parameters;
 using Common;
@@ -36,7 +29,6 @@ namespace Applications.Chat.Manifest {
    using DORLERIA.Extensions;
    using DORLERIA.Security;
    using Applications.Chat.Manifest;
-   using Communication.DAV;
    using static Common.LogMessageExtensions;
 
    class ContactCollectionFactory {

@@ -4,9 +4,7 @@ namespace Applications.Chat.Manifest
 
 using DORLERIA;
 using DORLERIA.Changes;
-using DORLERIA.Documents;
 using DORLERIA.FileSystems;
-using DORLERIA.IO;
 using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;

@@ -3,7 +3,6 @@ namespace Applications.Chat.Manifest
 #region using
 
 using DORLERIA;
-using DORLERIA.Documents;
 
 using System;
 using System.Linq;
@@ -16,7 +15,6 @@ using DORLERIA.Manifest;
 using DORLERIA.Web.DAV;
 
 using Security.Context;
-using Collections;
 using Presentations;
 
 #endregion

@@ -4,7 +4,6 @@ namespace Applications.Chat.Manifest
 
 using DORLERIA;
 using DORLERIA.Changes;
-using DORLERIA.Documents;
 
 using System.Collections.Generic;
 using System.IO;

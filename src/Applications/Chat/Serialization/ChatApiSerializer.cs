@@ -1,5 +1,4 @@
 using Applications.Chat.Data;
-using Communication.Messaging.Handlers.Pipelines;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using System;

@@ -1,6 +1,5 @@
 using Applications.Chat.Configuration;
 using Common;
-using Communication.Messaging.Handlers.Pipelines;
 using Newtonsoft.Json;
 using System;
 using System.Runtime.Serialization;

@@ -10,7 +10,6 @@ namespace Applications.Chat.Services
 {
     using DORLERIA;
     using DORLERIA.Collections.Abstract;
-    using DORLERIA.Converters;
     using DORLERIA.Extensions;
     using DORLERIA.Namespaces;
     using DORLERIA.Notifications;

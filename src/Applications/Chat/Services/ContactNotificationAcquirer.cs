@@ -9,14 +9,11 @@ using System.Threading.Tasks;
 namespace Applications.Chat.Services
 {
     using DORLERIA;
-    using DORLERIA.Converters;
-    using DORLERIA.Couriers;
     using DORLERIA.Extensions;
     using DORLERIA.Notifications;
     using DORLERIA.Notifications.Abstract;
     using Applications.Chat.Data;
     using Common;
-    using Communication.Services;
 
     /// <summary>
     /// Turns links whose kind matches the "quasadex:*" pattern into user notifications. It registers

@@ -3,7 +3,6 @@ using DORLERIA.Security;
 using Common;
 using Communication.Server.DIGID.Messages;
 using Newtonsoft.Json;
-using Presentation.Data;
 using Security;
 using Security.Context;
 using Security.Interfaces;

@@ -5,7 +5,6 @@ using DORLERIA.Manifest;
 using Applications.Chat.Data.Abstract;
 using Applications.Chat.Data.Dashboard;
 using Common;
-using Presentation.Data;
 using Presentation.PHTML;
 using System;
 using System.IO;

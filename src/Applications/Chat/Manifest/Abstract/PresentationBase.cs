@@ -10,8 +10,6 @@ using Applications.Chat.Exceptions;
 using Common;
 using QUASADEX.Commands;
 using Security.Context;
-using Security.Credentials;
-using Security.Signer;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using Applications.Chat.Data;
 using Applications.Chat.Diagnostics;
 using Applications.Chat.Manifest.Abstract;
 using Applications.Chat.Manifest.Readers;
-using Applications.Services;
 using Common;
 using System;
 using System.Collections.Generic;

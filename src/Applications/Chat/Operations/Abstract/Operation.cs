@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using HtmlAgilityPack;
 
 using Newtonsoft.Json;
-using Applications.Security.ChatSecSchema;
 
 using Common;
 
@@ -19,7 +18,6 @@ using DORLERIA.Extensions;
 using DORLERIA.Security;
 using DORLERIA.Publications.Data;
 using DORLERIA.Collections.Abstract;
-using DORLERIA.Collections.Extensions;
 using DORLERIA.Collections.Data;
 using DORLERIA.Shell;
 using DORLERIA.Shell.Abstract;
@@ -31,11 +29,8 @@ using DORLERIA.Repositories;
 using DORLERIA.Web.DAV;
 using DORLERIA.Collections;
 using DORLERIA.FileSystems;
-using DORLERIA.Data.Abstract;
-using DORLERIA.Data;
 using DORLERIA.Changes;
 using DORLERIA.Notifications;
-using DORLERIA.Security.Assets;
 using DORLERIA.Validation;
 
 using Applications.Chat.Data;
@@ -43,19 +38,11 @@ using Applications.Chat.Data.Abstract;
 using Applications.Chat.Diagnostics;
 using Applications.Chat.Services;
 using Applications.Chat.Manifest;
-using Applications.Chat.Tokens;
 
-using Communication.Service;
 using Communication.Interfaces;
 
 using Security.Context;
-using NorlaNia;
-using NorlaNia.Context;
-using DORLERIA.Manifest.Abstract;
-using DORLERIA.Sharing;
 using DORLERIA.Repositories.Abstract;
-using DORLERIA.Unsecured;
-using DORLERIA.Streaming;
 
 namespace Applications.Chat.Operations.Abstract {
    using static LogMessageExtensions;

@@ -17,24 +17,19 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Applications.Chat.Data;
 using Applications.Chat.Converters;
-using Applications.Security.Access;
-using QUASADEX.Collections;
 using Common;
 using QUASADEX.Database;
-using QUASADEX.Manifests;
 using DORLERIA.Publications;
 using Security;
 using Applications.Chat.Manifest;
 using Security.Context;
 using DORLERIA.Validation;
-using Validation;
 using QUASADEX;
 
 
 namespace Applications.Chat.Operations.Implementation
 {
   using Abstract;
-  using QUASADEX.Publications;
 
   /// <summary>
   /// Runs one MANIFEST command, picking a sub-operation by the command's action code; a missing

@@ -10,7 +10,6 @@ using DORLERIA.Web.DAV;
 using DORLERIA.Content;
 using DORLERIA.Changes;
 using DORLERIA.Shell.Model;
-using DORLERIA.Messages.Data;
 using DORLERIA.Extensions;
 using DORLERIA.Manifest;
 using DORLERIA.Security;

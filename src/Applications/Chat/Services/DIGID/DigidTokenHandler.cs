@@ -1,6 +1,6 @@
 using DORLERIA.Security;
 using Applications.Chat.Diagnostics;
-using Applications.Chat.Security.OAuth;
+using Security.OAuth;
 using Communication.Server.DIGID.Messages;
 using Common;
 using Common.Stateful;

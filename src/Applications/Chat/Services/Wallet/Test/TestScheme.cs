@@ -9,7 +9,6 @@ using Applications.Chat.Services.Wallet.Test.Data;
 using Common;
 using Security;
 using Security.Context;
-using Security.Unification;
 
 namespace Applications.Chat.Services.Wallet.Test
 {
@@ -26,9 +25,10 @@ namespace Applications.Chat.Services.Wallet.Test
       #region Type-specific operations
 
       /// <summary>
-      /// Gets the root for the local scheme file storage.
+      /// Gets the root for the local scheme file storage: "testscheme" in the user's temporary
+      /// directory (c:\temp would not exist on every machine).
       /// </summary>
-      public const string StoragePath = @"c:\temp\testscheme";
+      public static readonly string StoragePath = Path.Combine(Path.GetTempPath(), "testscheme");
 
       /// <summary>
       /// Derives the account URI from the given security context.

@@ -16,10 +16,8 @@ using MIBEVIA.Data.Abstract;
 using MIBEVIA.Data.Accounts;
 using MIBEVIA.Data.Coins;
 using MIBEVIA.Data.Network;
-using MIBEVIA.Messages;
 using MIBEVIA.Network;
 using MIBEVIA.Security;
-using MIBEVIA.Serialization;
 using MIBEVIA.Services;
 
 namespace Applications.Chat.Services.Wallet.VX

@@ -6,7 +6,6 @@ using MIBEVIA;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Accounts;
 using MIBEVIA.Schemes;
-using MIBEVIA.Serialization;
 using MIBEVIA.Services.Abstract;
 
 namespace Applications.Chat.Services.Wallet.VX
