@@ -20,6 +20,18 @@ static class SyroTixLiteProgram {
    public static CUBE4490Program Host => CUBE4490Program.Instance;
    public static SyroTixApplicationContext? AppContext { get; private set; }
 
+   const string DefaultLogServer = "https://logup.bralera.com:42102";
+
+   /// <summary>
+   /// The log server from the program's settings (appSettings "LogServer" of its .config); without
+   /// the setting it is the default server, and an empty value turns log forwarding off.
+   /// </summary>
+   static string? GetLogServer () {
+      var setting = System.Configuration.ConfigurationManager.AppSettings["LogServer"];
+      if (setting == null) return DefaultLogServer;
+      return string.IsNullOrWhiteSpace(setting) ? null : setting.Trim();
+      }
+
    /// <summary>
    /// Windows Forms and the tray menu require a single-threaded apartment.
    /// </summary>
@@ -27,7 +39,7 @@ static class SyroTixLiteProgram {
    static int Main (string[] args) {
       int exitcode = 0;
 
-      Host.Parameters.LogServer = "https://logup.bralera.com:42102";
+      Host.Parameters.LogServer = GetLogServer();
       Host.Parameters.ApplicationSource = "res://application.chat.ui.zip";
       // Parameters must be set before Initialize reads them, and the host must be initialized
       // before the context subscribes and starts it.

@@ -529,7 +529,7 @@ namespace Applications.Chat.Operations.Abstract {
       }
 
       void IInstructionContext.SetSecurity(ISecurityContext security) {
-         Collections.DefaultSecurity = null;
+         Collections.DefaultSecurity = security;
       }
 
       void IInstructionContext.SetTraceFlags(bool enable, params string[] flags) {

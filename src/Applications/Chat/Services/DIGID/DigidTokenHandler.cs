@@ -86,7 +86,7 @@ namespace Applications.Chat.Services.DIGID
 
         private DigidClientManager GetClientEntry(string username)
         {
-            return DigidClientManager.GetEntry(username, Protection, createnew: true);
+            return DigidClientManager.GetEntry(username, Protection, createif: true);
         }
 
         private async Task<int> RegisterServiceEndpoints(DigidClientManager clm, string hsurl, CubeAuthenticationHandshake handshake)
