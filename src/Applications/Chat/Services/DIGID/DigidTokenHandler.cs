@@ -1,6 +1,6 @@
 using DORLERIA.Security;
 using Applications.Chat.Diagnostics;
-using Applications.Chat.Security.OAuth;
+using Security.OAuth;
 using Communication.Server.DIGID.Messages;
 using Common;
 using Common.Stateful;
@@ -86,7 +86,7 @@ namespace Applications.Chat.Services.DIGID
 
         private DigidClientManager GetClientEntry(string username)
         {
-            return DigidClientManager.GetEntry(username, Protection, createnew: true);
+            return DigidClientManager.GetEntry(username, Protection, createif: true);
         }
 
         private async Task<int> RegisterServiceEndpoints(DigidClientManager clm, string hsurl, CubeAuthenticationHandshake handshake)
