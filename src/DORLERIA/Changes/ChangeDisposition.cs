@@ -3,6 +3,7 @@ namespace DORLERIA.Changes
     public enum ChangeDisposition
     {
         unmodified = 0,
+        none = unmodified,
         Inserted,
         added = Inserted,
         Modified,

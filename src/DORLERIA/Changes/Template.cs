@@ -5,9 +5,11 @@ namespace DORLERIA.Changes
         invalid = 0,
         file = 1,
         directory = 2,
+        Directory = directory,
         delete = 3,
         attribute = 4,
         root = 5,
-        any = 6
+        any = 6,
+        std_project = 7
     }
 }

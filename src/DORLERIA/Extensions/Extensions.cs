@@ -8,7 +8,6 @@ using DORLERIA.Interfaces;
 using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Content.Attributes;
-using DORLERIA.Content.Digests;
 using DORLERIA.Content.Streams;
 using DORLERIA.Namespaces;
 using DORLERIA.Comparers;
@@ -523,7 +522,7 @@ namespace DORLERIA.Extensions
                         s.Append( t + " → " + bs.ToSeparatorList() );
                     }
 
-                    if( c.Disposition != Disposition.none )
+                    if( c.Disposition != ChangeDisposition.none )
                     {
                         s.AppendLine();
                         s.Append( " • disposition [" + c.Disposition.ToString() + "]" );

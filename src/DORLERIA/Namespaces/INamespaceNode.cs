@@ -1,6 +1,14 @@
+using DORLERIA.Changes;
+
 namespace DORLERIA.Namespaces
 {
+    /// <summary>A position in a namespace: the namespace, the path to the item and its radical.</summary>
     public interface INamespaceNode
     {
+        /// <summary>True for the node that stands for a missing side.</summary>
+        bool IsNull { get; }
+        INamespaceIO N { get; }
+        ChangeRadical R { get; }
+        string[] Path { get; }
     }
 }

@@ -12,7 +12,6 @@ using DORLERIA.Streams;
 using Common;
 using Common.Xml;
 
-using DORLERIA.Runtime;
 
 namespace DORLERIA.Serialization
 {
@@ -496,7 +495,7 @@ namespace DORLERIA.Serialization
         private Change ReadElementV10(XmlReader reader, ReadContext wc)
         {
             string pathname = reader.GetAttribute("rn"); //required V10
-            Common.PathElements path = Common.PathBuilder.Parse(pathname);
+            Common.PathElements path = new Common.PathElements(pathname);
             int n = path.Count;
 
             if (n == 0)
