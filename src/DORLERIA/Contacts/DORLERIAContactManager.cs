@@ -8,7 +8,6 @@ using Common;
 using Common.Collections;
 using Log = Common.Log;
 
-using Security.Extentions;
 using Security.Context;
 
 using DORLERIA;

@@ -7,7 +7,6 @@ using Common;
 using Common.Stateful;
 using DORLERIA.Serialization;
 using DORLERIA.Dashboard.Tables;
-using DORLERIA.IO;
 using DORLERIA.Diagnostics;
 
 using DORLERIA.Collections;

@@ -1,4 +1,3 @@
-using DORLERIA.Metadata.Manifest;
 
 namespace DORLERIA.Diagnostics
 {

@@ -1,4 +1,3 @@
-using DORLERIA.IO;
 using DORLERIA.Diagnostics;
 
 namespace DORLERIA.Diagnostics

@@ -2,7 +2,6 @@ using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
-using DORLERIA.IO;
 using DORLERIA.Interfaces;
 using DORLERIA.Namespaces;
 using Common;

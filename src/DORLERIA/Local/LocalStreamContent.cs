@@ -1,5 +1,4 @@
 using DORLERIA.Content;
-using DORLERIA.IO;
 using DORLERIA.Streams;
 using Common;
 using System;

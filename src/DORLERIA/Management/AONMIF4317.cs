@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using Common.Xml.Linq;
 using MIF;
 using MIF.Provider;
 using MIF.Abstract;
@@ -12,9 +11,6 @@ using MIF.Data.RecordSets;
 
 using DORLERIA.Configuration;
 using DORLERIA.Collections;
-using DORLERIA.DB.Data;
-using DORLERIA.Queries;
-using DORLERIA.Abstract;
 using DORLERIA.Management.Abstract;
 using DORLERIA.Management.Data;
 

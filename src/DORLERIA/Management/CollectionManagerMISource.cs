@@ -5,7 +5,6 @@ using CommonException;
 
 using DORLERIA.Management.Data;
 using DORLERIA.Management.Abstract;
-using DORLERIA.Abstract;
 using DORLERIA.Collections;
 
 using Common;

@@ -2,26 +2,15 @@ using System;
 
 using DORLERIA.Configuration;
 using DORLERIA.Drivers.CUBE.Configuration;
-using DORLERIA.Drivers.MT.Backends;
-using DORLERIA.Drivers.Web.Configuration;
 using DORLERIA.Management.Abstract;
 using DORLERIA.Management.Data;
-using DORLERIA.Mounts.Configuration;
-using DORLERIA.Mounts.Diagnostics.Mounting;
-using DORLERIA.Mounts.Diagnostics.Updating;
-using DORLERIA.Mounts.Scanning;
 using DORLERIA.Security;
-using DORLERIA.Web.Applications.Configuration;
-using DORLERIA.Web.Applications;
-using DORLERIA.Zip.Configuration;
-using DORLERIA.Zip.Diagnostics;
 
 using Common;
 using MIF.Converters;
 using MIF.Data;
 
 using DORLERIA.Streams.Diagnostics;
-using DORLERIA.Queries.Diagnostics.Serialization;
 using System.Dynamic;
 
 namespace DORLERIA.Management

@@ -1,13 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using Common;
-using DORLERIA.Metadata;
-using DORLERIA.Metadata.Manifest;
-using DORLERIA.IO;
 using DORLERIA.Security;
 using DORLERIA.Diagnostics;
-using DORLERIA.FS;
-using DORLERIA.Registry;
 using DORLERIA.Runtime;
 using DORLERIA.Notifications.Abstract;
 

@@ -23,6 +23,16 @@ namespace DORLERIA.Notifications
         string Actions { get; }
 
         /// <summary>
+        /// Parameters that go with the notification's actions, or null.
+        /// </summary>
+        object Parameters { get; }
+
+        /// <summary>
+        /// Whether the notification has been seen.
+        /// </summary>
+        NotificationReceiptStatus Status { get; }
+
+        /// <summary>
         /// True where the notification is to be kept in the notification store.
         /// </summary>
         bool ShouldCapture { get; }

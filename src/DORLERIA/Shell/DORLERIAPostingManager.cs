@@ -13,7 +13,6 @@ using DORLERIA.Streams;
 using DORLERIA.Security;
 using DORLERIA.Publications;
 using DORLERIA.Manifest;
-using DORLERIA.Messages.Data;
 using DORLERIA.Publications.Data;
 using DORLERIA.Interfaces;
 using DORLERIA.Extensions;

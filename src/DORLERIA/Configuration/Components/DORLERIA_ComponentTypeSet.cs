@@ -21,7 +21,6 @@ using DORLERIA.Local;
 using DORLERIA.Validation;
 using DORLERIA.Exceptions;
 using DORLERIA.Publications.Data;
-using DORLERIA.Messages.Data;
 using DORLERIA.Manifest;
 using DORLERIA.Collections.Data;
 using DORLERIA.Collections;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Linq.Expressions;
 
 using Security.Cryptography;
-using Security.Hashing.Computing;
 
 using DRATAVEL;
 using DRATAVEL.Data;
@@ -21,7 +20,6 @@ using DORLERIA.Drivers.CUBE.Abstract;
 using DORLERIA.Publications;
 using DORLERIA.Drivers.CUBE.Distributed;
 using DORLERIA.Configuration;
-using DORLERIA.Net.Distributed.Data;
 
 using Common;
 using CUBE4553;

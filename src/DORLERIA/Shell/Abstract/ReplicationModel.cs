@@ -1,7 +1,5 @@
-using DORLERIA.ComponentModel;
 using DORLERIA.FileSystems;
 using DORLERIA.Repositories;
-using DORLERIA.Repositories.ExecutionContextExtensions;
 using DORLERIA.Replication;
 using DORLERIA.Shell.Commands;
 using Common;

@@ -1,6 +1,4 @@
-using DORLERIA.Abstract;
 using DORLERIA.Collections;
-using DORLERIA.Processes;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 using Common;

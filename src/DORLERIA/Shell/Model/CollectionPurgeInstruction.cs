@@ -21,8 +21,6 @@ using DORLERIA.Streams.IO.Contexts;
 
 using Common;
 using Common.Data;
-using Common.Streams.Abstract;
-using Common.Streams.IO.Contexts;
 
 using Security.Context;
 

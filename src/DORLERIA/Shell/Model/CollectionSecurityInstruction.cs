@@ -9,14 +9,12 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DORLERIA.Security.Groups;
-using DORLERIA.Security.Identity;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
 
 using Common;
 using Common.Data;
 
-using Gateway.Data.MOData;
 
 using Security.Context;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 
 using DORLERIA.Collections;
 using DORLERIA.Database;
-using DORLERIA.External.Data;
 using DORLERIA.Publications;
 using DORLERIA.Replication.Data;
 using DORLERIA.Shell.Abstract;
@@ -16,19 +15,13 @@ using DORLERIA.Streams.IO.Contexts;
 using Common;
 using Common.Data;
 using Common.Extensions;
-using Common.Extensions.Wily;
 
-using Gateway.Data.AstralData;
-using Gateway.Extensions;
-using Gateway.Grid;
-using Gateway.P1363.MSC;
 
 using Newtonsoft.Json;
 
 using Security;
 using Security.Context;
 using Security.P4536;
-using Security.P4536.Archives;
 using Security.P4536.Data;
 
 using static Common.StringExtensions;

@@ -6,11 +6,8 @@ using System.Threading.Tasks;
 using DORLERIA.Changes;
 using DORLERIA.Collections;
 using DORLERIA.Extensions;
-using DORLERIA.Links;
 using DORLERIA.Manifest;
 using DORLERIA.Manifest.Builder;
-using DORLERIA.Manifest.Data;
-using DORLERIA.Operations;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 
@@ -18,13 +15,9 @@ using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;
-using DORLERIA.Shell.Maintenance;
 
 using Common;
 using Common.Collections;
-using Common.IO;
-using Common.ServiceModel;
-using Common.Units;
 
 using Security.Context;
 

@@ -20,7 +20,6 @@ using Newtonsoft.Json.Linq;
 
 using DORLERIA;
 using DORLERIA.Security;
-using DORLERIA.Utility;
 
 using Security;
 using Security.Context;
@@ -34,7 +33,6 @@ using DORLERIA.Security.Data;
 
 using Common.Xml;
 
-using DORLERIA.Services;
 using DORLERIA.Repositories;
 using DORLERIA.Shell;
 using DORLERIA.Publications.Data;

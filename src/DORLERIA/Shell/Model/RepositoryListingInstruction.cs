@@ -8,7 +8,6 @@ using DORLERIA.Shell.Abstract;
 
 using Common;
 
-using DORLERIA.Utility;
 
 using DORLERIA.Repositories.Data;
 using DORLERIA.Repositories;

@@ -5,7 +5,6 @@ using Common;
 using Communication.Interfaces;
 using Communication.Interfaces.DAV;
 using Communication.Server.DAV;
-using NPB;
 using System;
 using System.IO;
 

@@ -7,7 +7,6 @@ using System.Xml.Xsl;
 using System.IO;
 using System.Reflection;
 
-using DORLERIA.Abstract;
 using DORLERIA.Configuration;
 using DORLERIA.Changes;
 using DORLERIA.Web.DAV.Abstract;
@@ -16,10 +15,6 @@ using DORLERIA.Diagnostics;
 using Common;
 using Common.Xml;
 using DORLERIA.Repositories;
-using DORLERIA.Drivers.MT;
-using DORLERIA.Drivers.Web;
-using DORLERIA.Configuration.Builder;
-using DORLERIA.Mounts;
 
 namespace DORLERIA.Web.DAV.Converters
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Xml;
 using Communication.Server.DAV;
 using DORLERIA.Collections;
-using Common.Xml.Linq;
 
 namespace DORLERIA.Web.DAV.Converters
 {
