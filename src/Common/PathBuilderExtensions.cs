@@ -18,6 +18,14 @@ namespace Common
 			return PathBuilder.CombineNames(elist, "/");
 		}
 
+		/// <summary>
+		/// Joins path elements with the platform's directory separator.
+		/// </summary>
+		public static string ToPlatformPath(this IEnumerable<string> elist)
+		{
+			return string.Join(Path.DirectorySeparatorChar.ToString(), elist);
+		}
+
 		public static string MakeAbsolutePath(this string path)
 		{
 			// Relative paths are taken against the current working directory, so the result

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 
-using CommonException;
 
 using DORLERIA.Management.Data;
 using DORLERIA.Management.Abstract;

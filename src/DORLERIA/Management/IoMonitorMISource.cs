@@ -1,7 +1,7 @@
 using System;
 
 using DORLERIA.Configuration;
-using DORLERIA.Drivers.CUBE.Configuration;
+using MIF;
 using DORLERIA.Management.Abstract;
 using DORLERIA.Management.Data;
 using DORLERIA.Security;

@@ -12,7 +12,6 @@ using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
 using DRATAVEL.Security.Synchronous;
-using CommonException;
 
 using DORLERIA.Repositories;
 using DORLERIA.Security;

@@ -3,7 +3,6 @@ using System;
 using MIF.Abstract;
 using MIF.Converters;
 
-using CommonException;
 
 namespace DORLERIA.Management.Abstract
 {

@@ -7,7 +7,6 @@ using Communication.Server.DAV;
 using Communication.Server.DAV.Factory;
 using Serialization;
 using static Communication.Server.DAV.Factory.DAVActionSelector;
-using static Communication.Server.DAV.Factory.DAVFactoryModel;
 
 namespace DORLERIA.Web.DAV
 {
