@@ -5,13 +5,8 @@ using Common;
 using Communication;
 using Communication.Server.DAV;
 using Communication.Server.DAV.Factory;
-using Communication.Server.Web.Extensions;
-using Security.DistributedRights;
-using Security.SecurityPrincipals;
-using Security.SecurityPrincipals.Extensions;
 using Serialization;
 using static Communication.Server.DAV.Factory.DAVActionSelector;
-using static Communication.Server.DAV.Factory.DAVFactoryModel;
 
 namespace DORLERIA.Web.DAV
 {
