@@ -212,7 +212,7 @@ internal class SqlDatabaseCatalog: DatabaseCatalog
         {
             disp |= KeyDisposition.HasPrivateKey;
         }
-        if (record.Attributes.Any(a => a.Kind == KeyAttribute.Certificate))
+        if (record.Attributes.Any(a => a.Kind == (int)KeyAttribute.Certificate))
         {
             disp |= KeyDisposition.HasCertificate;
         }

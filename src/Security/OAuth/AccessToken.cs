@@ -1,6 +1,5 @@
 using Common;
 using Common.Stateful;
-using Common.Serialization;
 
 namespace Security.OAuth
 {

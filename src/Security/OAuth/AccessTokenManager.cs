@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using Common;
 using Common.Stateful;
-using Common.Serialization;
 
 #pragma warning disable CS0219
 

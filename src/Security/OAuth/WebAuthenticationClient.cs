@@ -13,7 +13,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Security.Interfaces.KeyStores;
-using Security.Cryptography;
+using Common;
 
 
 namespace Security.OAuth
