@@ -1,5 +1,4 @@
 using Common;
-using Security.Authentication;
 using Security.Interfaces;
 using Security.Interfaces.Authentication;
 
