@@ -11,5 +11,10 @@ namespace SOLDATRA.BlockDevices
         public string Method;
         public string KeyIdentifier;
         public ICredential Credential;
+
+        /// <summary>
+        /// What to do with the protection: null or "add" adds it to the container.
+        /// </summary>
+        public string Action;
     }
 }

@@ -136,7 +136,7 @@ namespace SOLDATRA.Client
             {
                 if (arguments.Contains(name)) 
                 {
-                    p = arguments.GetParameterByName(name);
+                    p = arguments.GetParameterByName(name) as IDataParameter;
                 }
                 else
                 {

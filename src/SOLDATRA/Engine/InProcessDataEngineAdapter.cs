@@ -87,7 +87,7 @@ namespace SOLDATRA.Engine
 
             // Connecting is a long-running command, so event processing is validated for that
             // case.
-            this.ValidateEventProcessing(isLongRunningCommand: true);
+            this.ValidateEventProcessing(isprocessing: true);
 
             try
             {
@@ -110,16 +110,15 @@ namespace SOLDATRA.Engine
                         (
                             directory: createddirectory,
                             name: this.CatalogName,
-                            schemaDLL: this.SchemaDLL
+                            schemadll: this.SchemaDLL
                         );
 
                     ExecuteEvent @event = this.CreateExecuteEvent
                         (
-                            arg: instructions,
-                            connection: allocatedconnection,
-                            isLongRunningCommand: true,
-                            isProcedureHint: false,
-                            isTransientConnection: true
+                            command: instructions,
+                            lc: allocatedconnection,
+                            isinternal: true,
+                            releaselc: true
                         );
 
                     // The mount error is handed to InitialMountEvent and not thrown here, so it is
@@ -166,11 +165,10 @@ namespace SOLDATRA.Engine
                     this.Trace(Verbose, "M4295-02: close catalog unmounting ...");
 
                     ExecuteEvent @event = this.CreateExecuteEvent(
-                        arg: new CatalogUnMount(CatalogUnMountOption.Current),
-                        connection: null,
-                        isLongRunningCommand: true,        // command may raise errors; call processing method.
-                        isTransientConnection: false,   // use shared connection.
-                        isProcedureHint: false
+                        command: new CatalogUnMount(CatalogUnMountOption.Current),
+                        lc: null,
+                        isinternal: true,        // command may raise errors; call processing method.
+                        releaselc: false   // use shared connection.
                         );
 
                     @event.OnComplete += ( (sender, _) =>
@@ -261,15 +259,14 @@ namespace SOLDATRA.Engine
         /// </summary>
         public void SetOption(string name, string value)
         {
-            this.ValidateEventProcessing( isLongRunningCommand: false );
+            this.ValidateEventProcessing( isprocessing: false );
 
             ExecuteEvent @event = this.CreateExecuteEvent
                 (
-                    arg: OptionSet.Create(name, value),
-                    connection: null,
-                    isLongRunningCommand: true,
-                    isProcedureHint: false,
-                    isTransientConnection: false
+                    command: OptionSet.Create(name, value),
+                    lc: null,
+                    isinternal: true,
+                    releaselc: false
                 );
 
             @event = this.QueueEvent(@event);

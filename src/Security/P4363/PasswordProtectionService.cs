@@ -1,5 +1,4 @@
 using Common;
-using Common.Serialization;
 
 using Security.P4363.Abstract;
 
