@@ -1,3 +1,4 @@
+using Common;
 using Common.Stateful;
 using SOLDATRA.Op;
 using System;
