@@ -9,7 +9,7 @@ namespace Common {
     /// anything else as '.'. Lines end in '\n'; null gives "(null)".
     /// </summary>
     public static class HexDump {
-        public static string Convert(byte[] buffer, int width = 16) {
+        public static string Convert(this byte[] buffer, int width = 16) {
             return null == buffer ? NullText : Convert(buffer, 0, buffer.Length, width);
         }
 

@@ -77,6 +77,17 @@ namespace Security.Principals
         }
 
         /// <summary>
+        /// Checks a DSA signature (r || s) of m against the certified key.
+        /// </summary>
+        public bool VerifyDSASignature(byte[] m, byte[] signature)
+        {
+            var signer = this.GetService<IDSASigner>() ??
+                throw new Exceptions.SecurityServiceUnavailableException($"E2033-03: principal [{this}] has no signer.");
+            int half = signature.Length / 2;
+            return signer.DSAVerify(m, _certificate.GetPublicKey(), signature.Extract(0, half), signature.Extract(half, half));
+        }
+
+        /// <summary>
         /// The ECAP server role, exchanging BER-encoded messages.
         /// </summary>
         public ISecurityProtocolTerminal CreateServer()

@@ -8,5 +8,7 @@ namespace Security.Interfaces.Principals
 		string KeyID { get; }
 
 		byte[] CalculateDSASignature(byte[] m);
+
+		bool VerifyDSASignature(byte[] m, byte[] signature);
 	}
 }
