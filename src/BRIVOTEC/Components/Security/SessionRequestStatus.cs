@@ -7,6 +7,7 @@ namespace BRIVOTEC.Components.Security
     {
         Pass,
         Authenticate,
-        Wait
+        Wait,
+        NoEffect
     }
 }
