@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables AccountBookBlocks tracing.
+    /// </summary>
+    public class AccountBookBlocksTraceFlag : VxTraceFlag
+    {
+    }
+}

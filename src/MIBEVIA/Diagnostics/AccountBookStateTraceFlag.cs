@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables AccountBookState tracing.
+    /// </summary>
+    public class AccountBookStateTraceFlag : VxTraceFlag
+    {
+    }
+}

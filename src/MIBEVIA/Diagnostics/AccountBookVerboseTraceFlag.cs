@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables AccountBookVerbose tracing.
+    /// </summary>
+    public class AccountBookVerboseTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxAccountEvents tracing.
+    /// </summary>
+    public class VxAccountEventsTraceFlag : VxTraceFlag
+    {
+    }
+}

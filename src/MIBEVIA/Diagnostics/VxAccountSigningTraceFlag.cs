@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxAccountSigning tracing.
+    /// </summary>
+    public class VxAccountSigningTraceFlag : VxTraceFlag
+    {
+    }
+}

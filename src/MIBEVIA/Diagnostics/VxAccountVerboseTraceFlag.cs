@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxAccountVerbose tracing.
+    /// </summary>
+    public class VxAccountVerboseTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxClientNodeEvents tracing.
+    /// </summary>
+    public class VxClientNodeEventsTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxClientNodeIO tracing.
+    /// </summary>
+    public class VxClientNodeIOTraceFlag : VxTraceFlag
+    {
+    }
+}

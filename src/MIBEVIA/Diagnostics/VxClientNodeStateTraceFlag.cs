@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxClientNodeState tracing.
+    /// </summary>
+    public class VxClientNodeStateTraceFlag : VxTraceFlag
+    {
+    }
+}

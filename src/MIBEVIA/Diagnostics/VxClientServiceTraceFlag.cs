@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxClientService tracing.
+    /// </summary>
+    public class VxClientServiceTraceFlag : VxTraceFlag
+    {
+    }
+}

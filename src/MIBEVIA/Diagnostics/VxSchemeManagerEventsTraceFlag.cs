@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxSchemeManagerEvents tracing.
+    /// </summary>
+    public class VxSchemeManagerEventsTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxSchemeManagerVerbose tracing.
+    /// </summary>
+    public class VxSchemeManagerVerboseTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxServiceMessage tracing.
+    /// </summary>
+    public class VxServiceMessageTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxSignatureCompute tracing.
+    /// </summary>
+    public class VxSignatureComputeTraceFlag : VxTraceFlag
+    {
+    }
+}

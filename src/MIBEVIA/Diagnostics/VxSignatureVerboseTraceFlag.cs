@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxSignatureVerbose tracing.
+    /// </summary>
+    public class VxSignatureVerboseTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Enables VxSignatureVerify tracing.
+    /// </summary>
+    public class VxSignatureVerifyTraceFlag : VxTraceFlag
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace MIBEVIA.Diagnostics
+{
+    /// <summary>
+    /// Base of the voucher trace flags; a flag is identified by its type (see ClassTrace).
+    /// </summary>
+    public abstract class VxTraceFlag
+    {
+        protected VxTraceFlag()
+        {
+        }
+    }
+}

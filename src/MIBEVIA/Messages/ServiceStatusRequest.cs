@@ -1,0 +1,8 @@
+using MIBEVIA.Messages.Abstract;
+
+namespace MIBEVIA.Messages
+{
+    public class ServiceStatusRequest : ServiceRequest
+    {
+    }
+}
