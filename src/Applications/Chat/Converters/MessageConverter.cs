@@ -8,6 +8,7 @@ using Common;
 using DORLERIA;
 using DORLERIA.Changes;
 using DORLERIA.Publications.Data;
+using Applications.Chat.Data;
 
 
 

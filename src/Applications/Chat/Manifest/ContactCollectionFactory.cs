@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Token = Applications.Chat.Tokens;
 
 namespace Applications.Chat.Manifest {
    using DORLERIA.Changes;

@@ -87,6 +87,9 @@ namespace Applications.Chat.Manifest.Abstract
 		/// <summary> Gets the manifest kind. </summary>
 		public string ManifestKind => Manifest?.ManifestKindText;
 
+		/// <summary> Gets the kind of publication: the manifest's template name, as search results show it. </summary>
+		public string PublicationKind => Manifest?.Template.ToString();
+
 		/// <summary> Gets the properties. </summary>
 		public object Properties => GetProperties( DefaultPropertyType );
 

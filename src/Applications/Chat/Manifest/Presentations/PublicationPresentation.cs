@@ -14,7 +14,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Manifest.Readers;
 
 namespace Applications.Chat.Manifest.Presentations
 {

@@ -25,6 +25,7 @@ using Applications.Chat.Manifest;
 using Security.Context;
 using DORLERIA.Validation;
 using QUASADEX;
+using AccessControlCollection = Applications.Chat.Data.AccessControlCollection;
 
 
 namespace Applications.Chat.Operations.Implementation

@@ -4,6 +4,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 
+using Applications.Chat.Data.Wallet;
 using Applications.Chat.Services.Wallet.Test.Data;
 using Common;
 using Common.Stateful;

@@ -19,6 +19,7 @@ using MIBEVIA.Data.Network;
 using MIBEVIA.Network;
 using MIBEVIA.Security;
 using MIBEVIA.Services;
+using AccountOpenParameters = Applications.Chat.Data.Wallet.AccountOpenParameters;
 
 namespace Applications.Chat.Services.Wallet.VX
 {
