@@ -8,7 +8,6 @@ using DORLERIA.Interfaces;
 using DORLERIA.Namespaces;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
-using DORLERIA.IO;
 using DORLERIA.Diagnostics;
 
 namespace DORLERIA.Collections

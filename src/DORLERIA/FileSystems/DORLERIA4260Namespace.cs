@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using Common;
 using Common.Data;
-using Common.Extensions;
 using DORLERIA.Changes;
 using DORLERIA.Database;
 using DORLERIA.Diagnostics;

@@ -1,11 +1,8 @@
 using DORLERIA.Changes;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Data.Services;
 using Common;
 using Common.Logging;
-using Common.Security.Crypto;
-using Common.Serialization;
 using Common.Xml;
 using System;
 using System.Collections.Generic;

@@ -9,8 +9,6 @@ using DORLERIA.FileSystems.Aggregation;
 using DORLERIA.Interfaces;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Data.Services;
-using DORLERIA.Streams.Filters;
 using Common;
 using Common.Data;
 using Common.Stateful;

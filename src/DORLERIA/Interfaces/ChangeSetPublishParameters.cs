@@ -1,6 +1,5 @@
 using DORLERIA.Changes;
 using DORLERIA.Diagnostics;
-using DORLERIA.Metadata;
 using DORLERIA.Streams;
 using System;
 

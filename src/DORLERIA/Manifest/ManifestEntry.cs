@@ -9,7 +9,6 @@ using DORLERIA.Diagnostics;
 using DORLERIA.Extensions;
 
 using Common;
-using Common.Units;
 
 namespace DORLERIA.Manifest
 {

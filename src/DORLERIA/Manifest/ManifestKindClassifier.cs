@@ -1,4 +1,3 @@
-using DORLERIA.Publications.WellKnown;
 
 namespace DORLERIA.Manifest
 {

@@ -9,7 +9,6 @@ using DORLERIA.Manifest;
 using DORLERIA.Changes;
 using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.IO;
-using DORLERIA.Transformations;
 using DORLERIA.Exceptions;
 using System.Runtime.Versioning;
 

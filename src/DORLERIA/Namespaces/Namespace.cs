@@ -13,7 +13,6 @@ using DORLERIA.Manifest;
 using DORLERIA.Changes;
 using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.IO;
-using DORLERIA.Transformations;
 using DORLERIA.Exceptions;
 using System.Threading;
 using System.Runtime.Versioning;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using Common;
-using Common.IO;
 using DORLERIA.Content;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;

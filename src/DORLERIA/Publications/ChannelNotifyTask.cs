@@ -1,6 +1,5 @@
 using DORLERIA.Publications.Abstract;
 using DORLERIA.Publications.Data;
-using DORLERIA.Transfer.IO;
 using Common;
 using DORLERIA.Replication;
 using Security.Context;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Data;
 using Common;
 using Common.Stateful;
-using DORLERIA.Bindings;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Interfaces;
 using DORLERIA.Publications.Data;

@@ -1,6 +1,5 @@
 using Common;
 using static Common.ByteArrayExtensions;
-using Common.Primitives;
 using static Common.StringExtensions;
 
 using DORLERIA.Changes;

@@ -1,12 +1,8 @@
 using DORLERIA.Changes;
-using DORLERIA.Changes.Serialization;
 using DORLERIA.Configuration;
-using DORLERIA.Crypto;
-using DORLERIA.DDS;
 using DORLERIA.Diagnostics;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
-using DORLERIA.Identifiers;
 using DORLERIA.Interfaces;
 using DORLERIA.Notifications;
 using DORLERIA.Publications;
@@ -17,7 +13,6 @@ using DORLERIA.Replication.IO;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DORLERIA.Serialization;
-using DORLERIA.Service.ContainerTypes;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
 
@@ -25,7 +20,6 @@ using Common;
 using Common.Data;
 using Common.Statistics;
 using Common.Stateful;
-using Common.Maintenance;
 
 using Security;
 using Security.Context;

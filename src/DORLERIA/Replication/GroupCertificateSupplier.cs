@@ -2,11 +2,7 @@ using System;
 using System.Threading.Tasks;
 
 using Common;
-using Common.Net;
 using Security.Context;
-using Security.Manifest;
-using Security.Protocol;
-using Security.Cryptography;
 
 using DORLERIA.Extensions;
 

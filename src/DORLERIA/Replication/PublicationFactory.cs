@@ -10,17 +10,14 @@ using Security.Interfaces;
 
 using DORLERIA.Changes;
 using DORLERIA.Publications;
-using DORLERIA.Argument;
 using DORLERIA.Extensions;
 using DORLERIA.Serialization;
-using DORLERIA.Agreements;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.IO;
-using DORLERIA.Streams.Providers;
 using DORLERIA.Publications.Data;
 
 using DORLERIA.Replication.Data;

@@ -3,16 +3,13 @@ using Common;
 using Common.Data;
 
 using DORLERIA.Changes;
-using DORLERIA.Documents;
 using DORLERIA.Publications;
 using DORLERIA.Extensions;
 using DORLERIA.Serialization;
-using DORLERIA.Agreements;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Providers;
 using DORLERIA.Streams.IO;
 using DORLERIA.Publications.Data;
 using DORLERIA.Replication.Data;

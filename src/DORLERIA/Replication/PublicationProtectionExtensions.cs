@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Common;
-using Common.IO;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Security.Data;

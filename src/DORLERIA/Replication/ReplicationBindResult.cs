@@ -9,7 +9,6 @@ using DORLERIA.Security.Data;
 using DORLERIA.Streams.Data;
 using Common;
 using Common.Data;
-using Security.Manifest;
 
 namespace DORLERIA.Replication
     {

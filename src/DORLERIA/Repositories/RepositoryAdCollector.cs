@@ -2,7 +2,6 @@ using DORLERIA.Configuration;
 using DORLERIA.Diagnostics;
 using DORLERIA.Repositories.Data;
 using Common;
-using Common.Web;
 using System;
 using System.Collections.Generic;
 using System.IO;

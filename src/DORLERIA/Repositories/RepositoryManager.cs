@@ -9,7 +9,6 @@ using DORLERIA.Streams.IO;
 using DORLERIA.Validation;
 using Common;
 using Common.Collections;
-using Common.Jobs;
 using Security.Context;
 using System;
 using System.Collections.Generic;

@@ -9,13 +9,10 @@ using System.Threading.Tasks;
 using Common;
 using Common.Stateful;
 
-using DORLERIA.Analysis;
 using DORLERIA.Serialization;
 using DORLERIA.Streams;
-using DORLERIA.Schemata;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Interfaces;
-using DORLERIA.Repositories.Schemata;
 
 using F=DORLERIA.Repositories.Preferences.RepositoryPreferencesDataSet;
 

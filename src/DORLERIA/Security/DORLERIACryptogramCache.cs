@@ -1,6 +1,5 @@
 using DORLERIA.Diagnostics;
 using DORLERIA.Security.Data;
-using DORLERIA.Streams.Utilities;
 using Common;
 using Common.Collections;
 using Common.Stateful;

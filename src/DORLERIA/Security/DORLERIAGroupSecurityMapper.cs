@@ -1,7 +1,5 @@
 using DORLERIA.Changes;
-using DORLERIA.CTE;
 using DORLERIA.Publications;
-using DORLERIA.Publications.Exceptions;
 using DORLERIA.Security.Collections;
 using DORLERIA.Security.Data;
 using DORLERIA.Security.Publications;
@@ -9,7 +7,6 @@ using DORLERIA.Security.Trust;
 using DORLERIA.Streams;
 using Common;
 using Common.Collections;
-using Common.IO.Compression;
 using P4536 = Security.P4536;
 using Security.Context;
 using Security.P4536;

@@ -1,6 +1,5 @@
 using DORLERIA.Manifest;
 using DORLERIA.Publications.Data;
-using DORLERIA.Publications.Exceptions;
 using DORLERIA.Security.Data;
 using Common;
 using Security.Context;

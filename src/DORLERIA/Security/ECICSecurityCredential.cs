@@ -1,10 +1,8 @@
 using DORLERIA.Diagnostics;
 using Common;
-using Common.IO.Compression;
 using Security;
 using Security.Context;
 using Security.Interfaces.Certificates;
-using Security.Interfaces.Keys;
 using System;
 
 

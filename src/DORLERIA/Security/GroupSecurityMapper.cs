@@ -19,12 +19,8 @@
     using DORLERIA.Security.Collections;
     using DORLERIA.Security.Data;
     using DORLERIA.Security.Groups;
-    using DORLERIA.Security.Services;
 
-    using Security.Abstract;
-    using Security.Adapters;
     using Security.Context;
-    using Security.Data;
     using Security.Exceptions;
     using Security.P4536;
     using Security.P4536.Data;

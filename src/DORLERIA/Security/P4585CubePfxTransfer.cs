@@ -11,9 +11,7 @@
     using DORLERIA.Publications.Data;
     using DORLERIA.Repositories;
     using DORLERIA.Security.Data;
-    using DORLERIA.Security.Services;
 
-    using Security.Protocols.Common;
     using Security.Context;
 
     using DRATAVEL;

@@ -16,10 +16,7 @@
     using Common;
 
     using Security;
-    using Security.Abstract;
-    using Security.Adapters;
     using Security.Context;
-    using Security.Data;
     using Security.Interfaces;
     using Security.P4536;
     using Security.P4536.Data;

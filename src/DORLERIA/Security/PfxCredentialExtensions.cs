@@ -9,12 +9,10 @@ using System.Security.Cryptography.X509Certificates;
 using Common;
 using Serialization.BER;
 using DORLERIA.Security.Data;
-using Serialization.BER.Data;
 
 using Security.Context;
 using Security.X509;
 using Security.P4661;
-using Security.X509.VoterCredential.Version1;
 
 namespace DORLERIA.Security
 {

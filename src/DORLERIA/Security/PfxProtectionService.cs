@@ -3,7 +3,6 @@ using DORLERIA.Diagnostics;
 using DORLERIA.Security.Abstract;
 using DORLERIA.Security.Data;
 using Common;
-using Common.Format;
 using Security;
 using Security.Context;
 using Security.Interfaces.Passwords;

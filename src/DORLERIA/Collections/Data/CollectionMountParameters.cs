@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DORLERIA.Collections.Entries;
-using DORLERIA.Mounts;
 using Common;
 using Security.Context;
 

@@ -1,9 +1,6 @@
 using System;
 using System.Resources;
-using DORLERIA.Data;
 using DORLERIA.Extensions;
-using Common.Extensions;
-using DORLERIA.Expressions;
 
 namespace DORLERIA.Collections.Data {
     /// <summary>

@@ -5,17 +5,13 @@ using DORLERIA.Changes;
 using DORLERIA.Collections.Abstract;
 using DORLERIA.Content;
 using DORLERIA.Diagnostics;
-using DORLERIA.Expressions;
 using DORLERIA.FileSystems;
-using DORLERIA.Manifests;
 using DORLERIA.Namespaces;
 using DORLERIA.Security;
-using DORLERIA.Security.Expressions;
 using DORLERIA.Extensions;
 using Common;
 using Common.Stateful;
 using Security.Context;
-using DORLERIA.Converters;
 
 namespace DORLERIA.Collections.Entries {
     internal class SingleFileCollectionEntry : CollectionEntry {

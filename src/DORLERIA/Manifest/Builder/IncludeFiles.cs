@@ -4,7 +4,6 @@ using Common;
 using DORLERIA.Content;
 using DORLERIA.FileSystems;
 using DORLERIA.Changes;
-using DORLERIA.Converters;
 using DORLERIA.Streams;
 using System.Collections.Generic;
 

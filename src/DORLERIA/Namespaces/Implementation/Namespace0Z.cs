@@ -3,18 +3,12 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Security.Cryptography;
 using Common;
-using Common.Streams;
 
 using DORLERIA.Attributes;
-using DORLERIA.Attributes.Streams;
 using DORLERIA.Changes;
-using DORLERIA.Debug;
 using DORLERIA.Interfaces;
-using DORLERIA.Repositories.Carrier.Ingestion;
 using DORLERIA.Streams;
 using DORLERIA.Synchronizers;
-using DORLERIA.Tries;
-using DORLERIA.Transfers;
 using DORLERIA.Validation;
 
 using static Common.Diagnostics.AssertionSupport;

@@ -5,13 +5,9 @@ using System.Linq;
 using Common;
 
 using DORLERIA.Attributes;
-using DORLERIA.Attributes.Streams;
 using DORLERIA.Changes;
-using DORLERIA.Contents;
-using DORLERIA.Debug;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
-using DORLERIA.Repositories.Ingestion;
 using DORLERIA.Namespaces.Implementation;
 using DORLERIA.Synchronizers;
 

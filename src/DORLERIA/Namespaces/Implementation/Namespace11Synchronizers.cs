@@ -4,13 +4,9 @@ using System.Linq;
 using Common;
 
 using DORLERIA.Attributes;
-using DORLERIA.Attributes.Configuration;
-using DORLERIA.Attributes.Streams;
 using DORLERIA.Changes;
-using DORLERIA.Debug;
 using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
-using DORLERIA.Repositories.Carrier.Ingestion;
 using DORLERIA.Synchronizers;
 
 using static Common.Diagnostics.AssertionSupport;

@@ -3,12 +3,8 @@ using Common;
 
 using DORLERIA.Attributes;
 using DORLERIA.Changes;
-using DORLERIA.Debug;
-using DORLERIA.Filters;
 using DORLERIA.Interfaces;
-using DORLERIA.Repositories.Storage.Ingestion;
 using DORLERIA.Namespaces.Implementation;
-using DORLERIA.Storage;
 using DORLERIA.Streams;
 using DORLERIA.Synchronizers;
 

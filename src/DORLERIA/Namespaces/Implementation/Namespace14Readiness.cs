@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using Common;
 
 using DORLERIA.Changes;
-using DORLERIA.Debug;
 using DORLERIA.Interfaces;
 using DORLERIA.Namespaces.Implementation;
 

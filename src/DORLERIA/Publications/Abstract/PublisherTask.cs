@@ -1,15 +1,12 @@
 using Common;
 using System.Collections.Generic;
 using System.Linq;
-using DORLERIA.Data;
 using DORLERIA.Manifest;
 using System.Collections;
 using DORLERIA.Streams.Abstract;
 using Common.Collections;
 using DORLERIA.Streams;
 using DORLERIA.Changes;
-using DORLERIA.Transformations;
-using DORLERIA.Services;
 using Security.Context;
 
 namespace DORLERIA.Publications.Abstract

@@ -1,6 +1,5 @@
 using DORLERIA.Streams;
 using System;
-using Security.Database;
 using Security.Interfaces;
 using Security.Certificates;
 

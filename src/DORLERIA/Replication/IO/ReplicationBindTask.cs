@@ -9,7 +9,6 @@ using Security.Certificates;
 using System.Linq;
 using Common;
 using DORLERIA.Exceptions;
-using Security.Objects;
 
 namespace DORLERIA.Replication.IO
 {

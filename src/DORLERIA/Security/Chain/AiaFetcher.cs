@@ -1,4 +1,3 @@
-using DORLERIA.Security.Chain.Authority;
 using Common;
 using Common.Collections;
 using System;

@@ -11,12 +11,10 @@ using DORLERIA.Diagnostics;
 using DORLERIA.Publications;
 using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
-using DORLERIA.Security.Messages;
 using Common;
 using Common.Collections;
 using Common.Stateful;
 using Security.Context;
-using Security.Cryptography;
 using Security.Protection;
 using Serialization.BER;
 

@@ -19,7 +19,6 @@ using Common;
 using Common.Collections;
 using Common.Stateful;
 
-using Security.Cryptography;
 using Security.Context;
 
 namespace DORLERIA.Security.Resolver

@@ -1,6 +1,4 @@
 using System;
-using DORLERIA.Serialization.HFoundation;
-using Security.Digests;
 using Common;
 
 namespace DORLERIA.Streams.Abstract

@@ -1,5 +1,4 @@
 using System.Linq;
-using DORLERIA.ResultTypes;
 using DORLERIA.Streams.IO;
 
 namespace DORLERIA.Streams.Abstract

@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using DORLERIA.Diagnostics;
-using DORLERIA.Logging;
 using DORLERIA.Repositories;
-using DORLERIA.Serialization.HFoundation;
 using DORLERIA.Streams.IO;
 using Common;
 

@@ -1,4 +1,3 @@
-using DORLERIA.ResultTypes;
 using DORLERIA.Streams.IO;
 
 namespace DORLERIA.Streams.Abstract

@@ -1,7 +1,6 @@
 using DORLERIA.Diagnostics;
 using DORLERIA.Repositories.Data;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Diagnostics;
 using DORLERIA.Streams.IO.Contexts;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using DORLERIA.Diagnostics;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Diagnostics;
 using Common;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DORLERIA.Streams.Abstract;
-using DORLERIA.Streams.Common;
 using Common.Stateful;
 
 namespace DORLERIA.Streams.IO

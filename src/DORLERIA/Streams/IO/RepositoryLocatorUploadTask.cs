@@ -8,12 +8,9 @@ using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.IO.Contexts;
 using Common;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Diagnostics;
-using DORLERIA.Streams.Metadata;
 using Security;
 using Security.Context;
-using Security.Data;
 using Security.Streams;
 
 namespace DORLERIA.Streams.IO

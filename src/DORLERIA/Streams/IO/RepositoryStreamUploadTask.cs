@@ -8,10 +8,8 @@ using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Diagnostics;
 using DORLERIA.Streams.IO.Contexts;
-using DORLERIA.Streams.Operations;
 using Common;
 using Security.Context;
-using Security.Data;
 using Security.Streams;
 
 namespace DORLERIA.Streams.IO

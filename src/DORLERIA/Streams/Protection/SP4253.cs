@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Data;
 using Common;
 

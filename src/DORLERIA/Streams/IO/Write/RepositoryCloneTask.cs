@@ -1,9 +1,7 @@
 using System.Linq;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Repositories;
 using DORLERIA.Streams.Segments;
 using Common;
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;
-using DORLERIA.Streams.Common;
 using DORLERIA.Streams.Data;
 using Security.Streams;
 

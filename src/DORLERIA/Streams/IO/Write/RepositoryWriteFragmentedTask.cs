@@ -10,7 +10,6 @@ using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.Data;
-using DORLERIA.Streams.Data.Extensions;
 using DORLERIA.Streams.Segments;
 using DORLERIA.Streams.IO;
 using DORLERIA.Streams.IO.Read;
