@@ -44,7 +44,6 @@ namespace MIBEVIA.Configuration
             typeof(X509CredentialData),
             typeof(SubjectKeyIdentifierData),
             typeof(ValidatorBalanceTBS),
-            typeof(ValidatorBalanceAmounts),
             typeof(MIBEVIA.Data.Coins.TransferCoin),
             typeof(MIBEVIA.Messages.TransferMessage),
         };

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Text;
+using Common;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Abstract;
 

@@ -14,6 +14,7 @@ namespace MIBEVIA.Data
         public long Sequence;               // Position in the ledger, from 1
         public List<Record> Records;
         public List<Signature> Signatures;
+        public List<object> Attributes;     // Local additions (as the transfer coin), not signed
 
         /// <summary>
         /// A copy of the block with the signature added; the block itself is not changed.
@@ -31,6 +32,22 @@ namespace MIBEVIA.Data
                 Sequence = Sequence,
                 Records = Records,
                 Signatures = (Signatures ?? Enumerable.Empty<Signature>()).Concat(signatures ?? Enumerable.Empty<Signature>()).ToList(),
+                Attributes = Attributes,
+            };
+        }
+
+        /// <summary>
+        /// A copy of the block with the attribute added.
+        /// </summary>
+        public Block WithAttribute(object attribute)
+        {
+            return new Block
+            {
+                Previous = Previous,
+                Sequence = Sequence,
+                Records = Records,
+                Signatures = Signatures,
+                Attributes = (Attributes ?? Enumerable.Empty<object>()).Concat(new[] { attribute }).ToList(),
             };
         }
 

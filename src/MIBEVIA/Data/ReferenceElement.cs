@@ -5,7 +5,7 @@ namespace MIBEVIA.Data
     /// </summary>
     public class ReferenceElement
     {
-        public int TypeID;              // What the reference is (its kind)
+        public string TypeID;           // What the reference is (a URN)
         public string TextContent;      // The reference text
 
         public override string ToString() => "REF(" + TypeID + "," + TextContent + ")";

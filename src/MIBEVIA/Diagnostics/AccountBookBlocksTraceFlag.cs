@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables AccountBookBlocks tracing.
     /// </summary>
-    public class AccountBookBlocksTraceFlag : VxTraceFlag
+    public class AccountBookBlocksTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables AccountBookState tracing.
     /// </summary>
-    public class AccountBookStateTraceFlag : VxTraceFlag
+    public class AccountBookStateTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables AccountBookVerbose tracing.
     /// </summary>
-    public class AccountBookVerboseTraceFlag : VxTraceFlag
+    public class AccountBookVerboseTraceFlag : MibeViaTraceFlag
     {
     }
 }

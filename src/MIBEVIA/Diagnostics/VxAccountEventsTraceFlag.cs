@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxAccountEvents tracing.
     /// </summary>
-    public class VxAccountEventsTraceFlag : VxTraceFlag
+    public class VxAccountEventsTraceFlag : MibeViaTraceFlag
     {
     }
 }

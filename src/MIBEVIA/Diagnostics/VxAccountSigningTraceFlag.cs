@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxAccountSigning tracing.
     /// </summary>
-    public class VxAccountSigningTraceFlag : VxTraceFlag
+    public class VxAccountSigningTraceFlag : MibeViaTraceFlag
     {
     }
 }

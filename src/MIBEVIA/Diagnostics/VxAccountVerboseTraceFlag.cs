@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxAccountVerbose tracing.
     /// </summary>
-    public class VxAccountVerboseTraceFlag : VxTraceFlag
+    public class VxAccountVerboseTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxClientNodeEvents tracing.
     /// </summary>
-    public class VxClientNodeEventsTraceFlag : VxTraceFlag
+    public class VxClientNodeEventsTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxClientNodeIO tracing.
     /// </summary>
-    public class VxClientNodeIOTraceFlag : VxTraceFlag
+    public class VxClientNodeIOTraceFlag : MibeViaTraceFlag
     {
     }
 }

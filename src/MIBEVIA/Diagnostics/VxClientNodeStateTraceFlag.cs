@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxClientNodeState tracing.
     /// </summary>
-    public class VxClientNodeStateTraceFlag : VxTraceFlag
+    public class VxClientNodeStateTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxClientService tracing.
     /// </summary>
-    public class VxClientServiceTraceFlag : VxTraceFlag
+    public class VxClientServiceTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxSchemeManagerEvents tracing.
     /// </summary>
-    public class VxSchemeManagerEventsTraceFlag : VxTraceFlag
+    public class VxSchemeManagerEventsTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxSchemeManagerVerbose tracing.
     /// </summary>
-    public class VxSchemeManagerVerboseTraceFlag : VxTraceFlag
+    public class VxSchemeManagerVerboseTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxServiceMessage tracing.
     /// </summary>
-    public class VxServiceMessageTraceFlag : VxTraceFlag
+    public class VxServiceMessageTraceFlag : MibeViaTraceFlag
     {
     }
 }

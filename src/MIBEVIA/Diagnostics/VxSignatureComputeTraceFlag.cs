@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxSignatureCompute tracing.
     /// </summary>
-    public class VxSignatureComputeTraceFlag : VxTraceFlag
+    public class VxSignatureComputeTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxSignatureVerbose tracing.
     /// </summary>
-    public class VxSignatureVerboseTraceFlag : VxTraceFlag
+    public class VxSignatureVerboseTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -3,7 +3,7 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Enables VxSignatureVerify tracing.
     /// </summary>
-    public class VxSignatureVerifyTraceFlag : VxTraceFlag
+    public class VxSignatureVerifyTraceFlag : MibeViaTraceFlag
     {
     }
 }

@@ -2,7 +2,11 @@ using MIBEVIA.Messages.Abstract;
 
 namespace MIBEVIA.Messages
 {
+    /// <summary>
+    /// Asks a service for its status.
+    /// </summary>
     public class ServiceStatusRequest : ServiceRequest
     {
+
     }
 }

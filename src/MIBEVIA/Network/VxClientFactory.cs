@@ -55,7 +55,7 @@ namespace MIBEVIA.Network
                 {
                     // Endpoints that convert to null are skipped and not counted, so connectcount
                     // only counts endpoints that were actually bound.
-                    var ep = await NetworkConverter.ConvertEndpointURI(epuri, isclient: true);
+                    var ep = await NetworkConverter.ConvertEndpointURI(epuri, nothrow: true);
                     if (ep != null)
                     {
                         Trace(Verbose, "M5066-11: connecting to " + epuri.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " (" + ep + ") ...");

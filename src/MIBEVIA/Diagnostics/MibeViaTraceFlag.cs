@@ -3,9 +3,9 @@ namespace MIBEVIA.Diagnostics
     /// <summary>
     /// Base of the voucher trace flags; a flag is identified by its type (see ClassTrace).
     /// </summary>
-    public abstract class VxTraceFlag
+    public abstract class MibeViaTraceFlag
     {
-        protected VxTraceFlag()
+        protected MibeViaTraceFlag()
         {
         }
     }

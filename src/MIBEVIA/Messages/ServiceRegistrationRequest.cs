@@ -1,8 +1,0 @@
-using MIBEVIA.Messages.Abstract;
-
-namespace MIBEVIA.Messages
-{
-    public class ServiceRegistrationRequest : ServiceRequest
-    {
-    }
-}
