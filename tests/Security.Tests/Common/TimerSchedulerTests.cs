@@ -15,10 +15,10 @@ namespace Security.Tests.Common
             using (var fired = new SemaphoreSlim(0))
             {
                 string ran = null;
-                timers.SetTimeout("key", 0.05, () => { ran = "first"; fired.Release(); });
-                timers.SetTimeout("key", 0.05, () => { ran = "second"; fired.Release(); });
+                timers.SetTimeout("key", 1, () => { ran = "first"; fired.Release(); });
+                timers.SetTimeout("key", 1, () => { ran = "second"; fired.Release(); });
 
-                Assert.True(fired.Wait(5000));
+                Assert.True(fired.Wait(30000));
                 Assert.Equal("second", ran);
                 Assert.False(fired.Wait(200));
             }

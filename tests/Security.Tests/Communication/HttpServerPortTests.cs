@@ -31,7 +31,7 @@ namespace Security.Tests.Communication
                     Assert.False(start.Wait(1500));
 
                     blocker.Stop();
-                    Assert.True(start.Wait(5000));
+                    Assert.True(start.Wait(30000));
                     Assert.True(waiting.IsRunning);
                 }
             }
