@@ -590,7 +590,7 @@ namespace Applications.Chat.Operations.Abstract {
       /// Access permissions map to roles by exact string. Any unknown permission becomes
       /// Contributor and logs a warning.
       /// </summary>
-      protected DORLERIA.Publications.Data.SharingRole ConvertToParticipantRole(AccessControlEntry a) {
+      protected DORLERIA.Publications.SharingRole ConvertToParticipantRole(AccessControlEntry a) {
          SharingRole result;
          var role = a.Permission;
          switch (role) {

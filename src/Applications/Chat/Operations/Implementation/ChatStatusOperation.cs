@@ -353,8 +353,6 @@ namespace Applications.Chat.Operations.Implementation
                 connect.Repositories.Add(repository);
 
                 await connect.ExecuteAsync(this);
-
-                ((DORLERIA.Shell.Abstract.IInstructionContext)this).SetRepository(repository);
             }
         }
 
