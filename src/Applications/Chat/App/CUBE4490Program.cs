@@ -580,6 +580,10 @@ internal class CUBE4490Program : StatefulObject, INotifyPropertyChanged
 
     void Cleanup()
     {
+        // The shell owns the chat server and the remote shell: disposing it stops both, so no
+        // listener or thread outlives the host.
+        this.Shell?.Dispose();
+
         this.QueueEvent(new CleanupCompleteEvent());
     }
 
