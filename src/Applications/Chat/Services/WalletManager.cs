@@ -435,16 +435,12 @@ namespace Applications.Chat.Services
         /// </summary>
         private async Task LoadRegistry()
         {
-            IEnumerable<string> files;
+            // Until the wallet is installed there is no folder, and no account.
+            var folder = Collections.GetStats(out ICollectionManagerEntry _, AccountsPath);
 
-            try
-            {
-                files = Collections.GetFiles(AccountsPath.ToRootedPath());
-            }
-            catch (FileNotFoundException)
-            {
-                files = Enumerable.Empty<string>();
-            }
+            IEnumerable<string> files = (folder?.IsUserVisible() ?? false)
+                ? Collections.GetFiles(AccountsPath.ToRootedPath())
+                : Enumerable.Empty<string>();
 
             foreach (var name in files.Where(n => n.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)))
             {
