@@ -2,6 +2,7 @@ using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Repositories.Abstract;
 using DORLERIA.Repositories.Data;
+using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.Data;
