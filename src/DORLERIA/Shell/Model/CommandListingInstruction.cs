@@ -8,7 +8,6 @@ using DORLERIA.Shell.Commands;
 
 using Common;
 
-using Common.Extensions;
 
 
 namespace DORLERIA.Shell.Model

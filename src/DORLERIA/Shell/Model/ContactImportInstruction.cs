@@ -14,7 +14,6 @@ using DORLERIA.Streams.IO.Contexts;
 
 using Common;
 using Common.Data;
-using Common.Extensions;
 
 
 using Newtonsoft.Json;

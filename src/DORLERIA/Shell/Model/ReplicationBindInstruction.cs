@@ -1,6 +1,5 @@
 using DORLERIA.Extensions;
 using Common;
-using Common.Schemes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using DORLERIA.Extensions;
 using Common;
-using Common.Schemes;
 using System.Collections.Generic;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Attributes;

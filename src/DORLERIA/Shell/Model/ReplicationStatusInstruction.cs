@@ -1,7 +1,6 @@
 using DORLERIA.Collections;
 using DORLERIA.Extensions;
 using Common;
-using Common.Schemes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

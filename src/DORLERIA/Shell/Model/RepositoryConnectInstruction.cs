@@ -3,7 +3,6 @@ using DORLERIA.FileSystems;
 using DORLERIA.Repositories;
 using DORLERIA.Repositories.Data;
 using Common;
-using Common.Schemes;
 using Security.Context;
 using System;
 using System.Collections.Generic;
