@@ -10,8 +10,6 @@ using Applications.Chat.Exceptions;
 using Common;
 using QUASADEX.Commands;
 using Security.Context;
-using Security.Credentials;
-using Security.Signer;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,6 +86,9 @@ namespace Applications.Chat.Manifest.Abstract
 
 		/// <summary> Gets the manifest kind. </summary>
 		public string ManifestKind => Manifest?.ManifestKindText;
+
+		/// <summary> Gets the kind of publication: the manifest's template name, as search results show it. </summary>
+		public string PublicationKind => Manifest?.Template.ToString();
 
 		/// <summary> Gets the properties. </summary>
 		public object Properties => GetProperties( DefaultPropertyType );
