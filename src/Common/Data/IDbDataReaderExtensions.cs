@@ -17,6 +17,15 @@ namespace Common.Data
             return value is DBNull ? null : value as string ?? Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// As ReadString, but a NULL throws unless allowNull is set.
+        /// </summary>
+        public static string ReadString(this IDataRecord reader, int index, bool allowNull)
+        {
+            var value = ReadValue(reader, index, allowNull);
+            return value == null ? null : value as string ?? Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
         public static int ReadInt32(this IDataRecord reader, int index, bool allowzero = false, int defaultvalue = 0)
         {
             var value = ReadValue(reader, index, allowzero);

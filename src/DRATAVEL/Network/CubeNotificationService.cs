@@ -7,9 +7,8 @@ using Common;
 using Common.Stateful;
 
 using Communication.Client.WebSocket;
-using Communication.Interfaces.WebSocket;
+using WebSocketMessageType = System.Net.WebSockets.WebSocketMessageType;
 
-using Serialization.Interfaces;
 using Serialization.OBTANOR;
 
 using DRATAVEL.Data;
