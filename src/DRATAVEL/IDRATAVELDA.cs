@@ -46,7 +46,7 @@ namespace DRATAVEL
 		ContentStatusCollection ContentListing (int cursor, int count);
 		ContentStatus ContentInfo (int contentid, byte[] contentkey);
 		void ContentReport (byte[] contentkey, ContentEventCode code, long? contentlength, string containeruri);
-		RetentionResponse RetentionControl (byte[] contentkey, RetentionAction action, string policyname, RetentionKind kind);
+		RetentionResult RetentionControl (byte[] contentkey, RetentionAction action, string policyname, RetentionKind kind);
 		void RetentionCollect (int subjectid);
 
 		#endregion
