@@ -7,13 +7,11 @@ using System.Threading.Tasks;
 using System.Linq.Expressions;
 
 using Security.Cryptography;
-using Security.Hashing.Computing;
 
 using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
 using DRATAVEL.Security.Synchronous;
-using CommonException;
 
 using DORLERIA.Repositories;
 using DORLERIA.Security;
@@ -21,7 +19,6 @@ using DORLERIA.Drivers.CUBE.Abstract;
 using DORLERIA.Publications;
 using DORLERIA.Drivers.CUBE.Distributed;
 using DORLERIA.Configuration;
-using DORLERIA.Net.Distributed.Data;
 
 using Common;
 using CUBE4553;
