@@ -6,17 +6,19 @@ namespace Serialization.BER
     /// </summary>
     public sealed class GenericTag
     {
-        public TagClass Class { get; }
+        // The value itself is a plain Tag, whose equality, hash and text already ignore the
+        // runtime type.
+        private readonly Tag _tag;
 
-        public bool IsConstructed { get; }
+        public TagClass Class => _tag.Class;
 
-        public int Number { get; }
+        public bool IsConstructed => _tag.IsConstructed;
+
+        public int Number => _tag.Number;
 
         public GenericTag(TagClass cls, bool constructed, int number)
         {
-            Class = cls;
-            IsConstructed = constructed;
-            Number = number;
+            _tag = new Tag(cls, constructed, number);
         }
 
         public static explicit operator GenericTag(Tag tag)
@@ -26,44 +28,32 @@ namespace Serialization.BER
 
         public static explicit operator Tag(GenericTag tag)
         {
-            return ReferenceEquals(tag, null) ? null : new Tag(tag.Class, tag.IsConstructed, tag.Number);
+            return ReferenceEquals(tag, null) ? null : tag._tag;
         }
 
         public override bool Equals(object obj)
         {
-            var other = obj as GenericTag;
-            return !ReferenceEquals(other, null)
-                && other.Class == Class
-                && other.IsConstructed == IsConstructed
-                && other.Number == Number;
+            return obj is GenericTag other && _tag.Equals(other._tag);
         }
 
         public override int GetHashCode()
         {
-            return (Number << 3) ^ ((int)Class << 1) ^ (IsConstructed ? 1 : 0);
+            return _tag.GetHashCode();
         }
 
         public static bool operator ==(GenericTag a, GenericTag b)
         {
-            if (ReferenceEquals(a, b))
-            {
-                return true;
-            }
-            if (ReferenceEquals(a, null) || ReferenceEquals(b, null))
-            {
-                return false;
-            }
-            return a.Equals(b);
+            return Equals(a, b);
         }
 
         public static bool operator !=(GenericTag a, GenericTag b)
         {
-            return !(a == b);
+            return !Equals(a, b);
         }
 
         public override string ToString()
         {
-            return "[" + Class + (IsConstructed ? " C " : " P ") + Number + "]";
+            return _tag.ToString();
         }
     }
 }
