@@ -1,7 +1,5 @@
 using System;
 
-using Common;
-
 namespace Communication.Interfaces
 {
     /// <summary>

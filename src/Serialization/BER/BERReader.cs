@@ -2,8 +2,6 @@ namespace Serialization.BER
 {
     using System;
 
-    using BERSerializeMethod = System.Func<BERReader, object>;
-
     using System.Collections.Generic;
     using System.IO;
 

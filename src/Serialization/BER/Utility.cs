@@ -1,4 +1,3 @@
-using Common;
 using System.IO;
 using System.Linq;
 using System.Text;

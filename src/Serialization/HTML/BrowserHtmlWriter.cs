@@ -1,7 +1,6 @@
 using System.Xml;
 using System.IO;
 
-using Common;
 using Common.Html;
 
 namespace Serialization.HTML

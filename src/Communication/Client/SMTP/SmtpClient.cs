@@ -1,5 +1,4 @@
 using Common;
-using Communication.Diagnostics;
 using Serialization.MIME;
 using System;
 using System.Collections.Generic;

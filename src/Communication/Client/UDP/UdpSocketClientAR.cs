@@ -6,7 +6,6 @@ namespace Communication.Client.UDP
     using System.Collections.Generic;
     using System.Threading;
 
-    using Communication;
     using Communication.Client;
 
     using Common;

@@ -6,7 +6,6 @@ using Communication.Interfaces;
 
 using Security;
 using Security.Interfaces.Authentication;
-using Security.Interfaces.Passwords;
 using Security.Methods;
 
 namespace Communication.Server.Authentication

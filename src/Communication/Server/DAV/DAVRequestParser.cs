@@ -6,7 +6,6 @@ namespace Communication.Server.DAV
     using System.Web;
 
     using Common;
-    using Communication.Interfaces;
     using Communication.Interfaces.DAV;
     using Communication.Server.DAV.Abstract;
     using Communication.Server.DAV.Data;

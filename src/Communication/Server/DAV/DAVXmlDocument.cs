@@ -2,7 +2,6 @@ namespace Communication.Server.DAV
 {
     using System;
     using System.Xml;
-    using Communication.Server.DAV.Abstract;
 
     public class DAVXmlDocument : XmlDocument
     {

@@ -9,7 +9,6 @@ using Common;
 using Common.Stateful;
 
 using Communication.Interfaces;
-using Communication.Server.HTTP.Implementation.Manager;
 using Communication.Server.HTTP.Implementation.Session;
 
 namespace Communication.Server.HTTP

@@ -5,7 +5,6 @@ using System.Text;
 using System.Timers;
 using System.Security.Cryptography;
 
-using Common.Stateful;
 using Communication.Diagnostics;
 using Communication.Interfaces;
 

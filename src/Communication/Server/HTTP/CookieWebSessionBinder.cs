@@ -5,7 +5,6 @@ using System.Threading;
 using Communication.Interfaces;
 using System.Web;
 using System.Diagnostics;
-using Communication.Interfaces.HTTP;
 using Common;
 using System.Collections.Specialized;
 

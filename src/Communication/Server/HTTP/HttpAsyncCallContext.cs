@@ -2,7 +2,6 @@ using System;
 using Communication.Interfaces;
 using System.Web;
 using System.Threading;
-using Communication.Server.HTTP.Abstract;
 using Communication.Interfaces.HTTP;
 
 namespace Communication.Server.HTTP

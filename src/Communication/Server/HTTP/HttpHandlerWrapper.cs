@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using Communication.Interfaces;
-using Common;
 
 namespace Communication.Server.HTTP
 {

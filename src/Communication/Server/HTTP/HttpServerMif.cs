@@ -8,7 +8,6 @@ using Communication.Server.HTTP.Implementation.Server;
 using MIF;
 using MIF.Converters;
 using MIF.Data;
-using MIF.Data.RecordSets;
 
 namespace Communication.Server.HTTP
 {

@@ -6,7 +6,6 @@ namespace Communication.Server.HTTP
 {
     using Common;
     using Common.Data;
-    using Communication.Exceptions;
     using Communication.Server.HTTP.Messages;
     using Communication.Interfaces;
 

@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Net.Sockets;
 
-using Common.Stateful;
-
 namespace Communication.Server.RSH4581
 {
     using Common;

@@ -1,4 +1,3 @@
-using Security.Interfaces.KeyStores;
 using System;
 
 namespace Security.Interfaces.Catalogs

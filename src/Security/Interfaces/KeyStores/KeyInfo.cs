@@ -1,4 +1,3 @@
-using Security.Exceptions;
 using Security.Interfaces.KeyStores;
 
 namespace Security.Interfaces.KeyStores

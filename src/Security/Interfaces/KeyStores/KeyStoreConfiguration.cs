@@ -1,4 +1,3 @@
-using Security.Configuration;
 using Security.Interfaces;
 using Security.Interfaces.KeyStores;
 using Security.Persistence;

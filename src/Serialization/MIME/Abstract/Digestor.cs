@@ -7,8 +7,6 @@ using System.Security.Cryptography;
 
 using Common;
 
-using Serialization.MIME.Headers;
-
 namespace Serialization.MIME.Abstract
 {
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Security.Cryptography;
 
 using Serialization.MIME.Abstract;
-using Serialization.MIME.Headers;
 
 namespace Serialization.MIME.Digestors
 {

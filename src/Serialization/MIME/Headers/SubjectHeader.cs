@@ -1,5 +1,3 @@
-using Serialization.Encodings;
-
 namespace Serialization.MIME.Headers
 {
     public class SubjectHeader: InternetHeader

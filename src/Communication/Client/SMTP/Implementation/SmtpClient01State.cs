@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Communication.Client.SMTP;
 using Common;
 
 namespace Communication.Client.SMTP.Implementation;

@@ -6,7 +6,6 @@ using System.Security.Authentication;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Common;
-using Communication.Client.SMTP;
 
 namespace Communication.Client.SMTP.Implementation;
 

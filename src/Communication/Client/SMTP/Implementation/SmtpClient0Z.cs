@@ -1,5 +1,3 @@
-using Communication.Client.SMTP;
-
 namespace Communication.Client.SMTP.Implementation;
 
 /// <summary>

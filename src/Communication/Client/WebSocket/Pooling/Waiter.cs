@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using Common;
-
 namespace Communication.Client.WebSocket.Pooling {
     /// <summary>Is an object which co-ordinates a waiter and client-web-socket provider.</summary>
 

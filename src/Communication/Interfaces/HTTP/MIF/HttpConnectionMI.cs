@@ -1,6 +1,5 @@
 using System;
 
-using global::MIF.Data.Attributes;
 using Common;
 
 namespace Communication.Interfaces.HTTP.MIF {

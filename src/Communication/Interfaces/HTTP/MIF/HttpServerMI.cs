@@ -1,5 +1,4 @@
 using System;
-using global::MIF.Data.Attributes;
 
 namespace Communication.Interfaces.HTTP.MIF {
 	/// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Common;
-using Communication.Interfaces;
 
 namespace Communication.Server.DAV.Actions
 {

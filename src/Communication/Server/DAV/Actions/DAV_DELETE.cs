@@ -1,5 +1,3 @@
-using Common;
-
 using Communication.Interfaces;
 
 namespace Communication.Server.DAV.Actions

@@ -1,8 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using Common;
-
 using Communication.Interfaces;
 using Communication.Interfaces.DAV;
 using Communication.Server.DAV.Abstract;

@@ -1,7 +1,6 @@
 using Common;
 
 using Communication.Interfaces;
-using Communication.Interfaces.DAV;
 
 namespace Communication.Server.DAV.Actions
 {

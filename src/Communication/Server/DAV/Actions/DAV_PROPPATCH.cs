@@ -1,9 +1,6 @@
 using System;
 
-using Common;
-
 using Communication.Interfaces;
-using Communication.Interfaces.DAV;
 
 namespace Communication.Server.DAV.Actions
 {

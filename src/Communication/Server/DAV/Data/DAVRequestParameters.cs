@@ -5,7 +5,6 @@ namespace Communication.Server.DAV.Data
     using System.Text;
 
     using Communication.Interfaces.DAV;
-    using Communication.Server.DAV.Abstract;
 
     public class DAVRequestParameters
     {

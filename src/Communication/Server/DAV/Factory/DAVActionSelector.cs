@@ -4,7 +4,6 @@ namespace Communication.Server.DAV.Factory
     using System.Collections.Generic;
     using Common;
     using Communication.Interfaces;
-    using Communication.Server.DAV.Abstract;
     using System.Web;
 
     public class DAVActionSelector : IDAVActionSelector

@@ -1,7 +1,6 @@
 namespace Communication.Server.DAV.Factory
 {
     using Communication.Interfaces;
-    using Communication.Interfaces.DAV;
     using Communication.Server.DAV.Abstract;
     using System;
     using System.IO;

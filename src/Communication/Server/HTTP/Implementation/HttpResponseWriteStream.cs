@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Common;
 using Communication.Server.HTTP.Abstract;
-using Communication.Server.HTTP.Implementation;
 namespace Communication.Server.HTTP.Implementation
 {
 	/// <summary>

@@ -1,5 +1,3 @@
-using Communication.Interfaces.HTTP;
-
 namespace Communication.Server.HTTP.Implementation
 {
 }

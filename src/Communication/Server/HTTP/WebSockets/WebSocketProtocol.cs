@@ -2,9 +2,7 @@ using System;
 using System.Web;
 using Common;
 using System.Linq;
-using Communication.Server.HTTP;
 using Communication.Exceptions;
-using Communication.Interfaces;
 
 namespace Communication.Server.HTTP.WebSockets
 {

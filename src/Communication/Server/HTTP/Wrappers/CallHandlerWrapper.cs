@@ -1,17 +1,14 @@
 using System;
 using System.Threading.Tasks;
 using System.Web;
-using Common;
 using Communication.Exceptions;
 using Communication.Server.HTTP.Abstract;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Wrappers;
 using Security.Interfaces.Authentication;
 using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 namespace Communication.Server.HTTP.Wrappers
 {
-    using Communication.Interfaces.HTTP;
     using Communication.Server.HTTP.Abstract;
 
     class CallHandlerWrapper :  WebHandlerWrapper, IHttpAsyncHandler

@@ -1,9 +1,7 @@
 using System.Web;
-using Common;
 using Communication.Exceptions;
 using Communication.Server.HTTP.Abstract;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Wrappers;
 using Security.Interfaces.Authentication;
 
 namespace Communication.Server.HTTP.Wrappers

@@ -2,7 +2,6 @@ namespace Communication.Server.HTTP.Wrappers
 {
     using System.Web;
     using Communication.Interfaces;
-    using Communication.Server.HTTP.Abstract;
 
     class ProcessSessionHandlerWrapper : WebHandlerWrapper
     {

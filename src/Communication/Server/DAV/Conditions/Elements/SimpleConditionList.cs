@@ -1,5 +1,3 @@
-using Common.Tokens;
-
 namespace Communication.Server.DAV.Conditions.Elements
 {
     /// <summary>

@@ -1,7 +1,5 @@
 using System;
 
-using Common.Tokens;
-
 namespace Communication.Server.DAV.Conditions.Elements
 {
     /// <summary>

@@ -4,7 +4,6 @@ using System.Text;
 using System.Security.Cryptography.X509Certificates;
 
 using Common;
-using Communication.Diagnostics; 
 using Communication.Server.HTTP.Abstract; 
   
 namespace Communication.Server.HTTP.Implementation.Context 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Common;
-using Common.Logging;
 using Communication.Interfaces;
 using Communication.Exceptions;
 

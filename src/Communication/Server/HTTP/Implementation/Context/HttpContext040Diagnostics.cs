@@ -4,7 +4,6 @@ using System.Net;
 using System.Threading;
 using Common;
 using Common.Statistics;
-using Common.Logging;
 using Communication.Interfaces;
 using Communication.Exceptions;
 

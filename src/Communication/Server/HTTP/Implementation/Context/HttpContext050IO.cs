@@ -3,7 +3,6 @@ using System.IO;
 using System.Net.Security;
 using System.Net.Sockets;
 
-using Common;
 using Communication.Interfaces.HTTP;
 using Communication.Server.HTTP.Abstract;
 

@@ -6,9 +6,7 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web;
 
-using Common;
 using Communication.Exceptions;
-using Communication.Interfaces;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Readers;
 

@@ -3,11 +3,9 @@ using System.Web;
 using Common;
 using Communication.Diagnostics;
 using Communication.Interfaces;
-using Communication.Server.Authentication;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Messages;
 using Security;
-using Security.Interfaces.Authentication;
 using Security.Interfaces.Passwords;
 
 namespace Communication.Server.HTTP.Implementation.Manager

@@ -1,6 +1,5 @@
 using System;
 using Common;
-using Security;
 
 namespace Communication.Server.HTTP.Implementation.Manager
 {

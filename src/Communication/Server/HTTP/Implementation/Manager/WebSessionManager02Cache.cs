@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Common;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Messages;
 
 namespace Communication.Server.HTTP.Implementation.Manager
 {

@@ -2,7 +2,6 @@ using Communication.Interfaces;
 using Communication.Server.Authentication;
 using Security;
 using Security.Interfaces.Authentication;
-using Security.Interfaces.Passwords;
 
 namespace Communication.Server.HTTP.Implementation.Manager
 {

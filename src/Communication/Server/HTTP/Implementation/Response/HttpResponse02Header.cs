@@ -4,8 +4,6 @@ using System.IO;
 using System.Text;
 using System.Web;
 
-using Communication.Server.HTTP.Abstract;
-
 namespace Communication.Server.HTTP.Implementation.Response
 {
     /// <summary>

@@ -2,7 +2,6 @@ using System;
 using System.Web;
 
 using Communication.Server.HTTP.Abstract;
-using Common;
 
 namespace Communication.Server.HTTP.Implementation.Response
 {

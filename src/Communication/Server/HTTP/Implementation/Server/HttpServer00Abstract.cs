@@ -12,8 +12,6 @@ using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Data;
 using Communication.Diagnostics;
 
-using static Common.ClassTrace;
-
 namespace Communication.Server.HTTP.Implementation.Server
 {
 	public abstract class HttpServer00Abstract : HttpServerUtilityBase, IServerServiceControl

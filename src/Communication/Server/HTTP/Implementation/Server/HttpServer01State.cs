@@ -1,7 +1,6 @@
 using System;
 
 using Common;
-using Communication.Interfaces;
 
 namespace Communication.Server.HTTP.Implementation.Server
 {

@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using System.Net.Sockets;
 
-using Common;
 using Communication.Exceptions;
 
 namespace Communication.Server.HTTP.Implementation.Server

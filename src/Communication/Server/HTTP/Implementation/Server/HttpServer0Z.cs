@@ -1,4 +1,3 @@
-using Communication.Diagnostics;
 using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Implementation.Context;
 using Common;

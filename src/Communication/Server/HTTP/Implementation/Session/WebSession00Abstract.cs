@@ -2,7 +2,6 @@ using System;
 using Common;
 using Communication.Diagnostics;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Abstract;
 using Security;
 namespace Communication.Server.HTTP.Implementation.Session
 {

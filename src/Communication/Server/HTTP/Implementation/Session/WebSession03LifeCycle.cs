@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Abstract;
 namespace Communication.Server.HTTP.Implementation.Session
 {
 	public abstract class WebSession03LifeCycle : WebSession02Services

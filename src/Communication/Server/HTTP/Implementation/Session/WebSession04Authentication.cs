@@ -7,9 +7,7 @@ using Common;
 using Communication.Exceptions;
 using Communication.Interfaces;
 using Communication.Server.Authentication;
-using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Security;
-using Security.Extensions;
 using Security.Interfaces;
 using Security.Interfaces.Authentication;
 

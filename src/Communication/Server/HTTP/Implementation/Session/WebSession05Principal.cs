@@ -1,9 +1,7 @@
 using System;
 
 using Communication.Interfaces;
-using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Security;
-using Common;
 
 namespace Communication.Server.HTTP.Implementation.Session
 {

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Communication.Interfaces;
 using Communication.Diagnostics;
-using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Common;
-using Security;
 
 namespace Communication.Server.HTTP.Implementation.Session
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Common;
 using Communication.Diagnostics;
 using Communication.Interfaces;

@@ -1,13 +1,10 @@
 using Common;
 using Communication.Diagnostics;
-using Communication.Exceptions;
 using Communication.Interfaces;
 using Security;
-using Security.Interfaces;
 using Security.Interfaces.Authentication;
 using System;
 using System.Threading;
-using static Communication.Server.HTTP.Implementation.Session.WebSession00Abstract;
 using Communication.Server.Authentication;
 
 namespace Communication.Server.HTTP.Implementation.Session
