@@ -1,15 +1,5 @@
-using System;
-using System.Collections.Generic;
-using SOLDATRA.Interfaces;
 using SOLDATRA.Language;
-using SOLDATRA.Language.Abstract;
 using SOLDATRA.LogicalSchema;
-using SOLDATRA.Op;
-using SOLDATRA.Op.Load;
-using SOLDATRA.Parser;
-using SOLDATRA.PhysicalSchema;
-using SOLDATRA.Records;
-using SOLDATRA.DataTypes.Abstract;
 
 namespace SOLDATRA.LogicalSchema
 {
