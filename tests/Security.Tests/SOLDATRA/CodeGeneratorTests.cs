@@ -58,5 +58,16 @@ namespace Security.Tests.SOLDATRA
             Assert.DoesNotContain("RecordSetHeader", ins);
             Assert.DoesNotContain("RecordOutput", ins);
         }
+
+        [Fact]
+        public void OrderOffTheIndexIsSortedThroughASpoolerAndOrderOnItIsNot()
+        {
+            var sorted = Compile("SELECT id, name FROM person ORDER BY name");
+            Assert.Contains("SpoolerCreate", sorted);
+            Assert.Contains("SpoolerSort", sorted);
+
+            var indexed = Compile("SELECT id, name FROM person ORDER BY id");
+            Assert.DoesNotContain("SpoolerCreate", indexed);
+        }
     }
 }
