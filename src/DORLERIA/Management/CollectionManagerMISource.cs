@@ -1,11 +1,9 @@
 using System;
 using System.Linq;
 
-using CommonException;
 
 using DORLERIA.Management.Data;
 using DORLERIA.Management.Abstract;
-using DORLERIA.Abstract;
 using DORLERIA.Collections;
 
 using Common;

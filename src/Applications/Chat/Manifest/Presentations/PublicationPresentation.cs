@@ -8,14 +8,12 @@ using Applications.Chat.Data;
 using Applications.Chat.Diagnostics;
 using Applications.Chat.Manifest.Abstract;
 using Applications.Chat.Manifest.Readers;
-using Applications.Services;
 using Common;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Manifest.Readers;
 
 namespace Applications.Chat.Manifest.Presentations
 {
