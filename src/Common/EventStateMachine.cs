@@ -217,9 +217,14 @@ namespace Common
             if (null != waitable && !waitable.IsCompleted) waitable.Complete(error);
         }
 
+        /// <summary>
+        /// Whether warnings of the machine itself (events dropped after disposal) are logged.
+        /// </summary>
+        protected virtual bool ShowWarnings => ClassTrace.IsTraceEnabled(typeof(EventStateMachineWarningsTraceFlag));
+
         private void Reject(TEvent e)
         {
-            if (ClassTrace.IsTraceEnabled(typeof(EventStateMachineWarningsTraceFlag)))
+            if (ShowWarnings)
             {
                 Log.CreateWarning().WithHeader($"W5020-03: [{this}] event [{e}] dropped: machine disposed.").Submit();
             }
