@@ -13,6 +13,7 @@ using BRIVOTEC.Security;
 using DRATAVEL;
 using CUBE4744.Drivers;
 using CUBE4744.Monitoring;
+using CUBE4744.Simulation;
 using Common;
 using Common.Collections;
 using Security.X509;

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.IO;
 
 using Communication.Interfaces;
+using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 using Common;
 using Common.Stateful;
