@@ -16,8 +16,10 @@ using MIBEVIA.Data.Abstract;
 using MIBEVIA.Data.Accounts;
 using MIBEVIA.Data.Coins;
 using MIBEVIA.Data.Network;
+using MIBEVIA.Messages;
 using MIBEVIA.Network;
 using MIBEVIA.Security;
+using MIBEVIA.Serialization;
 using MIBEVIA.Services;
 using AccountOpenParameters = Applications.Chat.Data.Wallet.AccountOpenParameters;
 

@@ -10,6 +10,7 @@ using Common;
 using MIBEVIA;
 using MIBEVIA.Converters;
 using MIBEVIA.Data;
+using MIBEVIA.Messages;
 using MIBEVIA.Network;
 using MIBEVIA.Schemes;
 using MIBEVIA.Security;

@@ -6,6 +6,7 @@ using MIBEVIA;
 using MIBEVIA.Data;
 using MIBEVIA.Data.Accounts;
 using MIBEVIA.Schemes;
+using MIBEVIA.Serialization;
 using MIBEVIA.Services.Abstract;
 
 namespace Applications.Chat.Services.Wallet.VX
