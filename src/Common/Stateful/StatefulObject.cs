@@ -105,8 +105,8 @@ namespace Common.Stateful
         virtual protected bool ShowEvents => false;
         virtual protected bool ShowState => false;
 
-        protected void Warning(bool condition, string message, params object[] data)
-                       => Trace(condition, LogSeverity.warning, message, data);
+        protected void Warning(bool shown, string message, params object[] data)
+                       => Trace(shown, LogSeverity.warning, message, data);
 
         /// <summary>
         /// The log message is built only when the condition holds, so disabled tracing costs no
