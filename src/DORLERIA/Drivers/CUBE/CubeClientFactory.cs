@@ -16,8 +16,6 @@ using Security.Context;
 using Security.Cryptography;
 
 using CUBE4744;
-using DORLERIA.Drivers.CUBE.Configuration;
-using DORLERIA.Drivers.CUBE.Distributed;
 
 namespace DORLERIA.Drivers.CUBE
 {

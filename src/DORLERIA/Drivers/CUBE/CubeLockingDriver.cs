@@ -17,11 +17,9 @@ using DORLERIA.Repositories;
 using DORLERIA.Security;
 using DORLERIA.Drivers.CUBE.Abstract;
 using DORLERIA.Publications;
-using DORLERIA.Drivers.CUBE.Distributed;
 using DORLERIA.Configuration;
 
 using Common;
-using CUBE4553;
 using CUBE4744;
 
 using Security.Context;

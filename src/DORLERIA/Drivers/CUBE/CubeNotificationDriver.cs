@@ -20,7 +20,6 @@ using Security.Cryptography;
 
 using DORLERIA.Drivers.CUBE;
 using DORLERIA.Drivers.CUBE.Abstract;
-using DORLERIA.Drivers.CUBE.Distributed;
 using DORLERIA.Repositories;
 using DORLERIA.Notifications;
 using DORLERIA.Publications;

@@ -35,14 +35,43 @@ namespace DORLERIA.Shell.Model
     public class ContactImportInstruction : InstructionModelAsync
     {
         /// <summary>
-        /// Has no Parse method here, so it must be set by the caller; when null the command does
-        /// nothing.
+        /// Set by the caller, or loaded from <see cref="CertificateFile"/>; when both are null the
+        /// command does nothing.
         /// </summary>
         public ISecurityContext User { get; set; }
+
+        /// <summary>
+        /// The local certificate file named on the command line ("contact-import &lt;file&gt;").
+        /// </summary>
+        public string CertificateFile { get; set; }
+
+        public static ContactImportInstruction Parse(System.Collections.Generic.IEnumerable<string> tokens)
+        {
+            var instruction = new ContactImportInstruction();
+
+            foreach (var t in tokens)
+            {
+                if (t.StartsWith("-") || instruction.CertificateFile != null)
+                {
+                    throw new ArgumentException("E5014-11: contact-import argument " + t.Quote() + " was not accepted.");
+                }
+                instruction.CertificateFile = t;
+            }
+
+            return instruction;
+        }
 
 
         public override async Task ExecuteAsync(IInstructionContext ic)
         {
+            if (null == User && null != CertificateFile)
+            {
+                using (var s = System.IO.File.OpenRead(CertificateFile))
+                {
+                    User = ic.Certificates.LoadCertificate(s);
+                }
+            }
+
             if (null != User)
             {
                 await RegisterUser(ic, User);

@@ -660,6 +660,29 @@ namespace DORLERIA.Shell.Model
         {
             return new DiagnosticLogInstruction();
         }
+
+        public override Task ExecuteAsync(IInstructionContext ic)
+        {
+            ic.Print(this.GetLogStatusAsText(), LogSeverity.unspecified);
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The state of the log the program writes to: its context and the severities it passes.
+        /// </summary>
+        private string GetLogStatusAsText()
+        {
+            var context = Common.Logging.LogContext.Current;
+
+            return new[]
+            {
+                $"D5115-11: application      |{context.Application}",
+                $"D5115-12: machine          |{context.MachineName}",
+                $"D5115-13: minimum severity |{context.MinimumSeverity}",
+                $"D5115-14: default severity |{Log.DefaultMinimumSeverity}",
+                $"D5115-15: default format   |{Log.DefaultFormat}",
+            }.ToSeparatorList("\n");
+        }
     }
 
 
