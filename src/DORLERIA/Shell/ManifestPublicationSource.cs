@@ -7,6 +7,7 @@ using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
+using Security.Context;
 
 namespace DORLERIA.Shell
 {
