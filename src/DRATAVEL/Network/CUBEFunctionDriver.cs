@@ -579,7 +579,7 @@ namespace DRATAVEL.Network
             {
                 CheckAccess(fcc, PermissionLevel.All);
 
-                parser = new AccessControlParser().WithSource(bytes : content);
+                parser = new AccessControlParser().WithSource(content);
                 output = fcc.DA.Manifest(parser.Records);
 
                 aclbytes = AccessControlFormatter.Encode(output);
