@@ -1,0 +1,15 @@
+create procedure CUBE_P_Delete
+    @UserName           nvarchar(256)   = null,
+    @SessionIdentifier  nvarchar(64)    = null,
+    @ContentKey         varbinary(32)
+as
+begin
+    set nocount on;
+
+    if exists (select 1 from CUBE_U_RETENTION where ItemKey = @ContentKey)
+    begin
+        select 16 as RecordTypeID, N'E4365-41: content is retained.' as ErrorMessage, 1 as ErrorCode;
+        return;
+    end
+    update CUBE_U_CONTENT set HasContent = 0, ModifiedTime = sysutcdatetime() where ContentKey = @ContentKey;
+end

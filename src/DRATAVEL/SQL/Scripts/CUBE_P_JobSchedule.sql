@@ -1,0 +1,13 @@
+create procedure CUBE_P_JobSchedule
+    @UserName           nvarchar(256)   = null,
+    @SessionIdentifier  nvarchar(64)    = null,
+    @JobType            nvarchar(256),
+    @SubjectID          int             = 0,
+    @JobParameters      nvarchar(max)   = null,
+    @DueTime            datetime2
+as
+begin
+    set nocount on;
+
+    insert into CUBE_U_JOB (JobType, SubjectID, JobParameters, DueTime) values (@JobType, @SubjectID, @JobParameters, @DueTime);
+end

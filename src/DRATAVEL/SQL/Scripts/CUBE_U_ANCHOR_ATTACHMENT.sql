@@ -1,0 +1,21 @@
+create table CUBE_U_ANCHOR_ATTACHMENT
+(
+    AttachmentID        int identity(1,1) not null primary key,
+    AnchorKey           varbinary(32)   not null,
+    ContentKey          varbinary(32)   null,
+    ContentType         nvarchar(256)   not null,
+    ContentIndex        nvarchar(256)   not null,
+    Content             varbinary(max)  null,
+    InsertTime          datetime2       not null,
+    UpdateTime          datetime2       not null,
+    Expires             datetime2       null,
+    Disposition         int             not null,
+    SignerName          nvarchar(256)   null,
+    SignerKeyID         nvarchar(128)   null,
+    SignatureMethod     int             null,
+    SignatureTime       datetime2       null,
+    VerifyData          varbinary(max)  null,
+    SignatureValid      bit             null,
+    AccessControl       nvarchar(max)   null,
+    OwnerName           nvarchar(256)   null
+)
