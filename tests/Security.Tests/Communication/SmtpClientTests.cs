@@ -63,14 +63,14 @@ namespace Security.Tests.Communication
                     });
                 }
                 Assert.True(server.Wait(5000));
-                Assert.Equal(new[] { "EHLO localhost", "MAIL FROM: <a@test>", "RCPT TO: <b@test>", "DATA", "Subject: x", "", "..hidden", "end", "", ".", "QUIT" }, server.Result);
+                Assert.Equal(new[] { "EHLO localhost", "MAIL FROM: <a@test>", "RCPT TO: <b@test>", "DATA", "Subject: x", "", "..hidden", "end", ".", "QUIT" }, server.Result);
             }
             finally
             {
                 listener.Stop();
             }
         }
-    
+
         [Fact]
         public void RejectedRecipientFailsTheSubmission()
         {

@@ -108,7 +108,7 @@ namespace Security.Tests.Communication
 
                 using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + server.Port + "/" }))
                 {
-                    Assert.True(ws.ConnectAsync().Wait(5000));
+                    Assert.True(ws.ConnectAsync().Wait(15000)); // longer than the client's own 7 s connect timeout
                     var hello = Encoding.UTF8.GetBytes("hello");
                     Assert.True(ws.SendAsync(new ArraySegment<byte>(hello), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000));
 

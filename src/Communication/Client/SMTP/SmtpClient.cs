@@ -351,9 +351,9 @@ namespace Communication.Client.SMTP {
       }
       else {
         SetState(new Conclusion(snew));
-        // Ends DATA with CR LF '.'; SendCommand is assumed to add the last CR LF. This relies on
-        // the body's own line ending not having been sent yet.
-        SendCommand("\r\n.");
+        // Ends DATA with a line holding only '.'; SendCommand adds its CR LF. A body that ended
+        // its last line already (state 0) gets no further CR LF, so no empty line is added to it.
+        SendCommand(snew.state == 0 ? "." : "\r\n.");
       }
     }
 
