@@ -3,9 +3,6 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
-using Common;
-using Communication.Interfaces;
-using Communication.Interfaces.HTTP;
 
 
 namespace Communication.Server.HTTP.Implementation.Server
