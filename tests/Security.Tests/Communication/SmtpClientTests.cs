@@ -28,11 +28,14 @@ namespace Security.Tests.Communication
                 writer.WriteLine("220 test ready");
                 string line;
                 var data = false;
+                var auth = false;
                 while ((line = reader.ReadLine()) != null)
                 {
                     lines.Add(line);
                     if (data) { if (line == ".") { data = false; writer.WriteLine("250 queued"); } continue; }
+                    if (auth) { auth = false; writer.WriteLine(line == "dQB1AHA=" ? "235 accepted" : "535 refused"); continue; }
                     if (line.StartsWith("EHLO")) { writer.WriteLine("250-test"); writer.WriteLine("250 AUTH PLAIN"); }
+                    else if (line == "AUTH PLAIN") { auth = true; writer.WriteLine("334 "); }
                     else if (line == "DATA") { data = true; writer.WriteLine("354 go"); }
                     else if (reject != null && line.StartsWith(reject)) writer.WriteLine("550 no such user");
                     else if (line == "QUIT") { writer.WriteLine("221 bye"); break; }
@@ -43,14 +46,14 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
-        public void MessageIsSubmittedWithDotsEscaped()
+        public void MessageIsSubmittedAfterPlainAuthenticationWithDotsEscaped()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
             {
                 var server = Serve(listener);
-                using (var smtp = new SmtpClient { HostName = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, AllowUnsecure = true })
+                using (var smtp = new SmtpClient { HostName = "127.0.0.1", Port = ((IPEndPoint)listener.LocalEndpoint).Port, AllowUnsecure = true, UserName = "u", Password = "p" })
                 {
                     smtp.Connect();
                     Assert.Contains("AUTH-PLAIN", smtp.Capabilities);
@@ -63,7 +66,7 @@ namespace Security.Tests.Communication
                     });
                 }
                 Assert.True(server.Wait(5000));
-                Assert.Equal(new[] { "EHLO localhost", "MAIL FROM: <a@test>", "RCPT TO: <b@test>", "DATA", "Subject: x", "", "..hidden", "end", ".", "QUIT" }, server.Result);
+                Assert.Equal(new[] { "EHLO localhost", "AUTH PLAIN", "dQB1AHA=", "MAIL FROM: <a@test>", "RCPT TO: <b@test>", "DATA", "Subject: x", "", "..hidden", "end", ".", "QUIT" }, server.Result);
             }
             finally
             {
