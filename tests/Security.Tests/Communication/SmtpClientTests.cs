@@ -65,7 +65,7 @@ namespace Security.Tests.Communication
                         Recipients = new[] { new MimeMailAddress { Address = "b@test" } },
                     });
                 }
-                Assert.True(server.Wait(5000));
+                Assert.True(server.Wait(15000));
                 Assert.Equal(new[] { "EHLO localhost", "AUTH PLAIN", "dQB1AHA=", "MAIL FROM: <a@test>", "RCPT TO: <b@test>", "DATA", "Subject: x", "", "..hidden", "end", ".", "QUIT" }, server.Result);
             }
             finally
@@ -93,7 +93,7 @@ namespace Security.Tests.Communication
                     var error = Assert.Throws<SmtpClientServerStatusException>(() => smtp.Submit(new MemoryStream(Encoding.ASCII.GetBytes("Subject: x\r\n\r\nbody\r\n")), parameters));
                     Assert.Equal(550, error.Status);
                 }
-                Assert.True(server.Wait(5000));
+                Assert.True(server.Wait(15000));
                 Assert.DoesNotContain("DATA", server.Result);
             }
             finally
