@@ -28,6 +28,7 @@ namespace Security.Tests.Chat
             }
 
             StatusForm form = null;
+            ApplicationContext context = null;
             Exception uierror = null;
             var ready = new ManualResetEventSlim();
             var ui = new Thread(() =>
@@ -35,13 +36,14 @@ namespace Security.Tests.Chat
                 try
                 {
                     form = new StatusForm();
+                    context = new ApplicationContext();
                 }
                 catch (Exception x)
                 {
                     uierror = x;
                 }
                 ready.Set();
-                if (form != null) Application.Run();
+                if (form != null) Application.Run(context);
             });
             ui.SetApartmentState(ApartmentState.STA);
             ui.IsBackground = true;
@@ -56,8 +58,8 @@ namespace Security.Tests.Chat
             {
                 form.Invoke(new Action(() =>
                 {
+                    context.ExitThread();
                     form.Dispose();
-                    Application.ExitThread();
                 }));
                 ui.Join(5000);
             }
