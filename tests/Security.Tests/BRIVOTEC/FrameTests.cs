@@ -3,6 +3,8 @@ using System.IO;
 using System.Linq;
 using System.Text;
 
+using BRIVOTEC.Consensus.Data;
+using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Exceptions;
 using BRIVOTEC.Network.Logical;
@@ -104,6 +106,23 @@ namespace Security.Tests.BRIVOTEC
             Assert.True(stream.IsTransmissionCompleted);
             Assert.Equal(new byte[] { 1, 2, 3 }, buffer.Take(3).ToArray());
             Assert.Equal(2, notified);
+        }
+
+        [Fact]
+        public void ControlFrameReadsBackAheadOfItsContent()
+        {
+            var stream = new RelayStream();
+            ControlFrameSerializer.Serialize(stream, new ControlResponseHeader { ContentType = "statistics-summary" });
+            stream.Write(new byte[] { 42 }, 0, 1);
+            stream.Flush();
+
+            var header = Assert.IsType<ControlResponseHeader>(ControlFrameSerializer.Deserialize(stream));
+            Assert.Equal("statistics-summary", header.ContentType);
+            Assert.Null(header.ErrorMessage);
+            Assert.Equal(42, stream.ReadByte());
+
+            var other = new MemoryStream(new byte[] { 1, 0, 1, 0 });
+            Assert.Throws<NotSupportedException>(() => ControlFrameSerializer.Deserialize(other));
         }
     }
 }

@@ -15,6 +15,8 @@ namespace BRIVOTEC.Network.Physical.Serialization
     /// </summary>
     public class NetworkFrameWriter : BinaryWriter
     {
+        private readonly bool _leaveopen;
+
         public NetworkFrameWriter(Stream output, bool leaveOpen)
             : this(output, Encoding.UTF8, leaveOpen)
         {
@@ -23,6 +25,19 @@ namespace BRIVOTEC.Network.Physical.Serialization
         public NetworkFrameWriter(Stream output, Encoding encoding, bool leaveOpen)
             : base(output, encoding, leaveOpen)
         {
+            _leaveopen = leaveOpen;
+        }
+
+        /// <summary>
+        /// A stream left open is not flushed either: flushing a relay body ends it, and the caller
+        /// may write more after this writer (the writer holds no buffered data).
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (!_leaveopen)
+            {
+                base.Dispose(disposing);
+            }
         }
 
         /// <summary>
