@@ -15,13 +15,13 @@ namespace Common
         /// Splits a path at every slash or backslash; empty names are dropped, so "/a//b/" gives a, b and
         /// "/" or a null path gives no names. Other names, ".." among them, are kept as they are.
         /// </summary>
-        public static IEnumerable<string> Parse(string path)
+        public static PathElements Parse(string path)
         {
             if (null == path)
             {
-                return new string[0];
+                return new PathElements(new string[0]);
             }
-            return path.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+            return new PathElements(path.Split(Separators, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>
@@ -47,7 +47,7 @@ namespace Common
         /// </summary>
         public static string CombineURL(string baseurl, string path, bool escape)
         {
-            var names = Parse(path);
+            IEnumerable<string> names = Parse(path);
             if (escape)
             {
                 names = names.Select(Uri.EscapeDataString);

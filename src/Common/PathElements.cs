@@ -6,6 +6,10 @@ namespace Common
 {
 	public class PathElements : List<string>
 	{
+		/// <summary>Names already split, taken as they are (see <see cref="PathBuilder.Parse"/>).</summary>
+		public PathElements ( IEnumerable<string> names ) : base(names)
+		{
+		}
 
 		public PathElements ( string path )
 		{
