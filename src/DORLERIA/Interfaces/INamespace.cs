@@ -1,6 +1,7 @@
 namespace DORLERIA.Interfaces
 {
-    public interface INamespace
+    /// <summary>A namespace as a file system mounts it: its tree is read and written through <see cref="INamespaceIO"/>.</summary>
+    public interface INamespace : INamespaceIO
     {
     }
 }
