@@ -90,9 +90,9 @@ namespace DORLERIA.Security
 			}
 			return foundissuers;
 		}
-		protected override X509ChainPolicy GetChainPolicy()
+		protected virtual X509ChainPolicy GetChainPolicy()
 		{
-			var p = base.GetChainPolicy();
+			var p = new X509ChainPolicy();
 			// An unknown root is tolerated at this stage because PostValidateChain then checks the
 			// root against Trust.
 			p.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;

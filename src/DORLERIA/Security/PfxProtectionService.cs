@@ -352,7 +352,7 @@ namespace DORLERIA.Security
             ISecurityContext result = null;
             try
             {
-                PfxCertificateEntry ce = Validator.GetCertificateEntry(argcerts);
+                ICertificateEntry ce = Validator.GetCertificateEntry(argcerts);
                 result = ce.AssociateCredential(CreateCredential);
             }
             catch (Exception argex)

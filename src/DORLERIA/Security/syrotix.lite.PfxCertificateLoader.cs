@@ -1,7 +1,7 @@
 namespace DORLERIA.Security
 {
     using System;
-    using Serialization.BER;
+    using global::Serialization.BER;
     using System.Security.Cryptography.X509Certificates;
     using DORLERIA.Security.Data;
     public static class PfxCertificateLoader

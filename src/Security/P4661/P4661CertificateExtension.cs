@@ -54,7 +54,7 @@ namespace Security.P4661
 
         string ICertificateExtension.DisplayName => "P4661 DORLERIA Service Parameters";
 
-        BERNode ICertificateExtension.ToNode() => EncodeToNode();
+        BERNode ICertificateExtension.ToNode() => BERNode.CreateSequence(new[] { BERNode.CreateObjectIdentifier(ObjectIdentifier.Parse(OidText)), BERNode.CreateOctetString(EncodeToNode().GetOuterBytes(), null) });
 
         #region Encoding and Decoding
 

@@ -1,6 +1,0 @@
-namespace DORLERIA.Security
-{
-    public interface ICertificateCache
-    {
-    }
-}
