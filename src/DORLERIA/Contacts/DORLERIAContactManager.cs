@@ -22,7 +22,7 @@ namespace DORLERIA.Contacts
 {
     using Collections;
 
-    internal class DORLERIAContactManager : Stateful.StatefulObject, IContactManager
+    internal class DORLERIAContactManager : Common.Stateful.StatefulObject, IContactManager
     {
         private ICollectionManager _collections;
 

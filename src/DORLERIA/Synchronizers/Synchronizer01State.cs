@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Common;
-using Common.Extensions;
 using DORLERIA.Namespaces;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
@@ -202,7 +201,7 @@ namespace DORLERIA.Synchronizers
         /// <summary>
         /// Access to change filter.
         /// </summary>
-        public ChangeFilter Filter { get; set; }
+        public ChangeFiltration Filter { get; set; }
 
         /// <summary>
         /// Guards _csids when PushFilter is called from threads other than the event loop.

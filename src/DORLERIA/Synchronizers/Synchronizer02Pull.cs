@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Common;
-using Common.Extensions;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.Namespaces;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Common;
-using Common.Extensions;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.Namespaces;

@@ -1,6 +1,5 @@
 using System;
 using Common;
-using Common.Extensions;
 using DORLERIA.Changes;
 using DORLERIA.Extensions;
 using DORLERIA.Namespaces;

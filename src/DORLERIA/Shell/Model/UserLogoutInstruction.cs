@@ -48,7 +48,7 @@ namespace DORLERIA.Shell.Model
 
             // Clearing the security happens after the workspace close, so the close still runs
             // under the old identity.
-            ic.SetSecurity(null);
+            ic.SetSecurity((ISecurityContext)null);
         }
 
         private bool ShouldUnMountCollection(ICollectionManagerEntry entry, ISecurityContext security)
