@@ -5,7 +5,7 @@ namespace DORLERIA.Content
     /// <summary>Content that knows when it was changed and when its item was created.</summary>
     public interface IProvideChangeTime
     {
-        DateTime? ChangeTime { get; }
-        DateTime? Incarnation { get; }
+        DateTime ChangeTime { get; }
+        DateTime Incarnation { get; }
     }
 }

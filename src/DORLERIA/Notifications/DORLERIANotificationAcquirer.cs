@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Common;
 using DORLERIA.Security;
 using DORLERIA.Diagnostics;
-using DORLERIA.Runtime;
 using DORLERIA.Notifications.Abstract;
 
 namespace DORLERIA.Notifications
