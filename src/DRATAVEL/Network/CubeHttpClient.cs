@@ -372,7 +372,8 @@ namespace DRATAVEL.Network
 			{
 				Location = Location,
 				UserName = (Credential as ISecurityContext)?.UserName,
-				TokenFactory = GetAccessToken,
+				// the bearer token goes with the upgrade request, as with each HTTP request
+				AccessToken = await GetAccessToken (),
 			};
 
 			var socket = new ClientWebSocket (parameters);

@@ -1,0 +1,88 @@
+using System;
+using System.Net;
+using System.Threading.Tasks;
+using System.Web;
+
+using Communication.Server.HTTP;
+using Communication.Server.HTTP.Abstract;
+using Communication.Server.HTTP.WebSockets;
+
+using DRATAVEL;
+using DRATAVEL.Data;
+using DRATAVEL.Network;
+
+using Serialization.OBTANOR;
+
+using Xunit;
+
+namespace Security.Tests.DRATAVEL
+{
+    public class CubeNotificationListenerTests
+    {
+        /// <summary>
+        /// A host's web socket (as CUBE_GET upgrades): it reads the client's NotificationControl
+        /// and pushes one indication for the anchor named by the instance.
+        /// </summary>
+        private class Host : global::Communication.Interfaces.IHttpHandler, IRawSocketService
+        {
+            public event EventHandler Closed;
+            public string Instance;
+            public readonly TaskCompletionSource<bool> Attached = new TaskCompletionSource<bool>();
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                var connect = context.ConnectExtract();
+                ((IRawSocketContext)context).SwitchToRawMode(this);
+                context.ConnectConfirm(connect);
+            }
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var serializer = DRATAVELFactory.GetSerializer();
+                    var ws = new WebSocketProtocol(context);
+                    var frame = await ws.WaitForFrame();
+                    var buffer = new byte[frame.PayloadLength];
+                    for (int n = 0; n < buffer.Length;) n += await ws.ReadAsync(buffer, n, buffer.Length - n);
+                    Instance = serializer.DeserializeFromBuffer<NotificationControl>(buffer).Instance;
+                    await Attached.Task;
+
+                    foreach (var message in new object[] { new NotificationControl { Instance = Instance }, new NotificationIndication { AnchorKey = new byte[] { 4, 5 } } })
+                    {
+                        var bytes = serializer.SerializeToArray(message);
+                        await ws.WriteAsync(bytes, 0, bytes.Length);
+                        await ws.FlushAsync();
+                    }
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        [Fact]
+        public async Task ListenerRegistersItsInstanceAndRaisesEachIndication()
+        {
+            var host = new Host();
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", host);
+
+                var client = new CubeHttpClient { Location = "http://127.0.0.1:" + server.Port + "/" };
+                var received = new TaskCompletionSource<byte[]>();
+
+                using (var listener = await client.CreateNotificationListener("i-1"))
+                {
+                    listener.AnchorAttachment += (s, e) => received.TrySetResult(e.AnchorKey);
+                    host.Attached.SetResult(true);
+
+                    Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                    Assert.Equal(new byte[] { 4, 5 }, received.Task.Result);
+                    Assert.Equal("i-1", host.Instance);
+                }
+            }
+        }
+    }
+}
