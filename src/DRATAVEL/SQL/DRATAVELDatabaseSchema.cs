@@ -31,6 +31,7 @@ namespace DRATAVEL.SQL
                 "CUBE_U_CONFIGURATION",
                 "CUBE_U_BACKUP",
                 "CUBE_U_JOB",
+                "CUBE_U_POLICY",
 
                 "CUBE_P_CertificateRegister",
                 "CUBE_P_CertificateLookup",
@@ -65,7 +66,15 @@ namespace DRATAVEL.SQL
                 "CUBE_P_ReplicationStatus",
                 "CUBE_P_JobFetch",
                 "CUBE_P_JobReport",
-                "CUBE_P_JobSchedule"
+                "CUBE_P_JobSchedule",
+
+                "CUBE_P_ReplicationRead",
+                "CUBE_P_RW_Anchor",
+                "CUBE_P_RW_Attachment",
+                "CUBE_P_RW_AccessControl",
+                "CUBE_P_RW_Policy",
+                "CUBE_P_RW_Retention",
+                "CUBE_P_RW_Signature"
             );
         }
     }

@@ -23,13 +23,14 @@ namespace Security.Tests.DRATAVEL
             Assert.All(objects, o => Assert.Equal(o.Name.StartsWith("CUBE_U_") ? SqlSchemaObjectType.table : SqlSchemaObjectType.procedure, o.ObjectType));
             Assert.True(objects.FindLastIndex(o => o.ObjectType == SqlSchemaObjectType.table) < objects.FindIndex(o => o.ObjectType == SqlSchemaObjectType.procedure));
 
-            var src = Path.Combine(FindSource(), "DRATAVEL", "SQL");
-            var called = Directory.GetFiles(src, "*.cs", SearchOption.AllDirectories)
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(CUBE_P_[A-Za-z]+)\"").Cast<Match>().Select(m => m.Groups[1].Value))
+            var called = new[] { "SQL", "Replication" }
+                .SelectMany(folder => Directory.GetFiles(Path.Combine(FindSource(), "DRATAVEL", folder), "*.cs", SearchOption.AllDirectories))
+                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "\"(CUBE_P_[A-Za-z_]+)\"").Cast<Match>().Select(m => m.Groups[1].Value))
                 .Distinct()
                 .ToList();
 
             Assert.Contains("CUBE_P_AuthCheck", called);
+            Assert.Contains("CUBE_P_RW_Signature", called);
 
             Assert.All(called, name => Assert.Contains(objects, o => o.Name == name));
         }

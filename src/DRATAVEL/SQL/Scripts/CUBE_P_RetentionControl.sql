@@ -13,6 +13,10 @@ begin
 
     if @Action in (0, 1)        -- retain
     begin
+        declare @policykey varbinary(32) = hashbytes('SHA2_256', isnull(@UserName, N'') + N'/' + @policy);
+        if not exists (select 1 from CUBE_U_POLICY where PolicyKey = @policykey)
+            insert into CUBE_U_POLICY (PolicyKey, PolicyOwner, StorageGroup, CreatedTime) values (@policykey, @UserName, @policy, sysutcdatetime());
+
         if not exists (select 1 from CUBE_U_RETENTION where ItemKey = @ItemKey and PolicyName = @policy and Kind = @Kind)
             insert into CUBE_U_RETENTION (ItemKey, PolicyName, Kind, PolicyOwner, PolicyDisposition, RetentionDisposition, StartTime)
             values (@ItemKey, @policy, @Kind, @UserName, 1, 1, sysutcdatetime());

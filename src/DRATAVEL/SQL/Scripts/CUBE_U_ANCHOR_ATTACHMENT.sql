@@ -2,6 +2,7 @@ create table CUBE_U_ANCHOR_ATTACHMENT
 (
     AttachmentID        int identity(1,1) not null primary key,
     AnchorKey           varbinary(32)   not null,
+    AttachmentKey       varbinary(32)   null,
     ContentKey          varbinary(32)   null,
     ContentType         nvarchar(256)   not null,
     ContentIndex        nvarchar(256)   not null,
