@@ -112,7 +112,7 @@ namespace DORLERIA.Namespaces
 		/// <summary>
 		/// Returns the current change path as a slash notation ("A/B/C").
 		/// </summary>
-		public string PathString => PathOperations.CombineNames(Path);
+		public string PathString => Common.PathBuilder.CombineNames(Path, "/");
 
 		/// <summary>
 		/// The transfer context given in the write options.
