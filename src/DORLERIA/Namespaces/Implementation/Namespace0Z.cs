@@ -11,7 +11,6 @@ using DORLERIA.Streams;
 using DORLERIA.Synchronizers;
 using DORLERIA.Validation;
 
-using static Common.Diagnostics.AssertionSupport;
 
 namespace DORLERIA.Namespaces.Implementation
     {

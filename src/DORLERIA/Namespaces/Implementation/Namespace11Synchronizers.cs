@@ -9,7 +9,6 @@ using DORLERIA.Extensions;
 using DORLERIA.Interfaces;
 using DORLERIA.Synchronizers;
 
-using static Common.Diagnostics.AssertionSupport;
 
 namespace DORLERIA.Namespaces.Implementation
     {

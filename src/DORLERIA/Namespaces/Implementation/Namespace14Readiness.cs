@@ -6,7 +6,6 @@ using DORLERIA.Changes;
 using DORLERIA.Interfaces;
 using DORLERIA.Namespaces.Implementation;
 
-using static Common.Diagnostics.AssertionSupport;
 
 namespace DORLERIA.Namespaces.Implementation
     {
