@@ -1,4 +1,4 @@
-namespace DORLERIA.Publications
+namespace DORLERIA.Publications.Data
 {
     public enum PublicationBindingDisposition
     {
