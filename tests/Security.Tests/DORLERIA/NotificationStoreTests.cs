@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DORLERIA.Interfaces;
+using DORLERIA.Notifications;
+using Xunit;
+
+namespace Security.Tests.DORLERIA
+{
+    public class NotificationStoreTests
+    {
+        class MemoryFileAccessor : IFileAccessor
+        {
+            public string FileName => "notifications.xml";
+            public bool IsOpen { get; private set; }
+            public Stream Content { get; } = new MemoryStream();
+            public event EventHandler FileModified { add { } remove { } }
+            public Task Open(bool exclusive) { IsOpen = true; return Task.CompletedTask; }
+            public Task Close() { IsOpen = false; return Task.CompletedTask; }
+        }
+
+        class Info : INotificationInfo
+        {
+            public string Kind { get; set; }
+            public string Instance { get; set; }
+            public string Content { get; set; }
+            public DateTime EventTime { get; set; }
+            public string Header { get; set; }
+            public string Body { get; set; }
+            public string Actions { get; set; }
+            public object Parameters { get; set; }
+            public NotificationReceiptStatus Status { get; set; }
+            public bool ShouldCapture => true;
+        }
+
+        [Fact]
+        public async Task NewNotificationsStartUnseenAndAreFoundByTheirReceiptStatusOnceSeen()
+        {
+            var store = new DORLERIANotificationStore(new MemoryFileAccessor());
+
+            await store.Update(new Info { Kind = "chat:msg", Instance = "m1", Header = "hello", Status = NotificationReceiptStatus.Seen });
+            var unseen = await store.ReadNotifications(new Dictionary<string, string> { ["Status"] = "unseen" });
+            Assert.Equal("m1", unseen.Single().Instance);
+
+            Assert.True(await store.SetReceiptStatus("chat:msg", "m1", NotificationReceiptStatus.Seen));
+            var seen = await store.ReadNotifications(new Dictionary<string, string> { ["Status"] = "SEEN" });
+            Assert.Equal(NotificationReceiptStatus.Seen, seen.Single().Status);
+            Assert.Empty(await store.ReadNotifications(new Dictionary<string, string> { ["Status"] = "unseen" }));
+        }
+    }
+}
