@@ -185,7 +185,7 @@ namespace DRATAVEL.Network
 					.ToSeparatorList ("&");
 			}
 
-			var content = new StreamContent (source);
+			var content = new SourceContent (source);
 			content.Headers.ContentType = new MediaTypeHeaderValue ("application/octet-stream");
 
 			using (var response = await Send (HttpMethod.Post, location, content))
@@ -473,6 +473,28 @@ namespace DRATAVEL.Network
 		}
 
 		#endregion
+
+		/// <summary>
+		/// The body of a PUT: the caller's stream, copied as it is sent and left open (the caller
+		/// owns it).
+		/// </summary>
+		private class SourceContent : HttpContent
+		{
+			public SourceContent (Stream source)
+			{
+				Source = source ?? throw new ArgumentNullException (nameof (source));
+			}
+
+			private Stream Source { get; }
+
+			protected override Task SerializeToStreamAsync (Stream stream, TransportContext context) => Source.CopyToAsync (stream);
+
+			protected override bool TryComputeLength (out long length)
+			{
+				length = Source.CanSeek ? Source.Length - Source.Position : -1;
+				return Source.CanSeek;
+			}
+		}
 
 		private void Trace (bool condition, string message, params object[] data)
 		{

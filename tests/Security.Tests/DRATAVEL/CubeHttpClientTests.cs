@@ -108,7 +108,9 @@ namespace Security.Tests.DRATAVEL
                 Assert.False(await client.Head(new byte[32]));
 
                 var content = new byte[] { 1, 2, 3 };
-                Assert.Equal(content.ToSHA256(), await client.Put(new MemoryStream(content)));
+                var source = new MemoryStream(content);
+                Assert.Equal(content.ToSHA256(), await client.Put(source));
+                Assert.True(source.CanRead);
 
                 Assert.Contains("POST STATUS", host.Requests);
                 Assert.Contains("GET HEAD?d=" + key.ToBase32(), host.Requests);
