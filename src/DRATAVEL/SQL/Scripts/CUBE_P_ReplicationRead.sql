@@ -20,7 +20,7 @@ begin
         from CUBE_U_POLICY;
 
     declare anchors cursor local fast_forward for
-        select top (@MaxCount) AnchorKey, max(UpdateTime) as RTS from CUBE_U_ANCHOR_ATTACHMENT
+        select top (case when @MaxCount > 0 then @MaxCount else 2147483647 end) AnchorKey, max(UpdateTime) as RTS from CUBE_U_ANCHOR_ATTACHMENT
             where (@EntityKey is null or AnchorKey = @EntityKey)
             group by AnchorKey
             having max(UpdateTime) > @RTSAfter and max(UpdateTime) <= @RTSBefore
