@@ -103,7 +103,7 @@ namespace DRATAVEL.SQL
             return new QueryResponse
             {
                 AnchorKey = anchorkey,
-                Attachments = records.OfType<AttachResult> ().Where (e => e.Disposition != AttachDisposition.Failed || e.ContentKey != null).ToList (),
+                Attachments = records.OfType<AttachResult> ().ToList (),
             };
         }
 
