@@ -6,8 +6,6 @@ namespace Communication.Client.UDP
     using System.Collections.Generic;
     using System.Threading;
 
-    using Communication.Client;
-
     using Common;
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Web;
-using Communication.Interfaces;
 
 namespace Communication.Server.HTTP
 {

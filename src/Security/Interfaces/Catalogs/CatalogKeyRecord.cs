@@ -1,5 +1,3 @@
-using Security.Interfaces.KeyStores;
-
 namespace Security.Interfaces.Catalogs
 {
     /// <remarks>

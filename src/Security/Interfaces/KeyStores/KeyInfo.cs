@@ -1,5 +1,3 @@
-using Security.Interfaces.KeyStores;
-
 namespace Security.Interfaces.KeyStores
 {
     public class KeyInfo

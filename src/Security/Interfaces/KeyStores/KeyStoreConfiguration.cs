@@ -1,5 +1,3 @@
-using Security.Interfaces;
-using Security.Interfaces.KeyStores;
 using Security.Persistence;
 using System;
 

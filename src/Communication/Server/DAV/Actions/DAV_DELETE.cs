@@ -1,5 +1,3 @@
-using Communication.Interfaces;
-
 namespace Communication.Server.DAV.Actions
 {
     /// <summary>

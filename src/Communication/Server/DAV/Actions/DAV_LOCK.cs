@@ -1,10 +1,6 @@
 using System;
 using System.Threading.Tasks;
 
-using Communication.Interfaces;
-using Communication.Interfaces.DAV;
-using Communication.Server.DAV.Abstract;
-
 namespace Communication.Server.DAV.Actions
 {
     /// <summary>

@@ -1,16 +1,11 @@
 using System;
 using System.Threading.Tasks;
 using System.Web;
-using Communication.Exceptions;
-using Communication.Server.HTTP.Abstract;
 using Communication.Interfaces;
-using Security.Interfaces.Authentication;
 using IHttpAsyncHandler = Communication.Interfaces.IHttpAsyncHandler;
 
 namespace Communication.Server.HTTP.Wrappers
 {
-    using Communication.Server.HTTP.Abstract;
-
     class CallHandlerWrapper :  WebHandlerWrapper, IHttpAsyncHandler
     {
         public IWebHandlerCall Handler { get; }

@@ -1,8 +1,5 @@
 using System.Web;
-using Communication.Exceptions;
-using Communication.Server.HTTP.Abstract;
 using Communication.Interfaces;
-using Security.Interfaces.Authentication;
 
 namespace Communication.Server.HTTP.Wrappers
 {

@@ -3,10 +3,8 @@ using System.Web;
 using Common;
 using Communication.Diagnostics;
 using Communication.Interfaces;
-using Communication.Server.HTTP.Abstract;
 using Communication.Server.HTTP.Messages;
 using Security;
-using Security.Interfaces.Passwords;
 
 namespace Communication.Server.HTTP.Implementation.Manager
 {

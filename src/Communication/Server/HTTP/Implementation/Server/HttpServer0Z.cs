@@ -1,7 +1,3 @@
-using Communication.Server.HTTP.Abstract;
-using Communication.Server.HTTP.Implementation.Context;
-using Common;
-
 namespace Communication.Server.HTTP.Implementation.Server
 {
     /// <summary>

@@ -8,7 +8,6 @@ using Communication.Exceptions;
 using Communication.Interfaces;
 using Communication.Server.Authentication;
 using Security;
-using Security.Interfaces;
 using Security.Interfaces.Authentication;
 
 namespace Communication.Server.HTTP.Implementation.Session

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Common;
-using Communication.Diagnostics;
 using Communication.Interfaces;
 
 namespace Communication.Server.HTTP.Implementation.Session

@@ -5,7 +5,6 @@ using Security;
 using Security.Interfaces.Authentication;
 using System;
 using System.Threading;
-using Communication.Server.Authentication;
 
 namespace Communication.Server.HTTP.Implementation.Session
 {
