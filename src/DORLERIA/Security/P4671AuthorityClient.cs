@@ -91,7 +91,12 @@ namespace DORLERIA.Security
             return result;
         }
 
-        public async Task<X509Certificate2Collection> RequestCertificate(CertificateRequest certreq)
+        // The request is encoded before the first await, so no state machine holds a
+        // CertificateRequest (a type Mono lacks; holding it breaks type scans of the assembly).
+        public Task<X509Certificate2Collection> RequestCertificate(CertificateRequest certreq)
+            => RequestCertificate(certreq.CreateSigningRequest());
+
+        async Task<X509Certificate2Collection> RequestCertificate(byte[] signingrequest)
         {
             // get root ca certificate:
 
@@ -104,10 +109,6 @@ namespace DORLERIA.Security
 
             var cacert = await response.Content.ReadAsByteArrayAsync();
             var rootca = new X509Certificate2(cacert);
-
-            // encode signing request:
-
-            var signingrequest = certreq.CreateSigningRequest();
 
             Trace(Verbose, "M4681-06: certificate request at " + rootca.Subject.Quote() + ":", BERExtensions.ToPrettyString(BERNode.Parse(signingrequest)));
 
