@@ -80,6 +80,8 @@ namespace Security.Tests.BRIVOTEC
                 using (var service = new EchoService(server))
                 using (var node = new Client(client) { ServiceAddress = service.Address })
                 {
+                    // the service's route reaches the client some time after the connection
+                    for (var waited = 0; !client.IsRouteAvailable(service.Address) && waited < 15000; waited += 50) await Task.Delay(50);
                     var output = await Within(node.TransactStream(new MemoryStream(Encoding.UTF8.GetBytes("hello"))), "transact");
                     Assert.Equal("HELLO", new StreamReader(output).ReadToEnd());
                 }
