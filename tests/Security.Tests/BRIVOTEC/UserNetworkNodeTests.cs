@@ -67,6 +67,29 @@ namespace Security.Tests.BRIVOTEC
         }
 
         [Fact]
+        public async Task ServicePublishedOnOneAdapterIsFoundFromAnother()
+        {
+            var ep = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());
+            using (var server = new InternetNetworkAdapter())
+            using (var client = new InternetNetworkAdapter())
+            {
+                server.Start();
+                client.Start();
+                server.Bind(ep, BindAction.Bind);
+                client.Bind(ep, BindAction.Connect);
+                using (var service = new EchoService(server))
+                using (var node = new Client(client))
+                {
+                    // once connected, the publication is forwarded to the other adapter and the lookup to this one
+                    for (var waited = 0; !client.IsRouteAvailable(service.Address) && waited < 15000; waited += 50) await Task.Delay(50);
+                    await Within(service.ServicePublishAsync("echo.remote", false), "publish");
+                    await Within(node.ServiceLookupAsync("echo.remote"), "lookup");
+                    Assert.Equal(service.Address, node.ServiceAddress);
+                }
+            }
+        }
+
+        [Fact]
         public async Task ClientTransactsAStreamAcrossAdapters()
         {
             var ep = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());

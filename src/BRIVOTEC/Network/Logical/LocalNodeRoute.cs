@@ -3,7 +3,7 @@ using BRIVOTEC.Network.Abstract;
 
 namespace BRIVOTEC.Network.Logical
 {
-    class LocalNodeRoute : ILocalRoute
+    class LocalNodeRoute : ILocalRoute, ILogicalRouteOptions
     {
         protected INetworkAdapter Adapter { get; }
 
