@@ -55,6 +55,8 @@ namespace Applications.Chat
 
         protected bool ShowContent => ClassTrace.IsTraceEnabled(typeof(ChatPostContentTraceFlag));
 
+        protected bool ShowIO => ShowContent;
+
         private string ValidateContentType()
         {
             var result = this.Request.ContentType.Split(';').Select(e => e.Trim().ToLower()).FirstOrDefault();

@@ -13,5 +13,7 @@ namespace MIBEVIA.Messages
         public List<Amount> Vouchers;
         public List<ReferenceElement> References;
         public byte[] Coin;
+        // Filled in from the minter's coin inquiry; not part of the encoded message.
+        public bool WasConsumed;
     }
 }

@@ -226,7 +226,7 @@ typeof(Data.CertificateList),
        typeof(DORLERIA.Publications.Data.PublicationStatusRecord),
        typeof(DORLERIA.Publications.Data.PublicationStatusResult),
        typeof(DORLERIA.Publications.Data.PublicationHistoryRecord),
-       typeof(DORLERIA.Publications.Data.PublicationEventKind),
+       typeof(DORLERIA.Publications.PublicationEventKind),
 
        typeof(Data.Dashboard.PostingBucket),
 

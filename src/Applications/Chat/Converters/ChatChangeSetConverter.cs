@@ -312,7 +312,7 @@ namespace Applications.Chat.Converters
                     };
                 }
 
-                foreach(var e in ChatMenuFactory.GetActions(presentation: presentation, change: change, forsubordinates: false, alter: mff))
+                foreach(var e in ChatMenuFactory.GetActions(presentation: presentation, change: change, ischild: false, flagsfilter: mff))
                 {
                     yield return e;
                 }

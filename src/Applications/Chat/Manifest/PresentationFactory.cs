@@ -3,6 +3,7 @@ namespace Applications.Chat.Manifest
 #region using
 
 using DORLERIA;
+using Common;
 
 using System;
 using System.Linq;

@@ -4,6 +4,7 @@ namespace Applications.Chat.Manifest
 
 using DORLERIA;
 using DORLERIA.Changes;
+using DORLERIA.Manifest;
 
 using Data;
 

@@ -4,6 +4,8 @@ namespace Applications.Chat.Manifest
 
 using DORLERIA;
 using DORLERIA.Changes;
+using Common;
+using DORLERIA.Manifest;
 
 using Data;
 
@@ -27,7 +29,7 @@ class WorkspacePresentationModel : PresentationModel
     /// </summary>
     public override IAONDAVObject GetDAVObject(IDAVFileSystemBinding2 fs, bool createif = false)
     {
-        var result = (IAONDAVObject)fs.GetSingle(this.CacheEntry.Path, false);
+        var result = (IAONDAVObject)fs.GetSingle(this.CacheEntry.Path);
         if(!result.IsExisting)
         {
             if(createif)
@@ -36,7 +38,7 @@ class WorkspacePresentationModel : PresentationModel
                 {
                     // Creates a directory, never a file, even for file entries.
                     result.Projector.CreateDirectory(result.RelativePath.ToPath());
-                    result = (IAONDAVObject)fs.GetSingle(this.CacheEntry.Path, false);
+                    result = (IAONDAVObject)fs.GetSingle(this.CacheEntry.Path);
                 }
                 else
                 {

@@ -9,6 +9,8 @@ using System.Threading.Tasks;
 namespace Applications.Chat.Services
 {
     using DORLERIA;
+    using DORLERIA.Changes;
+    using DORLERIA.Collections;
     using DORLERIA.Collections.Abstract;
     using DORLERIA.Extensions;
     using DORLERIA.Namespaces;

@@ -128,7 +128,7 @@ namespace Applications.Chat.Services
                 {
                     DashboardBucketFactory.Trace("M5109-10: content summary from " + mentry.Path.Append(change.Name).ToRootedPath() + " ...");
 
-                    using (var content = await mentry.ReadContent(change.Name))
+                    using (var content = await mentry.ReadContent(new[] { change.Name }))
                     {
                         using (var sr = new StreamReader(content, Encoding.UTF8))
                         {

@@ -10,6 +10,7 @@ namespace Applications.Chat.Data.Wallet
         Reverted,
         Consumed,
         NotFound,
-        Received
+        Received,
+        NotConsumed
     }
 }

@@ -192,7 +192,7 @@ namespace Applications.Chat.Manifest.Presentations
 					Trace( false, $"M4379-13: CHAT manifest resource {filename.Quote()} using [{reader.GetType().Name}] ...", mrp.ToDebugString() );
 
 					// The content stream is disposed even when the reader throws.
-					using( var s = await Entry.ReadContent( filename ) ) {
+					using( var s = await Entry.ReadContent( new[] { filename } ) ) {
 						manifest = reader.Read( s, mrp );
 					}
 				}

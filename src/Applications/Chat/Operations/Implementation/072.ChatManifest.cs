@@ -232,10 +232,10 @@ namespace Applications.Chat.Operations.Implementation
         publish.WithRepositories(storagelocations.Items.Select(r => RM.GetRepositoryLocator(r.URI)));
 
       var publishers = Properties.Publishers;
-      // Publisher locations are added with addpublisher set, which sets them apart from the plain
+      // Publisher locations are added with forcatalog set (as catalog repositories), which sets them apart from the plain
       // repository locations added above.
       if (publishers != null)
-        publish.WithRepositories(publishers.Items.Select(r => RM.GetRepositoryLocator(r.URI)), addpublisher: true);
+        publish.WithRepositories(publishers.Items.Select(r => RM.GetRepositoryLocator(r.URI)), forcatalog: true);
 
       await publish.ExecuteAsync(this);
 

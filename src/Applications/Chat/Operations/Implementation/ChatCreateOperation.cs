@@ -9,6 +9,7 @@ using DORLERIA;
 using DORLERIA.Changes;
 using DORLERIA.Collections;
 using DORLERIA.Manifest;
+using DORLERIA.Shell.Model;
 using DORLERIA.Publications;
 using Applications.Chat.Data;
 using Applications.Chat.Exceptions;

@@ -124,7 +124,7 @@ namespace Applications.Chat.Operations.Implementation
             var repository = ValidateRepository(Command.Repository);
             if (repository != null)
             {
-                await repository.GetStatus();
+                await repository.GetStatus(null);
             }
         }
 

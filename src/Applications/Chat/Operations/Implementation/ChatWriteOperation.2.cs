@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Common;
 using DORLERIA;
 using DORLERIA.Changes;
+using DORLERIA.Extensions;
 using Applications.Chat.Data;
 
 namespace Applications.Chat.Operations.Implementation

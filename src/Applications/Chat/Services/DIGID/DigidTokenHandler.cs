@@ -25,7 +25,7 @@ namespace Applications.Chat.Services.DIGID
     {
         public IAONProtectionService Protection { get; }
 
-        protected bool Verbose => IsTraceEnabled(typeof(DigidTokenHandler));
+        protected bool Verbose => ClassTrace.IsTraceEnabled(typeof(DigidTokenHandler));
 
         public DigidTokenHandler(IAONProtectionService protection)
         {

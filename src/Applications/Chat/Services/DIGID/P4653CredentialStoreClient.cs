@@ -24,7 +24,7 @@ namespace Applications.Chat.Services.DIGID
 
         public override string ToString() => GetType().Name;
 
-        override public bool Verbose => base.Verbose || IsTraceEnabled(typeof(ChatScmClientTraceFlag));
+        override public bool Verbose => base.Verbose || ClassTrace.IsTraceEnabled(typeof(ChatScmClientTraceFlag));
 
         public async Task<byte[]> ReadRecord(string key)
         {

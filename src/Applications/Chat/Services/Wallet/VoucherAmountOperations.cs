@@ -6,7 +6,7 @@ namespace Applications.Chat.Services.Wallet
 {
 	public static class VoucherAmountOperations
 	{
-		public static VoucherAmount FromDecimal(decimal argument, string unit = null)
+		public static VoucherAmount FromDecimal(this decimal argument, string unit = null)
 		{
 			var result = new VoucherAmount();
 

@@ -523,7 +523,7 @@ namespace Applications.Chat.Services.Wallet.VX
             // With an empty balance list, a default Amount is used, so the balance becomes zero
             // instead of failing.
             var amount = VA.Balance.FirstOrDefault() ?? new Amount();
-            UpdateBalance(TransferDisposition.Received, ChatVxConverter.Vx2VaAmount(amount), false);
+            UpdateBalance(1, ChatVxConverter.Vx2VaAmount(amount), false);
         }
 
         private void AddReferenceElement(ref List<ReferenceElement> erefs, string typeid, string argument)
