@@ -1,5 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
+using DORLERIA.Converters;
 using DORLERIA.Security;
 using DRATAVEL.Data;
 using Common;

@@ -12,6 +12,7 @@ using DORLERIA.Streams.Caching;
 using Security.Context;
 
 using DRATAVEL.Data;
+using DRATAVEL.Exceptions;
 using DRATAVEL.Jobs;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Publisher;
