@@ -2,6 +2,7 @@ using DORLERIA.Publications.Abstract;
 using DORLERIA.Publications.Data;
 using Common;
 using DORLERIA.Replication;
+using DORLERIA.Security;
 using Security.Context;
 using System;
 using System.Linq;
