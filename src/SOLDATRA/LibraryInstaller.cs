@@ -24,9 +24,11 @@ namespace SOLDATRA
     public static class LibraryInstaller
     {
         /// <summary>
-        /// Must be set before Status is first read; the builder reads it once.
+        /// Must be set before Status is first read; the builder reads it once. Taken from the
+        /// program's settings (appSettings "LibraryDistribution"); without it the built-in source
+        /// location is used.
         /// </summary>
-        public static string CustomDistributionURL = null;
+        public static string CustomDistributionURL = System.Configuration.ConfigurationManager.AppSettings["LibraryDistribution"];
         /// <summary>
         /// Detection runs once, lazily, on a worker task.
         /// </summary>
