@@ -25,7 +25,7 @@ namespace DORLERIA
         /// <summary>Gets the status of the repository.</summary>
         Task<RepositorySessionStatus> GetStatus(ISecurityContext security, params string[] actions);
         /// <summary>Gets the value of a property of the repository.</summary>
-        Task<T> GetProperty<T>(ISecurityContext security, string propname);
+        Task<T> GetProperty<T>(ISecurityContext security, string propname = null);
         /// <summary>Clears all property and status caches.</summary>
         void Clear();
     }

@@ -20,7 +20,8 @@ namespace DORLERIA.Database
     /// </summary>
     internal class AONDBCacheRepository
         : AONDBObject,
-        IStreamRepository
+        IStreamRepository,
+        IRepository
     {
         /// <summary>
         /// Gets the delegate that supplies database connections on demand.

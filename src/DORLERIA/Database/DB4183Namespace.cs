@@ -206,7 +206,7 @@ namespace DORLERIA.Database
         /// write access to the database content.
         /// </remarks>
         public string UserName
-              => this.Security.GetUserName();
+              => this.Security?.UserName;
 
         /// <summary>
         /// Gets a reference to the virtual security context that
@@ -410,7 +410,7 @@ namespace DORLERIA.Database
                 {
                     UserName = this.UserName,
                     DefaultRepository =
-                        this.Repository
+                        this.Repository as IRepository
                 };
 
         /// <inheritdoc cref="INamespaceIO.Write(ChangeSet, WriteOptions)"/>
@@ -703,7 +703,7 @@ namespace DORLERIA.Database
             IRepository repository)
         {
             // W5016-30: use the repository that was specified, or default ...
-            repository = repository ?? this.Repository;
+            repository = repository ?? this.Repository as IRepository;
 
             // Compared by reference, so an equal but different repository object still warns.
             if ((object) repository != this.Repository)

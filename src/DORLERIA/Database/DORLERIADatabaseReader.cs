@@ -358,7 +358,7 @@ namespace DORLERIA.Database
 
         public static Change ParseChange(ChangeRecord record, string name, IStreamContent content)
         {
-            var change = new ChangeRadical(record.Kind, record.Incarnation, record.ChangeTime, obj: content, author: record.Author, archivalticks: record.RTS.Ticks);
+            var change = new ChangeRadical(record.Kind, record.Incarnation, record.ChangeTime, content: content, author: record.Author, rts: record.RTS.Ticks);
 
             Change result = ChangeSetFactory.Change(name, change);
             return result;

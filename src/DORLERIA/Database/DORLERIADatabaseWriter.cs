@@ -8,7 +8,6 @@ using Common;
 using Common.Data;
 using Security;
 using Security.Context;
-using Security.Cryptography;
 using Security.Streams;
 using DORLERIA.Changes;
 using DORLERIA.Content.Streams;

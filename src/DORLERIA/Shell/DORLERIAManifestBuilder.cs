@@ -8,6 +8,7 @@ using DORLERIA.Changes;
 using DORLERIA.Content;
 using DORLERIA.Converters;
 using DORLERIA.Diagnostics;
+using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Interfaces;
 using DORLERIA.Manifest;

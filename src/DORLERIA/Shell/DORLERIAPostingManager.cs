@@ -166,7 +166,7 @@ namespace DORLERIA.Shell
 
 			if (thischange != null)
 			{
-				if (thischange.Content is DORLERIA.Streams.IStreamContent streamcontent)
+				if (thischange.Content is DORLERIA.IStreamContent streamcontent)
 				{
 					using (var thisstream = DORLERIAStreamFactory.OpenFile(streamcontent, null))
 					{

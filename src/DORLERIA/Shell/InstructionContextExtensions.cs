@@ -17,6 +17,7 @@ using DORLERIA.Replication.Data;
 using DORLERIA.Security;
 using DORLERIA.Shell.Abstract;
 using DORLERIA.Shell.Data;
+using DORLERIA.Shell.Model;
 using Communication.Client.WebSocket.MIF;
 using DRATAVEL.Data;
 using Common;

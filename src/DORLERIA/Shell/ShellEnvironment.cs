@@ -17,6 +17,7 @@ using DORLERIA.Shell.Model;
 
 using Security;
 using Security.Context;
+using Security.Interfaces.Passwords;
 
 namespace DORLERIA.Shell
 {

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
-using DRATAVEL.Security.Synchronous;
 
 using Security.Context;
 using Security.Certificates;

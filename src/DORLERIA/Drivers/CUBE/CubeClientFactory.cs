@@ -13,7 +13,6 @@ using DORLERIA.Drivers.CUBE;
 using DORLERIA.Drivers.CUBE.Abstract;
 
 using Security.Context;
-using Security.Cryptography;
 
 using CUBE4744;
 

@@ -3,15 +3,14 @@ using System.Net.Http;
 using System.Security.Cryptography;
 
 using Security.Context;
-using Security.Cryptography;
 
 using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
-using DRATAVEL.Security.Synchronous;
 
 using Common;
 
+using DORLERIA.Converters;
 using DORLERIA.Drivers.CUBE;
 
 namespace DORLERIA.Drivers.CUBE
@@ -19,6 +18,19 @@ namespace DORLERIA.Drivers.CUBE
     // M4653-04
     public static class CubeExtensions
     {
+        /// <summary>
+        /// A trusted name is a user name and key identifier pair already; any other name (e.g.
+        /// 'user1/KEYID') is parsed.
+        /// </summary>
+        public static SignerReference GetSignerReference(this ISecurityContext security)
+        {
+            if (security.IsTrustedName)
+            {
+                return new SignerReference() { UserName = security.UserName, KeyIdentifier = security.KeyIdentifier };
+            }
+            return QualifiedUserNameConverter.Parse(security.UserName);
+        }
+
         public static AttachmentSignature ComputeAttachmentSignature(
             this ISecurityContext security,
             byte[] anchorkey,

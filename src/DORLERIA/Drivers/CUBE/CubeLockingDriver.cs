@@ -6,12 +6,10 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
 
-using Security.Cryptography;
 
 using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Security;
-using DRATAVEL.Security.Synchronous;
 
 using DORLERIA.Repositories;
 using DORLERIA.Security;

@@ -11,12 +11,10 @@ using DRATAVEL;
 using DRATAVEL.Data;
 using DRATAVEL.Network;
 using DRATAVEL.Security;
-using DRATAVEL.Security.Synchronous;
 
 using CUBE4744;
 
 using Security.Context;
-using Security.Cryptography;
 
 using DORLERIA.Drivers.CUBE;
 using DORLERIA.Drivers.CUBE.Abstract;

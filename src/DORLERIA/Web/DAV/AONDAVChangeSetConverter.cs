@@ -424,7 +424,7 @@ namespace DORLERIA.Web.DAV
         /// A missing time, or one before 1974, is replaced with the current UTC time, e.g.
         /// DateTime.MinValue becomes now.
         /// </summary>
-        static void EmitCreationDate(XmlWriter writer, DateTime? ta)
+        static void EmitCreationDate(DAVXmlWriter writer, DateTime? ta)
         {
             var creationtime = ta ?? DateTime.UtcNow;
 
@@ -433,7 +433,7 @@ namespace DORLERIA.Web.DAV
             writer.WriteElementString("creationdate", creationtime.ToString("yyyy-MM-ddTHH:mm:ssZ"));
         }
 
-        void EmitLastModified(XmlWriter writer, DateTime? ta)
+        void EmitLastModified(DAVXmlWriter writer, DateTime? ta)
         {
             var lastchangetime = ta ?? DateTime.UtcNow;
 
@@ -441,12 +441,12 @@ namespace DORLERIA.Web.DAV
             writer.WriteElementString("getlastmodified", lastchangetime.ToString("r"));
         }
 
-        void EmitContentLength(XmlWriter writer, long  l)
+        void EmitContentLength(DAVXmlWriter writer, long  l)
         {
             writer.WriteElementString("getcontentlength", l.ToString());
         }
 
-        static void EmitResourceType(XmlWriter writer, bool iscollection)
+        static void EmitResourceType(DAVXmlWriter writer, bool iscollection)
         {
             writer.WriteStartElement("resourcetype");
 
@@ -459,13 +459,13 @@ namespace DORLERIA.Web.DAV
             writer.WriteEndElement();
         }
 
-        void EmitStatus(XmlWriter writer, bool existing)
+        void EmitStatus(DAVXmlWriter writer, bool existing)
         {
             var status = existing ? "HTTP/1.1 200 OK" : "HTTP/1.1 404 Not Found";
             writer.WriteElementString("status", status);
         }
 
-        void EmitSupportedLock(XmlWriter writer)
+        void EmitSupportedLock(DAVXmlWriter writer)
         {
             writer.WriteStartElement("supportedlock");
 
@@ -490,7 +490,7 @@ namespace DORLERIA.Web.DAV
         /// Owner text is parsed as an XML fragment first; if it parses it is copied as nodes,
         /// otherwise written as escaped text. DTDs are prohibited and no resolver is used.
         /// </summary>
-        static void WriteOwnerContent(XmlWriter writer, string owner)
+        static void WriteOwnerContent(DAVXmlWriter writer, string owner)
         {
             if (string.IsNullOrEmpty(owner))
             {
@@ -527,14 +527,14 @@ namespace DORLERIA.Web.DAV
             }
         }
 
-        void WriteLockURI(XmlWriter writer, string container, string uri)
+        void WriteLockURI(DAVXmlWriter writer, string container, string uri)
         {
             writer.WriteStartElement(container);
             writer.WriteElementString("href", uri);
             writer.WriteEndElement();
         }
 
-        void WriteLockElement(XmlWriter writer, string container, string valuetag)
+        void WriteLockElement(DAVXmlWriter writer, string container, string valuetag)
         {
             writer.WriteStartElement(container);
 

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Common;
 using Security.Context;
 using DRATAVEL;
+using DORLERIA.Converters;
 using DORLERIA.Exceptions;
 using DORLERIA.Repositories;
 using DORLERIA.Security;
