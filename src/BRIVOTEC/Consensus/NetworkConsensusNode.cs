@@ -667,7 +667,7 @@ namespace BRIVOTEC.Consensus
 
             // These are assigned peers that are not yet members, are unsynchronized, and have no
             // status exchange in flight. They are sent status only while the node is in Injection.
-            var unknown = this.Contingent.Nodes.Where(n => n.IsServiceAssigned && !n.IsMember && n.Synchronization == ContingentSynchronizationStatus.Unsynchronized && !n.IsStatusPending).ToList();
+            var unknown = this.Contingent.Nodes.Where(n => n.IsServiceAssigned && !n.IsMember && n.Synchronization == SynchronizationState.NotStarted && !n.IsStatusPending).ToList();
 
             if (this.State is Injection)
             {

@@ -62,7 +62,7 @@ namespace BRIVOTEC.Security {
         /// </summary>
         /// <param name="task"></param>
         protected void CheckTaskException(Task task) {
-            var exception = task.Exception;
+            Exception exception = task.Exception;
             if (exception != null) {
                 exception = ExceptionExtensions.PruneToSignificant(exception);
                 this.Warning(true, "W4759-10: CUBE authentication FATAL error: " + exception.Message, exception);

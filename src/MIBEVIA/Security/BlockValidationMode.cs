@@ -9,5 +9,16 @@ public enum BlockValidationMode
 
 	Validator,
 
-	MinterCoin
+	MinterCoin,
+
+	/// <summary>
+	/// The last block of the batch a validator is asked to sign: another name of Validator.
+	/// </summary>
+	Root = Validator,
+
+	/// <summary>
+	/// An earlier block of that batch, checked as the account book checks it: another name of
+	/// AccountBook.
+	/// </summary>
+	Branch = AccountBook
 }

@@ -216,7 +216,7 @@ namespace MIBEVIA.Services
 		}
 		private Task<ICredential> CredentialLookup (CredentialData cdata)
 		{
-			string
+			byte[]
 			keyid = SecurityConverter.GetKeyIdentifier (cdata);
 			return Scheme.LookupCredential(keyid);
 		}

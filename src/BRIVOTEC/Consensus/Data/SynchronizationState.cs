@@ -8,6 +8,10 @@ namespace BRIVOTEC.Consensus.Data
         NotStarted = 0,
         Pending = 1,
         Failed = 2,
-        Completed = 3
+        Completed = 3,
+        /// <summary>
+        /// The local node: it is not synchronized with itself.
+        /// </summary>
+        Registered = 4
     }
 }

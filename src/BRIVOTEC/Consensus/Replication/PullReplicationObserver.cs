@@ -1,4 +1,5 @@
 using Common;
+using BRIVOTEC.Consensus.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Network;

@@ -16,5 +16,9 @@ namespace BRIVOTEC.Security.Data
         ValidationPending = 5,
         InvalidSignature = 6,
         SignaturesValidated = 7,
+        /// <summary>
+        /// Another name of SignaturesValidated.
+        /// </summary>
+        accepted = SignaturesValidated,
     }
 }

@@ -5,6 +5,7 @@ using Common;
 
 using CUBE4744.Monitoring.Data;
 using CUBE4744.Monitoring.Abstract;
+using CUBE4744.Simulation;
 
 namespace CUBE4744.Monitoring.Operations
 {

@@ -383,7 +383,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
                     {
                         throw new UnexpectedResultException("E4081-05: unexpected result [" + result + "] in PUT response.");
                     }
-                    if (desto.Result.Status != StorageStatus.Success)
+                    if (desto.Result.Status != RelayStatus.Success)
                     {
                         Exception srcexp = null;
                         string errmsg;
@@ -504,10 +504,10 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         private void LocatorPushComplete(AttachMessage attach)
         {
-            // Exactly one attach result is expected; any other error code raises an exception
-            // instead of setting a failed state.
+            // Exactly one attach result is expected; a failed one raises an exception instead of
+            // setting a failed state.
             AttachResult result = attach.Results.TheOneAndOnly();
-            if (result.ErrorCode != AttachResultCode.Success)
+            if (result.Disposition == AttachDisposition.Failed)
             {
                 throw new ApplicationException("E4753-04: CUBE operation PUT locator ATTACH error: " + result.ErrorMessage);
             }
