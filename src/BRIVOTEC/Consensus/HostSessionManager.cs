@@ -4,6 +4,7 @@ using BRIVOTEC.Network;
 using BRIVOTEC.Network.Physical;
 using BRIVOTEC.Network.Physical.Serialization;
 using DRATAVEL.Data;
+using DRATAVEL.Network;
 using DRATAVEL.Network.Abstract;
 using Common;
 using Common.Stateful;

@@ -14,6 +14,7 @@ using BRIVOTEC.Consensus.Client.Operations.Abstract;
 using BRIVOTEC.Consensus.Data;
 using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
+using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Diagnostics;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
@@ -54,6 +55,14 @@ namespace BRIVOTEC.Consensus.Client
 		/// </summary>
 		public event ContingentTicketEventHandler TicketEvent;
 		public event AccessTokenEventHandler TokenEvent;
+
+		/// <summary>
+		/// A client process codes the contingent's messages too, with no consensus node in it.
+		/// </summary>
+		static ContingentClientNode()
+		{
+			ContingentMessageSerializer.Register();
+		}
 
 		/// <summary>
 		/// ctor.
