@@ -17,7 +17,6 @@ namespace Security.Tests.BRIVOTEC
             using (var server = new InternetNetworkAdapter())
             {
                 server.Start();
-                System.Threading.Thread.Sleep(500);
                 var node = new AdapterTests.RecordingNode();
                 var request = NetworkMessageFactory.CreateNetworkStatusRequest(node, server.LocalAddress);
                 request.Timestamp = DateTime.UtcNow;
