@@ -149,6 +149,16 @@ namespace Common
         }
 
         /// <summary>
+        /// The names of the container <paramref name="levels"/> levels up: a, b, c with 1 gives a, b; a path with
+        /// no more names than that gives no names.
+        /// </summary>
+        public static string[] GetContainerPathElements(this IEnumerable<string> path, int levels)
+        {
+            var names = path?.ToArray() ?? new string[0];
+            return names.Take(Math.Max(0, names.Length - levels)).ToArray();
+        }
+
+        /// <summary>
         /// Splits a path (see <see cref="PathBuilder.Parse"/>) into its last name and its container.
         /// </summary>
         public static PathInfo SplitPathInfo(this string path)

@@ -102,6 +102,11 @@ namespace Common {
         /// <summary>Same as <see cref="GetResultsAlong"/>.</summary>
         public IEnumerable<TreeResult<T>> AllAlong(IEnumerable<string> path) => GetResultsAlong(path);
 
+        /// <summary>The values stored along the path, the root first, without the default ones.</summary>
+        public IEnumerable<T> AllAlongPresent(IEnumerable<string> path) {
+            return Along(path).Where(n => !IsDefault(n.Value)).Select(n => n.Value).ToList();
+        }
+
         /// <summary>Calls the action for every value along the path, the root first, with the
         /// depth of its node (0 for the root).</summary>
         public void ForAllAlong(IEnumerable<string> path, Action<int, T> action) {

@@ -15,7 +15,7 @@ using Security.Context;
 namespace DORLERIA
 {
     /// <summary>A workspace: one tree of mounted collections, read and written by path.</summary>
-    public interface ICollectionManager : INamespaceIO
+    public interface ICollectionManager : INamespaceIO, ICollectionManagerBase, System.IServiceProvider
     {
         /// <summary>The application collection mounted as the default application.</summary>
         ICollectionManagerEntry ActiveApplication { get; }

@@ -521,7 +521,7 @@ namespace DORLERIA.Collections
                 // Mount errors are only logged; nothing awaits this task.
                 Mount().ContinueWith(t =>
                 {
-                    var exception = t.Exception;
+                    Exception exception = t.Exception;
                     if (exception != null)
                     {
                         exception = exception.PruneToSignificant();
@@ -670,7 +670,7 @@ namespace DORLERIA.Collections
             IRepositoryPreferences rpm;
             if (IsInventoryAvailable)
             {
-                var file = new SynchronizedFileAccessor(this, DefaultRepositorySettingsFileName, Data.LockDomain.Local);
+                var file = new SynchronizedFileAccessor(this, DefaultRepositorySettingsFileName, LockDomain.Local);
                 rpm = new RepositoryPreferencesManager(file);
                 Trace(Verbose, "M4841-13: repository preferences manager created.");
             }

@@ -7,12 +7,11 @@ using Security.Context;
 namespace DORLERIA.Collections
 {
     /// <summary>A collection mounted (or being mounted) into a workspace.</summary>
-    public interface ICollectionManagerEntry
+    public interface ICollectionManagerEntry : ICollectionHost
     {
         bool IsLocal { get; }
         ISecurityContext Author { get; }
         CollectionCachingStatus CachingStatus { get; }
-        string CollectionURI { get; }
         string FileName { get; }
         IFileSystemProjector FS { get; }
         int ID { get; }

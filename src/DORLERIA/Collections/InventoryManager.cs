@@ -19,6 +19,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
 using Common;
+using static Common.StringExtensions;
 using Common.Collections;
 using Common.Stateful;
 using Security;
@@ -267,7 +268,7 @@ namespace DORLERIA.Collections
             // The mount table is opened read-only here, while the other stores are opened for
             // writing.
             var fa = new SynchronizedFileAccessor(Workspace, DORLERIAWorkspace.DefaultMountTableFileName,
-                LockDomain.Local, readonlyaccess: true);
+                LockDomain.Local, access: FileAccess.Read);
             var mp = new MountManager(fa);
             _disposal.AddDisposal(mp);
             return mp;

@@ -60,7 +60,7 @@ namespace DORLERIA.Collections
         /// <summary>
         /// Finds the entry for a path and creates it if requested. Thread-safe.
         /// </summary>
-        public ILockEntry GetEntry(IEnumerable<string> path, bool createif)
+        public ILockEntry GetEntry(IEnumerable<string> path, bool createif = false)
         {
             lock (_tree)
             {

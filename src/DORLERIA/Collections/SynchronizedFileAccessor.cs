@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Linq;
 using Common;
+using Stateful = Common.Stateful;
 using DORLERIA.Collections.Data;
 using DORLERIA.Interfaces;
 using DORLERIA.Namespaces;

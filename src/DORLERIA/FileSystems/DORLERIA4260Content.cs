@@ -1,6 +1,7 @@
 using DORLERIA.Streams;
 using System;
 using System.IO;
+using Common;
 
 namespace DORLERIA.FileSystems
 {

@@ -156,7 +156,7 @@ namespace DORLERIA.FileSystems
             return binding;
         }
 
-        private SOLDATRA.IDataEngineAdapter ValidateAdapter()
+        private SOLDATRA.Interfaces.IDataEngineAdapter ValidateAdapter()
         {
             return new SOLDATRA.Client.ConnectionStringParser().ParseConnectionString(Binding.ConnectionString);
         }

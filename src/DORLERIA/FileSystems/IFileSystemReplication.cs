@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DORLERIA.Replication.Data;
+using DORLERIA.Streams;
 
 namespace DORLERIA.FileSystems
 {
@@ -9,6 +10,12 @@ namespace DORLERIA.FileSystems
     {
         /// <summary>The replication state of the collection and of each of its publications.</summary>
         CollectionReplicationStatus GetReplicationStatus();
+        /// <summary>The repositories the collection is bound to.</summary>
+        RepositoryLocatorList RepositoryBindings { get; }
+        /// <summary>Pushes local change-sets to a repository.</summary>
+        Task PushAsync(IRepositoryLocator repository);
+        /// <summary>Pulls change-sets from a repository.</summary>
+        Task PullAsync(IRepositoryLocator repository);
         /// <summary>Pushes local change-sets to a repository (the default one when null), waiting for completion.</summary>
         void Push(IRepositoryLocator repository);
         /// <summary>Pulls change-sets from a repository, waiting for completion.</summary>

@@ -61,6 +61,16 @@ namespace DORLERIA.FileSystems
 
         public Change Stats(string pathspec) => IO.GetStats(pathspec);
 
+        public void CreateDirectory(string pathspec) => IO.CreateDirectory(pathspec);
+
+        /// <summary>
+        /// Deletes through the namespace, which removes the file or directory from the disk.
+        /// </summary>
+        public void Delete(string pathspec)
+        {
+            IO.Write(ChangeSetFactory.CreateChangeSet().WithElement(ChangeSetFactory.Delete(pathspec)));
+        }
+
         public System.IO.Stream OpenFile(string pathspec, System.IO.FileMode mode = System.IO.FileMode.OpenOrCreate, System.IO.FileAccess access = System.IO.FileAccess.ReadWrite)
         {
             var localpathspec = System.IO.Path.Combine(_localpath, pathspec);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using DORLERIA.Changes;
 
 namespace DORLERIA.Namespaces
@@ -10,5 +11,7 @@ namespace DORLERIA.Namespaces
         INamespaceIO N { get; }
         ChangeRadical R { get; }
         string[] Path { get; }
+        /// <summary>The nodes of the children of this node; with <paramref name="sorted"/>, in file name order.</summary>
+        IEnumerable<INamespaceNode> GetChildren(bool sorted);
     }
 }

@@ -40,6 +40,14 @@ namespace DORLERIA.Namespaces
             _r = c.R;
         }
 
+        public IEnumerable<INamespaceNode> GetChildren(bool sorted)
+        {
+            IEnumerable<Change> children = N.GetChildren(Path)?.Elements ?? Enumerable.Empty<Change>();
+            if (sorted)
+                children = children.OrderBy(c => c.Name, new Comparers.FileNameComparer());
+            return children.Select(c => (INamespaceNode)new NamespaceNode(this, c)).ToList();
+        }
+
         public override string ToString()
         {
             return this.GetType().Name + "(" + PathBuilder.CombineURL(N.GetURI(), Path.ToPath(), false) + ")";

@@ -1,5 +1,6 @@
 using DORLERIA.Changes;
 using System;
+using System.Collections.Generic;
 
 namespace DORLERIA.Namespaces
 {
@@ -21,6 +22,11 @@ namespace DORLERIA.Namespaces
         /// The path is empty, so the null node works as an anchor with nothing under it.
         /// </summary>
         public string[] Path { get { return new string[0]; } }
+
+        /// <summary>
+        /// The null node has no children.
+        /// </summary>
+        public IEnumerable<INamespaceNode> GetChildren(bool sorted) => new INamespaceNode[0];
 
         internal NullNamespaceNode()
         {

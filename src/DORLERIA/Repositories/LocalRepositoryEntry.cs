@@ -22,7 +22,7 @@ namespace DORLERIA.Repositories
 			}
 			else
 			{
-				throw new NotSupportedException("E4374-21: DORLERIA repository local service [{0}] was not supported.".Format(typeof(T)));
+				throw new NotSupportedException(string.Format("E4374-21: DORLERIA repository local service [{0}] was not supported.", typeof(T)));
 			}
 		}
 	}

@@ -355,7 +355,7 @@ namespace DORLERIA.Repositories
 		/// Start monitoring of this session asynchronously.
 		/// </summary>
 		/// <param name="nocache">Whether to verify open a connection and clear cached status.</param>
-		public async Task<RepositoryMonitorStatus> GetStatus(Boolean nocache)
+		public async Task<RepositoryMonitorStatus> GetStatus(Boolean nocache = false)
 		{
 			String                loc    = this.Repository.Location;
 			RepositoryMonitorStatus result = new RepositoryMonitorStatus

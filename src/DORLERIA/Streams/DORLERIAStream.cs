@@ -576,14 +576,14 @@ namespace DORLERIA.Streams
       // Synchronous calls are refused while an event is being processed, because waiting on the
       // queue from inside it would block.
       Check(!IsProcessing);
-      ReadEvent e = new ReadEvent(buffer, offset, count, waitable: true);
+      ReadEvent e = new ReadEvent(buffer, offset, count, user: true);
       return QueueEvent(e).WaitAndValidate().Result;
     }
 
     public override IAsyncResult BeginRead(
       byte[] buffer, int offset, int count, AsyncCallback callback, object state)
     {
-      ReadEvent e = new ReadEvent(buffer, offset, count, waitable: true);
+      ReadEvent e = new ReadEvent(buffer, offset, count, user: true);
       if (callback != null)
       {
         e.OnComplete += (sender, args) => callback(e);
@@ -629,13 +629,13 @@ namespace DORLERIA.Streams
     public override void Write(byte[] buffer, int offset, int count)
     {
       Check(!IsProcessing);
-      WriteEvent e = new WriteEvent(buffer, offset, count, waitable: true);
+      WriteEvent e = new WriteEvent(buffer, offset, count, user: true);
       QueueEvent(e).WaitAndValidate();
     }
 
     public override IAsyncResult BeginWrite(byte[] buffer, int offset, int count, AsyncCallback callback, object state)
     {
-      WriteEvent e = new WriteEvent(buffer, offset, count, waitable: true);
+      WriteEvent e = new WriteEvent(buffer, offset, count, user: true);
       if (callback != null)
       {
         e.OnComplete += (sender, args) => callback(e);

@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Common;
 
 using DORLERIA.Diagnostics;
 using DORLERIA.Streams.Abstract;

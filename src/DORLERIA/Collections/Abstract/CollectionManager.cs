@@ -1243,7 +1243,7 @@ namespace DORLERIA.Collections.Abstract
             Task<IFileSystemProjector> task)
         {
             // RAISE EXCEPTION
-            var exception = task.Exception;
+            Exception exception = task.Exception;
             if (exception != null)
             {
                 exception = exception.PruneToSignificant();

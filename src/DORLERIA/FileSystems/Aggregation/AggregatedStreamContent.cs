@@ -86,6 +86,10 @@ namespace DORLERIA.FileSystems.Aggregation
         /// The digest is that of the original content, unchanged by where the bytes are stored.
         /// </summary>
         public byte[] CalculateDigest() => OriginalContent.OriginalDigest;
+        /// <summary>
+        /// The bytes are those of the original content, wherever the aggregate stores them.
+        /// </summary>
+        public Stream GetContent() => OriginalContent.GetContent();
         public bool Pin(object requestor) => true;
         public void SetSelectedRepository(object argument)
         {

@@ -6,6 +6,7 @@ using System.Linq;
 using Common;
 using DORLERIA.Streams;
 using DORLERIA.Streams.Abstract;
+using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Segments;
 
 namespace DORLERIA.FileSystems.Aggregation
@@ -76,7 +77,7 @@ namespace DORLERIA.FileSystems.Aggregation
                 && LocatorFormatter.FromSourceString(content.Source, default) is IStreamLocator rfo
                 && rfo.Segments.SegmentCount == 1
                 && rfo.Segments.Segments.First() is StreamSegment segment
-                && segment.Format == StreamFormat.Repository
+                && segment.Format == SegmentFormat.Content
                 && segment is RepositorySegment rs
                 && rs.StreamOffset == 0L)
             {

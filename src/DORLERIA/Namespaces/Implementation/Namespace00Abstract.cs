@@ -33,6 +33,13 @@ namespace DORLERIA.Namespaces.Implementation
         }
 
         /// <summary>
+        /// Marks the states in which attribute changes (interchange bindings) are applied at once.
+        /// </summary>
+        protected interface IAcceptAttributes
+        {
+        }
+
+        /// <summary>
         /// Opening states and Ready accept attributes; Closing and Final do not implement
         /// IAcceptAttributes.
         /// </summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using DORLERIA.Publications;
 
 namespace DORLERIA.Repositories.Data {
@@ -41,5 +42,10 @@ namespace DORLERIA.Repositories.Data {
         /// The repository settings.
         /// </summary>
         public RepositorySettings Settings;
+
+        /// <summary>
+        /// All services the repository offers, as its session reports them; the name filters use.
+        /// </summary>
+        public List<string> ServicesAll => Session?.RepositoryServices;
     }
 }

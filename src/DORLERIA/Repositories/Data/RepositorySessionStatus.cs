@@ -71,6 +71,11 @@ namespace DORLERIA.Repositories.Data {
                     return false;
             }
         }
+
+        /// <summary>
+        /// True when the user may write to the repository (see <see cref="CanWrite"/>); the name filters use.
+        /// </summary>
+        public bool Writable => CanWrite();
         #endregion
     }
 }

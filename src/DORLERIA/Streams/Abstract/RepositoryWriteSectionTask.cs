@@ -21,7 +21,7 @@ namespace DORLERIA.Streams.Abstract
         /// A null section throws ArgumentNullException at construction. The offset is stored as
         /// given, with no range check.
         /// </summary>
-        public RepositoryWriteSectionTask(StreamSection section, long contentoffset)
+        public RepositoryWriteSectionTask(StreamSection section, long contentoffset = 0L)
         {
             ContentOffset = contentoffset;
             Section = section ?? throw new ArgumentNullException(nameof(section));

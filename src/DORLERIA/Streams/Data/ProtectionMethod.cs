@@ -6,6 +6,8 @@ namespace DORLERIA.Streams.Data
     public enum ProtectionMethod
     {
         None,
-        SP4253
+        SP4253,
+        /// <summary>Alias of <see cref="None"/>.</summary>
+        none = None,
     }
 }

@@ -14,7 +14,7 @@ namespace DORLERIA.Streams.Data
         {
         }
 
-        public SegmentData(Common.Segmentation.ReadInstruction<DORLERIA.Streams.Segments.StreamSegment> ri) : this(new StreamSection(ri.FileOffset, ri.Length), ri.ContentOffset, ri.Content)
+        public SegmentData(Common.Segmentation.ReadInstruction<DORLERIA.Streams.StreamSegment> ri) : this(new StreamSection(ri.FileOffset, ri.Length), ri.ContentOffset, ri.Content)
         {
         }
         /// <summary>

@@ -11,10 +11,14 @@ namespace DORLERIA.Streams.IO.Contexts
 
         public FragmentationParameters Fragmentation { get; set; }
 
-        public RepositoryWriteContext(string label=null, bool usesegmentmap=false)
+        /// <summary>True while the data of a deferred locator is written as content.</summary>
+        public bool DeferLocatorData { get; set; } = false;
+
+        public RepositoryWriteContext(string label=null, bool usesegmentmap=false, bool deferlocatordata=false)
             : base(label)
         {
             this.UseSegmentMap = usesegmentmap;
+            this.DeferLocatorData = deferlocatordata;
         }
     }
 }

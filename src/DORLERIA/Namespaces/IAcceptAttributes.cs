@@ -1,6 +1,0 @@
-namespace DORLERIA.Namespaces
-{
-    public interface IAcceptAttributes
-    {
-    }
-}
