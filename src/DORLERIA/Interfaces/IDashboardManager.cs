@@ -4,12 +4,12 @@ using DORLERIA.Dashboard;
 
 namespace DORLERIA.Interfaces
 {
-    /// <summary>Keeps the dashboard of a workspace: how its items were used.</summary>
+    /// <summary>Keeps the usage of the workspace's items, most recent first.</summary>
     public interface IDashboardManager : IDisposable
     {
-        /// <summary>The status of the items the parameters select.</summary>
+        /// <summary>The items reported so far, most recently used first.</summary>
         Task<DashboardItemStatus[]> Read(DashboardReadParameters parameters = null);
-        /// <summary>Records a use of an item.</summary>
+        /// <summary>Records that an item was used.</summary>
         Task ReportItemUsage(ItemUsageReport report);
     }
 }

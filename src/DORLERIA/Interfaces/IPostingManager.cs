@@ -6,14 +6,14 @@ using Security.Context;
 
 namespace DORLERIA.Interfaces
 {
-    /// <summary>Sends, lists and recalls the postings (comment publications) made on publications.</summary>
+    /// <summary>Posts, lists and recalls comments on a publication.</summary>
     public interface IPostingManager : IDisposable
     {
-        /// <summary>Publishes a change-set as a posting on the publication of <paramref name="manifest"/>.</summary>
+        /// <summary>Publishes a change set as a comment on the manifest's publication.</summary>
         Task<PostingResult> SendPosting(IPublicationManifest manifest, ChangeSet cset, ISecurityContext actor = null, PostingParameters parameters = null, IEnumerable<string> additionalrepositories = null);
-        /// <summary>The postings made on the publication of <paramref name="manifest"/>.</summary>
+        /// <summary>The comments posted on the manifest's publication.</summary>
         Task<PostingResult[]> ReadPostings(IPublicationManifest manifest, ISecurityContext actor = null, IEnumerable<string> additionalrepositories = null);
-        /// <summary>Recalls the posting of <paramref name="manifest"/>.</summary>
+        /// <summary>Recalls the publications of a posting.</summary>
         Task<PostingResult> RecallPosting(IPublicationManifest manifest, ISecurityContext actor = null);
     }
 }

@@ -2,23 +2,22 @@ using DORLERIA.Changes;
 
 namespace DORLERIA.Interfaces
 {
-    /// <summary>
-    /// Keeps one collection of a namespace in step with a change-set store: pushes local change-sets to it and
-    /// pulls those it notifies.
-    /// </summary>
+    /// <summary>Keeps one path of a namespace in step with a change set store; lives in a synchronizer collection.</summary>
     public interface ISynchronizer
     {
-        /// <summary>The name the synchronizer is known by in its collection.</summary>
+        /// <summary>The name that keys the synchronizer in its collection.</summary>
         string Name { get; }
-        /// <summary>The collection the synchronizer belongs to.</summary>
+        /// <summary>The collection that holds the synchronizer.</summary>
         ISynchronizerCollection Collection { get; }
-        /// <summary>The repository the synchronized content is transferred to.</summary>
+        /// <summary>The repository the synchronizer transfers to.</summary>
         object Repository { get; }
-        /// <summary>True once the store's content has been pulled.</summary>
+        /// <summary>True once the synchronizer is loaded (and verified).</summary>
         bool IsLoaded { get; }
+        /// <summary>Starts the synchronizer.</summary>
         void Start();
-        void Stop();
-        /// <summary>Passes a local change-set on to the store.</summary>
+        /// <summary>Hands local changes to the synchronizer.</summary>
         void Push(ChangeSet cset);
+        /// <summary>Stops the synchronizer.</summary>
+        void Stop();
     }
 }

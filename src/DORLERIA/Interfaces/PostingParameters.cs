@@ -1,14 +1,11 @@
 namespace DORLERIA.Interfaces
 {
-    /// <summary>
-    /// The parameters of a posting (a comment published on a publication).
-    /// </summary>
+    /// <summary>What a posting carries besides its content.</summary>
     public class PostingParameters
     {
-        /// <summary>The display name of the posting.</summary>
-        public string DisplayName { get; set; }
-
-        /// <summary>The identifier of the publication the posting was made in the context of, if any.</summary>
-        public string ContextPublicationIdentifier { get; set; }
+        /// <summary>The posting's display name.</summary>
+        public string DisplayName;
+        /// <summary>The publication the comment is made in the context of (referenced as CommentContext).</summary>
+        public string ContextPublicationIdentifier;
     }
 }

@@ -2,15 +2,12 @@ using DORLERIA.Publications.Data;
 
 namespace DORLERIA.Interfaces
 {
-    /// <summary>
-    /// The outcome of sending, reading or recalling a posting.
-    /// </summary>
+    /// <summary>The outcome of a posting action, or one posting found.</summary>
     public class PostingResult
     {
-        /// <summary>The publications written or recalled.</summary>
-        public PublicationResultCollection PublicationResults { get; set; }
-
-        /// <summary>Where the posting is found in the workspace.</summary>
-        public string WorkspaceURI { get; set; }
+        /// <summary>The publications made or recalled.</summary>
+        public PublicationResultCollection PublicationResults;
+        /// <summary>Where the posting stands in the workspace.</summary>
+        public string WorkspaceURI;
     }
 }
