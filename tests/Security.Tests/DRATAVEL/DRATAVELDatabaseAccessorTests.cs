@@ -21,7 +21,7 @@ namespace Security.Tests.DRATAVEL
     /// </summary>
     public class DRATAVELDatabaseAccessorTests
     {
-        class Connection : DbConnection
+        internal class Connection : DbConnection
         {
             public readonly Dictionary<string, DataTable[]> Answers = new Dictionary<string, DataTable[]>();
             public readonly List<string> Calls = new List<string>();
@@ -66,7 +66,7 @@ namespace Security.Tests.DRATAVEL
         /// <summary>
         /// One result set: its column names (after the record type) and rows.
         /// </summary>
-        static DataTable Rows(string columns, params object[][] rows)
+        internal static DataTable Rows(string columns, params object[][] rows)
         {
             var table = new DataTable();
             var names = ("RecordTypeID," + columns).Split(',');
@@ -77,7 +77,7 @@ namespace Security.Tests.DRATAVEL
             return table;
         }
 
-        class Hub : INotificationManager
+        internal class Hub : INotificationManager
         {
             public readonly List<NotificationIndication> Sent = new List<NotificationIndication>();
             public void RegisterReceiver(INotificationReceiver receiver) { }

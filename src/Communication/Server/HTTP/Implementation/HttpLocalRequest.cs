@@ -54,6 +54,11 @@ namespace Communication.Server.HTTP.Implementation
 		public override string Path => _path;
 		public override string FilePath => _path;
 		public override string PathInfo => string.Empty;
+
+		/// <summary>
+		/// The server serves one application, at its root.
+		/// </summary>
+		public override string ApplicationPath => "/";
 		public override NameValueCollection QueryString => _query;
 		public override NameValueCollection Headers => _reader.Headers;
 		public override string UserAgent => _reader.Headers["User-Agent"];
