@@ -104,6 +104,15 @@ namespace Security.Tests.DRATAVEL
                     // a request the host refuses comes back as its error indication
                     var error = await Assert.ThrowsAsync<CubeClientException>(() => carol.Query(new QueryRequest()));
                     Assert.StartsWith("E", error.ResponseText);
+
+                    // over the web socket, the host's request dispatcher answers the same requests
+                    using (var socket = new CubeHttpClient { Location = location, TokenFactory = new Token(), UseWebSocket = true })
+                    {
+                        Assert.Equal("carol", (await socket.Status()).UPN);
+                        error = await Assert.ThrowsAsync<CubeClientException>(() => socket.Query(new QueryRequest()));
+                        Assert.StartsWith("E", error.ResponseText);
+                        Assert.Equal("carol", (await socket.Status()).UPN);
+                    }
                 }
             }
             finally
