@@ -1,7 +1,6 @@
 using Common;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.X509Certificates.Utilities;
 using Serialization.BER;
 
 

@@ -27,7 +27,6 @@
 
     using Serialization.BER;
 
-    using Activation;
 
 namespace DORLERIA.Security
 {
