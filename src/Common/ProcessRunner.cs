@@ -87,6 +87,10 @@ namespace Common
                 {
                     // Never started or already gone: nothing is left to end.
                 }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // Ended between the check and the kill (Mono then finds no such process).
+                }
                 process.Dispose();
             }
         }
