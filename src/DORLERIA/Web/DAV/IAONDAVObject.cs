@@ -13,6 +13,10 @@ namespace DORLERIA.Web.DAV
         string CollectionURI { get; }
         IFileSystemProjector Projector { get; }
         /// <summary>
+        /// True when the object may not be written.
+        /// </summary>
+        bool IsReadOnly { get; }
+        /// <summary>
         /// Settable. Holds the path as separate segments.
         /// </summary>
         string[] RelativePath { get; set; }        
