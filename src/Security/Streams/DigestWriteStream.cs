@@ -78,7 +78,9 @@ namespace Security.Streams
 		{
 			if (disposing)
 			{
-				_destination?.Flush();
+				// A destination closed before this stream (an inner stream of a cascade unwound
+				// first) is not flushed again.
+				if (_destination?.CanWrite == true) _destination.Flush();
 				_hash.Dispose();
 			}
 			base.Dispose(disposing);
