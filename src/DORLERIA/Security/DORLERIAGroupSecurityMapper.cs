@@ -3,7 +3,6 @@ using DORLERIA.Publications;
 using DORLERIA.Security.Collections;
 using DORLERIA.Security.Data;
 using DORLERIA.Security.Publications;
-using DORLERIA.Security.Trust;
 using DORLERIA.Streams;
 using Common;
 using Common.Collections;
