@@ -54,7 +54,7 @@ namespace Security.Tests.DRATAVEL
             + "CRUxFgQU4BYqxLlSRhgjvUzVSFRm69VXp3EwMTAhMAkGBSsOAwIaBQAEFDYyFm7KEk4EG98EvueLdJOFT5RzBAiIU+Rz91+9"
             + "oQICCAA=";
 
-        static X509Certificate2 SelfSigned() => new X509Certificate2(Convert.FromBase64String(TestPfx), "test", X509KeyStorageFlags.Exportable);
+        internal static X509Certificate2 SelfSigned() => new X509Certificate2(Convert.FromBase64String(TestPfx), "test", X509KeyStorageFlags.Exportable);
 
         [Theory]
         [InlineData(false)]

@@ -25,6 +25,8 @@ namespace Security.Tests.DRATAVEL
         {
             public readonly Dictionary<string, DataTable[]> Answers = new Dictionary<string, DataTable[]>();
             public readonly List<string> Calls = new List<string>();
+            /// <summary>Answers a procedure from its parameters; null leaves it to Answers.</summary>
+            public Func<string, DbParameterCollection, DataTable[]> Answer;
             ConnectionState _state;
             public override string ConnectionString { get; set; }
             public override string Database => "cube";
@@ -59,7 +61,10 @@ namespace Security.Tests.DRATAVEL
             protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
             {
                 _connection.Calls.Add(CommandText + "(" + string.Join(",", Parameters.Cast<DbParameter>().Select(p => p.ParameterName + "=" + p.Value)) + ")");
-                return new DataTableReader(_connection.Answers.TryGetValue(CommandText, out var tables) ? tables : new[] { new DataTable() });
+                var tables = _connection.Answer?.Invoke(CommandText, Parameters);
+                if (tables == null && !_connection.Answers.TryGetValue(CommandText, out tables))
+                    tables = new[] { new DataTable() };
+                return new DataTableReader(tables);
             }
         }
 

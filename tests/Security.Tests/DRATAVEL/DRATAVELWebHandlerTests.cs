@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 
 using Common;
@@ -59,7 +60,92 @@ namespace Security.Tests.DRATAVEL
 
         class Token : IAccessTokenFactory
         {
-            public Task<string> GetToken() => Task.FromResult("t");
+            readonly string _token;
+            public Token(string token = "t") { _token = token; }
+            public Task<string> GetToken() => Task.FromResult(_token);
+        }
+
+        static HttpWebResponse Call(string method, string location, string authorization, string contenttype = null, byte[] body = null)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(location);
+            request.Method = method;
+            if (authorization != null) request.Headers["Authorization"] = authorization;
+            if (body != null)
+            {
+                request.ContentType = contenttype;
+                using (var s = request.GetRequestStream()) s.Write(body, 0, body.Length);
+            }
+            try { return (HttpWebResponse)request.GetResponse(); }
+            catch (WebException error) when (error.Response != null) { return (HttpWebResponse)error.Response; }
+        }
+
+        static byte[] Read(HttpWebResponse response)
+        {
+            var bytes = new MemoryStream();
+            using (var s = response.GetResponseStream()) s.CopyTo(bytes);
+            return bytes.ToArray();
+        }
+
+        /// <summary>
+        /// The AUTH exchange (A4282-01) against the host, step by step as the web authentication
+        /// client takes it (its PKCS #7 form of the certificate cannot be made under Mono, so the
+        /// certificate goes alone): the challenge, the secret for the certificate's key, the token for
+        /// its verifier; the client's requests with that token then run for its user.
+        /// </summary>
+        [Fact]
+        public async Task ACertificateIsExchangedForTheHostsToken()
+        {
+            var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()) };
+            string issued = null;
+            byte[] registered = null;
+            dispatcher.Db.Answer = (procedure, parameters) =>
+            {
+                switch (procedure)
+                {
+                    case "CUBE_P_AuthRequest":
+                        issued = (string)parameters["AccessToken"].Value;
+                        registered = (byte[])parameters["Verifier"].Value;
+                        return null;
+                    case "CUBE_P_AuthValidate":
+                        return registered.SequenceEqual((byte[])parameters["Verifier"].Value)
+                            ? new[] { DRATAVELDatabaseAccessorTests.Rows("AccessToken,ExpiresIn", new object[] { 14, issued, 3600 }) }
+                            : null;
+                    case "CUBE_P_AuthCheck":
+                        return issued != null && issued == (string)parameters["AccessToken"].Value
+                            ? new[] { DRATAVELDatabaseAccessorTests.Rows("UserName,SessionIdentifier,KeyIdentifier", new object[] { 15, "dave", "s3", "" }) }
+                            : null;
+                }
+                return null;
+            };
+
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                var location = "http://127.0.0.1:" + server.Port + "/";
+                var certificate = AttachmentSignatureTests.SelfSigned();
+
+                // 1) the challenge
+                var challenge = Call("GET", location + "AUTH", null);
+                Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
+                Assert.Equal("A4282-01", challenge.Headers["WWW-Authenticate"]);
+
+                // 2) the certificate with the client's nonce; the secret comes encrypted for its key
+                var nonce = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
+                var accepted = Call("POST", location + "AUTH", "A4282-01 " + nonce.ToBase32(), "x-application/x509-certificate", certificate.RawData);
+                Assert.Equal(HttpStatusCode.Accepted, accepted.StatusCode);
+                byte[] verifier;
+                using (var rsa = certificate.GetRSAPrivateKey())
+                    verifier = rsa.Decrypt(Read(accepted), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1).ToSHA256();
+
+                // 3) the verifier for the token; a wrong verifier gets none
+                Assert.Equal(HttpStatusCode.Forbidden, Call("GET", location + "AUTH", "A4282-01 " + new byte[32].ToBase32()).StatusCode);
+                var token = new global::Security.OAuth.WebAuthenticationSerializer().DeserializeToken(new MemoryStream(Read(Call("GET", location + "AUTH", "A4282-01 " + verifier.ToBase32()))));
+                Assert.Equal(issued, token.access_token);
+
+                var client = new CubeHttpClient { Location = location, TokenFactory = new Token(token.access_token) };
+                Assert.Equal("dave", (await client.Status()).UPN);
+            }
         }
 
         [Fact]

@@ -55,7 +55,7 @@ namespace DRATAVEL.Network.Host
 			string  ft = (this.Request.ContentType);
 
 			string  ha = (this.Request.Headers ["Authorization"]);
-			Trace (this.ShowVerbose, "R4281-19: WAS method " + this.Request.HttpMethod + (!string.IsNullOrWhiteSpace (ft) ? (" content " + ft.Quote ()) : "") + " authorization " + ha.Quote () + " ...");
+			Trace (this.ShowVerbose, "R4281-19: WAS method " + this.Request.HttpMethod + (!string.IsNullOrWhiteSpace (ft) ? (" content " + ft.Quote ()) : "") + " authorization " + ha?.Quote () + " ...");
 
 			if ("x-application/x509-certificate" == ft)
 			{
