@@ -13,6 +13,14 @@ namespace Common
 			return PathBuilder.Parse(s).ToArray();
 		}
 
+		/// <summary>
+		/// Joins path names with slashes (see <see cref="PathBuilder.CombineNames"/>).
+		/// </summary>
+		public static string CombineNames(this IEnumerable<string> names)
+		{
+			return PathBuilder.CombineNames(names, "/");
+		}
+
 		public static string CombinePath(this IEnumerable<string> elist)
 		{
 			return PathBuilder.CombineNames(elist, "/");

@@ -117,6 +117,16 @@ namespace Common {
             }
         }
 
+        /// <summary>Calls the action for every value along the path from the given depth down, the
+        /// shallowest first.</summary>
+        public void ForAllAlong(IEnumerable<string> path, Action<int, T> action, int mindepth) {
+            ForAllAlong(path, (depth, value) => {
+                if (mindepth <= depth) {
+                    action(depth, value);
+                }
+            });
+        }
+
         #endregion
 
         #region Private members

@@ -19,7 +19,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.IO;
 using Common;
-using static Common.StringExtensions;
 using Common.Collections;
 using Common.Stateful;
 using Security;
@@ -199,6 +198,11 @@ namespace DORLERIA.Collections
         }        
 
         public override string ToString() => base.ToString() + "(" + ID.ToString() + ")";
+
+        /// <summary>
+        /// Quotes a value for a log message; a missing value shows as null.
+        /// </summary>
+        private static string Quote(string argument) => argument?.Quote() ?? "null";
 
         protected override bool ShowState => ClassTrace.IsTraceEnabled(typeof(DORLERIAInventoryStateTraceFlag));
         protected override bool ShowEvents => ClassTrace.IsTraceEnabled(typeof(DORLERIAInventoryEventTraceFlag));

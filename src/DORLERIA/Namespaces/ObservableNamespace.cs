@@ -4,6 +4,7 @@ using DORLERIA.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Common;
 
 namespace DORLERIA.Namespaces
 {
