@@ -96,6 +96,10 @@ namespace Applications.Chat.Services.DIGID
             {
                 client.AccessToken = this.AccessToken;
 
+                // The request is built and sent by a local function, so the state machine keeps no
+                // CertificateRequest (a type Mono lacks; holding one breaks type scans).
+                Task<X509Certificate2Collection> Request()
+                {
                 CertificateRequest certreq = new CertificateRequest
                 (
                     subject,
@@ -123,7 +127,9 @@ namespace Applications.Chat.Services.DIGID
 
                 Trace(true, "M4680-08: DIGID request certificate from " + client.Location.ToString().Quote() + " ...");
 
-                X509Certificate2Collection certcol = await client.RequestCertificate(certreq);
+                return client.RequestCertificate(certreq);
+                }
+                X509Certificate2Collection certcol = await Request();
 
                 // Verify that that the certificates entered is in fact signed by our chain.
                 certcol = this.ValidateCertificateIssued(certcol, subject);
