@@ -51,22 +51,13 @@ namespace DORLERIA.Security
             var key = PrivateKey;
             CheckArgument(key != null, "E4990-04: private key argument required.");
             var name = new X500DistinguishedName("CN="+UserName, X500DistinguishedNameFlags.UseUTF8Encoding);
-            var certreq = new System.Security.Cryptography.X509Certificates.CertificateRequest(name, key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
-            if (ServiceNames.Any())
-            {
-                certreq.CertificateExtensions.Add(DigidCertificateRequestAttribute.CreateServiceNames(ServiceNames.ToArray()));
-            }
-            foreach (var ext in Extensions)
-            {
-                certreq.CertificateExtensions.Add(ext);
-            }
             using P4671AuthorityClient client = new P4671AuthorityClient();
             client.AccessToken = AccessToken;
             {
                 client.AccessToken = AccessToken;
                 client.Location = Location;
                 Trace(true, "M4680-08: certificate request at  " + Location.ToString().Quote() + " ...");
-                var certcol = await client.RequestCertificate(certreq);
+                var certcol = await RequestCertificate(client, name, key);
                 certcol = ValidateCertificateIssued(certcol, name);
                 var usercert = certcol.Cast<X509Certificate2>().First();
                 if (usercert.Subject != name.Format(false))
@@ -77,6 +68,23 @@ namespace DORLERIA.Security
                 certcol[0] = usercert;
                 return certcol;
             }
+        }
+        /// <summary>
+        /// Builds the request outside the async method, so no field of its state machine has the request's type
+        /// (a runtime without CertificateRequest then still loads this class).
+        /// </summary>
+        private Task<X509Certificate2Collection> RequestCertificate(P4671AuthorityClient client, X500DistinguishedName name, System.Security.Cryptography.RSA key)
+        {
+            var certreq = new System.Security.Cryptography.X509Certificates.CertificateRequest(name, key, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+            if (ServiceNames.Any())
+            {
+                certreq.CertificateExtensions.Add(DigidCertificateRequestAttribute.CreateServiceNames(ServiceNames.ToArray()));
+            }
+            foreach (var ext in Extensions)
+            {
+                certreq.CertificateExtensions.Add(ext);
+            }
+            return client.RequestCertificate(certreq);
         }
         private X509Certificate2Collection ValidateCertificateIssued(X509Certificate2Collection certcol, X500DistinguishedName subject)
         {
