@@ -3,6 +3,7 @@ using DORLERIA.Publications.Data;
 using Common;
 using DORLERIA.Replication;
 using DORLERIA.Security;
+using DORLERIA.Streams;
 using Security.Context;
 using System;
 using System.Linq;

@@ -12,6 +12,11 @@ namespace DORLERIA.Publications
     public interface IPublicationService
     {
         /// <summary>
+        /// The location of the repository.
+        /// </summary>
+        string Location { get; }
+
+        /// <summary>
         /// Attaches the content to each anchor of <paramref name="argument"/>, signed by
         /// <paramref name="attachmentsigner"/> (a security context; null for the service's own).
         /// </summary>

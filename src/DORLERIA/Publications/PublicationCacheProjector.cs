@@ -24,6 +24,7 @@ namespace DORLERIA.Publications
     public partial class PublicationCacheProjector: IFileSystemProjector, INamespaceIO
     {
         #region Properties
+        public string CollectionName => "publication-cache";
         public IRepositoryLocator DefaultRepository => null;
         public IFileSystemProjector FS => this;
         protected int ID { get; }
@@ -76,6 +77,10 @@ namespace DORLERIA.Publications
         #endregion
         #region INamespaceIO
         public void CreateDirectory(string pathspec)
+        {
+            throw new NotSupportedException("E4544-05: publication cache does not allow writing.");
+        }
+        public void Delete(string pathspec)
         {
             throw new NotSupportedException("E4544-05: publication cache does not allow writing.");
         }
@@ -170,7 +175,7 @@ namespace DORLERIA.Publications
 
                 if (entry != null)
                 {
-                    path = path.Skip(1);
+                    path = path.Skip(1).ToArray();
                     // The entry becomes the binding source so OpenFile can resolve stream content
                     // through its repositories.
                     cset.BindingSource = entry;

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using Common;
 
 using DORLERIA.Changes;
+using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
 using DORLERIA.Streams;
 

@@ -147,7 +147,7 @@ namespace DORLERIA.Publications
                 throw new InvalidOperationException("E4382-02: publication record missing.");
             }
 
-            var encoder = new PublicationEncoder(null);
+            var encoder = new PublicationEncoder();
             var decoded = encoder.Decode(record);
             // Any decoded type other than a manifest header is rejected.
             var result = decoded as PublicationManifestHeader ?? throw new ArgumentException($"E4382-04: unexpected [{decoded}].");

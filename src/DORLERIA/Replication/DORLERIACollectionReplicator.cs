@@ -548,7 +548,7 @@ namespace DORLERIA.Replication
 
             foreach (var s in sr)
             {
-                s.Locator = s.Source.FromSourceString(Repository);
+                s.Locator = LocatorFormatter.FromSourceString(s.Source, Repository);
             }
 
             return (sr);
@@ -566,7 +566,7 @@ namespace DORLERIA.Replication
         {
             using (var db = new DbCommandContext(IO.GetConnection()))
             {
-                DORLERIAReplicationDA.ReportReplicationStatus(db, CollectionURI, Repository.Location, rtslast: rtslast, atlast: atlast);
+                DORLERIAReplicationDA.ReportReplicationStatus(db, CollectionURI, Repository.Location, rtssubmitted: rtslast, atapplied: atlast);
             }
         }
 
