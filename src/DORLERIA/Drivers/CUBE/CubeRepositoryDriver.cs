@@ -333,7 +333,7 @@ namespace DORLERIA.Drivers.CUBE
 				{
 					// Without a resolver the signature is marked Unvalidated and the method
 					// returns false.
-					result.Disposition = Publications.Data.SignatureDisposition.Unvalidated;
+					result.Disposition = Publications.SignatureDisposition.Unvalidated;
 					if (!_wasresolvermissing)
 					{
 						_wasresolvermissing = true;
@@ -345,13 +345,13 @@ namespace DORLERIA.Drivers.CUBE
 					signercontext = await LookupCertificate(resolver, result.UserName);
 					signaturevalid = ValidateSignature(sigdat, signercontext);
 					result.Disposition = signaturevalid ?
-						Publications.Data.SignatureDisposition.Valid :
-						Publications.Data.SignatureDisposition.Rejected;
+						Publications.SignatureDisposition.Valid :
+						Publications.SignatureDisposition.Rejected;
 				}
 			}
 			catch (Exception ex)
 			{
-				result.Disposition = Publications.Data.SignatureDisposition.Failed;
+				result.Disposition = Publications.SignatureDisposition.Failed;
 				result.Error = ex;
 				Log.CreateWarning().WithHeader(
 					"W4510-03: CUBE signature validation error: " + ex.PruneToSignificant().Message

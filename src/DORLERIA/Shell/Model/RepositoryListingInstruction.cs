@@ -126,7 +126,7 @@ namespace DORLERIA.Shell.Model
 
                 if ( rpm != null )
                 {
-                    var settings = await rpm.GetSettings(null);
+                    var settings = await rpm.GetSettings((RepositoryQuery)null);
 
                     if ( ic.WantsOutput ) ic.PrintRepositorySettings ( settings );
                 }
