@@ -199,6 +199,11 @@ namespace DORLERIA.Collections
 
         public override string ToString() => base.ToString() + "(" + ID.ToString() + ")";
 
+        /// <summary>
+        /// Quotes a value for a log message; a missing value shows as null.
+        /// </summary>
+        private static string Quote(string argument) => argument?.Quote() ?? "null";
+
         protected override bool ShowState => ClassTrace.IsTraceEnabled(typeof(DORLERIAInventoryStateTraceFlag));
         protected override bool ShowEvents => ClassTrace.IsTraceEnabled(typeof(DORLERIAInventoryEventTraceFlag));
         protected bool Verbose =>
@@ -267,7 +272,7 @@ namespace DORLERIA.Collections
             // The mount table is opened read-only here, while the other stores are opened for
             // writing.
             var fa = new SynchronizedFileAccessor(Workspace, DORLERIAWorkspace.DefaultMountTableFileName,
-                LockDomain.Local, readonlyaccess: true);
+                LockDomain.Local, access: FileAccess.Read);
             var mp = new MountManager(fa);
             _disposal.AddDisposal(mp);
             return mp;

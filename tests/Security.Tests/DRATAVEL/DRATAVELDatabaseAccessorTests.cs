@@ -21,10 +21,12 @@ namespace Security.Tests.DRATAVEL
     /// </summary>
     public class DRATAVELDatabaseAccessorTests
     {
-        class Connection : DbConnection
+        internal class Connection : DbConnection
         {
             public readonly Dictionary<string, DataTable[]> Answers = new Dictionary<string, DataTable[]>();
             public readonly List<string> Calls = new List<string>();
+            /// <summary>Answers a procedure from its parameters; null leaves it to Answers.</summary>
+            public Func<string, DbParameterCollection, DataTable[]> Answer;
             ConnectionState _state;
             public override string ConnectionString { get; set; }
             public override string Database => "cube";
@@ -59,14 +61,17 @@ namespace Security.Tests.DRATAVEL
             protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
             {
                 _connection.Calls.Add(CommandText + "(" + string.Join(",", Parameters.Cast<DbParameter>().Select(p => p.ParameterName + "=" + p.Value)) + ")");
-                return new DataTableReader(_connection.Answers.TryGetValue(CommandText, out var tables) ? tables : new[] { new DataTable() });
+                var tables = _connection.Answer?.Invoke(CommandText, Parameters);
+                if (tables == null && !_connection.Answers.TryGetValue(CommandText, out tables))
+                    tables = new[] { new DataTable() };
+                return new DataTableReader(tables);
             }
         }
 
         /// <summary>
         /// One result set: its column names (after the record type) and rows.
         /// </summary>
-        static DataTable Rows(string columns, params object[][] rows)
+        internal static DataTable Rows(string columns, params object[][] rows)
         {
             var table = new DataTable();
             var names = ("RecordTypeID," + columns).Split(',');
@@ -77,7 +82,7 @@ namespace Security.Tests.DRATAVEL
             return table;
         }
 
-        class Hub : INotificationManager
+        internal class Hub : INotificationManager
         {
             public readonly List<NotificationIndication> Sent = new List<NotificationIndication>();
             public void RegisterReceiver(INotificationReceiver receiver) { }
