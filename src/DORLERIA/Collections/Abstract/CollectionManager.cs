@@ -226,7 +226,7 @@ namespace DORLERIA.Collections.Abstract
 
         ITrustMonitor ValidateTrust()
         {
-            ITrustMonitor etrust = _giventrust ?? new Security.DORLERIATrustMonitor(this);
+            ITrustMonitor etrust = _giventrust ?? new Security.Trust.DORLERIATrustMonitor(this);
             return etrust;
         }
 

@@ -1,25 +1,15 @@
 using System;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Threading.Tasks;
-using DORLERIA;
 using DORLERIA.Collections;
 using DORLERIA.Collections.Data;
+using DORLERIA.Collections.Locking;
 using Xunit;
 
 namespace Security.Tests.DORLERIA.Core
 {
     public class LockTests
     {
-        /// <summary>A workspace that is never called: local locks need none.</summary>
-        private class NoWorkspace : RealProxy
-        {
-            public NoWorkspace() : base(typeof(ICollectionManager)) { }
-
-            public override IMessage Invoke(IMessage msg) => throw new NotSupportedException();
-        }
-
         private static async Task Until(Func<bool> condition)
         {
             for (var waited = 0; !condition(); waited += 20)
@@ -32,24 +22,24 @@ namespace Security.Tests.DORLERIA.Core
         [Fact]
         public async Task ExclusiveLockHeldRefusesASecondOneUntilReleased()
         {
-            using (var lm = new LockManager((ICollectionManager)new NoWorkspace().GetTransparentProxy()))
+            using (var ws = new DORLERIAWorkspace())
             {
                 var path = new[] { "docs", "a.txt" };
-                var first = await lm.GetEntry(path, true).GetWaiter(new LockParameters { Exclusive = true }).GetHandle();
+                var first = await ws.Lock(path, new LockParameters { Exclusive = true }).GetHandle();
                 Assert.True(first.WasAcquired);
-                Assert.True(lm.IsLockAcquired(first.Token));
+                Assert.True(ws.IsLockAcquired(first.Token));
 
-                var entry = (global::DORLERIA.Collections.Locking.LockEntry)lm.GetEntry(path);
-                var second = entry.GetWaiter(new LockParameters { Exclusive = true }).GetHandle();
+                var second = ws.Lock(path, new LockParameters { Exclusive = true }).GetHandle();
+                var entry = (LockEntry)ws.GetLockEntry(path);
                 await Until(() => entry.GetAllHandles().Count() == 2);
                 Assert.False(second.IsCompleted);
                 Assert.Equal(new[] { first.Token }, entry.QueryActive().Select(h => h.Token));
 
-                lm.GetEntry(path).Release(first.Token);
+                ws.Unlock(path, first.Token);
                 await Until(() => second.IsCompleted);
                 Assert.True(second.Result.WasAcquired);
-                Assert.False(lm.IsLockAcquired(first.Token));
-                Assert.True(lm.IsLockAcquired(second.Result.Token));
+                Assert.False(ws.IsLockAcquired(first.Token));
+                Assert.True(ws.IsLockAcquired(second.Result.Token));
             }
         }
     }

@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Common;
+using DORLERIA;
+using DORLERIA.Changes;
+using DORLERIA.Interfaces;
+using DORLERIA.Collections;
+using DORLERIA.Collections.Data;
+using DORLERIA.Namespaces;
+using Xunit;
+
+namespace Security.Tests.DORLERIA.Core
+{
+    public class WorkspaceTests
+    {
+        [Fact]
+        public async Task EmbeddedZipCollectionIsMountedAndItsFileRead()
+        {
+            using (var ws = new DORLERIAWorkspace())
+            {
+                var asm = typeof(DORLERIAWorkspace).Assembly;
+                var entry = await ws.Mount($"res4476:{asm.GetName().Name}:application.chat.ui.zip",
+                    new CollectionMountParameters { MountPath = "applications/chat" });
+
+                Assert.Equal(new[] { "applications", "chat" }, entry.PresentationPath);
+                Assert.False(entry.IsWritable);
+                string html;
+                using (var s = ws.OpenRead(PathBuilder.Parse("applications/chat/index.html")))
+                using (var r = new StreamReader(s))
+                    html = r.ReadToEnd();
+                Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
+            }
+        }
+
+        [Fact]
+        public async Task FileWrittenIntoADirectoryCollectionIsReadBackAndItsChangeSeen()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "core-ws-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (var ws = new DORLERIAWorkspace())
+                {
+                    NamespaceEventCode? mounted = null;
+                    ws.CollectionChanged += (sender, e) => mounted = e.Code;
+                    await ws.Mount(new Uri(dir).AbsoluteUri, new CollectionMountParameters { MountPath = "docs" });
+                    Assert.Equal(NamespaceEventCode.CollectionMounted, mounted);
+
+                    var path = PathBuilder.Parse("docs/note.txt").ToArray();
+                    Assert.Null(ws.GetStats(out _, path));
+                    using (var s = await ws.OpenFile(path, new FileOpenParameters { Mode = FileMode.Create, Access = FileAccess.Write }))
+                    {
+                        var bytes = Encoding.UTF8.GetBytes("hello");
+                        s.Write(bytes, 0, bytes.Length);
+                    }
+
+                    Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "note.txt")));
+                    var stats = ws.GetStats(out var container, path);
+                    Assert.Equal(Template.file, stats?.Kind);
+                    Assert.Equal(new[] { "docs" }, container.PresentationPath);
+                    Assert.Contains(ws.Read(new ReadOptions(new[] { "docs" })).Elements, c => c.Name == "note.txt");
+                    using (var r = new StreamReader(ws.OpenRead(path)))
+                        Assert.Equal("hello", r.ReadToEnd());
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
