@@ -81,7 +81,7 @@ namespace DORLERIA.Web.DAV
 
         protected virtual IDAVFileSystemBinding2 ValidateFileSystem() => new DAVWebCMB(Collections);
 
-        protected virtual AONDAVHandler ValidateHandler() => new AONDAVHandler();
+        protected virtual AONDAVHandler ValidateHandler() => new AONDAVHandler { FileSystem = FileSystem, Selector = Selector };
 
         protected override void OnBeforeStart()
         {
