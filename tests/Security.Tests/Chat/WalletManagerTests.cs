@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+
+using Applications.Chat.Data.Wallet;
+using Applications.Chat.Services;
+using Applications.Chat.Services.Wallet;
+using Applications.Chat.Services.Wallet.Test;
+
+using global::DORLERIA.Collections;
+using global::DORLERIA.Collections.Data;
+using global::DORLERIA.Security;
+using global::DORLERIA.Security.Data;
+
+using Xunit;
+
+namespace Security.Tests.Chat
+{
+    /// <summary>
+    /// The wallet manager on a workspace whose wallet folder is a directory collection, with an account of
+    /// the built-in offline test scheme.
+    /// </summary>
+    public class WalletManagerTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "wallet-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+        }
+
+        [Fact]
+        public async Task ATestSchemeAccountIsOpenedAndReportsItsStatus()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "accounts"));
+            var protection = new PfxProtectionService();
+            protection.CreateCredential(new CredentialParameters
+            {
+                Name = "erin",
+                SecurityDirectory = _dir,
+                Password = PasswordFactory.FromPlainText("secret"),
+                RepositoryURI = "https://127.0.0.1:4712/",
+            });
+            var owner = protection.Load(Path.Combine(_dir, "erin.pfx"), "secret");
+
+            using (var ws = new DORLERIAWorkspace())
+            {
+                await ws.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "wallet" });
+                var manager = new WalletManager(ws, new[] { "wallet", "accounts" });
+
+                var opened = await manager.OpenAccount(new AccountOpenParameters
+                {
+                    SchemeURI = TestScheme.DefaultSchemeURI,
+                    AccountLabel = "savings",
+                    CreateIf = true,
+                    Security = owner,
+                });
+                var status = await manager.GetAccountStatus(opened.AccountURI);
+
+                Assert.Equal(AccountDisposition.Active, status.Disposition);
+                Assert.Equal(TestScheme.DefaultSchemeURI, status.SchemeURI);
+                Assert.Equal(owner.UserName, status.OwnerUPN);
+                Assert.Equal(0m, status.Balance.ToDecimal());
+                Assert.True(File.Exists(Path.Combine(_dir, "accounts", Path.GetFileName(status.FileName))));
+                await Assert.ThrowsAsync<FileNotFoundException>(() => manager.GetAccountStatus("testscheme.local:nobody"));
+            }
+        }
+    }
+}
