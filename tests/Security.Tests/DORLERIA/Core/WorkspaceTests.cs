@@ -71,5 +71,19 @@ namespace Security.Tests.DORLERIA.Core
                 Directory.Delete(dir, true);
             }
         }
+
+        [Theory]
+        [InlineData("unknown:nothing", "E4339-31")]
+        [InlineData("res4476:Security:no-such-resource.zip", "E4339-35")]
+        public async Task CollectionThatCannotBeResolvedIsNotMounted(string uri, string code)
+        {
+            using (var ws = new DORLERIAWorkspace())
+            {
+                var error = await Assert.ThrowsAnyAsync<Exception>(() => ws.Mount(uri, new CollectionMountParameters { MountPath = "x" }));
+                Assert.Contains(code, error.ToString());
+                Assert.Null(ws.OpenCollection(new[] { "x" }));
+                Assert.Throws<FileNotFoundException>(() => ws.OpenRead(new[] { "x", "index.html" }));
+            }
+        }
     }
 }
