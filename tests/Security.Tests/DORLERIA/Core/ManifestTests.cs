@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text;
 using DORLERIA.Exceptions;
 using DORLERIA.Manifest;
@@ -39,6 +40,20 @@ namespace Security.Tests.DORLERIA.Core
 
             Assert.NotNull(manifest.Error);
             Assert.Throws<ManifestValidationException>(() => manifest.ValidateSchema());
+        }
+
+        [Fact]
+        public void ChatApplicationManifestValidates()
+        {
+            using (var s = typeof(XmlManifestFactory).Assembly.GetManifestResourceNames()
+                .Where(n => n.EndsWith("application-chat.xml")).Select(n => typeof(XmlManifestFactory).Assembly.GetManifestResourceStream(n)).Single())
+            {
+                var manifest = XmlManifestFactory.Read(s);
+
+                Assert.Equal(ManifestKind.ApplicationManifest, manifest.Template);
+                Assert.StartsWith("res4476:", manifest.CollectionURI);
+                Assert.Null(manifest.Error);
+            }
         }
     }
 }
