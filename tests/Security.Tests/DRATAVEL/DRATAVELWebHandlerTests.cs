@@ -177,6 +177,7 @@ namespace Security.Tests.DRATAVEL
                     // anyone may read it back
                     Assert.True(await anonymous.Head(key));
                     Assert.False(await anonymous.Head(new byte[32]));
+                    Assert.Equal(new[] { new byte[32] }, await anonymous.Head(new[] { key, new byte[32] }));
                     using (var stream = await anonymous.Get(key))
                     {
                         var read = new MemoryStream();
@@ -186,6 +187,19 @@ namespace Security.Tests.DRATAVEL
 
                     Assert.Equal("carol", (await carol.Status()).UPN);
                     Assert.Equal("anonymous", (await anonymous.Status()).UPN);
+
+                    // an authenticated write needs a signature; an attach goes to the database
+                    var anchor = Enumerable.Repeat((byte)9, 32).ToArray();
+                    var now = DateTime.UtcNow;
+                    dispatcher.Db.Answers["CUBE_P_Attach"] = new[] { DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, content.ToSHA256(), now, now, "text/plain", "0", DBNull.Value, 1 }) };
+                    var attached = await carol.Attach(anchor,
+                        new AttachParameters { ActionCode = AttachAction.Write, Content = content, ContentType = "text/plain", Index = "0" },
+                        new AttachParameters { ActionCode = AttachAction.Attach, Content = content, ContentType = "text/plain", Index = "0" });
+                    Assert.Equal(anchor, attached.AnchorKey);
+                    Assert.Equal(AttachDisposition.Failed, attached.Results[0].Disposition);
+                    Assert.StartsWith("E4688-06", attached.Results[0].ErrorMessage);
+                    Assert.Equal(AttachDisposition.Inserted, attached.Results[1].Disposition);
+                    Assert.Single(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Attach("));
 
                     // a request the host refuses comes back as its error indication
                     var error = await Assert.ThrowsAsync<CubeClientException>(() => carol.Query(new QueryRequest()));
