@@ -65,6 +65,43 @@ namespace Security.Tests.DRATAVEL
             public Task<string> GetToken() => Task.FromResult(_token);
         }
 
+        /// <summary>
+        /// The host verifies each signed attachment against the signer's certificate (as its
+        /// database finds it): the signed one is attached, a changed copy of it refused.
+        /// </summary>
+        [Fact]
+        public async Task TheHostAttachesASignedAttachmentAndRefusesAChangedOne()
+        {
+            var certificate = AttachmentSignatureTests.SelfSigned();
+            var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()) };
+            dispatcher.Db.Answers["CUBE_P_AuthCheck"] = new[] { DRATAVELDatabaseAccessorTests.Rows("UserName,SessionIdentifier,KeyIdentifier", new object[] { 15, "carol", "s2", "K" }) };
+            dispatcher.Db.Answers["CUBE_P_CertificateLookup"] = new[] { DRATAVELDatabaseAccessorTests.Rows("CertificateType,Encoded,UserName,KeyIdentifier", new object[] { 13, "X.509", certificate.RawData, "carol", "K" }) };
+            var anchor = Enumerable.Repeat((byte)9, 32).ToArray();
+            var content = new byte[] { 5, 6, 7 };
+            var now = DateTime.UtcNow;
+            dispatcher.Db.Answers["CUBE_P_Attach"] = new[] { DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, content.ToSHA256(), now, now, "text/plain", "1", DBNull.Value, 1 }) };
+
+            var signed = new AttachParameters { ActionCode = AttachAction.WriteSigned, Content = content, ContentKey = content.ToSHA256(), ContentType = "text/plain", Index = "1" };
+            signed.Signature = new AttachmentSignatureFormatter(new X509AttachmentSigner(certificate))
+                .ComputeSignature(new SignerReference { UserName = "carol", KeyIdentifier = "K" }, new AttachmentToBeSigned(anchor, signed), default(DateTime));
+            var changed = signed.Clone();
+            changed.Index = "2";
+
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                var carol = new CubeHttpClient { Location = "http://127.0.0.1:" + server.Port + "/", TokenFactory = new Token() };
+
+                var attached = await carol.Attach(anchor, signed, changed);
+
+                Assert.Equal(AttachDisposition.Inserted, attached.Results[0].Disposition);
+                Assert.Equal(AttachDisposition.Failed, attached.Results[1].Disposition);
+                Assert.StartsWith("E4509-32", attached.Results[1].ErrorMessage);
+                Assert.Single(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Attach("));
+            }
+        }
+
         static HttpWebResponse Call(string method, string location, string authorization, string contenttype = null, byte[] body = null)
         {
             var request = (HttpWebRequest)WebRequest.Create(location);
