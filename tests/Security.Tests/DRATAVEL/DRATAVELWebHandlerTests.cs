@@ -46,7 +46,7 @@ namespace Security.Tests.DRATAVEL
             public ILocalStreamRepository LSR { get; set; }
             public CUBE4453JobManager JobManager => null;
             public ICUBE4981PublisherService Publisher => null;
-            public INotificationManager Notifications { get; } = new DRATAVELDatabaseAccessorTests.Hub();
+            public INotificationManager Notifications { get; set; } = new DRATAVELDatabaseAccessorTests.Hub();
             public string[] Services => new string[0];
             public void Initialize() { }
             public IDbConnection GetConnection() => Db;
@@ -99,6 +99,65 @@ namespace Security.Tests.DRATAVEL
                 Assert.Equal(AttachDisposition.Failed, attached.Results[1].Disposition);
                 Assert.StartsWith("E4509-32", attached.Results[1].ErrorMessage);
                 Assert.Single(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Attach("));
+            }
+        }
+
+        /// <summary>
+        /// The host's notification hub, telling when a receiver registers.
+        /// </summary>
+        class Hub : INotificationManager, IDisposable
+        {
+            readonly NotificationManager _manager = new NotificationManager();
+            INotificationManager _hub => _manager;
+            public void Dispose() => _manager.Dispose();
+            public readonly TaskCompletionSource<string> Registered = new TaskCompletionSource<string>();
+            public void RegisterReceiver(INotificationReceiver receiver) { _hub.RegisterReceiver(receiver); Registered.TrySetResult(receiver.UserName); }
+            public void CloseReceiver(INotificationReceiver receiver) => _hub.CloseReceiver(receiver);
+            public void SendNotification(NotificationIndication indication) => _hub.SendNotification(indication);
+        }
+
+        /// <summary>
+        /// A subscriber's notification listener (the client's web socket to the host) hears of an
+        /// attachment that another user makes to the anchor.
+        /// </summary>
+        [Fact]
+        public async Task ASubscriberHearsOfAnAttachmentToItsAnchor()
+        {
+            using (var hub = new Hub())
+            {
+                var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()), Notifications = hub };
+                dispatcher.Db.Answer = (procedure, parameters) => procedure == "CUBE_P_AuthCheck"
+                    ? new[] { DRATAVELDatabaseAccessorTests.Rows("UserName,SessionIdentifier,KeyIdentifier", new object[] { 15, (string)parameters["AccessToken"].Value, "s", "" }) }
+                    : null;
+                var anchor = Enumerable.Repeat((byte)8, 32).ToArray();
+                var now = DateTime.UtcNow;
+                dispatcher.Db.Answers["CUBE_P_Attach"] = new[]
+                {
+                    DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, new byte[] { 2 }, now, now, "text/plain", "0", DBNull.Value, 1 }),
+                    DRATAVELDatabaseAccessorTests.Rows("UserName", new object[] { 26, "bob" }),
+                };
+
+                using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+                {
+                    server.Start();
+                    server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                    var location = "http://127.0.0.1:" + server.Port + "/";
+                    var bob = new CubeHttpClient { Location = location, TokenFactory = new Token("bob") };
+                    var carol = new CubeHttpClient { Location = location, TokenFactory = new Token("carol") };
+                    var heard = new TaskCompletionSource<byte[]>();
+
+                    using (var listener = await bob.CreateNotificationListener("i-1"))
+                    {
+                        listener.AnchorAttachment += (sender, e) => heard.TrySetResult(e.AnchorKey);
+                        Assert.Same(hub.Registered.Task, await Task.WhenAny(hub.Registered.Task, Task.Delay(15000)));
+                        Assert.Equal("bob", hub.Registered.Task.Result);
+
+                        await carol.Attach(anchor, new AttachParameters { ActionCode = AttachAction.Attach, Content = new byte[] { 1 }, ContentType = "text/plain", Index = "0" });
+
+                        Assert.Same(heard.Task, await Task.WhenAny(heard.Task, Task.Delay(15000)));
+                        Assert.Equal(anchor, heard.Task.Result);
+                    }
+                }
             }
         }
 
