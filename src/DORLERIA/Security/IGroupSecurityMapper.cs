@@ -1,8 +1,5 @@
 using System.Threading.Tasks;
 
-using DORLERIA.Publications;
-using DORLERIA.Security.Data;
-
 namespace DORLERIA.Security
 {
     /// <summary>
@@ -10,16 +7,9 @@ namespace DORLERIA.Security
     /// </summary>
     public interface IGroupSecurityMapper
     {
-        Task<GroupSecurityStatus> GetStatus();
-
         /// <summary>
         /// The status of the acting user's membership.
         /// </summary>
         Task<IGroupMemberStatus> GetMemberStatus();
-
-        /// <summary>
-        /// Publishes the certificates of new members and withdraws those of former ones.
-        /// </summary>
-        Task Apply(SharingGroup sgroup);
     }
 }
