@@ -1,0 +1,35 @@
+using System;
+using DORLERIA.Exceptions;
+using DORLERIA.Publications.Data;
+using DORLERIA.Replication;
+using DORLERIA.Replication.Converters;
+using DORLERIA.Replication.Data;
+using Xunit;
+
+namespace Security.Tests.DORLERIA.Replication
+{
+    public class PublicationEncoderTests
+    {
+        [Fact]
+        public void CollectionManifestDecodesFromItsPublicationRecordAndUnknownContentIsRefused()
+        {
+            var manifest = new CollectionManifestPublication { CollectionURI = "quasadex:collection:ABC", DisplayName = "Notes" };
+            var when = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc);
+            var record = new PublicationRecord
+            {
+                ContentType = "x-application/aonrpl-4271-07-01",
+                Content = new ReplicationDataSerializer().SerializeToArray(manifest),
+                PublicationTime = when,
+            };
+
+            var decoded = Assert.IsType<CollectionManifestPublication>(new PublicationEncoder().Decode(record));
+
+            Assert.Equal("quasadex:collection:ABC", decoded.CollectionURI);
+            Assert.Equal("Notes", decoded.DisplayName);
+            Assert.Equal(when, decoded.PublicationTime);
+
+            record.ContentType = "x-application/unknown";
+            Assert.Throws<PublicationDecodingException>(() => new PublicationEncoder().Decode(record));
+        }
+    }
+}
