@@ -1,0 +1,137 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DORLERIA;
+using DORLERIA.Configuration;
+using DORLERIA.Shell;
+using DORLERIA.Shell.Data;
+using DORLERIA.Web.DAV;
+using Xunit;
+
+namespace Security.Tests.DORLERIA
+{
+    /// <summary>
+    /// The application server the shell tests start: the DAV web server as it is.
+    /// </summary>
+    public class ShellTestServer : AONDAVWebServer
+    {
+        public ShellTestServer(ICollectionManager manager) : base(manager) { }
+    }
+
+    /// <summary>
+    /// One shell started as the host starts it ("-v --background -a chat --rsh"), on free loopback
+    /// ports, with its containers in a directory of its own.
+    /// </summary>
+    public class ShellFixture : IDisposable
+    {
+        public DORLERIAShellProgram Shell { get; }
+        public CommandLineParameters Actual { get; }
+        public string Directory { get; }
+        public int ServerPort { get; }
+
+        public ShellFixture()
+        {
+            Directory = Path.Combine(Path.GetTempPath(), "shell" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(Directory);
+            DORLERIAConfiguration.Reset();
+            DORLERIAConfiguration.ContainerLocation = Directory;
+            DORLERIAConfiguration.SecurityDirectory = Directory;
+
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            ServerPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            Shell = new DORLERIAShellProgram();
+            Shell.CommandLineParameters.ServerClass = typeof(ShellTestServer).FullName;
+            Shell.CommandLineParameters.ServerAddress = "127.0.0.1";
+            Shell.CommandLineParameters.ServerPort = ServerPort.ToString();
+            Shell.CommandLineParameters.RemoteShellPort = "0";
+            Actual = Shell.RunCmdl("-v --background -a chat --rsh");
+        }
+
+        public void Dispose()
+        {
+            Shell.Dispose();
+            DORLERIAConfiguration.Reset();
+            try { System.IO.Directory.Delete(Directory, true); } catch (IOException) { }
+        }
+    }
+
+    public class ShellProgramTests : IClassFixture<ShellFixture>
+    {
+        private readonly ShellFixture _f;
+
+        public ShellProgramTests(ShellFixture f) { _f = f; }
+
+        [Fact]
+        public void CommandLineStartsTheServerTheRemoteShellAndMountsTheApplication()
+        {
+            Assert.True(_f.Actual.Verbose && _f.Actual.Background && _f.Actual.RemoteShell);
+            Assert.Equal("chat", _f.Actual.Application);
+            Assert.True(_f.Shell.Verbose);
+
+            Assert.True(_f.Shell.Server.IsRunning);
+            Assert.Equal($"http://127.0.0.1:{_f.ServerPort}/", _f.Shell.Server.Location);
+            Assert.Same(_f.Shell.Workspace, _f.Shell.Server.Collections);
+
+            var listing = _f.Shell.Execute(new ShellCommandParameters { CommandText = "collection-listing", WantOutput = true });
+            Assert.Contains("application/chat", listing.Content);
+        }
+
+        [Fact]
+        public void ServerAnswersAFileOfTheMountedApplication()
+        {
+            using (var client = new System.Net.WebClient())
+            {
+                var page = client.DownloadString(_f.Shell.Server.Location + "application/chat/index.html");
+                Assert.Contains("<html", page);
+            }
+        }
+
+        [Fact]
+        public void CommandListingNamesEveryCommand()
+        {
+            var r = _f.Shell.Execute(new ShellCommandParameters { CommandText = "command-listing", WantOutput = true });
+            Assert.Null(r.Error);
+            Assert.Contains("command-listing", r.Content);
+            Assert.Contains("CollectionMountInstruction", r.Content);
+            Assert.Contains("HelpInstruction", r.Content);
+        }
+
+        [Fact]
+        public void UnknownCommandIsAnsweredWithAnError()
+        {
+            var r = _f.Shell.Execute(new ShellCommandParameters { CommandText = "no-such-command", NoThrow = true, WantOutput = true });
+            Assert.NotNull(r.Error);
+            Assert.Contains("E4837-28", r.Error.Message);
+            Assert.False(r.SessionTerminated);
+        }
+
+        [Fact]
+        public void HelpPrintsTheEmbeddedHelpText()
+        {
+            var r = _f.Shell.Execute(new ShellCommandParameters { CommandText = "help", WantOutput = true });
+            Assert.Contains("DORLERIA shell commands", r.Content);
+        }
+
+        [Fact]
+        public void RemoteShellLineIsAnsweredWithTheCommandOutput()
+        {
+            var port = ((IPEndPoint)_f.Shell.RemoteShell.Listener.LocalEndpoint).Port;
+            using (var client = new TcpClient())
+            {
+                client.ReceiveTimeout = 30000;
+                client.Connect(IPAddress.Loopback, port);
+                var stream = client.GetStream();
+                var writer = new StreamWriter(stream) { NewLine = "\r\n", AutoFlush = true };
+                var reader = new StreamReader(stream);
+
+                writer.WriteLine("help");
+                Assert.Contains("DORLERIA shell commands", reader.ReadLine());
+            }
+        }
+    }
+}
