@@ -10,6 +10,10 @@ namespace DORLERIA.Changes
         attribute = 4,
         root = 5,
         any = 6,
-        std_project = 7
+        std_project = 7,
+        /// <summary>A page that holds other pages (a segment of a path shown in the chat UI).</summary>
+        PageContainer = 8,
+        /// <summary>A posting (the last segment of a path shown in the chat UI).</summary>
+        POST = 9
     }
 }
