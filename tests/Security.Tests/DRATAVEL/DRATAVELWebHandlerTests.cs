@@ -46,7 +46,7 @@ namespace Security.Tests.DRATAVEL
             public ILocalStreamRepository LSR { get; set; }
             public CUBE4453JobManager JobManager => null;
             public ICUBE4981PublisherService Publisher => null;
-            public INotificationManager Notifications { get; } = new DRATAVELDatabaseAccessorTests.Hub();
+            public INotificationManager Notifications { get; set; } = new DRATAVELDatabaseAccessorTests.Hub();
             public string[] Services => new string[0];
             public void Initialize() { }
             public IDbConnection GetConnection() => Db;
@@ -63,6 +63,102 @@ namespace Security.Tests.DRATAVEL
             readonly string _token;
             public Token(string token = "t") { _token = token; }
             public Task<string> GetToken() => Task.FromResult(_token);
+        }
+
+        /// <summary>
+        /// The host verifies each signed attachment against the signer's certificate (as its
+        /// database finds it): the signed one is attached, a changed copy of it refused.
+        /// </summary>
+        [Fact]
+        public async Task TheHostAttachesASignedAttachmentAndRefusesAChangedOne()
+        {
+            var certificate = AttachmentSignatureTests.SelfSigned();
+            var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()) };
+            dispatcher.Db.Answers["CUBE_P_AuthCheck"] = new[] { DRATAVELDatabaseAccessorTests.Rows("UserName,SessionIdentifier,KeyIdentifier", new object[] { 15, "carol", "s2", "K" }) };
+            dispatcher.Db.Answers["CUBE_P_CertificateLookup"] = new[] { DRATAVELDatabaseAccessorTests.Rows("CertificateType,Encoded,UserName,KeyIdentifier", new object[] { 13, "X.509", certificate.RawData, "carol", "K" }) };
+            var anchor = Enumerable.Repeat((byte)9, 32).ToArray();
+            var content = new byte[] { 5, 6, 7 };
+            var now = DateTime.UtcNow;
+            dispatcher.Db.Answers["CUBE_P_Attach"] = new[] { DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, content.ToSHA256(), now, now, "text/plain", "1", DBNull.Value, 1 }) };
+
+            var signed = new AttachParameters { ActionCode = AttachAction.WriteSigned, Content = content, ContentKey = content.ToSHA256(), ContentType = "text/plain", Index = "1" };
+            signed.Signature = new AttachmentSignatureFormatter(new X509AttachmentSigner(certificate))
+                .ComputeSignature(new SignerReference { UserName = "carol", KeyIdentifier = "K" }, new AttachmentToBeSigned(anchor, signed), default(DateTime));
+            var changed = signed.Clone();
+            changed.Index = "2";
+
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                var carol = new CubeHttpClient { Location = "http://127.0.0.1:" + server.Port + "/", TokenFactory = new Token() };
+
+                var attached = await carol.Attach(anchor, signed, changed);
+
+                Assert.Equal(AttachDisposition.Inserted, attached.Results[0].Disposition);
+                Assert.Equal(AttachDisposition.Failed, attached.Results[1].Disposition);
+                Assert.StartsWith("E4509-32", attached.Results[1].ErrorMessage);
+                Assert.Single(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Attach("));
+            }
+        }
+
+        /// <summary>
+        /// The host's notification hub, telling when a receiver registers.
+        /// </summary>
+        class Hub : INotificationManager, IDisposable
+        {
+            readonly NotificationManager _manager = new NotificationManager();
+            INotificationManager _hub => _manager;
+            public void Dispose() => _manager.Dispose();
+            public readonly TaskCompletionSource<string> Registered = new TaskCompletionSource<string>();
+            public void RegisterReceiver(INotificationReceiver receiver) { _hub.RegisterReceiver(receiver); Registered.TrySetResult(receiver.UserName); }
+            public void CloseReceiver(INotificationReceiver receiver) => _hub.CloseReceiver(receiver);
+            public void SendNotification(NotificationIndication indication) => _hub.SendNotification(indication);
+        }
+
+        /// <summary>
+        /// A subscriber's notification listener (the client's web socket to the host) hears of an
+        /// attachment that another user makes to the anchor.
+        /// </summary>
+        [Fact]
+        public async Task ASubscriberHearsOfAnAttachmentToItsAnchor()
+        {
+            using (var hub = new Hub())
+            {
+                var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()), Notifications = hub };
+                dispatcher.Db.Answer = (procedure, parameters) => procedure == "CUBE_P_AuthCheck"
+                    ? new[] { DRATAVELDatabaseAccessorTests.Rows("UserName,SessionIdentifier,KeyIdentifier", new object[] { 15, (string)parameters["AccessToken"].Value, "s", "" }) }
+                    : null;
+                var anchor = Enumerable.Repeat((byte)8, 32).ToArray();
+                var now = DateTime.UtcNow;
+                dispatcher.Db.Answers["CUBE_P_Attach"] = new[]
+                {
+                    DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, new byte[] { 2 }, now, now, "text/plain", "0", DBNull.Value, 1 }),
+                    DRATAVELDatabaseAccessorTests.Rows("UserName", new object[] { 26, "bob" }),
+                };
+
+                using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+                {
+                    server.Start();
+                    server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                    var location = "http://127.0.0.1:" + server.Port + "/";
+                    var bob = new CubeHttpClient { Location = location, TokenFactory = new Token("bob") };
+                    var carol = new CubeHttpClient { Location = location, TokenFactory = new Token("carol") };
+                    var heard = new TaskCompletionSource<byte[]>();
+
+                    using (var listener = await bob.CreateNotificationListener("i-1"))
+                    {
+                        listener.AnchorAttachment += (sender, e) => heard.TrySetResult(e.AnchorKey);
+                        Assert.Same(hub.Registered.Task, await Task.WhenAny(hub.Registered.Task, Task.Delay(15000)));
+                        Assert.Equal("bob", hub.Registered.Task.Result);
+
+                        await carol.Attach(anchor, new AttachParameters { ActionCode = AttachAction.Attach, Content = new byte[] { 1 }, ContentType = "text/plain", Index = "0" });
+
+                        Assert.Same(heard.Task, await Task.WhenAny(heard.Task, Task.Delay(15000)));
+                        Assert.Equal(anchor, heard.Task.Result);
+                    }
+                }
+            }
         }
 
         static HttpWebResponse Call(string method, string location, string authorization, string contenttype = null, byte[] body = null)
@@ -177,6 +273,7 @@ namespace Security.Tests.DRATAVEL
                     // anyone may read it back
                     Assert.True(await anonymous.Head(key));
                     Assert.False(await anonymous.Head(new byte[32]));
+                    Assert.Equal(new[] { new byte[32] }, await anonymous.Head(new[] { key, new byte[32] }));
                     using (var stream = await anonymous.Get(key))
                     {
                         var read = new MemoryStream();
@@ -186,6 +283,19 @@ namespace Security.Tests.DRATAVEL
 
                     Assert.Equal("carol", (await carol.Status()).UPN);
                     Assert.Equal("anonymous", (await anonymous.Status()).UPN);
+
+                    // an authenticated write needs a signature; an attach goes to the database
+                    var anchor = Enumerable.Repeat((byte)9, 32).ToArray();
+                    var now = DateTime.UtcNow;
+                    dispatcher.Db.Answers["CUBE_P_Attach"] = new[] { DRATAVELDatabaseAccessorTests.Rows("ContentKey,InsertTime,UpdateTime,ContentType,ContentIndex,Content,Disposition", new object[] { 1, content.ToSHA256(), now, now, "text/plain", "0", DBNull.Value, 1 }) };
+                    var attached = await carol.Attach(anchor,
+                        new AttachParameters { ActionCode = AttachAction.Write, Content = content, ContentType = "text/plain", Index = "0" },
+                        new AttachParameters { ActionCode = AttachAction.Attach, Content = content, ContentType = "text/plain", Index = "0" });
+                    Assert.Equal(anchor, attached.AnchorKey);
+                    Assert.Equal(AttachDisposition.Failed, attached.Results[0].Disposition);
+                    Assert.StartsWith("E4688-06", attached.Results[0].ErrorMessage);
+                    Assert.Equal(AttachDisposition.Inserted, attached.Results[1].Disposition);
+                    Assert.Single(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Attach("));
 
                     // a request the host refuses comes back as its error indication
                     var error = await Assert.ThrowsAsync<CubeClientException>(() => carol.Query(new QueryRequest()));
