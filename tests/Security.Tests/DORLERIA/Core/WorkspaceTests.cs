@@ -16,22 +16,36 @@ namespace Security.Tests.DORLERIA.Core
 {
     public class WorkspaceTests
     {
-        [Fact]
-        public async Task EmbeddedZipCollectionIsMountedAndItsFileRead()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task ZipCollectionIsMountedAndItsFileRead(bool fromfile)
         {
-            using (var ws = new DORLERIAWorkspace())
+            var asm = typeof(DORLERIAWorkspace).Assembly;
+            var uri = $"res4476:{asm.GetName().Name}:application.chat.ui.zip";
+            var zipfile = Path.Combine(Path.GetTempPath(), "core-ui-" + Guid.NewGuid().ToString("N") + ".zip");
+            if (fromfile)
             {
-                var asm = typeof(DORLERIAWorkspace).Assembly;
-                var entry = await ws.Mount($"res4476:{asm.GetName().Name}:application.chat.ui.zip",
-                    new CollectionMountParameters { MountPath = "applications/chat" });
+                using (var s = asm.GetManifestResourceStream("application.chat.ui.zip"))
+                using (var f = File.Create(zipfile))
+                    s.CopyTo(f);
+                uri = new Uri(zipfile).AbsoluteUri;
+            }
+            try
+            {
+                using (var ws = new DORLERIAWorkspace())
+                {
+                    var entry = await ws.Mount(uri, new CollectionMountParameters { MountPath = "applications/chat" });
 
-                Assert.Equal(new[] { "applications", "chat" }, entry.PresentationPath);
-                Assert.False(entry.IsWritable);
-                string html;
-                using (var s = ws.OpenRead(PathBuilder.Parse("applications/chat/index.html")))
-                using (var r = new StreamReader(s))
-                    html = r.ReadToEnd();
-                Assert.Contains("<html", html, StringComparison.OrdinalIgnoreCase);
+                    Assert.Equal(new[] { "applications", "chat" }, entry.PresentationPath);
+                    Assert.False(entry.IsWritable);
+                    using (var r = new StreamReader(ws.OpenRead(PathBuilder.Parse("applications/chat/index.html"))))
+                        Assert.Contains("<html", r.ReadToEnd(), StringComparison.OrdinalIgnoreCase);
+                }
+            }
+            finally
+            {
+                File.Delete(zipfile);
             }
         }
 
