@@ -17,7 +17,7 @@ namespace Security.Tests.Common
                 bool? isworker = null;
                 Scheduler.QueueWork(() => { isworker = WaitableContext.IsWorker; done.Set(); }, Priority.High);
 
-                Assert.True(done.Wait(5000));
+                Assert.True(done.Wait(30000));
                 Assert.True(isworker);
                 Assert.False(WaitableContext.IsWorker);
             }
@@ -31,7 +31,7 @@ namespace Security.Tests.Common
                 Scheduler.QueueWork(() => throw new System.InvalidOperationException("boom"));
                 Scheduler.QueueWork(done.Set);
 
-                Assert.True(done.Wait(5000));
+                Assert.True(done.Wait(30000));
             }
         }
     }

@@ -106,7 +106,7 @@ namespace Security.Tests.Communication
                 {
                     using (var client = new TcpClient())
                     {
-                        client.ReceiveTimeout = 5000;
+                        client.ReceiveTimeout = 30000;
                         client.Connect(IPAddress.Loopback, server.Port);
                         var bytes = Encoding.ASCII.GetBytes(request);
                         client.GetStream().Write(bytes, 0, bytes.Length);

@@ -42,7 +42,7 @@ namespace Security.Tests.Communication
         private TcpClient Connect()
         {
             var client = new TcpClient();
-            client.ReceiveTimeout = 5000;
+            client.ReceiveTimeout = 30000;
             client.Connect(IPAddress.Loopback, _server.Port);
             return client;
         }

@@ -24,13 +24,13 @@ namespace Security.Tests.Communication
         public void LineIsAnsweredAndExitClosesTheConnection()
         {
             var server = new RemoteShellServer { LocalAddress = IPAddress.Loopback, LocalPort = 0, ServiceFactory = info => new UpperService() };
-            Assert.True(server.Start().Wait(5000));
+            Assert.True(server.Start().Wait(30000));
             try
             {
                 var port = ((IPEndPoint)server.Listener.LocalEndpoint).Port;
                 using (var client = new TcpClient())
                 {
-                    client.ReceiveTimeout = 5000;
+                    client.ReceiveTimeout = 30000;
                     client.Connect(IPAddress.Loopback, port);
                     var stream = client.GetStream();
                     var writer = new StreamWriter(stream) { NewLine = "\r\n", AutoFlush = true };

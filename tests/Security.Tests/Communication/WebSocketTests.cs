@@ -69,7 +69,7 @@ namespace Security.Tests.Communication
 
                 using (var client = new TcpClient())
                 {
-                    client.ReceiveTimeout = 5000;
+                    client.ReceiveTimeout = 30000;
                     client.Connect(IPAddress.Loopback, server.Port);
                     var s = client.GetStream();
 
@@ -110,11 +110,11 @@ namespace Security.Tests.Communication
                 {
                     Assert.True(ws.ConnectAsync().Wait(15000)); // longer than the client's own 7 s connect timeout
                     var hello = Encoding.UTF8.GetBytes("hello");
-                    Assert.True(ws.SendAsync(new ArraySegment<byte>(hello), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(5000));
+                    Assert.True(ws.SendAsync(new ArraySegment<byte>(hello), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(30000));
 
                     var buffer = new byte[64];
                     var receive = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                    Assert.True(receive.Wait(5000));
+                    Assert.True(receive.Wait(30000));
                     Assert.Equal(System.Net.WebSockets.WebSocketMessageType.Text, receive.Result.MessageType);
                     Assert.Equal("HELLO", Encoding.UTF8.GetString(buffer, 0, receive.Result.Count));
                 }

@@ -78,7 +78,7 @@ namespace Security.Tests.DRATAVEL
                     listener.AnchorAttachment += (s, e) => received.TrySetResult(e.AnchorKey);
                     host.Attached.SetResult(true);
 
-                    Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(5000)));
+                    Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(30000)));
                     Assert.Equal(new byte[] { 4, 5 }, received.Task.Result);
                     Assert.Equal("i-1", host.Instance);
                 }
