@@ -492,7 +492,7 @@ namespace Common.Logging
         {
             var request = CreateRequest("setup");
 
-            var response = (HttpWebResponse)await request.GetResponseAsync();
+            using var response = (HttpWebResponse)await request.GetResponseAsync();
         }
 
 
@@ -529,6 +529,8 @@ namespace Common.Logging
             {
                 throw ex.PreserveStackTrace();
             }
+            // The response is closed, so its connection can carry the next batch.
+            response.Dispose();
 
             // This returns the batch size, not the queue length. ProcessSubmitResult removes
             // exactly this many messages.
