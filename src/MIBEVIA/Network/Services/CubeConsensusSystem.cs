@@ -29,7 +29,7 @@ namespace MIBEVIA.Network.Services {
 	/// consensus repository client.
 	/// </summary>
 
-	public class CubeConsensusSystem : IConsensusSystem {
+	public class CubeConsensusSystem : IConsensusSystem, IDisposable {
 
 		/// <summary>
 		/// Creates a new <see cref="CubeConsensusSystem"/> instance for the 
@@ -61,6 +61,16 @@ namespace MIBEVIA.Network.Services {
 		}
 
 		public override string ToString() => GetType().Name;
+
+		/// <summary>
+		/// Closes the repository connection, if one was made.
+		/// </summary>
+		public void Dispose() {
+			if (_repository.IsValueCreated &&
+				 _repository.Value.Status == TaskStatus.RanToCompletion &&
+				 _repository.Value.Result is IDisposable repository)
+				repository.Dispose();
+		}
 
 		/// <inheritdoc/>
 		public ISchemeManifest Manifest { get; }
