@@ -56,5 +56,20 @@ namespace Security.Tests.MIBEVIA
                 }
             }
         }
+
+        [Fact]
+        public async Task ValidatorNodeFailsToStartWhenItsSchemeIsUnreachable()
+        {
+            var schemeuri = "http://127.0.0.1:" + BRIVOTEC.AdapterTests.FreePort() + "/";
+            var credential = X509Credential.OpenCertificate(DRATAVEL.AttachmentSignatureTests.SelfSigned());
+            using (var adapter = new InternetNetworkAdapter())
+            {
+                adapter.Start();
+                // the validator registers at its scheme while the node is constructed
+                var start = Task.Run(() => new ValidatorNetworkNode(adapter, schemeuri, credential));
+                await Assert.ThrowsAnyAsync<Exception>(() => Within(start, "validator start"));
+                Assert.True(start.IsFaulted);
+            }
+        }
     }
 }
