@@ -20,6 +20,8 @@ namespace DORLERIA.FileSystems
         void Push(IRepositoryLocator repository);
         /// <summary>Pulls change-sets from a repository, waiting for completion.</summary>
         void Pull(IRepositoryLocator repository);
+        /// <summary>Binds the collection to a repository and returns its publisher status there.</summary>
+        Task<CollectionPublisherStatus> BindToRepositoryAsync(IRepositoryLocator repository, ReplicationBindParameters parameters = null);
         /// <summary>Binds to the given repositories (all known ones when null) and synchronizes with them.</summary>
         Task SynchronizeAsync(IEnumerable<string> uris, bool allowcreate = false);
         /// <summary>Sends again what is waiting for transmission.</summary>
