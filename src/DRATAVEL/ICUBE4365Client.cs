@@ -13,7 +13,7 @@ namespace DRATAVEL
 	/// Client of a CUBE repository host (the CUBE 4265 web API): each call sends one request of
 	/// the API and returns the host's response.
 	/// </summary>
-	public interface ICUBE4365Client
+	public interface ICUBE4365Client : IDisposable
 	{
 		/// <summary>
 		/// Address of the repository host.
