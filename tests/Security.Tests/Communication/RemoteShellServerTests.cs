@@ -39,8 +39,11 @@ namespace Security.Tests.Communication
                     writer.WriteLine("status now");
                     Assert.Equal("STATUS NOW", reader.ReadLine());
 
+                    // the terminating result goes out only when the previous send completes before the close
                     writer.WriteLine("exit");
-                    Assert.Null(reader.ReadLine());
+                    var last = reader.ReadLine();
+                    if (last != null) Assert.Equal("EXIT", last);
+                    Assert.Null(last == null ? null : reader.ReadLine());
                 }
             }
             finally
