@@ -17,7 +17,7 @@ namespace DORLERIA.Shell
             this.IsDebugEnabled = appdebug;
         }
 
-        public IEnumerable<string> GetInstallCommands(string application)
+        public IEnumerable<string> GetInstallCommands(string application, string mountpath = null)
         {
             IPublicationManifestTemplate source;
             var command = new List<string>();
@@ -25,7 +25,7 @@ namespace DORLERIA.Shell
 
             // Only the first manifest found supplies the collection; the list always holds exactly
             // one mount command.
-            command.Add($@"mount {source.CollectionURI} -a -w- -f application/{application}");
+            command.Add($@"mount {source.CollectionURI} -a -w- -f {mountpath ?? "application/" + application}");
 
             return command;
         }

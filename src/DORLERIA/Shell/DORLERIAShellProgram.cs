@@ -164,7 +164,7 @@ namespace DORLERIA.Shell
 
             if (p.Application != null)
             {
-                foreach (var command in new DORLERIAApplicationSetup().GetInstallCommands(p.Application))
+                foreach (var command in new DORLERIAApplicationSetup().GetInstallCommands(p.Application, p.ApplicationMountPath))
                 {
                     Execute(command);
                 }

@@ -49,6 +49,7 @@ namespace Security.Tests.DORLERIA
             Shell.CommandLineParameters.ServerAddress = "127.0.0.1";
             Shell.CommandLineParameters.ServerPort = ServerPort.ToString();
             Shell.CommandLineParameters.RemoteShellPort = "0";
+            Shell.CommandLineParameters.ApplicationMountPath = "applications/chat";
             Actual = Shell.RunCmdl("-v --background -a chat --rsh");
         }
 
@@ -78,16 +79,17 @@ namespace Security.Tests.DORLERIA
             Assert.Same(_f.Shell.Workspace, _f.Shell.Server.Collections);
 
             var listing = _f.Shell.Execute(new ShellCommandParameters { CommandText = "collection-listing", WantOutput = true });
-            Assert.Contains("application/chat", listing.Content);
+            Assert.Contains("applications/chat", listing.Content);
         }
 
         [Fact]
-        public void ServerAnswersAFileOfTheMountedApplication()
+        public void ServerAnswersTheMountedApplicationsMainPageAtTheRoot()
         {
             using (var client = new System.Net.WebClient())
             {
-                var page = client.DownloadString(_f.Shell.Server.Location + "application/chat/index.html");
-                Assert.Contains("<html", page);
+                var page = client.DownloadString(_f.Shell.Server.Location + "applications/chat/index.html");
+                Assert.Contains("<title>SyroTix</title>", page);
+                Assert.Equal(page, client.DownloadString(_f.Shell.Server.Location));
             }
         }
 

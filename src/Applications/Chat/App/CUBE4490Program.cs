@@ -415,6 +415,7 @@ internal class CUBE4490Program : StatefulObject, INotifyPropertyChanged
             }
 
             this.Shell.CommandLineParameters.ProjectDirectory = this.Parameters.ProjectDirectory;
+            this.Shell.CommandLineParameters.ApplicationMountPath = this.Parameters.ApplicationMountPath;
 
             this.Shell.CommandLineParameters.ServerClass = this.Parameters.ServerClass;
             this.Shell.CommandLineParameters.ServerAddress = this.Parameters.ServerAddress;

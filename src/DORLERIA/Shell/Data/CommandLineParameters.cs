@@ -14,6 +14,11 @@ namespace DORLERIA.Shell.Data
 		public string Application;
 
 		/// <summary>
+		/// Path the application (-a) is mounted at; null mounts it at "application/&lt;name&gt;".
+		/// </summary>
+		public string ApplicationMountPath;
+
+		/// <summary>
 		/// Run without the console loop (--background): RunCmdl returns after start-up.
 		/// </summary>
 		public bool Background;

@@ -51,6 +51,8 @@ namespace DORLERIA.Web.DAV
         public virtual IDAVObject GetSingle(IEnumerable<string> path)
         {
             var segments = path?.ToArray() ?? new string[0];
+            // The root answers with the default document (the active application's main content).
+            if (segments.Length == 0 && this.Collections.DefaultDocument != null) segments = this.Collections.DefaultDocument;
             var stats = GetStats(out var collection, segments);
 
             return CreateObject(segments, stats, collection);
