@@ -89,6 +89,8 @@ namespace Security.Tests.DORLERIA
             {
                 var page = client.DownloadString(_f.Shell.Server.Location + "applications/chat/index.html");
                 Assert.Contains("<title>SyroTix</title>", page);
+                // The workspace activates the mounted application (its main content the default document) off the mount.
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => _f.Shell.Workspace.DefaultDocument != null, 15000));
                 Assert.Equal(page, client.DownloadString(_f.Shell.Server.Location));
             }
         }
