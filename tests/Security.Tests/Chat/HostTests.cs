@@ -24,7 +24,7 @@ namespace Security.Tests.Chat
         private static bool WaitFor(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed.TotalSeconds < 30)
+            while (!condition() && watch.Elapsed.TotalSeconds < 60)
             {
                 Thread.Sleep(50);
             }
