@@ -133,8 +133,8 @@ namespace Security.Tests.DORLERIA
                 var writer = new StreamWriter(stream) { NewLine = "\r\n", AutoFlush = true };
                 var reader = new StreamReader(stream);
 
-                writer.WriteLine("help");
-                Assert.Contains("DORLERIA shell commands", reader.ReadLine());
+                writer.WriteLine("status");
+                Assert.Contains("D4810-12: actual parameters", reader.ReadLine());
             }
         }
     }
