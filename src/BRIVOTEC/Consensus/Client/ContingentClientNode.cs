@@ -57,11 +57,12 @@ namespace BRIVOTEC.Consensus.Client
 		public event AccessTokenEventHandler TokenEvent;
 
 		/// <summary>
-		/// A client process codes the contingent's messages too, with no consensus node in it.
+		/// A client process codes the contingent's messages too, with no consensus node in it: the
+		/// consensus node's class constructor registers their serializer.
 		/// </summary>
 		static ContingentClientNode()
 		{
-			ContingentMessageSerializer.Register();
+			System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(NetworkConsensusNode).TypeHandle);
 		}
 
 		/// <summary>

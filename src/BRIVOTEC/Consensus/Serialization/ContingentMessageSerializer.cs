@@ -24,24 +24,6 @@ namespace BRIVOTEC.Consensus.Serialization
     /// </summary>
     public class ContingentMessageSerializer : IMessageSerializer
     {
-        /// <summary>
-        /// Registers this serializer for every message type it codes. Registration is per process
-        /// and the first one wins, so calling it again does nothing.
-        /// </summary>
-        public static void Register()
-        {
-            var registry = BRIVOTEC.Network.Logical.MessageTypeRegistry.Instance;
-
-            registry.Register(typeof(InsertRequest), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(MasterMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(QueryMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(AttachMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(QuotaControlMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(StatusMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(CertificateMessage), typeof(ContingentMessageSerializer));
-            registry.Register(typeof(FailureMessage), typeof(ContingentMessageSerializer));
-        }
-
         public void Serialize(MessageWriter writer, Message message)
         {
             switch (message)
