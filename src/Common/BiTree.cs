@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using Common;
 
 namespace Common {
     /// <summary>Manages a collection of entries registered under two or more plurarl tag values, matching either of two planes.</summary>

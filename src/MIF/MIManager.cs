@@ -8,7 +8,6 @@ using Common;
 using MIF.Abstract;
 using MIF.Converters;
 using MIF.Data;
-using MIF.Data.RecordSets;
 
 namespace MIF;
 

@@ -1,4 +1,3 @@
-using Common.Html.Elements;
 
 namespace Common.Html
 {

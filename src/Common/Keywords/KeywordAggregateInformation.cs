@@ -1,5 +1,4 @@
 using System;
-using Common.Keywords;
 
 namespace Common.Keywords
 {

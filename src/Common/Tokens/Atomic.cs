@@ -1,4 +1,3 @@
-using Common.Exceptions;
 using Common.Tokenization.Attributes;
 
 namespace Common.Tokens

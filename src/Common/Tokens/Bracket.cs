@@ -1,6 +1,5 @@
 namespace Common.Tokens
 {
-  using Common.Exceptions;
   using Common.Tokenization.Attributes;
 
   public abstract class Bracket : Atomic

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace Common.Tokens
 {
-    using Extensions;
     using Tokenization.Attributes;
 
     public abstract class ColonSeparator : Separator, Interpunction

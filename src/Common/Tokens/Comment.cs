@@ -1,4 +1,3 @@
-using Common.Tokenization.Attributes;
 
 namespace Common.Tokens
 {

@@ -4,7 +4,6 @@ using System.Linq;
 namespace Common.Tokens
 {
     using Extensions;
-    using Tokenization;
 
     public abstract class Composite : Token
     {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace Common.Tokens
 {
-    using Extensions;
 
     /// <summary>
     /// Built by DotSeparator.CombineTokens from a value, dot, value triple.

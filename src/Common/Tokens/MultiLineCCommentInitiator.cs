@@ -1,6 +1,5 @@
 namespace Common.Tokens
 {
-    using Extensions;
     using Tokenization.Attributes;
 
     /// <summary>

@@ -1,7 +1,6 @@
 namespace Common.Tokens
 {
     using Tokenization.Attributes;
-    using Extensions;
 
     [RegularExpression( @"\;", Priority.Normal )]
     public sealed class Semicolon : Atomic, Interpunction

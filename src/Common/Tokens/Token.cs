@@ -7,7 +7,6 @@ namespace Common.Tokens
 {
     using Common.Tokenization;
     using Common.Tokenization.Locations;
-    using Common.Tokens.Extensions;
 
     [ObjectDebugCompact]
     public abstract class Token

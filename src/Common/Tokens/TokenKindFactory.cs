@@ -4,7 +4,6 @@ using System.Linq;
 
 namespace Common.Tokens
 {
-    using Extensions;
 
     public static class TokenKindFactory
     {

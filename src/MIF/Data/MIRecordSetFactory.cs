@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Collections.Generic;
-using MIF.Data.RecordSets;
 using MIF.Serialization;
 
 namespace MIF.Data

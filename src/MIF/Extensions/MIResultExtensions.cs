@@ -2,7 +2,6 @@ namespace MIF.Extensions
 {
     using System;
     using Common;
-    using MIF.Data;
     using MIF.Reader;
 
     public static class MIResultExtensions

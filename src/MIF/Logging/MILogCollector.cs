@@ -8,7 +8,6 @@ namespace MIF.Logging
     using Converters;
     using MIF.Abstract;
     using MIF.Data;
-    using MIF.Data.RecordSets;
     using MIF.Logging.Data;
 
     /// <summary>

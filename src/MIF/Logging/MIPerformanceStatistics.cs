@@ -3,11 +3,9 @@ namespace MIF.Logging
     using System.Linq;
     using System.Threading.Tasks;
     using Common;
-    using Common.Logging;
     using Common.Statistics;
     using MIF.Converters;
     using MIF.Data;
-    using MIF.Data.RecordSets;
     using MIF.Logging.Data;
 
     /// <summary>

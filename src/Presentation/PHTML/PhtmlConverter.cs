@@ -7,7 +7,6 @@ using System.Xml;
 using System.Web;
 using System.Collections.Specialized;
 using HtmlAgilityPack;
-using Presentation.PHTML;
 using Common;
 
 using static Common.Log;

@@ -1,6 +1,5 @@
 using System;
 
-using QUASADEX.Commands;
 
 namespace QUASADEX.Attributes
 {

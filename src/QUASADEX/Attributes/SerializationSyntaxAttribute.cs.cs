@@ -1,5 +1,4 @@
 using System;
-using QUASADEX.Attributes;
 using Common;
 
 namespace QUASADEX.Attributes

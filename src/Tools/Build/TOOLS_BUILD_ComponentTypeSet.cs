@@ -1,6 +1,5 @@
 namespace Tools.Build
 {
-	using Common;
 	using System;
 
 	/// <summary>

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Common.Diagnostics;
 using static Common.LogMessageExtensions;
 
 namespace Common.Implementation.TypeResolver {

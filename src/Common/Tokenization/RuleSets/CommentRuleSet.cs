@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Common.Exceptions;
 using Common.ParserFramework;
-using Common.Tokenization.Rules;
 using Common.Tokens;
 
 namespace Common.Tokenization.RuleSets

@@ -1,4 +1,3 @@
-using QUASADEX.Attributes;
 using System.Collections.Generic;
 
 namespace QUASADEX.Commands.Database.Parameters
