@@ -24,13 +24,17 @@ namespace Security.Tests.Communication
         /// </summary>
         private class UpgradeHandler : global::Communication.Interfaces.IHttpHandler
         {
+            private readonly Func<IRawSocketService> _service;
+
+            public UpgradeHandler(Func<IRawSocketService> service = null) { _service = service ?? (() => new EchoService()); }
+
             public bool IsReusable => true;
 
             public void ProcessRequest(HttpContextBase context)
             {
                 var connect = context.ConnectExtract();
                 Assert.True(connect.IsValid);
-                ((IRawSocketContext)context).SwitchToRawMode(new EchoService());
+                ((IRawSocketContext)context).SwitchToRawMode(_service());
                 context.ConnectConfirm(connect);
             }
         }
@@ -57,6 +61,45 @@ namespace Security.Tests.Communication
             }
 
             public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Waits for a frame as the chat's notification service does, and ends when the wait fails.
+        /// </summary>
+        private class FrameWaitService : IRawSocketService
+        {
+            public event EventHandler Closed;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                new WebSocketProtocol(context).WaitForFrame().ContinueWith(t => Closed?.Invoke(this, EventArgs.Empty));
+            }
+
+            public void Stop(IRawSocketContext context) { }
+        }
+
+        [Fact]
+        public void AClientThatGoesAwayEndsTheFrameWaitAndTheConnection()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => new FrameWaitService()));
+
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+                    client.GetStream().Write(request, 0, request.Length);
+                    var header = new StringBuilder();
+                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)client.GetStream().ReadByte());
+                    Assert.Equal(1, server.ConnectionCount);
+                }
+
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (server.ConnectionCount != 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+                Assert.Equal(0, server.ConnectionCount);
+            }
         }
 
         [Fact]

@@ -325,6 +325,8 @@ namespace Communication.Server.HTTP.WebSockets
         protected override void OnEnterFinal()
         {
             Context.ClearTimeout(this);
+            // Waiters for a frame that will not come learn that the connection has ended.
+            _framewaiters.Complete(new Communication.Exceptions.WebSocketServerException("E4484-15: WS connection closed."));
             base.OnEnterFinal();
         }
 
