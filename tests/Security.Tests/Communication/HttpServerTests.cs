@@ -1,10 +1,14 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Web;
 
+using Common.Implementation;
+
+using Communication.Interfaces;
 using Communication.Server.HTTP;
 
 using Xunit;
@@ -116,6 +120,22 @@ namespace Security.Tests.Communication
 
                 Send(client, "ok");
                 Assert.Equal((200, "POST /echo ok"), Receive(client));
+            }
+        }
+
+        [Fact]
+        public void AnErrorPageIsWrittenByTheFormatterTheObjectFactoryElects()
+        {
+            // As the program's type scan does: one implementation is elected for the factory interface.
+            var formatter = new ObjectFactoryInterface(typeof(IHttpResponseFormatter));
+            foreach (var type in typeof(HttpServer).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && typeof(IHttpResponseFormatter).IsAssignableFrom(t)))
+                formatter.Add(type);
+            formatter.Elect();
+
+            using (var client = Connect())
+            {
+                Send(client, "GET /nothing HTTP/1.1\r\nHost: x\r\n\r\n");
+                Assert.StartsWith("<!DOCTYPE html>", Receive(client).body);
             }
         }
 
