@@ -46,19 +46,6 @@ namespace Common
         /// </summary>
         public bool IsProcessing => _processor == Thread.CurrentThread.ManagedThreadId;
 
-        /// <summary>
-        /// True once <see cref="Dispose"/> was called.
-        /// </summary>
-        public bool IsDisposed => _disposed;
-
-        /// <summary>
-        /// Number of events queued and not yet processed.
-        /// </summary>
-        public int QueueLength
-        {
-            get { lock (_syncroot) return _queue.Count; }
-        }
-
         public override string ToString()
             => DebugTag ?? GetType().Name;
 

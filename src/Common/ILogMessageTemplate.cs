@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using Common.Logging;
 
 namespace Common
@@ -17,17 +16,7 @@ namespace Common
 
         String EventCode { get; set; }
 
-        String Source { get; set; }
-
-        DateTime EventTime { get; set; }
-
-        ILogMessageContent[] Body { get; }
-
-        Object[] Context { get; }
-
         void AddData(Object argument);
-
-        void AddContents(IEnumerable<ILogMessageContent> contents);
 
         void AddContext(Object obj);
 

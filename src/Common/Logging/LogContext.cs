@@ -57,10 +57,6 @@ namespace Common.Logging
             _current.Value = this;
         }
 
-        public LogContext Parent => this._parent;
-
-        public Boolean IsExclusive => this._exclusive;
-
         /// <summary>
         /// Messages below this severity are dropped. Unless set, the parent's value holds, and for
         /// the root <see cref="Log.DefaultMinimumSeverity"/>.

@@ -126,7 +126,6 @@ namespace Security.Tests.Common
             var first = new Step(1);
             m.QueueEvent(first);
 
-            Assert.True(m.IsDisposed);
             Assert.Null(first.Error);
             Assert.IsType<ObjectDisposedException>(later.Error);
         }
