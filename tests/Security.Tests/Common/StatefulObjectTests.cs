@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 using Common;
 using Common.Exceptions;
+using Common.Logging;
 using Common.Stateful;
 
 using Xunit;
@@ -74,14 +76,24 @@ namespace Security.Tests.Common
         [Fact]
         public void AnEventWithoutHandlerIsReportedAndFailsItsWaiter()
         {
+            var capture = new CaptureFollower();
+            using (var context = new LogContext(true, null))
             using (var door = new Door())
             {
+                context.AddFollower(capture);
                 var e = door.QueueEvent(new Door.Knock());
 
                 Assert.IsType<UnhandledEventException>(e.Wait().Error);
                 Assert.Contains("Knock", e.Error.Message);
                 Assert.Equal("Initial", door.StateName);
+
+                // A handler that refuses an event in the wrong state reports it too.
+                door.QueueEvent(new Door.Open()).Wait();
+                door.QueueEvent(new Door.Open()).Wait();
             }
+            var warnings = capture.Read().Where(m => m.Severity == LogSeverity.warning).Select(m => m.Header).ToList();
+            Assert.Contains(warnings, h => h.Contains("W5020-01") && h.Contains("Knock]") && h.Contains("[Initial]"));
+            Assert.Contains(warnings, h => h.Contains("W4035-06") && h.Contains("Open]") && h.Contains("[Opened]"));
         }
 
         [Fact]
