@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -55,6 +56,51 @@ namespace Security.Tests.Common
                 Assert.Equal(LogSeverity.warning, message.Severity);
                 Assert.Equal("TESTS", message.Application);
                 Assert.Equal("body", message.Body.Single().Content);
+                forwarder.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AQueueLongerThanABatchReachesTheLogServerInOrderInBatchesOfAtMost64()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            var prefix = $"http://127.0.0.1:{port}/log/";
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                var server = Task.Run(() =>
+                {
+                    var batches = new List<string[]>();
+                    while (batches.Sum(b => b.Length) < 150)
+                    {
+                        var context = listener.GetContext();
+                        var body = new MemoryStream();
+                        context.Request.InputStream.CopyTo(body);
+                        body.Position = 0;
+                        if (context.Request.Url.AbsolutePath.EndsWith("/submit"))
+                        {
+                            batches.Add(new LogMessageBinarySerializer().DeserializeFromStream(body).Select(m => m.Header).ToArray());
+                        }
+                        context.Response.Close();
+                    }
+                    return batches;
+                });
+                var forwarder = new HttpLogMessageForwarder(prefix);
+                using (new LogContext(true, null) { Application = "TESTS" })
+                {
+                    for (var i = 0; i < 150; i++)
+                    {
+                        forwarder.Submit(Log.CreateWarning().WithHeader($"W0004-02: {i:000}").Commit(), new LogMessageSubmitOptions());
+                    }
+                }
+                // Each response must be closed, or the connections run out after the second batch.
+                Assert.True(server.Wait(30000), "not every batch arrived");
+                Assert.True(server.Result.Count >= 3 && server.Result.All(b => b.Length <= 64));
+                Assert.Equal(Enumerable.Range(0, 150).Select(i => $"W0004-02: {i:000}"), server.Result.SelectMany(b => b));
                 forwarder.Dispose();
             }
         }
