@@ -104,5 +104,57 @@ namespace Security.Tests.Common
                 forwarder.Dispose();
             }
         }
+
+        [Fact]
+        public void AServerThatIsDownGetsTheMessagesOnceUpAfterAnErrorIsLogged()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            var prefix = $"http://127.0.0.1:{port}/log/";
+            var capture = new CaptureFollower();
+            using (var context = new LogContext(true, null) { Application = "TESTS" })
+            {
+                context.AddFollower(capture);
+                var forwarder = new HttpLogMessageForwarder(prefix);
+                forwarder.Submit(Log.CreateWarning().WithHeader("W0004-03: while down").Commit(), new LogMessageSubmitOptions());
+                Assert.True(WaitFor(() => capture.Read().Any(m => m.Header.StartsWith("E4284-22"))), "no error logged");
+                using (var listener = new HttpListener())
+                {
+                    listener.Prefixes.Add(prefix);
+                    listener.Start();
+                    // The forwarder retries every 5 seconds: first "setup", then the queued message.
+                    var server = Task.Run(() =>
+                    {
+                        while (true)
+                        {
+                            var request = listener.GetContext();
+                            var body = new MemoryStream();
+                            request.Request.InputStream.CopyTo(body);
+                            request.Response.Close();
+                            if (request.Request.Url.AbsolutePath.EndsWith("/submit"))
+                            {
+                                body.Position = 0;
+                                return new LogMessageBinarySerializer().DeserializeFromStream(body).Select(m => m.Header).ToList();
+                            }
+                        }
+                    });
+                    Assert.True(server.Wait(30000), "the message did not arrive");
+                    Assert.Equal(new[] { "W0004-03: while down" }, server.Result);
+                    forwarder.Dispose();
+                }
+            }
+        }
+
+        private static bool WaitFor(System.Func<bool> condition)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition() && watch.Elapsed.TotalSeconds < 30)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
+            return condition();
+        }
     }
 }
