@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Specialized;
 using System.IO;
-using System.Text;
 using System.Web;
 
 using Communication.Server.HTTP.Readers;
@@ -48,12 +47,9 @@ namespace Communication.Server.HTTP.Implementation
 		}
 
 		public override string HttpMethod => _reader.HttpMethod;
-		public override string RequestType { get => _reader.HttpMethod; set => throw new NotSupportedException(); }
 		public override string RawUrl => _reader.RawUrl;
 		public override Uri Url => _url;
 		public override string Path => _path;
-		public override string FilePath => _path;
-		public override string PathInfo => string.Empty;
 
 		/// <summary>
 		/// The server serves one application, at its root.
@@ -62,9 +58,7 @@ namespace Communication.Server.HTTP.Implementation
 		public override NameValueCollection QueryString => _query;
 		public override NameValueCollection Headers => _reader.Headers;
 		public override string UserAgent => _reader.Headers["User-Agent"];
-		public override bool IsSecureConnection => _url.Scheme == "https";
 		public override string ContentType { get => _reader.Headers["Content-Type"]; set => _reader.Headers["Content-Type"] = value; }
-		public override Encoding ContentEncoding { get => Encoding.UTF8; set { } }
 
 		/// <summary>
 		/// The length the Content-Length header states (0 if none); the received length once the
@@ -124,8 +118,6 @@ namespace Communication.Server.HTTP.Implementation
 				return _cookies;
 			}
 		}
-
-		public override string this[string key] => _query[key] ?? _reader.Headers[key];
 
 		/// <summary>
 		/// The content reader the body needs: chunked, by length, or none (no body).

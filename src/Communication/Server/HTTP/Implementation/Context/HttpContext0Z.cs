@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Net.Sockets;
-using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web;
 
@@ -20,7 +18,6 @@ namespace Communication.Server.HTTP.Implementation.Context
     private class NextRequestEvent : HttpContextEventBase { }
 
     private readonly HttpServerClientInfo _info;
-    private readonly Hashtable _items = new Hashtable();
     private HttpRequestReader _reader;
     private HttpContentReader _content;
     private HttpLocalRequest _request;
@@ -43,9 +40,6 @@ namespace Communication.Server.HTTP.Implementation.Context
     protected override HttpLocalRequest Q => _request;
     protected override HttpLocalResponse R => _response;
     public override HttpResponseBase Response => _response;
-    public override IDictionary Items => _items;
-    public override IPrincipal User { get; set; }
-    public override DateTime Timestamp => StartTime.ToLocalTime();
 
     public override HttpRequestReader Reader => _reader;
     protected override bool IsContentReaderCompleted => _content == null || _content.IsCompleted;

@@ -80,16 +80,12 @@ namespace Communication.Server.HTTP.Implementation.Response
 
         public override void SetCookie(HttpCookie cookie) => _cookies.Set(cookie);
 
-        public override void AppendCookie(HttpCookie cookie) => _cookies.Add(cookie);
-
         public override void Write(string s)
         {
             if (string.IsNullOrEmpty(s)) return;
             var bytes = _encoding.GetBytes(s);
             OutputStream.Write(bytes, 0, bytes.Length);
         }
-
-        public override void Write(char ch) => Write(ch.ToString());
 
         public override void BinaryWrite(byte[] buffer) => OutputStream.Write(buffer, 0, buffer.Length);
 
