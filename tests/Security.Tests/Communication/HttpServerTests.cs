@@ -140,6 +140,26 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
+        public void ARequestThatStallsIsClosedAfterTheReceiveTimeout()
+        {
+            var timeout = global::Communication.Server.HTTP.Abstract.HttpContextLocal.RequestReceiveTimeout;
+            global::Communication.Server.HTTP.Abstract.HttpContextLocal.RequestReceiveTimeout = 1;
+            try
+            {
+                using (var client = Connect())
+                {
+                    client.ReceiveTimeout = 15000;
+                    Send(client, "GET /echo HTTP/1.1\r\nHost: x\r\n");
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
+            }
+            finally
+            {
+                global::Communication.Server.HTTP.Abstract.HttpContextLocal.RequestReceiveTimeout = timeout;
+            }
+        }
+
+        [Fact]
         public void UnmappedPathIs404()
         {
             using (var client = Connect())

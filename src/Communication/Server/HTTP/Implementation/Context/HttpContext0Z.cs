@@ -109,11 +109,14 @@ namespace Communication.Server.HTTP.Implementation.Context
             _pending = new byte[limit - offset];
             Buffer.BlockCopy(buffer, offset, _pending, 0, _pending.Length);
           }
+          if (S.EnableReceiveTimeout) ClearContextTimer();
           QueueEvent(new RequestCompleteEvent());
           return;
         }
       }
 
+      // A request begun must go on arriving: a stall of RequestReceiveTimeout closes the connection.
+      if (S.EnableReceiveTimeout) SetContextTimer(RequestReceiveTimeout);
       QueueEvent(new ReceiveStartEvent());
     }
 
