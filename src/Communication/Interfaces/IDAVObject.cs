@@ -11,6 +11,10 @@ namespace Communication.Interfaces
 
 		bool IsCollection { get; }
 
+		/// <summary>
+		/// The entity tag without quotes, as PROPFIND's getetag gives it and as DAV_GET compares it
+		/// with the tags of If-None-Match.
+		/// </summary>
 		string ETag { get; }
 
 		string ContentType { get; }

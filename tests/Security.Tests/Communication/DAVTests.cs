@@ -35,7 +35,7 @@ namespace Security.Tests.Communication
                 public bool IsExisting => IsCollection || FS.Files.ContainsKey(Name);
                 public bool IsFile => !IsCollection && IsExisting;
                 public bool IsCollection => Path.Length == 0;
-                public string ETag => IsFile ? "\"v" + FS._versions[Name] + "\"" : null;
+                public string ETag => IsFile ? "v" + FS._versions[Name] : null;
                 public string ContentType => "text/plain";
                 private string Name => string.Join("/", Path);
                 public void Write(Stream input)
@@ -68,8 +68,25 @@ namespace Security.Tests.Communication
             public DAVXmlDocument PropFind(IDAVObject info, DAVPropFindParameters parameters) => throw new NotSupportedException();
             public DAVXmlDocument PropPatch(IDAVObject info, DAVPropPatchParameters parameters) => throw new NotSupportedException();
             public ILockToken Lock(IDAVObject info, DAVLockSpec spec, TimeSpan? timeout) => throw new NotSupportedException();
-            public Task<ILockToken> LockAsync(IDAVObject info, DAVLockSpec spec, TimeSpan? timeout) => throw new NotSupportedException();
-            public DAVXmlDocument LockDiscovery(IDAVObject info, ILockToken token) => throw new NotSupportedException();
+
+            /// <summary>
+            /// One lock a file; a second request is refused (null).
+            /// </summary>
+            public readonly Dictionary<string, DAVLockSpec> Locks = new Dictionary<string, DAVLockSpec>();
+            public Task<ILockToken> LockAsync(IDAVObject info, DAVLockSpec spec, TimeSpan? timeout)
+            {
+                var name = string.Join("/", info.Path);
+                if (Locks.ContainsKey(name)) return Task.FromResult<ILockToken>(null);
+                Locks[name] = spec;
+                return Task.FromResult<ILockToken>(new DAVLockToken(spec));
+            }
+            public DAVXmlDocument LockDiscovery(IDAVObject info, ILockToken token)
+            {
+                var document = new DAVXmlDocument();
+                var discovery = document.CreateDAVElement(document.Initialize("prop"), "lockdiscovery");
+                if (token != null) document.CreateDAVElement(discovery, "activelock", null, a => document.CreateDAVElement(document.CreateDAVElement(a, "locktoken"), "href", token.Key));
+                return document;
+            }
         }
 
         [Fact]
@@ -124,6 +141,15 @@ namespace Security.Tests.Communication
 
                 Assert.Equal(200, send("PUT /a.txt HTTP/1.1\r\nHost: h\r\nIf: ([\"v1\"])\r\nContent-Length: 6\r\nConnection: close\r\n\r\nsecond").Item1);
                 Assert.Equal("second", fs.Files["a.txt"]);
+
+                // A shared lock is taken as shared, and its token is sent back; a second lock is refused with 423.
+                var lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:shared/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>";
+                Func<string> lockrequest = () => "LOCK /a.txt HTTP/1.1\r\nHost: h\r\nContent-Length: " + lockinfo.Length + "\r\nConnection: close\r\n\r\n" + lockinfo;
+                var granted = send(lockrequest());
+                Assert.Equal(200, granted.Item1);
+                Assert.Equal(DAVLockScope.Shared, fs.Locks["a.txt"].Scope);
+                Assert.Matches("<D:href>quasadex:dav-lock:[A-Z0-9]{52}</D:href>", granted.Item2);
+                Assert.Equal(423, send(lockrequest()).Item1);
             }
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Threading.Tasks;
 
+using Communication.Interfaces.DAV;
+
 namespace Communication.Server.DAV.Actions
 {
     /// <summary>
@@ -27,13 +29,16 @@ namespace Communication.Server.DAV.Actions
                 dbinding = FileSystem.CreateFile(dbinding);
 
             var lockinfo = Parameters.LockInfo;
+            ILockToken locktoken = null;
             // Without a lock body no lock is taken, yet lock discovery is still sent.
             if (lockinfo != null)
             {
-                var locktoken = await FS2.LockAsync(dbinding, lockinfo, Parameters.Timeout);
+                locktoken = await FS2.LockAsync(dbinding, lockinfo, Parameters.Timeout);
+                if (locktoken == null)
+                    Response.StatusCode = 423;
             }
 
-            var response = FS2.LockDiscovery (dbinding, null);
+            var response = FS2.LockDiscovery (dbinding, locktoken);
             SendResponse (response);
             return 0;
         }
@@ -47,16 +52,17 @@ namespace Communication.Server.DAV.Actions
                 dbinding = FileSystem.CreateFile(dbinding);
 
             var lockinfo = Parameters.LockInfo;
+            ILockToken locktoken = null;
             if (lockinfo != null)
             {
-                var locktoken = FS2.Lock(dbinding, lockinfo, Parameters.Timeout);
+                locktoken = FS2.Lock(dbinding, lockinfo, Parameters.Timeout);
                 // A null token means the lock was not granted, answered with 423 Locked while
                 // still sending lock discovery.
                 if (locktoken == null)
                     Response.StatusCode = 423;
             }
 
-            var response = FS2.LockDiscovery (dbinding, null);
+            var response = FS2.LockDiscovery (dbinding, locktoken);
             SendResponse (response);
         }
     }
