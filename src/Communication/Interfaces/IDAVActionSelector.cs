@@ -7,11 +7,6 @@ namespace Communication.Interfaces
 	/// </summary>
 	public interface IDAVActionSelector
 	{
-		/// <summary>
-		/// Makes <typeparamref name="T"/> (built with the DAVContext) the action of <paramref name="method"/>.
-		/// </summary>
-		void RegisterAction<T>(string method);
-
 		IDAVAction SelectAction(DAVContext davc);
 	}
 }

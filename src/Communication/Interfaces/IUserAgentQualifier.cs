@@ -8,24 +8,5 @@ namespace Communication.Interfaces
 	[ObjectFactory]
 	public interface IUserAgentQualifier
 	{
-		string OriginalString { get; }
-
-		string Application { get; }
-
-		string Version { get; }
-
-		string Language { get; }
-
-		bool IsMozilla { get; }
-
-		bool IsMobile { get; }
-
-		bool DisableCookies { get; }
-
-		bool IsWindowsRedirector { get; }
-
-		bool IsOSXRedirector { get; }
-
-		bool IsDAVFSRedirector { get; }
 	}
 }

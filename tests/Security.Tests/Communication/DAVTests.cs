@@ -65,7 +65,14 @@ namespace Security.Tests.Communication
             public void CopyMove(IDAVObject info, string[] destination, bool ismove) => throw new NotSupportedException();
             public void Unlock(IDAVObject info, string locktoken) => throw new NotSupportedException();
             public void GetContent(IDAVObject info, DAVContentFormat format, Stream output) => throw new NotSupportedException();
-            public DAVXmlDocument PropFind(IDAVObject info, DAVPropFindParameters parameters) => throw new NotSupportedException();
+            public int? PropFindDepth;
+            public DAVXmlDocument PropFind(IDAVObject info, DAVPropFindParameters parameters)
+            {
+                PropFindDepth = parameters.Depth;
+                var document = new DAVXmlDocument();
+                document.Initialize("multistatus");
+                return document;
+            }
             public DAVXmlDocument PropPatch(IDAVObject info, DAVPropPatchParameters parameters) => throw new NotSupportedException();
             public ILockToken Lock(IDAVObject info, DAVLockSpec spec, TimeSpan? timeout) => throw new NotSupportedException();
 
@@ -150,6 +157,11 @@ namespace Security.Tests.Communication
                 Assert.Equal(DAVLockScope.Shared, fs.Locks["a.txt"].Scope);
                 Assert.Matches("<D:href>quasadex:dav-lock:[A-Z0-9]{52}</D:href>", granted.Item2);
                 Assert.Equal(423, send(lockrequest()).Item1);
+
+                // A PROPFIND body (as DAV clients send one) keeps the Depth header.
+                var propfind = "<?xml version=\"1.0\"?><D:propfind xmlns:D=\"DAV:\"><D:allprop/></D:propfind>";
+                Assert.Equal(207, send("PROPFIND / HTTP/1.1\r\nHost: h\r\nDepth: 0\r\nContent-Length: " + propfind.Length + "\r\nConnection: close\r\n\r\n" + propfind).Item1);
+                Assert.Equal(0, fs.PropFindDepth);
             }
         }
     }

@@ -47,9 +47,8 @@ namespace Communication.Server.DAV
             parameters.Depth = ParseDepthHeader(request);
 
             var depthprop = parameters.PropertyFind;
-            // The lifted comparison is false when there is no propfind or its Depth is null, so a
-            // depth is copied only onto a propfind that already holds a value below infinity.
-            var depthneeded = depthprop?.Depth < int.MaxValue;
+            // A propfind body takes the header's depth, unless that is infinity.
+            var depthneeded = depthprop != null && parameters.Depth < int.MaxValue;
             if (depthneeded)
             {
                 depthprop.Depth = parameters.Depth;

@@ -7,8 +7,8 @@ namespace Communication.Server.DAV.Data
         public bool AllProperties { get; internal set; }
 
         /// <summary>
-        /// Null unless set elsewhere. The request parser copies the Depth header in only when this
-        /// already holds a value below int.MaxValue.
+        /// The Depth header's value; for a request body, null when the header says infinity (the
+        /// request parser does not copy that in).
         /// </summary>
         public int? Depth { get; internal set; }
 
