@@ -89,12 +89,12 @@ namespace Communication.Monitoring
 
         private CommunicationMonitorStatus ConvertStatus ( Entry entry )
         {
-            // Only protocol, location and actor are filled in; IsFailed and the times keep their
-            // defaults.
+            // The times keep their defaults (an entry keeps none).
             var status = new CommunicationMonitorStatus();
             status.Protocol = entry.Protocol;
             status.Location = entry.Location;
             status.Actor = entry.Actor;
+            status.IsFailed = entry.IsFailed;
             return status;
         }
 
