@@ -7,9 +7,5 @@ namespace Communication.Interfaces.Mail {
 	[Flags]
 	public enum MailFolderFlags {
 		None = 0,
-		NoInferiors = 1,
-		NoSelect = 2,
-		Marked = 4,
-		Unmarked = 8,
 	}
 }

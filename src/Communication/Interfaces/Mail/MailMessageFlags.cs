@@ -7,11 +7,5 @@ namespace Communication.Interfaces.Mail {
 	[Flags]
 	public enum MailMessageFlags {
 		None = 0,
-		Seen = 1,
-		Answered = 2,
-		Flagged = 4,
-		Deleted = 8,
-		Draft = 16,
-		Recent = 32,
 	}
 }
