@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Common;
 
 namespace Communication.Interfaces {
 	/// <summary>

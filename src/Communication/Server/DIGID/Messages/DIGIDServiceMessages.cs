@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
-using Communication.Server.HTTP.Data;
 
 namespace Communication.Server.DIGID.Messages
 {
