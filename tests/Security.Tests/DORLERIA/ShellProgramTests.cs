@@ -96,6 +96,25 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void ListingNamesEachObjectByItsPathAndItsEntityTagAnswersAConditionalGet()
+        {
+            var request = (HttpWebRequest)WebRequest.Create(_f.Shell.Server.Location + "applications/chat/");
+            request.Method = "PROPFIND";
+            request.Headers["Depth"] = "1";
+            string listing;
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream())) listing = reader.ReadToEnd();
+            Assert.Contains("<D:href>/applications/chat</D:href>", listing);
+            Assert.Contains("<D:href>/applications/chat/index.html</D:href>", listing);
+
+            var etag = System.Text.RegularExpressions.Regex.Match(listing, "index.html</D:href>.*?<D:getetag>([^<]+)<").Groups[1].Value;
+            var get = (HttpWebRequest)WebRequest.Create(_f.Shell.Server.Location + "applications/chat/index.html");
+            get.Headers["If-None-Match"] = "\"" + etag + "\"";
+            var error = Assert.Throws<WebException>(() => get.GetResponse().Dispose());
+            Assert.Equal(HttpStatusCode.NotModified, ((HttpWebResponse)error.Response).StatusCode);
+        }
+
+        [Fact]
         public void CommandListingNamesEveryCommand()
         {
             var r = _f.Shell.Execute(new ShellCommandParameters { CommandText = "command-listing", WantOutput = true });

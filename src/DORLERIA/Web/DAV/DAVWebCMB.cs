@@ -87,7 +87,7 @@ namespace DORLERIA.Web.DAV
                 {
                     var content = stats.Content as IStreamContent;
                     result.FileSize = content?.FileSize;
-                    result.ETag = (content?.OriginalDigest == null) ? null : "\"" + content.OriginalDigest.ToBase32() + "\"";
+                    result.ETag = content?.OriginalDigest?.ToBase32();
                     result.ContentType = MimeMapping.GetMimeMapping(result.Name);
                 }
             }
@@ -341,7 +341,7 @@ namespace DORLERIA.Web.DAV
             listing.AddElement(self);
 
             return new AONDAVChangeSetConverter4329()
-                .WithBaseURI(o.Path.Take(Math.Max(0, o.Path.Length - 1)).ToArray())
+                .WithBaseURI(o.Path)
                 .Convert(listing);
         }
 
