@@ -9,19 +9,14 @@ namespace Common
     /// </summary>
     public static class PathBuilder
     {
-        static readonly char[] Separators = new char[] { '/', '\\' };
-
         /// <summary>
-        /// Splits a path at every slash or backslash; empty names are dropped, so "/a//b/" gives a, b and
-        /// "/" or a null path gives no names. Other names, ".." among them, are kept as they are.
+        /// Splits a path at every slash or backslash as <see cref="PathElements(string)"/> does: names are
+        /// trimmed, blank and "." names dropped, so "/a//./b/" gives a, b and "/" or a null path gives no
+        /// names; ".." is rejected.
         /// </summary>
         public static PathElements Parse(string path)
         {
-            if (null == path)
-            {
-                return new PathElements(new string[0]);
-            }
-            return new PathElements(path.Split(Separators, StringSplitOptions.RemoveEmptyEntries));
+            return new PathElements(path);
         }
 
         /// <summary>

@@ -35,10 +35,12 @@ namespace Security.Tests.Common
         }
 
         [Fact]
-        public void PathElementsRejectTheParentOperator()
+        public void ParseDropsTheCurrentDirectoryAndRejectsTheParentOperator()
         {
-            Assert.Equal("a/b", new PathElements(" a/./b ").GetPath());
-            Assert.Throws<ArgumentException>(() => new PathElements("a/../b"));
+            // ChatCreateOperation parses "./name" for a chat with no template and leaves the "." to Parse.
+            Assert.Equal(new[] { "x1" }, PathBuilder.Parse("./x1"));
+            Assert.Equal("a/b", PathBuilder.Parse(" a/./b ").GetPath());
+            Assert.Throws<ArgumentException>(() => PathBuilder.Parse("a/../b"));
         }
     }
 }
