@@ -17,9 +17,6 @@ namespace Common
         /// <summary>The command line arguments.</summary>
         public string Arguments { get; set; }
 
-        /// <summary>The exit code, once the process has ended.</summary>
-        public int ExitCode => Process.ExitCode;
-
         protected Process Process { get; private set; }
 
         protected ProcessRunner()
@@ -57,12 +54,6 @@ namespace Common
         public void Wait()
         {
             Process.WaitForExit();
-        }
-
-        /// <summary>Waits at most the given time; false when the process still runs.</summary>
-        public bool Wait(int milliseconds)
-        {
-            return Process.WaitForExit(milliseconds);
         }
 
         /// <summary>Configures the I/O of the not yet started process.</summary>
