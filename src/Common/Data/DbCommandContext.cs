@@ -19,10 +19,10 @@ namespace Common.Data
         public IDbCommand Command { get; }
 
         /// <summary>
-        /// A closed connection is opened here. With disposeconnection set, the connection is
-        /// disposed together with the context.
+        /// A closed connection is opened here. Unless disposeconnection is cleared, the connection is
+        /// disposed together with the context (callers hand in a connection made for this command).
         /// </summary>
-        public DbCommandContext(IDbConnection connection, bool disposeconnection = false)
+        public DbCommandContext(IDbConnection connection, bool disposeconnection = true)
         {
             Connection = connection ?? throw new ArgumentNullException(nameof(connection));
             _disposeconnection = disposeconnection;

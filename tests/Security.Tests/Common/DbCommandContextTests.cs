@@ -70,7 +70,7 @@ namespace Security.Tests.Common
         public void PreparingAgainDropsTheParametersAndKeepsAnOwnedConnectionOpen()
         {
             var connection = new EchoConnection();
-            using (var db = new DbCommandContext(connection))
+            using (var db = new DbCommandContext(connection, false))
             {
                 db.PrepareProcedure("P_One");
                 db.AddParameter("a", 1);
@@ -79,6 +79,18 @@ namespace Security.Tests.Common
                 Assert.Empty(db.Command.Parameters);
             }
             Assert.Equal(ConnectionState.Open, connection.State);
+        }
+
+        [Fact]
+        public void TheConnectionHandedInAloneIsDisposedWithTheContext()
+        {
+            // DORLERIACollectionReplicator and the shell's SQL command pass a fresh GetConnection() alone.
+            var connection = new EchoConnection();
+            using (new DbCommandContext(connection))
+            {
+                Assert.Equal(ConnectionState.Open, connection.State);
+            }
+            Assert.Equal(ConnectionState.Closed, connection.State);
         }
 
         [Fact]
