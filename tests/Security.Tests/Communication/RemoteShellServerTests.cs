@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -50,6 +51,25 @@ namespace Security.Tests.Communication
             {
                 server.Dispose();
             }
+        }
+
+        [Fact]
+        public void DisposeStopsListening()
+        {
+            var server = new RemoteShellServer { LocalAddress = IPAddress.Loopback, LocalPort = 0, ServiceFactory = info => new UpperService() };
+            Assert.True(server.Start().Wait(30000));
+            var port = ((IPEndPoint)server.Listener.LocalEndpoint).Port;
+            server.Dispose();
+
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (DateTime.UtcNow < until && IsListening(port)) System.Threading.Thread.Sleep(50);
+            Assert.False(IsListening(port));
+        }
+
+        private static bool IsListening(int port)
+        {
+            try { new TcpClient("127.0.0.1", port).Dispose(); return true; }
+            catch (SocketException) { return false; }
         }
     }
 }

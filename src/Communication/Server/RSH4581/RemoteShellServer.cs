@@ -88,6 +88,7 @@ namespace Communication.Server.RSH4581
             if (!(State is Final))
             {
                 SetState(new Final());
+                Listener?.Stop();
             }
             else
             { ReportUnhandledEvent(e); }
@@ -167,13 +168,21 @@ namespace Communication.Server.RSH4581
         }
 
         /// <summary>
-        /// Async void: an exception from AcceptTcpClientAsync, such as after the listener stops, is
-        /// not routed to ProcessError.
+        /// Async void, so every exception is caught here: a failed accept while running goes to
+        /// ProcessError; the one a stopped listener gives ends accepting.
         /// </summary>
         private async void AcceptBegin()
         {
-            TcpClient client =
-                await Listener.AcceptTcpClientAsync();
+            TcpClient client;
+            try
+            {
+                client = await Listener.AcceptTcpClientAsync();
+            }
+            catch (Exception ex)
+            {
+                if (State is Running) this.QueueEvent(new ErrorEvent(ex));
+                return;
+            }
 
             this.QueueEvent(new AcceptEvent(client));
         }
