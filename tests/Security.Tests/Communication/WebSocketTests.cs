@@ -103,6 +103,34 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
+        public void AClosingHandshakeIsAnsweredWithACloseFrame()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => new FrameWaitService()));
+
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 30000;
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var s = client.GetStream();
+                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+                    s.Write(request, 0, request.Length);
+                    var header = new StringBuilder();
+                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
+
+                    // A masked close frame with status 1000 (RFC 6455 5.5.1).
+                    var mask = new byte[] { 1, 2, 3, 4 };
+                    var frame = new byte[] { 0x88, 0x82 }.Concat(mask).Concat(new byte[] { 0x03 ^ 1, 0xe8 ^ 2 }).ToArray();
+                    s.Write(frame, 0, frame.Length);
+
+                    Assert.Equal(new byte[] { 0x88, 2, 0x03, 0xe8 }, new[] { s.ReadByte(), s.ReadByte(), s.ReadByte(), s.ReadByte() }.Select(b => (byte)b).ToArray());
+                }
+            }
+        }
+
+        [Fact]
         public void UpgradeAnswersTheAcceptKeyAndFramesGoBothWays()
         {
             using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })

@@ -484,7 +484,14 @@ namespace Communication.Server.HTTP.WebSockets
             if (State is Initial)
                 SetState(new Final());
             else if (State is Running)
+            {
+                // The close frame goes out first (ours with its status, or the received one's payload
+                // echoed), written at once so it leaves before the connection closes.
+                var payload = e.Payload ?? new byte[0];
+                var frame = new byte[] {0x88, (byte)payload.Length}.Concat(payload).ToArray();
+                try { Context.Socket?.Write(frame, 0, frame.Length); } catch (Exception) { }
                 SetState(new Closing());
+            }
             else if (State is Closing)
                 return;
             else
