@@ -30,5 +30,10 @@ namespace Communication.Interfaces
 		/// The lockdiscovery answer for the resource (with the given lock, if any).
 		/// </summary>
 		DAVXmlDocument LockDiscovery(IDAVObject info, ILockToken token);
+
+		/// <summary>
+		/// Whether the lock the token names is held (a state token of an If header).
+		/// </summary>
+		bool IsLockAcquired(string token);
 	}
 }

@@ -85,8 +85,12 @@ namespace Security.Tests.Communication
                 var name = string.Join("/", info.Path);
                 if (Locks.ContainsKey(name)) return Task.FromResult<ILockToken>(null);
                 Locks[name] = spec;
-                return Task.FromResult<ILockToken>(new DAVLockToken(spec));
+                var token = new DAVLockToken(spec);
+                _tokens.Add(token.Key);
+                return Task.FromResult<ILockToken>(token);
             }
+            private readonly HashSet<string> _tokens = new HashSet<string>();
+            public bool IsLockAcquired(string token) => _tokens.Contains(token);
             public DAVXmlDocument LockDiscovery(IDAVObject info, ILockToken token)
             {
                 var document = new DAVXmlDocument();
@@ -157,6 +161,12 @@ namespace Security.Tests.Communication
                 Assert.Equal(DAVLockScope.Shared, fs.Locks["a.txt"].Scope);
                 Assert.Matches("<D:href>quasadex:dav-lock:[A-Z0-9]{52}</D:href>", granted.Item2);
                 Assert.Equal(423, send(lockrequest()).Item1);
+
+                // A change under the held lock names its token in the If header; a token not held fails.
+                var held = System.Text.RegularExpressions.Regex.Match(granted.Item2, "quasadex:dav-lock:[A-Z0-9]{52}").Value;
+                Assert.Equal(200, send("PUT /a.txt HTTP/1.1\r\nHost: h\r\nIf: (<" + held + ">)\r\nContent-Length: 5\r\nConnection: close\r\n\r\nthird").Item1);
+                Assert.Equal(412, send("PUT /a.txt HTTP/1.1\r\nHost: h\r\nIf: (<" + new DAVLockToken(new DAVLockSpec()).Key + ">)\r\nContent-Length: 5\r\nConnection: close\r\n\r\nfifth").Item1);
+                Assert.Equal("third", fs.Files["a.txt"]);
 
                 // A PROPFIND body (as DAV clients send one) keeps the Depth header.
                 var propfind = "<?xml version=\"1.0\"?><D:propfind xmlns:D=\"DAV:\"><D:allprop/></D:propfind>";

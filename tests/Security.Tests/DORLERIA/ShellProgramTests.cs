@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using DORLERIA;
 using DORLERIA.Configuration;
@@ -112,6 +113,29 @@ namespace Security.Tests.DORLERIA
             get.Headers["If-None-Match"] = "\"" + etag + "\"";
             var error = Assert.Throws<WebException>(() => get.GetResponse().Dispose());
             Assert.Equal(HttpStatusCode.NotModified, ((HttpWebResponse)error.Response).StatusCode);
+        }
+
+        [Fact]
+        public void ALockTakenOverDavIsKnownInAnIfHeader()
+        {
+            Func<string, string, string, string> send = (method, header, body) =>
+            {
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 30000;
+                    client.Connect(IPAddress.Loopback, _f.ServerPort);
+                    var bytes = Encoding.ASCII.GetBytes(method + " /applications/chat/manifest.xml HTTP/1.1\r\nHost: h\r\n" + header + "Content-Length: " + body.Length + "\r\nConnection: close\r\n\r\n" + body);
+                    client.GetStream().Write(bytes, 0, bytes.Length);
+                    return new StreamReader(client.GetStream()).ReadToEnd();
+                }
+            };
+            var granted = send("LOCK", "", "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>");
+            var token = System.Text.RegularExpressions.Regex.Match(granted, "<D:locktoken><D:href>([^<]+)<").Groups[1].Value;
+            Assert.StartsWith("HTTP/1.1 200", granted);
+
+            // The held token passes the precondition, and the read-only application collection refuses the write.
+            Assert.StartsWith("HTTP/1.1 403", send("PUT", "If: (<" + token + ">)\r\n", "x"));
+            Assert.StartsWith("HTTP/1.1 412", send("PUT", "If: (<" + token + "X>)\r\n", "x"));
         }
 
         [Fact]

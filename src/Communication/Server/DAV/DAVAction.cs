@@ -104,7 +104,7 @@ namespace Communication.Server.DAV
             }
         }
 
-        private static bool IsLockToken(string key) => DAVLockToken.Validate(key);
+        private bool IsLockToken(string key) => FileSystem is IDAVFileSystemBinding2 fs2 ? fs2.IsLockAcquired(key) : DAVLockToken.Validate(key);
 
         private bool IsResource(StateToken resource, IDAVObject info)
         {

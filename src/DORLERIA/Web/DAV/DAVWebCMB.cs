@@ -405,6 +405,8 @@ namespace DORLERIA.Web.DAV
             return AONDAVLockDiscoveryConverter.Convert(handles);
         }
 
+        public bool IsLockAcquired(string token) => this.Collections.IsLockAcquired(token);
+
         #endregion
     }
 }
