@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -70,8 +71,11 @@ namespace Security.Tests.Communication
         {
             public event EventHandler Closed;
 
+            public bool Started;
+
             public void Start(IRawSocketContext context, object rsparam)
             {
+                Started = true;
                 new WebSocketProtocol(context).WaitForFrame().ContinueWith(t => Closed?.Invoke(this, EventArgs.Empty));
             }
 
@@ -126,6 +130,51 @@ namespace Security.Tests.Communication
                     s.Write(frame, 0, frame.Length);
 
                     Assert.Equal(new byte[] { 0x88, 2, 0x03, 0xe8 }, new[] { s.ReadByte(), s.ReadByte(), s.ReadByte(), s.ReadByte() }.Select(b => (byte)b).ToArray());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Hands the connection to a service, then fails before confirming the upgrade.
+        /// </summary>
+        private class FailingUpgradeHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public readonly FrameWaitService Service = new FrameWaitService();
+
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                ((IRawSocketContext)context).SwitchToRawMode(Service);
+                throw new InvalidOperationException("no upgrade");
+            }
+        }
+
+        [Fact]
+        public void AnUpgradeThatFailsIsAnsweredWithItsErrorAndClosedWithoutRawMode()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                var handler = new FailingUpgradeHandler();
+                server.AddHandlerMapping("/", handler);
+
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 15000;
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var s = client.GetStream();
+                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
+                    s.Write(request, 0, request.Length);
+
+                    var header = new StringBuilder();
+                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
+                    Assert.StartsWith("HTTP/1.1 500 ", header.ToString());
+
+                    var until = DateTime.UtcNow.AddSeconds(15);
+                    while (server.ConnectionCount != 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+                    Assert.Equal(0, server.ConnectionCount);
+                    Assert.False(handler.Service.Started);
                 }
             }
         }

@@ -216,7 +216,8 @@ namespace Communication.Server.HTTP.Implementation.Context
       if (State is IShutdown) return;
 
       _response.Cleanup();
-      if (_rawservice != null)
+      // A failed upgrade was answered with its error and closes: its service is not started.
+      if (_rawservice != null && !ShouldCloseConnection)
         SetState(new RawMode());
       else if (ShouldCloseConnection || _request.IsConnectionClose)
         QueueEvent(new CloseEvent("connection-close"));
