@@ -160,6 +160,30 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
+        public void AHeadAnsweredWithoutItsBodyStatesNoFalseLength()
+        {
+            _server.AddHandlerMapping("/head", new HeadHandler());
+            using (var client = Connect())
+            {
+                Send(client, "HEAD /head HTTP/1.1\r\nHost: x\r\n\r\nGET /echo HTTP/1.1\r\nHost: x\r\n\r\n");
+                var header = new StringBuilder();
+                while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)client.GetStream().ReadByte());
+                Assert.DoesNotContain("Content-Length: 0", header.ToString());
+                Assert.Equal((200, "GET /echo "), Receive(client));
+            }
+        }
+
+        /// <summary>
+        /// Answers HEAD as DAV_HEAD does: the resource exists, nothing else is written.
+        /// </summary>
+        private class HeadHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context) { }
+        }
+
+        [Fact]
         public void UnmappedPathIs404()
         {
             using (var client = Connect())

@@ -121,7 +121,8 @@ namespace Communication.Server.HTTP.Implementation.Response
                 if (Charset != null && ct.IndexOf("charset", StringComparison.OrdinalIgnoreCase) < 0) ct += "; charset=" + Charset;
                 sb.Append("Content-Type: ").Append(ct).Append("\r\n");
             }
-            if (HasBody && _headers["Content-Length"] == null) sb.Append("Content-Length: ").Append(contentlength).Append("\r\n");
+            // A HEAD answered without its body states no length, rather than a false 0.
+            if (HasBody && _headers["Content-Length"] == null && !(Request.HttpMethod == "HEAD" && contentlength == 0)) sb.Append("Content-Length: ").Append(contentlength).Append("\r\n");
             sb.Append("Date: ").Append(DateTime.UtcNow.ToString("R")).Append("\r\n");
 
             foreach (string name in _headers)
