@@ -129,9 +129,12 @@ namespace Security.Tests.DORLERIA
                     return new StreamReader(client.GetStream()).ReadToEnd();
                 }
             };
-            var granted = send("LOCK", "", "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>");
+            const string lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>";
+            var granted = send("LOCK", "", lockinfo);
             var token = System.Text.RegularExpressions.Regex.Match(granted, "<D:locktoken><D:href>([^<]+)<").Groups[1].Value;
             Assert.StartsWith("HTTP/1.1 200", granted);
+            // A second exclusive lock waits for the first, and is refused once the wait times out.
+            Assert.StartsWith("HTTP/1.1 423", send("LOCK", "", lockinfo));
 
             // The held token passes the precondition, and the read-only application collection refuses the write.
             Assert.StartsWith("HTTP/1.1 403", send("PUT", "If: (<" + token + ">)\r\n", "x"));

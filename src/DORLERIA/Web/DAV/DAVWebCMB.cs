@@ -383,7 +383,15 @@ namespace DORLERIA.Web.DAV
             var o = Check(info, false);
             var waiter = this.Collections.Lock(o.Path, GetLockParameters(spec, timeout));
 
-            return ToToken(spec, await waiter.GetHandle());
+            try
+            {
+                return ToToken(spec, await waiter.GetHandle());
+            }
+            catch (OperationCanceledException)
+            {
+                // The wait for a lock that another holds timed out: locked already.
+                return null;
+            }
         }
 
         public void Unlock(IDAVObject info, string locktoken)
