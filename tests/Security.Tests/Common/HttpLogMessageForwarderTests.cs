@@ -16,11 +16,7 @@ namespace Security.Tests.Common
         [Fact]
         public void SubmittedMessagesArePostedToTheLogServerInItsBinaryFormat()
         {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
-            var prefix = $"http://127.0.0.1:{port}/log/";
+            var prefix = FreePrefix();
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add(prefix);
@@ -63,11 +59,7 @@ namespace Security.Tests.Common
         [Fact]
         public void AQueueLongerThanABatchReachesTheLogServerInOrderInBatchesOfAtMost64()
         {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
-            var prefix = $"http://127.0.0.1:{port}/log/";
+            var prefix = FreePrefix();
             using (var listener = new HttpListener())
             {
                 listener.Prefixes.Add(prefix);
@@ -108,11 +100,7 @@ namespace Security.Tests.Common
         [Fact]
         public void AServerThatIsDownGetsTheMessagesOnceUpAfterAnErrorIsLogged()
         {
-            var tcp = new TcpListener(IPAddress.Loopback, 0);
-            tcp.Start();
-            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-            tcp.Stop();
-            var prefix = $"http://127.0.0.1:{port}/log/";
+            var prefix = FreePrefix();
             var capture = new CaptureFollower();
             using (var context = new LogContext(true, null) { Application = "TESTS" })
             {
@@ -145,6 +133,18 @@ namespace Security.Tests.Common
                     forwarder.Dispose();
                 }
             }
+        }
+
+        /// <summary>
+        /// A log server address on a free loopback port.
+        /// </summary>
+        private static string FreePrefix()
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            var port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            return $"http://127.0.0.1:{port}/log/";
         }
 
         private static bool WaitFor(System.Func<bool> condition)

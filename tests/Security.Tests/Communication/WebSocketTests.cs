@@ -82,6 +82,18 @@ namespace Security.Tests.Communication
             public void Stop(IRawSocketContext context) { }
         }
 
+        /// <summary>
+        /// Sends an upgrade request with the RFC 6455 sample key and reads the answer's header.
+        /// </summary>
+        private static string Upgrade(Stream s, string path)
+        {
+            var request = Encoding.ASCII.GetBytes("GET " + path + " HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
+            s.Write(request, 0, request.Length);
+            var header = new StringBuilder();
+            while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
+            return header.ToString();
+        }
+
         [Fact]
         public void AClientThatGoesAwayEndsTheFrameWaitAndTheConnection()
         {
@@ -93,10 +105,7 @@ namespace Security.Tests.Communication
                 using (var client = new TcpClient())
                 {
                     client.Connect(IPAddress.Loopback, server.Port);
-                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
-                    client.GetStream().Write(request, 0, request.Length);
-                    var header = new StringBuilder();
-                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)client.GetStream().ReadByte());
+                    Upgrade(client.GetStream(), "/");
                     Assert.Equal(1, server.ConnectionCount);
                 }
 
@@ -119,10 +128,7 @@ namespace Security.Tests.Communication
                     client.ReceiveTimeout = 30000;
                     client.Connect(IPAddress.Loopback, server.Port);
                     var s = client.GetStream();
-                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
-                    s.Write(request, 0, request.Length);
-                    var header = new StringBuilder();
-                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
+                    Upgrade(s, "/");
 
                     // A masked close frame with status 1000 (RFC 6455 5.5.1).
                     var mask = new byte[] { 1, 2, 3, 4 };
@@ -164,12 +170,7 @@ namespace Security.Tests.Communication
                     client.ReceiveTimeout = 15000;
                     client.Connect(IPAddress.Loopback, server.Port);
                     var s = client.GetStream();
-                    var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\n\r\n");
-                    s.Write(request, 0, request.Length);
-
-                    var header = new StringBuilder();
-                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
-                    Assert.StartsWith("HTTP/1.1 500 ", header.ToString());
+                    Assert.StartsWith("HTTP/1.1 500 ", Upgrade(s, "/"));
 
                     var until = DateTime.UtcNow.AddSeconds(15);
                     while (server.ConnectionCount != 0 && DateTime.UtcNow < until) Thread.Sleep(50);
@@ -193,14 +194,9 @@ namespace Security.Tests.Communication
                     client.Connect(IPAddress.Loopback, server.Port);
                     var s = client.GetStream();
 
-                    const string key = "dGhlIHNhbXBsZSBub25jZQ==";
-                    var request = Encoding.ASCII.GetBytes("GET /ws HTTP/1.1\r\nHost: x\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: " + key + "\r\nSec-WebSocket-Version: 13\r\n\r\n");
-                    s.Write(request, 0, request.Length);
-
-                    var header = new StringBuilder();
-                    while (!header.ToString().EndsWith("\r\n\r\n")) header.Append((char)s.ReadByte());
-                    Assert.StartsWith("HTTP/1.1 101 ", header.ToString());
-                    Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", header.ToString());
+                    var header = Upgrade(s, "/ws");
+                    Assert.StartsWith("HTTP/1.1 101 ", header);
+                    Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", header);
 
                     // A masked client text frame "hello" (RFC 6455 5.7).
                     var mask = new byte[] { 0x37, 0xfa, 0x21, 0x3d };
