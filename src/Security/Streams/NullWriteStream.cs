@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace Common
+namespace Security.Streams
 {
 	/// <summary>
 	/// Write-only stream that discards what is written to it, counting the bytes; used to skip
