@@ -173,6 +173,8 @@ namespace DORLERIA.Shell
             if (p.ServerClass != null)
             {
                 StartServer(p);
+                // A server in the background mounts the inventory as soon as a user and a repository are set.
+                workspace.EnableAutoMount = p.Background;
             }
 
             if (p.RemoteShell)

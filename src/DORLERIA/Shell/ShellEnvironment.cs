@@ -137,9 +137,9 @@ namespace DORLERIA.Shell
         }
 
         /// <summary>
-        /// The workspace's file system, when it replicates.
+        /// The replication of the inventory "@", the collection the shell's commands default to.
         /// </summary>
-        public IFileSystemReplication GetReplication() => GetProjector(false, true) as IFileSystemReplication;
+        public IFileSystemReplication GetReplication() => Collections.OpenCollection(new PathSpecModel("@").Segments, true)?.Replication;
 
         public IRepositoryLocator GetRepository(string uri = null, bool required = false)
         {

@@ -30,6 +30,7 @@ namespace Applications.Chat.Services
         private readonly Dictionary<string, Task<Scheme>> _schemes;
         private Lazy<Task> _initialized;
         private bool _disposed;
+        private readonly WalletNotificationAcquirer _acquirer;
 
         public ICollectionManager Collections { get; }
 
@@ -57,6 +58,8 @@ namespace Applications.Chat.Services
             _entries = new Dictionary<string, AccountEntry>();
             _schemes = new Dictionary<string, Task<Scheme>>();
             _initialized = new Lazy<Task>(LoadRegistry);
+            // Notifications of kind "mibevia" (a voucher sent to one of the accounts) reach the wallet through it.
+            _acquirer = new WalletNotificationAcquirer(this);
         }
 
         public override string ToString() => GetType().Name + "(" + ID.ToString() + ")";
@@ -606,6 +609,8 @@ namespace Applications.Chat.Services
                 entries = _entries.Values.ToArray();
                 _entries.Clear();
             }
+
+            _acquirer.Dispose();
 
             foreach (var entry in entries)
             {

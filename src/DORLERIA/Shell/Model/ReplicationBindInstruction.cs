@@ -83,6 +83,10 @@ namespace DORLERIA.Shell.Model
             {
                 throw new FileNotFoundException("E4522-09: collection not found.");
             }
+            if (null == entry.Replication)
+            {
+                throw new NotSupportedException("E4522-12: collection does not replicate.");
+            }
             var repositories = Repositories
                 .AsEnumerable();
             if (false == repositories.Any())

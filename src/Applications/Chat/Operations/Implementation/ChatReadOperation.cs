@@ -495,6 +495,10 @@ namespace Applications.Chat.Operations.Implementation
 		private async Task DashboardListing()
 		{
 			var cm = Collections;
+			if (Dashboard == null)
+			{
+				throw new NotSupportedException($"E4940-11: dashboard-manager unavailable.");
+			}
 			var items = await Dashboard.Read();
 			var result = new WorkspaceBucketCollection();
 			// Buckets are created concurrently. WhenAll keeps their results in the order of the
