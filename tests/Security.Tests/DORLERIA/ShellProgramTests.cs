@@ -168,6 +168,14 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void HelpForAnAliasPrintsItsCommandsText()
+        {
+            var r = _f.Shell.Execute(new ShellCommandParameters { CommandText = "help mount", WantOutput = true });
+            Assert.StartsWith("collection-mount | mount", r.Content);
+            Assert.Contains("-f <path>", r.Content);
+        }
+
+        [Fact]
         public void RemoteShellLineIsAnsweredWithTheCommandOutput()
         {
             var port = ((IPEndPoint)_f.Shell.RemoteShell.Listener.LocalEndpoint).Port;
