@@ -60,6 +60,20 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void JoinPositionsEachCursorBeforeItReadsIt()
+        {
+            var listing = SQLParserTests.CreateCompiler().GenerateDynamicCode(new SQLCompilerParameters {
+                SQLText = "SELECT p.name, COUNT(*) AS n FROM person p JOIN note n ON n.person = p.id GROUP BY p.name" }).Listing;
+            var moved = new System.Collections.Generic.HashSet<string>();
+            foreach (Match m in Regex.Matches(listing, @"^\s+[0-9A-F]{4}\s+-?\d+ (CursorMove|CursorGetField)\s+(C\[\w+\])", RegexOptions.Multiline))
+            {
+                if (m.Groups[1].Value == "CursorMove") moved.Add(m.Groups[2].Value);
+                else Assert.Contains(m.Groups[2].Value, moved);
+            }
+            Assert.NotEmpty(moved);
+        }
+
+        [Fact]
         public void OrderOffTheIndexIsSortedThroughASpoolerAndOrderOnItIsNot()
         {
             var sorted = Compile("SELECT id, name FROM person ORDER BY name");

@@ -37,7 +37,9 @@ namespace SOLDATRA.Language.Queries
 			if (table == null) yield break;
 			var indexes = new[] { table.PrimaryKey }.Concat(table.Indexes ?? Enumerable.Empty<IConstraint>())
 				.Where(i => i != null && 0 < i.Columns.Count).Distinct();
-			var searches = _arguments.Where(a => a.Kind is SearchArgumentKind).ToList();
+			// Only a value that can be had before this table's loop (a constant, a variable, a
+			// column of a table already selected) can position its cursor.
+			var searches = _arguments.Where(a => a.Kind is SearchArgumentKind && ((Bucket)a.Value).IsConstant).ToList();
 			var orderings = _arguments.Where(a => a.Kind is OrderingArgumentKind)
 				.OrderBy(a => ((OrderingArgumentKind)a.Kind).Position).ToList();
 
