@@ -7,6 +7,7 @@ using SOLDATRA.Language.ParserStates;
 using SOLDATRA.Language.Procedures;
 using SOLDATRA.Language.Schemas;
 using SOLDATRA.Language.Statements.Flow;
+using SOLDATRA.Language.Statements.Schemas;
 using SOLDATRA.Language.Syntax;
 using SOLDATRA.LogicalSchema;
 using SOLDATRA.Op.Load;
@@ -130,7 +131,31 @@ namespace SOLDATRA.Language
 			object r = ParseTop(reader,new ProcedureElement(),query);
 			if (r is ISQLResolutionElement element)
 				element.Validate(this);
+			NumberSchemaObjects(query);
 			return r;
+		}
+
+		/// <summary>
+		/// Numbers what a batch creates as reading the catalog back numbers it: a new schema after
+		/// the catalog's last, a table or procedure after the last of its kind in the schema its
+		/// name gives (or the catalog's only schema). A new schema numbers what it holds itself.
+		/// </summary>
+		private void NumberSchemaObjects(AdHocQuery query)
+		{
+			foreach (var o in query.Statements.OfType<SchemaModificationStatement>().Select(s => s.SchemaObject))
+			{
+				if (o is Schema schema && schema.ID < 0)
+					schema.AddToCatalog(Catalog,Catalog.Schemas.Select(s => s.ID).DefaultIfEmpty(-1).Max() + 1);
+				else if (o is SchemaElement element && element.Schema == null)
+				{
+					var name = o is Table table ? table.TableName.SchemaName : ((Procedure)o).ProcedureName.SchemaName;
+					var schemas = Catalog.Schemas.Where(s => name == null || s.Name == name).ToList();
+					if (schemas.Count != 1)
+						throw new ObjectNotFoundException($"E4218-21: schema {(name ?? "(none given)").Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} for {element.Name.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not found.");
+					var ids = o is Table ? schemas[0].Tables.Select(t => t.ID) : schemas[0].Procedures.Select(p => ((ISchemaElement)p).ID);
+					element.AddToSchema(schemas[0],0 <= element.ID ? element.ID : ids.DefaultIfEmpty(-1).Max() + 1);
+				}
+			}
 		}
 
 		#region Parser Context

@@ -1,6 +1,10 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 
+using Common;
+
+using SOLDATRA.Interop;
+using SOLDATRA.Op;
 using SOLDATRA.PhysicalSchema;
 
 using Xunit;
@@ -18,6 +22,37 @@ namespace Security.Tests.SOLDATRA
             Assert.NotEmpty(code.CommandCode);
             return Regex.Matches(code.Listing, @"^\s+[0-9A-F]{4}\s+-?\d+ (\w+)", RegexOptions.Multiline)
                 .Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        }
+
+        /// <summary>
+        /// The schema entries the code hands the library (kind, schema number, object number, text),
+        /// read off the instruction words: class in bits 30-31, opcode in 20-29, length in 0-13.
+        /// </summary>
+        internal static (int Kind, int Schema, int ID, string Text)[] SchemaEntries(string sql)
+        {
+            var code = SQLParserTests.CreateCompiler().GenerateDynamicCode(new SQLCompilerParameters { SQLText = sql }).CommandCode;
+            var result = new System.Collections.Generic.List<(int, int, int, string)>();
+            for (var i = 0; i < code.Length;)
+            {
+                var iw0 = System.BitConverter.ToUInt32(code, i);
+                var cls = (OpcodeClass)(iw0 >> 30);
+                var op = (InstructionCode)((iw0 >> 20) & 0x3FF);
+                var length = (int)(iw0 & 0x3FFF);
+                if (op >= InstructionCode.SchemaCreateProcedure && op <= InstructionCode.SchemaCreateTable)
+                {
+                    var data = new System.IO.MemoryStream(code, i + 4, length);
+                    result.Add(((int)data.ReadVarInteger(), (int)data.ReadVarInteger(), (int)data.ReadVarInteger(), System.Text.Encoding.UTF8.GetString(data.ReadVarBuffer())));
+                }
+                i += 4 + (cls == OpcodeClass.Double ? 4 : cls == OpcodeClass.Variable ? (length + 3) & ~3 : 0);
+            }
+            return result.ToArray();
+        }
+
+        [Fact]
+        public void AdHocTableIsSentWithItsSchemaAndTheNextNumberThere()
+        {
+            var entry = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)").Single();
+            Assert.Equal((2, 1, 3), (entry.Kind, entry.Schema, entry.ID));
         }
 
         private static string[] Between(string[] ins, string first, string last)

@@ -40,6 +40,7 @@ namespace SOLDATRA.Language.Procedures
 
         public IEnumerable<ILockRequest> Locks => this._locks.Value;
         public virtual string QualifiedName => (Schema == null ? "" : Schema.Name + ".") + Name;
+        public IQualifiedName ProcedureName { get; }
         public IEnumerable<IParameter> Parameters => this._varmap.Values.OfType<Parameter>();
         public SQLParserResult ParseResult => this._parseresult.Value;
         public bool Replace { get; set; }
@@ -64,6 +65,7 @@ namespace SOLDATRA.Language.Procedures
             : this(procname.TableName)
         {
             this._parentnc = parent;
+            this.ProcedureName = procname;
             // The return value is always the first variable, so it takes stack slot 0 and
             // parameters follow it.
             this.ReturnValue = this.AddVariable(new Variable("$RETVAL", DataTypeIdentifier.INT));
