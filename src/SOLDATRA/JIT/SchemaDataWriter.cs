@@ -32,7 +32,7 @@ namespace SOLDATRA.JIT
 
 		public void Write(ISchema schema)
 		{
-			WriteEntry(1, schema.ID, schema.ID, "CREATE SCHEMA " + schema.Name);
+			WriteEntry(1, schema.ID, schema.ID, "CREATE SCHEMA " + schema.ID + " " + schema.Name);
 		}
 
 		public void Write(ITableDefinition table)

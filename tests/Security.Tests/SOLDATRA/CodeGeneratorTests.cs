@@ -55,6 +55,14 @@ namespace Security.Tests.SOLDATRA
             Assert.Equal((2, 1, 3), (entry.Kind, entry.Schema, entry.ID));
         }
 
+        [Fact]
+        public void NewSchemaIsSentWithTheTablesTheBatchCreatesInIt()
+        {
+            var entries = SchemaEntries("CREATE SCHEMA extra\nCREATE TABLE extra.t (id INT NOT NULL PRIMARY KEY)\nCREATE TABLE extra.u (id INT NOT NULL PRIMARY KEY)");
+            Assert.Equal(new[] { (1, 2, 2), (2, 2, 0), (2, 2, 1) }, entries.Select(e => (e.Kind, e.Schema, e.ID)));
+            Assert.Equal("CREATE SCHEMA 2 extra", entries[0].Text);
+        }
+
         private static string[] Between(string[] ins, string first, string last)
         {
             var from = System.Array.IndexOf(ins, first);

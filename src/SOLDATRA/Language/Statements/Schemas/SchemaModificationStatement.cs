@@ -54,6 +54,9 @@ namespace SOLDATRA.Language.Statements.Schemas
       if (this.SchemaObject is ISchema oc)
       {
         context.Emit(new SchemaCreateSchema(oc));
+        // What the batch creates in the new schema follows it, one entry each, tables first.
+        foreach (var t in oc.Tables) { context.Emit(new SchemaCreateTable(t)); }
+        foreach (var p in oc.Procedures) { context.Emit(new SchemaCreateProcedure(p)); }
         return;
       }
       throw new NotSupportedException("E4195-06: schema modification [" + context + "] was not supported.");
