@@ -56,6 +56,22 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void TableTextSentToTheLibraryIsReadBackAsTheSameTable()
+        {
+            var text = CodeGeneratorTests.SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL IDENTITY, label VARCHAR(10) NOT NULL, "
+                + "CONSTRAINT pk PRIMARY KEY (id), CONSTRAINT label_uq UNIQUE (label DESC))").Single().Text;
+            var compiler = CreateCompiler();
+            compiler.ParseSchema(Schema + text + "\n");
+            var table = compiler.Catalog.Tables.Single(t => t.Name == "tag");
+            Assert.Equal(3, table.ID);
+            Assert.Equal(new[] { "id", "label" }, table.Columns.Select(c => c.Name));
+            Assert.Equal(1, table.IdentityColumnID);
+            Assert.Equal(new[] { "id" }, table.PrimaryKey.Columns.Select(c => c.Name));
+            var unique = table.Indexes.Last();
+            Assert.Equal(("label_uq", "label", global::SOLDATRA.LogicalSchema.SortOrder.Descending), (unique.Name, unique.Columns.Single().Name, unique.Columns.Single().Order));
+        }
+
+        [Fact]
         public void CreateProcedureIsParsedWithItsParameters()
         {
             var compiler = CreateCompiler();

@@ -232,11 +232,12 @@ namespace SOLDATRA.Language.Schemas
         }
 
         /// <summary>
-        /// Writes only the column list; constraints are not written out.
+        /// Writes the table as the catalog text takes it back: its number and qualified name, the
+        /// columns, then the primary key and unique keys.
         /// </summary>
         public override void GetReparseableString(IRewriteContext sb)
         {
-            sb.Write("CREATE TABLE " + this.Name);
+            sb.Write("CREATE TABLE " + (ID < 0 ? "" : ID + " ") + QualifiedName);
             sb.AppendLine();
             sb.Write("(");
             sb.Indent();
@@ -249,6 +250,15 @@ namespace SOLDATRA.Language.Schemas
                 sb.Write(c.BucketDataType);
                 if (c.IsIdentity) sb.Write(" identity");
                 sb.Write(c.IsNullable ? " null" : " not null");
+                if (c != Columns.Last() || Indexes.Any()) sb.Write(",");
+                sb.AppendLine();
+            }
+
+            foreach (var k in Indexes.OfType<Constraint>())
+            {
+                sb.Write("CONSTRAINT " + k.Name.SQLIDQuote() + (k == PrimaryKey ? " PRIMARY KEY (" : " UNIQUE (")
+                  + k.Columns.Select(n => n.Name.SQLIDQuote() + (n.Order == SortOrder.Descending ? " DESC" : "")).ToSeparatorList(", ") + ")");
+                if (k != Indexes.Last()) sb.Write(",");
                 sb.AppendLine();
             }
 
