@@ -10,7 +10,7 @@ namespace SOLDATRA.JIT
 	/// <summary>
 	/// Writes a schema object for the library to keep in its catalog: the kind (1 schema, 2 table,
 	/// 3 procedure), the schema ID, the object's ID and the object's SQL text, which the library
-	/// hands back as schema text to be parsed again.
+	/// hands back as schema text to be parsed again; for a procedure, then its compiled code.
 	/// </summary>
 	internal class SchemaDataWriter
 	{
@@ -26,6 +26,9 @@ namespace SOLDATRA.JIT
 			using (var stream = new MemoryStream())
 			{
 				new SchemaDataWriter(stream).Write(procedure);
+				// The procedure's compiled code follows its text: the library keeps it and runs it
+				// on EXECUTE (the code GetProcedureCodelet gives).
+				stream.WriteVarBuffer(procedure.GetByteCode());
 				return stream.ToArray();
 			}
 		}

@@ -134,6 +134,11 @@ namespace Tools.Build
 				// An explicitly set DistributionURL takes precedence over the builder's own source
 				// location.
 				distribution = DistributionURL ?? LibrarySourceDistributionURL;
+
+				// A distribution that is no absolute URL is a directory relative to the current
+				// directory, as the relative project location above.
+				if (distribution != null && !Uri.IsWellFormedUriString(distribution, UriKind.Absolute))
+					distribution = Path.GetFullPath(distribution);
 			}
 
 			if (distribution == null)

@@ -1,9 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Data;
 using System.IO;
+using System.Linq;
 
-using SOLDATRA;
 using SOLDATRA.Client;
-using SOLDATRA.Exceptions;
 
 using Xunit;
 
@@ -13,6 +14,8 @@ namespace Security.Tests.SOLDATRA
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "vdb-" + Guid.NewGuid().ToString("N"));
 
+        static VdbConnectionTests() => LibraryDistribution.Initialize();
+
         public VdbConnectionTests() => Directory.CreateDirectory(_dir);
 
         public void Dispose()
@@ -20,23 +23,45 @@ namespace Security.Tests.SOLDATRA
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
 
-        [Fact]
-        public void WithoutTheNativeLibraryOpeningIsRefusedAsUnavailable()
+        private string ConnectionString => "Provider=VDB;Data Source=" + _dir + ";Initial Catalog=TEST";
+
+        private static List<object[]> Query(VdbConnection connection, string sql, params (string, object)[] parameters)
         {
-            // The installer's source location on this machine (nothing serves it there), so the
-            // library is not fetched from its built-in server.
-            LibraryInstaller.CustomDistributionURL = LibraryInstaller.CustomDistributionURL ?? "http://127.0.0.1:1/libdb/";
-            using (var connection = new VdbConnection("Provider=VDB;Data Source=" + _dir + ";Initial Catalog=TEST"))
+            using (var command = connection.CreateCommand())
             {
-                var ex = Assert.ThrowsAny<Exception>(() =>
+                command.CommandText = sql;
+                foreach (var (name, value) in parameters)
                 {
-                    connection.Open();
-                    var command = connection.CreateCommand();
-                    command.CommandText = "SELECT 1";
-                    command.ExecuteNonQuery();
-                });
-                // The engine fails on the missing library, and the command is refused naming it.
-                Assert.Contains("Failed(" + nameof(DatabaseLibraryUnavailableException) + ")", ex.Message);
+                    var p = command.CreateParameter();
+                    p.ParameterName = name;
+                    p.Value = value;
+                    command.Parameters.Add(p);
+                }
+                using (var reader = command.ExecuteReader())
+                {
+                    var rows = new List<object[]>();
+                    while (reader.Read())
+                    {
+                        var row = new object[reader.FieldCount];
+                        reader.GetValues(row);
+                        rows.Add(row);
+                    }
+                    return rows;
+                }
+            }
+        }
+
+        [Fact]
+        public void Smoke()
+        {
+            using (var connection = new VdbConnection(ConnectionString))
+            {
+                connection.Open();
+                Query(connection, "CREATE SCHEMA user");
+                Query(connection, "CREATE TABLE person (id INT NOT NULL, name VARCHAR(20) NULL, CONSTRAINT pk PRIMARY KEY (id))");
+                Query(connection, "INSERT INTO person (id, name) VALUES (1, 'a')");
+                var rows = Query(connection, "SELECT id, name FROM person");
+                Assert.Equal(new[] { "1|a" }, rows.Select(r => string.Join("|", r)));
             }
         }
     }
