@@ -35,9 +35,8 @@ static int store_open(Store *s, const char *directory, const char *name)
 		const char *at = strrchr(directory, '@');
 		if (at) {
 			s->bridge = (const vdb_block_device_bridge *)(uintptr_t)strtoull(at + 1, NULL, 16);
-			char *key = xmalloc((size_t)(at - directory));
-			size_t prefix = strlen(VDB_CONTAINER_DRIVER);
-			memcpy(key, directory + prefix, (size_t)(at - directory) - prefix);
+			char *key = xmalloc((size_t)(at - directory) + 1);
+			memcpy(key, directory, (size_t)(at - directory));
 			if (s->bridge) s->handle = s->bridge->open(key, file);
 			ok = s->bridge && s->handle > 0;
 			free(key);
@@ -424,8 +423,8 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 {
 	int status = S_OK;
 	if (kind == SK_SCHEMA) {
-		int id = objid >= 0 ? objid : (schemaid >= 0 && !replay ? schemaid : c->lastschema + 1);
-		if (id <= c->lastschema && !replay) id = c->lastschema + 1;
+		int id = objid >= 0 ? objid : c->lastschema + 1;
+		if (schema_by_id(c, id)) return E_OBJECT_EXISTS;
 		char *text = numbered_text(sql, sqllen, id);
 		Lex l = { text, text + strlen(text) };
 		lex(&l); lex(&l); lex(&l); lex(&l);
@@ -440,30 +439,44 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 		if (lastschema) *lastschema = id;
 		return S_OK;
 	}
-	int *last = kind == SK_TABLE ? &c->lasttable : &c->lastprocedure;
-	int id = objid >= 0 ? objid : *last + 1;
-	char *text = numbered_text(sql, sqllen, id);
-	Lex l = { text, text + strlen(text) };
-	lex(&l); lex(&l); lex(&l);     /* CREATE TABLE|PROCEDURE number */
+	/* the name, and the schema it qualifies */
+	Lex l = { sql, sql + sqllen };
+	lex(&l); lex(&l);              /* CREATE TABLE|PROCEDURE */
+	const char *save = l.s;
+	lex(&l);
+	if (!isdigit((unsigned char)l.tok[0])) l.s = save;
 	char qualifier[256] = "", name[256] = "";
 	lex(&l);
 	snprintf(name, sizeof name, "%s", l.tok);
-	const char *save = l.s;
+	save = l.s;
 	lex(&l);
 	if (is(&l, ".")) { snprintf(qualifier, sizeof qualifier, "%s", name); lex(&l); snprintf(name, sizeof name, "%s", l.tok); }
 	else l.s = save;
 	Schema *s = NULL;
 	if (schemaid >= 0) s = schema_by_id(c, schemaid);
 	if (!s && qualifier[0]) s = schema_by_name(c, qualifier);
-	if (!s && lastschema && *lastschema > 0) s = schema_by_id(c, *lastschema);
+	if (!s && lastschema && *lastschema >= 0) s = schema_by_id(c, *lastschema);
 	if (!s && !qualifier[0]) s = schema_by_name(c, "user");
 	if (!s && !qualifier[0] && !c->schemas) {
 		const char *def = "CREATE SCHEMA user";
 		create_object(c, SK_SCHEMA, -1, -1, def, (int)strlen(def), NULL, 0, NULL, replay);
 		s = schema_by_name(c, "user");
 	}
-	if (!s) { free(text); return E_SCHEMA_NOT_FOUND; }
-	if (!name[0] || name_taken(c, s->id, name)) { free(text); return name[0] ? E_OBJECT_EXISTS : E_BAD_SCHEMA; }
+	if (!s) return E_SCHEMA_NOT_FOUND;
+	if (!name[0] || name_taken(c, s->id, name)) return name[0] ? E_OBJECT_EXISTS : E_BAD_SCHEMA;
+	/* a number not given is the next one in the schema, as reading the catalog back numbers it */
+	int id = objid;
+	if (id < 0) {
+		id = 0;
+		for (Table *t = c->tables; t && kind == SK_TABLE; t = t->next) if (t->schemaid == s->id && t->id >= id) id = t->id + 1;
+		for (Procedure *p = c->procedures; p && kind == SK_PROCEDURE; p = p->next) if (p->schemaid == s->id && p->id >= id) id = p->id + 1;
+	}
+	else if (kind == SK_TABLE && cat_table(c, s->id, id)) return E_OBJECT_EXISTS;
+	char *text = numbered_text(sql, sqllen, id);
+	l = (Lex){ text, text + strlen(text) };
+	lex(&l); lex(&l); lex(&l); lex(&l);     /* CREATE TABLE number name */
+	save = l.s;
+	if (lex(&l) && is(&l, ".")) lex(&l); else l.s = save;
 	if (kind == SK_TABLE) {
 		Table *t = xmalloc(sizeof *t);
 		t->schemaid = s->id;
@@ -487,7 +500,6 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 		}
 		append_last((void **)&c->procedures, p, offsetof(Procedure, next));
 	}
-	if (id > *last) *last = id;
 	return S_OK;
 }
 
@@ -495,6 +507,7 @@ int cat_create(Catalog *c, int kind, int schemaid, int objid, const char *sql, i
 	const unsigned char *code, int codelen, int *lastschema)
 {
 	int before = c->lastschema;
+	if (lastschema && *lastschema < -1) *lastschema = -1;
 	int status = create_object(c, kind, schemaid, objid, sql, sqllen, code, codelen, lastschema, 0);
 	if (status) return status;
 	/* persist the object as kept, with its number, and a schema made on the way first */
@@ -565,7 +578,7 @@ void cat_schema_text(Catalog *c, Buf *out)
 {
 	for (Schema *s = c->schemas; s; s = s->next) {
 		buf_str(out, s->sql); buf_str(out, "\n");
-		for (int id = 0, next; ; id = next) {
+		for (int id = -1, next; ; id = next) {
 			Table *found = NULL;
 			next = 0x7FFFFFFF;
 			for (Table *t = c->tables; t; t = t->next)
@@ -698,6 +711,7 @@ Catalog *cat_mount(const char *directory, const char *name, int *status)
 		c = xmalloc(sizeof *c);
 		c->directory = xstrdup(directory);
 		c->name = xstrdup(name);
+		c->lastschema = -1;
 		pthread_mutex_init(&c->lock, NULL);
 		if (!store_open(&c->store, directory, name)) *status = E_CATALOG_NO_CURRENT;
 		else *status = load(c);

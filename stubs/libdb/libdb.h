@@ -132,7 +132,7 @@ typedef struct Catalog {
 	Schema *schemas;
 	Table *tables;
 	Procedure *procedures;
-	int lastschema, lasttable, lastprocedure;
+	int lastschema;                      /* highest schema number */
 	Store store;
 	Change *changes;
 	int nchanges, capchanges;

@@ -105,10 +105,10 @@ enum vdb_schemakind { SK_SCHEMA = 1, SK_TABLE = 2, SK_PROCEDURE = 3 };
 #define VDB_VERSION_MAGIC {0x0F,0xDD,0x27,0x54,0x2F,0x15,0x19,0x44,0xBC,0x89,0xBC,0xE2,0xA9,0xE1,0x2B,0xD1}
 #define VDB_PLATFORM_LINUX 2
 
-/* BlockDevices/BlockDeviceManager.cs: a directory "cs:<container key>@<bridge address in hex>"
-   names a catalog kept in a managed block-device container; the address is that of this table
-   of managed callbacks (BlockDeviceBridge.cs), each working as BlockDeviceFile.Read/Write over
-   IOParameters.BufferPtr. */
+/* BlockDevices/BlockDeviceManager.cs: a directory "<container key>@<bridge address in hex>", the key
+   starting with "cs:", names a catalog kept in a managed block-device container; the address is
+   that of this table of managed callbacks (BlockDevices/BlockDeviceBridge.cs), reads and writes
+   working as BlockDeviceFile.Read/Write over IOParameters.BufferPtr. open gets the whole key. */
 #define VDB_CONTAINER_DRIVER "cs:"
 typedef struct vdb_block_device_bridge {
 	int (*open)(const char *containerkey, const char *filename);           /* handle > 0, else failed */

@@ -821,7 +821,7 @@ VDB_EXPORT int VdbWrite(void *handle, const unsigned char *code, int length)
 	if (h->outpos >= h->out.n) { h->out.n = 0; h->outpos = 0; }
 	h->status = S_OK;
 	h->schemamodified = 0;
-	h->lastschema = 0;
+	h->lastschema = -1;
 	h->depth = 0;
 	int mark = -1;
 	volatile int started = 0;

@@ -54,8 +54,10 @@ namespace SOLDATRA.BlockDevices
 
 		/// <summary>
 		/// Returns what the engine passes to the library as its directory: the files directory
-		/// itself (created if missing) without a driver, or the key of the container that the
-		/// files directory names with the container driver.
+		/// itself (created if missing) without a driver, or, with the container driver, the key of
+		/// the container that the files directory names and, after "@", the address (hexadecimal)
+		/// of the callbacks through which the library reads and writes its files there
+		/// (<see cref="BlockDeviceBridge"/>).
 		/// </summary>
 		public static string MapDirectory(BlockDeviceContainerParameters parameters)
 		{
@@ -69,7 +71,7 @@ namespace SOLDATRA.BlockDevices
 				throw new NotSupportedException("E4225-20: block device driver " + driver.Quote() + " was not supported.");
 
 			var container = Instance.GetContainer(parameters.FilesDirectory, parameters.Protection);
-			return container.ContainerKey;
+			return container.ContainerKey + "@" + BlockDeviceBridge.Address.ToInt64().ToString("X");
 		}
 	}
 }

@@ -4,14 +4,29 @@ using System.Data;
 using System.IO;
 using System.Linq;
 
+using SOLDATRA.BlockDevices;
 using SOLDATRA.Client;
+using SOLDATRA.Exceptions;
+using SOLDATRA.PhysicalSchema;
 
 using Xunit;
 
 namespace Security.Tests.SOLDATRA
 {
+    /// <summary>
+    /// SQL run through VdbConnection and VdbCommand, as DORLERIA runs it, on the native cursor
+    /// library that the engine's installer builds from its stand-in (stubs/libdb).
+    /// </summary>
     public class VdbConnectionTests : IDisposable
     {
+        private const string Schema =
+            "CREATE SCHEMA user\n" +
+            "GO\n" +
+            "CREATE TABLE person (id INT NOT NULL IDENTITY, name VARCHAR(20) NOT NULL, city VARCHAR(20) NULL, " +
+            "CONSTRAINT pk PRIMARY KEY (id), CONSTRAINT uq UNIQUE (name))\n" +
+            "GO\n" +
+            "CREATE TABLE note (id INT NOT NULL, person INT NOT NULL, body VARCHAR(100) NULL, CONSTRAINT pk PRIMARY KEY (id))\n";
+
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "vdb-" + Guid.NewGuid().ToString("N"));
 
         static VdbConnectionTests() => LibraryDistribution.Initialize();
@@ -23,45 +38,200 @@ namespace Security.Tests.SOLDATRA
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
 
-        private string ConnectionString => "Provider=VDB;Data Source=" + _dir + ";Initial Catalog=TEST";
+        private string InDirectory => "Provider=VDB;Data Source=" + _dir + ";Initial Catalog=TEST";
 
-        private static List<object[]> Query(VdbConnection connection, string sql, params (string, object)[] parameters)
+        private string InContainer => "Provider=VDB;Data Source=" + Path.Combine(_dir, "catalog.dat") + ";BlockDeviceDriver=cs:;Initial Catalog=TEST";
+
+        private static VdbConnection Open(string connectionstring, bool create = true)
         {
-            using (var command = connection.CreateCommand())
+            var connection = new VdbConnection(connectionstring);
+            connection.Open();
+            if (create)
             {
-                command.CommandText = sql;
-                foreach (var (name, value) in parameters)
+                foreach (var batch in Schema.Split(new[] { "GO\n" }, StringSplitOptions.RemoveEmptyEntries))
+                    Run(connection, batch);
+                Run(connection, "INSERT INTO person (name, city) VALUES ('ann', 'Oslo')");
+                Run(connection, "INSERT INTO person (name, city) VALUES ('bob', 'Rome')");
+                Run(connection, "INSERT INTO person (name, city) VALUES ('cid', 'Oslo')");
+                Run(connection, "INSERT INTO note (id, person, body) VALUES (1, 1, 'a1')");
+                Run(connection, "INSERT INTO note (id, person, body) VALUES (2, 1, 'a2')");
+                Run(connection, "INSERT INTO note (id, person, body) VALUES (3, 2, 'b1')");
+            }
+            return connection;
+        }
+
+        private static IDbCommand Command(VdbConnection connection, string sql, params (string, object)[] parameters)
+        {
+            var command = connection.CreateCommand();
+            command.CommandText = sql;
+            foreach (var (name, value) in parameters)
+            {
+                var p = command.CreateParameter();
+                p.ParameterName = name;
+                p.Value = value;
+                command.Parameters.Add(p);
+            }
+            return command;
+        }
+
+        private static void Run(VdbConnection connection, string sql, params (string, object)[] parameters)
+        {
+            using (var command = Command(connection, sql, parameters)) command.ExecuteNonQuery();
+        }
+
+        /// <summary>
+        /// The rows of every record set, each as its fields joined by "|".
+        /// </summary>
+        private static string[] Rows(IDbCommand command)
+        {
+            using (command)
+            using (var reader = command.ExecuteReader())
+            {
+                var rows = new List<string>();
+                do
                 {
-                    var p = command.CreateParameter();
-                    p.ParameterName = name;
-                    p.Value = value;
-                    command.Parameters.Add(p);
-                }
-                using (var reader = command.ExecuteReader())
-                {
-                    var rows = new List<object[]>();
                     while (reader.Read())
                     {
                         var row = new object[reader.FieldCount];
                         reader.GetValues(row);
-                        rows.Add(row);
+                        rows.Add(string.Join("|", row.Select(v => v is DBNull || v == null ? "NULL" : v.ToString())));
                     }
-                    return rows;
                 }
+                while (reader.NextResult());
+                return rows.ToArray();
+            }
+        }
+
+        private static string[] Rows(VdbConnection connection, string sql, params (string, object)[] parameters)
+            => Rows(Command(connection, sql, parameters));
+
+        [Fact]
+        public void TablesAreCreatedFilledAndSelectedWithWhere()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Assert.Equal(new[] { "1|ann|Oslo", "2|bob|Rome", "3|cid|Oslo" }, Rows(connection, "SELECT id, name, city FROM person"));
+                Assert.Equal(new[] { "bob" }, Rows(connection, "SELECT name FROM person WHERE id = @id", ("@id", 2)));
+                Assert.Equal(new[] { "3" }, Rows(connection, "SELECT id FROM person WHERE name = @name", ("@name", "cid")));
+                Assert.Equal(new[] { "ann", "cid" }, Rows(connection, "SELECT name FROM person WHERE city = 'Oslo' AND id > 0"));
             }
         }
 
         [Fact]
-        public void Smoke()
+        public void JoinGroupByOrderByAndTopSelectTheirRows()
         {
-            using (var connection = new VdbConnection(ConnectionString))
+            using (var connection = Open(InDirectory))
             {
-                connection.Open();
-                Query(connection, "CREATE SCHEMA user");
-                Query(connection, "CREATE TABLE person (id INT NOT NULL, name VARCHAR(20) NULL, CONSTRAINT pk PRIMARY KEY (id))");
-                Query(connection, "INSERT INTO person (id, name) VALUES (1, 'a')");
-                var rows = Query(connection, "SELECT id, name FROM person");
-                Assert.Equal(new[] { "1|a" }, rows.Select(r => string.Join("|", r)));
+                Assert.Equal(new[] { "ann|a1", "ann|a2", "bob|b1" },
+                    Rows(connection, "SELECT p.name, n.body FROM note n JOIN person p ON p.id = n.person ORDER BY n.id"));
+                Assert.Equal(new[] { "Oslo|2", "Rome|1" }, Rows(connection, "SELECT city, COUNT(*) FROM person GROUP BY city ORDER BY city"));
+                Assert.Equal(new[] { "cid", "bob" }, Rows(connection, "SELECT TOP 2 name FROM person ORDER BY name DESC"));
+            }
+        }
+
+        [Fact]
+        public void UpdateAndDeleteKeepEveryIndex()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "UPDATE person SET name = 'dan' WHERE id = 2");
+                Assert.Empty(Rows(connection, "SELECT id FROM person WHERE name = 'bob'"));
+                Assert.Equal(new[] { "2" }, Rows(connection, "SELECT id FROM person WHERE name = 'dan'"));
+
+                Run(connection, "DELETE note WHERE person = 1");
+                Run(connection, "DELETE person WHERE name = 'ann'");
+                Assert.Empty(Rows(connection, "SELECT id FROM person WHERE name = 'ann'"));
+                Assert.Equal(new[] { "2|dan", "3|cid" }, Rows(connection, "SELECT id, name FROM person"));
+                Assert.Equal(new[] { "3" }, Rows(connection, "SELECT id FROM note"));
+                // the identity goes on after the highest value given
+                Run(connection, "INSERT INTO person (name) VALUES ('eve')");
+                Assert.Equal(new[] { "4" }, Rows(connection, "SELECT id FROM person WHERE name = 'eve'"));
+            }
+        }
+
+        [Fact]
+        public void AProcedureRunsWithItsParametersAndReturnsItsValue()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE PROCEDURE notes_of @person INT, @prefix VARCHAR(10) = 'note ' AS BEGIN " +
+                    "DECLARE @count INT SELECT @prefix + body FROM note WHERE person = @person ORDER BY id " +
+                    "SET @count = 0 WHILE @count < @person SET @count = @count + 1 RETURN @count * 10 END");
+
+                var command = Command(connection, "notes_of", ("@person", 1));
+                command.CommandType = CommandType.StoredProcedure;
+                Assert.Equal(new[] { "note a1", "note a2" }, Rows(command));
+
+                Assert.Equal(new[] { "x b1", "20|20" }, Rows(connection,
+                    "DECLARE @r INT EXECUTE @r = notes_of 2, 'x ' SELECT @r, CONVERT(VARCHAR(10), @r) FROM person WHERE id = 1"));
+            }
+        }
+
+        [Fact]
+        public void ARolledBackTransactionLeavesNoChange()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                using (var transaction = connection.BeginTransaction())
+                {
+                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1')");
+                    Run(connection, "DELETE person WHERE id = 1");
+                    Assert.Equal(new[] { "2", "3" }, Rows(connection, "SELECT id FROM person"));
+                    transaction.Rollback();
+                }
+                Assert.Equal(new[] { "1", "2", "3" }, Rows(connection, "SELECT id FROM person"));
+                Assert.Empty(Rows(connection, "SELECT id FROM note WHERE id = 9"));
+
+                Run(connection, "BEGIN TRANSACTION INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') COMMIT");
+                Assert.Equal(new[] { "9" }, Rows(connection, "SELECT id FROM note WHERE id = 9"));
+            }
+        }
+
+        [Fact]
+        public void ARaisedErrorReachesTheCallerAndUndoesTheBatch()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                var ex = Assert.Throws<RaiseErrorException>(() =>
+                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') RAISERROR('stop', 16, 1)"));
+                Assert.Equal(DB_STATUS.E_RAISERROR, ex.Status);
+                Assert.Empty(Rows(connection, "SELECT id FROM note WHERE id = 9"));
+            }
+        }
+
+        [Fact]
+        public void AWrongStatementIsRefusedWithTheEnginesError()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                var ex = Assert.Throws<RaiseErrorException>(() => Run(connection, "INSERT INTO person (name) VALUES ('ann')"));
+                Assert.Equal(DB_STATUS.E_OBJECT_EXISTS, ex.Status);
+                Assert.Equal(new[] { "1", "2", "3" }, Rows(connection, "SELECT id FROM person"));
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void TheDataIsFoundAgainAfterAReopen(bool container)
+        {
+            var connectionstring = container ? InContainer : InDirectory;
+            using (var connection = Open(connectionstring))
+            {
+                Run(connection, "UPDATE person SET city = 'Bern' WHERE id = 3");
+                Run(connection, "DELETE note WHERE id = 2");
+            }
+            // disposing the pooled adapters unmounts the catalog, so it is read again from its store
+            ConnectionPool.Instance.Clear();
+            Assert.Equal(container, File.Exists(Path.Combine(_dir, "catalog.dat")));
+            Assert.Equal(!container, File.Exists(Path.Combine(_dir, "TEST.vdb")));
+
+            using (var connection = Open(connectionstring, create: false))
+            {
+                Assert.Equal(new[] { "1|ann|Oslo", "2|bob|Rome", "3|cid|Bern" }, Rows(connection, "SELECT id, name, city FROM person"));
+                Assert.Equal(new[] { "1", "3" }, Rows(connection, "SELECT id FROM note"));
+                Run(connection, "INSERT INTO person (name) VALUES ('dan')");
+                Assert.Equal(new[] { "4" }, Rows(connection, "SELECT id FROM person WHERE name = 'dan'"));
             }
         }
     }
