@@ -168,11 +168,11 @@ namespace SOLDATRA.QueryPlanning
         /// removed later. Sorting then depends only on whether the list is empty.
         /// </summary>
         private OrderingColumns ValidateOrderingColumns() {
-            var columns = new List<IQueryColumn>();
+            var columns = new List<OrderingValue>();
             if (_ordering != null) {
                 foreach (OrderingValue value in _ordering) {
-                    if (value.Expression is IQueryColumn column) {
-                        columns.Add(column);
+                    if (value.Expression is IQueryColumn) {
+                        columns.Add(value);
                     } else {
                         // Only a leading run of plain columns can be satisfied by an index.
                         columns.Clear();
@@ -237,7 +237,7 @@ namespace SOLDATRA.QueryPlanning
                 step.ApplicableConditions = GetSelectedConditions(ref condition, usedIndex);     // Filter some terms from the ALL condition
                 // Sort columns can be dropped only while they follow this index's column order for
                 // this table, in table order.
-                OrderingColumns.RemoveMatches(table,index );         // remove sort columns. 
+                OrderingColumns.RemoveMatches(table,index, usedIndex?.Direction == CursorDirection.Reverse);         // remove sort columns. 
             }
 
             join.RemainingConditions = condition;

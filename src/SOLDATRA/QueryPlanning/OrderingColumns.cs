@@ -15,23 +15,26 @@ namespace SOLDATRA.QueryPlanning {
     internal class OrderingColumns {
         public int Count => _columns.Count;
 
-        public OrderingColumns(IEnumerable<IQueryColumn> columns) {
+        public OrderingColumns(IEnumerable<OrderingValue> columns) {
             _columns = columns.ToList();
         }
 
         /// <summary>
         /// Removes leading sort columns in index column order while they belong to this alias. An
         /// index column that does not match is skipped without removing anything. For example, with
-        /// index (a,b) and sort (b), column a is skipped and b is removed.
+        /// index (a,b) and sort (b), column a is skipped and b is removed. A column is removed only
+        /// while the cursor gives its order: the index's own order read forward, the opposite one
+        /// read in reverse.
         /// </summary>
-        public void RemoveMatches(ITableAlias stable, IConstraint sindex) {
+        public void RemoveMatches(ITableAlias stable, IConstraint sindex, bool reverse) {
             IEnumerator<IColumnName> columnIndex = sindex.Columns.GetEnumerator();
 
             while (true) {
-                IQueryColumn current = _columns.FirstOrDefault();
-                if (current == null) {
+                OrderingValue value = _columns.FirstOrDefault();
+                if (value == null) {
                     break;
                 }
+                IQueryColumn current = (IQueryColumn)value.Expression;
 
                 // A sort column from another table blocks any further matching, because the first
                 // remaining column must come from the table being added.
@@ -47,13 +50,17 @@ namespace SOLDATRA.QueryPlanning {
                     continue;
                 }
 
+                if ((columnIndex.Current.Order == value.Order) == reverse) {
+                    break;
+                }
+
                 _columns.RemoveAt(0);
             }
         }
 
         #region PRIVATE
 
-        private List<IQueryColumn> _columns;
+        private List<OrderingValue> _columns;
 
         #endregion
     }

@@ -126,5 +126,12 @@ namespace Security.Tests.SOLDATRA
             var indexed = Compile("SELECT id, name FROM person ORDER BY id");
             Assert.DoesNotContain("SpoolerCreate", indexed);
         }
+
+        [Fact]
+        public void OrderAgainstTheDirectionTheCursorReadsTheIndexIsSorted()
+        {
+            Assert.Contains("SpoolerSort", Compile("SELECT TOP 1 id FROM person ORDER BY id DESC"));
+            Assert.Contains("SpoolerSort", Compile("SELECT id FROM person WHERE id < 5 ORDER BY id"));
+        }
     }
 }
