@@ -94,6 +94,15 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void ScalarSubqueryInSetPrintAndReturnIsCompiledWithItsVariables()
+        {
+            var ins = Compile("DECLARE @n INT\nSET @n = (SELECT COUNT(*) FROM note WHERE person = 3)\n"
+                + "PRINT (SELECT MAX(id) FROM note)\nRETURN (SELECT COUNT(*) FROM person)");
+            Assert.Equal(3, ins.Count(i => i == "CursorClose"));
+            Assert.Contains("Print", ins);
+        }
+
+        [Fact]
         public void DeleteDeletesThroughTheCursorAndSendsNoRecords()
         {
             var ins = Compile("DELETE note WHERE person = 3");

@@ -36,6 +36,11 @@ namespace SOLDATRA.Language.Expressions
             Query.Emit(context);
         }
 
+        public override void AllocateVariables(StatementContext context)
+        {
+            Query.AllocateVariables(context);
+        }
+
         public override void GetReparseableString(IRewriteContext sb)
         {
             // The parentheses keep the rewritten nested query parseable as a single operand.

@@ -58,6 +58,11 @@ namespace SOLDATRA.Language.Queries
 		}
 
 
+		public override void AllocateVariables(StatementContext context)
+		{
+			Value.AllocateVariables(context);
+		}
+
 		public void Emit(StatementContext context)
 		{
 			context.Emit( Value );

@@ -52,6 +52,11 @@ namespace SOLDATRA.Language.Statements.Diagnostics
 			context.Emit(new Print());
 		}
 
+		public override void AllocateVariables(StatementContext context)
+		{
+			(Expression as Bucket)?.AllocateVariables(context);
+		}
+
 
 	}
 }

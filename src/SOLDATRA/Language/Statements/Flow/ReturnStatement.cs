@@ -53,5 +53,10 @@ namespace SOLDATRA.Language.Statements.Flow
 			context.Emit(new Jump(context.ReturnLabel));
 		}
 
+		public override void AllocateVariables(StatementContext context)
+		{
+			Expression.AllocateVariables(context);
+		}
+
 	}
 }

@@ -49,6 +49,11 @@ namespace SOLDATRA.Language.Statements.Variables
     }
 
 
+    public override void AllocateVariables(StatementContext context)
+    {
+      foreach (var va in this.Assignments) { va.AllocateVariables(context); }
+    }
+
     public void AddAssignment(VariableAssignment assignment)
     {
       this.Assignments.Add(assignment);
