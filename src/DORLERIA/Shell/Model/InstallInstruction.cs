@@ -70,9 +70,9 @@ namespace DORLERIA.Shell.Model
 			var buffer = new StringBuilder();
 			var status = await LibraryInstaller.Status;
 
-			// A null Version is taken as the library being unavailable, and the other fields are
-			// not printed.
-			if (null != status.Version)
+			// No status (the library was not loaded) or a null Version is taken as the library
+			// being unavailable, and the other fields are not printed.
+			if (null != status?.Version)
 			{
 				// Each row pads the label to 30 characters so the values line up in one column.
 				buffer.AppendFormat("  · {0,-30} : {1}", 
