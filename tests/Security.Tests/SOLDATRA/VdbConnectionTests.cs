@@ -210,6 +210,20 @@ namespace Security.Tests.SOLDATRA
             }
         }
 
+        [Fact]
+        public void StatementsRunAtTheSameTimeOnSeparateHandles()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                System.Threading.Tasks.Parallel.For(0, 8, k =>
+                {
+                    for (int n = 0; n < 10; n++)
+                        Run(connection, "INSERT INTO note (id, person, body) VALUES (@id, @person, 'x')", ("@id", 100 + k * 10 + n), ("@person", k));
+                });
+                Assert.Equal(new[] { "83" }, Rows(connection, "SELECT COUNT(*) FROM note"));
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
