@@ -103,6 +103,13 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AggregateSubqueryInTheSelectListCountsNoRowOfTheOuterSelect()
+        {
+            var ins = Compile("SELECT TOP 2 id, (SELECT COUNT(*) FROM note WHERE note.person = person.id) AS n FROM person");
+            Assert.Single(ins, i => i == "RowCountIncrement");
+        }
+
+        [Fact]
         public void DeleteDeletesThroughTheCursorAndSendsNoRecords()
         {
             var ins = Compile("DELETE note WHERE person = 3");

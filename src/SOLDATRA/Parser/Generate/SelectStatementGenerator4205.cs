@@ -496,8 +496,8 @@ namespace SOLDATRA.Parser.Generate {
 			Emit(new Jump(otherLabel));
 			SetLabel(flushLabel);
 			// The last stage counts one row per emitted group rather than per input row, which is
-			// why HasRowCount is false for aggregating stages.
-			if(stage.IsLastStage) {
+			// why HasRowCount is false for aggregating stages; a subquery's value is no row.
+			if(stage.IsLastStage && ! stage.IsExpression) {
 				Emit(new RowCountIncrement());
 			}
 			// For a spooled aggregation, grouping values are read back from the kept group
