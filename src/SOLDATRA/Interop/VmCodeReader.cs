@@ -207,6 +207,12 @@ namespace SOLDATRA.Interop
 				// Clears the shared buffer before each variable payload so data from the previous
 				// one does not leak in.
 				DataBuffer.SetLength(0);
+				// An empty payload (a NULL printed) is complete at once, also as the last word read.
+				if (0 == length)
+				{
+					ProcessResult(_inscode, _flags, 0, new byte[0]);
+					SetContentState(ContentState.normal);
+				}
 				break;
 			default:
 				throw new Exception($"E2124-22: unexpected opcode class [{_cls.ToString()}].");

@@ -24,6 +24,8 @@ namespace Security.Tests.SOLDATRA
         private class Reader : VmCodeReader
         {
             public readonly List<int> Completed = new List<int>();
+            public readonly List<string> Printed = new List<string>();
+            protected override void Print(DataTypeIdentifier typeid, byte[] data) { Printed.Add(typeid + ":" + System.Text.Encoding.UTF8.GetString(data)); }
             public IReadOnlyList<RecordSet> Detach() => DetachResults();
             protected override void ProcessStatementCompleted(int status) { Completed.Add(status); }
         }
@@ -55,6 +57,28 @@ namespace Security.Tests.SOLDATRA
                 Assert.Equal(new[] { DataTypeIdentifier.INT, DataTypeIdentifier.VARCHAR }, set.Layout.Fields.Select(f => f.DataType.TypeID).ToArray());
                 Assert.Equal(20, set.Layout.Fields[1].DataType.MaximumLength);
                 Assert.Equal(new[] { 0 }, reader.Completed);
+            }
+        }
+
+        /// <summary>
+        /// What PRINT sends back: a Variable-class word, the value's type in the flags, the bare
+        /// value as data padded to four bytes (none for NULL).
+        /// </summary>
+        private static byte[] Printed(DataTypeIdentifier type, byte[] value)
+        {
+            uint iw0 = ((uint)OpcodeClass.Variable << InstructionFormat.ClassOffset) | ((uint)InstructionCode.Print << InstructionFormat.OpcodeOffset)
+                | ((uint)type << InstructionFormat.FlagsOffset) | (uint)value.Length;
+            return BitConverter.GetBytes(iw0).Concat(value).Concat(Enumerable.Repeat((byte)0xBB, (4 - value.Length % 4) % 4)).ToArray();
+        }
+
+        [Fact]
+        public void PrintComesBackAsAVariableClassValueNullAlsoAsTheLastWord()
+        {
+            var code = Printed(DataTypeIdentifier.VARCHAR, System.Text.Encoding.UTF8.GetBytes("hello")).Concat(Printed(DataTypeIdentifier.INT, new byte[0])).ToArray();
+            using (var reader = new Reader())
+            {
+                reader.Decode(code, 0, code.Length);
+                Assert.Equal(new[] { "VARCHAR:hello", "INT:" }, reader.Printed);
             }
         }
 

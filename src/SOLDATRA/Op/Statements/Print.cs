@@ -5,6 +5,10 @@ using SOLDATRA.Interfaces;
 
 namespace SOLDATRA.Op.Statements
 {
+    /// <summary>
+    /// Sent Single-class; the library answers it Variable-class, the value's type in the flags and
+    /// the bare value as data, none for NULL (VmCodeReader, Engine04IO.OnPrintOutputReceived).
+    /// </summary>
     [Opcode(OpcodeClass.Single)]
     internal class Print : Instruction
     {
