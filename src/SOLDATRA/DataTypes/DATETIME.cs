@@ -14,6 +14,11 @@ namespace SOLDATRA.DataTypes
         /// </summary>
         public override bool HasLengthSpecification => true;
 
+        /// <summary>
+        /// Ticks of 1601-01-01, from which the library counts a DATETIME in 100 ns steps.
+        /// </summary>
+        public const long EpochTicks = 504911232000000000;
+
         public DATETIME() : base(DataTypeIdentifier.DATETIME, 8)
         { }
 
@@ -22,9 +27,9 @@ namespace SOLDATRA.DataTypes
         public override object ExtractRecordValue(Byte[] buffer, int offset)
         {
             var ticks = ExtractInt64(buffer, offset);
-            // Stored ticks are shifted by this constant before building the DateTime, so a stored
-            // 0 maps to a DateTime of 504911232000000000 ticks.
-            ticks += 504911232000000000;
+            // Stored ticks are shifted by the epoch before building the DateTime, so a stored 0
+            // maps to 1601-01-01.
+            ticks += EpochTicks;
             return new DateTime(ticks);
         }
 

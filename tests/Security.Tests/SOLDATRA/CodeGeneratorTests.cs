@@ -26,7 +26,7 @@ namespace Security.Tests.SOLDATRA
 
         /// <summary>
         /// The schema entries the code hands the library (kind, schema number, object number, text),
-        /// read off the instruction words: class in bits 30-31, opcode in 20-29, length in 0-13.
+        /// read off the instruction words.
         /// </summary>
         internal static (int Kind, int Schema, int ID, string Text)[] SchemaEntries(string sql)
         {
@@ -35,9 +35,9 @@ namespace Security.Tests.SOLDATRA
             for (var i = 0; i < code.Length;)
             {
                 var iw0 = System.BitConverter.ToUInt32(code, i);
-                var cls = (OpcodeClass)(iw0 >> 30);
-                var op = (InstructionCode)((iw0 >> 20) & 0x3FF);
-                var length = (int)(iw0 & 0x3FFF);
+                var cls = (OpcodeClass)(iw0 >> InstructionFormat.ClassOffset);
+                var op = (InstructionCode)((iw0 >> InstructionFormat.OpcodeOffset) & (InstructionFormat.OpcodeLimit - 1));
+                var length = (int)(iw0 & (InstructionFormat.LengthLimit - 1));
                 if (op >= InstructionCode.SchemaCreateProcedure && op <= InstructionCode.SchemaCreateTable)
                 {
                     var data = new System.IO.MemoryStream(code, i + 4, length);

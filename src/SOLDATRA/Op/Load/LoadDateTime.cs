@@ -31,10 +31,10 @@ namespace SOLDATRA.Op.Load
 
             // Times whose ticks fall below the threshold are written as 0.
             var r = (Int64)0;
-            if (_time.Ticks >= 504911232000000000)
+            if (_time.Ticks >= DATETIME.EpochTicks)
             {
                 // Example: a time 10 ticks past the threshold is written as 10.
-                r = (_time.Ticks - 504911232000000000);
+                r = (_time.Ticks - DATETIME.EpochTicks);
             }
 
             WriteInt64(writer, r);
