@@ -94,6 +94,14 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void LeftJoinCountsTheInnerRowsAndClearsTheInnerCursorWhenNoneMatched()
+        {
+            var ins = Compile("SELECT p.name, n.body FROM person p LEFT JOIN note n ON n.person = p.id");
+            Assert.Equal(new[] { "VariableIncrement", "Jump", "VariableGet", "LoadInt32", "BinaryOperation", "BranchIfFalse", "CursorClear" },
+                Between(ins, "VariableIncrement", "CursorClear"));
+        }
+
+        [Fact]
         public void ScalarSubqueryInSetPrintAndReturnIsCompiledWithItsVariables()
         {
             var ins = Compile("DECLARE @n INT\nSET @n = (SELECT COUNT(*) FROM note WHERE person = 3)\n"

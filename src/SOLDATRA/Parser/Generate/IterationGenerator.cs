@@ -219,10 +219,12 @@ namespace SOLDATRA.Parser.Generate
 				{
 					iteration.BoundaryCondition = this.GenerateBoundaryCondition(iteration);
 				}
-				// Outer entries need a skip target for when no row matches.
+				// Outer entries need a skip target for when no row matches, and a count of the rows
+				// that did.
 				if (iteration.IsOuter)
 				{
 					iteration.ScanComplete = this.CreateStatementLabel("SKIP", i);
+					iteration.CounterVariable = AllocateVariable(DataTypeFactory.INT, "Counter");
 				}
 			}
 		}
