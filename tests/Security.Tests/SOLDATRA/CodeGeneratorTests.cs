@@ -141,6 +141,15 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void InsertSelectInsertsEachRowAndSendsNoRecordSet()
+        {
+            var ins = Compile("INSERT INTO note (id, person, body) SELECT id + 100, id, name FROM person WHERE id > 1");
+            Assert.Contains("CursorInsert", ins);
+            Assert.DoesNotContain("RecordSetHeader", ins);
+            Assert.DoesNotContain("RecordSetComplete", ins);
+        }
+
+        [Fact]
         public void OrderOffTheIndexIsSortedThroughASpoolerAndOrderOnItIsNot()
         {
             var sorted = Compile("SELECT id, name FROM person ORDER BY name");

@@ -118,9 +118,11 @@ namespace SOLDATRA.Parser.Generate {
 				bool result ;
 				var query = Parent.Statement;
 				if(IsLastStage) {
+					// The rows of INSERT ... SELECT go into the table, not to the client.
 					result = query is SelectStatement
 						&& ! Parent.Statement.IsAssignment
-						&& ! Parent.Statement.IsExpression ;
+						&& ! Parent.Statement.IsExpression
+						&& ! (Parent is InsertSelectStatementGenerator) ;
 				} else {
 					result = true ;
 				}
