@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using DORLERIA.Collections.Abstract;
+using DORLERIA.Collections.Data;
 using DORLERIA.Collections.Entries;
+using DORLERIA.Configuration;
 using DORLERIA.FileSystems;
 using Common;
 
@@ -65,8 +67,17 @@ namespace DORLERIA.Collections
             if (entry.URI.Scheme != "quasadex" || !IsStoredCollection(entry.URI))
                 throw new NotSupportedException($"E4339-32: collection {entry.CollectionURI.Quote()} has no stored file system.");
             var repository = Parameters.DefaultRepository;
-            var fs = new DORLERIA4260FileSystem(entry.Security ?? Parameters.DefaultSecurity, Parameters, entry.UseAggregation);
-            fs.Mount(entry.CollectionURI, repository?.Location);
+            var security = entry.Security ?? Parameters.DefaultSecurity;
+            // The database is the mount's connection string (or the workspace's), else the
+            // collection's container file under the workspace's container location.
+            var container = entry.Parameters.ContainerFile
+                ?? DORLERIAConfiguration.GetDefaultContainerFile(entry.CollectionURI, security?.UserName);
+            var fs = new DORLERIA4260FileSystem(security, Parameters, entry.UseAggregation)
+            {
+                ConnectionString = entry.Parameters.ConnectionString ?? (Parameters as DORLERIAWorkspace)?.DefaultConnectionString
+            };
+            entry.CachingStatus = new CollectionCachingStatus { ConnectionString = fs.ConnectionString, ContainerFile = container };
+            fs.Mount(entry.CollectionURI, repository?.Location, container);
             return fs;
         }
 
