@@ -206,7 +206,7 @@ namespace DORLERIA.Shell.Model
             this.Trace(this.Verbose,
                 $"M4329-13: collection {this.CollectionURI.Quote()} mounting ...",
                 mp.ToDebugString());
-            var entry = await ic.Collections.Mount(this.CollectionURI, mp);
+            var entry = await ic.Collections.Mount(colluri.OriginalString, mp);
             var projector = entry.FS;
             this.Trace(this.Verbose,
                 $"M4329-13: mount {entry.PresentationPath.ToRootedPath().Quote()}",

@@ -658,7 +658,7 @@ namespace Applications.Chat.Operations.Implementation
         {
             CollectionBinding result = new CollectionBinding();
 
-            Uri uri = CollectionUriValidator.NormalizeCollectionURI(argument);
+            Uri uri = CollectionUriValidator.NormalizeCollectionURI(argument, true);
 
             // Only http and https addresses are resolved through the site's published properties.
             // Other schemes are kept in normalized form, and a null or invalid argument leaves an
