@@ -48,6 +48,19 @@ begin
         if @ContainerTime is null
             select @ContainerTime = IncarnationTime from DORLERIA_CHANGE where CollectionID = @CollectionID and ItemPath = @ContainerPath and IsCurrent = 1
     end
+    -- a change of kind any (6) holds the path to another: it keeps the live item as it is, or
+    -- makes a new directory (2)
+    if @Kind = 6
+    begin
+        select @ChangeID = ChangeID, @IncarnationTime = IncarnationTime, @ChangeTime = ChangeTime
+        from DORLERIA_CHANGE where CollectionID = @CollectionID and ItemPath = @ItemPath and IsCurrent = 1 and Kind <> 3
+        if not (@ChangeID is null)
+        begin
+            select 7, @ChangeID, 1, @IncarnationTime, @ChangeTime
+            return 0
+        end
+        set @Kind = 2
+    end
     if not (@ContentKey is null)
         select @StreamID = StreamID from DORLERIA_STREAM_REPOSITORY where ChangeSetID = @ChangeSet and ContentKey = @ContentKey and ContentClass = 0
     -- the change with the latest change time is the current one of its item
