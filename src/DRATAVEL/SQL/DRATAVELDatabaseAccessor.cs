@@ -310,6 +310,8 @@ namespace DRATAVEL.SQL
             {
                 db.AddParameter ("Verifier", verifier);
                 db.AddParameter ("AccessToken", accesstoken);
+                db.AddParameter ("ClientSessionID", Guid.NewGuid ().ToString ("N"));
+                db.AddDateTimeParameter ("ExpiresTime", DateTime.UtcNow.AddMinutes (5));
                 AddCertificateParameters (db, p);
             });
         }
@@ -319,7 +321,11 @@ namespace DRATAVEL.SQL
         //
         public object AuthValidate (byte[] verifier)
         {
-            return Call ("CUBE_P_AuthValidate", db => db.AddParameter ("Verifier", verifier)).FirstOrDefault ();
+            return Call ("CUBE_P_AuthValidate", db =>
+            {
+                db.AddParameter ("Verifier", verifier);
+                db.AddDateTimeParameter ("ExpiresTime", DateTime.UtcNow.AddHours (1));
+            }).FirstOrDefault ();
         }
 
         //
@@ -342,6 +348,7 @@ namespace DRATAVEL.SQL
             Call ("CUBE_P_AuthClientCertificate", db =>
             {
                 db.AddParameter ("ClientSessionID", sessionidentifier);
+                db.AddDateTimeParameter ("ExpiresTime", DateTime.UtcNow.AddHours (1));
                 AddCertificateParameters (db, p);
             });
         }
@@ -543,6 +550,7 @@ namespace DRATAVEL.SQL
                     db.PrepareProcedure (procname);
                     db.AddParameter ("UserName", Ticket.UserName);
                     db.AddParameter ("SessionIdentifier", Ticket.SessionIdentifier);
+                    db.AddDateTimeParameter ("CallTime", UniqueTimeSource.GetUniqueTime ());
                     parameters (db);
 
                     return ReadRecords (db).ToList ();
@@ -559,12 +567,16 @@ namespace DRATAVEL.SQL
             }
         }
 
-        private static void AddRetentionParameters (DbCommandContext db, byte[] itemkey, RetentionAction action, string policyname, RetentionKind kind)
+        //
+        // a policy is known by its owner and name (default where none)
+        //
+        private void AddRetentionParameters (DbCommandContext db, byte[] itemkey, RetentionAction action, string policyname, RetentionKind kind)
         {
             db.AddParameter ("ItemKey", itemkey);
             db.AddParameter ("Action", (int)action);
             db.AddParameter ("PolicyName", policyname);
             db.AddParameter ("Kind", (int)kind);
+            db.AddParameter ("PolicyKey", (Ticket.UserName + "/" + (policyname ?? "default")).ToSHA256 ());
         }
 
         private static void AddCertificateParameters (DbCommandContext db, AuthRequestParameters p)

@@ -5,7 +5,7 @@ namespace DRATAVEL.SQL
     /* =============================================================== */
     /// <summary>
     /// The database schema of a CUBE host: the tables first, then the procedures of the accessor
-    /// (scripts embedded beside this class, in SQL Server's dialect).
+    /// (scripts embedded beside this class, in the dialect of the VDB engine).
     /// </summary>
     public class DRATAVELDatabaseSchema : SqlSchemaTemplate
     /* =============================================================== */

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using SOLDATRA.Diagnostics;
+using SOLDATRA.Extensions;
 using SOLDATRA.Interfaces;
 using SOLDATRA.Interop;
 using SOLDATRA.Parser;
@@ -11,8 +13,8 @@ namespace SOLDATRA.Client
     /// <summary>
     /// ADO.NET command on a VDB connection. Text is compiled with the parameter values into code
     /// that the engine runs; a stored procedure is called through an EXECUTE of its name with the
-    /// parameters as arguments, in the order they were added. The compiled code is kept until the
-    /// text, the type or a parameter changes.
+    /// parameters as arguments, bound by name to the parameters the procedure declares. The compiled
+    /// code is kept until the text, the type or a parameter changes.
     /// </summary>
     internal class VdbCommand : IDbCommand
     {
@@ -102,12 +104,30 @@ namespace SOLDATRA.Client
                     sql = CommandText;
                     break;
                 case CommandType.StoredProcedure:
-                    sql = "EXECUTE " + CommandText + " " + string.Join(", ", infos.Select(i => i.Name.StartsWith("@") ? i.Name : "@" + i.Name));
+                    sql = "EXECUTE " + CommandText + " " + string.Join(", ", GetArguments(infos.Select(i => i.Name.StartsWith("@") ? i.Name : "@" + i.Name).ToList()));
                     break;
                 default:
                     throw new NotSupportedException("E4460-21: command type " + CommandType + " was not supported.");
             }
             return adapter.GenerateDynamicCode(infos, sql, SQLParserOptions.None);
+        }
+
+        /// <summary>
+        /// The arguments in the order the procedure declares its parameters: NULL for one not given
+        /// before the last one given, none after it (their defaults apply); a given parameter the
+        /// procedure does not declare is not passed. In the order added where the catalog does not
+        /// hold the procedure.
+        /// </summary>
+        private IEnumerable<string> GetArguments(List<string> names)
+        {
+            var procedure = VdbConnection.Statement.Parser.Catalog?.Procedures.FirstOrDefault(p => p.MatchName(CommandText));
+            if (procedure == null)
+                return names;
+
+            string Given(string declared) => names.FirstOrDefault(n => string.Equals(n, declared, StringComparison.OrdinalIgnoreCase));
+            var parameters = procedure.Parameters.Select(p => p.Name).ToList();
+            int last = parameters.FindLastIndex(p => Given(p) != null);
+            return parameters.Take(last + 1).Select(p => Given(p) ?? "NULL");
         }
 
         private IDataEngineResult Execute()

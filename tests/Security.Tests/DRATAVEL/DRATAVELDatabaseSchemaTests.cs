@@ -1,9 +1,11 @@
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.RegularExpressions;
 
 using Common.Data;
 using DRATAVEL.SQL;
+using SOLDATRA.Parser;
 
 using Xunit;
 
@@ -33,6 +35,27 @@ namespace Security.Tests.DRATAVEL
             Assert.Contains("CUBE_P_RW_Signature", called);
 
             Assert.All(called, name => Assert.Contains(objects, o => o.Name == name));
+        }
+
+        /// <summary>
+        /// Every script is in the dialect the VDB engine parses: the tables read back as its
+        /// catalog, and each procedure compiles against them into the engine's code.
+        /// </summary>
+        [Fact]
+        public void EveryScriptCompilesWithTheEnginesCompiler()
+        {
+            var objects = new DRATAVELDatabaseSchema().Objects.ToList();
+            var catalog = new StringBuilder("CREATE SCHEMA 1 dbo\n");
+            int id = 1;
+            foreach (var o in objects)
+                catalog.Append("CREATE " + (o.ObjectType == SqlSchemaObjectType.table ? "TABLE " : "PROCEDURE ") + id++ + " dbo." + o.Name + " " + o.SQL + "\n");
+
+            var compiler = new SQLCompiler(null);
+            compiler.ParseSchema(catalog.ToString());
+
+            Assert.Equal(objects.Count(o => o.ObjectType == SqlSchemaObjectType.table), compiler.Catalog.Tables.Count());
+            Assert.All(compiler.Catalog.Procedures, p => Assert.NotEmpty(p.GetByteCode()));
+            Assert.Equal(objects.Count(o => o.ObjectType == SqlSchemaObjectType.procedure), compiler.Catalog.Procedures.Count());
         }
 
         static string FindSource()

@@ -15,11 +15,23 @@ begin
     begin
         delete from CUBE_U_PERMISSION where UserName = @AffectedUserName;
         if @IsRevoke = 0
-            insert into CUBE_U_PERMISSION (UserName, Permission)
-                select @AffectedUserName, p.Permission from (values (1, 0), (3, 0), (2, 1), (4, 1), (5, 2), (0, 2)) p (Permission, Privilege)
-                where p.Privilege <= @Privilege;
+        begin
+            insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 1);
+            insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 3);
+            if @Privilege >= 1
+            begin
+                insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 2);
+                insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 4);
+            end
+            if @Privilege >= 2
+            begin
+                insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 5);
+                insert into CUBE_U_PERMISSION (UserName, Permission) values (@AffectedUserName, 0);
+            end
+        end
         if not exists (select 1 from CUBE_U_USER where UserName = @AffectedUserName)
-            insert into CUBE_U_USER (UserName) values (@AffectedUserName);
+            insert into CUBE_U_USER (UserName, GeneralAccess, AssertedQuota, ActiveQuota, BSUsed, BSPurchased)
+                values (@AffectedUserName, 0, CONVERT(bigint, 0), CONVERT(bigint, 0), CONVERT(bigint, 0), CONVERT(bigint, 0));
         update CUBE_U_USER set GeneralAccess = case when @IsRevoke = 0 then @Privilege else 0 end where UserName = @AffectedUserName;
     end
 

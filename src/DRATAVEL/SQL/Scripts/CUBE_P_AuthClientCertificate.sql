@@ -1,7 +1,9 @@
 create procedure CUBE_P_AuthClientCertificate
     @UserName           nvarchar(256)   = null,
     @SessionIdentifier  nvarchar(64)    = null,
+    @CallTime           datetime2,
     @ClientSessionID    nvarchar(64),
+    @ExpiresTime        datetime2,
     @KeyIdentifier      nvarchar(128)   = null,
     @CommonName         nvarchar(256)   = null,
     @CertificateType    nvarchar(64)    = null,
@@ -12,7 +14,7 @@ begin
     set nocount on;
 
     delete from CUBE_U_SESSION where AccessToken = @ClientSessionID;
-    insert into CUBE_U_SESSION (AccessToken, UserName, KeyIdentifier, SessionIdentifier, CertificateType, CertificateKey, ClientIP, IsValidated, CreatedTime, ExpiresTime)
-        values (@ClientSessionID, @CommonName, @KeyIdentifier, @ClientSessionID, @CertificateType, @CertificateContentKey, @ClientIP, 1,
-            sysutcdatetime(), dateadd(hour, 1, sysutcdatetime()));
+    insert into CUBE_U_SESSION (AccessToken, Verifier, UserName, KeyIdentifier, SessionIdentifier, CertificateType, CertificateKey, ClientIP, IsValidated, CreatedTime, ExpiresTime)
+        values (@ClientSessionID, null, @CommonName, @KeyIdentifier, @ClientSessionID, @CertificateType, @CertificateContentKey, @ClientIP, 1,
+            @CallTime, @ExpiresTime);
 end

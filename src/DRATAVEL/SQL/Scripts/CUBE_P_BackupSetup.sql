@@ -9,11 +9,14 @@ as
 begin
     set nocount on;
 
-    declare @id int = (select BackupID from CUBE_U_BACKUP where BackupLabel = @BackupLabel);
+    declare @id int;
+    select @id = BackupID from CUBE_U_BACKUP where BackupLabel = @BackupLabel;
     if @id is null
     begin
-        insert into CUBE_U_BACKUP (BackupLabel, MediaURI, Disposition, CreatedTime, ModifiedTime) values (@BackupLabel, @MediaURI, @Disposition, @Timestamp, @Timestamp);
-        set @id = scope_identity();
+        insert into CUBE_U_BACKUP (BackupLabel, MediaURI, Disposition, CreatedTime, ModifiedTime, BackupParameters, ErrorMessage)
+            values (@BackupLabel, @MediaURI, @Disposition, @Timestamp, @Timestamp, null, null);
+        -- the time is unique: it tells the new backup
+        select @id = BackupID from CUBE_U_BACKUP where CreatedTime = @Timestamp;
     end
     else
         update CUBE_U_BACKUP set MediaURI = @MediaURI, Disposition = @Disposition, ModifiedTime = @Timestamp where BackupID = @id;

@@ -4,7 +4,7 @@ create procedure CUBE_P_ConfigurationControl
     @Timestamp          datetime2,
     @Action             int,
     @Argument1          int             = null,
-    @Argument2S         nvarchar(max)   = null,
+    @Argument2S         nvarchar(1024)  = null,
     @Argument2Key       varbinary(64)   = null
 as
 begin

@@ -7,5 +7,5 @@ as
 begin
     set nocount on;
 
-    select top (@Fetch) 5 as RecordTypeID, ContentID, ContentKey, isnull(ContentLength, 0) as ContentLength, HasContent, LocalState from CUBE_U_CONTENT where ContentID > @Cursor order by ContentID;
+    select top (@Fetch) 5 as RecordTypeID, ContentID, ContentKey, ContentLength, HasContent, LocalState from CUBE_U_CONTENT where ContentID > @Cursor order by ContentID;
 end

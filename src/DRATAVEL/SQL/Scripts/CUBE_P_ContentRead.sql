@@ -3,7 +3,9 @@ create procedure CUBE_P_ContentRead
 as
 begin
     set nocount on;
-    select 5 as RecordTypeID, ContentID, ContentLength, Content from CUBE_U_CONTENT where ContentKey = @ContentKey
-    union all
-    select 5 as RecordTypeID, CertificateID, datalength(Content), Content from CUBE_U_CERTIFICATE where ContentKey = @ContentKey;
+    -- a content, else a certificate known by its content key
+    if exists (select 1 from CUBE_U_CONTENT where ContentKey = @ContentKey)
+        select 5 as RecordTypeID, ContentID, ContentLength, Content from CUBE_U_CONTENT where ContentKey = @ContentKey;
+    else
+        select 5 as RecordTypeID, CertificateID as ContentID, null as ContentLength, Content from CUBE_U_CERTIFICATE where ContentKey = @ContentKey;
 end

@@ -8,7 +8,7 @@ create procedure CUBE_P_GroupMemberRegister
     @NotAfter           datetime2       = null,
     @SignerName         nvarchar(256)   = null,
     @SignerKeyID        nvarchar(128)   = null,
-    @Evidence           varbinary(max)  = null
+    @Evidence           image           = null
 as
 begin
     set nocount on;

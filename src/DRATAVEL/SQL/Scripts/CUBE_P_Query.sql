@@ -12,15 +12,29 @@ as
 begin
     set nocount on;
 
-    select top (case when @Fetch > 0 then @Fetch else 2147483647 end) 1 as RecordTypeID, a.ContentKey, a.InsertTime, a.UpdateTime, a.ContentType, a.ContentIndex, a.Content,
-        a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
-        from CUBE_U_ANCHOR_ATTACHMENT a
-        where a.AnchorKey = @AnchorKey and a.Disposition <> 3
-            and (@After is null or a.UpdateTime > @After)
-            and (@Before is null or a.UpdateTime < @Before)
-            and (@ContentType is null or a.ContentType = @ContentType)
-            and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
-        order by
-            case when @Direction = 0 then a.AttachmentID end asc,
-            case when @Direction <> 0 then a.AttachmentID end desc;
+    declare @count int;
+    set @count = @Fetch;
+    if @count is null or @count <= 0
+        set @count = 2147483647;
+
+    if @Direction is null or @Direction = 0
+        select top (@count) 1 as RecordTypeID, a.ContentKey, a.InsertTime, a.UpdateTime, a.ContentType, a.ContentIndex, a.Content,
+            a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
+            from CUBE_U_ANCHOR_ATTACHMENT a
+            where a.AnchorKey = @AnchorKey and a.Disposition <> 3
+                and (@After is null or a.UpdateTime > @After)
+                and (@Before is null or a.UpdateTime < @Before)
+                and (@ContentType is null or a.ContentType = @ContentType)
+                and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
+            order by a.AttachmentID;
+    else
+        select top (@count) 1 as RecordTypeID, a.ContentKey, a.InsertTime, a.UpdateTime, a.ContentType, a.ContentIndex, a.Content,
+            a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
+            from CUBE_U_ANCHOR_ATTACHMENT a
+            where a.AnchorKey = @AnchorKey and a.Disposition <> 3
+                and (@After is null or a.UpdateTime > @After)
+                and (@Before is null or a.UpdateTime < @Before)
+                and (@ContentType is null or a.ContentType = @ContentType)
+                and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
+            order by a.AttachmentID desc;
 end

@@ -6,7 +6,13 @@ create procedure CUBE_P_RW_AccessControl
 as
 begin
     set nocount on;
+    declare @entries nvarchar(1024);
+    select @entries = AccessControl from CUBE_U_ANCHOR_ATTACHMENT where AttachmentKey = @AttachmentKey;
+    if @entries is null
+        set @entries = '';
+    else
+        set @entries = @entries + ';';
     update CUBE_U_ANCHOR_ATTACHMENT
-        set AccessControl = case when AccessControl is null then N'' else AccessControl + N';' end + @UserName + N'=' + cast(@Privilege as nvarchar(16))
+        set AccessControl = @entries + @UserName + '=' + CONVERT(nvarchar(16), @Privilege)
         where AttachmentKey = @AttachmentKey;
 end

@@ -6,5 +6,5 @@ as
 begin
     set nocount on;
     -- an anchor exists through its attachments: nothing to store before them
-    return;
+    return 0;
 end

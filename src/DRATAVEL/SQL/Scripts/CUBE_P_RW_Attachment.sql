@@ -10,22 +10,26 @@ create procedure CUBE_P_RW_Attachment
     @InsertTime         datetime2,
     @UpdateTime         datetime2,
     @DeleteTime         datetime2       = null,
-    @Content            varbinary(max)  = null
+    @Content            image           = null
 as
 begin
     set nocount on;
-    declare @id int = (select AttachmentID from CUBE_U_ANCHOR_ATTACHMENT where AttachmentKey = @AttachmentKey);
-    declare @disposition int = case when @DeleteTime is not null and @DeleteTime > '0001-01-01' then 3 else 1 end;
+    declare @id int, @disposition int;
+    select @id = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT where AttachmentKey = @AttachmentKey;
+    -- a deleted attachment has its delete time (none is the earliest time)
+    set @disposition = 1;
+    if not @DeleteTime is null and @DeleteTime >= @InsertTime
+        set @disposition = 3;
 
     if @id is null
     begin
         insert into CUBE_U_ANCHOR_ATTACHMENT (AnchorKey, AttachmentKey, ContentKey, ContentType, ContentIndex, Content, InsertTime, UpdateTime, Disposition)
             values (@AnchorKey, @AttachmentKey, @ContentKey, @ContentType, @ContentIndex, @Content, @InsertTime, @UpdateTime, @disposition);
-        set @id = scope_identity();
+        select @id = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT where AttachmentKey = @AttachmentKey;
     end
     else
         update CUBE_U_ANCHOR_ATTACHMENT set ContentKey = @ContentKey, Content = @Content, UpdateTime = @UpdateTime, Disposition = @disposition
             where AttachmentID = @id;
 
-    select @id;
+    select @id as AttachmentID;
 end

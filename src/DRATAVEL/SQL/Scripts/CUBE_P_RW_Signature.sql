@@ -3,10 +3,10 @@ create procedure CUBE_P_RW_Signature
     @AttachTime         datetime2       = null,
     @SignatureTime      datetime2       = null,
     @SignatureMethod    int,
-    @SignatureData      varbinary(max),
+    @SignatureData      image,
     @KeyIdentifier      nvarchar(128)   = null,
     @AlgorithmOID       nvarchar(64)    = null,
-    @PublicKeyInfo      varbinary(max)  = null,
+    @PublicKeyInfo      image           = null,
     @KeyBitSize         int             = null,
     @CertificateID      int
 as

@@ -9,58 +9,72 @@ create procedure CUBE_P_ReplicationRead
 as
 begin
     set nocount on;
-    declare @anchor varbinary(32), @rts datetime2, @last datetime2 = @RTSAfter, @id int;
+    declare @anchor varbinary(32), @rts datetime2, @last datetime2, @id int, @count int,
+        @time datetime2, @timeid int, @attachment int, @next int, @none datetime2;
+    set @last = @RTSAfter;
+    if @RID is null
+        set @RID = 0;
+    if @MaxCount is null or @MaxCount <= 0
+        set @MaxCount = 2147483647;
 
     select 17 as RecordTypeID, (select Argument2Key from CUBE_U_CONFIGURATION where Action = 2) as StorageKey,
-        @RID as RID, cast(1 as bit) as IsEffective, cast(case when @RID = 0 then 1 else 0 end as bit) as IsFirstHeader;
+        @RID as RID, 1 as IsEffective, case when @RID = 0 then 1 else 0 end as IsFirstHeader;
 
     -- the policies, then each anchor changed in the window (the earliest first) with its
     -- attachments, each followed by its signature
-    select 22 as RecordTypeID, PolicyKey, PolicyOwner, StorageGroup, CreatedTime, isnull(LastCollected, CreatedTime) as LastCollected, BSUsed, BSPurchased
+    select 22 as RecordTypeID, PolicyKey, PolicyOwner, StorageGroup, CreatedTime,
+        case when LastCollected is null then CreatedTime else LastCollected end as LastCollected, BSUsed, BSPurchased
         from CUBE_U_POLICY;
 
-    declare anchors cursor local fast_forward for
-        select top (case when @MaxCount > 0 then @MaxCount else 2147483647 end) AnchorKey, max(UpdateTime) as RTS from CUBE_U_ANCHOR_ATTACHMENT
-            where (@EntityKey is null or AnchorKey = @EntityKey)
-            group by AnchorKey
-            having max(UpdateTime) > @RTSAfter and max(UpdateTime) <= @RTSBefore
-            order by max(UpdateTime);
-    open anchors;
-    fetch next from anchors into @anchor, @rts;
-    while @@fetch_status = 0
+    -- the attachments of the window in time order: the last one of an anchor gives the anchor and its time
+    set @time = @RTSAfter;
+    set @timeid = 2147483647;
+    set @count = 0;
+    while @count < @MaxCount
     begin
-        select 18 as RecordTypeID, @anchor as AnchorKey, cast(0 as bigint) as ContentLength, @rts as RTS;
+        set @anchor = null;
+        select top 1 @anchor = AnchorKey, @rts = UpdateTime, @id = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT
+            where (UpdateTime > @time or (UpdateTime = @time and AttachmentID > @timeid)) and UpdateTime <= @RTSBefore
+                and (@EntityKey is null or AnchorKey = @EntityKey)
+            order by UpdateTime, AttachmentID;
+        if @anchor is null
+            break;
+        set @time = @rts;
+        set @timeid = @id;
 
-        declare attachments cursor local fast_forward for
-            select AttachmentID from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor order by AttachmentID;
-        open attachments;
-        fetch next from attachments into @id;
-        while @@fetch_status = 0
+        if not exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor and (UpdateTime > @rts or (UpdateTime = @rts and AttachmentID > @id)))
         begin
-            select 19 as RecordTypeID, AnchorKey, ContentKey, ContentType, ContentIndex, InsertTime, UpdateTime,
-                case when Disposition = 3 then UpdateTime else cast('0001-01-01' as datetime2) end as DeleteTime, Content
-                from CUBE_U_ANCHOR_ATTACHMENT where AttachmentID = @id;
+            select 18 as RecordTypeID, @anchor as AnchorKey, CONVERT(bigint, 0) as ContentLength, @rts as RTS;
 
-            select 21 as RecordTypeID, a.InsertTime as AttachTime, a.SignatureTime, c.AlgorithmOID, a.SignatureMethod,
-                a.VerifyData as SignatureData, a.SignerKeyID as KeyIdentifier, c.ContentKey as CertificateContentKey, c.PublicKeyInfo, c.KeyBitSize
-                from CUBE_U_ANCHOR_ATTACHMENT a
-                join CUBE_U_CERTIFICATE c on c.KeyIdentifier = a.SignerKeyID and c.CommonName = a.SignerName
-                where a.AttachmentID = @id and a.VerifyData is not null;
+            set @attachment = 0;
+            while 1 = 1
+            begin
+                set @next = null;
+                select top 1 @next = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor and AttachmentID > @attachment order by AttachmentID;
+                if @next is null
+                    break;
+                set @attachment = @next;
 
-            fetch next from attachments into @id;
+                select 19 as RecordTypeID, AnchorKey, ContentKey, ContentType, ContentIndex, InsertTime, UpdateTime,
+                    case when Disposition = 3 then UpdateTime else @none end as DeleteTime, Content
+                    from CUBE_U_ANCHOR_ATTACHMENT where AttachmentID = @attachment;
+
+                select 21 as RecordTypeID, a.InsertTime as AttachTime, a.SignatureTime, c.AlgorithmOID, a.SignatureMethod,
+                    a.VerifyData as SignatureData, a.SignerKeyID as KeyIdentifier, c.ContentKey as CertificateContentKey, c.PublicKeyInfo, c.KeyBitSize
+                    from CUBE_U_ANCHOR_ATTACHMENT a
+                    join CUBE_U_CERTIFICATE c on c.KeyIdentifier = a.SignerKeyID and c.CommonName = a.SignerName
+                    where a.AttachmentID = @attachment and not a.VerifyData is null;
+            end
+
+            set @last = @rts;
+            set @count = @count + 1;
         end
-        close attachments;
-        deallocate attachments;
-
-        set @last = @rts;
-        fetch next from anchors into @anchor, @rts;
     end
-    close anchors;
-    deallocate anchors;
 
-    select 20 as RecordTypeID, r.StartTime, cast('0001-01-01' as datetime2) as EndTime, p.PolicyKey, r.ItemKey, r.Kind as ItemKind
-        from CUBE_U_RETENTION r join CUBE_U_POLICY p on p.StorageGroup = r.PolicyName and isnull(p.PolicyOwner, N'') = isnull(r.PolicyOwner, N'')
+    select 20 as RecordTypeID, r.StartTime, @none as EndTime, p.PolicyKey, r.ItemKey, r.Kind as ItemKind
+        from CUBE_U_RETENTION r join CUBE_U_POLICY p on p.StorageGroup = r.PolicyName
+            and ((p.PolicyOwner is null and r.PolicyOwner is null) or p.PolicyOwner = r.PolicyOwner)
         where r.StartTime > @RTSAfter and r.StartTime <= @RTSBefore;
 
-    select 24 as RecordTypeID, @RID + 1 as RID, @last as LastRTS, cast(1 as bit) as IsEffective;
+    select 24 as RecordTypeID, @RID + 1 as RID, @last as LastRTS, 1 as IsEffective;
 end

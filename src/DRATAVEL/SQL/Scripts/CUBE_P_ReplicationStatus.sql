@@ -7,7 +7,8 @@ as
 begin
     set nocount on;
 
-    select 29 as RecordTypeID, @EntityKey as ConsensusKey,
-        isnull(max(UpdateTime), cast('0001-01-01' as datetime2)) as LastModified
-        from CUBE_U_ANCHOR_ATTACHMENT where @EntityKey is null or AnchorKey = @EntityKey;
+    declare @lastmodified datetime2;
+    select @lastmodified = max(UpdateTime) from CUBE_U_ANCHOR_ATTACHMENT where @EntityKey is null or AnchorKey = @EntityKey;
+
+    select 29 as RecordTypeID, @EntityKey as ConsensusKey, @lastmodified as LastModified;
 end

@@ -1,41 +1,49 @@
 create procedure CUBE_P_RetentionControl
     @UserName           nvarchar(256)   = null,
     @SessionIdentifier  nvarchar(64)    = null,
+    @CallTime           datetime2,
     @ItemKey            varbinary(32)   = null,
     @Action             int,
     @PolicyName         nvarchar(256)   = null,
-    @Kind               int             = 0
+    @Kind               int             = 0,
+    @PolicyKey          varbinary(32)   = null
 as
 begin
     set nocount on;
 
-    declare @policy nvarchar(256) = isnull(@PolicyName, N'default');
+    declare @policy nvarchar(256), @contentid int;
+    set @policy = @PolicyName;
+    if @policy is null
+        set @policy = 'default';
+    if @Kind is null
+        set @Kind = 0;
 
-    if @Action in (0, 1)        -- retain
+    if @Action = 0 or @Action = 1       -- retain
     begin
-        declare @policykey varbinary(32) = hashbytes('SHA2_256', isnull(@UserName, N'') + N'/' + @policy);
-        if not exists (select 1 from CUBE_U_POLICY where PolicyKey = @policykey)
-            insert into CUBE_U_POLICY (PolicyKey, PolicyOwner, StorageGroup, CreatedTime) values (@policykey, @UserName, @policy, sysutcdatetime());
+        -- the key of a policy is the digest of its owner and name
+        if not exists (select 1 from CUBE_U_POLICY where PolicyKey = @PolicyKey)
+            insert into CUBE_U_POLICY (PolicyKey, PolicyOwner, StorageGroup, CreatedTime, LastCollected, BSUsed, BSPurchased)
+                values (@PolicyKey, @UserName, @policy, @CallTime, null, CONVERT(bigint, 0), CONVERT(bigint, 0));
 
         if not exists (select 1 from CUBE_U_RETENTION where ItemKey = @ItemKey and PolicyName = @policy and Kind = @Kind)
             insert into CUBE_U_RETENTION (ItemKey, PolicyName, Kind, PolicyOwner, PolicyDisposition, RetentionDisposition, StartTime)
-            values (@ItemKey, @policy, @Kind, @UserName, 1, 1, sysutcdatetime());
+            values (@ItemKey, @policy, @Kind, @UserName, 1, 1, @CallTime);
     end
-    else if @Action in (2, 6)   -- unretain, delete
+    else if @Action = 2 or @Action = 6   -- unretain, delete
     begin
         delete from CUBE_U_RETENTION where ItemKey = @ItemKey and PolicyName = @policy and Kind = @Kind;
         if not exists (select 1 from CUBE_U_RETENTION where ItemKey = @ItemKey)
         begin
-            declare @contentid int = (select ContentID from CUBE_U_CONTENT where ContentKey = @ItemKey);
-            if @contentid is not null
-                insert into CUBE_U_JOB (JobType, SubjectID, DueTime) values (N'ContentCleanup', @contentid, sysutcdatetime());
+            select @contentid = ContentID from CUBE_U_CONTENT where ContentKey = @ItemKey;
+            if not @contentid is null
+                insert into CUBE_U_JOB (JobType, SubjectID, JobParameters, DueTime, DoneTime, ErrorMessage) values ('ContentCleanup', @contentid, null, @CallTime, null, null);
         end
     end
 
-    if @Action = 5              -- policy listing
+    if @Action = 5              -- policy listing: each policy once
     begin
-        select distinct 11 as RecordTypeID, PolicyOwner, PolicyName as StorageGroup from CUBE_U_RETENTION;
-        return;
+        select 11 as RecordTypeID, PolicyOwner, StorageGroup, PolicyKey, BSUsed, BSPurchased from CUBE_U_POLICY;
+        return 0;
     end
 
     select 3 as RecordTypeID, PolicyOwner, PolicyName as StorageGroup, PolicyDisposition, RetentionDisposition, StartTime

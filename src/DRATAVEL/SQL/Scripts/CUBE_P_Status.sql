@@ -1,29 +1,41 @@
 create procedure CUBE_P_Status
     @UserName           nvarchar(256)   = null,
     @SessionIdentifier  nvarchar(64)    = null,
-    @Actions            nvarchar(max)   = null
+    @Actions            nvarchar(1024)  = null
 as
 begin
     set nocount on;
 
-    if @UserName is not null and not exists (select 1 from CUBE_U_USER where UserName = @UserName)
-        insert into CUBE_U_USER (UserName) values (@UserName);
+    declare @lastmodified datetime2;
 
-    if @Actions is null or charindex(N'session', @Actions) > 0
-        select 12 as RecordTypeID, isnull(@UserName, N'anonymous'), isnull(@SessionIdentifier, N''),
-            isnull(u.GeneralAccess, 0), isnull(u.AssertedQuota, 0), u.ActiveQuota, u.BSUsed, u.BSPurchased
-            from (select 1 as one) x left join CUBE_U_USER u on u.UserName = @UserName;
+    if not @UserName is null and not exists (select 1 from CUBE_U_USER where UserName = @UserName)
+        insert into CUBE_U_USER (UserName, GeneralAccess, AssertedQuota, ActiveQuota, BSUsed, BSPurchased)
+            values (@UserName, 0, CONVERT(bigint, 0), CONVERT(bigint, 0), CONVERT(bigint, 0), CONVERT(bigint, 0));
 
-    if @Actions is null or charindex(N'repository', @Actions) > 0
+    if @Actions is null or @Actions like '%session%'
+    begin
+        if @UserName is null
+            select 12 as RecordTypeID, 'anonymous' as UserName, @SessionIdentifier as SessionIdentifier,
+                0 as GeneralAccess, CONVERT(bigint, 0) as AssertedQuota, CONVERT(bigint, 0) as ActiveQuota, CONVERT(bigint, 0) as BSUsed, CONVERT(bigint, 0) as BSPurchased;
+        else
+            select 12 as RecordTypeID, UserName, @SessionIdentifier as SessionIdentifier,
+                GeneralAccess, AssertedQuota, ActiveQuota, BSUsed, BSPurchased
+                from CUBE_U_USER where UserName = @UserName;
+    end
+
+    if @Actions is null or @Actions like '%repository%'
         select 7 as RecordTypeID,
             (select Argument2S from CUBE_U_CONFIGURATION where Action = 0) as Location,
             (select Argument2S from CUBE_U_CONFIGURATION where Action = 1) as Owner;
 
-    if @Actions is null or charindex(N'storage', @Actions) > 0
+    if @Actions is null or @Actions like '%storage%'
+    begin
+        select @lastmodified = max(UpdateTime) from CUBE_U_ANCHOR_ATTACHMENT;
         select 10 as RecordTypeID,
             (select Argument2Key from CUBE_U_CONFIGURATION where Action = 2) as StorageKey,
             (select Argument2S from CUBE_U_CONFIGURATION where Action = 2) as StorageName,
-            N'1.0' as SchemaVersion,
-            isnull((select max(UpdateTime) from CUBE_U_ANCHOR_ATTACHMENT), cast('0001-01-01' as datetime2)) as LastModified,
+            '1.0' as SchemaVersion,
+            @lastmodified as LastModified,
             (select count(*) from CUBE_U_ANCHOR_ATTACHMENT) as ReplicationSequence;
+    end
 end

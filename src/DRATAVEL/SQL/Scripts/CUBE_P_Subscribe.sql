@@ -1,6 +1,7 @@
 create procedure CUBE_P_Subscribe
     @UserName           nvarchar(256)   = null,
     @SessionIdentifier  nvarchar(64)    = null,
+    @CallTime           datetime2,
     @AnchorKey          varbinary(32)   = null,
     @Action             int
 as
@@ -8,7 +9,7 @@ begin
     set nocount on;
 
     if @Action = 1 and not exists (select 1 from CUBE_U_SUBSCRIPTION where UserName = @UserName and AnchorKey = @AnchorKey)
-        insert into CUBE_U_SUBSCRIPTION (UserName, AnchorKey, CreatedTime) values (@UserName, @AnchorKey, sysutcdatetime());
+        insert into CUBE_U_SUBSCRIPTION (UserName, AnchorKey, CreatedTime) values (@UserName, @AnchorKey, @CallTime);
     else if @Action = 0
         delete from CUBE_U_SUBSCRIPTION where UserName = @UserName and AnchorKey = @AnchorKey;
 

@@ -1,12 +1,12 @@
 create table CUBE_U_CERTIFICATE
 (
-    CertificateID       int identity(1,1) not null primary key,
+    CertificateID       int not null identity primary key,
     KeyIdentifier       nvarchar(128)   null,
     ContentKey          varbinary(32)   not null,
     ContentKey20        nvarchar(32)    null,
-    Content             varbinary(max)  null,
+    Content             image           null,
     CertificateType     nvarchar(64)    null,
-    PublicKeyInfo       varbinary(max)  null,
+    PublicKeyInfo       image           null,
     AlgorithmOID        nvarchar(64)    null,
     CommonName          nvarchar(256)   null,
     KeyBitSize          int             null,

@@ -1,11 +1,12 @@
 create table CUBE_U_CONTENT
 (
-    ContentID           int identity(1,1) not null primary key,
-    ContentKey          varbinary(32)   not null unique,
+    ContentID           int not null identity primary key,
+    ContentKey          varbinary(32)   not null,
     ContentLength       bigint          null,
-    HasContent          bit             not null default 0,
-    LocalState          int             not null default 0,
+    HasContent          int             not null,
+    LocalState          int             not null,
     ContainerURI        nvarchar(1024)  null,
-    Content             varbinary(max)  null,
-    ModifiedTime        datetime2       not null
+    Content             image           null,
+    ModifiedTime        datetime2       null,
+    constraint CUBE_U_CONTENT_UK unique (ContentKey)
 )

@@ -7,6 +7,6 @@ create table CUBE_U_GROUP_MEMBER
     NotAfter            datetime2       null,
     SignerName          nvarchar(256)   null,
     SignerKeyID         nvarchar(128)   null,
-    Evidence            varbinary(max)  null,
+    Evidence            image           null,
     constraint CUBE_U_GROUP_MEMBER_PK primary key (GroupURI, MemberName)
 )

@@ -5,6 +5,6 @@ create table CUBE_U_POLICY
     StorageGroup        nvarchar(256)   not null,
     CreatedTime         datetime2       not null,
     LastCollected       datetime2       null,
-    BSUsed              bigint          not null default 0,
-    BSPurchased         bigint          not null default 0
+    BSUsed              bigint          not null,
+    BSPurchased         bigint          not null
 )

@@ -8,7 +8,7 @@ create table CUBE_U_SESSION
     CertificateType     nvarchar(64)    null,
     CertificateKey      varbinary(32)   null,
     ClientIP            nvarchar(64)    null,
-    IsValidated         bit             not null default 0,
+    IsValidated         int             not null,
     CreatedTime         datetime2       not null,
     ExpiresTime         datetime2       not null
 )
