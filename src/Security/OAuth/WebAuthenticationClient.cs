@@ -122,6 +122,14 @@ namespace Security.OAuth
                         byte[] pkcs7data = context.CertificateSet.Export(X509ContentType.Pkcs7);
                         var contenttype = new MediaTypeHeaderValue("application/pkcs7-mime");
 
+                        // A runtime without a PKCS#7 export (Mono answers null) sends the
+                        // certificate alone, which the server takes as well.
+                        if (pkcs7data == null)
+                        {
+                            pkcs7data = certificate.RawData;
+                            contenttype = new MediaTypeHeaderValue("x-application/x509-certificate");
+                        }
+
                         // Step 2 carries the client nonce R1 in Base32 beside the scheme name in
                         // the Authorization header.
                         string auth = $"{Scheme} {context.Nonce_R1.ToBase32()}";

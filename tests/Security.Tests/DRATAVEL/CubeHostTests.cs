@@ -1,0 +1,76 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+
+using DORLERIA.Security;
+using DORLERIA.Security.Data;
+using DRATAVEL.Data;
+using DRATAVEL.Network;
+using Hosts.CubeHost;
+using Security;
+
+using Xunit;
+
+namespace Security.Tests.DRATAVEL
+{
+    /// <summary>
+    /// The CUBE host as hosts/CubeHost starts it, on a free loopback port over https with its
+    /// database on the VDB engine in a data directory of its own, and the program's client.
+    /// </summary>
+    public class CubeHostTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task HostInstallsItsSchemaAndAnswersStatusAuthAndAStoredWrite()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "cube-host-" + Guid.NewGuid().ToString("N"));
+            var protection = new PfxProtectionService();
+            protection.CreateCredential(new CredentialParameters { Name = "cube-tester", FileName = Path.Combine(directory, "tester.pfx"), Password = PasswordFactory.FromPlainText("x") });
+            var tester = protection.OpenCredential(new CredentialParameters { FileName = Path.Combine(directory, "tester.pfx"), Password = PasswordFactory.FromPlainText("x") });
+
+            var accept = ServicePointManager.ServerCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            try
+            {
+                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", FreePort().ToString(), "--supervisor", "cube-tester" }))
+                {
+                    server.Start();
+                    Assert.StartsWith("https://127.0.0.1:", server.Location);
+                    Assert.True(File.Exists(Path.Combine(directory, CubeHostProgram.CertificateFileName)));
+
+                    // the client authenticates itself (on Mono with the certificate alone) and reads
+                    // the host's status as the signed-in user
+                    using (var client = new CubeHttpClient { Location = server.Location, Credential = tester })
+                    {
+                        var status = await client.Status();
+                        Assert.Equal("cube-tester", status.Items.OfType<SessionStatus>().Single().UserName);
+                        Assert.NotNull(status.Items.OfType<StorageStatus>().Single().StorageKey);
+
+                        // one write stored and read back
+                        var anchor = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+                        await client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 1, 2, 3 } });
+                        var query = await client.Query(new QueryRequest(anchor));
+                        var attachment = query.Attachments.Single();
+                        Assert.Equal("note", attachment.ContentIndex);
+                        Assert.Equal(new byte[] { 1, 2, 3 }, attachment.Content);
+                    }
+                }
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = accept;
+            }
+        }
+    }
+}
