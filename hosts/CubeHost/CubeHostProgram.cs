@@ -64,7 +64,7 @@ namespace Hosts.CubeHost
             {
                 Address = IPAddress.Parse(p.RepositoryLocalIPAddress),
                 Port = int.Parse(p.RepositoryLocalHttpPort),
-                ConnectionString = p.GetConnectionString(),
+                ConnectionString = p.GetConnectionString(false),
                 LocalCacheDirectory = p.LocalCacheDirectory,
                 SecuritySource = HostCertificateLoader.ConvertCertificateSource(p.ServerCertificate ?? CreateCertificate(p.DataDirectory)),
             };
