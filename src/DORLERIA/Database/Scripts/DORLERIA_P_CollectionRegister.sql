@@ -10,7 +10,8 @@ begin
     declare @CollectionID int
     declare @Disposition int
     select @UserID = UserID from DORLERIA_USER where UserName = @UserName
-    if @UserID is null
+    -- a collection may be set up without a user, its change-sets always have one
+    if @UserID is null and not (@UserName is null)
     begin
         insert into DORLERIA_USER (UserName, RTS) values (@UserName, @IncarnationTime)
         select @UserID = UserID from DORLERIA_USER where UserName = @UserName
