@@ -94,6 +94,15 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void ScalarSubqueryInSetPrintAndReturnIsCompiledWithItsVariables()
+        {
+            var ins = Compile("DECLARE @n INT\nSET @n = (SELECT COUNT(*) FROM note WHERE person = 3)\n"
+                + "PRINT (SELECT MAX(id) FROM note)\nRETURN (SELECT COUNT(*) FROM person)");
+            Assert.Equal(3, ins.Count(i => i == "CursorClose"));
+            Assert.Contains("Print", ins);
+        }
+
+        [Fact]
         public void DeleteDeletesThroughTheCursorAndSendsNoRecords()
         {
             var ins = Compile("DELETE note WHERE person = 3");
@@ -125,6 +134,13 @@ namespace Security.Tests.SOLDATRA
 
             var indexed = Compile("SELECT id, name FROM person ORDER BY id");
             Assert.DoesNotContain("SpoolerCreate", indexed);
+        }
+
+        [Fact]
+        public void OrderAgainstTheDirectionTheCursorReadsTheIndexIsSorted()
+        {
+            Assert.Contains("SpoolerSort", Compile("SELECT TOP 1 id FROM person ORDER BY id DESC"));
+            Assert.Contains("SpoolerSort", Compile("SELECT id FROM person WHERE id < 5 ORDER BY id"));
         }
     }
 }
