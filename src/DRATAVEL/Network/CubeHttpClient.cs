@@ -49,7 +49,12 @@ namespace DRATAVEL.Network
 
 		public CubeHttpClient ()
 		{
-			_http = new Lazy<HttpClient> (() => new HttpClient ());
+			// the process's server certificate check (ServicePointManager's) also decides for this
+			// client's handler, the one Mono's HttpClient asks
+			_http = new Lazy<HttpClient> (() => new HttpClient (new HttpClientHandler
+			{
+				ServerCertificateCustomValidationCallback = (m, c, ch, e) => ServicePointManager.ServerCertificateValidationCallback?.Invoke (m, c, ch, e) ?? e == System.Net.Security.SslPolicyErrors.None,
+			}));
 			_socketlock = new SemaphoreSlim (1, 1);
 		}
 

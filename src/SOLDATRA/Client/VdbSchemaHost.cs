@@ -55,6 +55,12 @@ namespace SOLDATRA.Client
                 case SqlSchemaObjectType.procedure: keyword = "PROCEDURE"; break;
                 default: throw new NotSupportedException($"E2293-04: VDB schema object-type {sotype} was not supported.");
             }
+            // the objects of a catalog live in a schema: a new catalog gets its default one first
+            using (var connection = (VdbConnection)GetConnection())
+            {
+                if (!((IDataEngineAdapter)connection.GetService(typeof(IDataEngineAdapter))).Parser.Catalog.Schemas.Any())
+                    ExecuteBatch("CREATE SCHEMA user");
+            }
             ExecuteBatch((update ? "ALTER " : "CREATE ") + keyword + " " + name + " " + sqltail);
         }
 

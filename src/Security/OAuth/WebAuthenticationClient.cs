@@ -98,7 +98,9 @@ namespace Security.OAuth
             string location = C.UriConverter.Combine(this.Location, "AUTH");
 
 
-            using (HttpClient client = new HttpClient())
+            // the process's server certificate check (ServicePointManager's) also decides for this
+            // client's handler, the one Mono's HttpClient asks
+            using (HttpClient client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => ServicePointManager.ServerCertificateValidationCallback?.Invoke(m, c, ch, e) ?? e == System.Net.Security.SslPolicyErrors.None }))
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             {
                 int step = 1;

@@ -22,6 +22,8 @@ namespace Security.Tests.DRATAVEL
     /// </summary>
     public class CubeHostTests
     {
+        static CubeHostTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
+
         static int FreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
@@ -36,14 +38,14 @@ namespace Security.Tests.DRATAVEL
         {
             var directory = Path.Combine(Path.GetTempPath(), "cube-host-" + Guid.NewGuid().ToString("N"));
             var protection = new PfxProtectionService();
-            protection.CreateCredential(new CredentialParameters { Name = "cube-tester", FileName = Path.Combine(directory, "tester.pfx"), Password = PasswordFactory.FromPlainText("x") });
+            protection.CreateCredential(new CredentialParameters { Name = "cubetester", FileName = Path.Combine(directory, "tester.pfx"), Password = PasswordFactory.FromPlainText("x") });
             var tester = protection.OpenCredential(new CredentialParameters { FileName = Path.Combine(directory, "tester.pfx"), Password = PasswordFactory.FromPlainText("x") });
 
             var accept = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             try
             {
-                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", FreePort().ToString(), "--supervisor", "cube-tester" }))
+                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", FreePort().ToString(), "--supervisor", "cubetester" }))
                 {
                     server.Start();
                     Assert.StartsWith("https://127.0.0.1:", server.Location);
@@ -54,7 +56,7 @@ namespace Security.Tests.DRATAVEL
                     using (var client = new CubeHttpClient { Location = server.Location, Credential = tester })
                     {
                         var status = await client.Status();
-                        Assert.Equal("cube-tester", status.Items.OfType<SessionStatus>().Single().UserName);
+                        Assert.Equal("cubetester", status.Items.OfType<SessionStatus>().Single().UserName);
                         Assert.NotNull(status.Items.OfType<StorageStatus>().Single().StorageKey);
 
                         // one write stored and read back
