@@ -1,6 +1,10 @@
 using System.Linq;
 using System.Text.RegularExpressions;
 
+using Common;
+
+using SOLDATRA.Interop;
+using SOLDATRA.Op;
 using SOLDATRA.PhysicalSchema;
 
 using Xunit;
@@ -18,6 +22,45 @@ namespace Security.Tests.SOLDATRA
             Assert.NotEmpty(code.CommandCode);
             return Regex.Matches(code.Listing, @"^\s+[0-9A-F]{4}\s+-?\d+ (\w+)", RegexOptions.Multiline)
                 .Cast<Match>().Select(m => m.Groups[1].Value).ToArray();
+        }
+
+        /// <summary>
+        /// The schema entries the code hands the library (kind, schema number, object number, text),
+        /// read off the instruction words: class in bits 30-31, opcode in 20-29, length in 0-13.
+        /// </summary>
+        internal static (int Kind, int Schema, int ID, string Text)[] SchemaEntries(string sql)
+        {
+            var code = SQLParserTests.CreateCompiler().GenerateDynamicCode(new SQLCompilerParameters { SQLText = sql }).CommandCode;
+            var result = new System.Collections.Generic.List<(int, int, int, string)>();
+            for (var i = 0; i < code.Length;)
+            {
+                var iw0 = System.BitConverter.ToUInt32(code, i);
+                var cls = (OpcodeClass)(iw0 >> 30);
+                var op = (InstructionCode)((iw0 >> 20) & 0x3FF);
+                var length = (int)(iw0 & 0x3FFF);
+                if (op >= InstructionCode.SchemaCreateProcedure && op <= InstructionCode.SchemaCreateTable)
+                {
+                    var data = new System.IO.MemoryStream(code, i + 4, length);
+                    result.Add(((int)data.ReadVarInteger(), (int)data.ReadVarInteger(), (int)data.ReadVarInteger(), System.Text.Encoding.UTF8.GetString(data.ReadVarBuffer())));
+                }
+                i += 4 + (cls == OpcodeClass.Double ? 4 : cls == OpcodeClass.Variable ? (length + 3) & ~3 : 0);
+            }
+            return result.ToArray();
+        }
+
+        [Fact]
+        public void AdHocTableIsSentWithItsSchemaAndTheNextNumberThere()
+        {
+            var entry = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)").Single();
+            Assert.Equal((2, 1, 3), (entry.Kind, entry.Schema, entry.ID));
+        }
+
+        [Fact]
+        public void NewSchemaIsSentWithTheTablesTheBatchCreatesInIt()
+        {
+            var entries = SchemaEntries("CREATE SCHEMA extra\nCREATE TABLE extra.t (id INT NOT NULL PRIMARY KEY)\nCREATE TABLE extra.u (id INT NOT NULL PRIMARY KEY)");
+            Assert.Equal(new[] { (1, 2, 2), (2, 2, 0), (2, 2, 1) }, entries.Select(e => (e.Kind, e.Schema, e.ID)));
+            Assert.Equal("CREATE SCHEMA 2 extra", entries[0].Text);
         }
 
         private static string[] Between(string[] ins, string first, string last)
@@ -51,12 +94,35 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void ScalarSubqueryInSetPrintAndReturnIsCompiledWithItsVariables()
+        {
+            var ins = Compile("DECLARE @n INT\nSET @n = (SELECT COUNT(*) FROM note WHERE person = 3)\n"
+                + "PRINT (SELECT MAX(id) FROM note)\nRETURN (SELECT COUNT(*) FROM person)");
+            Assert.Equal(3, ins.Count(i => i == "CursorClose"));
+            Assert.Contains("Print", ins);
+        }
+
+        [Fact]
         public void DeleteDeletesThroughTheCursorAndSendsNoRecords()
         {
             var ins = Compile("DELETE note WHERE person = 3");
             Assert.Contains("CursorDelete", ins);
             Assert.DoesNotContain("RecordSetHeader", ins);
             Assert.DoesNotContain("RecordOutput", ins);
+        }
+
+        [Fact]
+        public void JoinPositionsEachCursorBeforeItReadsIt()
+        {
+            var listing = SQLParserTests.CreateCompiler().GenerateDynamicCode(new SQLCompilerParameters {
+                SQLText = "SELECT p.name, COUNT(*) AS n FROM person p JOIN note n ON n.person = p.id GROUP BY p.name" }).Listing;
+            var moved = new System.Collections.Generic.HashSet<string>();
+            foreach (Match m in Regex.Matches(listing, @"^\s+[0-9A-F]{4}\s+-?\d+ (CursorMove|CursorGetField)\s+(C\[\w+\])", RegexOptions.Multiline))
+            {
+                if (m.Groups[1].Value == "CursorMove") moved.Add(m.Groups[2].Value);
+                else Assert.Contains(m.Groups[2].Value, moved);
+            }
+            Assert.NotEmpty(moved);
         }
 
         [Fact]
@@ -68,6 +134,13 @@ namespace Security.Tests.SOLDATRA
 
             var indexed = Compile("SELECT id, name FROM person ORDER BY id");
             Assert.DoesNotContain("SpoolerCreate", indexed);
+        }
+
+        [Fact]
+        public void OrderAgainstTheDirectionTheCursorReadsTheIndexIsSorted()
+        {
+            Assert.Contains("SpoolerSort", Compile("SELECT TOP 1 id FROM person ORDER BY id DESC"));
+            Assert.Contains("SpoolerSort", Compile("SELECT id FROM person WHERE id < 5 ORDER BY id"));
         }
     }
 }
