@@ -22,7 +22,6 @@ namespace Security.Tests.DRATAVEL
     /// </summary>
     public class CubeHostTests
     {
-        static CubeHostTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
         static int FreePort()
         {

@@ -29,7 +29,6 @@ namespace Security.Tests.SOLDATRA
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "vdb-" + Guid.NewGuid().ToString("N"));
 
-        static VdbConnectionTests() => LibraryDistribution.Initialize();
 
         public VdbConnectionTests() => Directory.CreateDirectory(_dir);
 
