@@ -441,7 +441,9 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 	}
 	/* the name, and the schema it qualifies */
 	Lex l = { sql, sql + sqllen };
-	lex(&l); lex(&l);              /* CREATE TABLE|PROCEDURE */
+	lex(&l);
+	int alter = is(&l, "ALTER");
+	lex(&l);                       /* CREATE|ALTER TABLE|PROCEDURE */
 	const char *save = l.s;
 	lex(&l);
 	if (!isdigit((unsigned char)l.tok[0])) l.s = save;
@@ -463,6 +465,17 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 		s = schema_by_name(c, "user");
 	}
 	if (!s) return E_SCHEMA_NOT_FOUND;
+	/* ALTER PROCEDURE, and a procedure read again from the store, replace the one of that name */
+	if (kind == SK_PROCEDURE && (alter || replay)) {
+		for (Procedure **link = &c->procedures; *link; link = &(*link)->next) {
+			Procedure *old = *link;
+			if (old->schemaid != s->id || strcasecmp(old->name, name)) continue;
+			if (objid < 0) objid = old->id;
+			*link = old->next;
+			free(old->name); free(old->sql); free(old->code); free(old);
+			break;
+		}
+	}
 	if (!name[0] || name_taken(c, s->id, name)) return name[0] ? E_OBJECT_EXISTS : E_BAD_SCHEMA;
 	/* a number not given is the next one in the schema, as reading the catalog back numbers it */
 	int id = objid;
@@ -473,6 +486,15 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 	}
 	else if (kind == SK_TABLE && cat_table(c, s->id, id)) return E_OBJECT_EXISTS;
 	char *text = numbered_text(sql, sqllen, id);
+	if (alter) {
+		/* kept as the CREATE the catalog's text is made of */
+		char *a = text;
+		while (isspace((unsigned char)*a)) a++;
+		char *created = xmalloc(strlen(text) + 2);
+		sprintf(created, "%.*sCREATE%s", (int)(a - text), text, a + 5);
+		free(text);
+		text = created;
+	}
 	l = (Lex){ text, text + strlen(text) };
 	lex(&l); lex(&l); lex(&l); lex(&l);     /* CREATE TABLE number name */
 	save = l.s;

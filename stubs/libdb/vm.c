@@ -300,6 +300,8 @@ static void execute(Handle *h, Frame *f, const char *name, int argc, int withres
 	run(h, p->code, p->codelen, argc, &result);
 	h->depth--;
 	drop(h, argc);
+	/* a procedure that returns nothing returns 0 */
+	if (result.isnull) val_int(&result, T_INT, 0);
 	if (withresult) push(h, &result); else val_free(&result);
 	(void)f;
 }

@@ -29,8 +29,6 @@ namespace Security.Tests.SOLDATRA
 
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "vdb-" + Guid.NewGuid().ToString("N"));
 
-        static VdbConnectionTests() => LibraryDistribution.Initialize();
-
         public VdbConnectionTests() => Directory.CreateDirectory(_dir);
 
         public void Dispose()
@@ -164,6 +162,9 @@ namespace Security.Tests.SOLDATRA
 
                 Assert.Equal(new[] { "x b1", "20|20" }, Rows(connection,
                     "DECLARE @r INT EXECUTE @r = notes_of 2, 'x ' SELECT @r, CONVERT(VARCHAR(10), @r) FROM person WHERE id = 1"));
+
+                Run(connection, "ALTER PROCEDURE notes_of @person INT AS BEGIN RETURN @person + 1 END");
+                Assert.Equal(new[] { "8" }, Rows(connection, "DECLARE @r INT EXECUTE @r = notes_of 7 SELECT @r"));
             }
         }
 
