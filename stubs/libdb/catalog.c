@@ -4,8 +4,10 @@
  * (Engine05Schema.LoadSchema), tables with their primary and unique key indexes, the changes of a
  * transaction, and the catalog store: one file "<catalog>.vdb" either in the directory given or,
  * for the "cs:" driver, inside the managed block-device container reached through the bridge of
- * vdb_contract.h. The store is a header (magic, end of data) followed by appended records (schema
- * objects, dropped tables, inserted and deleted rows) that a mount replays.
+ * vdb_contract.h. The store is a header (magic, start and end of the records) and appended records
+ * (schema objects, dropped tables, inserted and deleted rows) that a mount replays; a mount that
+ * replays many more records than the catalog holds writes the catalog anew (a file is replaced, a
+ * container file gets the new records after the old and the header moves its start).
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -43,11 +45,10 @@ static int store_open(Store *s, const char *directory, const char *name)
 		}
 	}
 	else {
-		char *path = xmalloc(strlen(directory) + strlen(file) + 2);
-		sprintf(path, "%s/%s", directory, file);
-		s->fd = open(path, O_RDWR | O_CREAT, 0644);
+		s->path = xmalloc(strlen(directory) + strlen(file) + 2);
+		sprintf(s->path, "%s/%s", directory, file);
+		s->fd = open(s->path, O_RDWR | O_CREAT, 0644);
 		ok = s->fd >= 0;
-		free(path);
 	}
 	free(file);
 	return ok;
@@ -75,6 +76,8 @@ static void store_close(Store *s)
 {
 	if (s->bridge && s->handle > 0) s->bridge->close(s->handle);
 	if (s->fd >= 0) close(s->fd);
+	free(s->path);
+	s->path = NULL;
 	s->fd = -1;
 	s->handle = 0;
 }
@@ -82,6 +85,7 @@ static void store_close(Store *s)
 static int store_header(Store *s)
 {
 	unsigned char h[STORE_HEADER] = STORE_MAGIC;
+	for (int k = 0; k < 4; k++) h[4 + k] = (unsigned char)(s->start >> (8 * k));
 	for (int k = 0; k < 8; k++) h[8 + k] = (unsigned char)(s->end >> (8 * k));
 	return store_write(s, 0, h, STORE_HEADER);
 }
@@ -656,9 +660,9 @@ void cat_rollback(Catalog *c, int mark)
 
 /* ---- mount ------------------------------------------------------------------------------- */
 
-static int replay(Catalog *c, const unsigned char *p, const unsigned char *end)
+static int replay(Catalog *c, const unsigned char *p, const unsigned char *end, int *records)
 {
-	while (end - p >= 5) {
+	for (*records = 0; end - p >= 5; ++*records) {
 		uint32_t n = p[0] | (uint32_t)p[1] << 8 | (uint32_t)p[2] << 16 | (uint32_t)p[3] << 24;
 		p += 4;
 		if (n < 1 || n > (uint32_t)(end - p)) return E_BAD_SCHEMA;
@@ -703,22 +707,96 @@ static int replay(Catalog *c, const unsigned char *p, const unsigned char *end)
 	return S_OK;
 }
 
+/* the catalog as records: every schema object, then every row */
+static void snapshot(Catalog *c, Buf *b)
+{
+	size_t at;
+	for (Schema *s = c->schemas; s; s = s->next) {
+		record_begin(b, &at, REC_OBJECT);
+		buf_varint(b, SK_SCHEMA); buf_varint(b, s->id); buf_varint(b, s->id);
+		buf_varbuf(b, s->sql, strlen(s->sql)); buf_varbuf(b, "", 0);
+		record_end(b, at);
+	}
+	for (Table *t = c->tables; t; t = t->next) {
+		record_begin(b, &at, REC_OBJECT);
+		buf_varint(b, SK_TABLE); buf_varint(b, t->schemaid); buf_varint(b, t->id);
+		buf_varbuf(b, t->sql, strlen(t->sql)); buf_varbuf(b, "", 0);
+		record_end(b, at);
+	}
+	for (Procedure *p = c->procedures; p; p = p->next) {
+		record_begin(b, &at, REC_OBJECT);
+		buf_varint(b, SK_PROCEDURE); buf_varint(b, p->schemaid); buf_varint(b, p->id);
+		buf_varbuf(b, p->sql, strlen(p->sql)); buf_varbuf(b, p->code, (size_t)p->codelen);
+		record_end(b, at);
+	}
+	for (Table *t = c->tables; t; t = t->next)
+		for (int k = 0; k < t->idx[0].n; k++) row_record(b, REC_INSERT, t, t->idx[0].rows[k]);
+}
+
+/* writes the catalog anew; the old records stay valid until the new header is written */
+static int compact(Catalog *c)
+{
+	Store *st = &c->store;
+	Buf b = { 0 };
+	snapshot(c, &b);
+	int status = S_OK;
+	if (st->fd >= 0 && st->path) {
+		char *tmp = xmalloc(strlen(st->path) + 5);
+		sprintf(tmp, "%s.new", st->path);
+		Store next = { .fd = open(tmp, O_RDWR | O_CREAT | O_TRUNC, 0644), .start = STORE_HEADER, .end = STORE_HEADER };
+		if (next.fd < 0 || store_append(&next, &b) || fsync(next.fd) || rename(tmp, st->path)) {
+			if (next.fd >= 0) { close(next.fd); unlink(tmp); }
+			status = E_ENGINE_STATE;
+		}
+		else {
+			close(st->fd);
+			st->fd = next.fd;
+			st->start = next.start;
+			st->end = next.end;
+		}
+		free(tmp);
+	}
+	else {
+		int64_t at = st->end;
+		if (store_write(st, at, b.d, (int)b.n)) status = E_ENGINE_STATE;
+		else {
+			st->start = at;
+			st->end = at + (int64_t)b.n;
+			status = store_header(st) ? E_ENGINE_STATE : S_OK;
+		}
+	}
+	buf_free(&b);
+	if (!status) vdb_log("catalog %s compacted", c->name);
+	return status;
+}
+
 static int load(Catalog *c)
 {
 	unsigned char h[STORE_HEADER];
 	int n = store_read(&c->store, 0, h, STORE_HEADER);
 	if (n < STORE_HEADER || memcmp(h, STORE_MAGIC, 4)) {
-		c->store.end = STORE_HEADER;
+		c->store.start = c->store.end = STORE_HEADER;
 		return store_header(&c->store) ? E_ENGINE_STATE : S_OK;
 	}
-	int64_t end = 0;
+	int64_t start = 0, end = 0;
+	for (int k = 0; k < 4; k++) start |= (int64_t)h[4 + k] << (8 * k);
 	for (int k = 0; k < 8; k++) end |= (int64_t)h[8 + k] << (8 * k);
-	if (end < STORE_HEADER) return E_BAD_SCHEMA;
+	if (start < STORE_HEADER) start = STORE_HEADER;
+	if (end < start) return E_BAD_SCHEMA;
+	c->store.start = start;
 	c->store.end = end;
-	size_t size = (size_t)(end - STORE_HEADER);
+	size_t size = (size_t)(end - start);
 	unsigned char *data = xmalloc(size);
-	int status = store_read(&c->store, STORE_HEADER, data, (int)size) == (int)size ? replay(c, data, data + size) : E_BAD_SCHEMA;
+	int records = 0;
+	int status = store_read(&c->store, start, data, (int)size) == (int)size ? replay(c, data, data + size, &records) : E_BAD_SCHEMA;
 	free(data);
+	if (!status) {
+		int live = 0;
+		for (Schema *s = c->schemas; s; s = s->next) live++;
+		for (Procedure *p = c->procedures; p; p = p->next) live++;
+		for (Table *t = c->tables; t; t = t->next) live += 1 + t->idx[0].n;
+		if (records > 2 * live + 32) compact(c);
+	}
 	return status;
 }
 

@@ -114,9 +114,10 @@ typedef struct Schema {
 /* catalog store: a file in a directory or a file in a managed container */
 typedef struct Store {
 	int fd;                              /* file, or -1 */
+	char *path;                          /* the file's path */
 	const vdb_block_device_bridge *bridge;
 	int handle;                          /* container file handle */
-	int64_t end;                         /* end of the valid data */
+	int64_t start, end;                  /* where the valid records begin and end */
 } Store;
 
 /* one change of the running transaction: undone on rollback, appended to the store on commit */

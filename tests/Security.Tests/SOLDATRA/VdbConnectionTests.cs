@@ -233,20 +233,25 @@ namespace Security.Tests.SOLDATRA
             var connectionstring = container ? InContainer : InDirectory;
             using (var connection = Open(connectionstring))
             {
-                Run(connection, "UPDATE person SET city = 'Bern' WHERE id = 3");
                 Run(connection, "DELETE note WHERE id = 2");
+                for (int n = 0; n < 40; n++)
+                    Run(connection, "UPDATE person SET city = @city WHERE id = 3", ("@city", "c" + n));
             }
-            // disposing the pooled adapters unmounts the catalog, so it is read again from its store
-            ConnectionPool.Instance.Clear();
             Assert.Equal(container, File.Exists(Path.Combine(_dir, "catalog.dat")));
             Assert.Equal(!container, File.Exists(Path.Combine(_dir, "TEST.vdb")));
 
-            using (var connection = Open(connectionstring, create: false))
+            // Disposing the pooled adapters unmounts the catalog, so it is read again from its
+            // store: the first time from the changes, which it then writes anew as what it holds,
+            // the second time from that.
+            for (int reopen = 0; reopen < 2; reopen++)
             {
-                Assert.Equal(new[] { "1|ann|Oslo", "2|bob|Rome", "3|cid|Bern" }, Rows(connection, "SELECT id, name, city FROM person"));
-                Assert.Equal(new[] { "1", "3" }, Rows(connection, "SELECT id FROM note"));
-                Run(connection, "INSERT INTO person (name) VALUES ('dan')");
-                Assert.Equal(new[] { "4" }, Rows(connection, "SELECT id FROM person WHERE name = 'dan'"));
+                ConnectionPool.Instance.Clear();
+                using (var connection = Open(connectionstring, create: false))
+                {
+                    if (reopen == 0) Run(connection, "INSERT INTO person (name) VALUES ('dan')");
+                    Assert.Equal(new[] { "1|ann|Oslo", "2|bob|Rome", "3|cid|c39", "4|dan|NULL" }, Rows(connection, "SELECT id, name, city FROM person"));
+                    Assert.Equal(new[] { "1", "3" }, Rows(connection, "SELECT id FROM note"));
+                }
             }
         }
     }
