@@ -138,10 +138,12 @@ namespace SOLDATRA.Language
 		/// <summary>
 		/// Numbers what a batch creates as reading the catalog back numbers it: a new schema after
 		/// the catalog's last, a table or procedure after the last of its kind in the schema its
-		/// name gives (or the catalog's only schema). A new schema numbers what it holds itself.
+		/// name gives (or the catalog's only schema), also after those the batch created before it.
+		/// A new schema numbers what it holds itself.
 		/// </summary>
 		private void NumberSchemaObjects(AdHocQuery query)
 		{
+			var created = new List<SchemaElement>();
 			foreach (var o in query.Statements.OfType<SchemaModificationStatement>().Select(s => s.SchemaObject))
 			{
 				if (o is Schema schema && schema.ID < 0)
@@ -152,8 +154,10 @@ namespace SOLDATRA.Language
 					var schemas = Catalog.Schemas.Where(s => name == null || s.Name == name).ToList();
 					if (schemas.Count != 1)
 						throw new ObjectNotFoundException($"E4218-21: schema {(name ?? "(none given)").Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} for {element.Name.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not found.");
-					var ids = o is Table ? schemas[0].Tables.Select(t => t.ID) : schemas[0].Procedures.Select(p => ((ISchemaElement)p).ID);
+					var ids = (o is Table ? schemas[0].Tables.Select(t => t.ID) : schemas[0].Procedures.Select(p => ((ISchemaElement)p).ID))
+						.Concat(created.Where(e => e.Schema == schemas[0] && e.GetType() == o.GetType()).Select(e => e.ID));
 					element.AddToSchema(schemas[0],0 <= element.ID ? element.ID : ids.DefaultIfEmpty(-1).Max() + 1);
+					created.Add(element);
 				}
 			}
 		}

@@ -49,10 +49,11 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
-        public void AdHocTableIsSentWithItsSchemaAndTheNextNumberThere()
+        public void AdHocTablesAreSentWithTheirSchemaAndTheNextNumbersThere()
         {
-            var entry = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)").Single();
-            Assert.Equal((2, 1, 3), (entry.Kind, entry.Schema, entry.ID));
+            var entries = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)\n"
+                + "CREATE TABLE label (id INT NOT NULL PRIMARY KEY)");
+            Assert.Equal(new[] { (2, 1, 3), (2, 1, 4) }, entries.Select(e => (e.Kind, e.Schema, e.ID)));
         }
 
         [Fact]
