@@ -423,7 +423,7 @@ static void table_free(Table *t)
  * "user" (made when missing). code is a procedure's compiled code, run on EXECUTE.
  */
 static int create_object(Catalog *c, int kind, int schemaid, int objid, const char *sql, int sqllen,
-	const unsigned char *code, int codelen, int *lastschema, int replay)
+	const unsigned char *code, int codelen, int *lastschema, int replaying)
 {
 	int status = S_OK;
 	if (kind == SK_SCHEMA) {
@@ -465,12 +465,12 @@ static int create_object(Catalog *c, int kind, int schemaid, int objid, const ch
 	if (!s && !qualifier[0]) s = schema_by_name(c, "user");
 	if (!s && !qualifier[0] && !c->schemas) {
 		const char *def = "CREATE SCHEMA user";
-		create_object(c, SK_SCHEMA, -1, -1, def, (int)strlen(def), NULL, 0, NULL, replay);
+		create_object(c, SK_SCHEMA, -1, -1, def, (int)strlen(def), NULL, 0, NULL, replaying);
 		s = schema_by_name(c, "user");
 	}
 	if (!s) return E_SCHEMA_NOT_FOUND;
 	/* ALTER PROCEDURE, and a procedure read again from the store, replace the one of that name */
-	if (kind == SK_PROCEDURE && (alter || replay)) {
+	if (kind == SK_PROCEDURE && (alter || replaying)) {
 		for (Procedure **link = &c->procedures; *link; link = &(*link)->next) {
 			Procedure *old = *link;
 			if (old->schemaid != s->id || strcasecmp(old->name, name)) continue;

@@ -152,7 +152,6 @@ static void civil_from_days(int64_t z, int *y, int *m, int *d)
 static int parse_datetime(const char *s, int64_t *ticks)
 {
 	int y = 0, mo = 0, d = 0, h = 0, mi = 0, se = 0, frac = 0, n = 0, fd = 0;
-	char sep;
 	if (sscanf(s, "%d-%d-%d%n", &y, &mo, &d, &n) < 3 || mo < 1 || mo > 12 || d < 1 || d > 31) return 0;
 	s += n;
 	if (*s == 'T' || *s == ' ') {
@@ -168,7 +167,6 @@ static int parse_datetime(const char *s, int64_t *ticks)
 			}
 		}
 	}
-	(void)sep;
 	*ticks = days_from_civil(y, mo, d) * TICKS_PER_DAY + ((int64_t)h * 3600 + mi * 60 + se) * 10000000LL + frac;
 	return 1;
 }

@@ -289,7 +289,7 @@ static int cursor_move(Cursor *c)
 
 static void run(Handle *h, const unsigned char *code, int len, int argc, Value *result);
 
-static void execute(Handle *h, Frame *f, const char *name, int argc, int withresult)
+static void execute(Handle *h, const char *name, int argc, int withresult)
 {
 	Catalog *c = catalog(h);
 	Procedure *p = cat_procedure(c, name);
@@ -303,7 +303,6 @@ static void execute(Handle *h, Frame *f, const char *name, int argc, int withres
 	/* a procedure that returns nothing returns 0 */
 	if (result.isnull) val_int(&result, T_INT, 0);
 	if (withresult) push(h, &result); else val_free(&result);
-	(void)f;
 }
 
 static void print(Handle *h, int op)
@@ -472,7 +471,7 @@ static void run(Handle *h, const unsigned char *code, int len, int argc, Value *
 		case I_ExecuteNoResult: case I_ExecuteWithResult: {
 			char name[512];
 			snprintf(name, sizeof name, "%.*s", n, (const char *)data);
-			execute(h, f, name, flags, op == I_ExecuteWithResult);
+			execute(h, name, flags, op == I_ExecuteWithResult);
 			break;
 		}
 
@@ -554,14 +553,13 @@ static void run(Handle *h, const unsigned char *code, int len, int argc, Value *
 		}
 		case I_CursorSetField: case I_CursorGetField: {
 			Cursor *c = cursor_at(h, f, index);
-			int col = u16(data) - 1, t = data[2];
+			int col = u16(data) - 1;
 			if (col < 0 || col >= c->t->ncols) fail(h, E_DATA_FIELD_INDEX_INVALID);
 			int type = c->t->cols[col].type;
 			if (op == I_CursorGetField) {
 				if (flags == DC_INSERT || flags == DC_INSERTIDENTITY) val_copy(&r, &c->ins->v[col]);
 				else if (flags == DC_TABLE && c->state == CS_ON && c->cur) val_copy(&r, &(c->upd ? c->upd : c->cur)->v[col]);
 				else val_null(&r, type);
-				(void)t;
 				push(h, &r);
 				break;
 			}
