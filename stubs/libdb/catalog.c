@@ -599,7 +599,8 @@ int cat_drop_table(Catalog *c, int schemaid, int tableid)
 	return status;
 }
 
-/* every schema, then its tables in number order, then its procedures */
+/* every schema, then its tables in number order, then its procedures in number order: a procedure
+   altered keeps its number, so one that EXECUTEs it still comes after it */
 void cat_schema_text(Catalog *c, Buf *out)
 {
 	for (Schema *s = c->schemas; s; s = s->next) {
@@ -612,8 +613,14 @@ void cat_schema_text(Catalog *c, Buf *out)
 			if (!found) break;
 			buf_str(out, found->sql); buf_str(out, "\n");
 		}
-		for (Procedure *p = c->procedures; p; p = p->next)
-			if (p->schemaid == s->id) { buf_str(out, p->sql); buf_str(out, "\n"); }
+		for (int id = -1, next; ; id = next) {
+			Procedure *found = NULL;
+			next = 0x7FFFFFFF;
+			for (Procedure *p = c->procedures; p; p = p->next)
+				if (p->schemaid == s->id && p->id > id && p->id < next) { next = p->id; found = p; }
+			if (!found) break;
+			buf_str(out, found->sql); buf_str(out, "\n");
+		}
 	}
 }
 

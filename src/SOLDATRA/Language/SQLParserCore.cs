@@ -138,8 +138,8 @@ namespace SOLDATRA.Language
 		/// <summary>
 		/// Numbers what a batch creates as reading the catalog back numbers it: a new schema after
 		/// the catalog's last, a table or procedure after the last of its kind in the schema its
-		/// name gives (or the catalog's only schema), also after those the batch created before it.
-		/// A new schema numbers what it holds itself.
+		/// name gives (or the catalog's only schema), also after those the batch created before it;
+		/// a procedure altered keeps its number. A new schema numbers what it holds itself.
 		/// </summary>
 		private void NumberSchemaObjects(AdHocQuery query)
 		{
@@ -156,7 +156,9 @@ namespace SOLDATRA.Language
 						throw new ObjectNotFoundException($"E4218-21: schema {(name ?? "(none given)").Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} for {element.Name.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not found.");
 					var ids = (o is Table ? schemas[0].Tables.Select(t => t.ID) : schemas[0].Procedures.Select(p => ((ISchemaElement)p).ID))
 						.Concat(created.Where(e => e.Schema == schemas[0] && e.GetType() == o.GetType()).Select(e => e.ID));
-					element.AddToSchema(schemas[0],0 <= element.ID ? element.ID : ids.DefaultIfEmpty(-1).Max() + 1);
+					// ALTER PROCEDURE keeps the number of the procedure it replaces.
+					var replaced = o is Procedure procedure && procedure.Replace ? schemas[0].Procedures.FirstOrDefault(p => p.Name == procedure.Name) as ISchemaElement : null;
+					element.AddToSchema(schemas[0],0 <= element.ID ? element.ID : replaced?.ID ?? ids.DefaultIfEmpty(-1).Max() + 1);
 					created.Add(element);
 				}
 			}

@@ -169,6 +169,25 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AProcedureThatExecutesAnotherIsReadBackFromTheCatalog()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE PROCEDURE name_of @id INT AS BEGIN SELECT name FROM person WHERE id = @id END");
+                Run(connection, "CREATE PROCEDURE names_of @id INT AS BEGIN EXECUTE name_of @id EXECUTE name_of 3 END");
+                // the callee changed after its caller comes before it in the catalog's text all the same
+                Run(connection, "ALTER PROCEDURE name_of @id INT AS BEGIN SELECT name + '!' FROM person WHERE id = @id END");
+            }
+            ConnectionPool.Instance.Clear();
+            using (var connection = Open(InDirectory, create: false))
+            {
+                var command = Command(connection, "names_of", ("@id", 1));
+                command.CommandType = CommandType.StoredProcedure;
+                Assert.Equal(new[] { "ann!", "cid!" }, Rows(command));
+            }
+        }
+
+        [Fact]
         public void ARolledBackTransactionLeavesNoChange()
         {
             using (var connection = Open(InDirectory))

@@ -14,10 +14,10 @@ using Common;
 namespace SOLDATRA.Language.Schemas
 {
     /// <summary>
-    /// Holds a schema's tables and procedures in one name-keyed map, and resolves table names for
-    /// its elements during validation.
+    /// Holds a schema's tables and procedures in one name-keyed map, and resolves table and
+    /// procedure names for its elements during validation.
     /// </summary>
-    internal class Schema : ISchema, ISQLTableResolutionContext
+    internal class Schema : ISchema, ISQLTableResolutionContext, ISQLProcedureResolutionContext
     {
         /// <summary>
         /// One map for every named object, so a table and a procedure can never share a name within
@@ -125,6 +125,21 @@ namespace SOLDATRA.Language.Schemas
                 // context.
                 return _parentnc.GetTable(q);
             }
+        }
+
+        /// <summary>
+        /// A procedure this schema holds, as EXECUTE in one of its procedures names it.
+        /// </summary>
+        public IProcedure GetProcedure(string procname)
+        {
+            Bucket b = null;
+            if (procname != null) { _namedobjects.TryGetValue(procname, out b); }
+
+            var p = b as IProcedure;
+            if (p != null)
+              { return p; }
+            else
+              { throw new ProcedureNotFoundException(DB_STATUS.E_PROCEDURE_NOT_FOUND, "E4802-14: procedure " + procname + " was not found in schema [" + Name + "]."); }
         }
 
         private void AddNamedObject(NamedObject argument)
