@@ -39,6 +39,7 @@ namespace SOLDATRA.Interop
 		private Lazy<MemoryStream> _databuffer;
 		private MemoryStream DataBuffer => _databuffer.Value;
 		private MemoryStream _schemabuffer;
+		private string _warning;
 
 		public bool ShowInstructions { get; set; }
 
@@ -177,7 +178,7 @@ namespace SOLDATRA.Interop
 			_results = new List<RecordSet>();
 			return output;
 		}
-		protected virtual void ProcessRaiseError(int rc) { throw new Exceptions.RaiseErrorException((DB_STATUS)rc); }
+		protected virtual void ProcessRaiseError(int rc) { throw new Exceptions.RaiseErrorException((DB_STATUS)rc, _warning); }
 		protected virtual void ProcessStatementCompleted(int status) { }
 
 		protected virtual void OnBeforeProcessInstruction(InstructionCode inscode) { }
@@ -241,11 +242,14 @@ namespace SOLDATRA.Interop
 		private void ProcessResult(InstructionCode inscode, int flags, int index, byte[] data)
 		{
 			OnBeforeProcessInstruction(inscode);
+			// A warning just ahead of a raised error is that error's message (RAISERROR).
+			if (inscode != InstructionCode.RaiseError) _warning = null;
 			switch (inscode)
 			{
 			case InstructionCode.Print:
 			case InstructionCode.Warning:
 				Print((DataTypeIdentifier)flags, data);
+				if (inscode == InstructionCode.Warning && data.Length != 0) _warning = DataTypeFactory.Create((DataTypeIdentifier)flags).ExtractBareValue(data)?.ToString();
 				break;
 			case InstructionCode.RecordSetHeader:
 				ProcessRecordHeader(data);

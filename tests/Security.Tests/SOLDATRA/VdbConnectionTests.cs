@@ -213,8 +213,9 @@ namespace Security.Tests.SOLDATRA
             using (var connection = Open(InDirectory))
             {
                 var ex = Assert.Throws<RaiseErrorException>(() =>
-                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') RAISERROR('stop', 16, 1)"));
+                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') RAISERROR('E4265-22: stop here.', 16, 1)"));
                 Assert.Equal(DB_STATUS.E_RAISERROR, ex.Status);
+                Assert.EndsWith("(E_RAISERROR): E4265-22: stop here.", ex.Message);
                 Assert.Empty(Rows(connection, "SELECT id FROM note WHERE id = 9"));
             }
         }

@@ -29,8 +29,14 @@ namespace SOLDATRA.Language.Statements.Flow
 		}
 
 
+		/// <summary>
+		/// The message goes ahead of the error as a warning, which the reader puts into the raised
+		/// error the caller gets.
+		/// </summary>
 		public override void Emit(StatementContext context)
 		{
+			context.Emit(new Op.Load.LoadString(Message));
+			context.Emit(new Op.Statements.Warning());
 			context.Emit(new RaiseError(DB_STATUS.E_RAISERROR));
 		}
 
