@@ -19,6 +19,10 @@
 #define VDB_CLASS_DOUBLE   1
 #define VDB_CLASS_VARIABLE 2
 #define VDB_PAD_BYTE      0xBB   /* Interop/VmCodeWriter.cs: variable data padded to 4 bytes */
+/* InstructionFormat.PartLength: a Variable-class payload this long or longer goes in parts, each
+   after the instruction's word with the part's length; a part of this length is followed by the
+   next, the shorter (or empty) last part ends the payload */
+#define VDB_PART_LENGTH   0x3FFF
 #define VDB_TYPE_COMMANDDATA 0x20 /* VmCodeWriter.WriteType: bit 0x20 marks command data */
 #define VDB_TYPE_MASK     0x1F
 

@@ -102,6 +102,7 @@ typedef struct Handle {
 	jmp_buf fail;
 	int status;
 	int schemamodified, lastschema, depth;
+	Buf joined;           /* the payload of the instruction running, where it came in parts */
 } Handle;
 
 typedef struct Frame {
@@ -170,9 +171,16 @@ static void emit(Handle *h, int cls, int op, int flags, int index)
 
 static void emit_data(Handle *h, int op, int flags, const void *p, size_t n)
 {
-	emit(h, VDB_CLASS_VARIABLE, op, flags, (int)n);
-	buf_put(&h->out, p, n);
-	while (h->out.n & 3) buf_byte(&h->out, VDB_PAD_BYTE);
+	/* one part, or parts of VDB_PART_LENGTH up to a shorter last one */
+	for (;;) {
+		size_t part = n < VDB_PART_LENGTH ? n : VDB_PART_LENGTH;
+		emit(h, VDB_CLASS_VARIABLE, op, flags, (int)part);
+		buf_put(&h->out, p, part);
+		while (h->out.n & 3) buf_byte(&h->out, VDB_PAD_BYTE);
+		if (part < VDB_PART_LENGTH) break;
+		p = (const unsigned char *)p + part;
+		n -= part;
+	}
 }
 
 /* a record as Records/ClientRecordLayout.cs and PhysicalSchema/RecordDataReader.cs read it */
@@ -289,6 +297,23 @@ static int cursor_move(Cursor *c)
 
 static void run(Handle *h, const unsigned char *code, int len, int argc, Value *result);
 
+/* the parts of a payload from pc on joined, up to the shorter last part; *next is past it */
+static const unsigned char *join_parts(Handle *h, const unsigned char *code, int len, int pc, int *next, int *n)
+{
+	int part = VDB_PART_LENGTH;
+	h->joined.n = 0;
+	while (part == VDB_PART_LENGTH) {
+		if (pc + 4 > len) fail(h, E_INSTRUCTION_ARGUMENT);
+		part = (int)(code[pc] | code[pc + 1] << 8) & VDB_LENGTH_MASK;
+		if (pc + 4 + ((part + 3) & ~3) > len) fail(h, E_INSTRUCTION_ARGUMENT);
+		buf_put(&h->joined, code + pc + 4, (size_t)part);
+		pc += 4 + ((part + 3) & ~3);
+	}
+	*next = pc;
+	*n = (int)h->joined.n;
+	return h->joined.d;
+}
+
 static void execute(Handle *h, const char *name, int argc, int withresult)
 {
 	Catalog *c = catalog(h);
@@ -346,6 +371,7 @@ static void run(Handle *h, const unsigned char *code, int len, int argc, Value *
 		int next = pc + 4, n = 0;
 		if (cls == VDB_CLASS_DOUBLE) next += 4, n = 4;
 		else if (cls == VDB_CLASS_VARIABLE) next += (low + 3) & ~3, n = low;
+		if (cls == VDB_CLASS_VARIABLE && low == VDB_PART_LENGTH) data = join_parts(h, code, len, pc, &next, &n);
 		if (next > len) fail(h, E_INSTRUCTION_ARGUMENT);
 		if (vdb_trace_instructions) vdb_log("%04X %3d flags %2d index %5d sp %d", pc, op, flags, index, h->sp);
 		Value a, b, r;
@@ -809,6 +835,7 @@ VDB_EXPORT int VdbClose(void *handle)
 	drop(h, h->sp);
 	free(h->stack);
 	buf_free(&h->out);
+	buf_free(&h->joined);
 	free(h);
 	return 0;
 }

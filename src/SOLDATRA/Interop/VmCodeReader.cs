@@ -36,6 +36,7 @@ namespace SOLDATRA.Interop
 		private OpcodeClass _cls;
 		private InstructionCode _inscode;
 		private int _varemaining;
+		private bool _continued;
 		private Lazy<MemoryStream> _databuffer;
 		private MemoryStream DataBuffer => _databuffer.Value;
 		private MemoryStream _schemabuffer;
@@ -138,9 +139,7 @@ namespace SOLDATRA.Interop
 
 					if (0 == _varemaining)
 					{
-						var data = DataBuffer.ToArray();
-						ProcessResult(_inscode, _flags, data.Length, data);
-						SetContentState(ContentState.normal);
+						ProcessPartEnd();
 					}
 					break;
 				// Second word of a Double-class instruction: exactly 4 bytes passed on as data.
@@ -206,18 +205,33 @@ namespace SOLDATRA.Interop
 				_varemaining = (int)length;
 				_cstate = ContentState.vardata;
 				// Clears the shared buffer before each variable payload so data from the previous
-				// one does not leak in.
-				DataBuffer.SetLength(0);
-				// An empty payload (a NULL printed) is complete at once, also as the last word read.
+				// one does not leak in; a part that continues a payload adds to it.
+				if (!_continued) DataBuffer.SetLength(0);
+				_continued = length == InstructionFormat.PartLength;
+				// An empty payload (a NULL printed, or the empty last part of a payload) is complete
+				// at once, also as the last word read.
 				if (0 == length)
 				{
-					ProcessResult(_inscode, _flags, 0, new byte[0]);
-					SetContentState(ContentState.normal);
+					ProcessPartEnd();
 				}
 				break;
 			default:
 				throw new Exception($"E2124-22: unexpected opcode class [{_cls.ToString()}].");
 			}
+		}
+
+		/// <summary>
+		/// A full part (InstructionFormat.PartLength) is followed by the next part of the same
+		/// payload; the payload is handed on after its last part.
+		/// </summary>
+		private void ProcessPartEnd()
+		{
+			if (!_continued)
+			{
+				var data = DataBuffer.ToArray();
+				ProcessResult(_inscode, _flags, data.Length, data);
+			}
+			SetContentState(ContentState.normal);
 		}
 
 		/// <summary>

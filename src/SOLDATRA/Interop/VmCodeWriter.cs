@@ -109,6 +109,11 @@ namespace SOLDATRA.Interop
 			// writes the header before the bytes.
 			if (_state == State.initial || _state == State.flags || _state == State.index)
 			{
+				if (_opcode.Class == OpcodeClass.Variable && InstructionFormat.PartLength <= data.Length)
+				{
+					WriteParts(data);
+					return;
+				}
 				SetLength(data.Length);
 			}
 			else if (_state == State.twoword)
@@ -161,6 +166,27 @@ namespace SOLDATRA.Interop
 			var qw0 = BitConverter.GetBytes(_iw0);
 			_stream.Write(qw0, 0, qw0.Length);
 			_header = true;
+		}
+
+		/// <summary>
+		/// A payload the length field cannot hold goes in parts of InstructionFormat.PartLength,
+		/// each after the instruction's word with the part's length and padded to 4; the last part
+		/// is shorter, empty where the payload is a multiple of a part.
+		/// </summary>
+		private void WriteParts(byte[] data)
+		{
+			for (int offset = 0; ; offset += InstructionFormat.PartLength)
+			{
+				var length = Math.Min(InstructionFormat.PartLength, data.Length - offset);
+				var word = BitConverter.GetBytes(_iw0 | (uint)length);
+				_stream.Write(word, 0, word.Length);
+				_stream.Write(data, offset, length);
+				while (0 != (_stream.Position & 3)) { _stream.WriteByte(0xbb); }
+
+				if (length < InstructionFormat.PartLength) break;
+			}
+			_header = true;
+			SetState(State.data);
 		}
 
 		private void SetLength(int length)

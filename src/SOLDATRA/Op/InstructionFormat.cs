@@ -47,5 +47,15 @@ namespace SOLDATRA.Op
 		{
 			get { return (1 << FlagsBits); }
 		}
+
+		/// <summary>
+		/// The longest part of a Variable-class payload: a longer one goes as consecutive parts,
+		/// each with the instruction's word but for its length. A part of this length is followed
+		/// by the next; the shorter (or empty) last part ends the payload, which the reader joins.
+		/// </summary>
+		public static int PartLength
+		{
+			get { return LengthLimit - 1; }
+		}
 	}
 }

@@ -188,6 +188,33 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void APayloadLongerThanAnInstructionHoldsTravelsWhole()
+        {
+            // a procedure whose text and code, and a value, each longer than one instruction's
+            // length field holds: they go in parts, which the library and the reader join
+            var body = string.Join(" ", Enumerable.Range(0, 400).Select(k => "IF @id = " + k + " SET @n = @n + " + k));
+            var value = Enumerable.Range(0, 40000).Select(k => (byte)(k % 251)).ToArray();
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE TABLE blob (id INT NOT NULL, body IMAGE NULL, CONSTRAINT pk PRIMARY KEY (id))");
+                Run(connection, "CREATE PROCEDURE put @id INT, @body IMAGE AS BEGIN DECLARE @n INT SET @n = 0 " + body +
+                    " INSERT INTO blob (id, body) VALUES (@id, @body) RETURN @n END");
+                Assert.Equal(new[] { "7" }, Rows(connection, "DECLARE @r INT EXECUTE @r = put 7, @body SELECT @r", ("@body", value)));
+            }
+            ConnectionPool.Instance.Clear();
+            using (var connection = Open(InDirectory, create: false))
+            {
+                Assert.Equal(new[] { "399" }, Rows(connection, "DECLARE @r INT EXECUTE @r = put 399, NULL SELECT @r"));
+                using (var command = Command(connection, "SELECT body FROM blob WHERE id = 7"))
+                using (var reader = command.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(value, (byte[])reader.GetValue(0));
+                }
+            }
+        }
+
+        [Fact]
         public void ARolledBackTransactionLeavesNoChange()
         {
             using (var connection = Open(InDirectory))
