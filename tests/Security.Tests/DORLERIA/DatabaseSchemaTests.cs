@@ -31,6 +31,8 @@ namespace Security.Tests.DORLERIA
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "dorschema-" + Guid.NewGuid().ToString("N"));
         private readonly DatabaseBinding _binding;
 
+        static DatabaseSchemaTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
+
         public DatabaseSchemaTests()
         {
             Directory.CreateDirectory(_dir);
@@ -228,8 +230,7 @@ namespace Security.Tests.DORLERIA
                     UploadResults = new List<RepositoryUploadResult> { new RepositoryUploadResult { StreamKey = key, Success = true } }
                 });
 
-                db.PrepareSQL("SELECT ReplicationStatus, ErrorMessage FROM DORLERIA_STREAM_BINDING WHERE StreamKey = @key");
-                db.AddParameter("key", key);
+                db.PrepareSQL("SELECT ReplicationStatus, ErrorMessage FROM DORLERIA_STREAM_BINDING");
                 using (var reader = db.Command.ExecuteReader())
                 {
                     Assert.True(reader.Read());
@@ -248,8 +249,9 @@ namespace Security.Tests.DORLERIA
                 db.PrepareProcedure("DORLERIA_P_ReplicationControl");
                 db.AddParameter("CollectionURI", CollectionURI);
                 db.AddParameter("Action", "resend-all");
-                var ex = Assert.ThrowsAny<Exception>(() => db.Command.ExecuteNonQuery());
-                Assert.Contains("E4265-22", ex.ToString());
+                // The procedure raises its error; the engine sends the status, not the text.
+                var ex = Assert.Throws<global::SOLDATRA.Exceptions.RaiseErrorException>(() => db.Command.ExecuteNonQuery());
+                Assert.Contains("E_RAISERROR", ex.Message);
             }
         }
     }

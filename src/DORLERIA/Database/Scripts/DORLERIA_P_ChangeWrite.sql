@@ -21,6 +21,10 @@ begin
     declare @ChangeID int
     declare @IsCurrent int
     declare @CurrentTime datetime
+    declare @AnchorDepth int
+    declare @Anchor varchar(1024)
+    declare @RelativePath varchar(1024)
+    declare @OuterPath varchar(1024)
     select @UserID = UserID from DORLERIA_USER where UserName = @UserName
     if @UserID is null
     begin
@@ -85,11 +89,26 @@ begin
             insert into DORLERIA_NAME (CollectionID, Anchor, SortKey, ItemPath, AnchorDepth, RelativePath, OuterPath)
                 values (@CollectionID, '', @SortKey, @ItemPath, -1, @ItemName, @ItemName)
         else
-            insert into DORLERIA_NAME (CollectionID, Anchor, SortKey, ItemPath, AnchorDepth, RelativePath, OuterPath)
-                select CollectionID, Anchor, @SortKey, @ItemPath, AnchorDepth,
-                    case when RelativePath = '' then @ItemName else RelativePath + '/' + @ItemName end,
-                    OuterPath + '/' + @ItemName
-                from DORLERIA_NAME where CollectionID = @CollectionID and ItemPath = @ContainerPath
+        begin
+            -- under each anchor of the container (the root at depth -1), one name further
+            set @AnchorDepth = -1
+            while @AnchorDepth < @Depth
+            begin
+                set @Anchor = null
+                select @Anchor = Anchor, @RelativePath = RelativePath, @OuterPath = OuterPath
+                from DORLERIA_NAME where CollectionID = @CollectionID and ItemPath = @ContainerPath and AnchorDepth = @AnchorDepth
+                if not (@Anchor is null)
+                begin
+                    if @RelativePath = ''
+                        set @RelativePath = @ItemName
+                    else
+                        set @RelativePath = @RelativePath + '/' + @ItemName
+                    insert into DORLERIA_NAME (CollectionID, Anchor, SortKey, ItemPath, AnchorDepth, RelativePath, OuterPath)
+                        values (@CollectionID, @Anchor, @SortKey, @ItemPath, @AnchorDepth, @RelativePath, @OuterPath + '/' + @ItemName)
+                end
+                set @AnchorDepth = @AnchorDepth + 1
+            end
+        end
     end
     select 7, @ChangeID, 1, @IncarnationTime, @ChangeTime
 end
