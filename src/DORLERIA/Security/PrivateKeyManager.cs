@@ -93,14 +93,14 @@ namespace DORLERIA.Security
             }
 
             /// <summary>
-            /// Returns a new RSACng rebuilt from the cached parameters on every call, so callers
+            /// Returns a new RSA key rebuilt from the cached parameters on every call, so callers
             /// own and may dispose the returned object; T must be RSA or a base type of it.
             /// </summary>
             public T GetPrivateKey<T>() where T : class
             {
                 if (_wascached && typeof(T).IsAssignableFrom(typeof(RSA)))
                 {
-                    var rsa = new RSACng();
+                    var rsa = RSA.Create();
                     rsa.ImportParameters(this._rsaparams);
                     return rsa as T;
                 }
