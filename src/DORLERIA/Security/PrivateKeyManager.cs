@@ -93,14 +93,15 @@ namespace DORLERIA.Security
             }
 
             /// <summary>
-            /// Returns a new RSACng rebuilt from the cached parameters on every call, so callers
-            /// own and may dispose the returned object; T must be RSA or a base type of it.
+            /// Returns a new RSA (the runtime's own; Mono has no RSACng) rebuilt from the cached
+            /// parameters on every call, so callers own and may dispose the returned object; T must
+            /// be RSA or a base type of it.
             /// </summary>
             public T GetPrivateKey<T>() where T : class
             {
                 if (_wascached && typeof(T).IsAssignableFrom(typeof(RSA)))
                 {
-                    var rsa = new RSACng();
+                    var rsa = RSA.Create();
                     rsa.ImportParameters(this._rsaparams);
                     return rsa as T;
                 }

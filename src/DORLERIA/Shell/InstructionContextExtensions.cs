@@ -97,8 +97,7 @@ namespace DORLERIA.Shell
         {
             var cur = ic.GetRepository();
 
-            // This overload builds a line for each session but never passes it to ic.Print, so it
-            // writes nothing.
+            // One line for each session, then its status (session, storage, repository, server).
             foreach (var status in sessions)
             {
                 bool s;
@@ -118,6 +117,9 @@ namespace DORLERIA.Shell
                 sb.Append(status.HostName.PadRight(30));
                 sb.AppendFormat("|{0,-12}", status.ServerVersion);
                 sb.Append("|"+status.DisplayName);
+
+                ic.Print(sb.ToString(), Common.LogSeverity.unspecified);
+                ic.Print(status.ToDebugString(), Common.LogSeverity.unspecified);
             }
         }
 
