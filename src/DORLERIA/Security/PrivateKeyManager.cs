@@ -93,8 +93,9 @@ namespace DORLERIA.Security
             }
 
             /// <summary>
-            /// Returns a new RSA key rebuilt from the cached parameters on every call, so callers
-            /// own and may dispose the returned object; T must be RSA or a base type of it.
+            /// Returns a new RSA (the runtime's own; Mono has no RSACng) rebuilt from the cached
+            /// parameters on every call, so callers own and may dispose the returned object; T must
+            /// be RSA or a base type of it.
             /// </summary>
             public T GetPrivateKey<T>() where T : class
             {
