@@ -545,23 +545,21 @@ namespace DORLERIA.Security
 
             foreach (string cert in certs)
             {
-                // A missing resource makes the stream null and strm.CopyTo throws; the catch then
-                // skips that resource with a warning and loading goes on.
-                using (Stream strm = GetType().Assembly.GetResourceStream(cert))
+                // A missing resource throws (E2046-02); the catch skips that resource with a
+                // warning and loading goes on.
+                try
                 {
+                    using (Stream strm = GetType().Assembly.GetResourceStream(cert))
                     using (Stream memory = new MemoryStream())
                     {
-                        try
-                        {
-                            strm.CopyTo(memory);
-                            X509Certificate2 c = new X509Certificate2(((MemoryStream)memory).ToArray());
-                            RegisterCertificate(c,$"resource:{cert}");
-                        }
-                        catch (Exception error)
-                        {
-                            Warning(Verbose,$"W5001-15: certificate resource {cert.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not loaded:",error);
-                        }
+                        strm.CopyTo(memory);
+                        X509Certificate2 c = new X509Certificate2(((MemoryStream)memory).ToArray());
+                        RegisterCertificate(c,$"resource:{cert}");
                     }
+                }
+                catch (Exception error)
+                {
+                    Warning(Verbose,$"W5001-15: certificate resource {cert.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not loaded:",error);
                 }
             }
         }

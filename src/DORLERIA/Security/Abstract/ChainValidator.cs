@@ -73,9 +73,8 @@ namespace DORLERIA.Security.Abstract
 		{
 			try
 			{
-				var chain = this.CertificateChain;
-
-				return true;
+				// A chain that could not be built is null: the build failed.
+				return this.CertificateChain != null;
 			}
 			catch( Exception ex )
 			{
