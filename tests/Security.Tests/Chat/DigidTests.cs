@@ -23,8 +23,8 @@ namespace Security.Tests.Chat
 {
     /// <summary>
     /// The DIGID sign-in against the e-ID stand-in on loopback: the token handler's handshake brings the browser
-    /// back to /?flow=digid with the user, and digid-login signs in with the credential the store holds, once the
-    /// password opens it.
+    /// back to /?flow=digid with the user; digid-login signs in with the credential the store holds, once the
+    /// password opens it, and digid-voucher decrypts the voucher code the authority sends to its certificate.
     /// </summary>
     public class DigidTests
     {
@@ -89,7 +89,7 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
-        public void DigidLoginSignsInWithTheStoredCredentialOnceItsPasswordOpensIt()
+        public void DigidLoginSignsInWithTheStoredCredentialOnceItsPasswordOpensItAndGetsItsVoucher()
         {
             using (var workspace = new DORLERIAWorkspace())
             using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
@@ -119,6 +119,9 @@ namespace Security.Tests.Chat
                     var login = Post(location, Command("digid-login"));
                     Assert.Equal(199, (int)login["Status"]);
                     Assert.Equal("bob", (string)login["Items"].Single()["ActiveUPN"]);
+
+                    var voucher = Post(location, "{\"$type\":\"ChatStatusCommand\",\"Action\":\"digid-voucher\",\"UserName\":\"" + user + "\",\"Repository\":\"https://127.0.0.1:9/repository/\"}");
+                    Assert.Matches("^[A-Z2-7]{16}$", (string)voucher["Items"].Single()["VoucherCode"]);
                 }
             }
         }
