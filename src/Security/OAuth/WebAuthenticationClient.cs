@@ -98,7 +98,9 @@ namespace Security.OAuth
             string location = C.UriConverter.Combine(this.Location, "AUTH");
 
 
-            using (HttpClient client = new HttpClient())
+            // the process's server certificate check (ServicePointManager's) also decides for this
+            // client's handler, the one Mono's HttpClient asks
+            using (HttpClient client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => ServicePointManager.ServerCertificateValidationCallback?.Invoke(m, c, ch, e) ?? e == System.Net.Security.SslPolicyErrors.None }))
             using (CancellationTokenSource cancel = new CancellationTokenSource())
             {
                 int step = 1;
@@ -121,6 +123,14 @@ namespace Security.OAuth
                         //    authentication payload
                         byte[] pkcs7data = context.CertificateSet.Export(X509ContentType.Pkcs7);
                         var contenttype = new MediaTypeHeaderValue("application/pkcs7-mime");
+
+                        // A runtime without a PKCS#7 export (Mono answers null) sends the
+                        // certificate alone, which the server takes as well.
+                        if (pkcs7data == null)
+                        {
+                            pkcs7data = certificate.RawData;
+                            contenttype = new MediaTypeHeaderValue("x-application/x509-certificate");
+                        }
 
                         // Step 2 carries the client nonce R1 in Base32 beside the scheme name in
                         // the Authorization header.
