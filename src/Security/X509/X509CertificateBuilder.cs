@@ -107,17 +107,34 @@ namespace Security.X509
 
             // The public key must be placed in the to-be-signed data before signing, because the
             // signature covers it.
-            using (RSACryptoServiceProvider rsa = OpenRSAKeyContainer(keycontainername))
+            for (int attempt = 1; ; attempt++)
             {
-                tbs.KeyInfo = PublicKeyInfo.CreateFromAlgorithm(rsa);
-                tbsnode = tbs.Sign(rsa);
+                using (RSACryptoServiceProvider rsa = OpenRSAKeyContainer(keycontainername))
+                {
+                    tbs.KeyInfo = PublicKeyInfo.CreateFromAlgorithm(rsa);
+                    tbsnode = tbs.Sign(rsa);
 
-                X509Certificate2 certificate2 = new X509Certificate2(tbsnode.GetOuterBytes());
-                // CopyWithPrivateKey returns a new instance; the certificate parsed from the
-                // signed bytes has no private key of its own.
-                certificate2 = certificate2.CopyWithPrivateKey(rsa);
+                    X509Certificate2 certificate2 = new X509Certificate2(tbsnode.GetOuterBytes());
+                    // CopyWithPrivateKey returns a new instance; the certificate parsed from the
+                    // signed bytes has no private key of its own.
+                    certificate2 = certificate2.CopyWithPrivateKey(rsa);
 
-                Certificate = X50XCertificate.Create(certificate2);
+                    if (certificate2.HasPrivateKey)
+                    {
+                        Certificate = X50XCertificate.Create(certificate2);
+                        break;
+                    }
+
+                    // Mono hands the key to its native certificate as DER with the CRT values padded
+                    // to the prime's length; a value with a leading zero byte is refused there, and
+                    // CopyWithPrivateKey drops the key without a word (about one key in fifty). Such
+                    // a key never makes a usable certificate here: its container is removed on
+                    // Dispose and a new key is made.
+                    Log.CreateWarning().WithHeader($"W2395-08: X509 name {UPN.Quote()}: the runtime refused the key of container {keycontainername.To20String()} (attempt {attempt}); a new key is made.").Submit();
+                    rsa.PersistKeyInCsp = false;
+                    if (8 <= attempt)
+                        throw new CryptographicException($"E2395-10: X509 name {UPN.Quote()}: no key could be attached to the certificate.");
+                }
             }
 
             return Certificate;
