@@ -27,6 +27,8 @@ namespace Hosts.CubeHost
 
         public static void Main(string[] args)
         {
+            // the host's log on its console
+            Common.Logging.LogContext.Default.AddFollower(new Common.Logging.ConsoleLogFollower());
             using (var server = CreateServer(args))
             {
                 server.Start();

@@ -302,10 +302,12 @@ namespace DRATAVEL.SQL
         /* 2. Authentication and certificates
         -------------------------------------------------------------- */
         //
-        // record a challenge: the verifier the client must show for the token
+        // record a challenge: the verifier the client must show for the token; the client's
+        // certificate is registered, so the host finds it for the client's signatures
         //
         public void AuthRequest (byte[] verifier, string accesstoken, AuthRequestParameters p)
         {
+            CertificateRegister (p);
             Call ("CUBE_P_AuthRequest", db =>
             {
                 db.AddParameter ("Verifier", verifier);
