@@ -569,6 +569,7 @@ namespace Applications.Chat.Operations.Abstract {
       }
 
       void IInstructionContext.SetRepository(IRepositoryLocator repository) {
+         Collections.DefaultRepository = repository;
       }
 
 // ---------------------
