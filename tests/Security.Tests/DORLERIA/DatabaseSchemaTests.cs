@@ -249,9 +249,9 @@ namespace Security.Tests.DORLERIA
                 db.PrepareProcedure("DORLERIA_P_ReplicationControl");
                 db.AddParameter("CollectionURI", CollectionURI);
                 db.AddParameter("Action", "resend-all");
-                // The procedure raises its error; the engine sends the status, not the text.
+                // The procedure raises its error, with its message.
                 var ex = Assert.Throws<global::SOLDATRA.Exceptions.RaiseErrorException>(() => db.Command.ExecuteNonQuery());
-                Assert.Contains("E_RAISERROR", ex.Message);
+                Assert.Contains("E4265-22", ex.Message);
             }
         }
     }
