@@ -227,6 +227,10 @@ static void emit_record(Handle *h, Header *hd, Value *v)
 /* ---- the virtual machine ------------------------------------------------------------------ */
 
 static int sext14(uint32_t w) { int v = (int)(w & VDB_LENGTH_MASK); return v & 0x2000 ? v - 0x4000 : v; }
+/* Op/Flow/Branch.cs writes its offset into the length field as VmCodeWriter.WriteIndex takes it, a
+   forward one up to the field's limit, a backward one masked: of the two targets the field may
+   stand for, the one inside the code (there is but one in code shorter than the field's range) */
+static int branch_target(int pc, int low, int len) { return pc + low <= len ? pc + low : pc + low - (VDB_LENGTH_MASK + 1); }
 static uint16_t u16(const unsigned char *p) { return (uint16_t)(p[0] | p[1] << 8); }
 static int64_t i64(const unsigned char *p) { int64_t v = 0; for (int k = 7; k >= 0; k--) v = v << 8 | p[k]; return v; }
 
@@ -422,12 +426,12 @@ static void run(Handle *h, const unsigned char *code, int len, int argc, Value *
 			push(h, &r);
 			break;
 		}
-		case I_Jump: next = pc + index; break;
+		case I_Jump: next = branch_target(pc, low, len); break;
 		case I_BranchIfFalse: case I_BranchIfTrue: {
 			a = pop(h);
 			int t = val_truth(&a);
 			val_free(&a);
-			if (t == (op == I_BranchIfTrue)) next = pc + index;
+			if (t == (op == I_BranchIfTrue)) next = branch_target(pc, low, len);
 			break;
 		}
 		case I_RaiseError: fail(h, low);
@@ -547,7 +551,7 @@ static void run(Handle *h, const unsigned char *code, int len, int argc, Value *
 		case I_RowCountReset: f->rowcount = 0; f->haslimit = 0; break;
 		case I_RowCountSetLimit: a = pop(h); val_convert(&a, T_BIGINT); f->rowlimit = a.isnull ? 0 : a.i; f->haslimit = 1; val_free(&a); break;
 		case I_RowCountIncrement: f->rowcount++; break;
-		case I_RowCountBranch: if (f->haslimit && f->rowlimit < f->rowcount) next = pc + index; break;
+		case I_RowCountBranch: if (f->haslimit && f->rowlimit < f->rowcount) next = branch_target(pc, low, len); break;
 		case I_RowCountComplete: case I_StatementCompleted: case I_TraceControl: case I_Go: case I_Dbcc: case I_DumpTable: break;
 
 		/* cursors */

@@ -215,6 +215,19 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void ABranchOverMoreThanHalfTheLengthFieldLandsOnItsTarget()
+        {
+            // the IF's branch past its body goes forward over more code than a signed length field holds
+            var body = string.Join(" ", Enumerable.Range(0, 500).Select(k => "SET @n = @n + 1"));
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE PROCEDURE count_to @id INT AS BEGIN DECLARE @n INT SET @n = 0 IF @id = 1 BEGIN " + body + " END RETURN @n END");
+                Assert.Equal(new[] { "500" }, Rows(connection, "DECLARE @r INT EXECUTE @r = count_to 1 SELECT @r"));
+                Assert.Equal(new[] { "0" }, Rows(connection, "DECLARE @r INT EXECUTE @r = count_to 2 SELECT @r"));
+            }
+        }
+
+        [Fact]
         public void ARolledBackTransactionLeavesNoChange()
         {
             using (var connection = Open(InDirectory))
