@@ -72,6 +72,9 @@ namespace DORLERIA.Shell.Model
             token.TransferCode = this.TransferCode;
             var transfer = new P4585CubePfxTransfer();
             transfer.Provider = ic.Protection as ISecurityTransfer;
+            // the acting user of this device (-u, else the session's), where one is signed in,
+            // fetches from the repository; else it is fetched anonymously
+            transfer.Security = ic.GetSecurity(UserName, false);
             transfer.Repository = this.Repository ?? ic.GetRepository();
             transfer.Password = Password;
             var result = await transfer.Acquire(token);
