@@ -193,11 +193,14 @@ namespace Security.Tests.DRATAVEL
         {
             var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()) };
             string issued = null;
-            byte[] registered = null;
+            byte[] registered = null, certified = null;
             dispatcher.Db.Answer = (procedure, parameters) =>
             {
                 switch (procedure)
                 {
+                    case "CUBE_P_CertificateRegister":
+                        certified = (byte[])parameters["Content"].Value;
+                        return new[] { DRATAVELDatabaseAccessorTests.Rows("CertificateID,KeyIdentifier", new object[] { 13, 1, parameters["KeyIdentifier"].Value }) };
                     case "CUBE_P_AuthRequest":
                         issued = (string)parameters["AccessToken"].Value;
                         registered = (byte[])parameters["Verifier"].Value;
@@ -230,6 +233,7 @@ namespace Security.Tests.DRATAVEL
                 var nonce = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
                 var accepted = Call("POST", location + "AUTH", "A4282-01 " + nonce.ToBase32(), "x-application/x509-certificate", certificate.RawData);
                 Assert.Equal(HttpStatusCode.Accepted, accepted.StatusCode);
+                Assert.Equal(certificate.RawData, certified);
                 byte[] verifier;
                 using (var rsa = certificate.GetRSAPrivateKey())
                     verifier = rsa.Decrypt(Read(accepted), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1).ToSHA256();
