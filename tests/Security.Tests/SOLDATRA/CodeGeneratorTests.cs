@@ -26,7 +26,7 @@ namespace Security.Tests.SOLDATRA
 
         /// <summary>
         /// The schema entries the code hands the library (kind, schema number, object number, text),
-        /// read off the instruction words: class in bits 30-31, opcode in 20-29, length in 0-13.
+        /// read off the instruction words.
         /// </summary>
         internal static (int Kind, int Schema, int ID, string Text)[] SchemaEntries(string sql)
         {
@@ -35,9 +35,9 @@ namespace Security.Tests.SOLDATRA
             for (var i = 0; i < code.Length;)
             {
                 var iw0 = System.BitConverter.ToUInt32(code, i);
-                var cls = (OpcodeClass)(iw0 >> 30);
-                var op = (InstructionCode)((iw0 >> 20) & 0x3FF);
-                var length = (int)(iw0 & 0x3FFF);
+                var cls = (OpcodeClass)(iw0 >> InstructionFormat.ClassOffset);
+                var op = (InstructionCode)((iw0 >> InstructionFormat.OpcodeOffset) & (InstructionFormat.OpcodeLimit - 1));
+                var length = (int)(iw0 & (InstructionFormat.LengthLimit - 1));
                 if (op >= InstructionCode.SchemaCreateProcedure && op <= InstructionCode.SchemaCreateTable)
                 {
                     var data = new System.IO.MemoryStream(code, i + 4, length);
@@ -49,10 +49,11 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
-        public void AdHocTableIsSentWithItsSchemaAndTheNextNumberThere()
+        public void AdHocTablesAreSentWithTheirSchemaAndTheNextNumbersThere()
         {
-            var entry = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)").Single();
-            Assert.Equal((2, 1, 3), (entry.Kind, entry.Schema, entry.ID));
+            var entries = SchemaEntries("CREATE TABLE user.tag (id INT NOT NULL PRIMARY KEY, label VARCHAR(10) NULL)\n"
+                + "CREATE TABLE label (id INT NOT NULL PRIMARY KEY)");
+            Assert.Equal(new[] { (2, 1, 3), (2, 1, 4) }, entries.Select(e => (e.Kind, e.Schema, e.ID)));
         }
 
         [Fact]
@@ -94,6 +95,30 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void LeftJoinCountsTheInnerRowsAndClearsTheInnerCursorWhenNoneMatched()
+        {
+            var ins = Compile("SELECT p.name, n.body FROM person p LEFT JOIN note n ON n.person = p.id");
+            Assert.Equal(new[] { "VariableIncrement", "Jump", "VariableGet", "LoadInt32", "BinaryOperation", "BranchIfFalse", "CursorClear" },
+                Between(ins, "VariableIncrement", "CursorClear"));
+        }
+
+        [Fact]
+        public void ScalarSubqueryInSetPrintAndReturnIsCompiledWithItsVariables()
+        {
+            var ins = Compile("DECLARE @n INT\nSET @n = (SELECT COUNT(*) FROM note WHERE person = 3)\n"
+                + "PRINT (SELECT MAX(id) FROM note)\nRETURN (SELECT COUNT(*) FROM person)");
+            Assert.Equal(3, ins.Count(i => i == "CursorClose"));
+            Assert.Contains("Print", ins);
+        }
+
+        [Fact]
+        public void AggregateSubqueryInTheSelectListCountsNoRowOfTheOuterSelect()
+        {
+            var ins = Compile("SELECT TOP 2 id, (SELECT COUNT(*) FROM note WHERE note.person = person.id) AS n FROM person");
+            Assert.Single(ins, i => i == "RowCountIncrement");
+        }
+
+        [Fact]
         public void DeleteDeletesThroughTheCursorAndSendsNoRecords()
         {
             var ins = Compile("DELETE note WHERE person = 3");
@@ -114,6 +139,15 @@ namespace Security.Tests.SOLDATRA
                 else Assert.Contains(m.Groups[2].Value, moved);
             }
             Assert.NotEmpty(moved);
+        }
+
+        [Fact]
+        public void InsertSelectInsertsEachRowAndSendsNoRecordSet()
+        {
+            var ins = Compile("INSERT INTO note (id, person, body) SELECT id + 100, id, name FROM person WHERE id > 1");
+            Assert.Contains("CursorInsert", ins);
+            Assert.DoesNotContain("RecordSetHeader", ins);
+            Assert.DoesNotContain("RecordSetComplete", ins);
         }
 
         [Fact]
