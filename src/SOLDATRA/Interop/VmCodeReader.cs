@@ -36,9 +36,11 @@ namespace SOLDATRA.Interop
 		private OpcodeClass _cls;
 		private InstructionCode _inscode;
 		private int _varemaining;
+		private bool _continued;
 		private Lazy<MemoryStream> _databuffer;
 		private MemoryStream DataBuffer => _databuffer.Value;
 		private MemoryStream _schemabuffer;
+		private string _warning;
 
 		public bool ShowInstructions { get; set; }
 
@@ -137,9 +139,7 @@ namespace SOLDATRA.Interop
 
 					if (0 == _varemaining)
 					{
-						var data = DataBuffer.ToArray();
-						ProcessResult(_inscode, _flags, data.Length, data);
-						SetContentState(ContentState.normal);
+						ProcessPartEnd();
 					}
 					break;
 				// Second word of a Double-class instruction: exactly 4 bytes passed on as data.
@@ -177,7 +177,7 @@ namespace SOLDATRA.Interop
 			_results = new List<RecordSet>();
 			return output;
 		}
-		protected virtual void ProcessRaiseError(int rc) { throw new Exceptions.RaiseErrorException((DB_STATUS)rc); }
+		protected virtual void ProcessRaiseError(int rc) { throw new Exceptions.RaiseErrorException((DB_STATUS)rc, _warning); }
 		protected virtual void ProcessStatementCompleted(int status) { }
 
 		protected virtual void OnBeforeProcessInstruction(InstructionCode inscode) { }
@@ -205,18 +205,33 @@ namespace SOLDATRA.Interop
 				_varemaining = (int)length;
 				_cstate = ContentState.vardata;
 				// Clears the shared buffer before each variable payload so data from the previous
-				// one does not leak in.
-				DataBuffer.SetLength(0);
-				// An empty payload (a NULL printed) is complete at once, also as the last word read.
+				// one does not leak in; a part that continues a payload adds to it.
+				if (!_continued) DataBuffer.SetLength(0);
+				_continued = length == InstructionFormat.PartLength;
+				// An empty payload (a NULL printed, or the empty last part of a payload) is complete
+				// at once, also as the last word read.
 				if (0 == length)
 				{
-					ProcessResult(_inscode, _flags, 0, new byte[0]);
-					SetContentState(ContentState.normal);
+					ProcessPartEnd();
 				}
 				break;
 			default:
 				throw new Exception($"E2124-22: unexpected opcode class [{_cls.ToString()}].");
 			}
+		}
+
+		/// <summary>
+		/// A full part (InstructionFormat.PartLength) is followed by the next part of the same
+		/// payload; the payload is handed on after its last part.
+		/// </summary>
+		private void ProcessPartEnd()
+		{
+			if (!_continued)
+			{
+				var data = DataBuffer.ToArray();
+				ProcessResult(_inscode, _flags, data.Length, data);
+			}
+			SetContentState(ContentState.normal);
 		}
 
 		/// <summary>
@@ -241,11 +256,14 @@ namespace SOLDATRA.Interop
 		private void ProcessResult(InstructionCode inscode, int flags, int index, byte[] data)
 		{
 			OnBeforeProcessInstruction(inscode);
+			// A warning just ahead of a raised error is that error's message (RAISERROR).
+			if (inscode != InstructionCode.RaiseError) _warning = null;
 			switch (inscode)
 			{
 			case InstructionCode.Print:
 			case InstructionCode.Warning:
 				Print((DataTypeIdentifier)flags, data);
+				if (inscode == InstructionCode.Warning && data.Length != 0) _warning = DataTypeFactory.Create((DataTypeIdentifier)flags).ExtractBareValue(data)?.ToString();
 				break;
 			case InstructionCode.RecordSetHeader:
 				ProcessRecordHeader(data);

@@ -169,6 +169,52 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AProcedureThatExecutesAnotherIsReadBackFromTheCatalog()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE PROCEDURE name_of @id INT AS BEGIN SELECT name FROM person WHERE id = @id END");
+                Run(connection, "CREATE PROCEDURE names_of @id INT AS BEGIN EXECUTE name_of @id EXECUTE name_of 3 END");
+                // the callee changed after its caller comes before it in the catalog's text all the same
+                Run(connection, "ALTER PROCEDURE name_of @id INT AS BEGIN SELECT name + '!' FROM person WHERE id = @id END");
+            }
+            ConnectionPool.Instance.Clear();
+            using (var connection = Open(InDirectory, create: false))
+            {
+                var command = Command(connection, "names_of", ("@id", 1));
+                command.CommandType = CommandType.StoredProcedure;
+                Assert.Equal(new[] { "ann!", "cid!" }, Rows(command));
+            }
+        }
+
+        [Fact]
+        public void APayloadLongerThanAnInstructionHoldsTravelsWhole()
+        {
+            // a procedure whose text and code, and a value, each longer than one instruction's
+            // length field holds: they go in parts, which the library and the reader join
+            var body = string.Join(" ", Enumerable.Range(0, 400).Select(k => "IF @id = " + k + " SET @n = @n + " + k));
+            var value = Enumerable.Range(0, 40000).Select(k => (byte)(k % 251)).ToArray();
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "CREATE TABLE blob (id INT NOT NULL, body IMAGE NULL, CONSTRAINT pk PRIMARY KEY (id))");
+                Run(connection, "CREATE PROCEDURE put @id INT, @body IMAGE AS BEGIN DECLARE @n INT SET @n = 0 " + body +
+                    " INSERT INTO blob (id, body) VALUES (@id, @body) RETURN @n END");
+                Assert.Equal(new[] { "7" }, Rows(connection, "DECLARE @r INT EXECUTE @r = put 7, @body SELECT @r", ("@body", value)));
+            }
+            ConnectionPool.Instance.Clear();
+            using (var connection = Open(InDirectory, create: false))
+            {
+                Assert.Equal(new[] { "399" }, Rows(connection, "DECLARE @r INT EXECUTE @r = put 399, NULL SELECT @r"));
+                using (var command = Command(connection, "SELECT body FROM blob WHERE id = 7"))
+                using (var reader = command.ExecuteReader())
+                {
+                    Assert.True(reader.Read());
+                    Assert.Equal(value, (byte[])reader.GetValue(0));
+                }
+            }
+        }
+
+        [Fact]
         public void ARolledBackTransactionLeavesNoChange()
         {
             using (var connection = Open(InDirectory))
@@ -194,8 +240,9 @@ namespace Security.Tests.SOLDATRA
             using (var connection = Open(InDirectory))
             {
                 var ex = Assert.Throws<RaiseErrorException>(() =>
-                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') RAISERROR('stop', 16, 1)"));
+                    Run(connection, "INSERT INTO note (id, person, body) VALUES (9, 3, 'c1') RAISERROR('E4265-22: stop here.', 16, 1)"));
                 Assert.Equal(DB_STATUS.E_RAISERROR, ex.Status);
+                Assert.EndsWith("(E_RAISERROR): E4265-22: stop here.", ex.Message);
                 Assert.Empty(Rows(connection, "SELECT id FROM note WHERE id = 9"));
             }
         }
