@@ -26,6 +26,8 @@ namespace BRIVOTEC.Consensus.Database
 
 			IDbConnectionFactory icf	= new DRATAVELDatabaseFactory(connectionstring);
 
+			ValidateSchemaInstallation(DbConnectionFactory.GetBinding(connectionstring).Provider, connectionstring);
+
 			connectionfactory	= icf.GetConnection;
 
 			return new BRIVOTECDatabaseAccessor(connectionfactory, ticket);
