@@ -148,8 +148,8 @@ namespace CUBE4744
             }
         }
         /// <summary>
-        /// Lowercases and strips one "cube:" prefix, e.g. "CUBE:Alpha" gives "alpha". Null, empty
-        /// or whitespace input throws.
+        /// Lowercases and strips one "cube:" prefix and the slashes of its URI form, e.g. "CUBE:Alpha"
+        /// and "cube://alpha/" give "alpha". Null, empty or whitespace input throws.
         /// </summary>
         private string NormalizeContingentName(string argument)
         {
@@ -159,7 +159,7 @@ namespace CUBE4744
             argument = argument.ToLower();
 
             if (argument.StartsWith("cube:"))
-                argument = argument.Substring(5);
+                argument = argument.Substring(5).Trim('/');
 
             return argument;
         }

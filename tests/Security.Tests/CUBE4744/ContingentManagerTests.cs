@@ -18,5 +18,13 @@ namespace Security.Tests.CUBE4744
             // a malformed name is refused before any lookup
             await Assert.ThrowsAsync<ArgumentException>(() => CUBE4744ContingentManager.Instance.GetClient(" ", null));
         }
+
+        [Fact]
+        public void ARepositoryUriNamesItsContingent()
+        {
+            // the form the repository driver hands on (cube://<contingent>/) and the bare cube:<contingent>
+            Assert.Equal("alpha.example", CUBE4744ContingentManager.Instance.OpenContingent("cube://Alpha.example/").ContingentName);
+            Assert.Equal("alpha.example", CUBE4744ContingentManager.Instance.OpenContingent("CUBE:alpha.example").ContingentName);
+        }
     }
 }
