@@ -1,0 +1,65 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+
+using BRIVOTEC.Contingent;
+using CUBE4744;
+using CUBE4744.Simulation;
+using DRATAVEL.Data;
+
+using Xunit;
+
+namespace Security.Tests.BRIVOTEC
+{
+    /// <summary>
+    /// A contingent's consensus nodes as hosts/ContingentHost starts them (the simulator driver its
+    /// manifest names), on loopback, each with its database on the VDB engine, and the program's
+    /// contingent client.
+    /// </summary>
+    public class ConsensusNodeTests
+    {
+        static ConsensusNodeTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
+
+        [Fact]
+        public async Task NodesAgreeOnARegisteredMasterAndAnswerTheClientsStatus()
+        {
+            var name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
+            var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
+            var endpoints = new[] { "127.0.0.1:" + AdapterTests.FreePort(), "127.0.0.1:" + AdapterTests.FreePort() };
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(Path.Combine(directory, name + ".xml"),
+                "<Contingent xmlns='urn:bralera.example:contingent:4776'><ContingentName>" + name + "</ContingentName>" +
+                string.Concat(endpoints.Select(e => "<EndPoint>" + e + "</EndPoint>")) + "</Contingent>");
+            ContingentManifestCache.Instance.SearchPath.Add(directory);
+            CUBE4744ContingentManager.Instance.OpenContingent(name);
+            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 60 };
+            foreach (var e in endpoints)
+                driver.EndPoints.Add(e);
+            try
+            {
+                await driver.Start();
+                Assert.All(driver.Nodes, n => Assert.True(n.IsReady));
+
+                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned());
+
+                // content put through the contingent registers a master list that both nodes hold
+                var key = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("agreed")));
+                Assert.All(driver.Nodes, n => Assert.Contains(n.Urn.Keys, k => k.Bytes.SequenceEqual(key)));
+
+                // the status call goes through the nodes: each reports itself a consensus node of two
+                var status = await client.Status(new StatusRequest());
+                var nodes = status.Items.OfType<NodeStatus>().ToList();
+                Assert.NotEmpty(nodes);
+                Assert.All(nodes, n => { Assert.True(n.IsConsensusNode); Assert.Equal(2, n.NumberOfNodes); });
+            }
+            finally
+            {
+                await driver.Stop();
+                ContingentManifestCache.Instance.SearchPath.Remove(directory);
+                Directory.Delete(directory, true);
+            }
+        }
+    }
+}
