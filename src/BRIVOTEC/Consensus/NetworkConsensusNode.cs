@@ -101,6 +101,8 @@ namespace BRIVOTEC.Consensus
             registry.Register(typeof(StatusMessage), typeof(ContingentMessageSerializer));
             registry.Register(typeof(CertificateMessage), typeof(ContingentMessageSerializer));
             registry.Register(typeof(FailureMessage), typeof(ContingentMessageSerializer));
+            registry.Register(typeof(SynchronizeMessage), typeof(ContingentMessageSerializer));
+            registry.Register(typeof(CongregateMessage), typeof(ContingentMessageSerializer));
         }
         private Object _transactlock = new Object();
 
@@ -504,7 +506,16 @@ namespace BRIVOTEC.Consensus
         }
         private void ProcessServiceLookupUnsuccessful(ServiceLookupUnsuccessfulEvent e)
         {
-            ReportUnhandledEvent(e);
+            // The first node of a contingent finds no other: it publishes itself all the same, and
+            // the periodic lookups find the nodes that publish later.
+            if (this.State is SetupContingentLookup)
+            {
+                SetState(new SetupPublish());
+            }
+            else
+            {
+                ReportUnhandledEvent(e);
+            }
         }
         private void ProcessServicePublishResult(ServicePublishResultEvent e)
         {

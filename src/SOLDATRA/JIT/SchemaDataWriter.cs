@@ -40,7 +40,7 @@ namespace SOLDATRA.JIT
 
 		public void Write(ITableDefinition table)
 		{
-			WriteEntry(2, table.Schema.ID, table.ID, ToSQL(table));
+			WriteEntry(2, table.Schema?.ID ?? -1, table.ID, ToSQL(table));
 		}
 
 		public void Write(IProcedure procedure)

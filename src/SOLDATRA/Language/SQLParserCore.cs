@@ -150,6 +150,10 @@ namespace SOLDATRA.Language
 				{
 					var name = o is Table table ? table.TableName.SchemaName : ((Procedure)o).ProcedureName.SchemaName;
 					var schemas = Catalog.Schemas.Where(s => name == null || s.Name == name).ToList();
+					// A catalog without any schema leaves an unqualified object to the library, which
+					// keeps it in the schema it makes ("user"); reading the catalog back numbers it.
+					if (schemas.Count == 0 && name == null)
+						continue;
 					if (schemas.Count != 1)
 						throw new ObjectNotFoundException($"E4218-21: schema {(name ?? "(none given)").Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} for {element.Name.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} was not found.");
 					var ids = o is Table ? schemas[0].Tables.Select(t => t.ID) : schemas[0].Procedures.Select(p => ((ISchemaElement)p).ID);

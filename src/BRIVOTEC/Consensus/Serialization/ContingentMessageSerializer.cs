@@ -17,8 +17,8 @@ using Serialization.OBTANOR;
 namespace BRIVOTEC.Consensus.Serialization
 {
     /// <summary>
-    /// Encodes and decodes the contingent's messages (insert, master, query, attach, quota,
-    /// status, certificate and failure) as a flags byte telling which of the message's optional
+    /// Encodes and decodes the contingent's messages (insert, congregate, master, query, attach,
+    /// quota, status, synchronize, certificate and failure) as a flags byte telling which of the message's optional
     /// fields follow, then those fields. Repository records (attach parameters and results, query
     /// parameters) travel in the repository's own binary coding.
     /// </summary>
@@ -79,6 +79,47 @@ namespace BRIVOTEC.Consensus.Serialization
                 case CertificateMessage certificates:
                     WriteFlags(writer, certificates.Certificates);
                     WriteCertificates(writer, certificates.Certificates);
+                    break;
+                case SynchronizeMessage synchronize:
+                    WriteFlags(writer, synchronize.Lost, synchronize.Certificate, synchronize.Routing);
+                    writer.WriteTimestamp(synchronize.Last);
+                    if (synchronize.Lost != null)
+                    {
+                        writer.WriteRecordCount(synchronize.Lost.Length);
+                        foreach (var key in synchronize.Lost) WriteKey(writer, key);
+                    }
+                    if (synchronize.Certificate != null) writer.WriteCertificate(synchronize.Certificate);
+                    WriteRouting(writer, synchronize.Routing);
+                    break;
+                case CongregateMessage congregate:
+                    WriteFlags(writer, congregate.Key, congregate.Tokens, congregate.Reports, congregate.Routing, congregate.Waiters);
+                    writer.Write((int)congregate.Direction);
+                    WriteKey(writer, congregate.Key);
+                    if (congregate.Tokens != null)
+                    {
+                        writer.WriteRecordCount(congregate.Tokens.Length);
+                        foreach (var token in congregate.Tokens) WriteToken(writer, token);
+                    }
+                    if (congregate.Reports != null)
+                    {
+                        writer.WriteRecordCount(congregate.Reports.Length);
+                        foreach (var report in congregate.Reports)
+                        {
+                            writer.WriteAddress(report.Subject);
+                            writer.WriteAddressList(report.Issuers);
+                        }
+                    }
+                    if (congregate.Routing != null)
+                    {
+                        writer.WriteRecordCount(congregate.Routing.Length);
+                        foreach (var record in congregate.Routing)
+                        {
+                            writer.WriteAddress(record.Address);
+                            WriteFlags(writer, record.Routing);
+                            WriteRouting(writer, record.Routing);
+                        }
+                    }
+                    if (congregate.Waiters != null) writer.WriteAddressList(congregate.Waiters);
                     break;
                 case FailureMessage failure:
                     WriteFlags(writer, failure.ReasonText);
@@ -155,6 +196,41 @@ namespace BRIVOTEC.Consensus.Serialization
                     return status;
                 case CertificateMessage.TypeID:
                     return new CertificateMessage { Certificates = Has(flags, 0) ? ReadCertificates(reader) : null };
+                case SynchronizeMessage.TypeID:
+                    var synchronize = new SynchronizeMessage { Last = reader.ReadTimestamp() };
+                    if (Has(flags, 0))
+                    {
+                        synchronize.Lost = new ConsensusKey[reader.ReadRecordCount()];
+                        for (int i = 0; i < synchronize.Lost.Length; i++) synchronize.Lost[i] = ReadKey(reader);
+                    }
+                    if (Has(flags, 1)) synchronize.Certificate = reader.ReadCertificate();
+                    if (Has(flags, 2)) synchronize.Routing = ReadRouting(reader);
+                    return synchronize;
+                case CongregateMessage.TypeID:
+                    var congregate = new CongregateMessage { Direction = (CongregationDirection)reader.ReadInt32() };
+                    if (Has(flags, 0)) congregate.Key = ReadKey(reader);
+                    if (Has(flags, 1))
+                    {
+                        congregate.Tokens = new CongregationToken[reader.ReadRecordCount()];
+                        for (int i = 0; i < congregate.Tokens.Length; i++) congregate.Tokens[i] = ReadToken(reader);
+                    }
+                    if (Has(flags, 2))
+                    {
+                        congregate.Reports = new Report[reader.ReadRecordCount()];
+                        for (int i = 0; i < congregate.Reports.Length; i++) congregate.Reports[i] = new Report(reader.ReadAddress(), reader.ReadAddressList());
+                    }
+                    if (Has(flags, 3))
+                    {
+                        congregate.Routing = new RoutingRecord[reader.ReadRecordCount()];
+                        for (int i = 0; i < congregate.Routing.Length; i++)
+                        {
+                            var candidate = new Candidate { Address = reader.ReadAddress() };
+                            if (Has(reader.ReadByte(), 0)) candidate.Routing = ReadRouting(reader);
+                            congregate.Routing[i] = new RoutingRecord(candidate);
+                        }
+                    }
+                    if (Has(flags, 4)) congregate.Waiters = reader.ReadAddressList().ToArray();
+                    return congregate;
                 case FailureMessage.TypeID:
                     return new FailureMessage
                     {
@@ -222,6 +298,35 @@ namespace BRIVOTEC.Consensus.Serialization
             var result = new List<T>(Math.Min(count, 256));
             for (int i = 0; i < count; i++) result.Add(ReadRecord<T>(reader));
             return result;
+        }
+
+        // A congregation token: its optional fields flagged as a message's are.
+        private static void WriteToken(MessageWriter writer, CongregationToken token)
+        {
+            WriteFlags(writer, token.AcceptedCycle, token.Address, token.AttachmentsPending, token.MasterListExisting, token.Routing);
+            if (token.AcceptedCycle != null) writer.WriteAddressList(token.AcceptedCycle.Members);
+            if (token.Address != null) writer.WriteAddress(token.Address);
+            WriteRecords(writer, token.AttachmentsPending);
+            if (token.MasterListExisting != null) MasterListSerializer.Write(writer, token.MasterListExisting);
+            WriteRouting(writer, token.Routing);
+            writer.Write(token.Score);
+            writer.WriteTimestamp(token.TimeCreated);
+            writer.WriteTimestamp(token.LastModified);
+        }
+
+        private static CongregationToken ReadToken(MessageReader reader)
+        {
+            int flags = reader.ReadByte();
+            var token = new CongregationToken();
+            if (Has(flags, 0)) token.AcceptedCycle = new CycleIdentifier(reader.ReadAddressList());
+            if (Has(flags, 1)) token.Address = reader.ReadAddress();
+            if (Has(flags, 2)) token.AttachmentsPending = ReadRecords<AttachParameters>(reader).ToArray();
+            if (Has(flags, 3)) token.MasterListExisting = MasterListSerializer.Read(reader);
+            if (Has(flags, 4)) token.Routing = ReadRouting(reader);
+            token.Score = reader.ReadDouble();
+            token.TimeCreated = reader.ReadTimestamp();
+            token.LastModified = reader.ReadTimestamp();
+            return token;
         }
 
         private static void WriteCertificates(MessageWriter writer, Certificate[] certificates)

@@ -12,12 +12,13 @@ namespace BRIVOTEC.Network.Logical
 {
     /// <summary>
     /// Computes network addresses and keeps one instance per address, so addresses compare by
-    /// reference. An address (LNA) is the first 20 bytes of the SHA-256 of the network name and
-    /// the encoded public key; its saved form is those bytes.
+    /// reference. An address (LNA) is the 32 bytes of the SHA-256 of the network name and
+    /// the encoded public key (as a consensus key it gives the 256 routing bits of a node); its
+    /// saved form is those bytes.
     /// </summary>
     internal class AddressManager : IAddressManager
     {
-        public const int AddressByteLength = 20;
+        public const int AddressByteLength = 32;
 
         private readonly Dictionary<string, AddressEntry> _entries = new Dictionary<string, AddressEntry>();
 

@@ -237,7 +237,7 @@ namespace SOLDATRA.Language.Schemas
         /// </summary>
         public override void GetReparseableString(IRewriteContext sb)
         {
-            sb.Write("CREATE TABLE " + (ID < 0 ? "" : ID + " ") + QualifiedName);
+            sb.Write("CREATE TABLE " + (ID < 0 ? "" : ID + " ") + (Schema == null ? Name.SQLIDQuote() : QualifiedName));
             sb.AppendLine();
             sb.Write("(");
             sb.Indent();
