@@ -27,7 +27,7 @@ namespace Security.Tests.BRIVOTEC
         {
             var name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
             var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
-            var endpoints = new[] { "127.0.0.1:" + AdapterTests.FreePort(), "127.0.0.1:" + AdapterTests.FreePort() };
+            var endpoints = Enumerable.Range(0, 3).Select(i => "127.0.0.1:" + AdapterTests.FreePort()).ToArray();
             Directory.CreateDirectory(directory);
             File.WriteAllText(Path.Combine(directory, name + ".xml"),
                 "<Contingent xmlns='urn:bralera.example:contingent:4776'><ContingentName>" + name + "</ContingentName>" +
@@ -44,15 +44,15 @@ namespace Security.Tests.BRIVOTEC
 
                 var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned());
 
-                // content put through the contingent registers a master list that both nodes hold
+                // content put through the contingent registers a master list that the nodes agree on
                 var key = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("agreed")));
                 Assert.All(driver.Nodes, n => Assert.Contains(n.Urn.Keys, k => k.Bytes.SequenceEqual(key)));
 
-                // the status call goes through the nodes: each reports itself a consensus node of two
+                // the status call goes through the nodes: each reports itself a consensus node of three
                 var status = await client.Status(new StatusRequest());
                 var nodes = status.Items.OfType<NodeStatus>().ToList();
                 Assert.NotEmpty(nodes);
-                Assert.All(nodes, n => { Assert.True(n.IsConsensusNode); Assert.Equal(2, n.NumberOfNodes); });
+                Assert.All(nodes, n => { Assert.True(n.IsConsensusNode); Assert.Equal(3, n.NumberOfNodes); });
             }
             finally
             {

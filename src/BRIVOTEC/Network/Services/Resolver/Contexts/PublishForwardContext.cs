@@ -14,13 +14,15 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
     public ServiceResolverElement RequestElement { get; }
 
     /// <summary>
-    /// Forwards the parent's request element unchanged to the adapter's address. It registers with
-    /// the parent as its last step.
+    /// Forwards the parent's request element to the adapter's address, one level less deep (as a
+    /// forwarded lookup is), so a publication is not sent back and forth between adapters for
+    /// good. It registers with the parent as its last step.
     /// </summary>
     public PublishForwardContext(ElementContext parent, ServiceAdapterEntry sae) : base(parent)
     {
       Destination = sae.AdapterAddress;
-      RequestElement = parent.Request;
+      RequestElement = parent.Request.Clone();
+      RequestElement.MaximumDepth = System.Math.Max(0, RequestElement.MaximumDepth - 1);
       parent.AddChildContext(this);
     }
 
