@@ -55,6 +55,7 @@ namespace BRIVOTEC.Consensus
         private readonly Lazy<ILocalStreamRepository> _lsr;
         private readonly Lazy<IStorageService> _storage;
         private IBRIVOTECDA _databaseaccessor;
+        private readonly Lazy<DRATAVEL.Network.DRATAVELWebDispatcher> _dispatcher;
 
         public INetworkAdapter Adapter { get; }
         public override NetworkAddress Address
@@ -70,6 +71,7 @@ namespace BRIVOTEC.Consensus
         public string ConnectionString { get; }
         public override string ContingentName { get; }
         internal ContingentControlHandler Control => _controlhandler.Value;
+        internal DRATAVEL.Network.DRATAVELWebDispatcher Dispatcher => _dispatcher.Value;
         public override IBRIVOTECDA Database => _databaseaccessor;
         internal Func<IDbConnection> ConnectionFactory => ((IDatabaseConnectionSource)Database).ConnectionFactory;
         protected int DatabaseNodeID { get; private set; }
@@ -131,6 +133,7 @@ namespace BRIVOTEC.Consensus
             _authenticationmanager = new Lazy<AuthenticationHost>(CreateAuthenticationManager);
             _sessionmanager = new Lazy<HostSessionManager>(ValidateSessionManager);
             _controlhandler = new Lazy<ContingentControlHandler>(ValidateControlHandler);
+            _dispatcher = new Lazy<DRATAVEL.Network.DRATAVELWebDispatcher>(() => new DRATAVEL.Network.DRATAVELWebDispatcher().WithConnectionString(ConnectionString).WithLocalCacheDirectory(LocalDirectory));
 
             // register for events being notified on this contexts own signal processing thread:
             AddHandler<StartEvent>(ProcessStart);
@@ -265,6 +268,9 @@ namespace BRIVOTEC.Consensus
             // A null ticket becomes a new anonymous ticket. This is where GetMessageTicket's null
             // result for untokened messages gets its identity.
             fcc.Ticket = ticket ?? AnonymousTicket;
+            // The repository functions check access and read the host's identity through the
+            // dispatcher of this node's database and local directory.
+            fcc.Dispatcher = Dispatcher;
             // This replaces the shared Database set above with an accessor created for the call's
             // ticket, so the work done in this call runs under that ticket's identity.
             fcc.DA = BRIVOTECDatabaseFactory.CreateDatabase(ConnectionFactory, fcc.Ticket);

@@ -104,6 +104,38 @@ namespace BRIVOTEC.Security {
         /// <param name="issuer"></param>
         /// <returns></returns>
         private X509Certificate2 CreateX509Certificate(Subject subject, X509Certificate2 issuer = null) {
+            try {
+                return CreateX509CertificateFromRequest(subject, issuer);
+            }
+            catch (TypeLoadException) {
+                // The runtime has no CertificateRequest (Mono): the same certificate is signed by
+                // the project's own X.509 code.
+                return CreateX509CertificateFromTBS(subject, issuer);
+            }
+        }
+
+        /// <summary>
+        /// The certificate CreateX509CertificateFromRequest makes, signed through ToBeSigned.
+        /// </summary>
+        private X509Certificate2 CreateX509CertificateFromTBS(Subject subject, X509Certificate2 issuer) {
+            var key = subject.PublicKey.KeyObject as RSA
+                ?? throw new NotSupportedException("E4760-13: CUBE authentication key [" + subject.PublicKey.KeyObject + "].");
+            var tbs = new ToBeSigned();
+            tbs.Subject = new global::Security.X500.DistinguishedName(new X500DistinguishedName("CN=" + subject.NetworkName + ", O=" + Node.Contingent.ContingentName).RawData);
+            tbs.Issuer = issuer == null ? tbs.Subject : new global::Security.X500.DistinguishedName(issuer.SubjectName.RawData);
+            tbs.SerialNumber = CreateNonce(8, true);
+            tbs.SignatureAlgorithm = new global::Security.Methods.Signature.RSASHA256SignatureMethod();
+            tbs.NotBefore = DateTime.UtcNow;
+            tbs.NotAfter = issuer != null && issuer.NotAfter.ToUniversalTime() < DateTime.UtcNow.AddDays(30d) ? issuer.NotAfter.ToUniversalTime() : DateTime.UtcNow.AddDays(30d);
+            if (issuer == null) {
+                tbs.Extensions.Add(new global::Security.X509.Extensions.BasicConstraintsExtension { IsCA = true, PathLength = 1 });
+            }
+            tbs.KeyInfo = PublicKeyInfo.CreateFromAlgorithm(key);
+            var certificate = new X509Certificate2(tbs.Sign(issuer == null ? key : issuer.GetRSAPrivateKey()).GetOuterBytes());
+            return issuer == null ? certificate.CopyWithPrivateKey(key) : certificate;
+        }
+
+        private X509Certificate2 CreateX509CertificateFromRequest(Subject subject, X509Certificate2 issuer) {
             var certificate = default(X509Certificate2);
             var request = CreateCertificateRequest(subject);
             var notbefore = new DateTimeOffset(DateTime.UtcNow);

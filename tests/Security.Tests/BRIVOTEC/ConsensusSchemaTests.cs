@@ -20,7 +20,7 @@ namespace Security.Tests.BRIVOTEC
         public void EveryScriptOfTheSchemaCompiles()
         {
             var schema = new BRIVOTECDatabaseSchema();
-            Assert.Equal(14, schema.Objects.Count());
+            Assert.Equal(15, schema.Objects.Count());
 
             var tables = schema.Objects.Where(o => o.ObjectType == SqlSchemaObjectType.table).ToList();
             var catalog = new StringBuilder("CREATE SCHEMA 1 dbo\n");

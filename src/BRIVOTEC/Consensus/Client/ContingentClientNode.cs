@@ -337,6 +337,9 @@ namespace BRIVOTEC.Consensus.Client
 				// GetNodeEntry with true creates the node entry if absent, so repeated lookups add
 				// endpoints to known nodes and never duplicate them.
 				this.Nodes.GetNodeEntry(ep.ServiceAddress, true).WithEndpoint(ep);
+				// The node is reached through the adapters its endpoint names, as a consensus node
+				// binds the endpoints its lookup finds.
+				this.Adapter.Bind(ep, BindAction.Bind);
 			}
 
 			if( this.State is Starting s)

@@ -32,6 +32,7 @@ namespace BRIVOTEC.Consensus.Database
 				"CUBE_P_MasterLoad",
 				"CUBE_P_MasterRegister",
 				"CUBE_P_MasterCapture",
+				"CUBE_P_MasterLoose",
 
 				"CUBE_P_AttachmentCapture",
 				"CUBE_P_AttachmentRead"
