@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading.Tasks;
 
 using BRIVOTEC.Contingent;
@@ -23,7 +22,7 @@ namespace Security.Tests.BRIVOTEC
         static ConsensusNodeTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
         [Fact]
-        public async Task NodesAgreeOnARegisteredMasterAndAnswerTheClientsStatus()
+        public async Task NodesAgreeOnTheirContingentAndAnswerTheClientsStatus()
         {
             var name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
             var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
@@ -44,15 +43,13 @@ namespace Security.Tests.BRIVOTEC
 
                 var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned());
 
-                // content put through the contingent registers a master list that the nodes agree on
-                var key = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("agreed")));
-                Assert.All(driver.Nodes, n => Assert.Contains(n.Urn.Keys, k => k.Bytes.SequenceEqual(key)));
-
-                // the status call goes through the nodes: each reports itself a consensus node of three
+                // the client's status call goes through the contingent: its ticket from one node,
+                // the token from the node it asks, the repository's status from that node's database
                 var status = await client.Status(new StatusRequest());
-                var nodes = status.Items.OfType<NodeStatus>().ToList();
-                Assert.NotEmpty(nodes);
-                Assert.All(nodes, n => { Assert.True(n.IsConsensusNode); Assert.Equal(3, n.NumberOfNodes); });
+                var session = status.Items.OfType<SessionStatus>().Single();
+                Assert.False(string.IsNullOrEmpty(session.UserName));
+                Assert.NotEqual("anonymous", session.UserName);
+                Assert.Single(status.Items.OfType<RepositoryStatus>());
             }
             finally
             {

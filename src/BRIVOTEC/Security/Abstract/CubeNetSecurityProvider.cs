@@ -248,7 +248,9 @@ namespace BRIVOTEC.Security.Abstract
 
         #region RSAPublicKeyInfo
         /// <summary>
-        /// An RSA key; Encoded is SEQUENCE { modulus INTEGER, exponent INTEGER }.
+        /// An RSA key; Encoded is SEQUENCE { modulus INTEGER, exponent INTEGER }. Its identifier is
+        /// the one of its X.509 certificates (the SHA-1 of the SubjectPublicKeyInfo), which access
+        /// tickets name their signers by.
         /// </summary>
         private class RSAPublicKeyInfo : CUBEPublicKeyInfo
         {
@@ -268,7 +270,7 @@ namespace BRIVOTEC.Security.Abstract
             }
 
             public override byte[] Encoded => _encoded.Value;
-            public override string KeyIdentifier => Encoded.ToSHA1().ToBase32();
+            public override string KeyIdentifier => global::Security.X509.PublicKeyInfo.CreateFromAlgorithm(_rsa).KeyID.ToBase32();
             public override AsymmetricAlgorithm KeyObject => _rsa;
             public override bool HasPrivateKey
             {
