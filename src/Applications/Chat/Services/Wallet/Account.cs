@@ -684,6 +684,8 @@ namespace Applications.Chat.Services.Wallet
 				if (State is Ready)
 				{
 					e.Result = ReadHistoryWork(e.Parameters);
+					// The listing carries the account it belongs to (the chat decorates it with the account's menu).
+					e.Result.Info = Info;
 				}
 				else
 				{
