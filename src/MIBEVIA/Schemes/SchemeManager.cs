@@ -657,7 +657,8 @@ namespace MIBEVIA.Schemes
             request.Credential = credential.ToBase64();
             request.Kind = kind;
             request.MachineName = Environment.MachineName;
-            request.ProgramAssemblyName = Assembly.GetEntryAssembly().GetName().FullName;
+            // A process with no managed entry (a service hosted by a test runner) names the assembly of this code.
+            request.ProgramAssemblyName = (Assembly.GetEntryAssembly() ?? typeof(ServiceRegistrationHelper).Assembly).GetName().FullName;
             return CreateServiceRegistrationRequest(credential, request);
         }
 

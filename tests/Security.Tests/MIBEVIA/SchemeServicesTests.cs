@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Threading.Tasks;
+
+using Applications.Chat.Data.Wallet;
+using Applications.Chat.Services;
+using Applications.Chat.Services.Wallet;
+
+using global::DORLERIA.Collections;
+using global::DORLERIA.Collections.Data;
+using global::DORLERIA.Security;
+using global::DORLERIA.Security.Data;
+
+using Hosts.CubeHost;
+using Stubs.SchemeHost;
+
+using Xunit;
+
+namespace Security.Tests.MIBEVIA
+{
+    /// <summary>
+    /// The project's own minter and validator of a scheme on loopback (started as stubs/SchemeHost starts them, the
+    /// scheme's files served by it, the coin repository on the CUBE host), used by the wallet as the chat uses it.
+    /// </summary>
+    public class SchemeServicesTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "vx-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        static async Task<T> Within<T>(Task<T> task, string what)
+        {
+            Assert.True(task == await Task.WhenAny(task, Task.Delay(60000)), what + " timed out");
+            return await task;
+        }
+
+        [Fact]
+        public async Task AnAccountIsOpenedAndAVoucherMintedThroughTheMinterAndValidator()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "accounts"));
+            var protection = new PfxProtectionService();
+            protection.CreateCredential(new CredentialParameters
+            {
+                Name = "erin",
+                SecurityDirectory = _dir,
+                Password = PasswordFactory.FromPlainText("secret"),
+            });
+            var owner = protection.Load(Path.Combine(_dir, "erin.pfx"), "secret");
+
+            var accept = ServicePointManager.ServerCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            try
+            {
+                using (var cube = CubeHostProgram.CreateServer(new[] { "--data", Path.Combine(_dir, "cube"), "--port", BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "vxminter" }))
+                {
+                    cube.Start();
+                    var node = new IPEndPoint(IPAddress.Loopback, BRIVOTEC.AdapterTests.FreePort());
+                    using (var scheme = new SchemeHostStub("http://127.0.0.1:" + BRIVOTEC.AdapterTests.FreePort() + "/", cube.Location, node, Path.Combine(_dir, "scheme")))
+                    using (var ws = new DORLERIAWorkspace())
+                    {
+                        await Within(scheme.StartServices().ContinueWith(t => { t.Wait(); return 0; }), "services start");
+                        await ws.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "@" });
+                        var manager = new WalletManager(ws, new[] { "@", "accounts" });
+
+                        var from = await Within(manager.OpenAccount(new AccountOpenParameters { SchemeURI = scheme.SchemeURI, AccountLabel = "from", CreateIf = true, Security = owner }), "open");
+                        Assert.Equal(AccountDisposition.Active, from.Disposition);
+
+                        var sent = await Within(manager.Transfer(from.AccountURI, new TransferParameters { Amount = VoucherAmountOperations.FromDecimal(5m, "CHF") }), "transfer");
+                        Assert.StartsWith(scheme.SchemeURI + "?coin=", sent.BrowserURL);
+                    }
+                }
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = accept;
+            }
+        }
+    }
+}
