@@ -29,7 +29,10 @@ using MIBEVIA.Network.Services;
 using MIBEVIA.Schemes;
 using MIBEVIA.Security;
 using Security;
+using Security.Interfaces.Certificates;
 using Security.P4536;
+using Security.X509;
+using Serialization.BER;
 using Security.P4536.Data;
 
 namespace Stubs.SchemeHost
@@ -60,8 +63,8 @@ namespace Stubs.SchemeHost
 			RepositoryURI = repositoryuri;
 			NodeEndPoint = node;
 			Directory.CreateDirectory(directory);
-			MinterCredential = X509Credential.OpenCertificate(LoadCertificate(directory, "vxminter"), ServiceKind.minter);
-			ValidatorCredential = X509Credential.OpenCertificate(LoadCertificate(directory, "vxvalidator"), ServiceKind.validator);
+			MinterCredential = X509Credential.OpenCertificate(LoadCertificate(directory, "vxminter", ServiceKind.minter), ServiceKind.minter);
+			ValidatorCredential = X509Credential.OpenCertificate(LoadCertificate(directory, "vxvalidator", ServiceKind.validator), ServiceKind.validator);
 			_listener.Prefixes.Add(SchemeURI);
 			_listener.Start();
 			_thread = new Thread(Serve) { IsBackground = true };
@@ -123,7 +126,7 @@ namespace Stubs.SchemeHost
 			});
 			using (var consensus = new CubeConsensusSystem(manifest, MinterCredential, false))
 			{
-				await consensus.Attach(SchemeComputations.GetServiceMembershipConsensusKey(manifest, minter.UserName, "minter"), new ServiceMembership { CertificateData = gmc }, default, null);
+				await consensus.Attach(SchemeComputations.GetServiceMembershipConsensusKey(manifest, minter.UserName, "minter"), new ServiceMembership { CertificateData = gmc }, default, minter.UserName);
 			}
 		}
 
@@ -140,22 +143,34 @@ namespace Stubs.SchemeHost
 		}
 
 		/// <summary>
-		/// The service's certificate from its PFX in the data directory, made by the project's certificate builder at
-		/// the first start.
+		/// The service's certificate from its PFX in the data directory, made at the first start by the project's
+		/// certificate builder with the service-kind extension the scheme's clients read the service's kind from (the PFX
+		/// is protected by the service's name: a stand-in's key).
 		/// </summary>
-		private static X509Certificate2 LoadCertificate(string directory, string name)
+		private static X509Certificate2 LoadCertificate(string directory, string name, ServiceKind kind)
 		{
 			var filename = Path.Combine(directory, name + ".pfx");
 			if (!File.Exists(filename))
 			{
-				new PfxProtectionService().CreateCredential(new CredentialParameters
-				{
-					Name = name,
-					FileName = filename,
-					Password = PasswordFactory.FromPlainText(null),
-				});
+				var builder = new X509CertificateBuilder { UPN = name, IsServer = false };
+				builder.Extensions.Add(new KindExtension(new ServiceKindExtension(kind, false)));
+				File.WriteAllBytes(filename, ((X50XCertificate)builder.Create()).Native.ReloadWithPrivateKey(true).Export(X509ContentType.Pfx, name));
 			}
-			return new X509Certificate2(filename, (string)null, X509KeyStorageFlags.Exportable);
+			return new X509Certificate2(filename, name, X509KeyStorageFlags.Exportable);
+		}
+
+		private class KindExtension : ICertificateExtension
+		{
+			public KindExtension(X509Extension extension)
+			{
+				ID = ObjectIdentifier.Parse(extension.Oid.Value);
+				RawData = extension.RawData;
+			}
+
+			public ObjectIdentifier ID { get; }
+			public string DisplayName => "ServiceKind";
+			public byte[] RawData { get; set; }
+			public BERNode ToNode() => BERNode.CreateSequence(new[] { BERNode.CreateObjectIdentifier(ID), BERNode.CreateOctetString(RawData, null) });
 		}
 
 		private void Serve()

@@ -53,7 +53,8 @@ namespace DRATAVEL.SQL
                 db.AddParameter ("SignerName", p.Signature?.UserName);
                 db.AddParameter ("SignerKeyID", p.Signature?.KeyIdentifier);
                 db.AddParameter ("SignatureMethod", (int?)p.Signature?.Method);
-                db.AddDateTimeParameter ("SignatureTime", p.Signature?.SignatureTime);
+                // An untimed signature keeps no time (the engine has no year 1), so it reads back untimed and verifies.
+                db.AddDateTimeParameter ("SignatureTime", p.Signature?.SignatureTime == default (DateTime) ? (DateTime?)null : p.Signature?.SignatureTime);
                 db.AddParameter ("VerifyData", p.Signature?.VerifyData);
                 db.AddParameter ("SignatureValid", signature == null ? (int?)null : signature.IsValid ? 1 : 0);
                 db.AddParameter ("AccessControl", p.AccessControl?.Entries?.Select (e => e.UserName + "=" + (int)e.Privilege).ToSeparatorList (";"));
@@ -306,6 +307,10 @@ namespace DRATAVEL.SQL
         //
         public void AuthRequest (byte[] verifier, string accesstoken, AuthRequestParameters p)
         {
+            // The certificate shown is registered, so the host finds the signer of what its user attaches.
+            if (p?.CertificateContent != null)
+                CertificateRegister (p);
+
             Call ("CUBE_P_AuthRequest", db =>
             {
                 db.AddParameter ("Verifier", verifier);
