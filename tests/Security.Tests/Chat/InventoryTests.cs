@@ -1,0 +1,179 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Text;
+
+using DORLERIA.Configuration;
+using DORLERIA.Shell;
+using DORLERIA.Shell.Data;
+using DRATAVEL.Network;
+using Hosts.CubeHost;
+
+using Newtonsoft.Json.Linq;
+
+using Xunit;
+
+namespace Security.Tests.Chat
+{
+    /// <summary>
+    /// The CUBE host as hosts/CubeHost starts it, and the shell as the program starts it with the chat server: a
+    /// user created with the host as home repository signs in over CHAT_POST, the inventory "@" mounts against
+    /// the host, and the chat's jobs on it answer their results.
+    /// </summary>
+    public class InventoryTests : IClassFixture<InventoryTests.Host>, IDisposable
+    {
+        static InventoryTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
+
+        /// <summary>One host for the class: its first start builds the engine's library and installs its schema.</summary>
+        public class Host : IDisposable
+        {
+            public readonly string Directory = Path.Combine(Path.GetTempPath(), "inventory-host-" + Guid.NewGuid().ToString("N"));
+            public readonly DRATAVELWebServer Server;
+            private readonly RemoteCertificateValidationCallback _accept = ServicePointManager.ServerCertificateValidationCallback;
+
+            public Host()
+            {
+                // the program accepts the self-signed host as its start does (Host.Initialize)
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", FreePort().ToString(), "--supervisor", "alice,bob" });
+                Server.Start();
+            }
+
+            public void Dispose()
+            {
+                Server.Dispose();
+                ServicePointManager.ServerCertificateValidationCallback = _accept;
+            }
+        }
+
+        private readonly Host _host;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "inventory" + Guid.NewGuid().ToString("N"));
+
+        public InventoryTests(Host host)
+        {
+            _host = host;
+            System.IO.Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            DORLERIAConfiguration.Reset();
+            try { System.IO.Directory.Delete(_dir, true); } catch (IOException) { }
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private string _location;
+
+        private DORLERIAShellProgram Start()
+        {
+            DORLERIAConfiguration.Reset();
+            DORLERIAConfiguration.ContainerLocation = _dir;
+            DORLERIAConfiguration.SecurityDirectory = _dir;
+            var port = FreePort();
+            _location = $"http://127.0.0.1:{port}/";
+
+            var shell = new DORLERIAShellProgram();
+            shell.CommandLineParameters.ServerClass = "Applications.Chat.ChatServer";
+            shell.CommandLineParameters.ServerAddress = "127.0.0.1";
+            shell.CommandLineParameters.ServerPort = port.ToString();
+            shell.CommandLineParameters.RemoteShellPort = "0";
+            shell.CommandLineParameters.ApplicationMountPath = "applications/chat";
+            shell.RunCmdl("-v --background -a chat --rsh");
+            return shell;
+        }
+
+        private JObject Post(string json)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(_location);
+            request.Method = "POST";
+            request.ContentType = "application/json";
+            request.Timeout = 120000;
+            var body = Encoding.UTF8.GetBytes(json);
+            using (var s = request.GetRequestStream())
+            {
+                s.Write(body, 0, body.Length);
+            }
+            using (var response = (HttpWebResponse)request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+            {
+                return JObject.Parse(reader.ReadToEnd());
+            }
+        }
+
+        /// <summary>Posts a command and checks it completed (199) with an item of the given type.</summary>
+        private JObject Done(string json, string resulttype)
+        {
+            var result = Post(json);
+            Assert.True(199 == (int)result["Status"], json + ": " + result);
+            Assert.Contains(result["Items"], i => ((string)i["$type"]).EndsWith("." + resulttype));
+            return result;
+        }
+
+        private static string Run(DORLERIAShellProgram shell, string command)
+        {
+            var r = shell.Execute(new ShellCommandParameters { CommandText = command, WantOutput = true, NoThrow = true });
+            Assert.True(r.Error == null, command + ": " + r.Error);
+            return r.Content;
+        }
+
+        private void SignIn(DORLERIAShellProgram shell, string user)
+        {
+            Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-login\",\"UserName\":\"" + user + "\",\"Password\":\"pw\"}", "SessionStatusResult");
+            Assert.True(shell.Workspace.InventoryReady.Wait(TimeSpan.FromSeconds(90)), "inventory of " + user + " not ready");
+        }
+
+        [Fact]
+        public void TheInventoryMountsAgainstTheHostAfterSignInAndAgainAfterARestart()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"alice\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "alice");
+
+                var session = Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"session-status\"}", "SessionStatusResult");
+                Assert.True((bool)session["Items"].First()["IsInventoryAvailable"]);
+                Assert.Contains("quasadex:workspace:alice", Run(shell, "lscol"));
+                Run(shell, "write @/notes.txt kept across a restart");
+            }
+
+            using (var shell = Start())
+            {
+                SignIn(shell, "alice");
+                Assert.Contains("kept across a restart", Run(shell, "cat @/notes.txt"));
+            }
+        }
+
+        [Fact]
+        public void TheInventorysReadJobsAnswerTheirResultsAndAPathThatDoesNotExistItsError()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"bob\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "bob");
+
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\"}", "ContactCollection");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"mount-table-listing\"}", "MountStatusCollection");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"dashboard-listing\"}", "WorkspaceBucketCollection");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"notification-listing\"}", "NotificationCollection");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection");
+                Done("{\"$type\":\"MountCommand\",\"Action\":\"mount-status\"}", "MountResult");
+
+                var missing = Post("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\",\"LogicalPath\":\"@/no/such/folder\"}");
+                Assert.Equal(900, (int)missing["Status"]);
+                Assert.Contains("E4496-26", missing["Items"].Single().ToString());
+            }
+        }
+    }
+}
