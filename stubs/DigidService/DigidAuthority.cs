@@ -96,6 +96,9 @@ namespace Stubs.DigidService
 		/// </summary>
 		public byte[] IssueCredential(string name, string password, string repository)
 		{
+			// Mono drops a key whose CRT values begin with a zero byte when it joins it to a certificate (about one
+			// key in fifty): such a key is replaced by a new one.
+			for (;;)
 			using (var rsa = new RSACryptoServiceProvider(3072))
 			{
 				var extensions = new List<ICertificateExtension>
@@ -111,6 +114,11 @@ namespace Stubs.DigidService
 
 				var subject = new DistinguishedName(new X500DistinguishedName("CN=" + name, X500DistinguishedNameFlags.UseUTF8Encoding).RawData);
 				var certificate = new X509Certificate2(Sign(subject, PublicKeyInfo.CreateFromAlgorithm(rsa), extensions.ToArray()));
+				var credential = certificate.CopyWithPrivateKey(rsa);
+				if (!credential.HasPrivateKey)
+				{
+					continue;
+				}
 
 				lock (_issued)
 				{
@@ -118,7 +126,7 @@ namespace Stubs.DigidService
 				}
 
 				// The certificate alone: Mono exports a collection of several as the last one, without its key.
-				return certificate.CopyWithPrivateKey(rsa).Export(X509ContentType.Pkcs12, password);
+				return credential.Export(X509ContentType.Pkcs12, password);
 			}
 		}
 
