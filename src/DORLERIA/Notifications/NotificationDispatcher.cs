@@ -85,6 +85,13 @@ namespace DORLERIA.Notifications
         /// </summary>
         public static Task RegisterAcquirer(INotificationAcquirer acquirer, string filter, bool unregister)
         {
+            // A removal (as a disposed acquirer asks) is the one UnRegisterAcquirer makes; the register event
+            // carries the flag but its handler only adds.
+            if (unregister)
+            {
+                return UnRegisterAcquirer(acquirer);
+            }
+
             return Instance.QueueEvent(new RegisterAcquirerEvent(acquirer, unregister, filter)).Task;
         }
         /// <summary>

@@ -10,6 +10,7 @@ using Applications.Chat.Services.Wallet.Test;
 
 using global::DORLERIA.Collections;
 using global::DORLERIA.Collections.Data;
+using global::DORLERIA.Notifications;
 using global::DORLERIA.Security;
 using global::DORLERIA.Security.Data;
 
@@ -84,6 +85,10 @@ namespace Security.Tests.Chat
                 var sent = Item(Post(location, new { Action = "voucher-transfer-effectuate", AccountURI = from, TransactionAmount = amount, ReferenceText = "rent" }), "TransferStatus");
                 var text = (string)sent["Transfer"]["TransferText"];
                 Assert.False(string.IsNullOrEmpty(text), sent.ToString());
+
+                // a notification of kind "mibevia" carrying the transfer reaches the wallet, which offers to receive it
+                var notified = await NotificationDispatcher.Translate("mibevia", text);
+                Assert.Contains(notified, n => n.Actions == "AccountReceive");
 
                 var decoded = Item(Post(location, new { Action = "voucher-receive-validate", TransferText = text, AccountURI = to }), "ReceiveStatus");
                 Assert.Equal(to, (string)decoded["AccountURI"]);
