@@ -20,9 +20,13 @@ namespace Applications.Chat.Services
     {
         public const string MibeViaScheme = "https://token-ledger.example/";
 
+        /// <summary>
+        /// The well-known schemes: the MibeVia scheme host the program's settings name (appSettings "MibeViaScheme"),
+        /// else the built-in one.
+        /// </summary>
         public static System.Collections.Generic.IEnumerable<string> WellKnownsSchemes => new string[]
         {
-            MibeViaScheme
+            System.Configuration.ConfigurationManager.AppSettings["MibeViaScheme"] ?? MibeViaScheme
         };
 
         public static readonly string[] AccountsPath = PathBuilder.Parse("@/accounts").ToArray();
