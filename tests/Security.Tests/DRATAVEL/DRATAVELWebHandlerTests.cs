@@ -193,7 +193,7 @@ namespace Security.Tests.DRATAVEL
         {
             var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()) };
             string issued = null;
-            byte[] registered = null;
+            byte[] registered = null, shown = null;
             dispatcher.Db.Answer = (procedure, parameters) =>
             {
                 switch (procedure)
@@ -202,6 +202,9 @@ namespace Security.Tests.DRATAVEL
                         issued = (string)parameters["AccessToken"].Value;
                         registered = (byte[])parameters["Verifier"].Value;
                         return null;
+                    case "CUBE_P_CertificateRegister":
+                        shown = (byte[])parameters["Content"].Value;
+                        return new[] { DRATAVELDatabaseAccessorTests.Rows("CertificateID,KeyIdentifier", new object[] { 13, 1, parameters["KeyIdentifier"].Value }) };
                     case "CUBE_P_AuthValidate":
                         return registered.SequenceEqual((byte[])parameters["Verifier"].Value)
                             ? new[] { DRATAVELDatabaseAccessorTests.Rows("AccessToken,ExpiresIn", new object[] { 14, issued, 3600 }) }
@@ -230,6 +233,8 @@ namespace Security.Tests.DRATAVEL
                 var nonce = Enumerable.Range(1, 16).Select(i => (byte)i).ToArray();
                 var accepted = Call("POST", location + "AUTH", "A4282-01 " + nonce.ToBase32(), "x-application/x509-certificate", certificate.RawData);
                 Assert.Equal(HttpStatusCode.Accepted, accepted.StatusCode);
+                // the certificate is registered, so the host finds the signer of what its user attaches
+                Assert.Equal(certificate.RawData, shown);
                 byte[] verifier;
                 using (var rsa = certificate.GetRSAPrivateKey())
                     verifier = rsa.Decrypt(Read(accepted), System.Security.Cryptography.RSAEncryptionPadding.Pkcs1).ToSHA256();
