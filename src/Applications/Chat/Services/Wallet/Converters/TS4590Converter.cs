@@ -134,12 +134,13 @@ namespace Applications.Chat.Services.Wallet.Converters
             ReceiveDecodeResult result = new ReceiveDecodeResult();
             TS4590TransferData transfer_data = TS4590Converter.DecodeTransferMessage(transfer);
 
-            result.CanReceive = true;
+            // Only a transfer of this scheme can be received here: another scheme's transfer (a MibeVia one) also
+            // parses, into nonsense, and was taken for one of this scheme.
+            result.CanReceive = transfer_data.Scheme == scheme.SchemeURI;
             result.SchemeURI = scheme.SchemeURI;
             result.TransactionAmount = new VoucherAmount();
             result.TransactionAmount.AmountText = transfer_data.AmountText;
-            // A missing unit falls back to the scheme's default unit; the decoded scheme and coin
-            // are not compared with the given scheme.
+            // A missing unit falls back to the scheme's default unit.
             result.TransactionAmount.Unit = transfer_data.Unit ?? scheme.DefaultUnit;
             result.ReferenceText = transfer_data.ReferenceText;
 
