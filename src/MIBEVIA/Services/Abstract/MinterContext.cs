@@ -60,8 +60,15 @@ namespace MIBEVIA.Services.Abstract
         {
             _signatures = signatures?.ToList() ?? new List<Signature>();
 
-            AccountSignature = _signatures.FirstOrDefault(s => s.Kind == SignatureKind.Account)
-                ?? throw new SignatureException("E5062-35: account signature missing.");
+            AccountSignature = _signatures.FirstOrDefault(s => s.Kind == SignatureKind.Account);
+
+            // A coin inquiry (MELT without a next block, as a receiver asks before it takes the coin) is signed by no
+            // account; every other flow needs the account's signature.
+            if (AccountSignature == null && FlowName == "MELT")
+                return;
+
+            if (AccountSignature == null)
+                throw new SignatureException("E5062-35: account signature missing.");
 
             AccountCredential = GetCredential(AccountSignature);
             AccountIdentifier = AccountComputations.ComputeAccountIdentifier(
