@@ -1,7 +1,13 @@
 using System;
+using System.IO;
 using System.Linq;
+using DORLERIA.Changes;
+using DORLERIA.Configuration;
+using DORLERIA.Content;
 using DORLERIA.Extensions;
 using DORLERIA.FileSystems;
+using DORLERIA.Manifest;
+using DORLERIA.Security;
 using Common;
 using Security.Context;
 
@@ -40,8 +46,10 @@ namespace DORLERIA.Collections
         }
 
         /// <summary>
-        /// Creates the contact directory of the user of <paramref name="security"/>; an anonymous context
-        /// registers nothing.
+        /// Creates the contact directory of the user of <paramref name="security"/> with the user's manifest (a
+        /// UserManifest naming the UPN, beside the user's certificate), which the contact listing reads and
+        /// "publish -u" completes and publishes; an existing manifest is kept. An anonymous context registers
+        /// nothing.
         /// </summary>
         public void Register(ISecurityContext security)
         {
@@ -51,7 +59,21 @@ namespace DORLERIA.Collections
                 return;
             }
             EnsureDirectory(ContactsDirectory);
-            EnsureDirectory(new[] { ContactsDirectory, username }.ToPath());
+            var directory = new[] { ContactsDirectory, username }.ToPath();
+            EnsureDirectory(directory);
+            var existing = FS.Stats(directory + "/manifest.xml");
+            if (existing == null || !existing.IsUserVisible())
+            {
+                var manifest = XmlManifestFactory.Create(ManifestKind.UserManifest);
+                manifest.SetPropertyText("UPN", username);
+                var content = new MemoryStream();
+                manifest.Save(content);
+                content.Position = 0;
+                var cset = ChangeSetFactory.CreateChangeSet()
+                    .WithElement(ChangeSetFactory.File("manifest.xml", new AdHocStreamContent(content, true), null, null))
+                    .WithElement(ChangeSetFactory.File(DORLERIAConfiguration.ManifestCertificateFileName, new AdHocStreamContent(new MemoryStream(security.GetEncodedCertificate()), true), null, null));
+                FS.IO.Write(cset.PrependPath(PathBuilder.Parse(directory)));
+            }
             Log.Debug("M4510-20: inventory user " + username.Quote() + " registered.");
         }
 

@@ -163,7 +163,9 @@ namespace Security.Tests.Chat
                 SignIn(shell, "bob");
 
                 Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\"}", "ContactCollection");
-                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection");
+                // the signed-in user's contact entry holds the user's manifest, so the user is listed as an identity
+                var identities = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection");
+                Assert.Contains(identities["Items"].Single()["Records"], r => ((string)r["UPN"]).StartsWith("bob/"));
                 Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"mount-table-listing\"}", "MountStatusCollection");
                 Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"dashboard-listing\"}", "WorkspaceBucketCollection");
                 Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"notification-listing\"}", "NotificationCollection");
