@@ -156,6 +156,8 @@ namespace DORLERIA.Collections
             Trace(Verbose, "M4935-07: invalidating inventory ...");
             _inventory = new Lazy<IInventoryManager>(ValidateInventory);
             _inventoryready = new TaskCompletionSource<int>();
+            // The new inventory (the next user's, after a logout) mounts again by itself.
+            _automountattempted = false;
         }
 
         /// <summary>
