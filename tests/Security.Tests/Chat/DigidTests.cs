@@ -99,12 +99,12 @@ namespace Security.Tests.Chat
                 using (var digid = new DigidServiceStub(AdapterTests.FreePort(), location, TextWriter.Null))
                 {
                     // The program trusts the stand-in's root as a file among its trusted roots.
-                    var root = Path.Combine(DORLERIAConfiguration.TrustedRootsDirectory, "digid-" + Guid.NewGuid().ToString("N") + ".cer");
+                    var root = Path.Combine(PfxRootCertificates.Instance.TrustedRootsDirectory, "digid-" + Guid.NewGuid().ToString("N") + ".cer");
                     File.WriteAllBytes(root, digid.Authority.RootCertificate);
                     PfxRootCertificates.Instance.Reload().Wait();
                     File.Delete(root);
-                    digid.HoldCredential("bob", "secret", null, "dorleria:4656:main");
-                    var user = SignIn(digid, "bob");
+                    digid.HoldCredential("dora", "secret", null, "dorleria:4656:main");
+                    var user = SignIn(digid, "dora");
                     string Command(string action, string password = null) =>
                         "{\"$type\":\"ChatStatusCommand\",\"Action\":\"" + action + "\",\"UserName\":\"" + user + "\"" + (password == null ? "" : ",\"Password\":\"" + password + "\"") + "}";
 
@@ -118,7 +118,7 @@ namespace Security.Tests.Chat
                     Post(location, Command("digid-password", "secret"));
                     var login = Post(location, Command("digid-login"));
                     Assert.Equal(199, (int)login["Status"]);
-                    Assert.Equal("bob", (string)login["Items"].Single()["ActiveUPN"]);
+                    Assert.Equal("dora", (string)login["Items"].Single()["ActiveUPN"]);
 
                     var voucher = Post(location, "{\"$type\":\"ChatStatusCommand\",\"Action\":\"digid-voucher\",\"UserName\":\"" + user + "\",\"Repository\":\"https://127.0.0.1:9/repository/\"}");
                     Assert.Matches("^[A-Z2-7]{16}$", (string)voucher["Items"].Single()["VoucherCode"]);
