@@ -71,6 +71,11 @@ namespace Security.Tests.MIBEVIA
 
                         var sent = await Within(manager.Transfer(from.AccountURI, new TransferParameters { Amount = VoucherAmountOperations.FromDecimal(5m, "CHF") }), "transfer");
                         Assert.StartsWith(scheme.SchemeURI + "?coin=", sent.BrowserURL);
+
+                        // the receiving account takes the coin (its blocks and the coin's status written in one transaction)
+                        var to = await Within(manager.OpenAccount(new AccountOpenParameters { SchemeURI = scheme.SchemeURI, AccountLabel = "to", CreateIf = true, Security = owner }), "open");
+                        var received = await Within(manager.Receive(to.AccountURI, sent.TransferText), "receive");
+                        Assert.Equal(5m, VoucherAmountOperations.ToDecimal(received.Amount));
                     }
                 }
             }

@@ -433,7 +433,7 @@ namespace Applications.Chat.Services.Wallet.VX
         /// </summary>
         /// <param name="coin">The coin.</param>
         /// <returns>Resulting work.</returns>
-        private async Task<TransferDisposition> SetCoinConsumed(string coin)
+        private async Task<TransferDisposition> SetCoinConsumed(string coin, bool documentopen = false)
         {
             var result = TransferDisposition.Consumed;
             var coinstat = new WalletCoinStatus
@@ -442,7 +442,18 @@ namespace Applications.Chat.Services.Wallet.VX
                 Disposition = Applications.Chat.Data.Wallet.TransferDisposition.Consumed,
                 Timestamp = DateTime.UtcNow,
             };
-            await this.WriteHistoryWork(coinstat);
+            if (documentopen)
+            {
+                // within a transaction the document is open already: a second open would not resume
+                // from the capture the blocks written since have outgrown (E5127-14)
+                var root = WalletXmlSerializer.Serialize(coinstat);
+                await Document.WriteAsync(root);
+                await LoadWalletElement(coinstat, root);
+            }
+            else
+            {
+                await this.WriteHistoryWork(coinstat);
+            }
             return result;
         }
 
@@ -458,7 +469,7 @@ namespace Applications.Chat.Services.Wallet.VX
             tm = await VA.Receive(tm, false);
             // The coin is marked consumed right after a successful receive, so history later shows
             // it as Consumed and not InFlight.
-            await this.SetCoinConsumed(tm.Coin.ToHex());
+            await this.SetCoinConsumed(tm.Coin.ToHex(), true);
             result.Amount = tm.Vouchers
                 .Select(ChatVxConverter.Vx2VaAmount).First();
             result.Info = this.Info;
