@@ -175,7 +175,15 @@ namespace Security.Tests.Chat
                 var missing = Post("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\",\"LogicalPath\":\"@/no/such/folder\"}");
                 Assert.Equal(900, (int)missing["Status"]);
                 Assert.Contains("E4496-26", missing["Items"].Single().ToString());
+                // a target without a manifest, and a voucher inquiry without a location, answer their error codes
+                var nomanifest = Post("{\"$type\":\"ChatReadCommand\",\"Action\":\"comment-listing\",\"LogicalPath\":\"@/contacts\"}");
+                Assert.Equal(900, (int)nomanifest["Status"]);
+                Assert.Contains("E4625-11", nomanifest["Items"].Single().ToString());
+                var novoucher = Post("{\"$type\":\"RepositoryVoucherCommand\",\"Action\":\"voucher-inquiry\"}");
+                Assert.Equal(900, (int)novoucher["Status"]);
+                Assert.Matches("\"Message\": \"E\\d{4}-\\d{2}: ", novoucher["Items"].Single().ToString());
             }
         }
+
     }
 }

@@ -526,6 +526,10 @@ namespace Applications.Chat.Operations.Implementation
 			{
 				manifest = colinfo.Manifest;
 			}
+			if (manifest == null)
+			{
+				throw new System.IO.FileNotFoundException($"E4625-11: publication manifest not found.");
+			}
 			Collections.GetService<IPostingManager>(out var postman);
 			var postings = await postman.ReadPostings(manifest, Security, colinfo.Manifest?.Repositories);
 			var result = new PostingCollection();

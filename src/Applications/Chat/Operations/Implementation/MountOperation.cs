@@ -570,8 +570,9 @@ internal class RepositoryVoucherOperation : Operation
 
         ins.Action = ActionCode;
         ins.ActorUserName = Command.ActorUserName;
-        // The locator is resolved from the command's location for each invocation.
-        ins.Repository = RM.GetRepositoryLocator(Command.Location);
+        // The locator is resolved from the command's location for each invocation; without one
+        // the instruction uses the current repository.
+        ins.Repository = Command.Location == null ? null : RM.GetRepositoryLocator(Command.Location);
         ins.CapacityRequested = Command.CapacityRequested;
         ins.QuotaRequested = Command.QuotaRequested;
         ins.VoucherCode = Command.VoucherCode;
