@@ -38,7 +38,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", FreePort().ToString(), "--supervisor", "alice,bob" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", FreePort().ToString(), "--supervisor", "alice,bob,carol,dave" });
                 Server.Start();
             }
 
@@ -185,5 +185,31 @@ namespace Security.Tests.Chat
             }
         }
 
+        [Fact]
+        public void TheRecipientOfAMessageSignsInInALaterRunAndHisInventoryMounts()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"dave\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "dave");
+                var upn = (string)Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection")["Items"].Single()["Records"].Single()["UPN"];
+                Run(shell, "publish -u");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"carol\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "carol");
+                var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
+                Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
+                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
+                var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
+                Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
+            }
+
+            using (var shell = Start())
+            {
+                SignIn(shell, "dave");
+                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection");
+            }
+        }
     }
 }
