@@ -101,7 +101,7 @@ namespace CUBE4744.Drivers
     public async Task<Stream> Get(byte[] streamkey, Object parameter = null)
     {
       ConsensusKey ckey = ConsensusKeyFactory.FromBytes(streamkey);
-      using (GetOperation get = new GetOperation(ckey))
+      using (GetOperation get = new GetOperation(ckey) { Security = Security })
       {
         MemoryStream result = new MemoryStream();
         get.Content = result;
@@ -145,7 +145,7 @@ namespace CUBE4744.Drivers
       source.Position = 0;
       ConsensusKey contentkey = ConsensusKeyFactory.FromBytes(source.ToSHA256());
       source.Position = 0;
-      PutOperation put = new PutOperation(contentkey);
+      PutOperation put = new PutOperation(contentkey) { Security = Security };
       using (put)
       {
         put.ContentSource = source;

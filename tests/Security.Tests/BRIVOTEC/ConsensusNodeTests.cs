@@ -50,6 +50,12 @@ namespace Security.Tests.BRIVOTEC
                 Assert.False(string.IsNullOrEmpty(session.UserName));
                 Assert.NotEqual("anonymous", session.UserName);
                 Assert.Single(status.Items.OfType<RepositoryStatus>());
+
+                // content put through the node the client talks to is read back from the contingent
+                var content = System.Text.Encoding.UTF8.GetBytes("content " + name);
+                var key = await client.Put(new MemoryStream(content));
+                var read = (MemoryStream)await client.Get(key);
+                Assert.Equal(content, read.ToArray());
             }
             finally
             {
