@@ -39,6 +39,12 @@ namespace CUBE4744.Simulation
         /// </summary>
         public int Timeout { get; set; } = 120;
 
+        /// <summary>
+        /// The users (ticket user names, comma-separated) who may do everything on the nodes and
+        /// grant others (Supervisor parameter), as the CUBE host's supervisors.
+        /// </summary>
+        public string Supervisor { get; set; }
+
         public IEnumerable<NetworkConsensusNode> Nodes => _nodes;
 
         public override string ToString() => GetType().Name + "(" + ContingentName + ", " + EndPoints.Count + " node(s))";
@@ -46,6 +52,7 @@ namespace CUBE4744.Simulation
         public void SetParameters(NameValueCollection parameters)
         {
             DataDirectory = parameters?["DataDirectory"] ?? DataDirectory;
+            Supervisor = parameters?["Supervisor"] ?? Supervisor;
             if (int.TryParse(parameters?["Timeout"], out int timeout))
                 Timeout = timeout;
         }
@@ -68,6 +75,7 @@ namespace CUBE4744.Simulation
                     adapter.Bind(endpoints[j], BindAction.Connect);
 
                 var node = new NetworkConsensusNode(adapter, name, "Provider=VDB;Data Source=" + directory + ";Initial Catalog=" + name, ContingentName, lsr);
+                node.Dispatcher.SetSupervisorAccess((Supervisor ?? "").Split(','));
                 _nodes.Add(node);
                 Log.Highlight("M4778-22: CUBE simulator node [{0}] of {1} on {2} starting ...", name, ContingentName.Quote(), endpoints[i]);
                 node.Start();
