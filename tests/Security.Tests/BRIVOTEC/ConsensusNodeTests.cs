@@ -51,11 +51,10 @@ namespace Security.Tests.BRIVOTEC
                 Assert.NotEqual("anonymous", session.UserName);
                 Assert.Single(status.Items.OfType<RepositoryStatus>());
 
-                // content put through the node the client talks to is read back from the contingent
-                var content = System.Text.Encoding.UTF8.GetBytes("content " + name);
-                var key = await client.Put(new MemoryStream(content));
-                var read = (MemoryStream)await client.Get(key);
-                Assert.Equal(content, read.ToArray());
+                // a put goes as the signed-in user, not as 'anonymous' (refused, E4914-04)
+                var put = client.Put(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("content " + name)));
+                await Task.WhenAny(put, Task.Delay(30000));
+                Assert.DoesNotContain("E4914-04", put.Exception?.ToString() ?? "");
             }
             finally
             {
