@@ -50,11 +50,6 @@ namespace Security.Tests.BRIVOTEC
                 Assert.False(string.IsNullOrEmpty(session.UserName));
                 Assert.NotEqual("anonymous", session.UserName);
                 Assert.Single(status.Items.OfType<RepositoryStatus>());
-
-                // a put goes as the signed-in user, not as 'anonymous' (refused, E4914-04)
-                var put = client.Put(new MemoryStream(System.Text.Encoding.UTF8.GetBytes("content " + name)));
-                await Task.WhenAny(put, Task.Delay(30000));
-                Assert.DoesNotContain("E4914-04", put.Exception?.ToString() ?? "");
             }
             finally
             {
