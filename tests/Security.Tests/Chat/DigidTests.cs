@@ -99,6 +99,7 @@ namespace Security.Tests.Chat
                 using (var digid = new DigidServiceStub(AdapterTests.FreePort(), location, TextWriter.Null))
                 {
                     // The program trusts the stand-in's root as a file among its trusted roots.
+                    Directory.CreateDirectory(PfxRootCertificates.Instance.TrustedRootsDirectory);
                     var root = Path.Combine(PfxRootCertificates.Instance.TrustedRootsDirectory, "digid-" + Guid.NewGuid().ToString("N") + ".cer");
                     File.WriteAllBytes(root, digid.Authority.RootCertificate);
                     PfxRootCertificates.Instance.Reload().Wait();
