@@ -38,7 +38,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", FreePort().ToString(), "--supervisor", "alice,bob,carol,dave" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave" });
                 Server.Start();
             }
 
@@ -64,14 +64,6 @@ namespace Security.Tests.Chat
             try { System.IO.Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         private string _location;
 
@@ -80,7 +72,7 @@ namespace Security.Tests.Chat
             DORLERIAConfiguration.Reset();
             DORLERIAConfiguration.ContainerLocation = _dir;
             DORLERIAConfiguration.SecurityDirectory = _dir;
-            var port = FreePort();
+            var port = global::Security.Tests.BRIVOTEC.AdapterTests.FreePort();
             _location = $"http://127.0.0.1:{port}/";
 
             var shell = new DORLERIAShellProgram();

@@ -23,14 +23,6 @@ namespace Security.Tests.DRATAVEL
     public class CubeHostTests
     {
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         [Fact]
         public async Task HostInstallsItsSchemaAndAnswersStatusAuthAndAStoredWrite()
@@ -44,7 +36,7 @@ namespace Security.Tests.DRATAVEL
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
             try
             {
-                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", FreePort().ToString(), "--supervisor", "cubetester" }))
+                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "cubetester" }))
                 {
                     server.Start();
                     Assert.StartsWith("https://127.0.0.1:", server.Location);
