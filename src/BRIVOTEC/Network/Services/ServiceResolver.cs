@@ -315,7 +315,10 @@ namespace BRIVOTEC.Network.Services
                     if (raddrs.Any())
                     {
                         Trace(Verbose, "R4034-14: lookup forward to " + raddrs.Count() + " address(es) ...");
-                        QueueEvent(new LookupForwardContext(context, request, raddrs)); // address-list cannot contain local-address
+                        // Each remote resolver is asked, as a publication goes to each adapter: one
+                        // alone may not know a service that published before it was connected.
+                        foreach (var raddr in raddrs)
+                            QueueEvent(new LookupForwardContext(context, request, new[] { raddr })); // address-list cannot contain local-address
                     }
                     else if (!hasLocalBind) // local adapter not included
                     {
