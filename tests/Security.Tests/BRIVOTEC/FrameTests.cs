@@ -109,6 +109,26 @@ namespace Security.Tests.BRIVOTEC
         }
 
         [Fact]
+        public void RelayStreamTellsALateListenerOfItsEnd()
+        {
+            // a connector that found nothing to send listens for more; the end written in
+            // between must still reach it, or the peer waits for the body's end for good
+            var stream = new RelayStream();
+            stream.Write(new byte[] { 1 }, 0, 1);
+            stream.NetworkRead(new byte[1], 0, 1);
+            int notified = 0;
+            stream.OnDataAvailable += (s, e) => notified++;
+            Assert.Equal(0, notified);
+            stream.Flush();
+            Assert.Equal(1, notified);
+
+            var ended = new RelayStream();
+            ended.Flush();
+            ended.OnDataAvailable += (s, e) => notified++;
+            Assert.Equal(2, notified);
+        }
+
+        [Fact]
         public void ControlFrameReadsBackAheadOfItsContent()
         {
             var stream = new RelayStream();

@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Tasks;
 
 using BRIVOTEC.Components.Abstract;
+using BRIVOTEC.Components.Data;
 using BRIVOTEC.Network;
 using BRIVOTEC.Network.Logical.Data;
 using BRIVOTEC.Network.Physical;
@@ -85,6 +86,37 @@ namespace Security.Tests.BRIVOTEC
                     await Within(service.ServicePublishAsync("echo.remote", false), "publish");
                     await Within(node.ServiceLookupAsync("echo.remote"), "lookup");
                     Assert.Equal(service.Address, node.ServiceAddress);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task ALookupAsksEveryConnectedResolver()
+        {
+            var epa = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());
+            var epb = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());
+            using (var a = new InternetNetworkAdapter())
+            using (var b = new InternetNetworkAdapter())
+            using (var c = new InternetNetworkAdapter())
+            {
+                a.Start();
+                b.Start();
+                c.Start();
+                a.Bind(epa, BindAction.Bind);
+                b.Bind(epb, BindAction.Bind);
+                using (var sa = new EchoService(a))
+                using (var sb = new EchoService(b))
+                using (var node = new Client(c))
+                {
+                    // each published before any connection, so only its own adapter's resolver knows it
+                    await Within(sa.ServicePublishAsync("pair.test", false), "publish a");
+                    await Within(sb.ServicePublishAsync("pair.test", false), "publish b");
+                    c.Bind(epa, BindAction.Connect);
+                    c.Bind(epb, BindAction.Connect);
+                    for (var waited = 0; !(c.IsRouteAvailable(sa.Address) && c.IsRouteAvailable(sb.Address)) && waited < 15000; waited += 50) await Task.Delay(50);
+                    var result = await Within(node.ServiceLookup(new ServiceLookupParameters { ServiceName = "pair.test", Depth = 1 }), "lookup");
+                    Assert.Contains(result.Endpoints, e => e.ServiceAddress.Equals(sa.Address));
+                    Assert.Contains(result.Endpoints, e => e.ServiceAddress.Equals(sb.Address));
                 }
             }
         }

@@ -28,6 +28,7 @@ namespace BRIVOTEC.Network.Physical
         private long _totalwritten;
         private long _totalread;
         private EventHandler _writingcompleted;
+        private EventHandler _dataavailable;
 
         public RelayStream()
         {
@@ -35,9 +36,30 @@ namespace BRIVOTEC.Network.Physical
 
         #region Events
         /// <summary>
-        /// Raised when data was written or the writing completed.
+        /// Raised when data was written or the writing completed; a handler added while data is
+        /// buffered or after the writing completed is called at once (a sender that found nothing
+        /// to send and then listens would otherwise miss the end written in between).
         /// </summary>
-        public event EventHandler OnDataAvailable;
+        public event EventHandler OnDataAvailable
+        {
+            add
+            {
+                bool pending;
+                lock (_sync)
+                {
+                    _dataavailable += value;
+                    pending = 0 < _count || _completed;
+                }
+                if (pending) value?.Invoke(this, EventArgs.Empty);
+            }
+            remove
+            {
+                lock (_sync)
+                {
+                    _dataavailable -= value;
+                }
+            }
+        }
 
         /// <summary>
         /// Raised when a read freed room in a full buffer.
@@ -144,7 +166,7 @@ namespace BRIVOTEC.Network.Physical
                 _totalwritten += count;
                 Monitor.PulseAll(_sync);
             }
-            OnDataAvailable?.Invoke(this, EventArgs.Empty);
+            _dataavailable?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -202,7 +224,7 @@ namespace BRIVOTEC.Network.Physical
                 _writingcompleted = null;
                 Monitor.PulseAll(_sync);
             }
-            OnDataAvailable?.Invoke(this, EventArgs.Empty);
+            _dataavailable?.Invoke(this, EventArgs.Empty);
             completed?.Invoke(this, EventArgs.Empty);
         }
 
