@@ -1,12 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 
+using BRIVOTEC.Consensus.Data;
+using BRIVOTEC.Consensus.Factory;
 using BRIVOTEC.Contingent;
 using CUBE4744;
 using CUBE4744.Simulation;
 using DRATAVEL.Data;
+using Security.X509;
 
 using Xunit;
 
@@ -22,7 +26,7 @@ namespace Security.Tests.BRIVOTEC
         static ConsensusNodeTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
         [Fact]
-        public async Task NodesAgreeOnTheirContingentAndAnswerTheClientsStatus()
+        public async Task NodesAgreeOnTheMasterOfAClientsPutAndAnswerItsStatus()
         {
             var name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
             var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
@@ -33,7 +37,9 @@ namespace Security.Tests.BRIVOTEC
                 string.Concat(endpoints.Select(e => "<EndPoint>" + e + "</EndPoint>")) + "</Contingent>");
             ContingentManifestCache.Instance.SearchPath.Add(directory);
             CUBE4744ContingentManager.Instance.OpenContingent(name);
-            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 60 };
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            // the client's user may write (a supervisor, as the driver's Supervisor parameter names)
+            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 90, Supervisor = certificate.GetQualifiedUserName() };
             foreach (var e in endpoints)
                 driver.EndPoints.Add(e);
             try
@@ -41,7 +47,7 @@ namespace Security.Tests.BRIVOTEC
                 await driver.Start();
                 Assert.All(driver.Nodes, n => Assert.True(n.IsReady));
 
-                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned());
+                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
 
                 // the client's status call goes through the contingent: its ticket from one node,
                 // the token from the node it asks, the repository's status from that node's database
@@ -50,6 +56,22 @@ namespace Security.Tests.BRIVOTEC
                 Assert.False(string.IsNullOrEmpty(session.UserName));
                 Assert.NotEqual("anonymous", session.UserName);
                 Assert.Single(status.Items.OfType<RepositoryStatus>());
+
+                // a put completes once the master its cycle agreed on answers the client (whichever
+                // node it asked); every node holds the list the cycle agreed on, the master and its
+                // backup (DistributedState.Redundancy), and these two have registered it
+                var put = client.Put(new MemoryStream(Encoding.UTF8.GetBytes("content " + name)));
+                Assert.True(put == await Task.WhenAny(put, Task.Delay(60000)), "put timed out");
+                var key = ConsensusKeyFactory.FromBytes(await put);
+                var agreed = driver.Nodes.Select(n => ((ConsensusStateCompleted)n.DSM.Entries.Single(e => e.Key.Equals(key)).State).ML).ToArray();
+                Assert.All(agreed, ml => Assert.Equal(agreed[0].Members, ml.Members));
+                Assert.Equal(2, agreed[0].Members.Distinct().Count());
+                foreach (var n in driver.Nodes.Where(n => agreed[0].Members.Contains(n.Address)))
+                {
+                    MasterList registered = null;
+                    n.Database.LoadMasterList(n.Address, key, l => registered = l);
+                    Assert.Equal(agreed[0].Members, registered?.Members);
+                }
             }
             finally
             {
