@@ -9,6 +9,7 @@ using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Publications.Data;
 using DORLERIA.Security;
+using DORLERIA.Streams;
 
 using Security.Context;
 
@@ -61,6 +62,7 @@ namespace DORLERIA.Shell
 
             var result = new PublicationResultCollection() { Results = new List<PublicationResult>() };
             var previous = source.Publications?.ToList() ?? new List<PublicationResult>();
+            var locator = null as IStreamLocator;
 
             foreach (var repository in repositories)
             {
@@ -78,6 +80,7 @@ namespace DORLERIA.Shell
 
                 var published = await task.Start();
                 result.Results.Add(published);
+                locator = locator ?? task.ChangeSetLocator;
 
                 var superseded = PublicationOperations.GetSuperseeded(previous, published).ToList();
                 if (superseded.Count != 0)
@@ -88,11 +91,12 @@ namespace DORLERIA.Shell
             }
 
             source.ReportPublication(result);
-            if (source.ParticipantNotificationRequired && source.Sharing != null)
+            foreach (var sp in GetParticipantsToNotify(source, actor))
             {
-                foreach (var sp in source.Sharing.Participants)
+                var notification = await Notify(source, sp, actor, locator, resolver);
+                if (notification != null)
                 {
-                    source.ReportPublication(result, sp);
+                    source.ReportPublication(new PublicationResultCollection() { Results = new List<PublicationResult>() { notification } }, sp);
                 }
             }
 
@@ -102,6 +106,40 @@ namespace DORLERIA.Shell
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// A message goes to its recipients; a manifest that notifies (a conversation) to each of its participants
+        /// but the author.
+        /// </summary>
+        private static IEnumerable<SharingParticipant> GetParticipantsToNotify(IPublicationSource source, ISecurityContext actor)
+        {
+            var participants = source.Sharing?.Participants ?? Enumerable.Empty<SharingParticipant>();
+            if (source.Kind == ManifestKind.Message)
+            {
+                return participants.Where(p => p.Role == SharingRole.Recipient).ToList();
+            }
+            return source.ParticipantNotificationRequired ? participants.Where(p => p.UserName != actor.UserName).ToList() : Enumerable.Empty<SharingParticipant>();
+        }
+
+        /// <summary>
+        /// Posts the published change set on the participant's channel (the anchor his message spooler searches, in
+        /// his repositories). A participant that cannot be resolved fails the publication, unless invalid channels
+        /// are ignored (<see cref="DORLERIA.Diagnostics.DORLERIAPublisherIgnoreInvalidChannelsTraceFlag"/>).
+        /// </summary>
+        private static async Task<PublicationResult> Notify(IPublicationSource source, SharingParticipant sp, ISecurityContext actor, IStreamLocator locator, ICertificateResolver resolver)
+        {
+            try
+            {
+                var cp = await DORLERIA.Messages.ChannelManager.GetChannelParameters(sp.UserName, resolver ?? throw new ArgumentNullException(nameof(resolver)));
+                Trace(Verbose, "M4504-38: notify " + sp.UserName.Quote() + " of " + source.PublicationIdentifier.Quote() + " ...");
+                return await new ChannelNotifyTask(cp, actor, locator, null) { PublicationIdentifier = source.PublicationIdentifier }.Start();
+            }
+            catch (Exception x) when (ClassTrace.IsTraceEnabled(typeof(DORLERIA.Diagnostics.DORLERIAPublisherIgnoreInvalidChannelsTraceFlag)))
+            {
+                Log.CreateWarning().WithHeader("W4504-39: participant " + sp.UserName.Quote() + " was not notified: " + x.Message).Submit();
+                return null;
+            }
         }
 
         #endregion

@@ -178,7 +178,7 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
-        public void TheRecipientOfAMessageSignsInInALaterRunAndHisInventoryMounts()
+        public void TheRecipientOfAMessageSignsInInALaterRunListsAndReadsIt()
         {
             using (var shell = Start())
             {
@@ -192,7 +192,7 @@ namespace Security.Tests.Chat
                 SignIn(shell, "carol");
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
-                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
+                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
                 var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
             }
@@ -200,7 +200,11 @@ namespace Security.Tests.Chat
             using (var shell = Start())
             {
                 SignIn(shell, "dave");
-                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection");
+                var listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
+                Assert.Equal("hello", (string)listed["DisplayName"]);
+                var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
+                Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);
+                Assert.Contains("hello dave", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
             }
         }
     }
