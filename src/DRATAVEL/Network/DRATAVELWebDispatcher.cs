@@ -113,8 +113,8 @@ namespace DRATAVEL.Network
 		}
 
 		/// <summary>
-		/// A supervisor may do everything; anyone else needs an authenticated ticket and the
-		/// permission in the host's access control.
+		/// A supervisor may do everything; anyone else needs the permission in the host's access
+		/// control, where an unauthenticated ticket (always "anonymous") holds what anonymous was granted.
 		/// </summary>
 		public bool CheckAccess (IAuthorizationTicket ticket, PermissionLevel level)
 		{
@@ -128,7 +128,7 @@ namespace DRATAVEL.Network
 				return true;
 			}
 
-			return ticket.IsAuthenticated && _access.Value.CheckAccess (ticket, level);
+			return _access.Value.CheckAccess (ticket, level);
 		}
 
 		/// <summary>

@@ -23,7 +23,7 @@ namespace Security.Tests.Chat
     /// user created with the host as home repository signs in over CHAT_POST, the inventory "@" mounts against
     /// the host, and the chat's jobs on it answer their results.
     /// </summary>
-    public class InventoryTests : IClassFixture<InventoryTests.Host>, IDisposable
+    public partial class InventoryTests : IClassFixture<InventoryTests.Host>, IDisposable
     {
         static InventoryTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
@@ -38,7 +38,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina" });
                 Server.Start();
             }
 

@@ -220,7 +220,11 @@ namespace Applications.Chat.Operations.Implementation
 
       // Generate target path project...
       var publish = new PublishInstruction();
-      publish.WorkingDirectory = new PathSpecModel(mentry.Path);
+      publish.Kind = mentry.Manifest?.Template ?? ManifestKind.Unspecified;
+      // A user manifest is published from the author's own contact directory, which the
+      // instruction finds by itself and refuses as a given working directory.
+      if (publish.Kind != ManifestKind.UserManifest)
+        publish.WorkingDirectory = new PathSpecModel(mentry.Path);
       publish.DisplayName = Properties.DisplayName;
       publish.Description = Properties.Description;
       // Keywords are parsed again here with ParseSearchTextS rather than through the Anchors
