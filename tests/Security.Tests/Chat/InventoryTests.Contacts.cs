@@ -31,7 +31,7 @@ namespace Security.Tests.Chat
                 Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
 
                 CreateAndSignIn(shell, "frank");
-                var found = Done("{\"$type\":\"SearchCommand\",\"SearchText\":\"erin\"}", "SearchResultCollection");
+                var found = Done("{\"$type\":\"SearchCommand\",\"SearchText\":\"erinsmanifest\"}", "SearchResultCollection");
                 Assert.NotEmpty(found["Items"].First()["Results"]);
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
