@@ -17,12 +17,13 @@ begin
     if @count is null or @count <= 0
         set @count = 2147483647;
 
+    -- a forward read goes on after the insert time of the last record it got (the cursor of the reader)
     if @Direction is null or @Direction = 0
         select top (@count) 1 as RecordTypeID, a.ContentKey, a.InsertTime, a.UpdateTime, a.ContentType, a.ContentIndex, a.Content,
             a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
             from CUBE_U_ANCHOR_ATTACHMENT a
             where a.AnchorKey = @AnchorKey and a.Disposition <> 3
-                and (@After is null or a.UpdateTime > @After)
+                and (@After is null or a.InsertTime > @After)
                 and (@Before is null or a.UpdateTime < @Before)
                 and (@ContentType is null or a.ContentType = @ContentType)
                 and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
