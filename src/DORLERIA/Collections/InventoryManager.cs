@@ -269,10 +269,9 @@ namespace DORLERIA.Collections
 
         private IMountManager ValidateMountManager()
         {
-            // The mount table is opened read-only here, while the other stores are opened for
-            // writing.
+            // The mount manager saves the table on each change, so it opens it for writing too.
             var fa = new SynchronizedFileAccessor(Workspace, DORLERIAWorkspace.DefaultMountTableFileName,
-                LockDomain.Local, access: FileAccess.Read);
+                LockDomain.Local);
             var mp = new MountManager(fa);
             _disposal.AddDisposal(mp);
             return mp;

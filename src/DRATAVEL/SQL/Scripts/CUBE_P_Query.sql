@@ -22,7 +22,7 @@ begin
             a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
             from CUBE_U_ANCHOR_ATTACHMENT a
             where a.AnchorKey = @AnchorKey and a.Disposition <> 3
-                and (@After is null or a.UpdateTime > @After)
+                and (@After is null or a.InsertTime > @After)
                 and (@Before is null or a.UpdateTime < @Before)
                 and (@ContentType is null or a.ContentType = @ContentType)
                 and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
@@ -32,7 +32,7 @@ begin
             a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
             from CUBE_U_ANCHOR_ATTACHMENT a
             where a.AnchorKey = @AnchorKey and a.Disposition <> 3
-                and (@After is null or a.UpdateTime > @After)
+                and (@After is null or a.InsertTime > @After)
                 and (@Before is null or a.UpdateTime < @Before)
                 and (@ContentType is null or a.ContentType = @ContentType)
                 and (@ContentIndex is null or a.ContentIndex = @ContentIndex)
