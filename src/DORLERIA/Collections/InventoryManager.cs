@@ -560,6 +560,11 @@ namespace DORLERIA.Collections
             if(State is Mounting)
             {                
                 SetState(new Available(e.Entry));
+                // A close that came while mounting (a logout) closes the inventory now.
+                if(!_closewaiters.IsEmpty && State is Available available)
+                {
+                    SetState(new Closing(available));
+                }
                 return;
             }
 
@@ -628,8 +633,8 @@ namespace DORLERIA.Collections
                     return;
                 }
 
-                // A close during mounting is only parked; it is answered when the state later
-                // returns to Initial or Final.
+                // A close during mounting is parked; the mount's completion closes the inventory
+                // (or, when it failed, returns to Initial or Final), which answers it.
                 if(State is Mounting)
                 {
                     wait = _closewaiters.Enqueue(e);
@@ -685,6 +690,11 @@ namespace DORLERIA.Collections
                 Warning(true, "E4441-09: inventory mount failed:", e.Error);
 
                 SetState(new Unavailable(e.Error));
+                // A close that came while mounting is answered: nothing is left to close.
+                if(!_closewaiters.IsEmpty)
+                {
+                    SetState(WasDisposed ? new Final() : new Initial());
+                }
                 return; // done.
             }
 

@@ -146,9 +146,9 @@ namespace DORLERIA.Collections
                 if (State is Initial)
                 {
                     MountPath = NormalizeMountPath((string)row[nameof(MountPath)]);
-                    // A stored value such as "a;b" adds two repositories; an empty column adds one
-                    // empty string.
-                    Repositories.AddRange(((string)row[nameof(Repositories)]).Split(';'));
+                    // A stored value such as "a;b" adds two repositories; an empty column (a
+                    // collection without repository) adds none.
+                    Repositories.AddRange(((string)row[nameof(Repositories)]).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
                     // Direct cast, so a DBNull mount mode throws and lands in the catch, leaving
                     // the entry in Initial.
                     MountMode = (MountMode)row[nameof(MountMode)];

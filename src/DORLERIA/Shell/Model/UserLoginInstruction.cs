@@ -107,6 +107,13 @@ namespace DORLERIA.Shell.Model
                 throw new NotSupportedException("E4830-09: credential private-key required.");
             if (this.SetDefault || ic.GetSecurity() == null)
             {
+                // Another signed-in user's inventory is closed first, as a logout does, so that
+                // this user's inventory mounts.
+                if (ic.GetSecurity() is ISecurityContext previous && previous.UserName != this.Security.UserName &&
+                    ic.IsWorkspaceCreated && ic.Collections is DORLERIAWorkspace workspace)
+                {
+                    workspace.Close().Wait();
+                }
                 ic.SetSecurity(this.Security);
                 Trace(Verbose, "M4521-02: user " + Security.UserName + " is default.");
                 var repos = this.Security.GetRepositoryURIs()
