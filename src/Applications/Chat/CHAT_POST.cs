@@ -87,7 +87,22 @@ namespace Applications.Chat
 
         private async Task TransactCommand()
         {
-            var command = this.Serializer.Deserialize(this.Request.InputStream);
+            object command;
+            try
+            {
+                command = this.Serializer.Deserialize(this.Request.InputStream);
+            }
+            catch (Newtonsoft.Json.JsonException ex)
+            {
+                // A command that does not read (a value of the wrong kind) is answered as other bad
+                // input is: a terminated result with the error.
+                var error = new CommandResult { Status = CommandStatusCode.terminated, HasErrors = true };
+                error.Items.Add(QUASADEX.Converter.ErrorInfoBasicConverter.GetErrorInfo(
+                    new InvalidDataException("E4341-13: CHAT command was not read: " + ex.Message, ex)));
+                this.Response.ContentType = "application/json";
+                this.Serializer.Serialize(error, this.Response.OutputStream, false);
+                return;
+            }
             var format = (command as ChatReadCommand)?.Format;
 
             this.Trace(false, "M4341-11: CHAT command [" + command?.ToString() + "] format " + format + ":", ObjectDebugFormatter.ToDebugString(command));
