@@ -6,5 +6,7 @@ namespace DRATAVEL.Data
 	public enum QuotaAction
 	{
 		VoucherPush = 0,
+		VoucherInquiry = 1,
+		VoucherSetup = 2,
 	}
 }

@@ -147,6 +147,21 @@ namespace DRATAVEL.SQL
                 return response;
             }
 
+            if (request.Action == RetentionAction.StreamListing)
+            {
+                // the streams each policy (storage group) retains, with their sizes
+                foreach (var rp in parameters)
+                {
+                    response.Results.Add (new RetentionResult
+                    {
+                        Entries = new List<RetentionStatus> (),
+                        StreamInfos = Call ("CUBE_P_RetentionControl", db => AddRetentionParameters (db, null, RetentionAction.StreamListing, rp.PolicyName, RetentionKind.Content))
+                            .OfType<ContentStatus> ().Select (c => new RetentionStreamStatus { StreamKey = c.ContentKey, FileSize = c.ContentLength }).ToList (),
+                    });
+                }
+                return response;
+            }
+
             foreach (var key in keys)
             {
                 var result = new RetentionResult { ItemKey = key, Entries = new List<RetentionStatus> (), StreamInfos = new List<RetentionStreamStatus> () };

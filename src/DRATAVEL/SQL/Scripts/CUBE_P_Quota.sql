@@ -32,4 +32,8 @@ begin
 
     select 12 as RecordTypeID, UserName, @SessionIdentifier as SessionIdentifier, GeneralAccess, AssertedQuota, ActiveQuota, BSUsed, BSPurchased
         from CUBE_U_USER where UserName = @user;
+
+    -- the limits the voucher reply carries
+    select 33 as RecordTypeID, BSPurchased as CapacityLimit, AssertedQuota as QuotaLimit
+        from CUBE_U_USER where UserName = @user;
 end

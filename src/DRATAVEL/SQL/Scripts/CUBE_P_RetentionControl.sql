@@ -40,6 +40,14 @@ begin
         end
     end
 
+    if @Action = 4              -- stream listing: the contents the policy retains
+    begin
+        select 5 as RecordTypeID, c.ContentKey, c.ContentLength
+            from CUBE_U_RETENTION r inner join CUBE_U_CONTENT c on c.ContentKey = r.ItemKey
+            where r.PolicyName = @policy and r.Kind = @Kind;
+        return 0;
+    end
+
     if @Action = 5              -- policy listing: each policy once
     begin
         select 11 as RecordTypeID, PolicyOwner, StorageGroup, PolicyKey, BSUsed, BSPurchased from CUBE_U_POLICY;
