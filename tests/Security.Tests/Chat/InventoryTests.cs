@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 
 using DORLERIA.Configuration;
 using DORLERIA.Shell;
@@ -38,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina" });
                 Server.Start();
             }
 
@@ -174,6 +175,74 @@ namespace Security.Tests.Chat
                 var novoucher = Post("{\"$type\":\"RepositoryVoucherCommand\",\"Action\":\"voucher-inquiry\"}");
                 Assert.Equal(900, (int)novoucher["Status"]);
                 Assert.Matches("\"Message\": \"E\\d{4}-\\d{2}: ", novoucher["Items"].Single().ToString());
+            }
+        }
+
+        [Fact]
+        public void TheShellsDataCommandsAnswerOnTheInventoryAndItsMountTableMountsAgainAfterARestart()
+        {
+            var files = Path.Combine(_dir, "files");
+            System.IO.Directory.CreateDirectory(files);
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"erin\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "erin");
+
+                // a persistent mount goes into the inventory's mount table, which the chat lists too
+                Run(shell, "mount file://" + files + "/ -f files -p");
+                Assert.Contains("file://" + files, Run(shell, "lscol -m"));
+                Assert.Contains("file://" + files, Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"mount-table-listing\"}", "MountStatusCollection").ToString());
+                Assert.Contains("\"Ready\"", Run(shell, "colstat"));
+                Assert.Contains(_host.Server.Location, Run(shell, "replstat @"));
+                Assert.Contains("CPK", Run(shell, "colsec @"));
+                // the host lists what the collection's storage group retains
+                Assert.Contains("D5054-14: Repository", Run(shell, "purge"));
+                Run(shell, "push");
+                Run(shell, "pull");
+                // an option the command does not have and a collection that does not exist answer errors
+                var option = shell.Execute(new ShellCommandParameters { CommandText = "ps -i", WantOutput = true, NoThrow = true });
+                Assert.Contains("E4520-09", option.Error.Message);
+                var nocollection = shell.Execute(new ShellCommandParameters { CommandText = "colstat /no/such", WantOutput = true, NoThrow = true });
+                Assert.Contains("E4948-06", nocollection.Error.Message);
+
+                // a notification the contact acquirer captures is stored in the inventory and listed
+                Post("{\"$type\":\"NotificationIndication\",\"Kind\":\"quasadex:c5117-03?u=frank\",\"Instance\":\"frank-1\"}");
+                Assert.True(SpinWait.SpinUntil(() => Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"notification-listing\"}", "NotificationCollection").ToString().Contains("frank-1"), 10000));
+                // the host answers a voucher inquiry with the user's limits
+                Done("{\"$type\":\"RepositoryVoucherCommand\",\"Action\":\"voucher-inquiry\",\"VoucherCode\":\"ABCD-1234\"}", "RepositoryVoucherResult");
+                // a value of the wrong kind is answered as other bad input is
+                var filtering = Post("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\",\"Filtering\":\"abc\"}");
+                Assert.Equal(900, (int)filtering["Status"]);
+                Assert.Contains("E4341-13", filtering["Items"].Single().ToString());
+            }
+
+            using (var shell = Start())
+            {
+                SignIn(shell, "erin");
+                Assert.Contains("/files", Run(shell, "lscol"));
+            }
+        }
+
+        [Fact]
+        public void ALogoutDuringTheMountAndAnotherUsersSignInLeaveTheSignedInUsersInventoryMounted()
+        {
+            using (var shell = Start())
+            {
+                foreach (var user in new[] { "frank", "gina" })
+                {
+                    Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"" + user + "\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                }
+                // the logout comes while frank's inventory mounts
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-login\",\"UserName\":\"frank\",\"Password\":\"pw\"}", "SessionStatusResult");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+
+                SignIn(shell, "gina");
+                Assert.Contains("quasadex:workspace:gina", Run(shell, "lscol"));
+                // another user's sign-in without a logout
+                SignIn(shell, "frank");
+                var collections = Run(shell, "lscol");
+                Assert.Contains("quasadex:workspace:frank", collections);
+                Assert.DoesNotContain("quasadex:workspace:gina", collections);
             }
         }
 
