@@ -42,6 +42,26 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
+        public void AContactImportedInTheShellIsListedAndASearchWithoutTheInventoryAnswersItsError()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"ivy\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                var file = System.IO.Path.Combine(_dir, "ivy.cer");
+                // the certificate of a user created here, as another user would hand it over
+                System.IO.File.WriteAllBytes(file, new System.Security.Cryptography.X509Certificates.X509Certificate2(System.IO.Path.Combine(_dir, "PFX", "ivy.pfx"), "pw").RawData);
+                var missing = Post("{\"$type\":\"SearchCommand\",\"SearchText\":\"ivy\"}");
+                Assert.Equal(900, (int)missing["Status"]);
+
+                CreateAndSignIn(shell, "hal");
+                Run(shell, "contact-import " + file);
+                Assert.Contains("ivy", Run(shell, "ls @/contacts"));
+                var contacts = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\"}", "ContactCollection");
+                Assert.Contains(contacts["Items"].First()["Records"], r => ((string)r["UPN"]).StartsWith("ivy/"));
+            }
+        }
+
+        [Fact]
         public void ACredentialExportedThroughTheChatIsImportedBack()
         {
             using (var shell = Start())

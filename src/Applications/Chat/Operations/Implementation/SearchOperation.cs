@@ -107,6 +107,7 @@ internal class SearchOperation : Operation
         catch (Exception ex)
         {
             error = ex;
+            throw ex.PreserveStackTrace();
         }
         finally
         {
