@@ -18,6 +18,8 @@ namespace Hosts.ContingentHost
                 Console.Error.WriteLine("usage: ContingentHost <contingent>");
                 Environment.Exit(2);
             }
+            // the nodes' log on the console
+            Common.Logging.LogContext.Default.AddFollower(new Common.Logging.ConsoleLogFollower());
             var entry = CUBE4744ContingentManager.Instance.OpenContingent(args[0]);
             var simulator = entry.GetSimulatorAsync().Result
                 ?? throw new NotSupportedException("E4778-15: CUBE contingent " + entry.ContingentName + " does not support simulation.");

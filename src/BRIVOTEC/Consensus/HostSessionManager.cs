@@ -10,6 +10,7 @@ using Common;
 using Common.Stateful;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Serialization.OBTANOR;
 using DRATAVEL.Serialization;
 
@@ -99,6 +100,15 @@ namespace BRIVOTEC.Consensus
         output = statusresponse;
         Trace(ShowIO, "W4762-23: CUBE session STATUS <---- " + sender?.ToString() + " -----", ObjectDebugFormatter.ToDebugString(output));
       }
+      else if(input is StreamKeySet keys)
+      {
+        // HEAD: the keys of the set this node does not hold
+        output = new StreamKeySet { StreamKeys = (keys.StreamKeys ?? new List<byte[]>()).Where(k => !CUBEFunctionDriver.Head(fcc, new HeadParameters { ContentKey = k }).Exists).ToList() };
+      }
+      else if(input is ManifestRequest manifest)
+        output = CUBEFunctionDriver.Manifest(fcc, manifest);
+      else if(input is SubscribeRequest subscribe)
+        output = CUBEFunctionDriver.Subscribe(fcc, subscribe);
       else
         throw new NotSupportedException("R4762-18: CUBE host session did not support [" + input?.ToString() + "].");
 

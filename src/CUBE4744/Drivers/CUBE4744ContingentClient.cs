@@ -110,24 +110,34 @@ namespace CUBE4744.Drivers
       }
     }
 
-    public Task<bool> Head(byte[] streamkey, Object parameter = null)
+    public async Task<bool> Head(byte[] streamkey, Object parameter = null)
     {
-      throw new NotImplementedException();
+      return !(await Head(new[] { streamkey })).Any();
     }
 
-    public Task<IEnumerable<byte[]>> Head(IEnumerable<byte[]> keys)
+    /// <summary>
+    /// Returns the keys of the given ones that no node of the contingent holds.
+    /// </summary>
+    public async Task<IEnumerable<byte[]>> Head(IEnumerable<byte[]> keys)
     {
-      throw new NotImplementedException();
+      return (await Head(new StreamKeySet().WithStreamKeys(keys))).StreamKeys;
     }
 
-    public Task<StreamKeySet> Head(StreamKeySet argument)
+    /// <summary>
+    /// Returns the set of the given keys that no node of the contingent holds: each node answers
+    /// the keys it lacks.
+    /// </summary>
+    public async Task<StreamKeySet> Head(StreamKeySet argument)
     {
-      throw new NotImplementedException();
+      var missing = (await Session<StreamKeySet>(argument))
+        .Select(e => e.StreamKeys ?? new List<byte[]>())
+        .Aggregate((a, b) => a.Where(k => b.Any(e => e.SequenceEqual(k))).ToList());
+      return new StreamKeySet { StreamKeys = missing };
     }
 
-    public Task<ManifestResponse> Manifest(ManifestRequest request)
+    public async Task<ManifestResponse> Manifest(ManifestRequest request)
     {
-      throw new NotImplementedException();
+      return (await Session<ManifestResponse>(request)).First();
     }
 
     public Task<PullResult> Pull(PullParameters parameters)
@@ -183,9 +193,22 @@ namespace CUBE4744.Drivers
       return response;
     }
 
-    public Task<SubscribeResponse> Subscribe(SubscribeRequest request = null)
+    public async Task<SubscribeResponse> Subscribe(SubscribeRequest request = null)
     {
-      throw new NotImplementedException();
+      return (await Session<SubscribeResponse>(request ?? new SubscribeRequest())).First();
+    }
+
+    /// <summary>
+    /// Sends a CUBE request to every node of the contingent (their session service, as the status
+    /// request) and returns their answers.
+    /// </summary>
+    private async Task<List<T>> Session<T>(object request)
+    {
+      using (StatusOperation operation = new StatusOperation { Security = Security, Request = request })
+      {
+        await Node.Execute(operation);
+        return operation.Results.OfType<T>().ToList();
+      }
     }
 
     public async Task<ControlResponse> Control(ControlRequest request)

@@ -43,11 +43,28 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         public List<StatusResponse> Responses { get; }
 
+        /// <summary>
+        /// The CUBE request the nodes' session service answers (head, manifest, subscribe, pull,
+        /// push); a StatusRequest for Actions where null.
+        /// </summary>
+        public object Request { get; set; }
+
+        /// <summary>
+        /// The nodes' answers to Request.
+        /// </summary>
+        public List<object> Results { get; }
+
+        /// <summary>
+        /// The last node's error; the operation fails with it when no node answered.
+        /// </summary>
+        private Exception _error;
+
         public NetworkAddress Destination { get; set; }
 
         public StatusOperation()
         {
             this.Responses = new List<StatusResponse>();
+            this.Results = new List<object>();
         }
 
         protected bool ShowIO => false;
@@ -96,7 +113,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             msg.Recipient = node;
             msg.Type = MT;
 
-            StatusRequest request = new StatusRequest
+            object request = Request ?? new StatusRequest
             {
                 Actions = Actions
             };
@@ -118,11 +135,15 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 content = Serializer.DeserializeFromStream<object>(response.Body);
                 if (content is StatusResponse status) 
                 {
-                    this.Responses.Add(status);
+                    lock (Pending) this.Responses.Add(status);
                 }
                 else if(content is ErrorIndication error)
                 {
                     throw new ApplicationException("E4762-21: CUBE operation STATUS host error: " + error.ErrorMessage);
+                }
+                else if (Request != null)
+                {
+                    lock (Pending) this.Results.Add(content);
                 }
                 else
                 {
@@ -137,6 +158,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             {
                 if(exp != null)
                 {
+                    _error = exp;
                     Warning(true, "W4763-20: CUBE operation STATUS receive error:", exp);
                 }
                 else
@@ -146,12 +168,16 @@ namespace BRIVOTEC.Consensus.Client.Operations
             }
 
             // A node is removed from the pending set even when its response failed, so errors do
-            // not stop completion. Success is set only once every node has answered; a node that
-            // never answers leaves the operation waiting. With an empty contingent node list
-            // nothing is sent and no response ever arrives to finish it.
-            if(Pending.Remove(response.Sender) && Pending.Count() == 0)
+            // not stop completion. The operation ends once every node has answered, failed with
+            // the last error where no node answered; a node that never answers leaves the
+            // operation waiting. With an empty contingent node list nothing is sent and no
+            // response ever arrives to finish it.
+            lock (Pending)
             {
-                SetState(new Operation.Succeeded());
+                if(Pending.Remove(response.Sender) && Pending.Count() == 0)
+                {
+                    SetState(Responses.Count == 0 && Results.Count == 0 && _error != null ? new Operation.Failed(_error) : new Operation.Succeeded());
+                }
             }
         }
 
