@@ -109,6 +109,10 @@ namespace BRIVOTEC.Consensus
         output = CUBEFunctionDriver.Manifest(fcc, manifest);
       else if(input is SubscribeRequest subscribe)
         output = CUBEFunctionDriver.Subscribe(fcc, subscribe);
+      else if(input is RetentionRequest retain)
+        output = CUBEFunctionDriver.Retain(fcc, retain);
+      else if(input is PullParameters pull)
+        output = CUBEFunctionDriver.Pull(fcc, pull);
       else
         throw new NotSupportedException("R4762-18: CUBE host session did not support [" + input?.ToString() + "].");
 

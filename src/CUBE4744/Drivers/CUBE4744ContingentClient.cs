@@ -140,9 +140,15 @@ namespace CUBE4744.Drivers
       return (await Session<ManifestResponse>(request)).First();
     }
 
-    public Task<PullResult> Pull(PullParameters parameters)
+    /// <summary>
+    /// The replication records of all nodes (each holds the records of the keys it masters).
+    /// </summary>
+    public async Task<PullResult> Pull(PullParameters parameters)
     {
-      throw new NotImplementedException();
+      var results = await Session<PullResult>(parameters);
+      var result = results.First();
+      result.ReadResult.Records = results.SelectMany(e => e.ReadResult.Records).ToList();
+      return result;
     }
 
     public Task<PushResult> Push(PushRequest request)
@@ -179,9 +185,9 @@ namespace CUBE4744.Drivers
       }
     }
 
-    public Task<RetentionResponse> Retain(RetentionRequest request)
+    public async Task<RetentionResponse> Retain(RetentionRequest request)
     {
-      throw new NotImplementedException();
+      return (await Session<RetentionResponse>(request)).First();
     }
 
     public async Task<StatusResponse> Status(StatusRequest request = null)

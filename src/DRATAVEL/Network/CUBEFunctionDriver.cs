@@ -8,6 +8,8 @@ using DRATAVEL.Exceptions;
 using DRATAVEL.Exceptions.Abstract;
 using DRATAVEL.Network.Abstract;
 using DRATAVEL.Network.Services;
+using DRATAVEL.Replication;
+using DRATAVEL.SQL.Abstract;
 using DRATAVEL.SQL;
 using Security.Streams;
 using System;
@@ -451,6 +453,47 @@ namespace DRATAVEL.Network
             finally
             {
                 TraceCall(fcc, "STATUS", request, response, error);
+            }
+
+            return response;
+        }
+
+        /// <summary>
+        /// The replication records of the host between two times, read from its database for the
+        /// puller (who needs full access).
+        /// </summary>
+        public static PullResult Pull(IFunctionCallContext fcc, PullParameters request)
+        {
+            Exception error = null;
+            PullResult response = null;
+
+            try
+            {
+                CheckAccess(fcc, PermissionLevel.All);
+
+                ReplicationEntityKind kind = ReplicationEntityKind.Anchor;
+                Check(string.IsNullOrEmpty(request.Entity) || Enum.TryParse(request.Entity, true, out kind), "E4365-26: CUBE method PULL entity '" + request.Entity + "' not supported.");
+
+                var rp = new ReplicationReadParameters
+                {
+                    RTSAfter = request.NotBefore,
+                    RTSBefore = request.NotAfter == default(DateTime) ? DateTime.UtcNow : request.NotAfter,
+                    MaxCount = int.MaxValue,
+                    EntityKind = kind,
+                };
+
+                var reader = new CUBE4456ReplicationReader(((IDatabaseConnectionSource)fcc.DA).ConnectionFactory);
+
+                response = new PullResult { ReadResult = reader.ReplicationRead(rp) };
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+                throw ex.PreserveStackTrace();
+            }
+            finally
+            {
+                TraceCall(fcc, "PULL", request, null, error);
             }
 
             return response;

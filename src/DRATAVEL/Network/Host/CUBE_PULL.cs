@@ -1,9 +1,5 @@
-using System;
-
 using DRATAVEL.Data;
 using DRATAVEL.Network.Abstract;
-using DRATAVEL.Replication;
-using DRATAVEL.SQL.Abstract;
 
 namespace DRATAVEL.Network.Host
 {
@@ -27,34 +23,9 @@ namespace DRATAVEL.Network.Host
 		{
 			base.OnBegin ();
 
-			CUBEFunctionDriver.CheckAccess (this, PermissionLevel.All);
-
-			var  rp = new ReplicationReadParameters
-				{
-					RTSAfter = APIRequest.NotBefore,
-					RTSBefore = APIRequest.NotAfter == default (DateTime) ? DateTime.UtcNow : APIRequest.NotAfter,
-					MaxCount = int.MaxValue,
-					EntityKind = ParseEntityKind (APIRequest.Entity),
-				};
-
-			var  reader = new CUBE4456ReplicationReader (((IDatabaseConnectionSource) DA).ConnectionFactory);
-
-			APIResult = new PullResult { ReadResult = reader.ReplicationRead (rp) };
+			APIResult = CUBEFunctionDriver.Pull (this, APIRequest);
 
 			return true;
-		}
-
-		// --
-
-		private ReplicationEntityKind  ParseEntityKind (string  entity)
-		{
-			if (string.IsNullOrEmpty (entity))
-			{
-				return ReplicationEntityKind.Anchor;
-			}
-
-			Check (Enum.TryParse (entity, true, out ReplicationEntityKind  kind), "E4365-26: CUBE method PULL entity '" + entity + "' not supported.");
-			return kind;
 		}
 	}
 }
