@@ -92,24 +92,24 @@ public static class MessageConverter
         switch (result.MessageDisposition)
         {
             case "Sent":
-                yield return "{CHAR.R.Message.Indicator.Sent}";
+                yield return "{CHAT.R.Message.Indicator.Sent}";
 
                 break;
 
                 case "Received":
-                yield return "{CHAR.R.Message.Indicator.Received}";
+                yield return "{CHAT.R.Message.Indicator.Received}";
                 break;
         }
         
         switch (result.MessageIntent)
         {
             case "SharingInvitation":
-                yield return "{CHAR.R.Message.Indicator.SharingInvitation}";
+                yield return "{CHAT.R.Message.Indicator.SharingInvitation}";
 
                 break;
 
             case "CoinTransfer":
-                yield return "{CHAR.R.Message.Indicator.CoinTransfer}";
+                yield return "{CHAT.R.Message.Indicator.CoinTransfer}";
                 break;
         }
 }
