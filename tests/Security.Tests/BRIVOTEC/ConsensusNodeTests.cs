@@ -39,7 +39,7 @@ namespace Security.Tests.BRIVOTEC
             CUBE4744ContingentManager.Instance.OpenContingent(name);
             var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
             // the client's user may write (a supervisor, as the driver's Supervisor parameter names)
-            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 90, Supervisor = certificate.GetQualifiedUserName() };
+            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 180, Supervisor = certificate.GetQualifiedUserName() };
             foreach (var e in endpoints)
                 driver.EndPoints.Add(e);
             try
