@@ -133,8 +133,8 @@ namespace DORLERIA.Drivers.CUBE
             IEnumerable<Task<PublicationSignature>> tasks = e.Signatures
                     .Select(u => ConvertSignature(e, u));
 
-            // Signatures that fail validation come back as null and are dropped. The record is
-            // still returned, even if none of its signatures remain.
+            // Signatures that fail validation come back as null and are dropped (unvalidated ones
+            // stay). The record is still returned, even if none of its signatures remain.
             result.Signatures = (await Task.WhenAll(tasks))
                     .Where(s => s != null)
                     .ToList();
@@ -163,10 +163,11 @@ namespace DORLERIA.Drivers.CUBE
             };
 
             // Validation is handed to the driver together with this reader's resolver, which
-            // supplies the certificates.
+            // supplies the certificates. Without a resolver the signature stays Unvalidated and
+            // is kept for its reader to validate.
             bool signaturevalid = await Driver.ValidateSignature(result, Resolver);
 
-            if (!signaturevalid)
+            if (!signaturevalid && result.Disposition != SignatureDisposition.Unvalidated)
             {
                 return null;
             }
