@@ -202,7 +202,7 @@ namespace Security.Tests.Chat
                 SignIn(shell, "dave");
                 var listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
                 Assert.Equal("hello", (string)listed["DisplayName"]);
-                Assert.Equal("carol", (string)listed["Sender"]);
+                Assert.StartsWith("carol/", (string)listed["Sender"]);
                 Assert.Contains("hello", Run(shell, "ml"));
                 var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
                 Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);

@@ -153,7 +153,11 @@ namespace DORLERIA.Drivers.CUBE
         {
             PublicationSignature result = new PublicationSignature();
 
-            result.UserName = signature.UserName;
+            // The signer as its security context names it ("name/KEYID"): the host keeps the
+            // signer's name and key identifier apart.
+            result.UserName = signature.KeyIdentifier != null && signature.UserName?.Contains("/") == false
+                ? signature.UserName + "/" + signature.KeyIdentifier
+                : signature.UserName;
 
             result.OriginalData = new CubeSignatureData
             {
