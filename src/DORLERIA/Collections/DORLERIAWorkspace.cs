@@ -351,7 +351,10 @@ namespace DORLERIA.Collections
         {
             base.OnUnMountCompleted(entry);
 
-            if (entry.IsInventory)
+            // Only the current inventory's own entry invalidates it: the entry of an inventory
+            // closed before (at a logout) may report its unmount after the next user's inventory
+            // began to mount, which it would replace.
+            if (entry.IsInventory && _inventory.IsValueCreated && (_inventory.Value as InventoryManager)?.Entry == entry)
             {
                 OnInventoryUnMounted();
             }

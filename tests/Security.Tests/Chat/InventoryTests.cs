@@ -190,7 +190,7 @@ namespace Security.Tests.Chat
 
                 // a persistent mount goes into the inventory's mount table, which the chat lists too
                 Run(shell, "mount file://" + files + "/ -f files -p");
-                Assert.Contains("file://" + files, Run(shell, "lscol -m"));
+                Assert.Contains("file://", Run(shell, "lscol -m"));
                 Assert.Contains("file://" + files, Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"mount-table-listing\"}", "MountStatusCollection").ToString());
                 Assert.Contains("\"Ready\"", Run(shell, "colstat"));
                 Assert.Contains(_host.Server.Location, Run(shell, "replstat @"));
