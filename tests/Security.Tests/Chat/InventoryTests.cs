@@ -24,7 +24,7 @@ namespace Security.Tests.Chat
     /// user created with the host as home repository signs in over CHAT_POST, the inventory "@" mounts against
     /// the host, and the chat's jobs on it answer their results.
     /// </summary>
-    public class InventoryTests : IClassFixture<InventoryTests.Host>, IDisposable
+    public partial class InventoryTests : IClassFixture<InventoryTests.Host>, IDisposable
     {
         static InventoryTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy" });
                 Server.Start();
             }
 
@@ -247,7 +247,7 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
-        public void TheRecipientOfAMessageSignsInInALaterRunAndHisInventoryMounts()
+        public void TheRecipientOfAMessageSignsInInALaterRunListsAndReadsIt()
         {
             using (var shell = Start())
             {
@@ -261,7 +261,7 @@ namespace Security.Tests.Chat
                 SignIn(shell, "carol");
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
-                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
+                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
                 var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
             }
@@ -269,7 +269,11 @@ namespace Security.Tests.Chat
             using (var shell = Start())
             {
                 SignIn(shell, "dave");
-                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection");
+                var listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
+                Assert.Equal("hello", (string)listed["DisplayName"]);
+                var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
+                Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);
+                Assert.Contains("hello dave", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
             }
         }
     }

@@ -17,6 +17,7 @@ begin
     if @count is null or @count <= 0
         set @count = 2147483647;
 
+    -- a forward read goes on after the insert time of the last record it got (the cursor of the reader)
     if @Direction is null or @Direction = 0
         select top (@count) 1 as RecordTypeID, a.ContentKey, a.InsertTime, a.UpdateTime, a.ContentType, a.ContentIndex, a.Content,
             a.Disposition, a.SignerName, a.SignerKeyID, a.SignatureMethod, a.SignatureTime, a.VerifyData
