@@ -24,6 +24,8 @@ namespace Security.Tests.Chat
             using (var shell = Start())
             {
                 var upn = CreateAndSignIn(shell, "erin");
+                // published before in the shell: the chat's publication supersedes that one and stays
+                Run(shell, "publish -u");
                 var published = Post("{\"$type\":\"ChatManifestCommand\",\"Action\":\"manifest-publish\",\"LogicalPath\":\"@/contacts/" + upn + "\",\"Argument\":{\"$type\":\"Applications.Chat.Data.PublicationProperties\",\"DisplayName\":\"Erin\",\"Keywords\":\"erinsmanifest\"}}");
                 Assert.True(199 == (int)published["Status"], published.ToString());
                 Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"collection-status\",\"CollectionURI\":\"quasadex:workspace:erin:0\"}", "CollectionStatus");

@@ -38,6 +38,9 @@ begin
 
     if @ActionCode = 1  -- detach
     begin
+        -- a detach retires the content it names: the item attached again since holds another one and stays
+        if exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AttachmentID = @id and ContentKey <> @ContentKey)
+            set @id = null;
         if @id is null
         begin
             select 2 as RecordTypeID, @ContentKey as ContentKey, @CallTime as InsertTime, @CallTime as UpdateTime,
