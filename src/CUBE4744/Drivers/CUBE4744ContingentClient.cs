@@ -93,9 +93,13 @@ namespace CUBE4744.Drivers
       return result;
     }
 
+    /// <summary>
+    /// The consensus nodes announce no attachments (their database accessor has no notification
+    /// hub): a contingent's anchors are read by query only.
+    /// </summary>
     public Task<INotificationListener> CreateNotificationListener(string instance)
     {
-      throw new NotImplementedException();
+      throw new NotSupportedException("E4762-31: CUBE contingent " + Node.ContingentName.Quote() + " sends no notifications.");
     }
 
     public async Task<Stream> Get(byte[] streamkey, Object parameter = null)
@@ -177,6 +181,7 @@ namespace CUBE4744.Drivers
       using (QueryOperation query = new QueryOperation(anchor))
       {
         query.Security = Security;
+        query.Parameters = request.Parameters;
         await Node.Execute(query);
         QueryResponse response = new QueryResponse();
         response.AnchorKey = request.AnchorKey;

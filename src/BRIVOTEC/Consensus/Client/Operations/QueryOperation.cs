@@ -18,6 +18,11 @@ namespace BRIVOTEC.Consensus.Client.Operations
         public QueryDirection Direction;
         public int Fetch;
 
+        /// <summary>
+        /// All the query's filters (time window, index); where null, the settings above.
+        /// </summary>
+        public QueryParameters Parameters;
+
         public QueryOperation(ConsensusKey key)
             : base(key)
         {
@@ -27,7 +32,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
         protected override QueryMessage CreateQuery()
         {
-            QueryParameters parameters = new QueryParameters
+            QueryParameters parameters = this.Parameters ?? new QueryParameters
             {
                 Direction = this.Direction,
                 ContentType = this.ContentType,
