@@ -44,8 +44,8 @@ namespace BRIVOTEC.Consensus.Client.Operations
         public List<StatusResponse> Responses { get; }
 
         /// <summary>
-        /// The CUBE request the nodes' session service answers (head, manifest, subscribe, pull,
-        /// push); a StatusRequest for Actions where null.
+        /// The CUBE request the nodes' session service answers (head, manifest, subscribe, retain,
+        /// pull); a StatusRequest for Actions where null.
         /// </summary>
         public object Request { get; set; }
 
