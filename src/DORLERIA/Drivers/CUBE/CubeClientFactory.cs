@@ -78,6 +78,8 @@ namespace DORLERIA.Drivers.CUBE
             // This blocks synchronously on the async lookup. A null security context means no
             // client certificate.
             rc= CUBE4744ContingentManager.Instance.GetClient(uri.ToString(), certificate).Result;
+            // the location its records name (a publication's repository), as the HTTP client's
+            rc.Location= uri.ToString();
 
             return rc;
         }
