@@ -23,17 +23,18 @@ namespace Security.Tests.Chat
         {
             using (var shell = Start())
             {
-                var upn = CreateAndSignIn(shell, "erin");
+                var upn = CreateAndSignIn(shell, "ctanna");
                 // published before in the shell: the chat's publication supersedes that one and stays
                 Run(shell, "publish -u");
-                var published = Post("{\"$type\":\"ChatManifestCommand\",\"Action\":\"manifest-publish\",\"LogicalPath\":\"@/contacts/" + upn + "\",\"Argument\":{\"$type\":\"Applications.Chat.Data.PublicationProperties\",\"DisplayName\":\"Erin\",\"Keywords\":\"erinsmanifest\"}}");
+                var published = Post("{\"$type\":\"ChatManifestCommand\",\"Action\":\"manifest-publish\",\"LogicalPath\":\"@/contacts/" + upn + "\",\"Argument\":{\"$type\":\"Applications.Chat.Data.PublicationProperties\",\"DisplayName\":\"Anna\",\"Keywords\":\"ctannasmanifest\"}}");
                 Assert.True(199 == (int)published["Status"], published.ToString());
-                Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"collection-status\",\"CollectionURI\":\"quasadex:workspace:erin:0\"}", "CollectionStatus");
+                var inventory = Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"collection-status\",\"CollectionURI\":\"quasadex:workspace:" + upn + ":0\"}", "CollectionStatus");
+                Assert.True((bool)inventory["Items"].First()["IsMounted"], inventory.ToString());
                 Assert.StartsWith("quasadex:c5117-03?", (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-export\",\"LogicalPath\":\"" + upn + "\"}", "UriInfoResult")["Items"].First()["SiteURI"]);
                 Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
 
-                CreateAndSignIn(shell, "frank");
-                var found = Done("{\"$type\":\"SearchCommand\",\"SearchText\":\"erinsmanifest\"}", "SearchResultCollection");
+                CreateAndSignIn(shell, "ctbert");
+                var found = Done("{\"$type\":\"SearchCommand\",\"SearchText\":\"ctannasmanifest\"}", "SearchResultCollection");
                 Assert.NotEmpty(found["Items"].First()["Results"]);
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
@@ -48,18 +49,18 @@ namespace Security.Tests.Chat
         {
             using (var shell = Start())
             {
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"ivy\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
-                var file = System.IO.Path.Combine(_dir, "ivy.cer");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"ctelse\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                var file = System.IO.Path.Combine(_dir, "ctelse.cer");
                 // the certificate of a user created here, as another user would hand it over
-                System.IO.File.WriteAllBytes(file, new System.Security.Cryptography.X509Certificates.X509Certificate2(System.IO.Path.Combine(_dir, "PFX", "ivy.pfx"), "pw").RawData);
-                var missing = Post("{\"$type\":\"SearchCommand\",\"SearchText\":\"ivy\"}");
+                System.IO.File.WriteAllBytes(file, new System.Security.Cryptography.X509Certificates.X509Certificate2(System.IO.Path.Combine(_dir, "PFX", "ctelse.pfx"), "pw").RawData);
+                var missing = Post("{\"$type\":\"SearchCommand\",\"SearchText\":\"ctelse\"}");
                 Assert.Equal(900, (int)missing["Status"]);
 
-                CreateAndSignIn(shell, "hal");
+                CreateAndSignIn(shell, "ctdirk");
                 Run(shell, "contact-import " + file);
-                Assert.Contains("ivy", Run(shell, "ls @/contacts"));
+                Assert.Contains("ctelse", Run(shell, "ls @/contacts"));
                 var contacts = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"contact-listing\"}", "ContactCollection");
-                Assert.Contains(contacts["Items"].First()["Records"], r => ((string)r["UPN"]).StartsWith("ivy/"));
+                Assert.Contains(contacts["Items"].First()["Records"], r => ((string)r["UPN"]).StartsWith("ctelse/"));
             }
         }
 
@@ -68,12 +69,12 @@ namespace Security.Tests.Chat
         {
             using (var shell = Start())
             {
-                CreateAndSignIn(shell, "gina");
+                CreateAndSignIn(shell, "ctcora");
                 // the recipient reads the transfer without a credential: a supervisor lets anonymous read
                 Run(shell, "rc -gr anonymous");
                 var export = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-export\",\"Password\":\"transfer\"}", "CredentialExportResult")["Items"].First();
-                var import = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-import\",\"TransferCode\":\"" + (string)export["TransferCode"] + "\",\"UserName\":\"gina\",\"Password\":\"transfer\"}", "CredentialStatus");
-                Assert.StartsWith("gina", (string)import["Items"].First()["UPN"]);
+                var import = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-import\",\"TransferCode\":\"" + (string)export["TransferCode"] + "\",\"UserName\":\"ctcora\",\"Password\":\"transfer\"}", "CredentialStatus");
+                Assert.StartsWith("ctcora", (string)import["Items"].First()["UPN"]);
             }
         }
     }
