@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina" });
                 Server.Start();
             }
 
@@ -185,8 +185,8 @@ namespace Security.Tests.Chat
             System.IO.Directory.CreateDirectory(files);
             using (var shell = Start())
             {
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"erin\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
-                SignIn(shell, "erin");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"nina\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "nina");
 
                 // a persistent mount goes into the inventory's mount table, which the chat lists too
                 Run(shell, "mount file://" + files + "/ -f files -p");
@@ -218,7 +218,7 @@ namespace Security.Tests.Chat
 
             using (var shell = Start())
             {
-                SignIn(shell, "erin");
+                SignIn(shell, "nina");
                 Assert.Contains("/files", Run(shell, "lscol"));
             }
         }
@@ -228,21 +228,21 @@ namespace Security.Tests.Chat
         {
             using (var shell = Start())
             {
-                foreach (var user in new[] { "frank", "gina" })
+                foreach (var user in new[] { "kim", "lou", "max" })
                 {
                     Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"" + user + "\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
                 }
-                // the logout comes while frank's inventory mounts
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-login\",\"UserName\":\"frank\",\"Password\":\"pw\"}", "SessionStatusResult");
+                // the logout comes while kim's inventory mounts
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-login\",\"UserName\":\"kim\",\"Password\":\"pw\"}", "SessionStatusResult");
                 Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
 
-                SignIn(shell, "gina");
-                Assert.Contains("quasadex:workspace:gina", Run(shell, "lscol"));
+                SignIn(shell, "lou");
+                Assert.Contains("quasadex:workspace:lou", Run(shell, "lscol"));
                 // another user's sign-in without a logout
-                SignIn(shell, "frank");
+                SignIn(shell, "max");
                 var collections = Run(shell, "lscol");
-                Assert.Contains("quasadex:workspace:frank", collections);
-                Assert.DoesNotContain("quasadex:workspace:gina", collections);
+                Assert.Contains("quasadex:workspace:max", collections);
+                Assert.DoesNotContain("quasadex:workspace:lou", collections);
             }
         }
 
