@@ -13,7 +13,7 @@ namespace DORLERIA.Collections
 {
     /// <summary>
     /// Maps a collection URI to the entry that mounts it, and a stored collection to its file
-    /// system: <c>quasadex:collection:</c> and <c>quasadex:workspace:</c> are stored in a
+    /// system: <c>quasadex:collection:</c>, <c>quasadex:workspace:</c> and <c>quasadex:conversation:</c> are stored in a
     /// repository (<see cref="DefaultCollectionEntry"/>, projected by a
     /// <see cref="DORLERIA4260FileSystem"/>); <c>file:</c> is a local directory, zip file or single
     /// file; <c>res4476:&lt;assembly&gt;:&lt;resource&gt;</c> is a zip embedded in an assembly;
@@ -88,12 +88,14 @@ namespace DORLERIA.Collections
         /// <summary>The URI of the built-in publication cache.</summary>
         internal const string PublicationCacheURI = "dorleria:builtin:publication-cache";
 
-        /// <summary>True for <c>quasadex:collection:...</c> and <c>quasadex:workspace:...</c>.</summary>
+        /// <summary>True for <c>quasadex:collection:...</c>, <c>quasadex:workspace:...</c> and
+        /// <c>quasadex:conversation:...</c> (a conversation's URI, <c>PublicationOperations.BuildConversationURI</c>).</summary>
         static bool IsStoredCollection(Uri uri)
         {
             var rest = uri.OriginalString.Substring(uri.Scheme.Length + 1);
             return rest.StartsWith("collection:", StringComparison.OrdinalIgnoreCase)
-                || rest.StartsWith("workspace:", StringComparison.OrdinalIgnoreCase);
+                || rest.StartsWith("workspace:", StringComparison.OrdinalIgnoreCase)
+                || rest.StartsWith("conversation:", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>A local directory, a zip file, or a single file.</summary>
