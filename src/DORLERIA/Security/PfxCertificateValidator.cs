@@ -56,6 +56,7 @@ namespace DORLERIA.Security
 			public ISecurityContext Credential => _credential;
 			public SslPolicyErrors PolicyErrors { get; private set; }
 			public bool HasCertificate => _givencertlist != null;
+			public bool HasPrivateKey => _givencertlist?.Any(c => c.HasPrivateKey) == true;
 
 			public CertificateEntry(PfxCertificateValidator parent,byte[] certhash) {
 				Parent = parent;
@@ -137,6 +138,8 @@ namespace DORLERIA.Security
 					// Stores copies, so later changes to or disposal of the caller's certificates
 					// do not affect this entry.
 					_givencertlist = certlist.Select(CloneCertificate).ToArray();
+					// A list given again (now with its private key) makes a new credential.
+					_credential = null;
 					Invalidate();
 				}
 			}
@@ -156,7 +159,7 @@ namespace DORLERIA.Security
 			{
 				lock (_syncroot)
 				{
-					// The first credential made stays in place. Later factories are never called,
+					// The first credential made stays in place until the list is given again (SetCertificate). Later factories are not called,
 					// and a null factory returns whatever is already stored, possibly null.
 					if (_credential == null && factory != null)
 					{
@@ -314,7 +317,9 @@ namespace DORLERIA.Security
 				var leafcertificate = X509ChainValidator.SelectEndCertificate(argcerts);
 				var key = leafcertificate.GetCertHash();
 				ce = GetEntry(key);
-				if (!ce.HasCertificate) ce.SetCertificate(argcerts);
+				// A user's own credential, opened after his public certificate was met, takes
+				// the entry's place (else he could not sign in: E4830-09).
+				if (!ce.HasCertificate || (leafcertificate.HasPrivateKey && !ce.HasPrivateKey)) ce.SetCertificate(argcerts);
 			}
 			return ce;
 		}
