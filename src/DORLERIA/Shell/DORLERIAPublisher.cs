@@ -91,7 +91,7 @@ namespace DORLERIA.Shell
             }
 
             source.ReportPublication(result);
-            foreach (var sp in GetParticipantsToNotify(source, actor))
+            foreach (var sp in GetParticipantsToNotify(source))
             {
                 var notification = await Notify(source, sp, actor, locator, resolver);
                 if (notification != null)
@@ -109,17 +109,13 @@ namespace DORLERIA.Shell
         }
 
         /// <summary>
-        /// A message goes to its recipients; a manifest that notifies (a conversation) to each of its participants
-        /// but the author.
+        /// A message, and a manifest that notifies (a conversation), goes to each of its participants: its recipients,
+        /// and its author, whose own message spooler then lists it as sent.
         /// </summary>
-        private static IEnumerable<SharingParticipant> GetParticipantsToNotify(IPublicationSource source, ISecurityContext actor)
+        private static IEnumerable<SharingParticipant> GetParticipantsToNotify(IPublicationSource source)
         {
-            var participants = source.Sharing?.Participants ?? Enumerable.Empty<SharingParticipant>();
-            if (source.Kind == ManifestKind.Message)
-            {
-                return participants.Where(p => p.Role == SharingRole.Recipient).ToList();
-            }
-            return source.ParticipantNotificationRequired ? participants.Where(p => p.UserName != actor.UserName).ToList() : Enumerable.Empty<SharingParticipant>();
+            var notifies = source.Kind == ManifestKind.Message || source.ParticipantNotificationRequired;
+            return notifies && source.Sharing != null ? source.Sharing.Participants.ToList() : Enumerable.Empty<SharingParticipant>();
         }
 
         /// <summary>

@@ -264,6 +264,8 @@ namespace Security.Tests.Chat
                 var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
                 var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
+                var sent = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
+                Assert.Equal("Sent", (string)sent["MessageDisposition"]);
             }
 
             using (var shell = Start())
