@@ -28,7 +28,7 @@ namespace BRIVOTEC.Security.Abstract
 
         protected CubeNetSecurityProvider()
         {
-            _defaultkey = new Lazy<CUBEPublicKeyInfo>(() => new RSAPublicKeyInfo(RSA.Create(KeySize)));
+            _defaultkey = new Lazy<CUBEPublicKeyInfo>(() => new RSAPublicKeyInfo(CreateRSA()));
         }
 
         #region ISecurityProvider
@@ -128,7 +128,7 @@ namespace BRIVOTEC.Security.Abstract
                 CUBEPublicKeyInfo result;
                 if (containername == null || !_containers.TryGetValue(containername, out result))
                 {
-                    result = new RSAPublicKeyInfo(RSA.Create(KeySize));
+                    result = new RSAPublicKeyInfo(CreateRSA());
                     if (containername != null) _containers.Add(containername, result);
                 }
                 return result;
@@ -217,6 +217,25 @@ namespace BRIVOTEC.Security.Abstract
         #endregion
 
         #region Support
+        /// <summary>
+        /// A new key pair that Mono can attach to a certificate. Mono hands a key to its native
+        /// certificate as DER with D and the CRT values padded to full length, and a value left
+        /// with a needless leading zero byte is refused there: CopyWithPrivateKey then drops the
+        /// key without a word (as in the X.509 builder, W2395-08), and the node's authentication
+        /// certificate signs with its public key alone ("Incomplete private key - missing CRT.").
+        /// Such a key is replaced by a new one here, where it is made.
+        /// </summary>
+        private static RSA CreateRSA()
+        {
+            for (var rsa = RSA.Create(KeySize); ; rsa = RSA.Create(KeySize))
+            {
+                var p = rsa.ExportParameters(true);
+                if (!new[] { p.D, p.P, p.Q, p.DP, p.DQ, p.InverseQ }.Any(v => 1 < v.Length && v[0] == 0 && v[1] < 0x80)) return rsa;
+                Log.CreateWarning().WithHeader("W4050-13: the runtime would not attach the new key to a certificate; a new key is made.").Submit();
+                rsa.Dispose();
+            }
+        }
+
         private RSA GetRSA(object key, bool privatekey)
         {
             RSA rsa = key as RSA ?? LoadPublicKey(key is null ? DefaultKey : key).KeyObject as RSA;
