@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy" });
                 Server.Start();
             }
 
@@ -243,6 +243,28 @@ namespace Security.Tests.Chat
                 var collections = Run(shell, "lscol");
                 Assert.Contains("quasadex:workspace:max", collections);
                 Assert.DoesNotContain("quasadex:workspace:lou", collections);
+            }
+        }
+
+        [Fact]
+        public void ACollectionMountedAgainWhileItsEarlierMountStillUnmountsMountsAsANewEntry()
+        {
+            var files = Path.Combine(_dir, "files");
+            System.IO.Directory.CreateDirectory(files);
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"remy\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "remy");
+                Run(shell, "mount file://" + files + "/ -f files");
+                var earlier = shell.Workspace.OpenCollection(new[] { "files" });
+
+                // the earlier entry unmounts (as a close's unmount waits on its replicators) while the same URI mounts again
+                var unmount = shell.Workspace.UnMount(earlier);
+                var again = shell.Workspace.Mount(earlier.CollectionURI, earlier.Parameters);
+                Assert.True(again.Wait(TimeSpan.FromSeconds(60)), "mount again not completed");
+                Assert.True(unmount.Wait(TimeSpan.FromSeconds(60)), "unmount not completed");
+                Assert.NotSame(earlier, again.Result);
+                Assert.Same(again.Result, shell.Workspace.OpenCollection(new[] { "files" }));
             }
         }
 

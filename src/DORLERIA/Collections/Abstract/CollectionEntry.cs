@@ -49,6 +49,10 @@ namespace DORLERIA.Collections.Abstract {
         /// True for any Mounted state, so Ready entries also count.
         /// </summary>
         public bool IsMounting => this.State is Mounted;
+        /// <summary>
+        /// True once the entry unmounts (Disposing or Final); it cannot be acquired again.
+        /// </summary>
+        public bool IsUnMounting => this.State is Disposing || this.State is StatefulObject.Final;
         public bool IsPersistent => this.Parameters.IsPersistent;
         public bool IsReplicationSupported => this.FS is IFileSystemReplication;
         public virtual bool IsWritable => !Parameters.IsReadOnly;

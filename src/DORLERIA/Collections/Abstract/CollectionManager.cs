@@ -857,7 +857,7 @@ namespace DORLERIA.Collections.Abstract
             var fileurl = entry.CollectionURI;
 
             // UNREGISTER - guard against re-mounting under the same URI
-            lock (_tree) _tree.Remove(entry.PresentationPath);
+            lock (_tree) if (_tree.Get(entry.PresentationPath) == entry) _tree.Remove(entry.PresentationPath);
             lock (_collections)
             {
                 // The entry is removed only when it is still the registered instance. If the same
@@ -957,12 +957,14 @@ namespace DORLERIA.Collections.Abstract
             lock (_collections)
             {
                 // Uses the non-short-circuit &, so TryGetValue always runs and fills entry. A
-                // missing key without createif returns null.
-                if (!_collections.TryGetValue(key, out entry) & createif)
+                // missing key without createif returns null. An entry that unmounts is not
+                // mounted again: a new entry takes its place, and its unmount completion leaves
+                // the new one registered.
+                if ((!_collections.TryGetValue(key, out entry) || entry.IsUnMounting) & createif)
                 {
                     entry = new CollectionFactory(this)
                         .CreateCollectionEntry(this, uri);
-                    _collections.Add(key, entry);
+                    _collections[key] = entry;
                 }
             }
             return entry;
