@@ -28,19 +28,16 @@ begin
         return 0;
     end
 
-    -- an item of the anchor is known by its content type and index
+    -- an item of the anchor is known by its content, type and index (as the attachment key of the replication writer)
     if @ContentType is null
         set @ContentType = '';
     if @ContentIndex is null
         set @ContentIndex = '';
     select @id = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT
-        where AnchorKey = @AnchorKey and ContentType = @ContentType and ContentIndex = @ContentIndex and Disposition <> 3;
+        where AnchorKey = @AnchorKey and ContentKey = @ContentKey and ContentType = @ContentType and ContentIndex = @ContentIndex and Disposition <> 3;
 
     if @ActionCode = 1  -- detach
     begin
-        -- a detach retires the content it names: the item attached again since holds another one and stays
-        if exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AttachmentID = @id and ContentKey <> @ContentKey)
-            set @id = null;
         if @id is null
         begin
             select 2 as RecordTypeID, @ContentKey as ContentKey, @CallTime as InsertTime, @CallTime as UpdateTime,
@@ -56,7 +53,7 @@ begin
         values (@AnchorKey, null, @ContentKey, @ContentType, @ContentIndex, @Content, @CallTime, @CallTime, @Expires, 1,
             @SignerName, @SignerKeyID, @SignatureMethod, @SignatureTime, @VerifyData, @SignatureValid, @AccessControl, @UserName);
         select @id = AttachmentID from CUBE_U_ANCHOR_ATTACHMENT
-            where AnchorKey = @AnchorKey and ContentType = @ContentType and ContentIndex = @ContentIndex and Disposition <> 3;
+            where AnchorKey = @AnchorKey and ContentKey = @ContentKey and ContentType = @ContentType and ContentIndex = @ContentIndex and Disposition <> 3;
     end
     else
     begin

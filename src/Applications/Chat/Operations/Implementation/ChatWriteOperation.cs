@@ -356,7 +356,8 @@ namespace Applications.Chat.Operations.Implementation
         {
             ChatItemGenerator generator = new ChatItemGenerator(Collections).WithContent(Command.Content).WithAttachments(Command.Attachments).WithPermissions(Command.PostingPermissions);
 
-            ICollectionManagerEntry sentry = Collections.OpenCollection(Path, true);
+            ICollectionManagerEntry sentry = Collections.OpenCollection(Path, true)
+                ?? throw new FileNotFoundException("E4560-11: collection-entry required.");
 
             // This is the part of the path below the opened collection. It is empty when the
             // operation targets the collection itself.
