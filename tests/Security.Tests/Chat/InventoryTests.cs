@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,wkana,wkbert" });
                 Server.Start();
             }
 
@@ -243,6 +243,35 @@ namespace Security.Tests.Chat
                 var collections = Run(shell, "lscol");
                 Assert.Contains("quasadex:workspace:max", collections);
                 Assert.DoesNotContain("quasadex:workspace:lou", collections);
+            }
+        }
+
+        [Fact]
+        public void TwoMessagesPostedOnTheRecipientsChannelAreBothListed()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"wkbert\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "wkbert");
+                var upn = (string)Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection")["Items"].Single()["Records"].Single()["UPN"];
+                Run(shell, "publish -u");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"wkana\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "wkana");
+                foreach (var name in new[] { "first", "second" })
+                {
+                    var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"" + name + "\",\"Content\":\"" + name + "\"}";
+                    var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
+                    Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
+                }
+                // a posting on a path outside any collection answers its error
+                var nowhere = Post("{\"$type\":\"ChatWriteCommand\",\"Action\":\"chat-item\",\"LogicalPath\":\"/no/such\",\"Content\":\"x\"}");
+                Assert.Contains("E4560-11", nowhere["Items"].Single().ToString());
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+
+                SignIn(shell, "wkbert");
+                Assert.True(SpinWait.SpinUntil(() => Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Count() == 2, 30000));
             }
         }
 
