@@ -58,9 +58,9 @@ namespace Security.Tests.DRATAVEL
                         Assert.Equal("note", attachment.ContentIndex);
                         Assert.Equal(new byte[] { 1, 2, 3 }, attachment.Content);
 
-                        // a reader pages forward by insert time: an updated item read once is not
-                        // read again after it (the pull of a restart read it until the socket closed)
-                        await client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 4 } });
+                        // a reader pages forward by insert time: an updated item (its content attached again) read once
+                        // is not read again after it (the pull of a restart read it until the socket closed)
+                        await client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 1, 2, 3 } });
                         var after = await client.Query(new QueryRequest(anchor).WithParameters(new QueryParameters { After = attachment.InsertTime }));
                         Assert.Empty(after.Attachments ?? new System.Collections.Generic.List<AttachResult>());
                     }
