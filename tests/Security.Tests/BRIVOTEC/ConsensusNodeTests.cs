@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 
@@ -25,10 +26,14 @@ namespace Security.Tests.BRIVOTEC
     {
         static ConsensusNodeTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
 
-        [Fact]
-        public async Task NodesAgreeOnTheMasterOfAClientsPutAndAnswerItsStatus()
+        /// <summary>
+        /// Runs <paramref name="run"/> (driver, contingent name, data directory) on three nodes of a new
+        /// contingent on loopback, its manifest in the client's cache and <paramref name="user"/> their
+        /// supervisor; then stops them.
+        /// </summary>
+        internal static async Task WithNodes(string prefix, X509Certificate2 user, int timeout, Func<ContingentSimulatorDriver, string, string, Task> run)
         {
-            var name = "test" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
+            var name = prefix + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
             var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
             var endpoints = Enumerable.Range(0, 3).Select(i => "127.0.0.1:" + AdapterTests.FreePort()).ToArray();
             Directory.CreateDirectory(directory);
@@ -37,14 +42,29 @@ namespace Security.Tests.BRIVOTEC
                 string.Concat(endpoints.Select(e => "<EndPoint>" + e + "</EndPoint>")) + "</Contingent>");
             ContingentManifestCache.Instance.SearchPath.Add(directory);
             CUBE4744ContingentManager.Instance.OpenContingent(name);
-            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
-            // the client's user may write (a supervisor, as the driver's Supervisor parameter names)
-            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 180, Supervisor = certificate.GetQualifiedUserName() };
+            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = timeout, Supervisor = user.GetQualifiedUserName() };
             foreach (var e in endpoints)
                 driver.EndPoints.Add(e);
             try
             {
                 await driver.Start();
+                await run(driver, name, directory);
+            }
+            finally
+            {
+                await driver.Stop();
+                ContingentManifestCache.Instance.SearchPath.Remove(directory);
+                Directory.Delete(directory, true);
+            }
+        }
+
+        [Fact]
+        public async Task NodesAgreeOnTheMasterOfAClientsPutAndAnswerItsStatus()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            // the client's user may write (a supervisor, as the driver's Supervisor parameter names)
+            await WithNodes("test", certificate, 180, async (driver, name, directory) =>
+            {
                 Assert.All(driver.Nodes, n => Assert.True(n.IsReady));
 
                 var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
@@ -72,13 +92,7 @@ namespace Security.Tests.BRIVOTEC
                     n.Database.LoadMasterList(n.Address, key, l => registered = l);
                     Assert.Equal(agreed[0].Members, registered?.Members);
                 }
-            }
-            finally
-            {
-                await driver.Stop();
-                ContingentManifestCache.Instance.SearchPath.Remove(directory);
-                Directory.Delete(directory, true);
-            }
+            });
         }
     }
 }

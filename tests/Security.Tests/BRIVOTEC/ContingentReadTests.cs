@@ -25,22 +25,9 @@ namespace Security.Tests.BRIVOTEC
         [Fact]
         public async Task TheClientsHeadFindsTheContentOneNodeHolds()
         {
-            var name = "read" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example";
-            var directory = Path.Combine(Path.GetTempPath(), "consensus-" + name);
-            var endpoints = Enumerable.Range(0, 3).Select(i => "127.0.0.1:" + AdapterTests.FreePort()).ToArray();
             var user = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
-            Directory.CreateDirectory(directory);
-            File.WriteAllText(Path.Combine(directory, name + ".xml"),
-                "<Contingent xmlns='urn:bralera.example:contingent:4776'><ContingentName>" + name + "</ContingentName>" +
-                string.Concat(endpoints.Select(e => "<EndPoint>" + e + "</EndPoint>")) + "</Contingent>");
-            ContingentManifestCache.Instance.SearchPath.Add(directory);
-            CUBE4744ContingentManager.Instance.OpenContingent(name);
-            var driver = new ContingentSimulatorDriver { ContingentName = name, DataDirectory = directory, Timeout = 60, Supervisor = user.GetQualifiedUserName() };
-            foreach (var e in endpoints)
-                driver.EndPoints.Add(e);
-            try
+            await ConsensusNodeTests.WithNodes("read", user, 60, async (driver, name, directory) =>
             {
-                await driver.Start();
                 var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", user);
 
                 // the content as the storage service of the second node keeps it
@@ -51,13 +38,7 @@ namespace Security.Tests.BRIVOTEC
                 Assert.True(await client.Head(content.ToSHA256()));
                 Assert.False(await client.Head(unknown));
                 Assert.Equal(new[] { unknown }, await client.Head(new[] { content.ToSHA256(), unknown }));
-            }
-            finally
-            {
-                await driver.Stop();
-                ContingentManifestCache.Instance.SearchPath.Remove(directory);
-                Directory.Delete(directory, true);
-            }
+            });
         }
     }
 }
