@@ -11,6 +11,7 @@ using global::DORLERIA.Collections;
 using global::DORLERIA.Collections.Data;
 using global::DORLERIA.Security;
 using global::DORLERIA.Security.Data;
+using global::Security.Context;
 
 using Xunit;
 
@@ -29,19 +30,28 @@ namespace Security.Tests.Chat
             if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
         }
 
-        [Fact]
-        public async Task ATestSchemeAccountIsOpenedAndReportsItsStatus()
+        /// <summary>
+        /// The wallet's owner: the credential "erin" made in <paramref name="dir"/> (beside its accounts
+        /// folder) and opened.
+        /// </summary>
+        internal static ISecurityContext Owner(string dir, string repositoryuri)
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "accounts"));
+            Directory.CreateDirectory(Path.Combine(dir, "accounts"));
             var protection = new PfxProtectionService();
             protection.CreateCredential(new CredentialParameters
             {
                 Name = "erin",
-                SecurityDirectory = _dir,
+                SecurityDirectory = dir,
                 Password = PasswordFactory.FromPlainText("secret"),
-                RepositoryURI = "https://127.0.0.1:4712/",
+                RepositoryURI = repositoryuri,
             });
-            var owner = protection.Load(Path.Combine(_dir, "erin.pfx"), "secret");
+            return protection.Load(Path.Combine(dir, "erin.pfx"), "secret");
+        }
+
+        [Fact]
+        public async Task ATestSchemeAccountIsOpenedAndReportsItsStatus()
+        {
+            var owner = Owner(_dir, "https://127.0.0.1:4712/");
 
             using (var ws = new DORLERIAWorkspace())
             {

@@ -58,20 +58,12 @@ namespace Security.Tests.Chat
         [Fact]
         public async Task VouchersAreTransferredFromOneTestSchemeAccountToAnotherAndReceived()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "accounts"));
-            var protection = new PfxProtectionService();
-            protection.CreateCredential(new CredentialParameters
-            {
-                Name = "erin",
-                SecurityDirectory = _dir,
-                Password = PasswordFactory.FromPlainText("secret"),
-                RepositoryURI = "https://127.0.0.1:4712/",
-            });
+            var owner = WalletManagerTests.Owner(_dir, "https://127.0.0.1:4712/");
 
             using (var workspace = new DORLERIAWorkspace())
             using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
             {
-                workspace.DefaultSecurity = protection.Load(Path.Combine(_dir, "erin.pfx"), "secret");
+                workspace.DefaultSecurity = owner;
                 await workspace.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "@" });
                 server.Start();
                 var location = $"http://127.0.0.1:{server.Port}/";

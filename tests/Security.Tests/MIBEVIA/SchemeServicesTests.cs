@@ -41,15 +41,7 @@ namespace Security.Tests.MIBEVIA
         [Fact]
         public async Task AnAccountIsOpenedAndAVoucherMintedThroughTheMinterAndValidator()
         {
-            Directory.CreateDirectory(Path.Combine(_dir, "accounts"));
-            var protection = new PfxProtectionService();
-            protection.CreateCredential(new CredentialParameters
-            {
-                Name = "erin",
-                SecurityDirectory = _dir,
-                Password = PasswordFactory.FromPlainText("secret"),
-            });
-            var owner = protection.Load(Path.Combine(_dir, "erin.pfx"), "secret");
+            var owner = global::Security.Tests.Chat.WalletManagerTests.Owner(_dir, null);
 
             var accept = ServicePointManager.ServerCertificateValidationCallback;
             ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
