@@ -90,6 +90,18 @@ namespace DORLERIA.Shell
                 }
             }
 
+            // A collection with collection security (a conversation) gives its protection key to each of its
+            // participants, so that their replication of the collection decodes what the others push.
+            if (source.HasCollectionSecurity && source.Sharing != null)
+            {
+                foreach (var repository in repositories)
+                {
+                    var colsec = await DORLERIASecurityOperations.AcquireCollectionSecurity(actor, source.CollectionURI, repository);
+                    await colsec.ApplySharingGroup(source.Sharing, resolver);
+                    await colsec.Update();
+                }
+            }
+
             source.ReportPublication(result);
             foreach (var sp in GetParticipantsToNotify(source))
             {
