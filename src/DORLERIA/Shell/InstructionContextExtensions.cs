@@ -490,12 +490,14 @@ namespace DORLERIA.Shell
                 }
 
                 // mentry is dereferenced without a null check, which relies on GetSearchEntry
-                // always returning an entry.
+                // always returning an entry. A user manifest published without a display name
+                // ("publish -u" without -d) names the sender by its UPN.
+                var umanifest = uentry?.Manifest;
                 ic.Print(string.Format("  |{0}|{1,8}|{2,-30}|{3}",
                     mresult.ContentKey.To7String(),
                     mresult.PublicationKey?.To7String(),
                     mentry.Manifest?.DisplayName,
-                    uentry?.Manifest?.DisplayName ?? $"(user {senderupn.Quote()} manifest unavailable)"));
+                    umanifest == null ? $"(user {senderupn.Quote()} manifest unavailable)" : umanifest.DisplayName ?? umanifest.PublicationIdentifier));
 
                 if (showmanifest &&
                     mentry.Manifest != null)

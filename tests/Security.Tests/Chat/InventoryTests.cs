@@ -310,6 +310,7 @@ namespace Security.Tests.Chat
 
                 Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"carol\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
                 SignIn(shell, "carol");
+                Run(shell, "publish -u");
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
                 var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
@@ -325,7 +326,10 @@ namespace Security.Tests.Chat
                 var listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
                 Assert.Equal("hello", (string)listed["DisplayName"]);
                 Assert.StartsWith("carol/", (string)listed["Sender"]);
-                Assert.Contains("hello", Run(shell, "ml"));
+                // the sender published his user manifest without a display name: "ml" names him by his UPN
+                var ml = Run(shell, "ml");
+                Assert.Contains("|hello", ml);
+                Assert.Contains("|" + (string)listed["Sender"], ml);
                 var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
                 Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);
                 Assert.Contains("hello dave", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
