@@ -103,7 +103,7 @@ namespace DORLERIA.FileSystems
 
 		public RepositoryLocatorList RepositoryBindings => GetRepositoryBindings();
 
-		protected ISecurityContext Security { get; }
+		protected internal ISecurityContext Security { get; }
 
 		protected TimerScheduler Timers => TimerScheduler.Instance;
 

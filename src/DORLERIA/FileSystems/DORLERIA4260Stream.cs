@@ -194,6 +194,8 @@ namespace DORLERIA.FileSystems
             // Read contexts include the publication repositories, so content can be found in any
             // of them.
             RepositoryReadContext context = base.CreateRepositoryContext().WithRepositories(Repositories);
+            // Downloads ask as the collection's user, as its replicators do.
+            context.Security = Parent.Security;
             return context;
         }
 

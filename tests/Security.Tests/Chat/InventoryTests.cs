@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia" });
                 Server.Start();
             }
 
@@ -220,6 +220,21 @@ namespace Security.Tests.Chat
             {
                 SignIn(shell, "nina");
                 Assert.Contains("/files", Run(shell, "lscol"));
+            }
+        }
+
+        [Fact]
+        public void AFileOfTheInventoryReadsBackFromTheHostAfterPurgeAllEmptiedTheLocalStreamCache()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"pia\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "pia");
+                Run(shell, "write @/kept.txt read again from the host");
+                Run(shell, "push");
+                Run(shell, "purge -all");
+                // the stream is downloaded again as the signed-in user (anonymously the host refused it, E4914-04)
+                Assert.Contains("read again from the host", Run(shell, "cat @/kept.txt"));
             }
         }
 

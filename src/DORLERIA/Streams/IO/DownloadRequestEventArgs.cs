@@ -5,6 +5,7 @@ using DORLERIA.Streams.Data;
 using DORLERIA.Streams.Diagnostics;
 using DORLERIA.Streams.IO.Contexts;
 using Common;
+using Security.Context;
 
 namespace DORLERIA.Streams.IO
 {
@@ -13,6 +14,8 @@ namespace DORLERIA.Streams.IO
         public RepositoryLocatorList Repositories { get; }
 
         public byte[] StreamKey { get; }
+
+        public ISecurityContext Security { get; set; }
 
         public DownloadRequestEventArgs(byte[] streamkey)
         {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DORLERIA.Repositories;
+using Security.Context;
 
 namespace DORLERIA.Streams.IO.Contexts
 {
@@ -9,6 +10,11 @@ namespace DORLERIA.Streams.IO.Contexts
     public class RepositoryReadContext : IoContext
     {
         public RepositoryLocatorList Repositories { get; }
+
+        /// <summary>
+        /// The user the downloads under this context ask the repositories as; null asks anonymously.
+        /// </summary>
+        public ISecurityContext Security { get; set; }
 
         public RepositoryReadContext(string label = null, IoContext parent = null) : base(label, parent)
         {
@@ -47,6 +53,8 @@ namespace DORLERIA.Streams.IO.Contexts
             base.ProcessDownloadRequest(result);
             // Local repositories are added after those the base contributes.
             result.Repositories.AddRange(Repositories.Locators);
+            // The chain is walked from the innermost context, whose security is kept.
+            result.Security = result.Security ?? Security;
         }
 
         private void AddRepository(IRepositoryLocator repository)

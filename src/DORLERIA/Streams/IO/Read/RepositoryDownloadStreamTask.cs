@@ -6,6 +6,7 @@ using DORLERIA.Repositories;
 using DORLERIA.Streams.Abstract;
 using Common;
 using DORLERIA.Extensions;
+using Security.Context;
 
 namespace DORLERIA.Streams.IO.Read
 {
@@ -15,17 +16,20 @@ namespace DORLERIA.Streams.IO.Read
     /// </summary>
     internal class RepositoryDownloadStreamTask : RepositoryReadTask
     {
-        public RepositoryDownloadStreamTask(IRepositoryLocator repository, byte[] streamkey)
+        public RepositoryDownloadStreamTask(IRepositoryLocator repository, byte[] streamkey, ISecurityContext security = null)
         {
             // The local repository is never a download source.
             Check(!repository.IsLocalRepository(), "E4313-08: remote repository required.");
             this.Repository = repository;
             this.StreamKey = streamkey;
+            this.Security = security;
         }
 
         protected IRepositoryLocator Repository { get; }
 
         protected byte[] StreamKey { get; }
+
+        protected ISecurityContext Security { get; }
 
         public override void Begin()
         {
@@ -39,7 +43,7 @@ namespace DORLERIA.Streams.IO.Read
             try
             {
                 Repository.GetRepositoryService<IStreamRepositoryAsync>(
-                    out IStreamRepositoryAsync repository);
+                    out IStreamRepositoryAsync repository, Security);
 
                 content = await repository.Get(StreamKey);
                 return;

@@ -4,6 +4,7 @@ using System.IO.Compression;
 using System.Threading.Tasks;
 
 using Common;
+using Security.Context;
 using Security.Streams;
 using DORLERIA.Streams.Abstract;
 using DORLERIA.Streams.Data;
@@ -65,6 +66,7 @@ namespace DORLERIA.Streams.IO.Read
         {
             var evargs = CIO.TriggerDownloadRequest2(this.StreamKey);
             DownloadLocations = evargs.Repositories;
+            DownloadSecurity = evargs.Security;
             DownloadTryNext();
         }
 
@@ -77,7 +79,7 @@ namespace DORLERIA.Streams.IO.Read
 
             if (null != location)
             {
-                RepositoryDownloadStreamTask task = new RepositoryDownloadStreamTask(location, this.Segment.StreamKey);
+                RepositoryDownloadStreamTask task = new RepositoryDownloadStreamTask(location, this.Segment.StreamKey, DownloadSecurity);
                 CIO.RegisterTask(task);
                 task.Start().ContinueWith(DownloadCompleted);
             }
@@ -102,6 +104,8 @@ namespace DORLERIA.Streams.IO.Read
         }
 
         protected RepositoryLocatorList DownloadLocations { get; private set; }
+
+        protected ISecurityContext DownloadSecurity { get; private set; }
 
         protected Stream ProtectStream { get; private set; }
 
