@@ -578,7 +578,7 @@ namespace DORLERIA.Security.Collections
 
             try
             {
-                context = new RepositoryReadContext().WithRepository(Repository);
+                context = new RepositoryReadContext() { Security = Security }.WithRepository(Repository);
                 cset = PublicationLoader.LoadPublicationChangeSet(mpub, Repository);
                 username = Security.UserName;
 
