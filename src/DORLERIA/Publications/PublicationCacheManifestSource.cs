@@ -42,7 +42,8 @@ namespace DORLERIA.Publications
         public PublicationCacheManifestSource(IManifestCache cache)
         {
             this.Cache = cache ?? throw new ArgumentNullException(nameof(cache));
-            this.Projector = new PublicationCacheProjector();
+            // It reads as the signed-in user, the default security of the cache's collection manager.
+            this.Projector = new PublicationCacheProjector(() => (cache as IServiceProvider).TryGetService<ICollectionManager>()?.DefaultSecurity);
             // The handler is attached to a static event, so the event keeps this source reachable
             // for the life of the process.
             PublicationCache.EntryInvalidated += this.OnPublicationCacheEntryInvalidated;

@@ -12,6 +12,8 @@ using DORLERIA.Interfaces;
 using DORLERIA.Streams;
 using DORLERIA.Diagnostics;
 
+using Security.Context;
+
 namespace DORLERIA.Publications
 {
     /// <summary>
@@ -28,6 +30,10 @@ namespace DORLERIA.Publications
         public IRepositoryLocator DefaultRepository => null;
         public IFileSystemProjector FS => this;
         protected int ID { get; }
+        /// <summary>
+        /// The user the publications' content is downloaded as: the signed-in user; null asks anonymously.
+        /// </summary>
+        protected ISecurityContext Security => _security?.Invoke();
         public INamespaceIO IO => this;
         /// <summary>
         /// This identifier is what the projector reports as its URI, although it shows cached
@@ -36,9 +42,10 @@ namespace DORLERIA.Publications
         string IFileSystemProjector.URI => "dorleria:search-results";
         #endregion
         #region Constructors
-        public PublicationCacheProjector() : base()
+        public PublicationCacheProjector(Func<ISecurityContext> security = null) : base()
         {
             ID = ObjectIDFactory.Allocate();
+            _security = security;
         }
         #endregion
         #region Overrides
@@ -50,6 +57,7 @@ namespace DORLERIA.Publications
         #endregion
 
         #region Private Members
+        readonly Func<ISecurityContext> _security;
         /// <summary>
         /// Verbose tracing flag.
         /// </summary>
@@ -120,7 +128,7 @@ namespace DORLERIA.Publications
             // Only file changes with stream content can be opened; directories and files without
             // stream content are reported as not found.
             if (change != null && change.Kind == Template.file && change.Content is IStreamContent content)
-                result = DORLERIAStreamFactory.OpenFile(change, source);
+                result = DORLERIAStreamFactory.OpenFile(change, source, Security);
             else
                 throw new FileNotFoundException($"E4436-03: file {pathspec.Quote()} was not found.");
 
@@ -209,14 +217,14 @@ namespace DORLERIA.Publications
                 {
                     // This blocks on the content's change set task until the manifest has been
                     // read and deserialized.
-                    var manifest = pentry.Content.ChangeSet.Result;
+                    var manifest = pentry.Content.GetChangeSet(Security).Result;
 
                     result.WithElements(manifest.CloneElements(depth));
                 }
             }
             else
             {
-                var manifest = pentry.Content.ChangeSet.Result;
+                var manifest = pentry.Content.GetChangeSet(Security).Result;
                 var change = manifest.ExtractChange(relpath);
 
                 if (change != null)

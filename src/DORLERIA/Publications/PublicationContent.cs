@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 
 using Common;
+using Security.Context;
 using Security.Interfaces;
 
 using DORLERIA.Serialization;
@@ -30,7 +31,7 @@ namespace DORLERIA.Publications
     public class PublicationContent
     {
         #region Fields
-        readonly Lazy<Task<ChangeSet>> _changeset;
+        Task<ChangeSet> _changeset;
         readonly Lazy<Task<IStreamLocator>> _locator;
         #endregion
         #region Properties
@@ -45,10 +46,15 @@ namespace DORLERIA.Publications
         /// manifest. The value is set when the content is created.</remarks>
         public PublicationManifestHeader Header { get; }
         /// <summary>
-        /// Gets a task representing the asynchronous retrieval of the change set.
+        /// Gets a task representing the asynchronous retrieval of the change set, downloaded as the given reader
+        /// (null asks the repositories anonymously).
         /// </summary>
-        /// <remarks>The task is created on first access and its result is reused afterwards.</remarks>
-        public Task<ChangeSet> ChangeSet => _changeset.Value;
+        /// <remarks>The task is created on the first call and its result is reused afterwards.</remarks>
+        public Task<ChangeSet> GetChangeSet(ISecurityContext reader)
+        {
+            lock (_locator)
+                return _changeset = _changeset ?? ReadChangeSet(reader);
+        }
         /// <summary>
         /// Gets a task that represents the asynchronous retrieval of the stream locator.
         /// </summary>
@@ -66,9 +72,8 @@ namespace DORLERIA.Publications
         {
             this.Entry = entry;
             this.Header = header;
-            // Both tasks are created on first access and then reused; a faulted task stays cached
-            // on this instance.
-            _changeset = new Lazy<Task<ChangeSet>>(GetChangeSet);
+            // Both tasks are created on first access (the change set's in GetChangeSet) and then
+            // reused; a faulted task stays cached on this instance.
             _locator = new Lazy<Task<IStreamLocator>>(ValidateStreamLocator);
         }
         #endregion
@@ -90,8 +95,9 @@ namespace DORLERIA.Publications
         /// </summary>
         /// <remarks>This method asynchronously deserializes the change set from the stream referenced by the
         /// locator.</remarks>
+        /// <param name="reader">The user the content stream's downloads ask the repositories as.</param>
         /// <returns>A task that represents the asynchronous operation. The task result contains the ChangeSet.</returns>
-        async Task<ChangeSet> GetChangeSet()
+        async Task<ChangeSet> ReadChangeSet(ISecurityContext reader)
         {
             // The locator task is awaited first because the content stream needs the resolved
             // locator.
@@ -107,7 +113,7 @@ namespace DORLERIA.Publications
 
                 using (var buffer = new MemoryStream())
                 {
-                    using (var source = new PublicationContentStream(this, locator))
+                    using (var source = new PublicationContentStream(this, locator) { Security = reader })
                     {
                         // The whole stream is buffered in memory before it is deserialized.
                         await source.CopyToAsync(buffer);

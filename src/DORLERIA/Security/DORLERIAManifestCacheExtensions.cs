@@ -4,6 +4,7 @@ using DORLERIA.Manifest;
 using DORLERIA.Publications;
 using DORLERIA.Security.Data;
 using DORLERIA.Streams;
+using Common;
 using System;
 using System.Threading.Tasks;
 
@@ -24,7 +25,8 @@ namespace DORLERIA.Security
             Change file = mentry.Self.ExtractChange(filename);
             if (file != null)
             {
-                result = await DORLERIAStreamFactory.ReadFileBytesAsync(file, bs);
+                // downloaded as the signed-in user (the default security of the cache's collection manager)
+                result = await DORLERIAStreamFactory.ReadFileBytesAsync(file, bs, mentry.Parent.TryGetService<ICollectionManager>()?.DefaultSecurity);
             }
 
             return result;

@@ -11,6 +11,7 @@ using DORLERIA.Streams.IO.Contexts;
 using DORLERIA.Streams.Segments;
 using System.Threading.Tasks;
 using System.Linq;
+using Security.Context;
 
 namespace DORLERIA.Streams
 {
@@ -73,6 +74,11 @@ namespace DORLERIA.Streams
     public override long Position { get => _position; set => Seek(value, SeekOrigin.Begin); }
 
     public IRepositoryLocator Repository => _repository.Value;
+
+    /// <summary>
+    /// The user the stream's downloads ask the repositories as; null asks anonymously.
+    /// </summary>
+    public ISecurityContext Security { get; set; }
 
     /// <summary>
     /// Stream locator.
@@ -718,6 +724,7 @@ namespace DORLERIA.Streams
       // constructor.
       result = result.WithRepositoryBindings(BindingSourceLocator);
       result = result.WithRepositoryBindings(BindingSourceGiven);
+      result.Security = Security;
       return result;
     }
 

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using Security.Context;
 
 namespace DORLERIA.Streams
 {
@@ -12,13 +13,13 @@ namespace DORLERIA.Streams
     /// Only changes whose Content is IStreamContent can be opened; anything else throws
     /// ArgumentException.
     /// </summary>
-    public static Stream OpenFile(this Change element, IRepositoryBindingSource bs = null)
+    public static Stream OpenFile(this Change element, IRepositoryBindingSource bs = null, ISecurityContext security = null)
     {
       Stream result;
       object value = element.Content;
       if (value is IStreamContent content)
       {
-        result = OpenFile(content, bs);
+        result = OpenFile(content, bs, security);
       }
       else
       {
@@ -27,7 +28,7 @@ namespace DORLERIA.Streams
       return result;
     }
 
-    public static Stream OpenFile(this IStreamContent content, IRepositoryBindingSource bs = null)
+    public static Stream OpenFile(this IStreamContent content, IRepositoryBindingSource bs = null, ISecurityContext security = null)
     {
       Stream result;
 
@@ -46,7 +47,7 @@ namespace DORLERIA.Streams
       else if (content != null && LocatorFormatter.FromSourceString(content.Source, null) is IStreamLocator locator)
       {
         // Locator-based content always opens read-only, so writing to the result throws.
-        result = new DORLERIAStream(locator: locator, forreadonly: true, bindingsource: bs);
+        result = new DORLERIAStream(locator: locator, forreadonly: true, bindingsource: bs) { Security = security };
       }
       else
       {
@@ -73,10 +74,10 @@ namespace DORLERIA.Streams
     }
 
     public static async Task<byte[]> ReadFileBytesAsync(this Change item, 
-      IRepositoryBindingSource bs = null)
+      IRepositoryBindingSource bs = null, ISecurityContext security = null)
     {
       byte[] content;
-      using (Stream s = item.OpenFile(bs))
+      using (Stream s = item.OpenFile(bs, security))
       {
         using (MemoryStream sbuffer = new MemoryStream())
         {

@@ -20,8 +20,8 @@ namespace DORLERIA.Collections.Entries
 
         public PublicationCacheCollectionEntry(ICollectionPresenter parent, string uri) : base(parent, uri)
         {
-            // The projector is created on first use of FS or IO.
-            _projector = new Lazy<PublicationCacheProjector>(() => new PublicationCacheProjector());
+            // The projector is created on first use of FS or IO; it reads as the mount's user.
+            _projector = new Lazy<PublicationCacheProjector>(() => new PublicationCacheProjector(() => Security));
             this.AddHandler<AcquireEvent>(this.ProcessAcquire);
         }
 
