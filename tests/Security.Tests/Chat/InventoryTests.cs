@@ -361,7 +361,7 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
-        public void TheRecipientReadsAMessageInThePublicationCacheAfterPurgeAllEmptiedTheLocalStreamCache()
+        public void TheRecipientReadsAMessageInThePublicationCacheAfterPurgeEmptiedItsLocalStreams()
         {
             using (var shell = Start())
             {
@@ -370,9 +370,9 @@ namespace Security.Tests.Chat
                 SignIn(shell, "pcbert");
                 JToken listed = null;
                 Assert.True(SpinWait.SpinUntil(() => (listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].FirstOrDefault()) != null, 30000));
-                Run(shell, "purge -all");
-                // the manifest and the body are downloaded again as the recipient (anonymously the host refused them, E4914-04)
-                Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
+                // the publication cache's streams leave the local stream cache: the body is downloaded again as the
+                // recipient (anonymously the host refused it, E4914-04, and the read answered E5015-17)
+                Run(shell, "purge ~ -all");
                 Assert.Contains("hello pcbert", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
             }
         }
