@@ -781,16 +781,19 @@ namespace Communication.Client.WebSocket
         }
 
         private readonly Queue<Frame> _sendqueue;
+        private bool _sending;
 
         private void SendEnqueue(Frame frame)
         {
             bool sendflush;
             lock (_sendqueue)
             {
-                // Only the enqueue that finds the queue empty starts a flush, so a single writer
+                // Only the enqueue that finds no writer at work starts a flush, so a single writer
                 // drains the queue in order. A frame added while the last one is being written is
-                // picked up by that same loop.
-                sendflush = _sendqueue.Count == 0;
+                // picked up by that same loop (the TLS stream refuses a nested write: a heartbeat
+                // pong then failed the request written beside it).
+                sendflush = !_sending;
+                _sending = true;
                 _sendqueue.Enqueue(frame);
             }
 
@@ -808,6 +811,11 @@ namespace Communication.Client.WebSocket
                 if (0 < _sendqueue.Count)
                 {
                     result = _sendqueue.Dequeue();
+                }
+                else
+                {
+                    // The writer stops with the queue empty; the next enqueue starts a new one.
+                    _sending = false;
                 }
             }
             return result;

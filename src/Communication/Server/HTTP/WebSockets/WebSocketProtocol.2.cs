@@ -523,6 +523,9 @@ namespace Communication.Server.HTTP.WebSockets
 
         private bool _lowread;
 
+        /// <summary>The last write given to the socket; the next one starts when it has ended.</summary>
+        private Task _writing = Task.CompletedTask;
+
         private async void ReadSocketStart()
         {
             try
@@ -724,8 +727,12 @@ namespace Communication.Server.HTTP.WebSockets
             var s = Context.Socket;
             if (s != null)
             {
+                // One write at a time: a ping or pong due while a response is written goes out
+                // after it (the TLS stream refuses a nested write, and that error closed the
+                // connection under the client's next request).
+                _writing = _writing.ContinueWith(u => s.WriteAsync(tosend.Array, tosend.Offset, tosend.Count), TaskScheduler.Default).Unwrap();
                 // turn off lint, because we handle all exceptions
-                s.WriteAsync(tosend.Array, tosend.Offset, tosend.Count).ContinueWith(t =>
+                _writing.ContinueWith(t =>
                 {
                     if (WriteComplete(t, e)) { }
                 }); 
