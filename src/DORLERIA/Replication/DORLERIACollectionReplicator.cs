@@ -47,6 +47,7 @@ namespace DORLERIA.Replication
         private readonly WaitableEventQueue<CloseEvent> _closewaiters;
         private readonly object _syncroot = new object();
         private IPublicationManifest _publicationmanifest;
+        private INotificationService _notify;
         private ICollectionProtectionKey _newestcpk;
         private DateTime _lastrnotify;
         private bool _notifypending;
@@ -126,6 +127,10 @@ namespace DORLERIA.Replication
                 case Working c: ActionStart(c.Trigger); break;
                 case Failed f: OnEnterFailed(f); break;
                 case Closed c:
+                    // The listener goes with the close, so the notification service no longer
+                    // holds (and notifies) a closed replicator once the collection mounts again.
+                    try { _notify?.UnRegisterListener(CollectionKey, OnRepositoryNotification); }
+                    catch (Exception x) { Warning(true, $"W4554-05: replicator notification removal failed: {x.Message}", x); }
                     // Releases every Close() or Dispose() caller waiting for the shutdown.
                     _closewaiters.Complete();
                     if (c.ShouldDispose)
@@ -486,7 +491,7 @@ namespace DORLERIA.Replication
             try
             {
                 Trace(Verbose, $"W4553-06: DORLERIA replicator install notification listener ...", new { Collection = CollectionKey, Repository = Repository.Location }.ToDebugString());
-                INotificationService notify = await Repository.GetProperty<INotificationService>(Security);
+                INotificationService notify = _notify = await Repository.GetProperty<INotificationService>(Security);
                 await notify.RegisterListener(CollectionKey, OnRepositoryNotification);
             }
             catch (Exception x)

@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,rita" });
                 Server.Start();
             }
 
@@ -265,6 +265,34 @@ namespace Security.Tests.Chat
                 Assert.True(unmount.Wait(TimeSpan.FromSeconds(60)), "unmount not completed");
                 Assert.NotSame(earlier, again.Result);
                 Assert.Same(again.Result, shell.Workspace.OpenCollection(new[] { "files" }));
+            }
+        }
+
+        /// <summary>Counts the host's notifications that found a replicator closed (W4035-06).</summary>
+        private class NotifiedWhenClosed : global::Common.Logging.ILogFollower
+        {
+            public int Count;
+
+            public void Submit(global::Common.Logging.ILogMessage log, global::Common.Logging.LogMessageSubmitOptions options)
+            {
+                if (log.Header.Contains("W4035-06") && log.Header.Contains("[NotifyEvent]") && log.Header.Contains("[Closed]")) Interlocked.Increment(ref Count);
+            }
+        }
+
+        [Fact]
+        public void AClosedReplicatorIsNoLongerNotifiedByTheHost()
+        {
+            var closed = new NotifiedWhenClosed();
+            global::Common.Logging.LogContext.Default.AddFollower(closed);
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"rita\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "rita");
+                Run(shell, "write @/notes.txt pushed at the close");
+                // the close's last push attaches to the inventory's anchor, of which the host then notifies its listeners
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "rita");
+                Assert.False(SpinWait.SpinUntil(() => closed.Count > 0, 5000));
             }
         }
 

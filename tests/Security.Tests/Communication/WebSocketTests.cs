@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -211,6 +212,72 @@ namespace Security.Tests.Communication
                     Assert.Equal("HELLO", Encoding.ASCII.GetString(answer));
                 }
             }
+        }
+
+        /// <summary>
+        /// A connection whose stream refuses a write while another one is under way, as Mono's TLS
+        /// stream does ("Invalid nested call"); its first write lasts until the test ends it, and the
+        /// ping timer is the test's to fire.
+        /// </summary>
+        private class HeldConnection : Stream, IRawSocketContext
+        {
+            public readonly TaskCompletionSource<int> FirstWrite = new TaskCompletionSource<int>();
+            public readonly List<byte> Written = new List<byte>();
+            public Action Ping;
+            private Task _pending;
+
+            public int ID => 1;
+            public Stream Socket => this;
+            public bool IsConnected => true;
+            public void SwitchToRawMode(IRawSocketService service, object rsparam = null) { }
+            public void SetTimeout(object key, double timeout, Action action) => Ping = action;
+            public void ClearTimeout(object key) { }
+            public void ExtendSession() { }
+
+            public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                lock (Written)
+                {
+                    if (_pending != null && !_pending.IsCompleted) return Task.FromException(new InvalidOperationException("Invalid nested call."));
+                    Written.AddRange(buffer.Skip(offset).Take(count));
+                    return _pending = _pending == null ? FirstWrite.Task : Task.CompletedTask;
+                }
+            }
+
+            public override void Write(byte[] buffer, int offset, int count) { lock (Written) Written.AddRange(buffer.Skip(offset).Take(count)); }
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void APingDueWhileAnAnswerIsWrittenGoesOutAfterIt()
+        {
+            var connection = new HeldConnection();
+            var ws = new WebSocketProtocol(connection);
+            var closed = false;
+            ws.Closed += (sender, args) => closed = true;
+
+            var answer = Encoding.ASCII.GetBytes("answer");
+            ws.Write(answer, 0, answer.Length);
+            var flush = ws.FlushAsync();
+            Assert.True(SpinWait.SpinUntil(() => { lock (connection.Written) return connection.Written.Count > 0; }, 10000));
+
+            // the ping comes while the answer is still being written
+            connection.Ping();
+            Thread.Sleep(500);
+            connection.FirstWrite.SetResult(0);
+            Assert.True(flush.Wait(10000));
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (connection.Written) return connection.Written.Count == 2 + answer.Length + 2 || closed; }, 10000));
+            Assert.False(closed);
+            Assert.Equal(new byte[] { 0x81, 6 }.Concat(answer).Concat(new byte[] { 0x89, 0 }), connection.Written);
         }
 
         [Fact]
