@@ -36,11 +36,8 @@ namespace Security.Tests.Communication
                 => new CertificateValidationResult { Accepted = true, SecurityContext = p.Certificate.Subject };
         }
 
-        [Fact]
-        public void ServerCertificateWrapsTheConnectionInTlsAndTheClientCertificateIsChecked()
-        {
-            // A self-signed test certificate for CN=127.0.0.1 (PKCS#12, password "x").
-            var certificate = new X509Certificate2(Convert.FromBase64String(""
+        /// <summary>A self-signed test certificate for CN=127.0.0.1 (PKCS#12, password "x").</summary>
+        internal static X509Certificate2 Certificate() => new X509Certificate2(Convert.FromBase64String(""
             + "MIIJSQIBAzCCCQ8GCSqGSIb3DQEHAaCCCQAEggj8MIII+DCCA68GCSqGSIb3DQEHBqCCA6AwggOcAgEAMIIDlQYJKoZIhvcNAQcBMBwGCiqGSI"
             + "b3DQEMAQMwDgQI0VvmLzrvJ5wCAggAgIIDaJ+yKnunIXUm5GxnOGqB4xZwUrvXLHU2sFce3w4u0gSH86eDPERCXhO2hsWg6DOkRIB1KGp/Dmxy"
             + "KFAsfZrzzTOqYnVU+FAg7P+v2DK7+FX3irF5dCwdkClJqMmRlQ/oX7ZvgMDUPX+5nuw70f98SFBmgjXrw/bgt2wKW3ScAYqDZrXH5MawJExTV8"
@@ -70,6 +67,11 @@ namespace Security.Tests.Communication
             + "cYITTetdyYkH1+f3a7BgM8jjhegqfdj32Mq0NVIHYoqbxjLg7Y8V9JPxFBIxxpVyS44nCjppyJDVhTrWFlUBNrIvAKQiR1Ql2n6GbdOW1YtCua"
             + "0liArferfjuf1BuX6mKFo1OB0C60DVBw0aogGZqctgkiRDCup/+FV8C/MKmmhiO8wFR+HoOuSVz5ROwfCPsAYxJTAjBgkqhkiG9w0BCRUxFgQU"
             + "LYn+260qMDnaqx8ERm9v0YfDLSEwMTAhMAkGBSsOAwIaBQAEFKa1LXoO6/OVgXXzPCvAo3dRmpCBBAhiEgEC8eK7cAICCAA="), "x");
+
+        [Fact]
+        public void ServerCertificateWrapsTheConnectionInTlsAndTheClientCertificateIsChecked()
+        {
+            var certificate = Certificate();
 
             using (var server = new ClientCertificateServer { Address = IPAddress.Loopback, Port = 0, ServerCertificate = certificate })
             {

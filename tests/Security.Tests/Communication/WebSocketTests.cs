@@ -280,6 +280,60 @@ namespace Security.Tests.Communication
             Assert.Equal(new byte[] { 0x81, 6 }.Concat(answer).Concat(new byte[] { 0x89, 0 }), connection.Written);
         }
 
+        /// <summary>A client that accepts the test server's self-signed certificate.</summary>
+        private class TrustingClient : ClientWebSocket
+        {
+            public TrustingClient(string location) : base(new WebSocketConnectParameters { Location = location }) { }
+
+            protected override System.Net.Security.RemoteCertificateValidationCallback CertificateValidator => (sender, certificate, chain, errors) => true;
+        }
+
+        /// <summary>Reads every frame it is sent, and counts them.</summary>
+        private class CountingService : IRawSocketService
+        {
+            public event EventHandler Closed;
+
+            public int Frames;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var ws = new WebSocketProtocol(context);
+                    var buffer = new byte[1 << 16];
+                    while (true)
+                    {
+                        var frame = await ws.WaitForFrame();
+                        for (long n = 0; n < frame.PayloadLength;) n += await ws.ReadAsync(buffer, 0, buffer.Length);
+                        Interlocked.Increment(ref Frames);
+                    }
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void AFrameSentWhileALargeOneIsStillWrittenOverTlsFollowsIt()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0, ServerCertificate = HttpsServerTests.Certificate() })
+            {
+                server.Start();
+                var service = new CountingService();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => service));
+
+                using (var ws = new TrustingClient("https://127.0.0.1:" + server.Port + "/"))
+                {
+                    Assert.True(ws.ConnectAsync().Wait(15000));
+                    // the second frame comes while the first is still written (as a heartbeat pong beside a request)
+                    var large = ws.SendAsync(new ArraySegment<byte>(new byte[8 << 20]), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                    var small = ws.SendAsync(new ArraySegment<byte>(new byte[] { 1 }), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                    Assert.True(Task.WhenAll(large, small).Wait(60000));
+                    Assert.True(SpinWait.SpinUntil(() => service.Frames == 2, 30000));
+                }
+            }
+        }
+
         [Fact]
         public void ClientWebSocketTalksToTheServer()
         {
