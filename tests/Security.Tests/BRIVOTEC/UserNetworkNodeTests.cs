@@ -122,6 +122,16 @@ namespace Security.Tests.BRIVOTEC
         }
 
         [Fact]
+        public void TheAnswersOfTheResolversALookupAsksArriveTogetherAndAllCount()
+        {
+            // the resolvers' answers come in on several threads (a list filled by two at once threw)
+            var lookup = new global::BRIVOTEC.Network.Services.Resolver.Contexts.ElementContext(new ServiceResolverElement { ServiceName = "pair.test" });
+            Parallel.For(0, 4000, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i =>
+                lookup.AddResponse(new ServiceResolverElement { Endpoints = new System.Collections.Generic.List<ServiceEndpointDescriptor> { new ServiceEndpointDescriptor() } }));
+            Assert.Equal(4000, lookup.Endpoints.Count);
+        }
+
+        [Fact]
         public async Task ClientTransactsAStreamAcrossAdapters()
         {
             var ep = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());

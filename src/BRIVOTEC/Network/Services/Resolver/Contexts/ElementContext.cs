@@ -44,14 +44,17 @@ namespace BRIVOTEC.Network.Services.Resolver.Contexts
 
     /// <summary>
     /// Null or empty endpoint lists are ignored, so Endpoints stays null if no response carried
-    /// any.
+    /// any. The responses of the remote resolvers a lookup asks arrive on several threads.
     /// </summary>
     public void AddResponse(ServiceResolverElement sre)
     {
       if (0 < sre.Endpoints?.Count)
       {
-        Endpoints = Endpoints ?? new List<ServiceEndpointDescriptor>();
-        Endpoints.AddRange(sre.Endpoints);
+        lock (Items)
+        {
+          Endpoints = Endpoints ?? new List<ServiceEndpointDescriptor>();
+          Endpoints.AddRange(sre.Endpoints);
+        }
       }
     }
 
