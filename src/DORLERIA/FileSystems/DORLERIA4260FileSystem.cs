@@ -347,7 +347,7 @@ namespace DORLERIA.FileSystems
 					if(replicator != null)
 						await replicator.PushAsync();
 					else
-						throw new ArgumentException($"E4271-20: DORLERIA collection {CollectionName.Quote()} replicator {e.Repository.Location.Quote()} was not found.");
+						throw new ArgumentException($"E4271-20: DORLERIA collection {URI.Quote()} replicator {e.Repository.Location.Quote()} was not found.");
 					}
 				}
 			catch(Exception error2)
@@ -355,7 +355,7 @@ namespace DORLERIA.FileSystems
 				error2 = error2.PruneToSignificant();
 
 				// e.Repository is null for timer-triggered pushes, hence the null-conditional.
-				Warning(true, $"W5015-07: DORLERIA collection {CollectionName.Quote()} replicator {e.Repository?.Location.Quote()} failed:", error2);
+				Warning(true, $"W5015-07: DORLERIA collection {URI.Quote()} replicator {e.Repository?.Location.Quote()} failed:", error2);
 
 				error = error2;
 				}

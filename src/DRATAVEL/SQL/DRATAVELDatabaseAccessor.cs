@@ -136,9 +136,8 @@ namespace DRATAVEL.SQL
             };
 
             var keys = request.Affected?.StreamKeys ?? new List<byte[]> ();
-            var parameters = request.Parameters != null && request.Parameters.Count > 0
-                ? request.Parameters
-                : new List<RetentionParameters> { new RetentionParameters { ActionCode = request.Action } };
+            // the policies named as a PUT retains under them ("<user>:<group>", the user's own when none)
+            var parameters = RetentionAggregator.ValidateParameters (request.Parameters, Ticket, request.Action).ToList ();
 
             if (request.Action == RetentionAction.PolicyListing)
             {

@@ -195,15 +195,20 @@ namespace Security.Tests.Chat
                 Assert.Contains("\"Ready\"", Run(shell, "colstat"));
                 Assert.Contains(_host.Server.Location, Run(shell, "replstat @"));
                 Assert.Contains("CPK", Run(shell, "colsec @"));
-                // the host lists what the collection's storage group retains
-                Assert.Contains("D5054-14: Repository", Run(shell, "purge"));
                 Run(shell, "push");
                 Run(shell, "pull");
+                // the host lists what the collection's storage group retains (what the push retained)
+                Assert.Matches("D5054-14: Repository +[1-9]", Run(shell, "purge"));
                 // an option the command does not have and a collection that does not exist answer errors
                 var option = shell.Execute(new ShellCommandParameters { CommandText = "ps -i", WantOutput = true, NoThrow = true });
                 Assert.Contains("E4520-09", option.Error.Message);
                 var nocollection = shell.Execute(new ShellCommandParameters { CommandText = "colstat /no/such", WantOutput = true, NoThrow = true });
                 Assert.Contains("E4948-06", nocollection.Error.Message);
+                // a push to a repository the collection has no replicator for, and a mount path without a URI (a new one the host has not)
+                var norepository = shell.Execute(new ShellCommandParameters { CommandText = "push file:///no/such", WantOutput = true, NoThrow = true });
+                Assert.Contains("E4271-20", norepository.Error.Message);
+                var nouri = shell.Execute(new ShellCommandParameters { CommandText = "mount -f /nouri", WantOutput = true, NoThrow = true });
+                Assert.Contains("E4539-15", nouri.Error.Message);
 
                 // a notification the contact acquirer captures is stored in the inventory and listed
                 Post("{\"$type\":\"NotificationIndication\",\"Kind\":\"quasadex:c5117-03?u=frank\",\"Instance\":\"frank-1\"}");

@@ -185,7 +185,7 @@ namespace DORLERIA.Shell.Model
             // URIs whose scheme needs no repository can be mounted without "-r".
             if (repositories.Any() == false && this.IsRepositoryRequired(colluri))
             {
-                throw new ApplicationException($"E4520-03: repository required for mounting collection {this.CollectionURI.Quote()}.");
+                throw new ApplicationException($"E4520-03: repository required for mounting collection {colluri.OriginalString.Quote()}.");
             }
             mp = new CollectionMountParameters();
             mp.Repositories = repositories.Select(r => r.Location).ToList();
@@ -204,7 +204,7 @@ namespace DORLERIA.Shell.Model
                 mp.ConnectionString = workspace.DefaultConnectionString;
             }
             this.Trace(this.Verbose,
-                $"M4329-13: collection {this.CollectionURI.Quote()} mounting ...",
+                $"M4329-13: collection {colluri.OriginalString.Quote()} mounting ...",
                 mp.ToDebugString());
             var entry = await ic.Collections.Mount(colluri.OriginalString, mp);
             var projector = entry.FS;
