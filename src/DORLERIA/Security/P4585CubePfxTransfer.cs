@@ -234,7 +234,7 @@ namespace DORLERIA.Security
             var ag = new AnchorGenerator(result.TransferCode);
             var access = this.BuildAccessControl();
 
-            using (var client = ValidateClient())
+            var client = ValidateClient(); // the repository driver's own client, which its other users go on using: not disposed here
             {
                 using (var s = new MemoryStream(pfxcontent))
                 {
@@ -293,7 +293,7 @@ namespace DORLERIA.Security
             qparam.ContentIndex = ".";
             qparam.Fetch = 1;
 
-            using (var client = ValidateClient())
+            var client = ValidateClient(); // the repository driver's own client, which its other users go on using: not disposed here
             {
                 using (var s = new MemoryStream())
                 {

@@ -75,6 +75,9 @@ namespace Security.Tests.Chat
                 var export = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-export\",\"Password\":\"transfer\"}", "CredentialExportResult")["Items"].First();
                 var import = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-import\",\"TransferCode\":\"" + (string)export["TransferCode"] + "\",\"UserName\":\"ctcora\",\"Password\":\"transfer\"}", "CredentialStatus");
                 Assert.StartsWith("ctcora", (string)import["Items"].First()["UPN"]);
+                // the transfer leaves the repository driver's client open: the inventory still pushes to the host
+                Run(shell, "write @/transferred.txt x");
+                Run(shell, "push");
             }
         }
     }
