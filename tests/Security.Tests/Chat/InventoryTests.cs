@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia" });
                 Server.Start();
             }
 
@@ -229,6 +229,21 @@ namespace Security.Tests.Chat
         }
 
         [Fact]
+        public void AFileOfTheInventoryReadsBackFromTheHostAfterPurgeAllEmptiedTheLocalStreamCache()
+        {
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"pia\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "pia");
+                Run(shell, "write @/kept.txt read again from the host");
+                Run(shell, "push");
+                Run(shell, "purge -all");
+                // the stream is downloaded again as the signed-in user (anonymously the host refused it, E4914-04)
+                Assert.Contains("read again from the host", Run(shell, "cat @/kept.txt"));
+            }
+        }
+
+        [Fact]
         public void ALogoutDuringTheMountAndAnotherUsersSignInLeaveTheSignedInUsersInventoryMounted()
         {
             using (var shell = Start())
@@ -315,6 +330,7 @@ namespace Security.Tests.Chat
 
                 Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"carol\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
                 SignIn(shell, "carol");
+                Run(shell, "publish -u");
                 var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
                 Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
                 var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
@@ -330,7 +346,10 @@ namespace Security.Tests.Chat
                 var listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
                 Assert.Equal("hello", (string)listed["DisplayName"]);
                 Assert.StartsWith("carol/", (string)listed["Sender"]);
-                Assert.Contains("hello", Run(shell, "ml"));
+                // the sender published his user manifest without a display name: "ml" names him by his UPN
+                var ml = Run(shell, "ml");
+                Assert.Contains("|hello", ml);
+                Assert.Contains("|" + (string)listed["Sender"], ml);
                 var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
                 Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);
                 Assert.Contains("hello dave", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
