@@ -209,6 +209,8 @@ namespace Security.Tests.Chat
                 Assert.Contains("E4271-20", norepository.Error.Message);
                 var nouri = shell.Execute(new ShellCommandParameters { CommandText = "mount -f /nouri", WantOutput = true, NoThrow = true });
                 Assert.Contains("E4539-15", nouri.Error.Message);
+                // the failed mount's entry stays listed, as failed
+                Assert.Contains("Failed", Run(shell, "lscol"));
 
                 // a notification the contact acquirer captures is stored in the inventory and listed
                 Post("{\"$type\":\"NotificationIndication\",\"Kind\":\"quasadex:c5117-03?u=frank\",\"Instance\":\"frank-1\"}");

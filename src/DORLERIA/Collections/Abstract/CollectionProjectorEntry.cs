@@ -43,10 +43,10 @@ namespace DORLERIA.Collections.Abstract
 
 		/// <summary>
 		/// Reads through the shared manifest cache and blocks on its task, so the caller waits for
-		/// any pending load.
+		/// any pending load; an entry not (yet) shown at its path (mounting, failed) has none.
 		/// </summary>
 		public override IPublicationManifest? Manifest =>
-			Collections.ManifestCache.GetEntry(PresentationPath).Result?.Manifest;
+			IsReady ? Collections.ManifestCache.GetEntry(PresentationPath).Result?.Manifest : null;
 
 		protected CollectionProjectorEntry (ICollectionPresenter parent, string uri)
 			: base(parent,uri)
