@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia,rita,pcana,pcbert" });
                 Server.Start();
             }
 
@@ -290,6 +290,34 @@ namespace Security.Tests.Chat
             }
         }
 
+        /// <summary>Counts the host's notifications that found a replicator closed (W4035-06).</summary>
+        private class NotifiedWhenClosed : global::Common.Logging.ILogFollower
+        {
+            public int Count;
+
+            public void Submit(global::Common.Logging.ILogMessage log, global::Common.Logging.LogMessageSubmitOptions options)
+            {
+                if (log.Header.Contains("W4035-06") && log.Header.Contains("[NotifyEvent]") && log.Header.Contains("[Closed]")) Interlocked.Increment(ref Count);
+            }
+        }
+
+        [Fact]
+        public void AClosedReplicatorIsNoLongerNotifiedByTheHost()
+        {
+            var closed = new NotifiedWhenClosed();
+            global::Common.Logging.LogContext.Default.AddFollower(closed);
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"rita\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "rita");
+                Run(shell, "write @/notes.txt pushed at the close");
+                // the close's last push attaches to the inventory's anchor, of which the host then notifies its listeners
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "rita");
+                Assert.False(SpinWait.SpinUntil(() => closed.Count > 0, 5000));
+            }
+        }
+
         [Fact]
         public void TwoMessagesPostedOnTheRecipientsChannelAreBothListed()
         {
@@ -319,25 +347,34 @@ namespace Security.Tests.Chat
             }
         }
 
+        /// <summary>
+        /// The recipient publishes his user manifest, the sender adds him as a contact and sends him a message
+        /// ("hello"); the sender stays signed in.
+        /// </summary>
+        private void SendAMessage(DORLERIAShellProgram shell, string recipient, string sender, string content)
+        {
+            Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"" + recipient + "\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+            SignIn(shell, recipient);
+            var upn = (string)Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection")["Items"].Single()["Records"].Single()["UPN"];
+            Run(shell, "publish -u");
+            Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+
+            Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"" + sender + "\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+            SignIn(shell, sender);
+            Run(shell, "publish -u");
+            var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
+            Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
+            var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"" + content + "\"}";
+            var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
+            Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
+        }
+
         [Fact]
         public void TheRecipientOfAMessageSignsInInALaterRunListsAndReadsIt()
         {
             using (var shell = Start())
             {
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"dave\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
-                SignIn(shell, "dave");
-                var upn = (string)Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"identity-listing\"}", "ContactCollection")["Items"].Single()["Records"].Single()["UPN"];
-                Run(shell, "publish -u");
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
-
-                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"carol\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
-                SignIn(shell, "carol");
-                Run(shell, "publish -u");
-                var uri = (string)Done("{\"$type\":\"ChatManifestCommand\",\"Action\":\"contact-lookup\",\"LogicalPath\":\"" + upn + "\"}", "ContactRecord")["Items"].First()["WorkspaceURI"];
-                Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"contact-add\",\"LogicalPath\":\"@/contacts\",\"Argument\":\"" + uri + "\"}", "ChatWriteResult");
-                var message = ",\"AccessControl\":{\"Entries\":[{\"UserName\":\"" + upn + "\",\"Permission\":\"recipient\"}]},\"DisplayName\":\"hello\",\"Content\":\"hello dave\"}";
-                var draft = Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-update\",\"LogicalPath\":\"chat:message-drafts\"" + message, "ChatWriteResult");
-                Done("{\"$type\":\"ChatWriteCommand\",\"Action\":\"message-send\",\"LogicalPath\":\"" + (string)draft["Items"].First()["Destination"] + "\"" + message, "ChatWriteResult");
+                SendAMessage(shell, "dave", "carol", "hello dave");
                 var sent = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].Single();
                 Assert.Equal("Sent", (string)sent["MessageDisposition"]);
             }
@@ -355,6 +392,23 @@ namespace Security.Tests.Chat
                 var view = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-view\",\"PublicationIdentifier\":\"" + (string)listed["PublicationIdentifier"] + "\"}", "ChatReadResult");
                 Assert.Equal("body.html", (string)view["Items"].Single()["BaseItem"]["MainContentURI"]);
                 Assert.Contains("hello dave", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
+            }
+        }
+
+        [Fact]
+        public void TheRecipientReadsAMessageInThePublicationCacheAfterPurgeEmptiedItsLocalStreams()
+        {
+            using (var shell = Start())
+            {
+                SendAMessage(shell, "pcbert", "pcana", "hello pcbert");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "pcbert");
+                JToken listed = null;
+                Assert.True(SpinWait.SpinUntil(() => (listed = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"].FirstOrDefault()) != null, 30000));
+                // the publication cache's streams leave the local stream cache: the body is downloaded again as the
+                // recipient (anonymously the host refused it, E4914-04, and the read answered E5015-17)
+                Run(shell, "purge ~ -all");
+                Assert.Contains("hello pcbert", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -209,6 +210,126 @@ namespace Security.Tests.Communication
                     var answer = new byte[length];
                     for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
                     Assert.Equal("HELLO", Encoding.ASCII.GetString(answer));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A connection whose stream refuses a write while another one is under way, as Mono's TLS
+        /// stream does ("Invalid nested call"); its first write lasts until the test ends it, and the
+        /// ping timer is the test's to fire.
+        /// </summary>
+        private class HeldConnection : Stream, IRawSocketContext
+        {
+            public readonly TaskCompletionSource<int> FirstWrite = new TaskCompletionSource<int>();
+            public readonly List<byte> Written = new List<byte>();
+            public Action Ping;
+            private Task _pending;
+
+            public int ID => 1;
+            public Stream Socket => this;
+            public bool IsConnected => true;
+            public void SwitchToRawMode(IRawSocketService service, object rsparam = null) { }
+            public void SetTimeout(object key, double timeout, Action action) => Ping = action;
+            public void ClearTimeout(object key) { }
+            public void ExtendSession() { }
+
+            public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                lock (Written)
+                {
+                    if (_pending != null && !_pending.IsCompleted) return Task.FromException(new InvalidOperationException("Invalid nested call."));
+                    Written.AddRange(buffer.Skip(offset).Take(count));
+                    return _pending = _pending == null ? FirstWrite.Task : Task.CompletedTask;
+                }
+            }
+
+            public override void Write(byte[] buffer, int offset, int count) { lock (Written) Written.AddRange(buffer.Skip(offset).Take(count)); }
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => true;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public void APingDueWhileAnAnswerIsWrittenGoesOutAfterIt()
+        {
+            var connection = new HeldConnection();
+            var ws = new WebSocketProtocol(connection);
+            var closed = false;
+            ws.Closed += (sender, args) => closed = true;
+
+            var answer = Encoding.ASCII.GetBytes("answer");
+            ws.Write(answer, 0, answer.Length);
+            var flush = ws.FlushAsync();
+            Assert.True(SpinWait.SpinUntil(() => { lock (connection.Written) return connection.Written.Count > 0; }, 10000));
+
+            // the ping comes while the answer is still being written
+            connection.Ping();
+            Thread.Sleep(500);
+            connection.FirstWrite.SetResult(0);
+            Assert.True(flush.Wait(10000));
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (connection.Written) return connection.Written.Count == 2 + answer.Length + 2 || closed; }, 10000));
+            Assert.False(closed);
+            Assert.Equal(new byte[] { 0x81, 6 }.Concat(answer).Concat(new byte[] { 0x89, 0 }), connection.Written);
+        }
+
+        /// <summary>A client that accepts the test server's self-signed certificate.</summary>
+        private class TrustingClient : ClientWebSocket
+        {
+            public TrustingClient(string location) : base(new WebSocketConnectParameters { Location = location }) { }
+
+            protected override System.Net.Security.RemoteCertificateValidationCallback CertificateValidator => (sender, certificate, chain, errors) => true;
+        }
+
+        /// <summary>Reads every frame it is sent, and counts them.</summary>
+        private class CountingService : IRawSocketService
+        {
+            public event EventHandler Closed;
+
+            public int Frames;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var ws = new WebSocketProtocol(context);
+                    var buffer = new byte[1 << 16];
+                    while (true)
+                    {
+                        var frame = await ws.WaitForFrame();
+                        for (long n = 0; n < frame.PayloadLength;) n += await ws.ReadAsync(buffer, 0, buffer.Length);
+                        Interlocked.Increment(ref Frames);
+                    }
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void AFrameSentWhileALargeOneIsStillWrittenOverTlsFollowsIt()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0, ServerCertificate = HttpsServerTests.Certificate() })
+            {
+                server.Start();
+                var service = new CountingService();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => service));
+
+                using (var ws = new TrustingClient("https://127.0.0.1:" + server.Port + "/"))
+                {
+                    Assert.True(ws.ConnectAsync().Wait(15000));
+                    // the second frame comes while the first is still written (as a heartbeat pong beside a request)
+                    var large = ws.SendAsync(new ArraySegment<byte>(new byte[8 << 20]), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                    var small = ws.SendAsync(new ArraySegment<byte>(new byte[] { 1 }), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                    Assert.True(Task.WhenAll(large, small).Wait(60000));
+                    Assert.True(SpinWait.SpinUntil(() => service.Frames == 2, 30000));
                 }
             }
         }
