@@ -421,6 +421,11 @@ namespace DRATAVEL.Network
                         {
                             session.GeneralAccess = AccessPrivilege.Owner;
                         }
+                        // the session row is the common name's; a grant is kept under the qualified name
+                        else if (fcc.Dispatcher.CheckAccess(fcc.Ticket, PermissionLevel.ContentWrite))
+                        {
+                            session.GeneralAccess = AccessPrivilege.Write;
+                        }
                     }
                     else if (item is ServerStatus server)
                     {

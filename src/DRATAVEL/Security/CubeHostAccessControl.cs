@@ -38,7 +38,9 @@ namespace DRATAVEL.Security
 		public bool CheckAccess (IAuthorizationTicket ticket, PermissionLevel level)
 		{
 			var valid = false;
-			var rkeyname = ticket.UserName;
+			// Grants are stored under the qualified name "name/keyid" the client sends; the session
+			// keeps the certificate's common name and its key identifier apart.
+			var rkeyname = string.IsNullOrEmpty (ticket.KeyIdentifier) ? ticket.UserName : ticket.UserName + "/" + ticket.KeyIdentifier;
 			UserEntry entry;
 
 			lock (_usertable)

@@ -11,6 +11,7 @@ using DRATAVEL.Data;
 using DRATAVEL.Network;
 using Hosts.CubeHost;
 using Security;
+using Security.Context;
 
 using Xunit;
 
@@ -63,6 +64,48 @@ namespace Security.Tests.DRATAVEL
                         await client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 1, 2, 3 } });
                         var after = await client.Query(new QueryRequest(anchor).WithParameters(new QueryParameters { After = attachment.InsertTime }));
                         Assert.Empty(after.Attachments ?? new System.Collections.Generic.List<AttachResult>());
+                    }
+                }
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = accept;
+            }
+        }
+
+        [Fact]
+        public async Task AGrantToAQualifiedNameLetsThatUserWriteAndNoOtherUser()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "cube-host-" + Guid.NewGuid().ToString("N"));
+            var protection = new PfxProtectionService();
+            Func<string, ISecurityContext> credential = name =>
+            {
+                protection.CreateCredential(new CredentialParameters { Name = name, FileName = Path.Combine(directory, name + ".pfx"), Password = PasswordFactory.FromPlainText("x") });
+                return protection.OpenCredential(new CredentialParameters { FileName = Path.Combine(directory, name + ".pfx"), Password = PasswordFactory.FromPlainText("x") });
+            };
+            ISecurityContext owner = credential("cubeowner"), carol = credential("carol"), dave = credential("dave");
+            var anchor = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+
+            var accept = ServicePointManager.ServerCertificateValidationCallback;
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
+            try
+            {
+                using (var server = CubeHostProgram.CreateServer(new[] { "--data", directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "cubeowner" }))
+                {
+                    server.Start();
+                    // the supervisor grants write to carol's qualified name, as `rc -gw carol/<key id>` sends it
+                    using (var client = new CubeHttpClient { Location = server.Location, Credential = owner })
+                    {
+                        await client.Manifest(new ManifestRequest { Action = "register", ContentType = "cube/acl-4937-05", Content = System.Text.Encoding.UTF8.GetBytes("<AccessControl><grant name=\"" + carol.UserName + "\" access=\"Write\"/></AccessControl>") });
+                    }
+                    using (var client = new CubeHttpClient { Location = server.Location, Credential = carol })
+                    {
+                        Assert.Equal(AccessPrivilege.Write, (await client.Status()).Items.OfType<SessionStatus>().Single().GeneralAccess);
+                        await client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 1 } });
+                    }
+                    using (var client = new CubeHttpClient { Location = server.Location, Credential = dave })
+                    {
+                        await Assert.ThrowsAnyAsync<Exception>(() => client.Attach(anchor, new AttachParameters { ContentType = "text/plain", Index = "note", Content = new byte[] { 2 } }));
                     }
                 }
             }
