@@ -739,8 +739,11 @@ namespace DORLERIA.Shell.Model
                 this.Trace(this.Verbose, "M4532-16: DORLERIA capture MANIFEST " + mbuilder.Kind.ToString() + " to " + mbuilder.WorkingDirectory.Quote() + ":",
                                             mbuilder.ManifestToCapture.ToDebugString());
 
-                if (mbuilder.Save())
+                mbuilder.Save();
+                // the folder's manifest entry may have been read before its manifest existed
+                if (this.WorkingDirectory != null)
                 {
+                    ic.Collections.ManifestCache.Invalidate(this.WorkingDirectory.Segments, false);
                 }
             }
             else
