@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia,rita,pcana,pcbert" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia,rita,pcana,pcbert,sam" });
                 Server.Start();
             }
 
@@ -409,6 +409,28 @@ namespace Security.Tests.Chat
                 // recipient (anonymously the host refused it, E4914-04, and the read answered E5015-17)
                 Run(shell, "purge ~ -all");
                 Assert.Contains("hello pcbert", Run(shell, "cat /" + (string)listed["WorkspaceURI"] + "/body.html"));
+            }
+        }
+
+        [Fact]
+        public void AFolderPublishedToTheHostListsItsPublicationAndIsRecalledRightAway()
+        {
+            var files = Path.Combine(_dir, "pub");
+            System.IO.Directory.CreateDirectory(files);
+            File.WriteAllText(Path.Combine(files, "a.txt"), "alpha");
+            using (var shell = Start())
+            {
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-create\",\"UserName\":\"sam\",\"Password\":\"pw\",\"Repository\":\"" + _host.Server.Location + "\"}", "SecurityStatusCollection");
+                SignIn(shell, "sam");
+                // the chat's listing tells the host is writable for its supervisor, as the publish finds it
+                var listed = Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"repository-listing\",\"Repository\":\"" + _host.Server.Location + "\"}", "RepositoryCollection");
+                Assert.True((bool)listed["Items"].First()["Status"].Single(r => (string)r["Location"] == _host.Server.Location)["IsWritable"], listed.ToString());
+
+                Run(shell, "mount file://" + files + "/ -f /pub");
+                Run(shell, "publish /pub -t SharedFolder -d SamsFolder -r " + _host.Server.Location);
+                // the mount's manifest entry was read before the publish wrote manifest.xml
+                Assert.Contains("Published", Run(shell, "ps /pub"));
+                Assert.Contains("recalled", Run(shell, "recall /pub"));
             }
         }
     }

@@ -371,6 +371,7 @@ namespace Applications.Chat.Operations.Implementation
                 result.Owner = session.Owner;
                 result.SessionIdentifier = session.SessionIdentifier;
                 result.ConnectedAs = session.UserName;
+                result.IsWritable = session.CanWrite();
                 result.ActiveQuota = session.ActiveQuota;
                 result.AssertedQuota = session.AssertedQuota;
                 result.StorageKey = session.StorageKey?.ToBase32();
