@@ -33,6 +33,9 @@ namespace Security.Tests.Chat
                 var status = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"conversation-status\",\"LogicalPath\":\"/" + (string)listed["WorkspaceURI"] + "\"}", "CollectionStatus")["Items"].First();
                 Assert.Equal(uri, (string)status["CollectionURI"]);
                 var mount = (string)Done("{\"$type\":\"ChatCreateCommand\",\"Action\":\"mount\",\"CollectionURI\":\"" + uri + "\",\"CollectionTemplate\":\"ChatConversation\"}", "ChatCreateResult")["Items"].First()["PresentationPath"];
+                // her mount opens hal's conversation: it does not publish it again under her name (her listing's Sent)
+                var messages = Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"message-listing\"}", "MessageCollection")["Items"].Single()["Messages"];
+                Assert.DoesNotContain(messages, m => (string)m["CollectionURI"] == uri && (string)m["MessageDisposition"] != "Received");
 
                 JToken posting = null;
                 Assert.True(SpinWait.SpinUntil(() => (posting = Done("{\"$type\":\"ChatReadCommand\",\"LogicalPath\":\"" + mount + "\"}", "ChatReadResult")["Items"].First()["Items"].FirstOrDefault(i => (string)i["Template"] == "directory")) != null, 30000), "the author's posting did not reach the participant");
