@@ -75,5 +75,43 @@ namespace Security.Tests.Chat
                 await Assert.ThrowsAsync<FileNotFoundException>(() => manager.GetAccountStatus("testscheme.local:nobody"));
             }
         }
+
+        /// <summary>
+        /// The sender's inquiry after the coin was received answers Consumed, and the account book keeps it: the
+        /// block read after the wallet is opened again carries the disposition.
+        /// </summary>
+        [Fact]
+        public async Task AnInquiryOfAReceivedTransferAnswersConsumedAndTheHistoryKeepsIt()
+        {
+            var owner = Owner(_dir, "https://127.0.0.1:4712/");
+            Func<string, AccountOpenParameters> account = label => new AccountOpenParameters
+            {
+                SchemeURI = TestScheme.DefaultSchemeURI, AccountLabel = label, CreateIf = true, Security = owner,
+            };
+            TransferResult transfer;
+            string sender;
+
+            using (var ws = new DORLERIAWorkspace())
+            {
+                await ws.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "wallet" });
+                var manager = new WalletManager(ws, new[] { "wallet", "accounts" });
+                var opened = await manager.OpenAccount(account("send"));
+                sender = opened.AccountURI;
+                var receiver = (await manager.OpenAccount(account("receive"))).AccountURI;
+                transfer = await manager.Transfer(sender, new TransferParameters { Amount = new VoucherAmount { AmountText = "2.50", Unit = opened.VoucherKind } });
+                await manager.Receive(receiver, transfer.TransferText);
+
+                Assert.Equal(TransferDisposition.Consumed, (await manager.InquireCoin(sender, transfer.Coin)).Disposition);
+            }
+
+            using (var ws = new DORLERIAWorkspace())
+            {
+                await ws.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "wallet" });
+                var manager = new WalletManager(ws, new[] { "wallet", "accounts" });
+                await manager.OpenAccount(account("send"));
+
+                Assert.Equal(TransferDisposition.Consumed, (await manager.ReadBlock(sender, transfer.BlockKey)).CoinDisposition);
+            }
+        }
     }
 }

@@ -505,8 +505,8 @@ namespace Applications.Chat.Services.Wallet
          document.Coin = cstat.Coin;
          document.Disposition = cstat.Disposition;
          document.Timestamp = cstat.LastUpdated;
-         // Blocks synchronously on the asynchronous write.
-         Document.WriteAsync(WalletXmlSerializer.Serialize(document)).Wait();
+         // The inquiry runs without the account document: WriteHistoryWork opens it around the write.
+         WriteHistoryWork(document).Wait();
       }
 
       void CoinStatusLoad(XmlElement root)
