@@ -439,11 +439,10 @@ namespace Applications.Chat.Services.Wallet
 				}
 				else if (State is Ready)
 				{
-					// The work is started before SetState(new Working()), but it only reports back
-					// by queueing a TransactionCompletedEvent, which is handled after this handler
-					// returns and so always finds the account in Working.
-					Task.Factory.StartNew(() => TransactionWork(e, handler));
+					// The account is Working before the work starts: the work updates the balance,
+					// which is allowed only in Working.
 					SetState(new Working());
+					Task.Factory.StartNew(() => TransactionWork(e, handler));
 					queued = true;
 				}
 				else if (State is Working)
