@@ -21,7 +21,8 @@ namespace MIBEVIA.Serialization
     /// CoinToken     ::= SEQUENCE { sendersecret OCTET STRING, mintertoken OCTET STRING }
     /// Transfer      ::= SEQUENCE { "vx-transfer", blockid [0] OPTIONAL, vouchers, references, coin [1] OPTIONAL }
     /// Block         ::= SEQUENCE { previous [0] OPTIONAL, sequence INTEGER, records SEQUENCE OF Record,
-    ///                              signatures [1] SEQUENCE OF Signature OPTIONAL }
+    ///                              signatures [1] SEQUENCE OF Signature OPTIONAL,
+    ///                              coins [2] SEQUENCE OF OCTET STRING OPTIONAL }  -- the local transfer coins, not signed
     /// Record        ::= CHOICE { manifest [0], transfer [1], receive [2] }
     /// Signature     ::= SEQUENCE { kind INTEGER, time GeneralizedTime, signer Credential,
     ///                              selector [0] OPTIONAL, verifydata OCTET STRING }
@@ -115,6 +116,8 @@ namespace MIBEVIA.Serialization
             node.Nodes.Add(BERNode.CreateSignedInteger(block.Sequence));
             node.Nodes.Add(BERNode.CreateSequence((block.Records ?? new List<Record>()).Select(EncodeRecord).ToArray()));
             if (block.Signatures != null) node.Nodes.Add(BERNode.CreateContextSpecific(1, block.Signatures.Select(EncodeSignature).ToArray()));
+            var coins = (block.Attributes ?? new List<object>()).OfType<TransferCoin>().Select(c => BERNode.CreateOctetString(c.Coin)).ToArray();
+            if (0 < coins.Length) node.Nodes.Add(BERNode.CreateContextSpecific(2, coins));
             return node;
         }
 
@@ -127,6 +130,7 @@ namespace MIBEVIA.Serialization
             block.Sequence = rest.Dequeue().GetInt64();
             block.Records = rest.Dequeue().Nodes.Select(DecodeRecord).ToList();
             if (0 < rest.Count && IsContext(rest.Peek(), 1)) block.Signatures = rest.Dequeue().Nodes.Select(DecodeSignature).ToList();
+            if (0 < rest.Count && IsContext(rest.Peek(), 2)) block.Attributes = rest.Dequeue().Nodes.Select(n => (object)new TransferCoin { Coin = n.Value }).ToList();
             if (0 < rest.Count) throw new InvalidDataException("E5090-12: DER block has unknown elements.");
             return block;
         }

@@ -68,6 +68,17 @@ namespace Security.Tests.MIBEVIA
                         var to = await Within(manager.OpenAccount(new AccountOpenParameters { SchemeURI = scheme.SchemeURI, AccountLabel = "to", CreateIf = true, Security = owner }), "open");
                         var received = await Within(manager.Receive(to.AccountURI, sent.TransferText), "receive");
                         Assert.Equal(5m, VoucherAmountOperations.ToDecimal(received.Amount));
+
+                        // the sender's inquiry finds the coin consumed, and the account book read again keeps the
+                        // transfer's coin and its disposition
+                        Assert.Equal(TransferDisposition.Consumed, (await Within(manager.InquireCoin(from.AccountURI, sent.Coin), "inquire")).Disposition);
+                        using (var again = new DORLERIAWorkspace())
+                        {
+                            await again.Mount(new Uri(_dir).AbsoluteUri, new CollectionMountParameters { MountPath = "@" });
+                            var reread = new WalletManager(again, new[] { "@", "accounts" });
+                            await Within(reread.OpenAccount(new AccountOpenParameters { SchemeURI = scheme.SchemeURI, AccountLabel = "from", Security = owner }), "open again");
+                            Assert.Equal(TransferDisposition.Consumed, (await reread.ReadBlock(from.AccountURI, sent.BlockKey)).CoinDisposition);
+                        }
                     }
                 }
             }
