@@ -76,6 +76,7 @@ namespace CUBE4744.Simulation
 
                 var node = new NetworkConsensusNode(adapter, name, "Provider=VDB;Data Source=" + directory + ";Initial Catalog=" + name, ContingentName, lsr);
                 node.Dispatcher.SetSupervisorAccess((Supervisor ?? "").Split(','));
+                node.Dispatcher.Initialize();
                 _nodes.Add(node);
                 Log.Highlight("M4778-22: CUBE simulator node [{0}] of {1} on {2} starting ...", name, ContingentName.Quote(), endpoints[i]);
                 node.Start();
@@ -96,6 +97,7 @@ namespace CUBE4744.Simulation
             {
                 node.Adapter.Dispose();
                 node.Dispose();
+                node.Dispatcher.Dispose();
             }
             _nodes.Clear();
             return Task.CompletedTask;

@@ -94,5 +94,22 @@ namespace Security.Tests.BRIVOTEC
                 }
             });
         }
+
+        [Fact]
+        public async Task EachNodeHasItsStorageKeyAndTheClientsStatusCarriesIt()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            await WithNodes("storage", certificate, 180, async (driver, name, directory) =>
+            {
+                // each node's storage readied by its storage installer, as the CUBE host's
+                var keys = driver.Nodes.Select(n => n.Database.Status(new StatusRequest()).Items.OfType<StorageStatus>().Single().StorageKey).ToArray();
+                Assert.All(keys, Assert.NotNull);
+
+                // the status `connect -p` records in the repository preferences names the key of the node it asked
+                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
+                var status = await client.Status(new StatusRequest());
+                Assert.Contains(status.Items.OfType<StorageStatus>().Single().StorageKey, keys);
+            });
+        }
     }
 }
