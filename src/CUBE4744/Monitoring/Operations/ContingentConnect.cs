@@ -6,13 +6,18 @@ namespace CUBE4744.Monitoring.Operations
 {
     class ContingentConnect : ViewerOperation
     {
-        protected override Task Run()
+        protected override async Task Run()
         {
             IContingentEntry entry = ContingentManager.OpenContingent(Request.ContingentName);
 
-            Results.Add(ConvertToStatusResult(entry));
+            // the entry's client node connects to the contingent's endpoints (once, shared with the other operations)
+            await entry.GetNode();
 
-            return Task.FromResult(0);
+            Data.ContingentStatusResult result = ConvertToStatusResult(entry);
+
+            result.IsConnected = true;
+
+            Results.Add(result);
         }
     }
 }
