@@ -329,9 +329,8 @@ namespace DORLERIA.Collections
                 var fa = new SynchronizedFileAccessor(Workspace, DORLERIAWorkspace.DefaultNotificationsFileName,
                     LockDomain.Local);
                 var t = PartialTypeResolver.Resolve("DORLERIA.Notifications.DORLERIANotificationStore");
-                // The notification store is not added to the disposal context, unlike the managers
-                // above.
-                ns = (INotificationStore)Activator.CreateInstance(t, fa);                
+                ns = (INotificationStore)Activator.CreateInstance(t, fa);
+                _disposal.AddDisposal((IDisposable)ns);
             }
             catch(Exception e)
             {

@@ -39,7 +39,7 @@ namespace Security.Tests.Chat
             {
                 // the program accepts the self-signed host as its start does (Host.Initialize)
                 ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => true;
-                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia,rita,pcana,pcbert" });
+                Server = CubeHostProgram.CreateServer(new[] { "--data", Directory, "--port", global::Security.Tests.BRIVOTEC.AdapterTests.FreePort().ToString(), "--supervisor", "alice,bob,carol,dave,erin,frank,gina,hal,ivy,kim,lou,max,nina,ctanna,ctbert,ctcora,ctdirk,remy,wkana,wkbert,pia,rita,pcana,pcbert,ntann,ntben" });
                 Server.Start();
             }
 
@@ -265,6 +265,28 @@ namespace Security.Tests.Chat
                 var collections = Run(shell, "lscol");
                 Assert.Contains("quasadex:workspace:max", collections);
                 Assert.DoesNotContain("quasadex:workspace:lou", collections);
+            }
+        }
+
+        [Fact]
+        public void ANotificationCapturedRightBeforeTheSignOutStaysInItsOwnersInventory()
+        {
+            using (var shell = Start())
+            {
+                CreateAndSignIn(shell, "ntben");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                CreateAndSignIn(shell, "ntann");
+                Post("{\"$type\":\"NotificationIndication\",\"Kind\":\"quasadex:c5117-03?u=ntben\",\"Instance\":\"ntann-1\"}");
+                string Listed() => Done("{\"$type\":\"ChatReadCommand\",\"Action\":\"notification-listing\"}", "NotificationCollection").ToString();
+                Assert.True(SpinWait.SpinUntil(() => Listed().Contains("ntann-1"), 10000));
+                // signed out before the store's 3-s save: the close saves it into ntann's inventory, not the next user's
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "ntben");
+                Thread.Sleep(4000);
+                Assert.DoesNotContain("ntann-1", Listed());
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "ntann");
+                Assert.Contains("ntann-1", Listed());
             }
         }
 
