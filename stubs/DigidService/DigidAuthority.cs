@@ -13,9 +13,9 @@ using System.Security.Cryptography.X509Certificates;
 using PublicKeyInfo = Security.X509.PublicKeyInfo;
 using System.Text;
 using Common;
-using DORLERIA.Security;
 using Security.Interfaces.Certificates;
 using Security.Methods.Signature;
+using Security.P4661;
 using Security.X500;
 using Security.X509;
 using Security.X509.Extensions;
@@ -92,7 +92,7 @@ namespace Stubs.DigidService
 
 		/// <summary>
 		/// Issues a credential for the user <paramref name="name"/>: a new RSA-3072 key certified for CN=name (naming
-		/// the service "syrotix" and, when given, the home repository), as PKCS #12 under the password.
+		/// the service "syrotix" and, when given, the home repository, in the P4661 extension), as PKCS #12 under the password.
 		/// </summary>
 		public byte[] IssueCredential(string name, string password, string repository)
 		{
@@ -104,13 +104,8 @@ namespace Stubs.DigidService
 				var extensions = new List<ICertificateExtension>
 				{
 					new BasicConstraintsExtension { IsCA = false },
-					Load(DigidCertificateRequestAttribute.CreateServiceNames("syrotix")),
+					new P4661CertificateExtension(new[] { "syrotix" }, string.IsNullOrWhiteSpace(repository) ? null : new[] { repository }),
 				};
-
-				if (!string.IsNullOrWhiteSpace(repository))
-				{
-					extensions.Add(Load(DigidCertificateRequestAttribute.CreateRepositoryLocations(repository)));
-				}
 
 				var subject = new DistinguishedName(new X500DistinguishedName("CN=" + name, X500DistinguishedNameFlags.UseUTF8Encoding).RawData);
 				var certificate = new X509Certificate2(Sign(subject, PublicKeyInfo.CreateFromAlgorithm(rsa), extensions.ToArray()));
@@ -204,11 +199,6 @@ namespace Stubs.DigidService
 			}
 
 			return tbs.Sign(_rootkey).GetOuterBytes();
-		}
-
-		private static ICertificateExtension Load(X509Extension extension)
-		{
-			return ExtensionFactory.Load(ObjectIdentifier.Parse(extension.Oid.Value), extension.Critical, extension.RawData);
 		}
 
 		/// <summary>
