@@ -96,7 +96,7 @@ namespace Security.P4661
                 }
             }
 
-            return (serverlocations, repositorylocations);
+            return (serverlocations ?? new string[0], repositorylocations ?? new string[0]);
         }
 
         string[] DecodeStringList(BERNode u)

@@ -104,7 +104,7 @@ namespace Security.Tests.Chat
                     File.WriteAllBytes(root, digid.Authority.RootCertificate);
                     PfxRootCertificates.Instance.Reload().Wait();
                     File.Delete(root);
-                    digid.HoldCredential("dora", "secret", "https://127.0.0.1:9/repository/", "dorleria:4656:main");
+                    digid.HoldCredential("dora", "secret", null, "dorleria:4656:main");
                     var user = SignIn(digid, "dora");
                     string Command(string action, string password = null) =>
                         "{\"$type\":\"ChatStatusCommand\",\"Action\":\"" + action + "\",\"UserName\":\"" + user + "\"" + (password == null ? "" : ",\"Password\":\"" + password + "\"") + "}";
@@ -120,11 +120,16 @@ namespace Security.Tests.Chat
                     var login = Post(location, Command("digid-login"));
                     Assert.Equal(199, (int)login["Status"]);
                     Assert.Equal("dora", (string)login["Items"].Single()["ActiveUPN"]);
-                    // the repository the credential was held with is the user's home repository
-                    Assert.Equal("https://127.0.0.1:9/repository/", (string)login["Items"].Single()["HomeRepositoryURI"]);
 
                     var voucher = Post(location, "{\"$type\":\"ChatStatusCommand\",\"Action\":\"digid-voucher\",\"UserName\":\"" + user + "\",\"Repository\":\"https://127.0.0.1:9/repository/\"}");
                     Assert.Matches("^[A-Z2-7]{16}$", (string)voucher["Items"].Single()["VoucherCode"]);
+
+                    // a credential held with a repository: after its sign-in that is the user's home repository
+                    digid.HoldCredential("dora", "secret", "https://127.0.0.1:9/repository/", "dorleria:4656:main");
+                    Post(location, Command("digid-reset"));
+                    Post(location, Command("digid-password", "secret"));
+                    var home = Post(location, Command("digid-login"));
+                    Assert.Equal("https://127.0.0.1:9/repository/", (string)home["Items"].Single()["HomeRepositoryURI"]);
                 }
             }
         }
