@@ -123,6 +123,13 @@ namespace Security.Tests.Chat
 
                     var voucher = Post(location, "{\"$type\":\"ChatStatusCommand\",\"Action\":\"digid-voucher\",\"UserName\":\"" + user + "\",\"Repository\":\"https://127.0.0.1:9/repository/\"}");
                     Assert.Matches("^[A-Z2-7]{16}$", (string)voucher["Items"].Single()["VoucherCode"]);
+
+                    // a credential held with a repository: after its sign-in that is the user's home repository
+                    digid.HoldCredential("dora", "secret", "https://127.0.0.1:9/repository/", "dorleria:4656:main");
+                    Post(location, Command("digid-reset"));
+                    Post(location, Command("digid-password", "secret"));
+                    var home = Post(location, Command("digid-login"));
+                    Assert.Equal("https://127.0.0.1:9/repository/", (string)home["Items"].Single()["HomeRepositoryURI"]);
                 }
             }
         }
