@@ -74,7 +74,7 @@ namespace DRATAVEL.Converters
 
             result.CertificateContentKey = x509.RawData.ToSHA256();
             result.CertificateContent = x509.RawData;
-            result.UserName = x509.ExtractUserName();
+            result.UserName = DORLERIA.Validation.UserNameValidator.ParseUserName(x509.ExtractUserName()).BaseName;
 
             result.PublicKeyInfo = x509.GetPublicKey();
             result.AlgorithmOID = x509.GetKeyAlgorithm();
