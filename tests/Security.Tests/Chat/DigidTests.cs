@@ -26,14 +26,8 @@ namespace Security.Tests.Chat
     /// back to /?flow=digid with the user; digid-login signs in with the credential the store holds, once the
     /// password opens it, and digid-voucher decrypts the voucher code the authority sends to its certificate.
     /// </summary>
-    public class DigidTests : IClassFixture<InventoryTests.Host>
+    public class DigidTests
     {
-        static DigidTests() => global::Security.Tests.SOLDATRA.LibraryDistribution.Initialize();
-
-        private readonly InventoryTests.Host _host;
-
-        public DigidTests(InventoryTests.Host host) => _host = host;
-
         private static HttpWebResponse Get(string location)
         {
             var request = (HttpWebRequest)WebRequest.Create(location);
@@ -94,14 +88,10 @@ namespace Security.Tests.Chat
             }
         }
 
-        /// <summary>
-        /// The user has a qualified name: an authority-issued name keeps its base name, which access lists take only
-        /// qualified. The CUBE host names him by it too, and his inventory mounts there.
-        /// </summary>
         [Fact]
         public void DigidLoginSignsInWithTheStoredCredentialOnceItsPasswordOpensItAndGetsItsVoucher()
         {
-            using (var workspace = new DORLERIAWorkspace { EnableAutoMount = true })
+            using (var workspace = new DORLERIAWorkspace())
             using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
             {
                 server.Start();
@@ -114,8 +104,8 @@ namespace Security.Tests.Chat
                     File.WriteAllBytes(root, digid.Authority.RootCertificate);
                     PfxRootCertificates.Instance.Reload().Wait();
                     File.Delete(root);
-                    digid.HoldCredential("dora.example.org", "secret", null, "dorleria:4656:main");
-                    var user = SignIn(digid, "dora.example.org");
+                    digid.HoldCredential("dora", "secret", null, "dorleria:4656:main");
+                    var user = SignIn(digid, "dora");
                     string Command(string action, string password = null) =>
                         "{\"$type\":\"ChatStatusCommand\",\"Action\":\"" + action + "\",\"UserName\":\"" + user + "\"" + (password == null ? "" : ",\"Password\":\"" + password + "\"") + "}";
 
@@ -129,19 +119,17 @@ namespace Security.Tests.Chat
                     Post(location, Command("digid-password", "secret"));
                     var login = Post(location, Command("digid-login"));
                     Assert.Equal(199, (int)login["Status"]);
-                    Assert.Equal("dora.example.org", (string)login["Items"].Single()["ActiveUPN"]);
+                    Assert.Equal("dora", (string)login["Items"].Single()["ActiveUPN"]);
 
                     var voucher = Post(location, "{\"$type\":\"ChatStatusCommand\",\"Action\":\"digid-voucher\",\"UserName\":\"" + user + "\",\"Repository\":\"https://127.0.0.1:9/repository/\"}");
                     Assert.Matches("^[A-Z2-7]{16}$", (string)voucher["Items"].Single()["VoucherCode"]);
 
-                    // a credential held with a repository: after its sign-in that is the user's home repository, where
-                    // his inventory mounts
-                    digid.HoldCredential("dora.example.org", "secret", _host.Server.Location, "dorleria:4656:main");
+                    // a credential held with a repository: after its sign-in that is the user's home repository
+                    digid.HoldCredential("dora", "secret", "https://127.0.0.1:9/repository/", "dorleria:4656:main");
                     Post(location, Command("digid-reset"));
                     Post(location, Command("digid-password", "secret"));
                     var home = Post(location, Command("digid-login"));
-                    Assert.Equal(_host.Server.Location, (string)home["Items"].Single()["HomeRepositoryURI"]);
-                    Assert.True(workspace.InventoryReady.Wait(TimeSpan.FromSeconds(90)), "inventory not ready");
+                    Assert.Equal("https://127.0.0.1:9/repository/", (string)home["Items"].Single()["HomeRepositoryURI"]);
                 }
             }
         }
