@@ -190,14 +190,14 @@ static void emit_record(Handle *h, Header *hd, Value *v)
 	int bitmap = ((hd->nfields + 31) / 31) * 4, fixed = 0;
 	for (int k = 0; k < hd->nfields; k++) {
 		int t = hd->types[k];
-		fixed += t == T_BIGINT || t == T_FLOAT || t == T_DATETIME || t == T_NETWORK_CHAR || t == T_NETWORK_BINARY ? 8 : 4;
+		fixed += t == T_UNDEFINED || t > T_NETWORK_BINARY ? 0 : t == T_BIGINT || t == T_FLOAT || t == T_DATETIME || t == T_NETWORK_CHAR || t == T_NETWORK_BINARY ? 8 : 4;
 	}
 	unsigned char *rec = xmalloc((size_t)(bitmap + fixed));
 	int offset = bitmap;
 	for (int k = 0; k < hd->nfields; k++) {
 		int t = hd->types[k];
 		Value *x = &v[k];
-		int size = t == T_BIGINT || t == T_FLOAT || t == T_DATETIME || t == T_NETWORK_CHAR || t == T_NETWORK_BINARY ? 8 : 4;
+		int size = t == T_UNDEFINED || t > T_NETWORK_BINARY ? 0 : t == T_BIGINT || t == T_FLOAT || t == T_DATETIME || t == T_NETWORK_CHAR || t == T_NETWORK_BINARY ? 8 : 4;
 		if (!x->isnull && val_convert(x, t == T_NETWORK_CHAR ? T_TEXT : t == T_NETWORK_BINARY ? T_IMAGE : t)) fail(h, E_TYPE_INCOMPATIBLE);
 		if (x->isnull) {
 			rec[4 * (k / 31) + (k % 31) / 8] |= (unsigned char)(1 << ((k % 31) & 7));

@@ -10,7 +10,12 @@ using BRIVOTEC.Consensus.Factory;
 using BRIVOTEC.Contingent;
 using CUBE4744;
 using CUBE4744.Simulation;
+using Common;
+using DORLERIA.Drivers.CUBE;
+using DORLERIA.Security;
 using DRATAVEL.Data;
+using DRATAVEL.Replication;
+using DRATAVEL.Replication.Data;
 using Security.X509;
 
 using Xunit;
@@ -92,6 +97,32 @@ namespace Security.Tests.BRIVOTEC
                     n.Database.LoadMasterList(n.Address, key, l => registered = l);
                     Assert.Equal(agreed[0].Members, registered?.Members);
                 }
+            });
+        }
+        [Fact]
+        public async Task TheBackupOfAKeysMasterWritesTheSignedAttachmentsTheMasterPushes()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            await WithNodes("push", certificate, 180, async (driver, name, directory) =>
+            {
+                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
+                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("attached " + name)));
+                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
+                var insert = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = "entry" };
+                insert.Signature = new PfxProtectionService().OpenCredential(certificate).ComputeAttachmentSignature(anchor, insert);
+                await client.Attach(anchor, insert);
+
+                // the master pushes the anchor's records to the other member of its list (the one a
+                // master change makes master), which writes them, the signature's certificate too
+                var key = ConsensusKeyFactory.FromBytes(anchor);
+                MasterList registered = null;
+                foreach (var n in driver.Nodes)
+                    n.Database.LoadMasterList(n.Address, key, l => registered = l);
+                var members = driver.Nodes.Where(n => registered.Members.Contains(n.Address)).ToArray();
+                Assert.Equal(2, members.Length);
+                for (var i = 0; i < 30 && !members.All(n => n.Replication.GetReplicationReader().ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor, RTSBefore = DateTime.MaxValue, MaxCount = 10 }).Records.OfType<SignatureReplicationRecord>().Any()); i++)
+                    await Task.Delay(1000);
+                Assert.All(members, n => Assert.Contains(n.Replication.GetReplicationReader().ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor, RTSBefore = DateTime.MaxValue, MaxCount = 10 }).Records, r => r is SignatureReplicationRecord));
             });
         }
     }

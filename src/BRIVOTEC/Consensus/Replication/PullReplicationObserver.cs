@@ -96,6 +96,7 @@ namespace BRIVOTEC.Consensus.Replication
 
 				var writeParam = new ReplicationWriteParameters();
 				writeParam.Records = readResult.Records;
+				this.Context.Replication.GetReplicationWriter().Write(writeParam);
 
 				this.Result.NumberOfRecords += readResult.Records.Count;
 

@@ -31,6 +31,10 @@ namespace BRIVOTEC.Consensus.Replication
         /// </summary>
         private readonly Dictionary<DateTime, IReplicationObserver> _requestmap;
         private readonly HashSet<IReplicationObserver> _observers;
+        /// <summary>
+        /// Opens the certificates of the signature records the writer imports.
+        /// </summary>
+        private readonly DRATAVEL.Security.ClientCertificateManager _certificates = new DRATAVEL.Security.ClientCertificateManager { Protection = new DORLERIA.Security.PfxProtectionService() };
         public static readonly MessageType ReplicationMessageType = new MessageType(84);
         protected Func<IDbConnection> ConnectionFactory { get; }
 
@@ -239,12 +243,11 @@ namespace BRIVOTEC.Consensus.Replication
             Task.Factory.StartNew(() =>
             {
                 ReplicationWriteParameters wp = new ReplicationWriteParameters();
-                // This replaces the instance created just above; the records are counted and
-                // reported back, not imported.
-                wp = DeserializeFromStream(request.Body);
+                // This replaces the instance created just above; the records are imported and
+                // counted back.
+                wp = DeserializeFromStream(request.Body, cp.NumberOfRecords);
 
-                Warning(true, $"W4757-09: TODO: CUBE replication PUSH has "+
-                    $"{wp.Records.Count} record(s) to import.");
+                GetReplicationWriter().Write(wp);
 
                 ConsensusReplicationResult cr = new ConsensusReplicationResult();
                 cr.ConsensusKey = cp.ConsensusKey;
@@ -317,13 +320,13 @@ namespace BRIVOTEC.Consensus.Replication
             }
         }
 
-        internal static ReplicationWriteParameters DeserializeFromStream(RelayStream body)
+        internal static ReplicationWriteParameters DeserializeFromStream(RelayStream body, int count)
         {
             ReplicationWriteParameters wp = new ReplicationWriteParameters();
             wp.Records = new List<ReplicationRecord>();
-            // Reads records until the stream reports it can no longer be read; an empty stream
-            // gives an empty list, not null.
-            while (body.CanRead)
+            // Reads the number of records the parameters announce (a relay body stays readable
+            // past its end); none gives an empty list, not null.
+            while (0 < count--)
             {
                 ReplicationRecord record = Serializer.DeserializeFromStream<ReplicationRecord>(body);
                 wp.Records.Add(record);
@@ -340,7 +343,7 @@ namespace BRIVOTEC.Consensus.Replication
         /// </summary>
         public IReplicationWriter GetReplicationWriter()
         {
-            return new CUBE4456ReplicationWriter(ConnectionFactory);
+            return new CUBE4456ReplicationWriter(ConnectionFactory) { CertificateCache = _certificates };
         }
 
         public IReplicationReader GetReplicationReader()

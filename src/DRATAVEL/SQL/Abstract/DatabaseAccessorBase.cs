@@ -509,7 +509,7 @@ namespace DRATAVEL.SQL.Abstract
                     result.ContentLength = reader.ReadInt64 (2, true);
                     result.Content = reader.ReadBinary (3, true);
                     // This flag is applied when Content is not null.
-                    result.Disposition |= (result.Content == null) ? 0 : Replication.Data.ContentRecordDisposition.ContenNotAvailable;
+                    result.Disposition |= (result.Content == null) ? 0 : Replication.Data.ContentRecordDisposition.StoredInCatalog;
                 }
             }
 
