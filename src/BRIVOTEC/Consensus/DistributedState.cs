@@ -50,7 +50,7 @@ namespace BRIVOTEC.Consensus
         /// <remarks>At least 2 seconds are required to ensure that<br/>the contenders have a decent chance to collect<br/>tokens from congregation participants.</remarks>
         private const double CongregateTTL = 2.0;
         /// <summary>The initial time-to-live setting for Master state.</summary>
-        private const double MasterTTL = 2.0;
+        private const double MasterTTL = 10.0;
 
         #endregion
 

@@ -125,5 +125,39 @@ namespace Security.Tests.BRIVOTEC
                 Assert.All(members, n => Assert.Contains(n.Replication.GetReplicationReader().ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor, RTSBefore = DateTime.MaxValue, MaxCount = 10 }).Records, r => r is SignatureReplicationRecord));
             });
         }
+        /// <summary>An attach whose ATTACH leaves <see cref="Delay"/> ms after the master's query answer.</summary>
+        class LateAttach : global::BRIVOTEC.Consensus.Client.Operations.AttachOperation
+        {
+            public LateAttach(ConsensusKey key, AttachParameters p) : base(key, p) { }
+            public int Delay = 3000;
+            protected override void OnQueryComplete(Mastered mastered, global::BRIVOTEC.Consensus.Messages.QueryMessage response)
+            {
+                System.Threading.Thread.Sleep(Delay);
+                base.OnQueryComplete(mastered, response);
+            }
+        }
+
+        [Fact]
+        public async Task TheMasterTakesAnAttachThatArrivesSecondsAfterItsMasterList()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            await WithNodes("late", certificate, 180, async (driver, name, directory) =>
+            {
+                var client = (global::CUBE4744.Drivers.CUBE4744ContingentClient)await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
+                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("late " + name)));
+                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
+                var insert = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = "entry" };
+                insert.Signature = new PfxProtectionService().OpenCredential(certificate).ComputeAttachmentSignature(anchor, insert);
+
+                // under load the client's query and attach (each node's access token first) take
+                // seconds; the master's state lived 2 s, and a later ATTACH met a new state (E4081-10)
+                var attach = new LateAttach(ConsensusKeyFactory.FromBytes(anchor), insert) { Security = client.Security };
+                var node = (global::BRIVOTEC.Consensus.Client.IContingentClientNode)typeof(global::CUBE4744.Drivers.CUBE4744ContingentClient)
+                    .GetProperty("Node", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
+                await node.Execute(attach);
+                Assert.Null(attach.Error);
+                Assert.NotNull(attach.AttachResponse);
+            });
+        }
     }
 }

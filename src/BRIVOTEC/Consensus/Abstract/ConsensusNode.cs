@@ -1594,7 +1594,7 @@ namespace BRIVOTEC.Consensus.Abstract
             // state throws a VerificationException.
             if (ds.State is Master == false)
             {
-                throw new BRIVOTEC.Diagnostics.VerificationException("E4081-10: CUBE message ATTACH was not accepted in [" + State + "] state.");
+                throw new BRIVOTEC.Diagnostics.VerificationException("E4081-10: CUBE message ATTACH was not accepted in [" + ds.State + "] state.");
             }
 
             var response = new AttachMessage
