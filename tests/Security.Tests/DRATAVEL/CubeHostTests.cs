@@ -23,6 +23,17 @@ namespace Security.Tests.DRATAVEL
     /// </summary>
     public class CubeHostTests
     {
+        /// <summary>
+        /// The host's AUTH names a user by a certificate sent alone (the client's form under Mono) as by its credential:
+        /// an authority-issued 'name/KEYID' by its base name, under which access and signers are kept.
+        /// </summary>
+        [Fact]
+        public void ACertificateSentAloneNamesAnAuthorityIssuedUserByItsBaseName()
+        {
+            var user = new global::Stubs.DigidService.DigidUser("dora.example.org");
+            var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2(new global::Stubs.DigidService.DigidAuthority().IssueCredential(user.Name, "pw", null), "pw");
+            Assert.Equal("dora.example.org", global::DRATAVEL.Converters.CertificateConverter.PopulateCertificateParameters(x509, new CertificateParameters()).UserName);
+        }
 
 
         [Fact]
