@@ -667,7 +667,10 @@ namespace DORLERIA.Replication
                     Trace(false, $"U4278-11: DORLERIA replication PULL change-set {ckey.To20String()} ...");
 
                     var wo2 = new WriteOptions { Origin = Repository };
-                    ChangeSet changeset = PublicationLoader.LoadPublicationChangeSet(p, Repository);
+                    ChangeSet changeset;
+                    // The publication is downloaded as the collection's user (a contingent refuses anonymous reads).
+                    using (new DORLERIA.Streams.IO.Contexts.RepositoryReadContext() { Security = Security }.WithRepository(Repository))
+                        changeset = PublicationLoader.LoadPublicationChangeSet(p, Repository);
                     // Origin marks the write as coming from the repository.
                     changeset = ((INamespaceIO)IO).Write(changeset, wo2);
 
