@@ -1100,11 +1100,13 @@ namespace BRIVOTEC.Consensus
 
             //
             // Otherwise if there are no attachments pending, then we simply have to
-            // respond to the requestor.
+            // respond to the requestor; as with an extended list, the master keeps its
+            // state MasterTTL from this answer, so the requestor's attach finds it.
             //
 
             else
             {
+                UpdateExpiration(MasterTTL);
                 NotifyListeners(state.ML, new[] { requestor });
             }
         }

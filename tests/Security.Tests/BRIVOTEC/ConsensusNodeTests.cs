@@ -143,11 +143,18 @@ namespace Security.Tests.BRIVOTEC
                 Assert.All(members, n => Assert.Contains(n.Replication.GetReplicationReader().ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor, RTSBefore = DateTime.MaxValue, MaxCount = 10 }).Records, r => r is SignatureReplicationRecord));
             });
         }
-        /// <summary>An attach whose ATTACH leaves <see cref="Delay"/> ms after the master's query answer.</summary>
+        /// <summary>An attach whose ATTACH leaves <see cref="Delay"/> ms after the master's query answer (its insert to <see cref="To"/> if set).</summary>
         class LateAttach : global::BRIVOTEC.Consensus.Client.Operations.AttachOperation
         {
             public LateAttach(ConsensusKey key, AttachParameters p) : base(key, p) { }
             public int Delay = 3000;
+            public global::BRIVOTEC.Network.NetworkAddress To;
+            protected override global::BRIVOTEC.Consensus.Messages.InsertRequest CreateInsert()
+            {
+                var insert = base.CreateInsert();
+                insert.Recipient = To;
+                return insert;
+            }
             protected override void OnQueryComplete(Mastered mastered, global::BRIVOTEC.Consensus.Messages.QueryMessage response)
             {
                 System.Threading.Thread.Sleep(Delay);
@@ -170,6 +177,39 @@ namespace Security.Tests.BRIVOTEC
                 // under load the client's query and attach (each node's access token first) take
                 // seconds; the master's state lived 2 s, and a later ATTACH met a new state (E4081-10)
                 var attach = new LateAttach(ConsensusKeyFactory.FromBytes(anchor), insert) { Security = client.Security };
+                var node = (global::BRIVOTEC.Consensus.Client.IContingentClientNode)typeof(global::CUBE4744.Drivers.CUBE4744ContingentClient)
+                    .GetProperty("Node", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
+                await node.Execute(attach);
+                Assert.Null(attach.Error);
+                Assert.NotNull(attach.AttachResponse);
+            });
+        }
+
+        [Fact]
+        public async Task AMasterAnsweringAMasterListKeepsItsStateForTheAttachThatFollows()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            await WithNodes("again", certificate, 180, async (driver, name, directory) =>
+            {
+                var client = (global::CUBE4744.Drivers.CUBE4744ContingentClient)await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
+                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("again " + name)));
+                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
+                AttachParameters Insert(string index)
+                {
+                    var p = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = index };
+                    p.Signature = new PfxProtectionService().OpenCredential(certificate).ComputeAttachmentSignature(anchor, p);
+                    return p;
+                }
+                await client.Attach(anchor, Insert("first"));
+
+                // a second attach (a publish again) asks the master for its list 2 s before the
+                // master's state from the first expires; its ATTACH arrives 4 s later
+                var key = ConsensusKeyFactory.FromBytes(anchor);
+                var master = driver.Nodes.Select(n => n.DSM.Entries.SingleOrDefault(e => e.Key.Equals(key))).Single(ds => ds?.State is global::BRIVOTEC.Consensus.Data.CongregationStates.Master);
+                var wait = master.Expires - DateTime.UtcNow - TimeSpan.FromSeconds(2);
+                if (wait > TimeSpan.Zero)
+                    await Task.Delay(wait);
+                var attach = new LateAttach(key, Insert("second")) { Security = client.Security, Delay = 4000, To = master.Node.Address };
                 var node = (global::BRIVOTEC.Consensus.Client.IContingentClientNode)typeof(global::CUBE4744.Drivers.CUBE4744ContingentClient)
                     .GetProperty("Node", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
                 await node.Execute(attach);
