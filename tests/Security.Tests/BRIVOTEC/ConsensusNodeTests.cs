@@ -143,6 +143,32 @@ namespace Security.Tests.BRIVOTEC
                 Assert.All(members, n => Assert.Contains(n.Replication.GetReplicationReader().ReplicationRead(new ReplicationReadParameters { EntityKind = ReplicationEntityKind.Anchor, EntityKey = anchor, RTSBefore = DateTime.MaxValue, MaxCount = 10 }).Records, r => r is SignatureReplicationRecord));
             });
         }
+
+        [Fact]
+        public async Task TheOtherMemberOfAKeysListEndsItsPullFromTheMaster()
+        {
+            var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
+            await WithNodes("pull", certificate, 180, async (driver, name, directory) =>
+            {
+                var client = await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
+                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("pulled " + name)));
+                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
+                // retained as the program's attachments are (the master then holds the user's policy)
+                var insert = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = "entry",
+                    Retention = new System.Collections.Generic.List<RetentionParameters> { new RetentionParameters { ActionCode = RetentionAction.Retain } } };
+                insert.Signature = new PfxProtectionService().OpenCredential(certificate).ComputeAttachmentSignature(anchor, insert);
+                await client.Attach(anchor, insert);
+
+                // the member that is not master (the old master after a master change) pulls the
+                // master's records; each read goes on after the one before, so the pull ends (it
+                // read the first batch again and again: the nodes' replication never rested)
+                var key = ConsensusKeyFactory.FromBytes(anchor);
+                var secondary = driver.Nodes.First(n => n.DSM.Entries.Any(e => e.Key.Equals(key) && e.State is global::BRIVOTEC.Consensus.Data.CongregationStates.Secondary));
+                var pull = secondary.PullReplication(secondary.DSM.Entries.First(e => e.Key.Equals(key)));
+                Assert.True(pull == await Task.WhenAny(pull, Task.Delay(30000)), "pull did not end");
+            });
+        }
+
         /// <summary>An attach whose ATTACH leaves <see cref="Delay"/> ms after the master's query answer.</summary>
         class LateAttach : global::BRIVOTEC.Consensus.Client.Operations.AttachOperation
         {

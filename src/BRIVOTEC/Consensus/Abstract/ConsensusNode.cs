@@ -1718,6 +1718,9 @@ namespace BRIVOTEC.Consensus.Abstract
                 // corresponds to a non-faulted task.
                 Trace(Verbose, "W4755-04: CUBE replication [" + e.ML + "] completed " + e.Result.NumberOfRecords + " record(s):", ObjectDebugFormatter.ToDebugString(e.Result));
             }
+
+            // the task PullReplication and PushReplication hand out ends with its observers
+            e.Complete(error);
         }
 
         /// <summary>

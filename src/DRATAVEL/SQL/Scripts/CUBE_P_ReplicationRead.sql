@@ -10,7 +10,7 @@ as
 begin
     set nocount on;
     declare @anchor varbinary(32), @rts datetime2, @last datetime2, @id int, @count int,
-        @time datetime2, @timeid int, @attachment int, @next int, @none datetime2;
+        @time datetime2, @timeid int, @attachment int, @next int, @none datetime2, @skip int;
     set @last = @RTSAfter;
     if @RID is null
         set @RID = 0;
@@ -20,11 +20,16 @@ begin
     select 17 as RecordTypeID, (select Argument2Key from CUBE_U_CONFIGURATION where Action = 2) as StorageKey,
         @RID as RID, 1 as IsEffective, case when @RID = 0 then 1 else 0 end as IsFirstHeader;
 
-    -- the policies, then each anchor changed in the window (the earliest first) with its
-    -- attachments, each followed by its signature
-    select 22 as RecordTypeID, PolicyKey, PolicyOwner, StorageGroup, CreatedTime,
-        case when LastCollected is null then CreatedTime else LastCollected end as LastCollected, BSUsed, BSPurchased
-        from CUBE_U_POLICY;
+    -- the first read (RID 0) gives the policies, then each anchor changed in the window (the earliest first)
+    -- with its attachments, each followed by its signature; a read with the RID of the one before goes on
+    -- after the anchors that one gave (RID 1 + anchors given), so a reader asks again until no records come
+    if @RID = 0
+        select 22 as RecordTypeID, PolicyKey, PolicyOwner, StorageGroup, CreatedTime,
+            case when LastCollected is null then CreatedTime else LastCollected end as LastCollected, BSUsed, BSPurchased
+            from CUBE_U_POLICY;
+    set @skip = 0;
+    if @RID > 0
+        set @skip = @RID - 1;
 
     -- the attachments of the window in time order: the last one of an anchor gives the anchor and its time
     set @time = @RTSAfter;
@@ -42,7 +47,9 @@ begin
         set @time = @rts;
         set @timeid = @id;
 
-        if not exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor and (UpdateTime > @rts or (UpdateTime = @rts and AttachmentID > @id)))
+        if @skip > 0 and not exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor and (UpdateTime > @rts or (UpdateTime = @rts and AttachmentID > @id)))
+            set @skip = @skip - 1;
+        else if not exists (select 1 from CUBE_U_ANCHOR_ATTACHMENT where AnchorKey = @anchor and (UpdateTime > @rts or (UpdateTime = @rts and AttachmentID > @id)))
         begin
             select 18 as RecordTypeID, @anchor as AnchorKey, CONVERT(bigint, 0) as ContentLength, @rts as RTS;
 
@@ -71,10 +78,13 @@ begin
         end
     end
 
-    select 20 as RecordTypeID, r.StartTime, @none as EndTime, p.PolicyKey, r.ItemKey, r.Kind as ItemKind
-        from CUBE_U_RETENTION r join CUBE_U_POLICY p on p.StorageGroup = r.PolicyName
-            and ((p.PolicyOwner is null and r.PolicyOwner is null) or p.PolicyOwner = r.PolicyOwner)
-        where r.StartTime > @RTSAfter and r.StartTime <= @RTSBefore;
+    if @RID = 0
+        select 20 as RecordTypeID, r.StartTime, @none as EndTime, p.PolicyKey, r.ItemKey, r.Kind as ItemKind
+            from CUBE_U_RETENTION r join CUBE_U_POLICY p on p.StorageGroup = r.PolicyName
+                and ((p.PolicyOwner is null and r.PolicyOwner is null) or p.PolicyOwner = r.PolicyOwner)
+            where r.StartTime > @RTSAfter and r.StartTime <= @RTSBefore;
 
-    select 24 as RecordTypeID, @RID + 1 as RID, @last as LastRTS, 1 as IsEffective;
+    if @RID = 0
+        set @RID = 1;
+    select 24 as RecordTypeID, @RID + @count as RID, @last as LastRTS, 1 as IsEffective;
 end
