@@ -1100,13 +1100,11 @@ namespace BRIVOTEC.Consensus
 
             //
             // Otherwise if there are no attachments pending, then we simply have to
-            // respond to the requestor; as with an extended list, the master keeps its
-            // state MasterTTL from this answer, so the requestor's attach finds it.
+            // respond to the requestor.
             //
 
             else
             {
-                UpdateExpiration(MasterTTL);
                 NotifyListeners(state.ML, new[] { requestor });
             }
         }
@@ -1115,7 +1113,11 @@ namespace BRIVOTEC.Consensus
         private void UpdateMasterList(CongregationStates.Secondary state, MasterMessage master)
         {
             Trace(ShowMastering, "M3962-08: master-list update in [" + State + "] set [" + master.List + "] ...");
+            // The same list handed again (the master's answer to an insert this node forwarded) keeps the expiry:
+            // the key's states on all nodes expire together, else the master's new congregation waits for this one.
+            var expires = master.List.Timestamp == state.ML.Timestamp ? _expires : (DateTime?)null;
             SetState(new CongregationStates.Secondary(master));
+            _expires = expires ?? _expires;
             NotifyListeners(master.List, _waiters);
         }
 

@@ -212,35 +212,38 @@ namespace Security.Tests.BRIVOTEC
         }
 
         [Fact]
-        public async Task AMasterAnsweringAMasterListKeepsItsStateForTheAttachThatFollows()
+        public async Task AnAttachToAKeysMasterAfterItsStateExpiredIsAnsweredThoughItsBackupForwardedAnInsert()
         {
             var certificate = global::Security.Tests.DRATAVEL.AttachmentSignatureTests.SelfSigned();
-            await WithNodes("again", certificate, 180, async (driver, name, directory) =>
+            await WithNodes("expiry", certificate, 180, async (driver, name, directory) =>
             {
                 var client = (global::CUBE4744.Drivers.CUBE4744ContingentClient)await CUBE4744ContingentManager.Instance.GetClient("cube://" + name + "/", certificate);
-                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("again " + name)));
-                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
-                AttachParameters Insert(string index)
-                {
-                    var p = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = index };
-                    p.Signature = new PfxProtectionService().OpenCredential(certificate).ComputeAttachmentSignature(anchor, p);
-                    return p;
-                }
-                await client.Attach(anchor, Insert("first"));
-
-                // a second attach (a publish again) asks the master for its list 2 s before the
-                // master's state from the first expires; its ATTACH arrives 4 s later
-                var key = ConsensusKeyFactory.FromBytes(anchor);
-                var master = driver.Nodes.Select(n => n.DSM.Entries.SingleOrDefault(e => e.Key.Equals(key))).Single(ds => ds?.State is global::BRIVOTEC.Consensus.Data.CongregationStates.Master);
-                var wait = master.Expires - DateTime.UtcNow - TimeSpan.FromSeconds(2);
-                if (wait > TimeSpan.Zero)
-                    await Task.Delay(wait);
-                var attach = new LateAttach(key, Insert("second")) { Security = client.Security, Delay = 4000, To = master.Node.Address };
                 var node = (global::BRIVOTEC.Consensus.Client.IContingentClientNode)typeof(global::CUBE4744.Drivers.CUBE4744ContingentClient)
                     .GetProperty("Node", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(client);
-                await node.Execute(attach);
-                Assert.Null(attach.Error);
-                Assert.NotNull(attach.AttachResponse);
+                var contentkey = await client.Put(new MemoryStream(Encoding.UTF8.GetBytes("expiry " + name)));
+                var anchor = Guid.NewGuid().ToByteArray().ToSHA256();
+                var key = ConsensusKeyFactory.FromBytes(anchor);
+                var credential = new PfxProtectionService().OpenCredential(certificate);
+                LateAttach Attach(int i, global::BRIVOTEC.Network.NetworkAddress at)
+                {
+                    var insert = new AttachParameters { ActionCode = AttachAction.Attach, ContentKey = contentkey, ContentType = "text/plain", Index = "entry" + i };
+                    insert.Signature = credential.ComputeAttachmentSignature(anchor, insert);
+                    return new LateAttach(key, insert) { Security = client.Security, Delay = 0, To = at };
+                }
+                await node.Execute(Attach(0, null));
+                var ml = driver.Nodes.Select(n => n.DSM.Entries.SingleOrDefault(e => e.Key.Equals(key))?.MasterList).First(l => l != null);
+                var expires = driver.Nodes.Single(n => n.Address.Equals(ml.Members[0])).DSM.Entries.Single(e => e.Key.Equals(key)).Expires;
+
+                // the backup forwards an insert to the master, which hands it the same list again
+                await Task.Delay(3000);
+                await node.Execute(Attach(1, ml.Members[1]));
+
+                // past the master's state an insert to it begins a new congregation, which every node's state joins
+                if (expires.AddSeconds(1) > DateTime.UtcNow)
+                    await Task.Delay(expires.AddSeconds(1) - DateTime.UtcNow);
+                var late = node.Execute(Attach(2, ml.Members[0]));
+                Assert.True(late == await Task.WhenAny(late, Task.Delay(20000)), "the attach was not answered");
+                Assert.Null((await late).Error);
             });
         }
     }
