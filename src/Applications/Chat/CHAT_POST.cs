@@ -192,13 +192,19 @@ namespace Applications.Chat
                 while (readstream.MoveNext())
                 {
                     var disposition = readstream.Headers.OfType<ContentDispositionHeader>().LastOrDefault();
-                    if (disposition != null)
+                    if (disposition != null && disposition.FileName != null)
                     {
                         var cs = CacheStreamManager.Instance.Allocate();
                         await readstream.CopyToAsync(cs);
 
                         var change = ChangeSetFactory.File(GetUploadFileName(disposition.FileName), new AdHocStreamContent(cs, true));
                         cset.AddElement(change);
+                    }
+                    else
+                    {
+                        // A part that is no file (a plain form field) is read past, so the next
+                        // part can be reached.
+                        await readstream.CopyToAsync(Stream.Null);
                     }
                 }
             }

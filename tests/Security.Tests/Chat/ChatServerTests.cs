@@ -7,6 +7,7 @@ using System.Text;
 using Applications.Chat;
 
 using global::DORLERIA.Collections;
+using global::DORLERIA.Collections.Data;
 
 using Newtonsoft.Json.Linq;
 
@@ -57,6 +58,47 @@ namespace Security.Tests.Chat
                 Assert.Equal(900, (int)refused["Status"]);
                 Assert.True((bool)refused["HasErrors"]);
                 Assert.Contains("E4350-17", refused["Items"].Single().ToString());
+            }
+        }
+
+        /// <summary>
+        /// An upload form with a plain field beside its file writes the file; the field is no file.
+        /// </summary>
+        [Fact]
+        public void AnUploadWithAFormFieldBesideTheFileWritesTheFile()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "chatupload-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (var workspace = new DORLERIAWorkspace())
+                using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
+                {
+                    workspace.Mount(new Uri(dir).AbsoluteUri, new CollectionMountParameters { MountPath = "files" }).Wait();
+                    server.Start();
+
+                    var body = Encoding.UTF8.GetBytes("--b1\r\nContent-Disposition: form-data; name=\"note\"\r\n\r\nhello\r\n"
+                        + "--b1\r\nContent-Disposition: form-data; name=\"file\"; filename=\"a.txt\"\r\nContent-Type: text/plain\r\n\r\nfile a\r\n--b1--\r\n");
+                    var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{server.Port}/files");
+                    request.Method = "POST";
+                    request.ContentType = "multipart/form-data; boundary=b1";
+                    using (var s = request.GetRequestStream())
+                    {
+                        s.Write(body, 0, body.Length);
+                    }
+                    using (var response = (HttpWebResponse)request.GetResponse())
+                    using (var reader = new StreamReader(response.GetResponseStream()))
+                    {
+                        var result = JObject.Parse(reader.ReadToEnd());
+                        Assert.Equal(199, (int)result["Status"]);
+                        Assert.Equal("a.txt", (string)result["Items"].Single()["Files"].Single()["DisplayName"]);
+                    }
+                    Assert.Equal("file a", File.ReadAllText(Path.Combine(dir, "a.txt")));
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
             }
         }
     }
