@@ -62,6 +62,41 @@ namespace Security.Tests.Chat
         }
 
         /// <summary>
+        /// A listing filtered by change time reports as its total the files that pass the filter, not all files.
+        /// </summary>
+        [Fact]
+        public void AFilteredListingCountsOnlyTheFilesThatPassTheFilter()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "chatlisting-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                foreach (var name in new[] { "old.txt", "new1.txt", "new2.txt" })
+                {
+                    File.WriteAllText(Path.Combine(dir, name), name);
+                }
+                File.SetLastWriteTimeUtc(Path.Combine(dir, "old.txt"), new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+
+                using (var workspace = new DORLERIAWorkspace())
+                using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
+                {
+                    workspace.Mount(new Uri(dir).AbsoluteUri, new CollectionMountParameters { MountPath = "files" }).Wait();
+                    server.Start();
+
+                    var listing = Post($"http://127.0.0.1:{server.Port}/", "{\"$type\":\"ChatReadCommand\",\"LogicalPath\":\"/files\",\"Pagination\":{\"Skip\":0,\"Top\":10},\"Filtering\":{\"Filters\":[{\"Property\":\"ChangeTimeAfter\",\"Condition\":\"2010-01-01\"}]}}");
+                    var result = listing["Items"].Single();
+
+                    Assert.Equal(2, result["Items"].Count());
+                    Assert.Equal(2, (int)result["Pagination"]["Total"]);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>
         /// An upload form with a plain field beside its file writes the file; the field is no file.
         /// </summary>
         [Fact]

@@ -390,7 +390,7 @@ namespace Applications.Chat.Converters
                 if (UsePagination)
                 {
                     result.Pagination = new RecordSetPaginationResult();
-                    result.Pagination.Total = cset.Elements.Count();
+                    result.Pagination.Total = ApplyFiltering(cset.Elements).Count();
                     result.Pagination.Skip = Pagination.Skip;
                     result.Pagination.Top = Pagination.Top;
                 }
@@ -574,7 +574,7 @@ namespace Applications.Chat.Converters
                 var ctime = source.ChangeTime.Value;
                 result.ChangeTimeTick = Common.DateTimeEncoding.EncodeBase36(ctime);
 
-                result.ChangeTimeRT = ctime.ToString("yyyy-MM-dd hh:mm:ss");
+                result.ChangeTimeRT = ctime.ToString("yyyy-MM-dd HH:mm:ss");
             }
 
             var content = source.Content as IStreamContent;
