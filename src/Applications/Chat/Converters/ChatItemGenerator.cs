@@ -215,6 +215,7 @@ namespace Applications.Chat.Converters
 		{
 			var content                      = new MemoryStream();
 			manifest.Save(content);
+			content.Position                 = 0;
 
 			var change                       = ChangeSetFactory.File("manifest.xml", new AdHocStreamContent(content, true), null, null);
 
