@@ -134,7 +134,7 @@ namespace Applications.Chat.Converters
                         AddCommand(result, id, f => f.iscontainer && !f.isreadonly);
                         break;
                     case ChatCommandID.CredentialExport:
-                        AddCommand(result, id, f => f.iscontact, MiscellaneousGroup);
+                        AddCommand(result, id, f => f.iscredential, MiscellaneousGroup);
                         break;
                     case ChatCommandID.CredentialImport:
                         AddCommand(result, id, f => f.isworkspace, MiscellaneousGroup);
