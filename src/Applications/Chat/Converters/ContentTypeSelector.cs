@@ -17,6 +17,7 @@ namespace Applications.Chat.Converters
                 case ".gif":
                 case ".png":
                 case ".jpg":
+                case ".jpeg":
                 case ".svg":
                     result = true;
                     break;
