@@ -167,9 +167,9 @@ public class ManifestGenerator
     {
         
         IPublicationManifestTemplate edited = XmlManifestFactory.Create(this.ManifestTemplate);
-        // ApplyProperties dereferences its argument, so Properties must be set before WriteTo is
-        // called.
-        this.ApplyProperties(edited, this.Properties);
+        // ApplyProperties dereferences its argument, so it is only called when Properties is
+        // set.
+        if(this.Properties != null) this.ApplyProperties(edited, this.Properties);
         this.ApplyPublications(edited);
         edited.ValidateSchema();
         using(var output = new System.IO.MemoryStream())
