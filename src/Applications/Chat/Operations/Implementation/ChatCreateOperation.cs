@@ -215,9 +215,9 @@ namespace Applications.Chat.Operations.Implementation
             string uri;
             ICollectionManagerEntry result = null;
             
-            // The raw Command.CollectionURI is used here, not the pre-translated binding. As a
-            // result, an http or https site address does not find an existing mount by URI.
-            uri = CollectionUriValidator.ValidateCollectionURI(Command.CollectionURI, true);
+            // The pre-translated binding is used here, so an http or https site address finds an
+            // existing mount by the collection URI it resolves to.
+            uri = CollectionUriValidator.ValidateCollectionURI(_colluriarg?.CollectionURI, true);
 
             if (uri == null)
             {
