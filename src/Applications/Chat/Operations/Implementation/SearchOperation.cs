@@ -93,7 +93,7 @@ internal class SearchOperation : Operation
             {
                 Repositories = new RepositoryList()
                 {
-                    Locations = repositories.Select(r => r.Location).ToList()
+                    Locations = (repositories ?? Enumerable.Empty<IRepositoryLocator>()).Select(r => r.Location).ToList()
                 },
                 Results = mresult.Select(m => m.SearchResult).OfType<SearchResult>().ToList()
             };
