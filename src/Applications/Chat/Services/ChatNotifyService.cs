@@ -167,10 +167,11 @@ namespace Applications.Chat.Services
             {
                 // No read is started while a send is in flight. The read is restarted from
                 // ProcessSendComplete once the queue drains.
-                if (State is Running && _sending == null)
+                if (State is Running && _sending == null && !_reading)
                 {
                     // The continuation runs off the state machine. ReadFrameReceived turns the
                     // result back into queued events.
+                    _reading = true;
                     Protocol.WaitForFrame().
                         ContinueWith(ReadFrameReceived);
                 }
@@ -183,6 +184,7 @@ namespace Applications.Chat.Services
 
         private void ProcessReceive(ReceiveEvent e)
         {
+            _reading = false;
             // The receive stream is disposed here whether parsing succeeds or fails.
             using (var data = e.Content)
             {
@@ -233,13 +235,13 @@ namespace Applications.Chat.Services
         }
         private void ProcessSendComplete(SendCompleteEvent e)
         {
-            if (_sending != null)
+            if (_sending != null && e.IsSend)
             {
                 _sending = null;
             }
             // Reading starts again only after every queued send has gone out. Queued sends are
             // still flushed if the state has left Running.
-            if (_sendqueue.Count == 0)
+            if (_sendqueue.Count == 0 && !_reading)
             {
                 QueueEvent(new ReceiveStartEvent());
             }
@@ -307,8 +309,9 @@ namespace Applications.Chat.Services
             /// Used by Dispatch to restart reading without a real send having happened.
             /// </summary>
             public SendCompleteEvent(SendEvent previous) { }
-            public SendCompleteEvent(AggregateException exception) => this.exception = exception;
+            public SendCompleteEvent(AggregateException exception) { this.exception = exception; IsSend = true; }
             AggregateException exception;
+            public readonly bool IsSend;
         }
 
 
@@ -606,6 +609,7 @@ namespace Applications.Chat.Services
 
                     default:
                         s.Dispose();
+                        _reading = false;
                         // Other frame kinds are dropped and the next read is started.
                         QueueEvent(new ReceiveStartEvent());
                         break;
@@ -641,5 +645,6 @@ namespace Applications.Chat.Services
         Lazy<WebSocketProtocol> _protocol;
         Queue<SendEvent> _sendqueue;
         SendEvent _sending;
+        bool _reading;
     }
 }
