@@ -117,8 +117,13 @@ namespace Applications.Chat.Services.DIGID
 
                     var response = (i == 1) ? await client.GetAsync(uri) : await client.PostAsync(uri, new ByteArrayContent(data));
 
-                    // The status is not checked here, so non-success replies still continue to the
-                    // POST.
+                    if (i == 2)
+                    {
+                        response.EnsureSuccessStatusCode();
+                    }
+
+                    // The GET status is not checked here, so non-success replies still continue to
+                    // the POST.
                     result = await response.Content.ReadAsByteArrayAsync();
                 }
                 catch (Exception ex)
