@@ -60,7 +60,24 @@ namespace Applications.Chat.Services
             this.Trace(true, "M4872-12: IC-GET " + Common.UriConverter.GetDisplayUrl(externaluri).Quote() + " ...");
 
             var entry = this.GetEntry(externaluri);
-            var contentkey = await entry.GetContentKey();
+            byte[] contentkey;
+
+            try
+            {
+                contentkey = await entry.GetContentKey();
+            }
+            catch
+            {
+                lock (_entries)
+                {
+                    if (_entries.TryGetValue(externaluri.ToString(), out Entry current) && current == entry)
+                    {
+                        _entries.Remove(externaluri.ToString());
+                    }
+                }
+
+                throw;
+            }
 
             response.Headers.Add("Cache-Control", "public, max-age=3600");
 
