@@ -431,11 +431,11 @@ namespace Applications.Chat.Services.Wallet
 
 			try
 			{
-				// While the history is still loading, transactions wait on the status queue and
-				// are completed when loading ends.
+				// While the history is still loading, transactions wait on the transaction queue and
+				// are dispatched again when loading ends.
 				if (State is Loading)
 				{
-					queued = _statuswaiters.Enqueue(e);
+					queued = _transactionwaiters.Enqueue(e);
 				}
 				else if (State is Ready)
 				{
@@ -507,7 +507,7 @@ namespace Applications.Chat.Services.Wallet
 			{
 				if (State is Loading)
 				{
-					_statuswaiters.Enqueue(e);
+					queued = _transactionwaiters.Enqueue(e);
 				}
 				else if (State is Ready || State is Working)
 				{
@@ -582,6 +582,13 @@ namespace Applications.Chat.Services.Wallet
 				else
 				{
 					SetState(new NotFound());
+				}
+
+				// Transactions and queries that arrived while loading are dispatched again now
+				// that the account has settled.
+				while (0 < _transactionwaiters.Count)
+				{
+					QueueEvent(_transactionwaiters.Dequeue());
 				}
 			}
 			else
@@ -766,7 +773,7 @@ namespace Applications.Chat.Services.Wallet
 			{
 				if (State is Loading)
 				{
-					_statuswaiters.Enqueue(e);
+					started = _transactionwaiters.Enqueue(e);
 				}
 				else if (State is Ready || State is Working)
 				{
@@ -1088,16 +1095,21 @@ namespace Applications.Chat.Services.Wallet
 		{
 			try
 			{
-				if (Entry.Accessor.IsOpen)
+				try
 				{
-					// The capture taken on close is what the next OpenDocument resumes from, so it
-					// is refreshed after every use of the document.
-					_abcapture = await Document.CaptureCurrent();
+					if (Entry.Accessor.IsOpen)
+					{
+						// The capture taken on close is what the next OpenDocument resumes from, so it
+						// is refreshed after every use of the document.
+						_abcapture = await Document.CaptureCurrent();
 
-					Trace(Verbose, "M5126-20: **** CAPTURE **** [" + State?.ToString() + "]:", ObjectDebugFormatter.ToDebugString(_abcapture));
+						Trace(Verbose, "M5126-20: **** CAPTURE **** [" + State?.ToString() + "]:", ObjectDebugFormatter.ToDebugString(_abcapture));
+					}
 				}
-
-				await Entry.UnLock();
+				finally
+				{
+					await Entry.UnLock();
+				}
 			}
 			catch (Exception ex)
 			{
