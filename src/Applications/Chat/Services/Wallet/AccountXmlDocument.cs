@@ -351,6 +351,10 @@ namespace Applications.Chat.Services.Wallet
 				xw.WriteAttributeString("Label", p.Label);
 				xw.WriteAttributeString("Owner", p.Owner);
 				xw.WriteAttributeString("Scheme", p.Scheme);
+				if (p.Unit != null)
+				{
+					xw.WriteAttributeString("Unit", p.Unit);
+				}
 				xw.WriteEndElement();
 			}
 
