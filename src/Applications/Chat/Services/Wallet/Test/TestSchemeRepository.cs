@@ -481,6 +481,7 @@ namespace Applications.Chat.Services.Wallet.Test
          {
             // Any failure here puts the whole repository into the Failed state.
             QueueEvent(new ErrorEvent(x));
+            throw;
          }
       }
 
@@ -562,9 +563,12 @@ namespace Applications.Chat.Services.Wallet.Test
          record.ID = _records.Count + 1;
          record.Kind = HistoryKind.Mint;
          record.AccountURI = e.AccountURI;
-         // Names are random and not checked against existing coins; a repeated name makes the
-         // later dictionary Add throw.
-         record.Coin = CreateCoinName();
+         // Names are random and redrawn until they differ from every existing coin.
+         do
+         {
+            record.Coin = CreateCoinName();
+         }
+         while (_activecoins.ContainsKey(record.Coin));
          record.Unit = e.Amount.Unit;
          record.AmountText = e.Amount.AmountText;
 
