@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DORLERIA.Security;
 using Applications.Chat.Data;
@@ -23,7 +24,7 @@ namespace Applications.Chat.Services.Wallet.VX
     internal class MibeViaScheme : Scheme
     {
         public const string DefaultSchemeURI = "https://mibevia.net/";
-        private readonly Lazy<Task<VxClientNode>> _client;
+        private Lazy<Task<VxClientNode>> _client;
 
         public static string DefaultSchemeRID => "{CHAT.R.VoucherScheme.MIBEVIA.Title}";
 
@@ -33,15 +34,28 @@ namespace Applications.Chat.Services.Wallet.VX
 
         public ISchemeManager Scheme { get; }
 
-        public Task<VxClientNode> Client => this._client.Value;
+        public Task<VxClientNode> Client
+        {
+            get
+            {
+                var lazy = this._client;
+                var task = lazy.Value;
+                if (task.IsFaulted || task.IsCanceled)
+                {
+                    Interlocked.CompareExchange(ref this._client, new Lazy<Task<VxClientNode>>(ValidateClient), lazy);
+                    task = this._client.Value;
+                }
+                return task;
+            }
+        }
 
         public MibeViaScheme(string schemeuri)
         {
             // The scheme URI given here becomes SchemeURI for account URIs, browser links and
             // block element namespaces.
             this.Scheme = new SchemeManager(schemeuri);
-            // The connection starts only on first use, and the same task is shared by all callers,
-            // including a faulted one.
+            // The connection starts only on first use, and the same task is shared by all callers;
+            // a faulted or canceled task is replaced on the next use.
             this._client = new Lazy<Task<VxClientNode>>(ValidateClient);
         }
 
