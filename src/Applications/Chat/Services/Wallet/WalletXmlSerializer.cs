@@ -4,6 +4,7 @@ using Applications.Chat.Data.Wallet.Abstract;
 using Common;
 using Common.Xml;
 using System;
+using System.Globalization;
 using System.Xml;
 using static System.Enum;
 using static System.String;
@@ -26,8 +27,8 @@ namespace Applications.Chat.Services.Wallet
 		/// <param name="root">the wallet xml root element.</param>
 		public static WalletCoinStatus ReadCoinStatus(XmlElement root)
 		{
-			// Timestamp is never read here, so a status read back keeps the default of a new
-			// WalletCoinStatus rather than the written value.
+			// Timestamp is read back when present; otherwise the status keeps the default of a new
+			// WalletCoinStatus.
 			WalletCoinStatus status = new WalletCoinStatus();
 
 			// Get the coin string to trace.
@@ -47,6 +48,12 @@ namespace Applications.Chat.Services.Wallet
 			if (!TryParse(dispositionString, out status.Disposition))
 			{
 				throw new ArgumentException("E4603-02: disposition argument was not accepted.");
+			}
+
+			string timestampString = root.GetAttribute("Timestamp");
+			if (!IsNullOrEmpty(timestampString))
+			{
+				status.Timestamp = DateTime.Parse(timestampString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 			}
 
 			return status;
