@@ -21,10 +21,11 @@ namespace BRIVOTEC.Components
         public ClientAuthentication CAM => _cam.Value;
 
         /// <summary>
-        /// Reads CAM, which creates the authentication object if it does not exist yet.
+        /// Reports false while no service address is set; otherwise reads CAM, which creates the
+        /// authentication object if it does not exist yet.
         /// </summary>
         public bool IsAuthenticated
-            => CAM.IsAuthenticated(Address, ServiceAddress);
+            => ServiceAddress != null && CAM.IsAuthenticated(Address, ServiceAddress);
 
         public string ServiceName { get; set; }
 
