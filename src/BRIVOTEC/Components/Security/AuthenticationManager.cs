@@ -120,7 +120,7 @@ namespace BRIVOTEC.Components.Security
 		public AuthenticationMessage CreateRequest(INetworkNode origin, NetworkAddress destination)
 		{
 			// Creates the session if needed. BeginAuthRequest throws unless the session is still
-			// Initial, so a second request for the same pair fails.
+			// Initial or has been Failed for over 10 seconds, so a second request for the same pair fails.
 			var session = AcquireSession(origin.Address, destination, true);
 			var request = session.BeginAuthRequest();
 

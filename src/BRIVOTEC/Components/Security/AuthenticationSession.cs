@@ -144,7 +144,7 @@ namespace BRIVOTEC.Components.Security
 
 			lock (_syncroot)
 			{
-				if (State is Initial)
+				if ((State is Initial) || ((State is Failed f) && (f.TimeEntered.AddSeconds(10) < DateTime.UtcNow)))
 				{
 					SetState(new Pending());
 				}
