@@ -29,6 +29,7 @@ namespace BRIVOTEC.Components
         private readonly WaitableEventQueue<WaitableEvent> _disposewaiters;
         private int _id = ObjectNumberFactory.GetNextID();
         private bool _wasdisposed;
+        private bool _revokerequested;
 
         public ServicePublisher(UserNetworkNode node, string servicename)
         {
@@ -43,6 +44,7 @@ namespace BRIVOTEC.Components
             AddHandler<PublishEvent>(ProcessPublish);
             AddHandler<PublishCompleteEvent>(ProcessPublishComplete);
             AddHandler<DisposeEvent>(ProcessDispose);
+            AddHandler<RevokeEvent>(ProcessRevoke);
         }
 
         public override string ToString() => base.ToString() + $"({_id})";
@@ -105,6 +107,7 @@ namespace BRIVOTEC.Components
             else if(State is Common.Stateful.StatefulObject.Final)
             {
                 // Releases every dispose waiter before the base dispose runs.
+                Node.Adapter.RoutingChange -= OnAdapterRoutingChange;
                 _disposewaiters.Complete(null, null);
                 base.Dispose(true);
             }
@@ -154,9 +157,9 @@ namespace BRIVOTEC.Components
         {
             if(State is Publishing)
             {
-                // If dispose arrived during publishing, the publication just made is withdrawn
-                // immediately instead of entering Published.
-                if(!_wasdisposed)
+                // If dispose or a revoke arrived during publishing, the publication just made is
+                // withdrawn immediately instead of entering Published.
+                if(!_wasdisposed && !_revokerequested)
                 {
                     SetState(new Published());
                 }
@@ -169,6 +172,7 @@ namespace BRIVOTEC.Components
             {
                 // After a revoke without dispose, the machine returns to Initial and can be
                 // started again.
+                _revokerequested = false;
                 if(!_wasdisposed)
                 {
                     SetState(new Initial());
@@ -219,6 +223,22 @@ namespace BRIVOTEC.Components
             if(!waiting)
             {
                 e.Complete(null);
+            }
+        }
+
+        private void ProcessRevoke(RevokeEvent e)
+        {
+            if(State is Published)
+            {
+                SetState(new Revoking());
+            }
+            else if(State is Publishing)
+            {
+                _revokerequested = true;
+            }
+            else
+            {
+                ReportUnhandledEvent(e);
             }
         }
 

@@ -68,6 +68,36 @@ namespace Security.Tests.BRIVOTEC
         }
 
         [Fact]
+        public async Task AServiceIsNoLongerFoundOnceItsPublisherStops()
+        {
+            using (var adapter = new InternetNetworkAdapter())
+            {
+                adapter.Start();
+                using (var service = new EchoService(adapter))
+                using (var node = new Client(adapter))
+                using (var publisher = new global::BRIVOTEC.Components.ServicePublisher(service, "stop.test"))
+                {
+                    publisher.Start();
+                    var found = false;
+                    for (var waited = 0; !found && waited < 15000; waited += 100)
+                    {
+                        try { await Within(node.ServiceLookupAsync("stop.test"), "lookup"); found = true; }
+                        catch (global::BRIVOTEC.Network.Exceptions.ServiceLookupException) { await Task.Delay(100); }
+                    }
+                    Assert.True(found, "the service was not published");
+
+                    publisher.Stop();
+                    for (var waited = 0; found && waited < 15000; waited += 100)
+                    {
+                        try { await Within(node.ServiceLookupAsync("stop.test"), "lookup"); await Task.Delay(100); }
+                        catch (global::BRIVOTEC.Network.Exceptions.ServiceLookupException) { found = false; }
+                    }
+                    Assert.False(found, "the service was still found after its publisher stopped");
+                }
+            }
+        }
+
+        [Fact]
         public async Task ServicePublishedOnOneAdapterIsFoundFromAnother()
         {
             var ep = new IPEndPoint(IPAddress.Loopback, AdapterTests.FreePort());
