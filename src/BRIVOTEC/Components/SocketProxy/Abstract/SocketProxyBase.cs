@@ -149,6 +149,9 @@ namespace BRIVOTEC.Components.SocketProxy.Abstract
 		/// <param name="disposing"></param>
 		protected override void Dispose(bool disposing)
 		{
+			this.Adapter.Tick -= OnAdapterTick;
+			this.Adapter.RoutingChange -= OnAdapterRoutingChange;
+
 			/* From "outside the class", this component is
 			 * dead after this line.
 			 */
