@@ -244,9 +244,13 @@ namespace BRIVOTEC.Components.SocketProxy
             {
                 _relayread = null;
                 int count = RelayInput.EndRead(e.AR);
-                // A count of 0 is passed on unchanged to the socket write.
-                QueueEvent(new Events.SocketWriteStartEvent(this, buffer, count));
-                buffer = null;
+                // A count of 0 means the relay input has ended, so no socket write or further
+                // relay read is started and the buffer is released.
+                if(count > 0)
+                {
+                    QueueEvent(new Events.SocketWriteStartEvent(this, buffer, count));
+                    buffer = null;
+                }
             }
             catch(Exception ex)
             {
