@@ -76,7 +76,11 @@ namespace BRIVOTEC.Consensus.Client
             }
             // Throws if there are no usable addresses and no known nodes, because the random range
             // would be empty.
-            int r = Random.Next(0, addresses.Length);
+            int r;
+            lock (_nodes)
+            {
+                r = Random.Next(0, addresses.Length);
+            }
 
             NetworkAddress selected = addresses[r];
             return selected;
