@@ -332,7 +332,7 @@ namespace BRIVOTEC.Consensus.Client
 		protected class ServiceLookupRestartEvent : StatefulObject.EventBase { }
 		private void ContingentRegister(List<ServiceEndpointDescriptor> endpoints)
 		{
-			foreach( var ep in endpoints)
+			foreach( var ep in endpoints ?? Enumerable.Empty<ServiceEndpointDescriptor>())
 			{
 				// GetNodeEntry with true creates the node entry if absent, so repeated lookups add
 				// endpoints to known nodes and never duplicate them.
