@@ -352,7 +352,16 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
 
         public void SetFailed(Exception error)
         {
-            SetState(new Failed(error));
+            if (Monitor.IsEntered(_syncroot))
+            {
+                SetState(new Failed(error));
+                return;
+            }
+
+            using (CallEnter(false, "SetFailed(" + error?.Message + ")"))
+            {
+                SetState(new Failed(error));
+            }
         }
 
         protected IContentLocator ExtractContentLocator(AttachResult attachresult)
