@@ -46,6 +46,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
 		public AttachOperation WithAction(AttachAction action)
 		{
 			this.Action = action;
+			this._givenparameters.ActionCode = action;
 
 			return this;
 		}
