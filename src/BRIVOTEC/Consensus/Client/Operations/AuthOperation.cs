@@ -271,7 +271,7 @@ public class AuthOperation
 
 			AuthenticationSerializer.Serialize(frame, message.Body);
 			message.Body.Flush();
-		});
+		}).Wait();
 
 		Send(message);
 	}
