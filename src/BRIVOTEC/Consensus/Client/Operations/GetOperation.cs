@@ -197,6 +197,7 @@ public class GetOperation
 			Warning(true,
 				"W4753-16: CUBE operation GET content retrieval failed: "
 				+ exception.Message, exception);
+			Content?.SetLength(0);
 			SetState(new LocatorSelect());
 		}
 	}
