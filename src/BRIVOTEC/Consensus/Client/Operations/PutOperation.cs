@@ -300,6 +300,12 @@ namespace BRIVOTEC.Consensus.Client.Operations
 
             // Send it to each destination.
             IEnumerable<PutDestination> destinations = _destinations.Values.Where(e=>e.IsCandidate);
+            byte[] contentBytes;
+            using (MemoryStream buffer = new MemoryStream())
+            {
+                this.ContentSource.CopyTo(buffer);
+                contentBytes = buffer.ToArray();
+            }
             foreach (PutDestination desto in destinations)
             {
                 RelayMessage putmsg = new RelayMessage(null);
@@ -325,9 +331,9 @@ namespace BRIVOTEC.Consensus.Client.Operations
                 Trace(false, "<~~~~ M4079-12: CIS-PUT request " + this.ContentSource.Length + " bytes:\n" + parameters.ToDebugString());
 
                 // The copy runs asynchronously into the body, and the body is flushed when the
-                // copy ends whether or not it failed; each destination copies from the same
-                // ContentSource.
-                CopyStreamAsync copy = new CopyStreamAsync(this.ContentSource, putmsg.Body);
+                // copy ends whether or not it failed; each destination copies from its own
+                // stream over the content read once from ContentSource.
+                CopyStreamAsync copy = new CopyStreamAsync(new MemoryStream(contentBytes, false), putmsg.Body);
                 copy.WhenCompleted(error =>
                 {
                     if (error == null)
