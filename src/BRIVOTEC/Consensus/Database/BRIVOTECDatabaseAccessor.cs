@@ -185,10 +185,9 @@ namespace BRIVOTEC.Consensus.Database
 
 						if (RecordIdentifier.MasterListRecord == rid)
 						{
-							// Only the first 4096 bytes of the encoded list are read. Longer
-							// content is cut off before it is deserialized.
-							bytes	= new byte[4096];
-							reader.GetBytes(1, 0L, bytes, 0, bytes.Length);
+							// The whole encoded list is read as stored
+							// before it is deserialized.
+							bytes	= (byte[])reader.GetValue(1);
 
 							serializer	= new MasterListSerializer();
 							masterlist	= serializer.Deserialize(bytes);
