@@ -37,7 +37,7 @@ namespace BRIVOTEC.Consensus.Network
 
         /// <summary>
         /// Looks up by the message's RequestTimestamp, so pass the response, not the request;
-        /// returns null when nothing matches.
+        /// the entry is removed, so a second response finds null, as does one that matches nothing.
         /// </summary>
         public PendingRequest TryGetPendingRequest(Message message)
         {
@@ -45,7 +45,8 @@ namespace BRIVOTEC.Consensus.Network
 
             lock (_reqmap)
             {
-                _reqmap.TryGetValue(message.RequestTimestamp, out request);
+                if (_reqmap.TryGetValue(message.RequestTimestamp, out request))
+                    _reqmap.Remove(message.RequestTimestamp);
             }
 
             return request;
