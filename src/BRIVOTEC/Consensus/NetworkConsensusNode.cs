@@ -598,7 +598,7 @@ namespace BRIVOTEC.Consensus
             address = NetworkAddressManager.ComputeAddress(NetworkName, cpki);
             // OpenNode receives the computed address, the key identifier and the PEM-encoded key,
             // and returns the node id stored in DatabaseNodeID.
-            DatabaseNodeID = this.Database.OpenNode(address, NetworkName, cpki.KeyIdentifier, pemkey, "R4744TestContingent");
+            DatabaseNodeID = this.Database.OpenNode(address, NetworkName, cpki.KeyIdentifier, pemkey, ContingentName);
             // The address is assigned only after OpenNode succeeds, so Address is null until
             // database setup completes. CreateStorage reads Address, so Storage must not be first
             // used before then.
