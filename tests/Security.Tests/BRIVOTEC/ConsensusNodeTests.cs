@@ -246,5 +246,52 @@ namespace Security.Tests.BRIVOTEC
                 Assert.Null((await late).Error);
             });
         }
+
+        /// <summary>A replication context with one node's database, its replication service and what it sends.</summary>
+        class PullContext : global::BRIVOTEC.Consensus.Abstract.IReplicationContext
+        {
+            public global::BRIVOTEC.Network.INetworkAdapter Adapter => null;
+            public global::BRIVOTEC.Consensus.Database.Abstract.IBRIVOTECDA Database { get; set; }
+            public DateTime LMA => DateTime.UtcNow;
+            public DateTime LMM => DateTime.UtcNow;
+            public global::BRIVOTEC.Network.NetworkAddress LocalAddress { get; set; }
+            public MasterList MasterList { get; set; }
+            public global::BRIVOTEC.Consensus.Abstract.IReplicationService Replication { get; set; }
+            public readonly System.Collections.Concurrent.BlockingCollection<global::BRIVOTEC.Network.Message> Sent = new System.Collections.Concurrent.BlockingCollection<global::BRIVOTEC.Network.Message>();
+            public void Send(global::BRIVOTEC.Network.Message message) => Sent.Add(message);
+        }
+
+        [Fact]
+        public async Task APullWhoseReplyEndsBeforeItsResultEndsFailed()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "pull-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            try
+            {
+                var local = global::BRIVOTEC.Network.Logical.NetworkAddressManager.AllocateAddress("L");
+                var master = global::BRIVOTEC.Network.Logical.NetworkAddressManager.AllocateAddress("M");
+                var context = new PullContext
+                {
+                    Database = global::BRIVOTEC.Consensus.Database.BRIVOTECDatabaseFactory.CreateDatabase("Provider=VDB;Data Source=" + directory + ";Initial Catalog=pull", null),
+                    Replication = new global::BRIVOTEC.Consensus.Replication.ReplicationService(null),
+                    LocalAddress = local,
+                    MasterList = new MasterList(ConsensusKeyFactory.FromBytes(Guid.NewGuid().ToByteArray().ToSHA256()), new[] { master, local }, 1, DateTime.UtcNow),
+                };
+                var pull = new global::BRIVOTEC.Consensus.Replication.PullReplicationObserver(context);
+                var start = pull.Start();
+
+                // the master's reply ends before its result: the pull ends, failed
+                Assert.True(context.Sent.TryTake(out var request, 10000), "no pull request");
+                var reply = global::BRIVOTEC.Consensus.Replication.ReplicationService.CreateReplicationResponse((global::BRIVOTEC.Network.Physical.RelayMessage)request);
+                reply.Body.Flush();
+                pull.ReceiveResponse(reply).ToList();
+                Assert.True(start == await Task.WhenAny(start, Task.Delay(10000)), "pull did not end");
+                Assert.True(start.IsFaulted, "a pull that read no result ended as completed");
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
+        }
     }
 }

@@ -43,8 +43,20 @@ namespace BRIVOTEC.Consensus.Replication
 		protected override void OnReceiveResponse(RelayMessage response)
 		{
 			// The body is read off the event thread, and the state machine only sees a
-			// CompleteEvent queued later. A throw in this task does not reach the state machine.
-			Task.Factory.StartNew(() => ReceiveResponseBody(response));
+			// CompleteEvent queued later. A throw in this task is traced and fails the procedure.
+			Task.Factory.StartNew(() =>
+			{
+				try
+				{
+					ReceiveResponseBody(response);
+				}
+				catch (Exception ex)
+				{
+					this.Trace(this.Verbose, "CUBE replication PULL procedure failed.",
+						Common.ObjectDebugFormatter.ToDebugString(ex));
+					this.QueueEvent(new ErrorEvent(ex));
+				}
+			});
 		}
 
 
