@@ -109,10 +109,11 @@ namespace BRIVOTEC.Consensus.Replication
 			})
 			.ContinueWith(t =>
 			{
-				// An exception here is only logged. The observer is not failed by it.
+				// An exception here is logged and fails the procedure.
 				if (t.Exception is var e && e != null)
 				{
 					this.Warning(true, "W4757-06: PUSH was not successful: ", e);
+					this.QueueEvent(new ErrorEvent(e));
 				}
 			});
 
