@@ -27,7 +27,7 @@ namespace BRIVOTEC.Consensus.Replication
     {
         /// <summary>
         /// Keyed by request timestamp, so each outstanding request needs a distinct timestamp;
-        /// entries are never removed here.
+        /// entries are removed when their response arrives or their observer is unregistered.
         /// </summary>
         private readonly Dictionary<DateTime, IReplicationObserver> _requestmap;
         private readonly HashSet<IReplicationObserver> _observers;
@@ -151,7 +151,8 @@ namespace BRIVOTEC.Consensus.Replication
         }
 
         /// <summary>
-        /// Returns null when no observer was registered for the timestamp.
+        /// Returns null when no observer was registered for the timestamp. A request has one
+        /// response, so the entry is removed when it is found.
         /// </summary>
         private IReplicationObserver TryGetObserver(DateTime timestamp)
         {
@@ -159,7 +160,8 @@ namespace BRIVOTEC.Consensus.Replication
 
             lock (_requestmap)
             {
-                _requestmap.TryGetValue(timestamp, out observer);
+                if (_requestmap.TryGetValue(timestamp, out observer))
+                    _requestmap.Remove(timestamp);
             }
 
             return observer;
@@ -367,6 +369,21 @@ namespace BRIVOTEC.Consensus.Replication
         /// </summary>
         public void UnRegisterObserver(IReplicationObserver observer)
         {
+            lock (_requestmap)
+            {
+                List<DateTime> keys = new List<DateTime>();
+                foreach (KeyValuePair<DateTime, IReplicationObserver> entry in _requestmap)
+                {
+                    if (ReferenceEquals(entry.Value, observer))
+                    {
+                        keys.Add(entry.Key);
+                    }
+                }
+                foreach (DateTime key in keys)
+                {
+                    _requestmap.Remove(key);
+                }
+            }
             lock(_observers)
             {
                 if (_observers.Remove(observer))
