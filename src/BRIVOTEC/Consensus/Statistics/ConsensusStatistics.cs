@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -176,10 +177,10 @@ namespace BRIVOTEC.Consensus.Statistics
                     {
                         w.WriteStartElement("line");
                         w.WriteAttributeString("class", "limit");
-                        w.WriteAttributeString("x1", (min * Math.Cos(start)).ToString());
-                        w.WriteAttributeString("y1", (min * Math.Sin(start)).ToString());
-                        w.WriteAttributeString("x2", (max * Math.Cos(start)).ToString());
-                        w.WriteAttributeString("y2", (max * Math.Sin(start)).ToString());
+                        w.WriteAttributeString("x1", (min * Math.Cos(start)).ToString(CultureInfo.InvariantCulture));
+                        w.WriteAttributeString("y1", (min * Math.Sin(start)).ToString(CultureInfo.InvariantCulture));
+                        w.WriteAttributeString("x2", (max * Math.Cos(start)).ToString(CultureInfo.InvariantCulture));
+                        w.WriteAttributeString("y2", (max * Math.Sin(start)).ToString(CultureInfo.InvariantCulture));
                         w.WriteEndElement();
                     }
 
@@ -189,10 +190,10 @@ namespace BRIVOTEC.Consensus.Statistics
                     // axis
                     w.WriteStartElement("line");
                     w.WriteAttributeString("class", "axis");
-                    w.WriteAttributeString("x1", ax.ToString());
-                    w.WriteAttributeString("y1", ay.ToString());
-                    w.WriteAttributeString("x2", (max * Math.Cos(a)).ToString());
-                    w.WriteAttributeString("y2", (max * Math.Sin(a)).ToString());
+                    w.WriteAttributeString("x1", ax.ToString(CultureInfo.InvariantCulture));
+                    w.WriteAttributeString("y1", ay.ToString(CultureInfo.InvariantCulture));
+                    w.WriteAttributeString("x2", (max * Math.Cos(a)).ToString(CultureInfo.InvariantCulture));
+                    w.WriteAttributeString("y2", (max * Math.Sin(a)).ToString(CultureInfo.InvariantCulture));
                     w.WriteEndElement();
 
                     // key map from k to length [0..max-min]
@@ -212,7 +213,7 @@ namespace BRIVOTEC.Consensus.Statistics
                     double heightk = ((double)4 * arx) / k;
 
                     w.WriteStartElement("g");
-                    w.WriteAttributeString("transform", $" translate({ax}, {ay}) rotate({rad2deg(a)})");
+                    w.WriteAttributeString("transform", FormattableString.Invariant($" translate({ax}, {ay}) rotate({rad2deg(a)})"));
                     foreach (DataRow kr in Distribution)
                     {
                         double slot = (double)kr["Slot"];
@@ -224,10 +225,10 @@ namespace BRIVOTEC.Consensus.Statistics
                             double h = kk * heightk;
                             w.WriteStartElement("rect");
                             w.WriteAttributeString("class", "bar");
-                            w.WriteAttributeString("x", x.ToString());
-                            w.WriteAttributeString("y", (-h).ToString());
-                            w.WriteAttributeString("width", qm.ToString());
-                            w.WriteAttributeString("height", (2 * h).ToString());
+                            w.WriteAttributeString("x", x.ToString(CultureInfo.InvariantCulture));
+                            w.WriteAttributeString("y", (-h).ToString(CultureInfo.InvariantCulture));
+                            w.WriteAttributeString("width", qm.ToString(CultureInfo.InvariantCulture));
+                            w.WriteAttributeString("height", (2 * h).ToString(CultureInfo.InvariantCulture));
                             w.WriteEndElement();
                         }
                     }
@@ -281,8 +282,8 @@ namespace BRIVOTEC.Consensus.Statistics
             }
 
             result.IsDisabled = node.IsDisabled;
-            // Max on an empty sequence throws, so a node with no keys fails here.
-            result.MaximumNumberOfKeys = s.Values.Max();
+            // A node with no keys reports a maximum of 0.
+            result.MaximumNumberOfKeys = s.Values.DefaultIfEmpty().Max();
             result.TotalNumberOfKeys = node.Urn.Count;
             result.AffinityAverage = a;
             result.IntervalQuotient = interval;
