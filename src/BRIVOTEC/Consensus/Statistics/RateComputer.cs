@@ -40,7 +40,10 @@ namespace BRIVOTEC.Consensus.Statistics
                 if (DateTime.MinValue != _lastm)
                 {
                     var dt = (now - _lastm).TotalSeconds;
-                    _ratem = ComputeRate(_ratem, 1 / dt);
+                    if (dt > 0)
+                    {
+                        _ratem = ComputeRate(_ratem, 1 / dt);
+                    }
                 }
                 else
                 {
