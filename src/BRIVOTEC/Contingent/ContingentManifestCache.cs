@@ -308,7 +308,7 @@ namespace BRIVOTEC.Contingent
                 }
                 else
                 {
-                    QueueEvent(new ApplicationException("E4776-10: TODO: manifest not in cache."));
+                    QueueEvent(new ErrorEvent(new ApplicationException("E4776-10: TODO: manifest not in cache.")));
                 }
             }
             else

@@ -41,5 +41,15 @@ namespace Security.Tests.BRIVOTEC
                 Directory.Delete(directory, true);
             }
         }
+
+        [Fact]
+        public async Task AContingentWithoutAManifestIsRefused()
+        {
+            var lookup = ContingentManifestCache.Instance.LookupContingent("none" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".example");
+
+            Assert.Same(lookup, await Task.WhenAny(lookup, Task.Delay(30000)));
+            var error = await Assert.ThrowsAsync<ApplicationException>(() => lookup);
+            Assert.StartsWith("E4776-10:", error.Message);
+        }
     }
 }
