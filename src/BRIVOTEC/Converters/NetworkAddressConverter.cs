@@ -12,9 +12,10 @@ namespace BRIVOTEC.Converters
         {
             IPEndPoint retval;
 
-            // Expects "address:port" text. Without a colon, sx[1] throws IndexOutOfRangeException.
-            string[] sx = svalue.Split(':');
-            var ip = IPAddress.Parse(sx[0]);
+            // Expects "address:port" text; the port follows the last colon. Without a colon, sx[1] throws IndexOutOfRangeException.
+            int sep = svalue.LastIndexOf(':');
+            string[] sx = sep < 0 ? new[] { svalue } : new[] { svalue.Substring(0, sep), svalue.Substring(sep + 1) };
+            var ip = IPAddress.Parse(sx[0].Trim('[', ']'));
             var prt = Int32.Parse(sx[1]);
             retval = new IPEndPoint(ip, prt);
             return retval;

@@ -362,10 +362,9 @@ namespace BRIVOTEC.Network.Sockets
         private string GetEndPointKey(IPEndPoint ep) => "tcp:" + ep.ToString();
         private bool TryParseIPEndPoint(string argument, out IPEndPoint tep)
         {
-            // Only the first two parts split on ':' are read, so an IPv6 address with colons does
-            // not parse here.
-            var temp = argument.Split(':');
-            if(temp.Length > 1 && IPAddress.TryParse(temp[0], out var ip) && int.TryParse(temp[1], out var port))
+            // The port follows the last colon, so an IPv6 address in brackets parses too.
+            var sep = argument.LastIndexOf(':');
+            if(sep > 0 && IPAddress.TryParse(argument.Substring(0, sep).Trim('[', ']'), out var ip) && int.TryParse(argument.Substring(sep + 1), out var port))
             {
                 tep = new IPEndPoint(ip, port);
             }
