@@ -143,7 +143,15 @@ namespace BRIVOTEC.Infrastructure
             // A second dispose is reported as an unhandled event instead of changing state again.
             if (!(State is Final))
             {
+                ReadEvent pending = _readar;
+                _readar = null;
+
                 SetState(new Final());
+
+                if (null != pending)
+                {
+                    CompleteWaitableEvent(pending, new ObjectDisposedException(GetType().Name));
+                }
             }
             else
             {
@@ -228,9 +236,8 @@ namespace BRIVOTEC.Infrastructure
 
             evt.AsyncState = state;
             evt.IsAsynchronous = true;
-            // The callback is invoked unconditionally, so a null callback throws when the event
-            // completes.
-            evt.OnComplete += (sender, args) => callback.Invoke(evt);
+            // The callback is optional and is only invoked when one was given.
+            evt.OnComplete += (sender, args) => callback?.Invoke(evt);
 
             this.QueueEvent(evt);
 
@@ -278,7 +285,7 @@ namespace BRIVOTEC.Infrastructure
 
             evt.AsyncState = state;
             evt.IsAsynchronous = true;
-            evt.OnComplete += (sender, args) => callback.Invoke(evt);
+            evt.OnComplete += (sender, args) => callback?.Invoke(evt);
 
             this.QueueEvent(evt);
 
