@@ -1202,6 +1202,9 @@ namespace BRIVOTEC.Network.Logical
       {
         Warning(ShowDiscarded, "W3988-65: CUBE context [" + context + "] discarded silently in state [" + context.FailedInState + "]" + (context.Error != null ? " error [" + context.Error.GetType().Name + "]" : "") + ":", context.Error);
       }
+
+      // remove and dispose the discarded context
+      ContextClose(context);
     }
 
     private TransmissionStatusCode TranslateExceptionToTransmissionStatusCode(Exception error)
