@@ -20,7 +20,7 @@ public static class NetworkAddressManager
     static NetworkAddressManager()
     {
         // Must be assigned in the static constructor because the field is declared after this
-        // point; Random is not thread-safe, so concurrent callers share one unsynchronized
+        // point; Random is not thread-safe, so every caller locks on the shared
         // generator.
         _random = new Random();
         _security = new Lazy<ISecurityProvider>(CreateDefaultSecurityProvider);
@@ -58,7 +58,8 @@ public static class NetworkAddressManager
     {
         // Next(1, 10000) yields 1 to 9999; D4 pads to four digits, e.g. prefix "B" and 42 give
         // "B0042".
-        int randomid = _random.Next(1, 10000);
+        int randomid;
+        lock (_random) randomid = _random.Next(1, 10000);
         // A prefix longer than one character is used verbatim with no random suffix, so repeated
         // calls return the same name; an empty prefix yields only the four digits.
         return (prefix.Length > 1)? prefix: $"{prefix}{randomid:D4}";
@@ -70,7 +71,8 @@ public static class NetworkAddressManager
     /// <returns>Security address</returns>
     public static NetworkAddress AllocateAddress(string prefix = "B")
     {   /* ... compute a random network name ... */
-        int randomid = _random.Next(1, 10000);
+        int randomid;
+        lock (_random) randomid = _random.Next(1, 10000);
         // Same naming rule as GetRandomNetworkName, duplicated inline.
         string randomname = (prefix.Length > 1)? prefix: $"{prefix}{randomid:D4}";
         /* ... try to obtain requested address ... */
