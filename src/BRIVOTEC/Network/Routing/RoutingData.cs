@@ -16,6 +16,6 @@ namespace BRIVOTEC.Network.Routing
     /// Shows the first and last rule timestamps cut to nine digits, the rule count, and whether
     /// more data follows.
     /// </summary>
-    public override string ToString() => GetType().Name + "(" + Rules?.First()?.Timestamp.Ticks % 1000000000 + " .. " + Rules?.Last()?.Timestamp.Ticks % 1000000000 + ", " + Rules?.Length + ", " + (More ? "more" : "final") + ")";
+    public override string ToString() => GetType().Name + "(" + Rules?.FirstOrDefault()?.Timestamp.Ticks % 1000000000 + " .. " + Rules?.LastOrDefault()?.Timestamp.Ticks % 1000000000 + ", " + Rules?.Length + ", " + (More ? "more" : "final") + ")";
   }
 }
