@@ -15,7 +15,7 @@ namespace BRIVOTEC.Network.Services.Resolver
   /// <summary>
   /// Catalog of service names. It keeps three maps: name to service addresses, service address to
   /// the adapters that reach it with their expiry, and adapter address to binding data. Each map is
-  /// locked only inside its own getter.
+  /// locked wherever an entry is looked up, added or removed.
   /// </summary>
   internal class ServiceCatalog : IServiceCatalog
   {
@@ -105,7 +105,7 @@ namespace BRIVOTEC.Network.Services.Resolver
 
           if (se != null)
           {
-            _services.Remove(ep.ServiceAddress);
+            lock (_services) { _services.Remove(ep.ServiceAddress); }
             // Forwards are taken from the removed entry so its adapters can still be reached for
             // the revocation.
             result.Forwards.AddRange(se.GetAdapterEntries(ServiceAdapterState.Initial));
