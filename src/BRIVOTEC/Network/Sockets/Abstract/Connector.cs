@@ -208,6 +208,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
         protected virtual bool OnResetOutgoing()
         {
             this.LocalAdapterData = null;
+            this._setuprtfin = false;
             this.RQ_OUT.Reset();
             this.RQ_IN.Reset();
             return true;
