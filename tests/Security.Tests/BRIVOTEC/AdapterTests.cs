@@ -80,6 +80,31 @@ namespace Security.Tests.BRIVOTEC
         }
     
         [Fact]
+        public void AConnectionTheListenerCannotServeIsClosed()
+        {
+            var ep = new IPEndPoint(IPAddress.Loopback, FreePort());
+            // a plain adapter has no protected connectors, so its protected listener cannot serve a caller
+            using (var server = new global::BRIVOTEC.Network.Sockets.LocalNetworkAdapter())
+            {
+                server.Start();
+                server.Bind(ep, BindAction.Bind);
+                for (int attempt = 0; attempt < 2; attempt++)
+                {
+                    using (var caller = new TcpClient())
+                    {
+                        for (int i = 0; !caller.Connected; i++)
+                        {
+                            try { caller.Connect(ep); }
+                            catch (SocketException) when (i < 50) { Thread.Sleep(100); }
+                        }
+                        caller.ReceiveTimeout = 10000;
+                        Assert.Equal(0, caller.GetStream().Read(new byte[1], 0, 1));
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void ConnectionIsRefusedWhenNobodyListens()
         {
             var ep = new IPEndPoint(IPAddress.Loopback, FreePort());

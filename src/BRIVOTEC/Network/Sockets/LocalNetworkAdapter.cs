@@ -267,8 +267,8 @@ namespace BRIVOTEC.Network.Sockets
                 }
                 else if(connector.IsConnected)
                 {
-                    // This removal is not done under the lock that ConnectorSetPending takes.
-                    _pendingconnectors.Remove(connector);
+                    // This removal is done under the lock that ConnectorSetPending takes.
+                    ConnectorSetPending(connector, false);
                 }
             }
         }
@@ -356,8 +356,21 @@ namespace BRIVOTEC.Network.Sockets
 
         private void Accept(Listener listener, TcpClient c)
         {
-            var key = "tcp:" + c.Client.RemoteEndPoint.ToString();
-            ConnectorInstall(key, () => CreateIncomingConnector(c, listener.IsProtected));
+            try
+            {
+                var key = "tcp:" + c.Client.RemoteEndPoint.ToString();
+                if(_connectors.ContainsKey(key))
+                {
+                    c.Close();
+                    return;
+                }
+                ConnectorInstall(key, () => CreateIncomingConnector(c, listener.IsProtected));
+            }
+            catch(Exception ex)
+            {
+                c.Close();
+                Warning(true, "listener [" + listener?.ToString() + "] accept error: " + ex.Message, ex);
+            }
         }
         private string GetEndPointKey(IPEndPoint ep) => "tcp:" + ep.ToString();
         private bool TryParseIPEndPoint(string argument, out IPEndPoint tep)
@@ -486,8 +499,8 @@ namespace BRIVOTEC.Network.Sockets
                     // starts only after this one completes, so accepts run one at a time.
                     var tcpClient = L.EndAcceptTcpClient(ar);
                     Parent.QueueEvent(new ListenerAcceptedEvent(this, tcpClient));
-                    // After another exception no further accept is started, so the listener stops
-                    // accepting.
+                    // After another exception the next accept is started from the handler below
+                    // while the listener is still started.
                     AcceptStart();
                 }
                 catch(ObjectDisposedException)
@@ -497,6 +510,17 @@ namespace BRIVOTEC.Network.Sockets
                 catch(Exception ex)
                 {
                     Log.CreateWarning().WithHeader("W4033-12: listener accept failed [" + ex.GetType().Name + "]:").WithExceptionData(ex).Submit();
+                    try
+                    {
+                        if(WasStarted)
+                        {
+                            AcceptStart();
+                        }
+                    }
+                    catch(InvalidOperationException)
+                    {
+                        // nop
+                    }
                 }
             }
         }
