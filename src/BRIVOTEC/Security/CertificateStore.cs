@@ -21,7 +21,7 @@ namespace BRIVOTEC.Security {
         readonly Dictionary<string, HashSet<SubjectEntry>> _keymap;
 
         public IEnumerable<CertificateSubjectStatus> Certificates {
-            get => _entries.Values.Select(e => e.Status).ToList();
+            get { lock (_entries) { return _entries.Values.Select(e => e.Status).ToList(); } }
         }
 
         public CertificateStore() {
@@ -74,11 +74,13 @@ namespace BRIVOTEC.Security {
 
         private void RegisterCertificateKey(SubjectEntry entry, Certificate certificate) {
             var keyid = certificate.Subject.PublicKey.KeyIdentifier;
-            if (!_keymap.TryGetValue(keyid, out var map)) {
-                map = new HashSet<SubjectEntry>();
-                _keymap.Add(keyid, map);
+            lock (_keymap) {
+                if (!_keymap.TryGetValue(keyid, out var map)) {
+                    map = new HashSet<SubjectEntry>();
+                    _keymap.Add(keyid, map);
+                }
+                map.Add(entry);
             }
-            map.Add(entry);
         }
 
 
@@ -141,7 +143,7 @@ namespace BRIVOTEC.Security {
                     var signerentry = entry.GetSignerEntry(signer);
                     if (signerentry != null) {
                         var cert = new Certificate();
-                        cert.Disposition = CertificateDisposition.Active;
+                        cert.Disposition = signerentry.Disposition;
                         cert.Subject = entry.Subject;
                         cert.Signatures = new Signature[] { signerentry.Signature };
                         certificates.Add(cert);
@@ -179,16 +181,18 @@ namespace BRIVOTEC.Security {
 
         public Subject GetOtherNodeCert4765(string keyid, string name) {
             var peersubject = default(Subject);
-            if (_keymap.TryGetValue(keyid, out var map)) {
-                if (name == null) {
-                    if (1 < map.Count) {
-                        throw new System.InvalidOperationException(
-                            "E4765-03: multiple subject entries exist for given key-identifier.");
+            lock (_keymap) {
+                if (_keymap.TryGetValue(keyid, out var map)) {
+                    if (name == null) {
+                        if (1 < map.Count) {
+                            throw new System.InvalidOperationException(
+                                "E4765-03: multiple subject entries exist for given key-identifier.");
+                        }
+                        peersubject = map.First().Certificate.Subject;
                     }
-                    peersubject = map.First().Certificate.Subject;
-                }
-                else {
-                    peersubject = map.Where(e => e.Subject.NetworkName == name)?.FirstOrDefault()?.Subject;
+                    else {
+                        peersubject = map.Where(e => e.Subject.NetworkName == name)?.FirstOrDefault()?.Subject;
+                    }
                 }
             }
             return peersubject;

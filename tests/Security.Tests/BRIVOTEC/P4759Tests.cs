@@ -200,5 +200,19 @@ namespace Security.Tests.BRIVOTEC
             Assert.False(server.IsCompleted);
             Assert.Null(serverhost.Ticket);
         }
+
+        [Fact]
+        public void APeerCertificateKeepsTheDispositionOfItsSignature()
+        {
+            var store = new CertificateStore();
+            var signer = new Subject("signer", new RawPublicKeyInfo(new byte[] { 1 }));
+            var peer = new Subject("peer", new RawPublicKeyInfo(new byte[] { 2 }));
+            var signature = new Signature { PublicKey = signer.PublicKey, TimeCreated = DateTime.UtcNow, Verifier = new byte[0] };
+
+            store.RegisterCertificate(new Certificate { Disposition = CertificateDisposition.Disabled, Subject = peer, Signatures = new[] { signature } });
+
+            var certificate = Assert.Single(store.GetPeerCertificates(signer));
+            Assert.Equal(CertificateDisposition.Disabled, certificate.Disposition);
+        }
     }
 }
