@@ -71,9 +71,10 @@ namespace BRIVOTEC.Security.Converters
         {
             // the parameters for the decode operation.
             var result = new RSAParameters();
-            // The argument's top node must have the modulus as its first child and the exponent as
-            // its second; any further children are ignored.
-            var node = BERNode.Parse(argument);
+            // The argument's top node holds the algorithm SEQUENCE and the key BIT STRING; the
+            // BIT STRING wraps a SEQUENCE with the modulus first and the exponent second.
+            var spki = BERNode.Parse(argument);
+            var node = BERNode.Parse(spki.Nodes[1].GetBitString());
             result.Modulus = node.Nodes[0].GetUnsignedInteger();
             result.Exponent = node.Nodes[1].GetUnsignedInteger();
             return result;
