@@ -125,8 +125,8 @@ namespace BRIVOTEC.Storage
         }
 
         /// <summary>
-        /// async void: an exception raised after the await, for example during the copy, cannot be
-        /// observed by the caller.
+        /// async void: the caller cannot observe an exception, so errors while writing the reply
+        /// are logged here and the reply is still ended by the flush.
         /// </summary>
         private async void GET_Work(IFunctionCallContext fcc, RelayMessage response, GetParameters parameters)
         {
@@ -152,20 +152,42 @@ namespace BRIVOTEC.Storage
                 result.Status = RelayStatus.Internal;
             }
 
-            // The result header is always written before any content, so a reader can check the
-            // status before the bytes that follow.
-            CommandSerializer.SerializeResult(response.Body, result);
-
-            if (content != null)
+            try
             {
-                await content.CopyToAsync(response.Body);
+                // The result header is always written before any content, so a reader can check the
+                // status before the bytes that follow.
+                CommandSerializer.SerializeResult(response.Body, result);
+
+                if (content != null)
+                {
+                    await content.CopyToAsync(response.Body);
+                }
+            }
+            catch (Exception x)
+            {
+                error = x.PruneToSignificant();
+
+                Warning(true, "W4753-15: CUBE storage GET error: " + error.Message, error);
+            }
+            finally
+            {
+                content?.Dispose();
             }
 
             TraceIO("GET", result, error);
 
             // The flush makes sure buffered header and content reach the peer once the copy
             // completes.
-            response.Body.Flush();
+            try
+            {
+                response.Body.Flush();
+            }
+            catch (Exception x)
+            {
+                Exception flushError = x.PruneToSignificant();
+
+                Warning(true, "W4753-15: CUBE storage GET error: " + flushError.Message, flushError);
+            }
         }
         #endregion
 
