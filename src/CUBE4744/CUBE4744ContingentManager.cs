@@ -100,11 +100,13 @@ namespace CUBE4744
         }
 
         /// <summary>
-        /// The name is used as given, without normalization, so "CUBE:Foo" and "foo" reach
-        /// different entries here but the same one through OpenContingent.
+        /// The name is normalized as in OpenContingent, so "CUBE:Foo" and "foo" reach the same
+        /// entry.
         /// </summary>
         public void JoinNetwork(string contingent, BRIVOTEC.Network.INetworkAdapter adapter, params string[] endpoints)
         {
+            contingent = NormalizeContingentName(contingent);
+
             var entry = GetEntry(contingent, true);
 
             foreach (var ep in endpoints)
@@ -129,6 +131,8 @@ namespace CUBE4744
 
         public IContingentViewer GetViewer(string contingent)
         {
+            contingent = NormalizeContingentName(contingent);
+
             var entry = GetEntry(contingent, true);
 
             return entry.Viewer;

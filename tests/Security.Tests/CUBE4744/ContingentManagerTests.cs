@@ -26,5 +26,12 @@ namespace Security.Tests.CUBE4744
             Assert.Equal("alpha.example", CUBE4744ContingentManager.Instance.OpenContingent("cube://Alpha.example/").ContingentName);
             Assert.Equal("alpha.example", CUBE4744ContingentManager.Instance.OpenContingent("CUBE:alpha.example").ContingentName);
         }
+
+        [Fact]
+        public void TheViewerOfANameIsTheViewerOfItsContingent()
+        {
+            var entry = CUBE4744ContingentManager.Instance.OpenContingent("cube:viewer.example");
+            Assert.Same(entry.Viewer, CUBE4744ContingentManager.Instance.GetViewer("CUBE:Viewer.example"));
+        }
     }
 }
