@@ -22,6 +22,7 @@ namespace Common {
             writer.WriteStartElement("_root");
             // Starts at the root (empty path) and writes one element per node, depth first.
             WriteXmlRecurse(writer, new string[] { });
+            writer.WriteEndElement();
         }
 
         /// <summary>Insert an object into the tree associated with the specified path name.</summary>
