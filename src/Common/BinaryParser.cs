@@ -26,7 +26,7 @@ namespace Common {
 
                 if (m.Groups[2].Success) {
                     // hexadecimal
-                    ms.Write(ParseHexData(m.Value.Substring(2)));
+                    ms.Write(ParseHexData(Regex.Replace(m.Value.Substring(2), @"\s", "")));
                 }
                 else if (m.Groups[3].Success) {
                     // numeric
