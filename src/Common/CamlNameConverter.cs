@@ -32,10 +32,11 @@ namespace Common {
                 char c = (i < length) ? caml[i] : 'Z';
                 if (Char.IsUpper(c)) {
                     // A split happens only when the pending element has at least 2 characters and
-                    // the previous character was lowercase. So "HttpServer" gives
+                    // the previous character was lowercase; at the end, the pending element is
+                    // always flushed unless it is a lone first character. So "HttpServer" gives
                     // ["http","server"], "XMLReader" gives ["xmlreader"], and "A" or "" give no
                     // elements.
-                    if ((begin + 1 < i) && (false == last)) {
+                    if (((begin + 1 < i) && ((false == last) || (i == length))) || ((i == length) && (0 < begin) && (begin < i))) {
                         string element = caml.Substring(begin, i - begin).ToLower();
                         elements.Add(element);
                         begin = i;
