@@ -45,7 +45,7 @@ namespace Common.CodeGeneration {
                     Buffer.AppendLine("\t\tcase " + state.Index + ":");
                     Buffer.AppendLine("\t\t\tswitch(c) {");
                     foreach (var successor in state.Successors) {
-                        Buffer.AppendLine("\t\t\tcase '" + successor.Key + "':");
+                        Buffer.AppendLine("\t\t\tcase '" + (successor.Key == '\'' || successor.Key == '\\' ? "\\" : "") + successor.Key + "':");
                         Buffer.AppendLine("\t\t\t\tbreak;");
                     }
 
