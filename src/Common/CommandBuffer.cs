@@ -175,13 +175,13 @@ namespace Common
                         break;
                 }
 
-                if (nextState != _state)
+                if (nextState != _state || LineState.NewLine == nextState)
                 {
                     if (LineState.NewLine == nextState)
                     {
                         // Excludes a CR that directly precedes the terminating LF. For "ab\r\n" at
                         // offsets 0..3, the line length is 2 and 4 bytes are consumed.
-                        endOfLine = (13 == _buffer[_rpos + i - 1]) ? i - 1 : i;
+                        endOfLine = (0 < i && 13 == _buffer[_rpos + i - 1]) ? i - 1 : i;
                         skip = i + 1;
                         complete = true;
                     }
@@ -266,7 +266,7 @@ namespace Common
                     if (LineState.NewLine == nextState)
                     {
                         // Got line, copy to output.
-                        if (lastCopyPos < i)
+                        if (lastCopyPos + 1 < i)
                         {
                             // i points at the LF, so the copied range still contains the line's
                             // CR.
@@ -280,7 +280,6 @@ namespace Common
                             else
                             {
                                 output[offset++] = 10;
-                                output[offset++] = 13;
                             }
                         }
 
@@ -358,7 +357,10 @@ namespace Common
                         if (10 == current)
                         { nextState = LineState.NewLine; }
                         else
-                        { nextState = LineState.Content; }
+                        {
+                            eodMarkerIsS01 = false;
+                            nextState = LineState.Content;
+                        }
                         break;
                 }
 

@@ -43,5 +43,27 @@ namespace Security.Tests.Common
             failing.Settings.Normalization = CommandBufferNormalization.FailNonAscii;
             Assert.Throws<CommandBufferException>(() => Fill(failing, bytes).ReadLine());
         }
+
+        [Fact]
+        public void ReadLinesCopiesEachLineWithOneLineEndAndDropsEmptyLines()
+        {
+            var buffer = Fill(new CommandBuffer(), Encoding.ASCII.GetBytes("ls\r\n\r\ncd\r\npart"));
+            var output = new byte[64];
+            int count = output.Length;
+
+            Assert.True(buffer.ReadLines(output, 0, ref count));
+            Assert.Equal("ls\r\ncd\r\n", Encoding.ASCII.GetString(output, 0, count));
+        }
+
+        [Fact]
+        public void ReadContentEndsOnlyAtALoneDotLine()
+        {
+            var buffer = Fill(new CommandBuffer(), Encoding.ASCII.GetBytes(".\rx\r\nabc\r\n.\r\n"));
+            var output = new byte[64];
+            int count = output.Length;
+
+            Assert.True(buffer.ReadContent(output, 0, ref count));
+            Assert.Equal(".\rx\r\nabc\r\n", Encoding.ASCII.GetString(output, 0, count));
+        }
     }
 }
