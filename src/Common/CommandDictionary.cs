@@ -174,9 +174,8 @@ namespace Common
         }
 
         /// <summary>
-        /// Each prefix of the name points at the shortest word using that prefix. When two words of
-        /// equal or greater length share a prefix, that prefix is left unchanged, so ambiguity
-        /// never overwrites an entry.
+        /// Each prefix of the name points at the shortest word using that prefix. When several
+        /// shortest words of equal length share a prefix, that prefix maps to 0 as ambiguous.
         /// </summary>
         private void AddToNameTree(string name, int id)
         {
@@ -186,21 +185,12 @@ namespace Common
             for (int i = 1; i <= array.Count; ++i)
             {
                 path = array.Take(i);
-                var existing = _nametree.Get(path);
-                
-                if (0 == existing)
-                {
-                    existing = id;
-                }
-                else
-                {
-                    if (name.Length < _namelist[existing].Length)
-                    { existing = id; }
-                    else
-                    { existing = 0; }
-                }
+                var prefix = name.Substring(0, i);
+                var matches = _namelist.Where((n, k) => 0 < k && n.StartsWith(prefix, StringComparison.Ordinal)).ToList();
+                var shortest = matches.Where(n => matches.All(m => n.Length <= m.Length)).ToList();
+                var existing = 1 == shortest.Count ? _names[shortest[0]] : 0;
 
-                if (0 < existing)
+                if (0 < existing || 0 < _nametree.Get(path))
                 { _nametree.Set(path, existing); }
             }
         }

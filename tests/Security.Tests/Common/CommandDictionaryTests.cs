@@ -39,5 +39,19 @@ namespace Security.Tests.Common
             Assert.True(dictionary.Select(new[] { "x" }).NoMatch);
             Assert.True(dictionary.Select(new[] { "log", "log" }).NoMatch);
         }
+
+        private class ListItemsSyntax { }
+        private class LockItemsSyntax { }
+
+        [Fact]
+        public void APrefixSharedByWordsOfEqualLengthSelectsNothing()
+        {
+            var dictionary = new CommandDictionary();
+            dictionary.AddTrimSuffixes("Syntax");
+            dictionary.AddTypes(new[] { typeof(ListItemsSyntax), typeof(LockItemsSyntax) });
+
+            Assert.True(dictionary.Select(new[] { "l" }).NoMatch);
+            Assert.True(dictionary.Select(new[] { "li" }).IsConclusive);
+        }
     }
 }
