@@ -101,6 +101,7 @@ public sealed class TimerScheduler : IDisposable
               if (pair.Key > DateTime.UtcNow.Ticks)
                 break;
               _actions.Remove(pair.Key);
+              _map.Remove(_map.First(e => e.Value == pair.Key).Key);
               list.Add(pair.Value);
             }
           SetTimer();

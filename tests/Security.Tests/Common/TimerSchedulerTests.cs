@@ -38,5 +38,18 @@ namespace Security.Tests.Common
                 Assert.False(ran);
             }
         }
+
+        [Fact]
+        public void ATimeoutThatRanCanNoLongerBeCancelled()
+        {
+            using (var timers = new TimerScheduler())
+            using (var fired = new SemaphoreSlim(0))
+            {
+                timers.SetTimeout("key", 0.05, () => fired.Release());
+
+                Assert.True(fired.Wait(30000));
+                Assert.False(timers.CancelTimeout("key"));
+            }
+        }
     }
 }
