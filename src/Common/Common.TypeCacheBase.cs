@@ -76,9 +76,17 @@ public abstract class TypeCacheBase
   public static Type? GetType(string fullname, string assemblyname)
     {
       Type? result;
-      // Assembly.Load throws when the assembly can't be found. Null comes back only when the type
-      // is missing from a loaded assembly.
-      var a = Assembly.Load(assemblyname);
+      // Null comes back when the assembly can't be found or when the type is missing from a
+      // loaded assembly.
+      Assembly a;
+      try
+        {
+          a = Assembly.Load(assemblyname);
+        }
+      catch (System.IO.FileNotFoundException)
+        {
+          return null;
+        }
       result = a.GetType(fullname);
       return result;
     }
