@@ -266,9 +266,9 @@ namespace Common
                 }
                 else if (state == TryState.shortname)
                 {
-                    // A short name shared by two types is stored with a null value, so the lookup
-                    // succeeds but yields a null type.
-                    if (_shortnames.TryGetValue(argument, out result))
+                    // A short name shared by two types is stored with a null value, so such an
+                    // entry is skipped and the remaining lookups are tried.
+                    if (_shortnames.TryGetValue(argument, out result) && result != null)
                     {
                         return true;
                     }
@@ -450,10 +450,10 @@ namespace Common
             {
                 if (SerializationIdentifierAttribute.IsGuid)
                 {
-                    // GUID-identified types get only a primary name. They are not entered into the
-                    // numeric maps or the GUID map, so TryGetTypeByString cannot resolve them by
-                    // GUID.
+                    // GUID-identified types get a primary name and a GUID map entry. They are not
+                    // entered into the numeric maps.
                     _typeprimaryname.Add(type, SerializationIdentifierAttribute.Guid.ToString());
+                    _guidmap.Add(Guid.Parse(SerializationIdentifierAttribute.Guid.ToString()), type);
                 }
                 else
                 {
@@ -720,10 +720,20 @@ namespace Common
         private const double MAV = 20;
         private const double QX = 4;
         private double _successrate;
+        private double _minimumdelay;
+        private double _maximumdelay;
 
-        public double MinimumDelay { get; set; }
+        public double MinimumDelay
+        {
+            get => _minimumdelay;
+            set { _minimumdelay = value; UpdateTimeout(); }
+        }
 
-        public double MaximumDelay { get; set; }
+        public double MaximumDelay
+        {
+            get => _maximumdelay;
+            set { _maximumdelay = value; UpdateTimeout(); }
+        }
 
         public double SuccessRate => _successrate;
 
@@ -734,8 +744,7 @@ namespace Common
         {
             MinimumDelay = 1;
             MaximumDelay = 60;
-            // Reset only sets the rate, so Timeout stays 0 until Report or the rate constructor
-            // calls UpdateTimeout.
+            // Reset sets the rate and recomputes Timeout.
             Reset();
         }
 
@@ -749,7 +758,11 @@ namespace Common
         }
 
         /// <summary>Reset the success rate back to its safe default.</summary>
-        public void Reset() => _successrate = 0.9;
+        public void Reset()
+        {
+            _successrate = 0.9;
+            UpdateTimeout();
+        }
 
         /// <summary>Report a request operation.</summary>
         /// <param name="success">Report <c>true</c> if the operation was successful, else <c>false</c>.</param>
