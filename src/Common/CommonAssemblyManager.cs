@@ -173,10 +173,12 @@ namespace Common
             if (ShouldBeIncluded(assembly))
             {
                 lock (_lockobj)
-                { added = added || _assemblies.Add(args.LoadedAssembly); }
+                {
+                    added = added || _assemblies.Add(args.LoadedAssembly);
 
-                if (added)
-                { collection = _listeners.ToList(); }
+                    if (added)
+                    { collection = _listeners.ToList(); }
+                }
             }
 
             if (null != collection)
