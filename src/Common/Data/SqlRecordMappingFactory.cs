@@ -10,7 +10,7 @@ namespace Common.Data
     public class SqlRecordMappingFactory
     {
         /// <summary>
-        /// Keyed by column names and types only, not by record type.
+        /// Keyed by record type together with column names and types.
         /// </summary>
         private static readonly Dictionary<string, Mappings.Mapping[]> _cache = new Dictionary<string, Mappings.Mapping[]>();
 
@@ -19,7 +19,7 @@ namespace Common.Data
             // record mapping could not be cached for individual IDataRecord
             // because sub-field recreation is requried for each read
 
-            string key = GetFieldSetKey(reader, startindex);
+            string key = "[" + recordtype.AssemblyQualifiedName + "]" + GetFieldSetKey(reader, startindex);
             Mappings.Mapping[] mapping;
 
             // The lock covers creation as well as lookup, so each column set is built only once.
