@@ -216,9 +216,11 @@ namespace Common.Data
                                 .WithData(ualtersql)
                                 .Submit();
 
-                            Host.InstallUpgradeScript(ualtersql);
+                            if (!CheckOnly)
+                                Host.InstallUpgradeScript(ualtersql);
                             // The stored version moves forward only after the script has run.
                             UpdateComponentVersion(template, t);
+                            elements.updatecount++; _changecount++;
                         }
                         else
                         {
