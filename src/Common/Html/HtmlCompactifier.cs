@@ -109,8 +109,6 @@ namespace Common.Html
                         {
                             while (reader.NodeType != XmlNodeType.EndElement)
                                 reader.Read();
-
-                            reader.ReadEndElement();
                         }
 
                         onward = false;
@@ -147,7 +145,6 @@ namespace Common.Html
                         reader.Read();
                     }
 
-                    reader.ReadEndElement();
                     writer.WriteEndElement();
 
                     onward = false;

@@ -45,5 +45,18 @@ namespace Security.Tests.Common
             Assert.EndsWith("<section>\n  <span />\n</section>", Encoding.UTF8.GetString(output.ToArray()).Replace("\r\n", "\n"));
             Assert.Throws<InvalidOperationException>(() => writer.End(new Span()));
         }
+
+        [Fact]
+        public void TheCompactifierKeepsTheElementThatFollowsAStyle()
+        {
+            var text = new StringWriter();
+            using (var reader = System.Xml.XmlReader.Create(new StringReader("<html><head><style>a{}</style><title>t</title></head></html>")))
+            using (var writer = System.Xml.XmlWriter.Create(text, new System.Xml.XmlWriterSettings { OmitXmlDeclaration = true }))
+            {
+                new HtmlCompactifier().Execute(reader, writer);
+            }
+
+            Assert.Equal("<html><head><style>a{}</style><title>t</title></head></html>", text.ToString());
+        }
     }
 }
