@@ -99,10 +99,9 @@ namespace Common.Implementation
             // an unresolvable name throws from the constructor.
             if (IsSingleton)
             {
-                // For a name-based singleton, InstanceProperty mode is bypassed: the shared
-                // instance always comes from the type's constructor, never from its Instance
-                // property.
-                _singletoninstance = new Lazy<object>(() => CreateSomeInstance());
+                // For a name-based singleton, the shared instance is obtained as per mode: from
+                // the type's constructor, or from its Instance property.
+                _singletoninstance = new Lazy<object>(ValidateSingleton);
             }
         }
 
