@@ -41,12 +41,12 @@ namespace Common.Implementation
 		/// Reflection readme of C#: https://docs.microsoft.com/en-us/dotnet/framework/reflection-and-codedom/retrieving-information-stored-in-attributes.
 		/// </para>
 		/// </remarks>
-		public override bool IsPublic => _info.GetGetMethod().IsPublic;
+		public override bool IsPublic => _info.GetGetMethod()?.IsPublic ?? false;
 	
 		/// <summary>
 		/// Static member indication.
 		/// </summary>
-		public override bool IsStatic => _info.GetGetMethod().IsStatic;
+		public override bool IsStatic => (_info.GetGetMethod(true) ?? _info.GetSetMethod(true)).IsStatic;
 
 		/// <summary>
 		/// True if property is not writeable.
