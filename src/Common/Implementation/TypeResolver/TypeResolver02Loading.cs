@@ -170,9 +170,9 @@ namespace Common.Implementation.TypeResolver
 		/// <param name="e"></param>
 		private void ProcessAssemblyLoaded(AssemblyLoadedEvent e)
 		{
-			// Late assemblies are processed only once Ready; ones arriving earlier are ignored by
-			// this handler.
-			if (State is Ready) ProcessAssembly(e.Assembly);
+			// Late assemblies are processed while Loading, Applying or once Ready; ones arriving
+			// earlier are ignored by this handler.
+			if (State is Ready || State is Loading || State is Applying) ProcessAssembly(e.Assembly);
 		}
 
 		private void OnAssemblyLoaded(Assembly assembly)
