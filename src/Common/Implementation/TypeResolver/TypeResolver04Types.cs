@@ -106,7 +106,7 @@ namespace Common.Implementation.TypeResolver {
                     // the general warning below.
                     reader.ReadStartElement("type-resolver-map");
                     reader.MoveToContent();
-                    while(reader.Read()) {
+                    while(!reader.EOF) {
                         if(reader.NodeType==XmlNodeType.Element) {
                             switch(reader.LocalName) {
                                 case "type":
@@ -120,7 +120,12 @@ namespace Common.Implementation.TypeResolver {
                                     // tallied in _preloaderrors.
                                     if(this.TryPreloadType(fd)) ++lc;
                                     break;
+                                default:
+                                    reader.Read();
+                                    break;
                             }
+                        } else {
+                            reader.Read();
                         }
                     }
                 }
