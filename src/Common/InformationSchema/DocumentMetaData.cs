@@ -270,9 +270,9 @@ namespace Common.InformationSchema
 		/// <returns></returns>
 		public static DocumentMetaData CombineWith(this DocumentMetaData left, DocumentMetaData right)
 		{
-			// Either side may be null; the null is kept as an element of the two-item array passed
+			// Either side may be null; a null side is left out of the items passed
 			// to Combine.
-			return DocumentMetaData.Combine(new[] { left, right });
+			return DocumentMetaData.Combine(new[] { left, right }.Where(e => e != null));
 		}
 	}
 }
