@@ -63,6 +63,7 @@ namespace Common.Logging
         public BasicLogMessage(ILogMessage message)
         {
             Application = message.Application;
+            Context = new object[0];
             AddContents(message.Body);
             EventCode = message.EventCode;
             EventTime = message.EventTime;
