@@ -315,7 +315,16 @@ namespace Common.Logging
 		{
 			var count = this.ReadVarInteger(reader);
 			var result = new Byte[count];
-			reader.Read(result, 0, result.Length);
+			var offset = 0;
+			while (offset < result.Length)
+			{
+				var read = reader.Read(result, offset, result.Length - offset);
+				if (read == 0)
+				{
+					throw new EndOfStreamException();
+				}
+				offset += read;
+			}
 			return result;
 		}
 

@@ -133,5 +133,29 @@ namespace Security.Tests.Common
             var times = Enumerable.Range(0, 1000).Select(_ => UniqueTimeSource.GetUniqueTime()).ToList();
             Assert.True(times.Zip(times.Skip(1), (a, b) => a < b).All(x => x));
         }
+
+        private class OneByteStream : MemoryStream
+        {
+            public OneByteStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+        }
+
+        [Fact]
+        public void BinaryContentReadsBackWholeFromAStreamThatDeliversFewBytesAtATime()
+        {
+            var message = new ArchivedLogMessage
+            {
+                Header = "M0008-01: binary",
+                Application = "test",
+                Body = new ILogMessageContent[] { new ArchivedLogContent { ContentType = "bin", Content = new byte[] { 1, 2, 3, 4 } } }
+            };
+            var stream = new MemoryStream();
+            new LogMessageBinarySerializer().SerializeToStream(stream, new[] { message });
+
+            var read = new LogMessageBinarySerializer().DeserializeFromStream(new OneByteStream(stream.ToArray())).Single();
+
+            Assert.Equal("M0008-01: binary", read.Header);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, read.Body.Single().Content);
+        }
     }
 }
