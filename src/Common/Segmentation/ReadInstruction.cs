@@ -350,8 +350,9 @@ namespace Common.Segmentation
                 {
                     if (offset < current.Offset)
                     {
-                        ReadInstruction<T> e = GetBlankRead(offset, current.Offset - offset);
+                        ReadInstruction<T> e = GetBlankRead(offset, Min(current.Offset, limit) - offset);
                         yield return e; offset += e.Length;
+                        if (!(offset < limit)) break;
                     }
 
                     Check(current.Offset <= offset);
