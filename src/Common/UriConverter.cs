@@ -57,7 +57,7 @@ namespace Common {
         /// <param name="ip">An <see cref="IPAddress"/> providing the new hostname.</param>
         /// <returns>The new <see cref="Uri"/>.</returns>
         public static Uri TranslateUriHost(this Uri url, IPAddress ip) {
-            var hostname = ip.ToString();
+            var hostname = (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) ? "[" + ip.ToString() + "]" : ip.ToString();
 
             // IsDefaultPort is false only for an explicit non-default port, so a default port is
             // not written into the new authority.
@@ -192,6 +192,9 @@ namespace Common {
         /// <returns>The updated URI containing both the original query by now with the new parameter.</returns>
         public static Uri AddQueryParameter(this Uri url, string name, string value) {
             var updatedurl = url.ToString();
+            var fragmentat = updatedurl.IndexOf('#');
+            var fragment = (fragmentat < 0) ? string.Empty : updatedurl.Substring(fragmentat);
+            if (fragmentat >= 0) updatedurl = updatedurl.Substring(0, fragmentat);
 
             // Starts the query with '?' when there is none yet; otherwise the parameter is
             // appended after the existing ones with '&'.
@@ -199,7 +202,7 @@ namespace Common {
             // A null value is written as an empty one, e.g. "name=".
             updatedurl += Uri.EscapeDataString(name) + "=" + Uri.EscapeDataString(value ?? string.Empty);
 
-            return new Uri(updatedurl);
+            return new Uri(updatedurl + fragment);
         }
 
         /// <summary>
