@@ -97,10 +97,6 @@ namespace Common {
                 if (null != waithandle) {
                     WaitableContext.EndWait(waithandle);
                 }
-
-                if (_waithandle.IsValueCreated) {
-                    _waithandle.Value.Dispose();
-                }
             }
 
             return this;
