@@ -94,9 +94,13 @@ namespace Communication.Client.DNS {
 
             resolver = null;
 
-            // Drops any port suffix, so "host:8080" is looked up as "host". An IPv6 literal would
-            // be cut at its first colon.
-            name = hostandport.Split(':').First();
+            // Drops any port suffix, so "host:8080" is looked up as "host". An IPv6 literal,
+            // bracketed or not, is kept whole.
+            if (IPAddress.TryParse(hostandport, out address) && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6) {
+                name = address.ToString();
+            } else {
+                name = hostandport.Split(':').First();
+            }
             list = new List<IPAddress>();
 
             lock (_map) {
