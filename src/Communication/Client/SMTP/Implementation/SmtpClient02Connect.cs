@@ -242,7 +242,8 @@ public abstract class SmtpClient02Connect : SmtpClient01State
             // only if that error does not end the attempt first.
             if (!ConnectEnd( e.AR ))
             {
-                QueueEvent( new SelectNextAddressEvent() );
+                if (_dnsentry != null)
+                    QueueEvent( new SelectNextAddressEvent() );
             }
             else
             {
