@@ -74,7 +74,7 @@ namespace Communication.Client.UDP
                     // one buffer and the one remote endpoint field. The completion callback runs
                     // off the machine, so it only queues an event, and EndReceiveFrom then runs in
                     // order with every other handler.
-                    _socketreceivear = _socket.BeginReceiveFrom(_receivebuffer, 0, _receivebuffer.Length, SocketFlags.Partial, ref _remoteendpoint, ar => QueueEvent(new SocketReceiveCompleteEvent(ar)), null);
+                    _socketreceivear = _socket.BeginReceiveFrom(_receivebuffer, 0, _receivebuffer.Length, SocketFlags.None, ref _remoteendpoint, ar => QueueEvent(new SocketReceiveCompleteEvent(ar)), null);
                 }
                 catch (Exception se)
                 {
