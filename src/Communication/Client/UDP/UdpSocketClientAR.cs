@@ -203,8 +203,17 @@ namespace Communication.Client.UDP
             }
 
             // Every waiting receiver is failed with the close exception, including on repeated
-            // closes. Pending senders are not completed here.
+            // closes. Pending and in-flight senders complete the same way.
             _pendingreceivers.Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + this + "] closed."), null);
+            if (_socketsendar != null)
+            {
+                ((SendEvent)_socketsendar.AsyncState).Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + this + "] closed."));
+                _socketsendar = null;
+            }
+            while (0 < _pendingsenders.Count)
+            {
+                _pendingsenders.Dequeue().Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + this + "] closed."));
+            }
         }
 
         private void ProcessSocketError(SocketErrorEvent e)

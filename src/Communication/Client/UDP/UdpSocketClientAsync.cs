@@ -238,7 +238,6 @@ namespace Communication.Client.UDP
 
             // Only the Completed callback clears the flag; on the synchronous path the loop in
             // ProcessSocketReceiveStart is still running and reissues the receive itself.
-            if (fromcallback) _isreceiving = false;
 
             if (0 < a.BytesTransferred)
             {
@@ -254,6 +253,7 @@ namespace Communication.Client.UDP
                     if (ShowIO)
                         Log.Network("[{0,-30}] UDP ====> {1} {2,5} bytes {3}", Owner, DigestFormatter.To7String(data.ToSHA256()), data.Length, remote);
 
+                    if (fromcallback) _isreceiving = false;
                     QueueEvent(new SocketReceiveCompleteEvent(data, remote));
                     dorestart = false;
                 }
@@ -266,8 +266,9 @@ namespace Communication.Client.UDP
             // An empty or unaddressed datagram queues nothing, so a callback must restart
             // receiving itself or the socket would stop listening. The synchronous path needs no
             // restart because its caller loops.
-            if (dorestart && fromcallback && !IsEventProcessing)
+            if (dorestart && fromcallback)
             {
+                _isreceiving = false;
                 QueueEvent(new SocketReceiveStartEvent());
             }
         }
@@ -342,9 +343,18 @@ namespace Communication.Client.UDP
             }
 
             // Every receiver still waiting when the client closes completes with
-            // UdpConnectionClosedException instead of waiting forever. Pending senders are not
-            // completed here.
+            // UdpConnectionClosedException instead of waiting forever. Pending and in-flight
+            // senders complete the same way.
             _pendingreceivers.Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + ToString() + "] closed."), null);
+            if (_socketsendar != null)
+            {
+                ((SendEvent)_socketsendar.AsyncState).Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + ToString() + "] closed."));
+                _socketsendar = null;
+            }
+            while (0 < _pendingsenders.Count)
+            {
+                _pendingsenders.Dequeue().Complete(new UdpConnectionClosedException("E3227-12: UDP socket [" + ToString() + "] closed."));
+            }
         }
 
         void ProcessSocketError(SocketErrorEvent e)
