@@ -161,6 +161,9 @@ namespace Communication.Client.WebSocket.Pooling
                     context = new DisposalContext(force: true);
                     context.AddDisposal(_idlesockets);
                     _idlesockets.Clear();
+                    _busysockets.Remove(socket);
+                    _pendingsockets.Remove(socket);
+                    disposable = socket;
                 } else if (_busysockets.Remove(socket)) {
                     if (reuse) {
                         _idlesockets.Add(socket);
