@@ -62,7 +62,7 @@ namespace Security.Tests.Communication
             }
             public void CreateCollection(IDAVObject info) => throw new NotSupportedException();
             public void Delete(IDAVObject info) => throw new NotSupportedException();
-            public void CopyMove(IDAVObject info, string[] destination, bool ismove) => throw new NotSupportedException();
+            public void CopyMove(IDAVObject info, string[] destination, bool ismove) => With(string.Join("/", destination), Files[string.Join("/", info.Path)]);
             public void Unlock(IDAVObject info, string locktoken) => throw new NotSupportedException();
             public void GetContent(IDAVObject info, DAVContentFormat format, Stream output) => throw new NotSupportedException();
             public int? PropFindDepth;
@@ -172,6 +172,32 @@ namespace Security.Tests.Communication
                 var propfind = "<?xml version=\"1.0\"?><D:propfind xmlns:D=\"DAV:\"><D:allprop/></D:propfind>";
                 Assert.Equal(207, send("PROPFIND / HTTP/1.1\r\nHost: h\r\nDepth: 0\r\nContent-Length: " + propfind.Length + "\r\nConnection: close\r\n\r\n" + propfind).Item1);
                 Assert.Equal(0, fs.PropFindDepth);
+            }
+        }
+
+        private static int Send(HttpServer server, string request)
+        {
+            using (var client = new TcpClient())
+            {
+                client.ReceiveTimeout = 30000;
+                client.Connect(IPAddress.Loopback, server.Port);
+                var bytes = Encoding.ASCII.GetBytes(request);
+                client.GetStream().Write(bytes, 0, bytes.Length);
+                return int.Parse(new StreamReader(client.GetStream()).ReadToEnd().Split(' ')[1]);
+            }
+        }
+
+        [Fact]
+        public void CopyOntoAnExistingFileWithoutOverwriteHeaderReplacesIt()
+        {
+            var fs = new MemoryFileSystem().With("a.txt", "first").With("b.txt", "second");
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DAVHandler4330 { FileSystem = fs });
+
+                Assert.Equal(204, Send(server, "COPY /a.txt HTTP/1.1\r\nHost: h\r\nDestination: http://h/b.txt\r\nConnection: close\r\n\r\n"));
+                Assert.Equal("first", fs.Files["b.txt"]);
             }
         }
     }

@@ -51,12 +51,12 @@ namespace Communication.Server.DAV.Actions
         {
             var isoverwrite = false;
             var setting = Request.Headers["Overwrite"];
-            // Blank or missing header becomes null, so isoverwrite stays false.
+            // Blank or missing header becomes null, which means overwrite.
             setting = string.IsNullOrWhiteSpace(setting) ? null : setting.Trim();
             setting = setting?.ToLower();
-            // Only "T" or "t" after trimming enables overwrite; anything else, including "F" or a
-            // missing header, means no overwrite.
-            isoverwrite = ("t" == setting);
+            // A missing header or "T"/"t" after trimming enables overwrite; anything else, including
+            // "F", means no overwrite.
+            isoverwrite = (null == setting || "t" == setting);
             Trace(true, "M4329-20: using [Overwrite] " +isoverwrite+".");
             return isoverwrite;
         }
