@@ -200,5 +200,20 @@ namespace Security.Tests.Communication
                 Assert.Equal("first", fs.Files["b.txt"]);
             }
         }
+
+        [Fact]
+        public void LockWithAnInfiniteAndASecondsTimeoutIsGranted()
+        {
+            var fs = new MemoryFileSystem().With("a.txt", "first");
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DAVHandler4330 { FileSystem = fs });
+
+                var lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>";
+                Assert.Equal(200, Send(server, "LOCK /a.txt HTTP/1.1\r\nHost: h\r\nTimeout: Infinite, Second-4100000000\r\nContent-Length: " + lockinfo.Length + "\r\nConnection: close\r\n\r\n" + lockinfo));
+                Assert.True(fs.Locks.ContainsKey("a.txt"));
+            }
+        }
     }
 }

@@ -127,26 +127,36 @@ namespace Communication.Server.DAV
             var value = request.Headers[name];
             if (value != null)
             {
-                // Only the "Second-n" form is accepted, matched without regard to case. "Infinite"
-                // or any other value throws.
+                // Entries are separated by commas and matched without regard to case. The first
+                // usable "Second-n" entry is taken. "Infinite" entries and seconds outside 0 to
+                // 2^32-1 are skipped, and any other form throws. With no usable entry the
+                // timeout stays null.
                 value = value.ToLower();
 
                 long ticks;
 
-                if (value.StartsWith("second-"))
+                foreach (var entry in value.Split(','))
                 {
-                    // The seconds are parsed as int, so a value above int.MaxValue or a
-                    // non-numeric value throws. Multiplying in long ticks cannot overflow: 3600
-                    // gives 36,000,000,000 ticks, which is one hour.
-                    ticks = int.Parse(value.Substring(7));
-                    ticks *= TimeSpan.TicksPerSecond;
+                    var item = entry.Trim();
+                    if (item.StartsWith("second-"))
+                    {
+                        // The seconds are parsed as long and kept only from 0 to 2^32-1, the
+                        // protocol's range, so multiplying into ticks cannot overflow: 3600 gives
+                        // 36,000,000,000 ticks, which is one hour.
+                        if (long.TryParse(item.Substring(7), out ticks)
+                            && ticks <= uint.MaxValue
+                            && ticks >= 0)
+                        {
+                            ticks *= TimeSpan.TicksPerSecond;
+                            parameter = new TimeSpan(ticks);
+                            break;
+                        }
+                    }
+                    else if (item != "infinite")
+                    {
+                        throw new NotSupportedException("E4330-08: @ParseTimeout format " + value.Quote() + " not supported.");
+                    }
                 }
-                else
-                {
-                    throw new NotSupportedException("E4330-08: @ParseTimeout format " + value.Quote() + " not supported.");
-                }
-
-                parameter = new TimeSpan(ticks);
             }
 
             return parameter;
