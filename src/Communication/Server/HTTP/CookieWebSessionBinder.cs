@@ -225,7 +225,7 @@ namespace Communication.Server.HTTP
 			response.SetCookie(cookie);
 
 			// insert vc parameter into querystring
-			var qs = request.QueryString;
+			var qs = new NameValueCollection(request.QueryString);
 			qs.Add(VerificationParameter1, VerificationValue1);
 
 			this.Redirect(qs);
@@ -291,7 +291,7 @@ namespace Communication.Server.HTTP
 			this.AllocateSessionDirect();
 
 			// client was defined as supporting cookies (verified cookie){ allocate a session and redirect to real
-			var qs = request.QueryString;
+			var qs = new NameValueCollection(request.QueryString);
 
 			// remove validation indicator
 			// session has been verified in the means of infrastructure
