@@ -381,6 +381,9 @@ namespace Communication.Server.HTTP.Implementation.Context
     /// <param name="e">The complaintes headers event.</param>
     private void ProcessRequestComplete(RequestCompleteEvent e) 
     {      
+      // Once shutdown has begun, a late request-complete must not move the context out of Closing.
+      if (State is IShutdown) return;
+
       // The null-conditional lets this event arrive before a request object exists.
       Q?.SetRequestReaderCompleted(); 
 
