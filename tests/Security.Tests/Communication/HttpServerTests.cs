@@ -159,6 +159,44 @@ namespace Security.Tests.Communication
             }
         }
 
+        /// <summary>
+        /// Answers after a pause longer than the idle timeout the test sets.
+        /// </summary>
+        private class SlowHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                System.Threading.Thread.Sleep(2500);
+                context.Response.Write("slow");
+            }
+        }
+
+        [Fact]
+        public void ARequestRunningPastTheIdleTimeoutIsAnswered()
+        {
+            var disabled = global::Communication.Server.HTTP.Abstract.HttpContextLocal.DisabledConnectionIdleTimeout;
+            var idle = global::Communication.Server.HTTP.Abstract.HttpContextLocal.ConnectionIdleTimeoutLong;
+            global::Communication.Server.HTTP.Abstract.HttpContextLocal.DisabledConnectionIdleTimeout = false;
+            global::Communication.Server.HTTP.Abstract.HttpContextLocal.ConnectionIdleTimeoutLong = 1;
+            _server.EnableReceiveTimeout = false;
+            _server.AddHandlerMapping("/slow", new SlowHandler());
+            try
+            {
+                using (var client = Connect())
+                {
+                    Send(client, "GET /slow HTTP/1.1\r\nHost: x\r\n\r\n");
+                    Assert.Equal((200, "slow"), Receive(client));
+                }
+            }
+            finally
+            {
+                global::Communication.Server.HTTP.Abstract.HttpContextLocal.DisabledConnectionIdleTimeout = disabled;
+                global::Communication.Server.HTTP.Abstract.HttpContextLocal.ConnectionIdleTimeoutLong = idle;
+            }
+        }
+
         [Fact]
         public void AHeadAnsweredWithoutItsBodyStatesNoFalseLength()
         {

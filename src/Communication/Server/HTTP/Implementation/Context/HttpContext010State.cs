@@ -387,6 +387,10 @@ namespace Communication.Server.HTTP.Implementation.Context
       // The null-conditional lets this event arrive before a request object exists.
       Q?.SetRequestReaderCompleted(); 
 
+      // The idle timer is for the wait between requests; it must not close the connection while
+      // the request runs. OnEnterReadHeader arms it again for the next request.
+      EnableIdleTimer(false);
+
       // The high-water flag is cleared because the whole request has been read. Execution starts
       // here unless high water already started it.
       _hiwater = false; SetState(new Executing()); if (!_executeinitiated) PostEvent(Event.ExecuteInitiate);

@@ -35,12 +35,13 @@ namespace Communication.Server.HTTP.Implementation.Context
     /// <param name="enable">Indicates to eenable/disable idle timer.</param>
     protected override void EnableIdleTimer(bool enable) 
     {
-      // Only enabling acts; false does nothing and leaves any running timer alone.
+      // Enabling sets the idle timer; false clears any running timer.
       if (enable && HttpContextLocal.DisabledConnectionIdleTimeout == false) 
       {
         // The long idle timeout is used for every request.
         SetContextTimer(HttpContextLocal.ConnectionIdleTimeoutLong);
       } // ..if
+      else if (!enable) ClearContextTimer();
 
     } // ..EnableIdleTimer
 
