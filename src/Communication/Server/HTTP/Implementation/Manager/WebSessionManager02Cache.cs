@@ -150,7 +150,7 @@ namespace Communication.Server.HTTP.Implementation.Manager
         }
 
         /// <summary>
-        /// Changes the map without taking the lock, so it must run only inside event processing. On
+        /// Locks the map only while writing to it, so it must run only inside event processing. On
         /// a duplicate identifier the caller's reference is replaced by the cached session, and the
         /// new one is never added.
         /// </summary>
@@ -163,9 +163,12 @@ namespace Communication.Server.HTTP.Implementation.Manager
 
             if (!_map.TryGetValue(sessionid, out csession))
             {
-                _map.Add(
-                    sessionid,
-                    session);
+                lock (_map)
+                {
+                    _map.Add(
+                        sessionid,
+                        session);
+                }
 
                 TraceSessionCache(
                     "M2189-21: session " + DigestFormatter.To7String(sessionid) +
@@ -197,8 +200,11 @@ namespace Communication.Server.HTTP.Implementation.Manager
                         session,
                         csession))
             {
-                _map.Remove(
-                    sessionid);
+                lock (_map)
+                {
+                    _map.Remove(
+                        sessionid);
+                }
 
                 // OnSessionRemoved runs before Unload, so overrides still see a loaded session.
                 OnSessionRemoved(
