@@ -221,6 +221,28 @@ namespace Security.Tests.Communication
             public void ProcessRequest(HttpContextBase context) { }
         }
 
+        /// <summary>
+        /// A call handler that fails before it completes its call.
+        /// </summary>
+        private class FailingCallHandler : IWebHandlerCall
+        {
+            public string Prefix => null;
+
+            public void Process(IHttpCallContext call) => throw new InvalidOperationException("failed");
+        }
+
+        [Fact]
+        public void ACallHandlerThatThrowsIsAnsweredWithAnError()
+        {
+            _server.AddHandlerMapping("/fail", new FailingCallHandler());
+            using (var client = Connect())
+            {
+                client.ReceiveTimeout = 10000;
+                Send(client, "GET /fail HTTP/1.1\r\nHost: x\r\n\r\n");
+                Assert.Equal(500, Receive(client).status);
+            }
+        }
+
         [Fact]
         public void UnmappedPathIs404()
         {

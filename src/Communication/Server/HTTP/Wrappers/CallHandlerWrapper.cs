@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Web;
 using Communication.Interfaces;
@@ -9,6 +10,8 @@ namespace Communication.Server.HTTP.Wrappers
     class CallHandlerWrapper :  WebHandlerWrapper, IHttpAsyncHandler
     {
         public IWebHandlerCall Handler { get; }
+
+        private volatile ExceptionDispatchInfo _error;
 
         /// <summary>
         /// False: the wrapper is not reused for other requests.
@@ -28,14 +31,25 @@ namespace Communication.Server.HTTP.Wrappers
             cc.SetWrapper(this, new HttpVirtualPath(context.Request.Path, null));
 
             // start call task
-            new Task(() => Process(cc)).Start();
+            new Task(() =>
+            {
+                try
+                {
+                    Process(cc);
+                }
+                catch (Exception ex)
+                {
+                    _error = ExceptionDispatchInfo.Capture(ex);
+                    cc.SetCompleted();
+                }
+            }).Start();
 
             return cc;
         }
 
         public void EndProcessRequest(IAsyncResult result)
         {
-            ;
+            _error?.Throw();
         }
 
         public void Process(IHttpCallContext call)
