@@ -39,7 +39,7 @@ namespace DORLERIA.Changes
                 while (true)
                 {
                     reader.MoveToContent();
-                    // Child elements other than "head" are not consumed here. Only the first
+                    // Child elements other than "head" are skipped. Only the first
                     // non-element node, normally the end tag, ends the loop.
                     if (reader.NodeType == XmlNodeType.Element)
                     {
@@ -58,6 +58,8 @@ namespace DORLERIA.Changes
                             reader.Skip();
                             heads.Add(head);
                         }
+                        else
+                            reader.Skip();
                     }
                     else 
                         break;

@@ -1,5 +1,8 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Xml;
 using DORLERIA;
 using DORLERIA.Changes;
 using DORLERIA.Content.Attributes;
@@ -47,6 +50,31 @@ namespace Security.Tests.DORLERIA
 
             Assert.NotNull(filtered.ExtractChange("a/keep.txt"));
             Assert.Null(filtered.ExtractChange("b"));
+        }
+
+        [Fact]
+        public void SnapshotReadSkipsAChildOtherThanHead()
+        {
+            var key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+            var head = new Head { SourceID = key.Take(16).ToArray(), Start = key, Current = key, LastUpdate = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc) };
+            var text = new StringWriter();
+            using (var writer = XmlWriter.Create(text, new XmlWriterSettings { OmitXmlDeclaration = true }))
+                new Snapshot { ContentKey = key, SnapshotTime = head.LastUpdate, Heads = new[] { head } }.WriteXml(writer);
+            var xml = text.ToString().Replace("</snapshot>", "<note>later</note></snapshot>");
+
+            var back = new Snapshot();
+            var read = Task.Run(() =>
+            {
+                using (var reader = XmlReader.Create(new StringReader(xml)))
+                {
+                    reader.MoveToContent();
+                    back.ReadXml(reader);
+                }
+            });
+
+            Assert.True(read.Wait(10000), "snapshot read did not end");
+            Assert.Equal(key, back.ContentKey);
+            Assert.Equal(head.SourceID, Assert.Single(back.Heads).SourceID);
         }
     }
 }
