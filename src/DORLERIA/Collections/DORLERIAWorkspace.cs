@@ -404,7 +404,7 @@ namespace DORLERIA.Collections
             bool queued = false;
             // Only the first close from Ready starts closing; later closes during Closing or
             // Disposing are queued behind it.
-            if (State is CollectionManager.Ready)
+            if (State is CollectionManager.Ready && !(State is Closing))
             {
                 queued = EnqueueClose(e);
                 SetState(new Closing());
