@@ -312,7 +312,12 @@ namespace DORLERIA.Collections.Locking
                 // become active.
                 if (LockDomain.Master < handle.Domain)
                 {
-                    if (this.State is Acquired acquired)
+                    if (this.State is Acquired done && done.Deescalate != null)
+                    {
+                        // already escalated in this acquired period
+                        this.SignalHandle(handle, true);
+                    }
+                    else if (this.State is Acquired acquired)
                     {
                         // enqueue the handle - to be signaled on escalation completed
                         _escalating.Enqueue(handle);
@@ -391,6 +396,10 @@ namespace DORLERIA.Collections.Locking
             {
                 this.ReleaseOne(acquired, e.Handle);
             }
+            else if (this.State is Escalating escalating && !_escalating.Contains(e.Handle))
+            {
+                this.ReleaseOne(escalating.Previous, e.Handle);
+            }
             else
             {
                 this.ReportUnhandledEvent(e);
@@ -399,15 +408,29 @@ namespace DORLERIA.Collections.Locking
 
         private void ProcessError(ErrorEvent e)
         {
-            // Only the first error is reported; once Failed, the entry ignores further errors and
-            // accepts no new waiters.
+            // Errors are reported until the entry has Failed. An escalation error cancels the
+            // handles waiting on it and resumes Acquired; any other error moves the entry to
+            // Failed, after which it ignores further errors and accepts no new waiters.
             if (!(this.State is Failed))
             {
                 this.Warning(true,
                     $"E5127-01: ### FATAL ### lock entry error in state [{this.State}]:",
                     e.Error);
 
-                this.SetState(new Failed(e.Error));
+                if (this.State is Escalating escalating)
+                {
+                    this.SetState(escalating.Previous);
+                    while (0 < _escalating.Count)
+                    {
+                        var handle = _escalating.Dequeue();
+                        this.SignalHandle(handle, false);
+                        this.ReleaseOne(escalating.Previous, handle);
+                    }
+                }
+                else
+                {
+                    this.SetState(new Failed(e.Error));
+                }
             }
         }
 
