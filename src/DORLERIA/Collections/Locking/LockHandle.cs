@@ -189,11 +189,16 @@ namespace DORLERIA.Collections.Locking
 
             lock (this.SyncRoot)
             {
-                // Only an active handle calls back into the entry; releasing a waiting handle has
-                // no effect here, so it stays queued until the timeout.
+                // An active handle is released; a handle still waiting is cancelled. Both call back
+                // into the entry so the handle leaves the queue.
                 if (this.State == LockState.Active)
                 {
                     this.SetState(LockState.Released);
+                    release = true;
+                }
+                else if (this.State == LockState.Waiting || this.State == LockState.Initial)
+                {
+                    this.SetState(LockState.Cancelled);
                     release = true;
                 }
             }

@@ -19,7 +19,7 @@ namespace DORLERIA.Collections.Locking
         public Task<ILockHandle> GetHandle() => _handle.Start();
 
         /// <summary>
-        /// Cancelling only releases an already granted handle; a waiting one is left to time out.
+        /// Cancelling releases an already granted handle and withdraws a waiting one.
         /// </summary>
         public void Cancel() => _handle.Release();
     }

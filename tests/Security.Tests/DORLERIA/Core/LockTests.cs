@@ -42,5 +42,29 @@ namespace Security.Tests.DORLERIA.Core
                 Assert.True(ws.IsLockAcquired(second.Result.Token));
             }
         }
+
+        [Fact]
+        public async Task LockRequestCancelledWhileWaitingLeavesTheQueue()
+        {
+            using (var ws = new DORLERIAWorkspace())
+            {
+                var path = new[] { "docs", "a.txt" };
+                var first = await ws.Lock(path, new LockParameters { Exclusive = true }).GetHandle();
+                var waiter = ws.Lock(path, new LockParameters { Exclusive = true });
+                var second = waiter.GetHandle();
+                var entry = (LockEntry)ws.GetLockEntry(path);
+                await Until(() => entry.GetAllHandles().Count() == 2);
+
+                waiter.Cancel();
+                await Task.WhenAny(second, Task.Delay(2000));
+                Assert.True(second.IsCanceled, "waiting request not withdrawn");
+                await Until(() => entry.GetAllHandles().Count() == 1);
+
+                ws.Unlock(path, first.Token);
+                var third = await ws.Lock(path, new LockParameters { Exclusive = true }).GetHandle();
+                Assert.True(third.WasAcquired);
+                Assert.Equal(new[] { third.Token }, entry.QueryActive().Select(h => h.Token));
+            }
+        }
     }
 }
