@@ -155,6 +155,8 @@ namespace DORLERIA.Collections
                     // ReadColumnValue turns DBNull or a wrong type into the default, so missing
                     // optional columns do not fail the record.
                     DisplayName = ReadColumnValue<string>(row, nameof(DisplayName));
+                    Description = ReadColumnValue<string>(row, nameof(Description));
+                    ManifestKind = ReadColumnValue<string>(row, nameof(ManifestKind));
                     PublicationDate = ReadColumnValue<DateTime>(row, nameof(PublicationDate));
                     FirstMounted = ReadColumnValue<DateTime>(row, nameof(FirstMounted));
                     SetState(new NotMounted());
@@ -224,7 +226,7 @@ namespace DORLERIA.Collections
             Trace(Verbose, LogSeverity.pimp, "M4940-03: MM collection " + result.CollectionURI + " mount result:", ObjectDebugFormatter.ToDebugString(e.Parameters));
 
             // A result with neither an error nor a mount path leaves the state unchanged.
-            if (e.Error is null && result.MountPath is string mountpath)
+            if (result.Error is null && result.MountPath is string mountpath)
             {
                 mountpath = NormalizeMountPath(mountpath);
                 if (mountpath != MountPath)
@@ -233,10 +235,11 @@ namespace DORLERIA.Collections
                 }
                 SetState(new Mounted());
             }
-            else if (e.Error is Exception ex)
+            else if (result.Error is Exception ex)
             {
                 SetState(new Failed(ex));
             }
+            e.Complete((Exception)null);
         }
 
         public Task ApplyTableRecord(DataRow row)
@@ -512,7 +515,10 @@ namespace DORLERIA.Collections
         {
             // Runs on the event queue, so entries added concurrently by GetEntry may or may not be
             // included.
-            e.Result = _entries.Values.Where(r => MatchQuery(r, e.Parameters)).Select(r => ConvertEntry(r)).ToArray();
+            lock (_entries)
+            {
+                e.Result = _entries.Values.Where(r => MatchQuery(r, e.Parameters)).Select(r => ConvertEntry(r)).ToArray();
+            }
             return true;
         }
 
