@@ -217,7 +217,14 @@ namespace DORLERIA.Collections
 
                             if (record != null)
                             {
-                                table.LoadRecord(record);
+                                try
+                                {
+                                    table.LoadRecord(record);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Log.CreateWarning().WithHeader("W4372-15: DORLERIA mount table parsing error ignored: " + ex.Message).WithExceptionData(ex).Submit();
+                                }
                             }
                         }
                     }
