@@ -253,7 +253,11 @@ namespace DORLERIA.Collections
             if (snew is Opening op)
                 Task.Factory.StartNew(() => OpenWork(op.E));
             else if (State is Opened)
+            {
                 _openwaiters.Complete();
+                // Close requests made while opening are replayed now that the file is open.
+                _closewaiters.Requeue(e => QueueEvent(e));
+            }
             else if (State is Closing cs)
                 Task.Factory.StartNew(() => CloseWork(cs.E));
             else if (State is Closed)
@@ -343,8 +347,10 @@ namespace DORLERIA.Collections
                 success = _closewaiters.Enqueue(e);
                 SetState(new Closing(op.E));
             }
-            else if (State is Closing)
+            else if (State is Closing || State is Opening)
                 success = _closewaiters.Enqueue(e);
+            else if (WasDisposed && (State is Initial || State is Closed))
+                SetState(new Final());
             else if (!(State is Initial) && !(State is Failed) && !(State is Closed))
                 ReportUnhandledEvent(e);
 
@@ -433,8 +439,14 @@ namespace DORLERIA.Collections
             try
             {
                 Trace(Verbose, $"M5126-12: close [{e.Content}] ...");
-                e.Content.Dispose();
-                e.LockHandle.Dispose();
+                try
+                {
+                    e.Content.Dispose();
+                }
+                finally
+                {
+                    e.LockHandle.Dispose();
+                }
             }
             catch (Exception ex)
             {

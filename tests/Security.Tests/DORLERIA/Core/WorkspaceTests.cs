@@ -86,6 +86,34 @@ namespace Security.Tests.DORLERIA.Core
             }
         }
 
+        [Fact]
+        public async Task FileAccessorClosedWhileOpeningEndsClosedAndReleasesItsLock()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "core-fa-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (var ws = new DORLERIAWorkspace())
+                {
+                    await ws.Mount(new Uri(dir).AbsoluteUri, new CollectionMountParameters { MountPath = "docs" });
+                    var accessor = new SynchronizedFileAccessor(ws, "docs/table.xml");
+                    var open = accessor.Open(true);
+                    var close = accessor.Close();
+                    await open;
+                    await close;
+                    Assert.False(accessor.IsOpen);
+
+                    var again = ws.Lock(PathBuilder.Parse("docs/table.xml"), new LockParameters { Exclusive = true }).GetHandle();
+                    Assert.True(again.Wait(3000), "lock still held");
+                    Assert.True(again.Result.WasAcquired);
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Theory]
         [InlineData("unknown:nothing", "E4339-31")]
         [InlineData("res4476:Security:no-such-resource.zip", "E4339-35")]
