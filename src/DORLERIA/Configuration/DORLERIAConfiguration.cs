@@ -218,7 +218,10 @@ namespace DORLERIA.Configuration
 		///<remarks>This API resets all native application information such as security and container
 		///disk location to its default state.</remarks>
 		public static void Reset()
-			{Invalidate();
+			{_givensecuritydirectory	= null;
+			_givencontainerdirectory	= null;
+			_givensettingsdirectory	= null;
+			Invalidate();
 			}
 		
 		///<summary>ValidateContainerDirectory gets the container directory.</summary>
