@@ -331,7 +331,7 @@ namespace DORLERIA.Database
             // normalization
             bool includeroot, rootonly;
 
-            var path =
+            query.Path =
                 query.Path
                     ?? new string[0];
 
@@ -589,7 +589,7 @@ namespace DORLERIA.Database
             out bool includeroot,
             out bool rootonly)
         {
-            // Read sets the path before this call only on its local copy; a null query path fails
+            // Read sets the path on its copy of the query before this call; a null query path fails
             // here.
             Check(query.Path != null);
 
