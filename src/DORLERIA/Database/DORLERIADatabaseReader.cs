@@ -55,6 +55,7 @@ namespace DORLERIA.Database
         {
             ChangeSet cset = null;
 
+            query = query ?? new ReadOptions();
             var qp = TranslateQuery(query);
             cset = ChangeSetFactory.CreateChangeSet();
 
