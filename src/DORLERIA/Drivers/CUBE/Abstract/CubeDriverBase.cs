@@ -222,7 +222,7 @@ namespace DORLERIA.Drivers.CUBE.Abstract
 
         protected DRATAVEL.Data.AttachmentSignature ComputeAttachmentSignature (byte[] anchorkey, DRATAVEL.Data.AttachParameters insert, ISecurityContext attachmentsigner)
         {
-            return Security.ComputeAttachmentSignature(anchorkey, insert);
+            return attachmentsigner.ComputeAttachmentSignature(anchorkey, insert);
         }
 
         /// <summary>
