@@ -99,7 +99,7 @@ namespace DORLERIA.Drivers.CUBE
                 if (_listener.IsValueCreated
                     && _listener.Value.IsCompleted)
                 {
-                    _listener.Value.Dispose();
+                    ReleaseListener(_listener.Value);
                     Trace(Verbose, "M4553-11: notification driver disposed.");
                 }
             }
@@ -112,10 +112,27 @@ namespace DORLERIA.Drivers.CUBE
             // fresh lazy.
             if (_listener?.IsValueCreated??false)
             {
-                _listener.Value.Dispose();
+                ReleaseListener(_listener.Value);
             }
 
             _listener= new Lazy<Task<INotificationListener>>(ValidateListener);
+        }
+
+        private void ReleaseListener(Task<INotificationListener> task)
+        {
+            if (!task.IsCompleted)
+            {
+                task.ContinueWith(t => ReleaseListener(t));
+                return;
+            }
+
+            if (task.Status == TaskStatus.RanToCompletion)
+            {
+                INotificationListener listener= task.Result;
+                listener.AnchorAttachment-= OnAnchorAttachment;
+                listener.Closed-= OnClosed;
+                listener.Dispose();
+            }
         }
 
         // M4604-57: returns identifier for this DORLERIA instance
@@ -262,6 +279,7 @@ namespace DORLERIA.Drivers.CUBE
                 if (!_wasdisposed)
                 {
                     Warning(Verbose, "M4558-07: listener closed, trigger reconnect ...");
+                    InvalidateListener();
                     Reconnect();
                 }
                 else
