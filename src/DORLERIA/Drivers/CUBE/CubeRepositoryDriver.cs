@@ -200,9 +200,8 @@ namespace DORLERIA.Drivers.CUBE
 
 		public byte[] Put(Stream stream, object parameter = null)
 		{
-			// The parameter is not passed on here; only the async Put converts it into retention
-			// parameters.
-			return Client.Put(stream, null).Result;
+			// The parameter is converted into retention parameters, as in the async Put.
+			return Client.Put(stream, ConvertPutParameters(parameter)).Result;
 		}
 
 		/// <summary>
