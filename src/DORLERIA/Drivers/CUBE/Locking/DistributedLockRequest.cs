@@ -197,9 +197,9 @@ namespace DORLERIA.Drivers.CUBE.Locking
                     break;
 
                 case Inquiry _:
-                    // Reading t.Result on a faulted task would itself throw, so a failing inquiry
-                    // may not reach Inquiry's error branch.
-                    InquiryRequest().ContinueWith(t => QueueEvent(new InquiryCompleteEvent(t.Exception, t.Result)));
+                    // The result is read only from a completed task, so a failing inquiry reaches
+                    // Inquiry's error branch.
+                    InquiryRequest().ContinueWith(t => QueueEvent(new InquiryCompleteEvent(t.Exception, t.Status == TaskStatus.RanToCompletion && t.Result)));
                     break;
 
                 case Failed c:
