@@ -105,7 +105,7 @@ namespace DORLERIA.Extensions
                 // along with their whole subtree.
                 if( change.Kind == Template.directory )
                     yield return change.WithNoTimes()
-                                    .WithElements( change.Elements.WithNoTimes() )
+                                    .WithElements( change.Elements.WithNoDirectoryTimes() )
                                     ;
                 else
                     yield return change;
