@@ -769,7 +769,7 @@ namespace DORLERIA.FileSystems
 			var e = QueueEvent(new ReplicationPullEvent(repository));
 
 			// adapt event-completion to respective async task completion...
-			return Task.Factory.FromAsync(e, (u) => { });
+			return Task.Factory.FromAsync(e, (u) => e.WaitAndValidate());
 			}
 
 
@@ -931,11 +931,7 @@ namespace DORLERIA.FileSystems
 					// loop until signaled to exit...
 					while(_reportsignal.WaitOne())
 						{
-						// if disposed, exit loop...
-						if(_wasdisposed)
-							break;
-
-						// otherwise process all pending events...
+						// process all pending events...
 						while(true)
 							{
 							lock(_reportqueue)
@@ -963,6 +959,10 @@ namespace DORLERIA.FileSystems
 							// registered callbacks/continuation tasks may already be running...
 							e.Complete(error);
 							}
+
+						// if disposed, exit loop...
+						if(_wasdisposed)
+							break;
 						}
 					}
 				catch(Exception error)
