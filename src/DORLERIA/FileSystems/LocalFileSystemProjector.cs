@@ -111,6 +111,7 @@ namespace DORLERIA.FileSystems
                 case System.IO.FileMode.Create:
                 case System.IO.FileMode.CreateNew:
                 case System.IO.FileMode.OpenOrCreate:
+                case System.IO.FileMode.Append:
                     return true;
             }
             return false;
