@@ -75,10 +75,11 @@ namespace DORLERIA.Local
             // strip down the provided path to the name of the beginning of the namespace
             current = Path.GetFullPath(path);
             // If no ancestor exists, GetDirectoryName eventually returns null and
-            // Directory.Exists(null) is false, so the next GetFileName or GetDirectoryName call on
-            // null ends the loop by throwing.
+            // Directory.Exists(null) is false, so the loop ends by throwing FileNotFoundException.
             while (!Directory.Exists(current))
             {
+                if (current == null)
+                    throw new System.IO.FileNotFoundException("E2145-09: local path " + path.Quote() + " does not exist, unable to open namespace.");
                 remaking.Insert(0, Path.GetFileName(current));
                 current = Path.GetDirectoryName(current);
             }
