@@ -146,6 +146,10 @@ namespace DORLERIA.Local
 
                         _tc?.ReportWork(work);
                     }
+                    else
+                    {
+                        throw new EndOfStreamException("content stream ended before its reported length.");
+                    }
                 }
 
             }
