@@ -46,7 +46,7 @@ namespace DORLERIA.Manifest.Builder
 
 		///<summary>URI represents the URI of the file element.</summary>
 		///<value>The file element's absolute URI.</value>
-		public string URI=>Projector.URI + "/" + Name;
+		public string URI=>Projector.URI + "/" + RelativePath;
 		
 		///<summary>Creates a new instance with the specified file system element
 		///and backing file system projector.</summary>
