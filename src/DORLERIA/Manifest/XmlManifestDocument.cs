@@ -554,6 +554,7 @@ namespace DORLERIA.Manifest
                     element.AppendChild(pe);
                 }
             }
+            _publications = new Lazy<PublicationResult[]>(() => ReadPublications("m:Publications/m:Publication").ToArray());
         }
 
         public void SetKeywords(params string[] keywords)
@@ -650,6 +651,7 @@ namespace DORLERIA.Manifest
                 if ((ce = container.SelectSingleNode(GetParticipantQuery(username), NM) as XmlElement) != null)
                 {
                     container.RemoveChild(ce);
+                    _participants = new Lazy<SharingParticipant[]>(() => ReadParticipants("m:Participants").ToArray());
                     rval = true;
                 }
             }
