@@ -254,8 +254,8 @@ namespace DORLERIA.Messages
         }
         private void ProcessError(ErrorEvent e)
         {
-            // Errors outside Fetching do not change the state.
-            if (this.State is Fetching) { this.SetState(new Failed(e.Error)); }
+            // Errors outside Setup and Fetching do not change the state.
+            if (this.State is Fetching || this.State is Setup) { this.SetState(new Failed(e.Error)); }
         }
         
         /*******************************************************************************************************
