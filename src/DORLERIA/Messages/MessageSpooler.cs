@@ -448,6 +448,7 @@ namespace DORLERIA.Messages
             {
                 Trace(true, $"M4606-38: capture {e.Messages.Length} message(s) in state [{this.State}] ...");
 
+                var added = new List<MessageResult>();
                 foreach (var m in e.Messages)
                 {
                     this.DS.Publications.InsertMessage(m);
@@ -456,11 +457,14 @@ namespace DORLERIA.Messages
                     // raised only when InsertMessage reports the message as newly added.
                     if (this.Messages.InsertMessage(m))
                     {
-                        // Each such NotifyEvent carries the whole capture batch, so one batch with
-                        // several new messages queues notifications for the full batch more than
-                        // once.
-                        this.QueueEvent(new NotifyEvent(e));
+                        // New messages are collected and notified once, together, after the loop.
+                        added.Add(m);
                     }
+                }
+
+                if (0 < added.Count)
+                {
+                    this.QueueEvent(new NotifyEvent(new CaptureEvent(added.ToArray())));
                 }
 
                 Trace(true, $"M4531-04: now {this.Messages.Rows.Count} message(s) in spooler.", Common.ObjectDebugFormatter.ToDebugString(e.Messages));
@@ -750,11 +754,10 @@ namespace DORLERIA.Messages
                             break;
                         case "ParticipantNames":
                             lines = lines ?? new List<string>();
-                            // A value of "a;b" becomes "(Recipient = 'a' OR SignerUserName = 'a'
-                            // OR Recipient = 'b' OR SignerUserName = 'b')". Recipient is compared
-                            // whole, so a row whose Recipient holds several names joined by ";"
-                            // only matches when the full list equals one given name.
-                            lines.Add("(" + (from s in f.Value.Split(';') select $"Recipient = {s.Quote()} OR SignerUserName = {s.Quote()}").ToSeparatorList(" OR ") + ")");
+                            // A value of "a;b" matches rows whose Recipient list contains 'a' or
+                            // 'b', or whose SignerUserName is 'a' or 'b'. Recipient is wrapped in
+                            // ";" so each name of a joined list is matched whole.
+                            lines.Add("(" + (from s in f.Value.Split(';') select $"(';' + Recipient + ';') LIKE {("*;" + s + ";*").Quote()} OR SignerUserName = {s.Quote()}").ToSeparatorList(" OR ") + ")");
                             break;
                         default:
                             throw new ArgumentException($"E4607-01: message reading filter property {f.Property.Quote()} was not suported.");
