@@ -120,8 +120,8 @@ namespace DORLERIA.Namespaces.Implementation
     public abstract class Namespace05ContentIO : Namespace04Attributes
     {
         /// <summary>
-        /// The base write checks the digest: the stored digest has to equal the original, otherwise
-        /// an exception is thrown.
+        /// The base write checks the digest: when the original is known, the stored digest has to
+        /// equal it, otherwise an exception is thrown.
         /// </summary>
         protected override IStreamContent WriteContent(Stream stream, IStreamContent original, object destination, Interfaces.ITransferContext tc, Streams.IDirectedStreamContent directed)
         {
@@ -133,7 +133,7 @@ namespace DORLERIA.Namespaces.Implementation
             var repository = ValidateRepository(destination);
             var digest = WriteRepositoryStream(repository, original.OriginalDigest, stream);
             // qa: check digest ...
-            if(!new ByteArrayComparer().Equals(original.OriginalDigest, digest))
+            if(original.OriginalDigest != null && !new ByteArrayComparer().Equals(original.OriginalDigest, digest))
             {
                 // supposedly, this will not ever trigger since the repository is doing this ...
                 throw new Exception("[" + this + "] write content error: digest mismatch.");
@@ -176,9 +176,8 @@ namespace DORLERIA.Namespaces.Implementation
             else
             {
                 result = destination.Put(stream, null);
-                // A null expected digest never matches, so content without a known digest always
-                // fails here.
-                if(!new ByteArrayComparer().Equals(d, result))
+                // A null expected digest is not checked; the digest computed by the put is used.
+                if(d != null && !new ByteArrayComparer().Equals(d, result))
                 {
                     throw new Exceptions.DigestMismatchException("E3159-07: namespace writing repository [" + destination + "] digest mismatch.");
                 }
