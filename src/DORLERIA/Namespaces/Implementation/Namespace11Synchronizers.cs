@@ -269,9 +269,14 @@ namespace DORLERIA.Namespaces.Implementation
             int count = 0;
 
             // The deepest path prefix that has a collection decides the destinations.
-            var ancestor = _synchronizertree
-                .AllAlongPresent(transfer.Path)
-                .LastOrDefault();
+            ISynchronizerCollection ancestor;
+
+            lock (_lockobj)
+                {
+                ancestor = _synchronizertree
+                    .AllAlongPresent(transfer.Path)
+                    .LastOrDefault();
+                }
 
             if (ancestor != null)
                 {
