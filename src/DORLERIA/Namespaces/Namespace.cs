@@ -166,8 +166,8 @@ namespace DORLERIA.Namespaces
         }
 
         /// <summary>
-        /// With history every item in range is returned, otherwise only the current one, which may
-        /// be null.
+        /// With history every item in range is returned, otherwise only the current one, if there
+        /// is one.
         /// </summary>
         private IEnumerable<NamespaceItem> ReadItems(NamespaceEntry entry, ReadOptions sarg)
         {
@@ -178,7 +178,8 @@ namespace DORLERIA.Namespaces
             }
             else
             {
-                result = new NamespaceItem[] { entry.GetCurrent(sarg.NotAfter) };
+                NamespaceItem current = entry.GetCurrent(sarg.NotAfter);
+                result = current == null ? new NamespaceItem[0] : new NamespaceItem[] { current };
             }
             return result;
         }
