@@ -54,7 +54,7 @@ namespace DORLERIA.Namespaces
         /// <summary>
         /// Merge-walks both child lists in name order, so both must be sorted by the same comparer
         /// as _namecompare or matching names are missed. Returns true only when at least one change
-        /// was found at this level.
+        /// was found at or below this level.
         /// </summary>
         bool Recurse(IChangeContainer container, INamespaceNode a, INamespaceNode b, int depth = 0)
         {
@@ -192,6 +192,7 @@ namespace DORLERIA.Namespaces
                     if (Recurse(change, anchor, panchor, depth + 1))
                     {
                         conclude = true;
+                        diffcount++;
                     }
                 }
                 

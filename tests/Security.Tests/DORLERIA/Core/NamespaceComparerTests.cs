@@ -27,5 +27,19 @@ namespace Security.Tests.DORLERIA.Core
             Assert.Equal(Template.file, diff.ExtractChange("docs/c.txt")?.Kind);
             Assert.Null(diff.ExtractChange("docs/b.txt"));
         }
+
+        [Fact]
+        public void DifferenceKeepsAFileAddedTwoFoldersDown()
+        {
+            var t = new System.DateTime(2026, 1, 1, 0, 0, 0, System.DateTimeKind.Utc);
+            var folder = ChangeSetFactory.CreateChangeSet().WithElement(
+                ChangeSetFactory.Directory("x", t).WithElement(ChangeSetFactory.Directory("docs", t)));
+            var built = ChangeSetFactory.CreateChangeSet().WithElement(
+                ChangeSetFactory.Directory("x", t).WithElement(ChangeSetFactory.Directory("docs", t).WithElement(File("c.txt", "c"))));
+
+            var diff = new NamespaceComparer().Difference(folder, built);
+
+            Assert.Equal(Template.file, diff.ExtractChange("x/docs/c.txt")?.Kind);
+        }
     }
 }
