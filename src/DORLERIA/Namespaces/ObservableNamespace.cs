@@ -60,24 +60,31 @@ namespace DORLERIA.Namespaces
 
             lock (_lockobj)
             {
-                // Only the path tree is searched, so handles for subtree listeners are not matched
-                // here.
-                var o = _observers.Get(observer.Path);
+                // The path tree is searched first, then the subtree tree.
+                var ot = _observers;
+                var o = ot.Get(observer.Path);
+                if (o != observer)
+                {
+                    ot = _treeobservers;
+                    o = ot.Get(observer.Path);
+                }
 
                 if (o == observer)
                 {
                     observer.Handler -= handler;
 
+                    // An observer without handlers leaves its tree, so it is no longer referenced.
                     if (observer.IsEmpty)
                     {
-                        throw new NotSupportedException();
+                        ot.Remove(observer.Path);
                     }
                 }
             }
         }
 
         /// <summary>
-        /// Queues each write's output on every subtree observer along its path. Observers are
+        /// Queues each write's output on the path observer at its path and on every subtree
+        /// observer along its path. Observers are
         /// triggered after the lock is released, so handlers run outside it.
         /// </summary>
         internal override void TriggerNotifications(WriteContext root)
@@ -93,6 +100,15 @@ namespace DORLERIA.Namespaces
                     int pathcount = path.Count();
 
                     Common.Log.Trace("[TriggerNotifications] {0}", path.CombineNames());
+
+                    var pathobserver = _observers.Get(path.ToArray());
+                    if (pathobserver != null && write.OutputChange != null)
+                    {
+                        if (pathobserver.Queue(write.OutputChange))
+                        {
+                            triggerlist.Add(pathobserver);
+                        }
+                    }
 
                     _treeobservers.ForAllAlong(path, (depth, observer) =>
                     {
