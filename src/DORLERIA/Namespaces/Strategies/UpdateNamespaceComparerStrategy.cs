@@ -8,12 +8,12 @@ namespace DORLERIA.Namespaces.Strategies
 	public class UpdateNamespaceComparerStrategy : CopyNamespaceComparerStrategy
 	{
 		/// <summary>
-		/// Keeps deletes as they are, unlike the COPY base class, which turns them into pass or
-		/// none; conflict resolution is inherited from it.
+		/// Uses the COPY base class conversion, which turns deletes into pass or none so the file
+		/// at location B is kept; conflict resolution is inherited from it.
 		/// </summary>
 		public override NamespaceComparerActionCode ConvertAction(NamespaceComparerActionCode action, INamespaceNode a, INamespaceNode b)
 		{
-			return action;
+			return base.ConvertAction(action, a, b);
 		}
 	}
 }
