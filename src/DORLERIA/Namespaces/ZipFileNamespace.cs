@@ -52,8 +52,16 @@ namespace DORLERIA.Namespaces
 			{
 				lock (SyncRoot)
 				{
+					if (_archive.IsValueCreated)
+					{
+						_archive.Value.Dispose();
+					}
+					lock (_contentmap)
+					{
+						_contentmap.Clear();
+					}
 					_originalsource = value;
-					// The archive is reopened lazily on next access; the old archive is not
+					// The archive is reopened lazily on next access; the old archive is
 					// disposed here.
 					InvalidateArchive();
 				}
@@ -156,9 +164,8 @@ namespace DORLERIA.Namespaces
 						var niuch = ChangeSetFactory.Directory(findPath.Last());
 						containi.AddElement(niuch);
 						containi = niuch;
-						// The prefix gains a slash only in this branch; without IncludeSelf a
-						// non-empty path keeps no slash and also matches names like "ab" under
-						// "a".
+						// The prefix gains a slash here; any other non-empty path gains it
+						// below, so names like "ab" do not match under "a".
 						prefix   += "/";
 					}
 					else  if(Archive.GetEntry(prefix) is ZipArchiveEntry file)
@@ -167,6 +174,10 @@ namespace DORLERIA.Namespaces
 						containi.AddElement(niuch);
 						containi = niuch;
 					}
+				}
+				if (findPath.Length > 0 && !prefix.EndsWith("/"))
+				{
+					prefix += "/";
 				}
 				var fqtree = new Common.Tree<ZipArchiveEntry>();
 				// IsPrefixOf needs a strictly longer name, so the entry for the queried path
