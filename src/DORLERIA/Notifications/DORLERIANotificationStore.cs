@@ -88,7 +88,7 @@ namespace DORLERIA.Notifications
             var info = e.Parameters;
             var changed = false; // new record -> save is needed
             // find an existing record to update...
-            var row = DS.Notifications.Rows.Find(new object[] { info.Kind, info.Instance });
+            var row = DS.Notifications.Rows.Find(new object[] { info.Kind, info.Instance ?? string.Empty });
 
             // Rows.Find uses the table's primary key (EventKind, Instance), so the key array must
             // keep that order.
@@ -97,7 +97,7 @@ namespace DORLERIA.Notifications
                 row = DS.Notifications.NewRow();
 
                 row["EventKind"] = info.Kind;
-                row["Instance"] = info.Instance;
+                row["Instance"] = info.Instance ?? string.Empty;
                 row["Content"] = info.Content;
                 // A default DateTime means the caller gave no time, so the current UTC time is
                 // stored instead.
@@ -159,7 +159,7 @@ namespace DORLERIA.Notifications
             var changed = false;
             // An unknown (kind, instance) is not an error: nothing changes and the result is
             // false.
-            var row = DS.Notifications.Rows.Find(new object[] { e.Kind, e.Instance });
+            var row = DS.Notifications.Rows.Find(new object[] { e.Kind, e.Instance ?? string.Empty });
 
             if (row != null)
             {

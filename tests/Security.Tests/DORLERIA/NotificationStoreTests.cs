@@ -49,5 +49,15 @@ namespace Security.Tests.DORLERIA
             Assert.Equal(NotificationReceiptStatus.Seen, seen.Single().Status);
             Assert.Empty(await store.ReadNotifications(new Dictionary<string, string> { ["Status"] = "unseen" }));
         }
+
+        [Fact]
+        public async Task NotificationWithoutInstanceIsStoredAndItsStatusSet()
+        {
+            var store = new DORLERIANotificationStore(new MemoryFileAccessor());
+
+            await store.Update(new Info { Kind = "wallet:sync", Header = "synced" });
+
+            Assert.True(await store.SetReceiptStatus("wallet:sync", null, NotificationReceiptStatus.Seen));
+        }
     }
 }

@@ -15,8 +15,8 @@ namespace DORLERIA.Notifications.Tables
         /// </summary>
         public NotificationTable() : base("Notifications")
         {
-            // EventKind may not be null; Instance allows null, and together they form the primary
-            // key.
+            // EventKind may not be null; a null Instance is stored as an empty string, and together
+            // they form the primary key.
             var eventKindColumn = Columns.Add("EventKind", typeof(string));
             eventKindColumn.AllowDBNull = false;
             var instanceColumn = Columns.Add("Instance", typeof(string));
@@ -45,12 +45,12 @@ namespace DORLERIA.Notifications.Tables
             var row = NewRow();
 
             row["EventKind"] = eventKind;
-            row["Instance"] = instance;
+            row["Instance"] = instance ?? string.Empty;
             row["Content"] = content;
             row["EventTime"] = eventTime;
-            // A string status is assigned to the enum-typed column, relying on the data table's
-            // conversion of the value.
-            row["ReceiptStatus"] = receiptStatus;
+            // The string status is parsed to the enum before it is assigned to the enum-typed
+            // column.
+            row["ReceiptStatus"] = Enum.Parse(typeof(NotificationReceiptStatus), receiptStatus);
 
             Rows.Add(row);
 
