@@ -117,6 +117,7 @@ namespace DORLERIA.Publications
                     {
                         // The whole stream is buffered in memory before it is deserialized.
                         await source.CopyToAsync(buffer);
+                        buffer.Position = 0;
                         result = serializer.Read(buffer, null);
                     }
                 }
