@@ -19,10 +19,9 @@ namespace DORLERIA.Publications
         private Dictionary<string, SharingParticipant> _pmap;
 
         /// <summary>
-        /// Returns the live value collection without taking the lock; enumerating while another
-        /// thread adds or removes can throw.
+        /// Returns a snapshot of the participants taken under the lock.
         /// </summary>
-        public IEnumerable<SharingParticipant> Participants { get { return _pmap.Values; } }
+        public IEnumerable<SharingParticipant> Participants { get { lock(_pmap) { return _pmap.Values.ToList(); } } }
 
         public SharingGroup()
         {
@@ -31,7 +30,7 @@ namespace DORLERIA.Publications
 
         public string ToDebugString()
         {
-            return _pmap.Values.Select(p => $"- {p.Role,-16} {p.UserName}").ToSeparatorList("\n");
+            return Participants.Select(p => $"- {p.Role,-16} {p.UserName}").ToSeparatorList("\n");
         }
 
         protected void Check(bool condition, string message = null)
