@@ -115,10 +115,9 @@ namespace DORLERIA.Replication.Converters
                 content = cppp.UnProtect(ppc.ProtectedContent);
             }
 
-            // The fixed protection is applied to the content a second time even after a wrapper
-            // was opened. With a fixed protection, the content is therefore unprotected twice on
-            // the wrapped path.
-            if (Protection != null)
+            // The fixed protection is applied only to content that was not wrapped, since a
+            // wrapper's content was already opened above.
+            if (Protection != null && !(cso is ProtectedPublication))
             {
                 content = Protection.UnProtect(content);
             }

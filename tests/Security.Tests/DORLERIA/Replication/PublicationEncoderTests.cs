@@ -4,6 +4,7 @@ using DORLERIA.Publications.Data;
 using DORLERIA.Replication;
 using DORLERIA.Replication.Converters;
 using DORLERIA.Replication.Data;
+using Security.Interfaces;
 using Xunit;
 
 namespace Security.Tests.DORLERIA.Replication
@@ -30,6 +31,26 @@ namespace Security.Tests.DORLERIA.Replication
 
             record.ContentType = "x-application/unknown";
             Assert.Throws<PublicationDecodingException>(() => new PublicationEncoder().Decode(record));
+        }
+
+        private class FlipProtection : ISecurityProtocolProtection
+        {
+            public byte[] Protect(byte[] plain) => Array.ConvertAll(plain, x => (byte)(x ^ 0x5A));
+
+            public byte[] UnProtect(byte[] enciphered) => Protect(enciphered);
+        }
+
+        [Fact]
+        public void ChangeSetPublicationProtectedWithAFixedKeyDecodesWithThatKey()
+        {
+            var protection = new FlipProtection();
+            var publication = new ChangeSetPublication { ChangeSetIdentifier = "cs-1", EncodedLocator = new byte[] { 1, 2, 3 }, ChangeSetTime = new DateTime(2026, 6, 1, 12, 0, 0, DateTimeKind.Utc) };
+            var wparam = new PublicationFactory(protection, "k1").GetPublicationWriteParameters(publication);
+            var record = new PublicationRecord { ContentType = wparam.ContentType, Content = wparam.Content };
+
+            var decoded = new PublicationEncoder(protection).Decode<ChangeSetPublication>(record);
+
+            Assert.Equal("cs-1", decoded.ChangeSetIdentifier);
         }
     }
 }
