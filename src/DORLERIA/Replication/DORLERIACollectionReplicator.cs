@@ -168,6 +168,11 @@ namespace DORLERIA.Replication
             // Completes queued actions with the original failed.Error, which may be null, not with
             // the replacement error built above.
             _pendingactions.Complete(failed.Error);
+            // A close that waited for Ready goes back through ProcessClose, which now closes.
+            if (WasCloseRequested)
+            {
+                _closewaiters.Requeue(e => QueueEvent(e));
+            }
         }
 
         private void OnEnterFinal()
@@ -299,6 +304,8 @@ namespace DORLERIA.Replication
                     _ispublic = true;
                 }
             }
+
+            e.Complete();
         }
 
 
@@ -324,9 +331,14 @@ namespace DORLERIA.Replication
                     //
                     SetState(new Working(new Closed(e.Dispose), new PushEvent()));
                 }
-                else
+                else if (State is Setup || State is Working)
                 {
                     // NOTE: ... wait for the state to transition to ready first.
+                }
+                else
+                {
+                    // Initial or Failed never return to Ready, so close directly.
+                    SetState(new Closed(e.Dispose));
                 }
             }
 
