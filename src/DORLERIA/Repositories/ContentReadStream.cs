@@ -28,7 +28,7 @@ namespace DORLERIA.Repositories
 		public override bool CanRead => true;
 
 		/// <summary>
-		/// Seeking works by setting Position; Seek itself throws.
+		/// Seeking works by setting Position or calling Seek.
 		/// </summary>
 		public override bool CanSeek => true;
 
@@ -114,7 +114,21 @@ namespace DORLERIA.Repositories
 
 		public override long Seek(long offset, SeekOrigin origin)
 		{
-			throw new NotSupportedException("E3152-18: [ContentReadStream] is read-only.");
+			switch (origin)
+			{
+				case SeekOrigin.Begin:
+					Position = offset;
+					break;
+				case SeekOrigin.Current:
+					Position = _position + offset;
+					break;
+				case SeekOrigin.End:
+					Position = AcquireStream().Length + offset;
+					break;
+				default:
+					throw new ArgumentException("origin");
+			}
+			return _position;
 		}
 
 		public override void SetLength(long value)
