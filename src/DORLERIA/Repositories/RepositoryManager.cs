@@ -102,7 +102,7 @@ namespace DORLERIA.Repositories
             {
                 // The raw string is tried as an alias (a host name) first, before normalization;
                 // only a miss normalizes and looks up by URI.
-                if (!_aliases.TryGetValue(uri, out result))
+                if (null == uri || !_aliases.TryGetValue(uri, out result))
                 {
                     uri = NormalizeRepositoryURI(uri);
                     if (!_repositories.TryGetValue(uri, out result))
