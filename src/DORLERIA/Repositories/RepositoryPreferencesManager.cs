@@ -258,21 +258,24 @@ namespace DORLERIA.Repositories
 
 			/// add storage record if not existing
 
-			var srow = DS.Storages.Rows.Find(key);
-
-			if (null == srow)
+			if (null != key)
 			{
-				srow = DS.Storages.NewRow();
+				var srow = DS.Storages.Rows.Find(key);
 
-				srow["StorageKey"] = sessionstatus.StorageKey;
+				if (null == srow)
+				{
+					srow = DS.Storages.NewRow();
 
-				DS.Storages.Rows.Add(srow);
+					srow["StorageKey"] = sessionstatus.StorageKey;
 
-				Trace(ShowModifications, LogSeverity.pimp, $@"M4984-10: storage {sessionstatus.StorageKey.To20String()} inserted.");
+					DS.Storages.Rows.Add(srow);
+
+					Trace(ShowModifications, LogSeverity.pimp, $@"M4984-10: storage {sessionstatus.StorageKey.To20String()} inserted.");
+				}
+
+				this.WriteField(srow, "CanWrite", sessionstatus.CanWrite());
+				this.WriteField(srow, "Owner", sessionstatus.Owner);
 			}
-
-			this.WriteField(srow, "CanWrite", sessionstatus.CanWrite());
-			this.WriteField(srow, "Owner", sessionstatus.Owner);
 
 			// Changes are committed in memory first, then a modification event is queued, so no
 			// event is raised when nothing changed.
