@@ -106,6 +106,11 @@ namespace DORLERIA.Repositories
 				offset += ri.Length;
 			}
 
+			if(result == null)
+			{
+				result = Combine(null, null);
+			}
+
 			Check(result != null);
 
 			if(this.ShowIO)
