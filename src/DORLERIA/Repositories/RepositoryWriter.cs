@@ -181,6 +181,9 @@ namespace DORLERIA.Repositories
 					// plan, so the key can be derived afterwards.
 					result = Combine(new RepositoryDigestTask(new DORLERIAStream(locator, true, (IRepositoryBindingSource)null)), result);
 				}
+
+				if (result == null)
+					result = BuildFragmentationPlan(locator);
 			}
 			
 			return result;
@@ -339,6 +342,7 @@ namespace DORLERIA.Repositories
 			if(segment.Format == SegmentFormat.LocatorData)
 			{
 				section = new StreamSection(segment.ContentOffset, segment.ContentLength);
+				segmentoffset = segment.ContentOffset;
 			}
 			
 			curpos  = section.Offset;
