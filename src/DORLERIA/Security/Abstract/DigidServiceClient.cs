@@ -98,6 +98,10 @@ namespace DORLERIA.Security.Abstract
 
 		protected virtual void Dispose(bool disposing)
         {
+			if (disposing && _httphandler.IsValueCreated)
+			{
+				_httphandler.Value.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -123,7 +127,7 @@ namespace DORLERIA.Security.Abstract
 
 		protected HttpClient CreateHttpClient()
         {
-			var httpcli = new HttpClient(this.HttpHandler);
+			var httpcli = new HttpClient(this.HttpHandler, false);
 			// A missing or blank token still yields a usable client, only with a warning logged
 			// each time.
 			if (!string.IsNullOrWhiteSpace(this.AccessToken))
