@@ -12,9 +12,9 @@ public class ChainPolicy
 	} = RevocationMode.Online;
 	public TimeSpan UrlRetrievalTimeout { get; set; } = TimeSpan.FromSeconds( 5 );
 
-	public List<X509Certificate2> CustomTrustAnchors { get; }
+	public List<X509Certificate2> CustomTrustAnchors { get; } = new List<X509Certificate2>();
 
-	public List<Oid> ApplicationPolicies { get; }
+	public List<Oid> ApplicationPolicies { get; } = new List<Oid>();
 
 	public DateTime ValidationTime { get; set; } = DateTime.UtcNow;
 }
