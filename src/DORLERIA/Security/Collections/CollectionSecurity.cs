@@ -666,9 +666,16 @@ namespace DORLERIA.Security.Collections
 
             lock(_cpkmap)
             {
-                // Duplicates are ignored entirely, so a key seen again does not change which key
-                // is active.
-                if(!_cpkmap.TryGetValue(keyidentifier, out _))
+                // A key seen again does not change which key is active, but a newer record of the
+                // active key replaces its search result.
+                if(_cpkmap.TryGetValue(keyidentifier, out _))
+                {
+                    if((_cpk != null) && (_cpk.KeyIdentifier == keyidentifier) && ((_activateresult == null) || (_activateresult.SearchResult != result.SearchResult) || (_activateresult.Publication.PublicationTime < result.Publication.PublicationTime)))
+                    {
+                        _activateresult = result;
+                    }
+                }
+                else
                 {
                     _cpkmap.Add(keyidentifier, cpk);
 
