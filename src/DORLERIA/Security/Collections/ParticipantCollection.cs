@@ -221,6 +221,7 @@ public class ParticipantCollection : IEnumerable<ICollectionParticipant>
 		public ParticipantEntry WithSecurity( ISecurityContext security )
 		{
 			security = security ?? throw new ArgumentNullException( nameof( security ) );
+			ClearToDelete();
 			if( security != null && security != this.Security )
 			{
 				this.Security = security;
@@ -237,12 +238,24 @@ public class ParticipantCollection : IEnumerable<ICollectionParticipant>
 		public ParticipantEntry WithParticipant( SharingParticipant value )
 		{
 			Participant = value;
+			ClearToDelete();
 			return this;
 		}
 
 		public void SetToDelete()
 		{
 			IsToDelete = true;
+		}
+
+		// A cryptogram kept from before the removal may be gone from the publication, so a
+		// re-added participant gets a new one.
+		void ClearToDelete()
+		{
+			if( IsToDelete )
+			{
+				IsToDelete = false;
+				Cryptogram = null;
+			}
 		}
 	}
 }

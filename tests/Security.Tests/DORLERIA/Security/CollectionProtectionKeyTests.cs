@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using DORLERIA.Publications;
 using DORLERIA.Security;
 using DORLERIA.Security.Collections;
 using DORLERIA.Security.Data;
@@ -37,6 +39,17 @@ namespace Security.Tests.DORLERIA.Security
             var content = new CryptogramContent { Algorithm = "DES", KeyMaterial = new byte[32] };
 
             Assert.Throws<NotSupportedException>(() => CollectionProtectionKey.Load(content));
+        }
+
+        [Fact]
+        public void AParticipantRemovedAndAddedAgainIsInTheAccessControlList()
+        {
+            var participants = new ParticipantCollection(null);
+            participants.Apply(new SharingGroup().WithParticipant("erin/E"));
+            participants.Apply(new SharingGroup());
+            participants.Apply(new SharingGroup().WithParticipant("erin/E"));
+
+            Assert.Contains("erin/E", participants.GetAccessControl().Entries.Select(e => e.UPN));
         }
     }
 }
