@@ -190,8 +190,8 @@ namespace DORLERIA.Security
 
         internal async Task<ISecurityContext> GetSecurity(string username, bool nothrow = false)
         {
-            // Lookup errors are rethrown and a missing security context raises, so callers never
-            // get null.
+            // Lookup errors are rethrown and a missing security context raises, unless nothrow is
+            // set, in which case null is returned.
             if(this.Resolver == null)
             {
                 throw new ArgumentException("E4536-10: certificate resolver unavailable.");
@@ -201,11 +201,13 @@ namespace DORLERIA.Security
 
             if (rlookup.Error is Exception error)
             {
+                if (nothrow) return null!;
                 throw error;
             }
 
             if (rlookup.Security == null)
             {
+                if (nothrow) return null!;
                 throw new ApplicationException("E4537-06: certificate not found.");
             }
 

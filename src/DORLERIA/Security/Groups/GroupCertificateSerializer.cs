@@ -22,7 +22,7 @@ namespace DORLERIA.Security.Groups
         {
             var security = (signer.UserName == _mapper.Actor?.UserName) ? _mapper.Actor : _mapper.ResolveSigner(signer.UserName);
 
-            return security.GetX509Certificate2();
+            return security?.GetX509Certificate2();
         }
     }
 }
