@@ -59,7 +59,8 @@ namespace DORLERIA.Security
 
         private System.Collections.Generic.IReadOnlyDictionary<string, X509Certificate2> ValidateNames()
         {
-            var result = this.GivenCertificates.Cast<X509Certificate2>().ToDictionary(c => c.Subject);
+            var result = this.GivenCertificates.Cast<X509Certificate2>().GroupBy(c => c.Subject)
+                .ToDictionary(g => g.Key, g => g.OrderByDescending(c => c.NotAfter).First());
             return result;
         }
 
@@ -149,7 +150,7 @@ namespace DORLERIA.Security
 
         protected virtual IEnumerable<X509Certificate2> TryGetIssuerCertificates(string issuername)
         {
-            if (this.Names.TryGetValue(issuername, out var issuer))
+            foreach (var issuer in this.GivenCertificates.Where(c => c.Subject == issuername))
                 yield return issuer;
         }
 
@@ -160,6 +161,7 @@ namespace DORLERIA.Security
                 new X509Certificate2Collection(this.GivenCertificates).ToDebugString(), Common.Log.GetStackTrace());
 
             using var x509Chain = new X509Chain { ChainPolicy = this.GetChainPolicy() };
+            x509Chain.ChainPolicy.ExtraStore.AddRange(new X509Certificate2Collection(this.GivenCertificates));
             if (!x509Chain.Build(endcert))
             {
                 Warning(true, $"E5042-01: certificate {endcert.Subject.Quote()} chain validation failed:",
@@ -206,6 +208,8 @@ namespace DORLERIA.Security
                 Trace(Verbose, Common.LogSeverity.debug,
                     $"M4993-55: certificate {first.Subject.Quote()} is self-signed:",
                       new X509Certificate2Collection(this.GivenCertificates).ToDebugString(), Common.Log.GetStackTrace());
+                if (!X509SignatureValidator.CheckSignature(first, first))
+                    throw new ApplicationException($"E5042-01: chain validation UNSUCCESSFUL.");
                 return new List<X509Certificate2> { this.CheckCertificate(first) }.ToArray();
             }
 
