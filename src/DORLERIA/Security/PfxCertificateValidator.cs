@@ -146,12 +146,16 @@ namespace DORLERIA.Security
 			private X509Certificate2 CloneCertificate(X509Certificate2 certificate)
 			{
 				// The copy made from RawData has no private key, so the key is attached again
-				// below. Only an RSA key is carried over.
+				// below. RSA, elliptic-curve and DSA keys are carried over.
 				var clonedcertificate = new X509Certificate2(certificate.RawData);
 				if(certificate.HasPrivateKey)
 				{
 					PrivateKeyManager.RegisterPrivateKey(certificate);
-					clonedcertificate = clonedcertificate.CopyWithPrivateKey(certificate.GetRSAPrivateKey());
+					var rsakey = certificate.GetRSAPrivateKey();
+					var eckey = rsakey == null ? certificate.GetECDsaPrivateKey() : null;
+					if (rsakey != null) clonedcertificate = clonedcertificate.CopyWithPrivateKey(rsakey);
+					else if (eckey != null) clonedcertificate = clonedcertificate.CopyWithPrivateKey(eckey);
+					else clonedcertificate = clonedcertificate.CopyWithPrivateKey(certificate.GetDSAPrivateKey());
 				}
 				return clonedcertificate;
 			}
