@@ -281,7 +281,7 @@ namespace DORLERIA.Security
             foreach (X509ChainElement elem in chain.ChainElements)
             {
                 b.AppendLine();
-                b.AppendFormat("D4811-19: " + elem.Certificate.GetCertHashString() + " " + elem.Certificate.Subject.PadRight(36) + " " +
+                b.Append("D4811-19: " + elem.Certificate.GetCertHashString() + " " + elem.Certificate.Subject.PadRight(36) + " " +
                     elem.ChainElementStatus.Select(s=>"["+s.Status.ToString()+"]: "+s.StatusInformation.Trim()).ToSeparatorList());
             }
             return b.ToString();
@@ -296,7 +296,7 @@ namespace DORLERIA.Security
                 {
                     // Entries are separated by newlines without a trailing one.
                     if (0 < b.Length) b.AppendLine();
-                    b.AppendFormat("D4811-69: " + c.GetCertHashString() + " " + global::Security.X509.X509Certificate2Extensions4771.GetKeyIdentifier(c).To20String() + " " + 
+                    b.Append("D4811-69: " + c.GetCertHashString() + " " + global::Security.X509.X509Certificate2Extensions4771.GetKeyIdentifier(c).To20String() + " " + 
                         ((c.Subject == c.Issuer) ? "o" : "-") + (c.HasPrivateKey ? "*" : "-") + " " + 
                         c.NotBefore.ToString("yyyy-MM-dd") + " " + TruncateString(c.Subject));
                 }
