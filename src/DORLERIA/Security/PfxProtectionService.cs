@@ -414,10 +414,9 @@ namespace DORLERIA.Security
                     }
                     else if (null != certhashprefix)
                     {
-                        // The thumbprint find only matches a full thumbprint; the prefix filter
-                        // below then keeps only certificates whose hash starts with the given
-                        // text, ignoring case.
-                        col = store.Certificates.Find(X509FindType.FindByThumbprint, certhashprefix, false);
+                        // Keeps only certificates whose hash starts with the given text, ignoring
+                        // case, so a full thumbprint or a shorter prefix both match.
+                        col = new X509Certificate2Collection(store.Certificates.Cast<X509Certificate2>().Where(c => c.GetCertHashString().StartsWith(certhashprefix, StringComparison.InvariantCultureIgnoreCase)).ToArray());
                     }
                     else
                         throw new ArgumentException("E4987-08: subject-name or thumbprint argument required.");
