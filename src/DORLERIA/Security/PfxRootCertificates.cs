@@ -428,9 +428,32 @@ namespace DORLERIA.Security
         /// </summary>
         private void ProcessSetTrustedRoot(SetTrustedRootEvent e)
         {
-            // Unlike lookups this neither waits for loading nor checks the state; the certificate
-            // goes straight into the map and lasts only for the life of this object.
-            RegisterCertificate(e.Parameters, "(custom)");
+            // Unlike lookups this does not start loading; while a load runs it is held until Ready,
+            // otherwise the certificate goes straight into the map and lasts only for the life of
+            // this object.
+            bool queued = false;
+            Exception error = null;
+
+            try
+            {
+                if (State is Loading)
+                {
+                    queued = _waiters.Enqueue(e);
+                }
+                else
+                {
+                    RegisterCertificate(e.Parameters, "(custom)");
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex;
+            }
+
+            if (!queued)
+            {
+                e.Complete(error);
+            }
         }
 
         public Task Reload() => QueueEvent(new ReloadEvent()).Task; 

@@ -40,6 +40,20 @@ namespace Security.Tests.DORLERIA.Security
         }
 
         [Fact]
+        public async Task ACertificateSetAsTrustedRootIsTrustedOnceTheCallReturns()
+        {
+            var service = new PfxProtectionService();
+            service.CreateCredential(Parameters("dan", "secret"));
+            var cert = service.Load(Path.Combine(_dir, "dan.pfx"), "secret").GetX509Certificate2();
+            var roots = new PfxRootCertificates(Path.Combine(_dir, "roots"));
+
+            var set = roots.SetTrustedRoot(cert);
+
+            Assert.Same(set, await Task.WhenAny(set, Task.Delay(10000)));
+            Assert.True(roots.IsRootCertificate(cert));
+        }
+
+        [Fact]
         public void ExistingFileIsNotOverwrittenAndWrongPasswordIsRefused()
         {
             var service = new PfxProtectionService();
