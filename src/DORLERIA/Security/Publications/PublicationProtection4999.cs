@@ -368,7 +368,11 @@ namespace DORLERIA.Security.Publications
                     // at once without writing again.
                     if (!_available.Contains(e.Parameters))
                     {
-                        _pushpending.Add(e.Parameters);
+                        if (!_pushpending.Contains(e.Parameters))
+                        {
+                            _pushpending.Add(e.Parameters);
+                            PushToRepository(e.Parameters);
+                        }
                         defer   = _availablewaiters.Enqueue(e);
                     }
                     else
@@ -558,6 +562,7 @@ namespace DORLERIA.Security.Publications
                     _keymat     = e.KeyMaterial;
 
                     Trace(Verbose, "M4999-20: protection-key " + this.KeyIdentifier + " available.");
+                    _pullpending.Complete(null, null);
                     SetState(new Available());
                 }
                 else    SearchContinue();
