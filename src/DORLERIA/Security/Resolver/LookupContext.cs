@@ -322,7 +322,17 @@ namespace DORLERIA.Security.Resolver
 		private async void LookupSearchRepositories()
 		{
 			ReportContextEvent result = null;
-			var repositories = await GetSearchRepositories();
+			IRepositoryLocator[] repositories;
+			try
+			{
+				repositories = await GetSearchRepositories();
+			}
+			catch (Exception x)
+			{
+				Journal(LogSeverity.error, "search repositories lookup error [" + x.GetType().Name + "]: " + x.Message, x);
+				QueueEvent(new ReportContextEvent(x));
+				return;
+			}
 			// Repositories are tried in order, and the first one that yields an accepted
 			// certificate stops the loop. A failing repository is logged and the next one is
 			// tried.
@@ -358,6 +368,7 @@ namespace DORLERIA.Security.Resolver
 			var fromattribute = _security?.GetAttribute("original-repository") as IRepositoryLocator;
 			if (fromattribute != null)
 				result.Add(fromattribute);
+			result.AddRange(SearchRepositories);
 			var rpm = Collections.TryGetService<IRepositoryPreferences>();
 			if (rpm != null)
 				result.AddRange(await rpm.GetSearchRepositories());
