@@ -79,6 +79,7 @@ namespace DORLERIA.Security.Trust {
                 // is ignored and false is returned.
                 if(current <= info.PublicationTime) {
                     _current = info;
+                    this.InvalidateCurrent();
                     result = true;
                 }
             }
