@@ -89,9 +89,10 @@ namespace DORLERIA.Security
         private X509Certificate2Collection ValidateCertificateIssued(X509Certificate2Collection certcol, X500DistinguishedName subject)
         {
             IChainValidator validator = new PfxChainValidator(PfxRootCertificates.Instance, certcol);
-            if (validator.Build())
+            if (!validator.Build())
             {
-                Warning(true, "W5058-05: certificate chain validation failed, continue anyway.");
+                Warning(true, "W5058-05: certificate chain validation failed.");
+                throw new ApplicationException("E5058-05: certificate chain validation failed.");
             }
             var chain = validator.CertificateChain;
             var cert = chain.First();
