@@ -317,11 +317,15 @@ namespace DORLERIA.Serialization
             {
                 this.ValidateWork();
             }
-            else if (this.State is Ready)
+            else if (this.State is Ready ready)
             {
                 // Requests held during Loading or Saving are queued again now that the data set
                 // can be used.
                 _pending.Requeue((e) => QueueEvent(e));
+                if (ready.WasModified)
+                {
+                    this.Scheduler.SetTimeout("auto-save", AutoSaveTimeout, () => QueueEvent(new SaveEvent()));
+                }
             }
             else if (snew is Saving saving)
             {
@@ -623,8 +627,9 @@ namespace DORLERIA.Serialization
             bool success = false;
             try
             {
-                // The handler returns true when it keeps the event to complete later; the result
-                // is inverted so added means the event must not be completed here.
+                // The handler returns true when it is done with the event and false when it keeps
+                // it to complete later; the result is inverted so added means the event must not be
+                // completed here.
                 success = !handler.Invoke(e);
             }
             catch (Exception ex)
