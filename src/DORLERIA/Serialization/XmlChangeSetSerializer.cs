@@ -70,6 +70,7 @@ namespace DORLERIA.Serialization
 				Version = parent.Version;
 				Parent = change;
 				ChangeTime = change.ChangeTime;
+				Author = parent.Author;
 			}
 		}
 

@@ -40,6 +40,23 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void NestedChangeByTheChangeSetAuthorReadsBackWithThatAuthor()
+        {
+            var digest = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
+            var cset = ChangeSetFactory.CreateChangeSet().WithAuthor("alice")
+                .WithElement(ChangeSetFactory.File("readme.txt", new StaticStreamContent(digest, 42, null, false))
+                    .WithAuthor("alice")
+                    .PrependPath("docs"));
+
+            var serializer = new XmlChangeSetSerializer();
+            var buffer = new MemoryStream();
+            serializer.Write(cset, buffer);
+            var back = serializer.Read(new MemoryStream(buffer.ToArray()));
+
+            Assert.Equal("alice", back.ExtractChange("docs/readme.txt").R.Author);
+        }
+
+        [Fact]
         public void FilterDropsRejectedChangesWithTheirSubtree()
         {
             var cset = ChangeSetFactory.CreateChangeSet()
