@@ -377,7 +377,7 @@ namespace DORLERIA.Shell
          // into the change-set.
          switch(this.Kind) {
             case ManifestKind.PublicationFrame: 
-               builder = builder.WithElementsOf(this.Projector.IO.Read());
+               builder = builder.WithElementsOf(this.Projector.IO.Read(new ReadOptions(WC.RelativePath)));
                break;
          }
          
@@ -821,12 +821,17 @@ namespace DORLERIA.Shell
          IPublicationManifestTemplate result;
 
          if(ExistsFile(mfile)) {
-            using(var input = OpenFile(mfile, FileMode.Open, FileAccess.Read)) {
+            var input = OpenFile(mfile, FileMode.Open, FileAccess.Read);
+            try {
                // The SHA-256 is taken over the whole stream, so the position has to be reset
                // before the XML is parsed.
                _manifestoriginaldigest = input.ToSHA256();
                input.Position = 0;
                result = XmlManifestFactory.Read(input);
+            } finally {
+               if(!_overlays.ContainsKey(mfile)) {
+                  input.Dispose();
+               }
             }
 
             Trace(ShowValidation,"M4507-10: using manifest " + _manifestoriginaldigest.To20String() + " from file " + mfile.Quote() + ".");
@@ -1225,6 +1230,7 @@ namespace DORLERIA.Shell
             fcs = fcs.Filter(f => f.Change.Kind != DORLERIA.Changes.Template.delete, false);
             fcs = fcs.PrependPath(PathBuilder.Parse(WC.RelativePath), DORLERIA.Changes.Template.invalid);
             fcs = Projector.IO.Write(fcs);
+            result = true;
             Trace(this.Verbose, "M4966-11: manifest delta applied:", fcs.ToDebugString());
          } else {
             throw new InvalidOperationException("E4514-03: working context unavailable.");
