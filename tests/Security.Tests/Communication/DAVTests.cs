@@ -130,18 +130,7 @@ namespace Security.Tests.Communication
                 server.Start();
                 server.AddHandlerMapping("/", handler);
 
-                Func<string, (int, string)> send = request =>
-                {
-                    using (var client = new TcpClient())
-                    {
-                        client.ReceiveTimeout = 30000;
-                        client.Connect(IPAddress.Loopback, server.Port);
-                        var bytes = Encoding.ASCII.GetBytes(request);
-                        client.GetStream().Write(bytes, 0, bytes.Length);
-                        var text = new StreamReader(client.GetStream()).ReadToEnd();
-                        return (int.Parse(text.Split(' ')[1]), text.Substring(text.IndexOf("\r\n\r\n") + 4));
-                    }
-                };
+                Func<string, (int, string)> send = request => Send(server, request);
 
                 Assert.Equal((200, "first"), send("GET /a.txt HTTP/1.1\r\nHost: h\r\nConnection: close\r\n\r\n"));
                 Assert.Equal(404, send("GET /b.txt HTTP/1.1\r\nHost: h\r\nConnection: close\r\n\r\n").Item1);
@@ -175,7 +164,7 @@ namespace Security.Tests.Communication
             }
         }
 
-        private static int Send(HttpServer server, string request)
+        private static (int, string) Send(HttpServer server, string request)
         {
             using (var client = new TcpClient())
             {
@@ -183,7 +172,8 @@ namespace Security.Tests.Communication
                 client.Connect(IPAddress.Loopback, server.Port);
                 var bytes = Encoding.ASCII.GetBytes(request);
                 client.GetStream().Write(bytes, 0, bytes.Length);
-                return int.Parse(new StreamReader(client.GetStream()).ReadToEnd().Split(' ')[1]);
+                var text = new StreamReader(client.GetStream()).ReadToEnd();
+                return (int.Parse(text.Split(' ')[1]), text.Substring(text.IndexOf("\r\n\r\n") + 4));
             }
         }
 
@@ -196,7 +186,7 @@ namespace Security.Tests.Communication
                 server.Start();
                 server.AddHandlerMapping("/", new DAVHandler4330 { FileSystem = fs });
 
-                Assert.Equal(204, Send(server, "COPY /a.txt HTTP/1.1\r\nHost: h\r\nDestination: http://h/b.txt\r\nConnection: close\r\n\r\n"));
+                Assert.Equal(204, Send(server, "COPY /a.txt HTTP/1.1\r\nHost: h\r\nDestination: http://h/b.txt\r\nConnection: close\r\n\r\n").Item1);
                 Assert.Equal("first", fs.Files["b.txt"]);
             }
         }
@@ -211,7 +201,7 @@ namespace Security.Tests.Communication
                 server.AddHandlerMapping("/", new DAVHandler4330 { FileSystem = fs });
 
                 var lockinfo = "<?xml version=\"1.0\"?><D:lockinfo xmlns:D=\"DAV:\"><D:lockscope><D:exclusive/></D:lockscope><D:locktype><D:write/></D:locktype></D:lockinfo>";
-                Assert.Equal(200, Send(server, "LOCK /a.txt HTTP/1.1\r\nHost: h\r\nTimeout: Infinite, Second-4100000000\r\nContent-Length: " + lockinfo.Length + "\r\nConnection: close\r\n\r\n" + lockinfo));
+                Assert.Equal(200, Send(server, "LOCK /a.txt HTTP/1.1\r\nHost: h\r\nTimeout: Infinite, Second-4100000000\r\nContent-Length: " + lockinfo.Length + "\r\nConnection: close\r\n\r\n" + lockinfo).Item1);
                 Assert.True(fs.Locks.ContainsKey("a.txt"));
             }
         }
