@@ -176,6 +176,17 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void ArchiveWritesTheFilesOfTheInputPathsOnly()
+        {
+            var zip = Path.Combine(_f.Directory, "index.zip");
+            _f.Shell.Execute(new ShellCommandParameters { CommandText = "archive applications/chat/index.html -l -o " + zip });
+            using (var archive = System.IO.Compression.ZipFile.OpenRead(zip))
+            {
+                Assert.Equal("applications/chat/index.html", Assert.Single(archive.Entries).FullName);
+            }
+        }
+
+        [Fact]
         public void RemoteShellLineIsAnsweredWithTheCommandOutput()
         {
             var port = ((IPEndPoint)_f.Shell.RemoteShell.Listener.LocalEndpoint).Port;

@@ -26,8 +26,8 @@ namespace DORLERIA.Shell.Model
                 switch (state)
                 {
                     case 1: // expect token
-                        // Tokens not starting with "-" are skipped in state 1, so plain arguments
-                        // are not collected into Inputs.
+                        // Tokens not starting with "-" are taken in state 1 as input paths and
+                        // collected into Inputs.
                         if (t.StartsWith("-") == true)
                         {
                             switch (t)
@@ -47,6 +47,15 @@ namespace DORLERIA.Shell.Model
                                     // whole parse.
                                     throw new ArgumentException("E5050-01: option " + t.Quote() + " was not supported.");
                             }
+                        }
+                        else
+                        {
+                            if (instruction.Inputs == null)
+                            {
+                                instruction.Inputs = new List<PathSpecModel>();
+                            }
+
+                            instruction.Inputs.Add(new PathSpecModel(t, false));
                         }
 
                         break;
