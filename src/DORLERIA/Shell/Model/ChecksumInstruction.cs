@@ -152,9 +152,8 @@ namespace DORLERIA.Shell.Model
         private ChecksumResult ChecksumFile(IFileSystemProjector fs, string rpath)
         {
             ChecksumResult result;
-            // Opened with OpenOrCreate and ReadWrite, so the file must be writable even though it
-            // is only read here.
-            using (var stream = fs.OpenFile(rpath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+            // Opened with Open and Read, since the file is only read here.
+            using (var stream = fs.OpenFile(rpath, FileMode.Open, FileAccess.Read))
             {
                 result = this.ChecksumStream(stream);
             }
