@@ -180,7 +180,8 @@ namespace DORLERIA.Shell.Model
             {
                 throw new ArgumentException("E4943-04: mount-path required.");
             }
-            colluri = new Uri(this.CheckCollectionURI(this.CollectionURI));
+            this.CollectionURI = this.CheckCollectionURI(this.CollectionURI);
+            colluri = new Uri(this.CollectionURI);
             repositories = ic.GetRepositories(this.Repositories);
             // URIs whose scheme needs no repository can be mounted without "-r".
             if (repositories.Any() == false && this.IsRepositoryRequired(colluri))
