@@ -130,6 +130,7 @@ namespace DORLERIA.Shell.Model
                 Trace(true, "M5146-10: apply group security:", sharinggroup.ToDebugString());
                 // Uses the mapper from the inquiry, so it acts on the group that was just queried.
                 await group.Mapper.Apply(sharinggroup);
+                group.Status = await group.Mapper.GetStatus();
             }
             PrintGroupStatus(ic, group);
         }
