@@ -176,6 +176,17 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void CopyOfAFileIntoALocalDirectoryKeepsItsNameAndLeavesAnExistingCopy()
+        {
+            var target = Path.Combine(_f.Directory, "copied");
+            System.IO.Directory.CreateDirectory(target);
+            var copy = "copy applications/chat/index.html -l " + target;
+            _f.Shell.Execute(new ShellCommandParameters { CommandText = copy });
+            Assert.True(File.Exists(Path.Combine(target, "index.html")));
+            Assert.Contains("E5120-12", _f.Shell.Execute(new ShellCommandParameters { CommandText = copy, NoThrow = true }).Error.Message);
+        }
+
+        [Fact]
         public void ArchiveWritesTheFilesOfTheInputPathsOnly()
         {
             var zip = Path.Combine(_f.Directory, "index.zip");

@@ -321,7 +321,9 @@ namespace DORLERIA.Shell.Model
 
             source = source_disposition == Template.file ? chset.Elements.TheOneAndOnly() : null;
             destination = destination_overridden = this.Destination!;
-            dest_disposition = this.GetDestinationDisposition(dfs, destination);
+            dest_disposition = destination.IsLocal
+                ? Template.directory
+                : this.GetDestinationDisposition(dfs, destination);
             destination_overridden_final = destination_overridden;
 
             this.Trace(this.Verbose, @"M5120-11: destination " + destination.PathString.Quote() +
@@ -337,7 +339,9 @@ namespace DORLERIA.Shell.Model
                 if (dest_disposition == Template.directory)
                 {
                     destination_overridden_final = PathSpecModel.Combine(destination, source.Name);
-                    dest_disposition = this.GetDestinationDisposition(dfs, destination_overridden_final);
+                    dest_disposition = this.GetDestinationDisposition(dfs, destination.IsLocal
+                        ? PathSpecModel.FromPath(new[] { source.Name })
+                        : destination_overridden_final);
                 }
                 else
                 // * otherwise, destination name is overridden by the given destination file name ...
