@@ -68,7 +68,20 @@ namespace DORLERIA.Streams.Caching
                 }
             }
 
-            var locator = entry.Locator;
+            IStreamLocator locator;
+            try
+            {
+                locator = entry.Locator;
+            }
+            catch
+            {
+                lock (_entries)
+                {
+                    if (_entries.TryGetValue(contentoffset, out var current) && current == entry)
+                        _entries.Remove(contentoffset);
+                }
+                throw;
+            }
             return locator;
         }
 
