@@ -148,7 +148,7 @@ namespace DORLERIA.Streams.IO
 
         public static FragmentationParameters GetFragmentationParameters()
         {
-            return GetAncestors<Contexts.RepositoryWriteContext>().Select(e => e.Fragmentation).OfType<FragmentationParameters>().FirstOrDefault() ?? GetDefaultFragmentationParameters();
+            return new[] { Current }.OfType<Contexts.RepositoryWriteContext>().Concat(GetAncestors<Contexts.RepositoryWriteContext>()).Select(e => e.Fragmentation).OfType<FragmentationParameters>().FirstOrDefault() ?? GetDefaultFragmentationParameters();
         }
 
         public void RegisterTask(IIoDispatcherTask task)
