@@ -73,8 +73,8 @@ namespace DORLERIA.Streams.IO.Read
         private void DownloadTryNext()
         {
             Check(null != CIO);
-            // Locations are tried through GetNext; when none remain the exception reaches Begin's
-            // handler.
+            // Locations are tried through GetNext; when none remain the exception reaches the
+            // caller's handler.
             IRepositoryLocator location = DownloadLocations.GetNext();
 
             if (null != location)
@@ -95,7 +95,19 @@ namespace DORLERIA.Streams.IO.Read
             
             if (null != error)
             {
-                SetComplete(error);
+                try
+                {
+                    DownloadTryNext();
+                }
+                catch (RepositoryRequiredException)
+                {
+                    // No location remains; the last download's error is the cause.
+                    SetComplete(error);
+                }
+                catch (Exception oops)
+                {
+                    SetComplete(oops);
+                }
             }
             else
             {
