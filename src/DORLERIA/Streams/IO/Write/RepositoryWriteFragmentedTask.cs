@@ -134,8 +134,16 @@ namespace DORLERIA.Streams.IO.Write
                 }
                 else
                 {
-                    // A single-segment level needs no block and is taken as it is.
-                    segments = top.Segments;
+                    // A single-segment level needs no block; it joins the level below or is taken
+                    // as it is.
+                    if (0 < stack.Count)
+                    {
+                        await FragmentPush(stack, top);
+                    }
+                    else
+                    {
+                        segments = top.Segments;
+                    }
                 }
             }
             // Set even when no segments were produced, for example for empty content.
