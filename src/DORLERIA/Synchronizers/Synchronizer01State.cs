@@ -481,6 +481,9 @@ namespace DORLERIA.Synchronizers
                 {
                     return null;
                 }// if
+                this._csids.Add(
+                    cset.ID
+                    );
             }// lock
 
             // With an empty path the change set is passed through whole; otherwise it is narrowed
