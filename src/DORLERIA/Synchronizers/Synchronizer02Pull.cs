@@ -195,10 +195,13 @@ namespace DORLERIA.Synchronizers
             }// try
             catch (Exception x)
             {
-                // A failed fetch queues only an error and no completion, so the sub-state stays
-                // Working and later pull requests only set Again.
+                // A failed fetch queues an error and then a completion, so the sub-state leaves
+                // Working and later pull requests start a new fetch.
                 this.QueueEvent(
                     new ErrorEvent(x)
+                    );
+                this.QueueEvent(
+                    new PullCompletedEvent()
                     );
 
             }// catch
