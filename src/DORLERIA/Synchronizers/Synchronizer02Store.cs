@@ -175,6 +175,12 @@ namespace DORLERIA.Synchronizers
             catch (Exception x)
             {
                 this.QueueEvent(new ErrorEvent(x));
+
+                // A failed flush on the way to shutdown still moves on to disposal.
+                if (this.State is Stopping)
+                {
+                    this.QueueEvent(new DisposeEvent());
+                }// if
             }// catch
 
         }// ProcessFlushAggregate

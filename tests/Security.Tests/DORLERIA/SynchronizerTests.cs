@@ -16,7 +16,8 @@ namespace Security.Tests.DORLERIA
         private class Namespace : ISynchronizerHost, INamespaceIO, ISynchronizerCollection
         {
             public void ReportSynchronizerStopping(ISynchronizer argument) { }
-            public void QueueEvent(SynchronizerHostEvent e) { }
+            public bool Terminated;
+            public void QueueEvent(SynchronizerHostEvent e) => Terminated |= e is SynchronizerTerminatedEvent;
             public ChangeSet Read(ReadOptions query = null) => null;
             public ChangeSet Write(ChangeSet cset, WriteOptions options = null) => cset;
             public ISynchronizerHost Host => this;
@@ -29,7 +30,7 @@ namespace Security.Tests.DORLERIA
             public void Push(ChangeSet cset) { }
         }
 
-        /// <summary>A store that is unreachable for its first fetch and empty after.</summary>
+        /// <summary>A store that is unreachable for its first fetch and every publish, and empty.</summary>
         private class Store : IChangeSetStore
         {
             public int Fetches;
@@ -41,7 +42,7 @@ namespace Security.Tests.DORLERIA
                 if (Interlocked.Increment(ref Fetches) == 1) throw new IOException("unreachable");
                 return new ChangeSet[0];
             }
-            public void Publish(ChangeSet cset, object parameters) { }
+            public void Publish(ChangeSet cset, object parameters) => throw new IOException("unreachable");
         }
 
         [Fact]
@@ -53,6 +54,21 @@ namespace Security.Tests.DORLERIA
             Assert.True(SpinWait.SpinUntil(() => store.Fetches == 1, 10000));
 
             Assert.True(SpinWait.SpinUntil(() => { store.Changed(); Thread.Sleep(50); return store.Fetches > 1; }, 10000));
+        }
+
+        [Fact]
+        public void StoppingEndsAlsoWhenTheLastChangeIsNotPublished()
+        {
+            var ns = new Namespace();
+            var sy = new ControlledSynchronizer(ns, new Store(), null, null);
+            sy.Start();
+            Assert.True(SpinWait.SpinUntil(() => sy.IsLoaded, 10000));
+
+            var cset = ChangeSetFactory.CreateChangeSet();
+            cset.AllowAggregate = true;
+            sy.Push(cset);
+            sy.Stop();
+            Assert.True(SpinWait.SpinUntil(() => ns.Terminated, 10000));
         }
     }
 }
