@@ -135,8 +135,7 @@ namespace DORLERIA.Web.DAV
         }
 
         /// <summary>
-        /// The directory listing format throws here even though a listing converter exists in this
-        /// class.
+        /// The directory listing format is written by the listing converter in this class.
         /// </summary>
         public void Convert(ChangeSet cs, Stream output)
         {
@@ -144,7 +143,8 @@ namespace DORLERIA.Web.DAV
             switch (Format)
             {
                 case DAVDirectoryListingFormat _:
-                    throw new InvalidOperationException();
+                    ConvertToDirectoryListing(cs, output);
+                    break;
                 case DAVDefaultFormat _:
                     ConvertToDAVXML(cs, output);
                     break;
