@@ -116,6 +116,17 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void AFolderIsListedAsACollection()
+        {
+            var request = (HttpWebRequest)WebRequest.Create(_f.Shell.Server.Location + "applications/chat/");
+            request.Method = "PROPFIND";
+            request.Headers["Depth"] = "0";
+            using (var response = request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
+                Assert.Matches("<D:resourcetype>\\s*<D:collection\\s*/>", reader.ReadToEnd());
+        }
+
+        [Fact]
         public void ALockTakenOverDavIsKnownInAnIfHeader()
         {
             Func<string, string, string, string> send = (method, header, body) =>

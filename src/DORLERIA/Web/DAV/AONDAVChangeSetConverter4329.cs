@@ -94,11 +94,11 @@ namespace DORLERIA.Web.DAV
 
                 var prop = CreateElement(propstat, "prop");
 
-                // A null innertext leaves resourcetype empty for non-containers.
+                // A null populate leaves resourcetype empty for non-containers.
                 CreateElement(
                     prop,
                     "resourcetype",
-                    ch.Kind.IsContainer() ? "collection" : null);
+                    populate: ch.Kind.IsContainer() ? (Action<XmlElement?>)(e => CreateElement(e!, "collection")) : null);
 
                 CreateElement(
                     prop,
