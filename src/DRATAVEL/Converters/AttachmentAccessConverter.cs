@@ -23,7 +23,7 @@ namespace DRATAVEL.Converters
 			AttachmentAccessControl output = new AttachmentAccessControl();
 			output.Entries = new List<AccessControlEntry>();
 
-			foreach (string arg in acltext.Split(' ', '\t', '\n', '\r'))
+			foreach (string arg in acltext.Split(new[] { ' ', '\t', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries))
 			{
 				if (arg.EndsWith(":"))
 				{
