@@ -44,6 +44,10 @@ namespace DRATAVEL.Jobs
                 // dispatch a notification of error condition
 
                 this.QueueEvent(new CUBE4453JobManager.ErrorEvent(ex));
+
+                // The fetch has ended without jobs, so the manager leaves Fetching (for Final when
+                // a dispose waits on it).
+                this.QueueEvent(new CUBE4453JobManager.FetchCompleteEvent(new JobStatusCollection()));
             }
         }
 

@@ -260,7 +260,7 @@ namespace DRATAVEL.Jobs
             }
 
             // Also covers idle and initial, where nothing is in flight.
-            if (!(this.State is Final))
+            else if (!(this.State is Final))
             {
                 SetState(new Final());
             }
