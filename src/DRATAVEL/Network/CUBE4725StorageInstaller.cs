@@ -434,7 +434,7 @@ namespace DRATAVEL.Network
 					{
 					// A registered backup whose stored media URI differs from the configured URL
 					// is refused rather than silently re-pointed.
-					if(this.BackupMediaURLParameter != this.BackupMediaURL)
+					if(this.BackupMediaURLParameter != this.BackupStatus.MediaURI)
 						throw new CubeConfigurationException("E4726-01: backup media mismatch.", null);
 					}
 				if(this.BackupStatus.Disposition != BackupDisposition.Active)
