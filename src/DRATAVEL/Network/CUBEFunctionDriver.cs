@@ -150,6 +150,10 @@ namespace DRATAVEL.Network
 
             try
             {
+                CheckFCC(fcc);
+
+                CheckAccess(fcc, PermissionLevel.ContentWrite);
+
                 response = fcc.DA.Delete(request);
             }
             catch (Exception ex)
