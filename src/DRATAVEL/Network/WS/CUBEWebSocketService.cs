@@ -280,8 +280,9 @@ namespace DRATAVEL.Network.WS
             try
             {
                 // The response marks the end of the request in dispatch. Notification indications
-                // clear the flag as well.
-                _isworking = false;
+                // leave the flag as it is.
+                if (!(e.Response is NotificationIndication))
+                    _isworking = false;
                 _responsequeue.Enqueue(e);
                 // The response flush runs before the next request is dispatched, so replies go out
                 // in the order they were produced.
@@ -424,9 +425,9 @@ namespace DRATAVEL.Network.WS
                 {
                     // The flag is cleared before the follow-on FlushEvent, so that the next queued
                     // response can start.
-                    _issending = false;
                     Protocol.Flush();
                     buffer.Dispose();
+                    _issending = false;
 
                     // Trigger a follow-on flush or report the error.
 
