@@ -177,7 +177,7 @@ namespace DRATAVEL.Replication
             _writewaiters.Complete (error, null);
             // Pending open and write waiters fail with ObjectDisposedException before the frames
             // are dropped.
-            _frames.Clear ();
+            _frames?.Clear ();
             base.Dispose (true);
         }
 
@@ -522,7 +522,7 @@ namespace DRATAVEL.Replication
         {
             Check (this.ContentSink != null, "E5130-05: CUBE content sink required to restore content.");
             // The content length is capped before any bytes are handed to the sink.
-            Check (csrecord.ContentLength <= 1048576L, "E5133-02: content-length 16M exceeded.");
+            Check (csrecord.ContentLength <= 16777216L, "E5133-02: content-length 16M exceeded.");
 
             var o = r.BaseStream.Position;
 
@@ -680,8 +680,7 @@ namespace DRATAVEL.Replication
                     {
                         mlength = s.Length;
                         // The start position is the end of the existing file, because the file is
-                        // opened in append mode. The recorded range therefore also covers the file
-                        // header on a new file.
+                        // opened in append mode. On a new file it is moved past the file header.
                         f.PositionStart = s.Length;
 
                         // The file tag and BackupFileHeader are written only when the file is
@@ -689,6 +688,7 @@ namespace DRATAVEL.Replication
                         if (mlength == 0)
                         {
                             this.WriteFileHeader (w, f.Header);
+                            f.PositionStart = s.Length;
                         }
 
                         // Header records are written first, matching the load order: the header,
