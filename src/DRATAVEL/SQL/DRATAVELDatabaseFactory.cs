@@ -58,7 +58,7 @@ namespace DRATAVEL.SQL
                 Log.CreateError ()
                     .WithHeader ("E4365-09: CUBE database configuration error:\n" + error.ToSummaryString ())
                     .WithData (RedactConnectionString (ConnectionString))
-                    .WithFormattedData (new cd<string> (ConnectionString))
+                    .WithFormattedData (new cd<string> (RedactConnectionString (ConnectionString)))
                     .WithExceptionData (error)
                     .Submit ();
 
