@@ -21,7 +21,7 @@ namespace DRATAVEL.SQL
             List<RetentionParameters> result = new List<RetentionParameters> ();
 
             // default
-            requested = ValidateParameters (requested, ticket);
+            requested = ValidateParameters (requested, ticket, defaultaction);
 
             // action
             foreach (RetentionParameters parameters in requested)
