@@ -111,12 +111,12 @@ namespace DRATAVEL.Security
 				// kept.
 				if (null == _info || _info.IsValueCreated)
 				{
-					_info = new Lazy<PermissionUserInfo> (ValidateUserInfo);
+					_info = new Lazy<PermissionUserInfo> (ValidateUserInfo, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 				}
 
 				if (null == _permissions || _permissions.IsValueCreated)
 				{
-					_permissions = new Lazy<System.Collections.Generic.HashSet<PermissionLevel>>(ValidatePermissions);
+					_permissions = new Lazy<System.Collections.Generic.HashSet<PermissionLevel>>(ValidatePermissions, System.Threading.LazyThreadSafetyMode.PublicationOnly);
 				}
 			}
 
