@@ -162,7 +162,10 @@ namespace DRATAVEL.Security
 
 				// A forms are "certhash:", "x509-certhash:", "common-name:", "x509-cn:" or
 				// "file.pfx:password".
-				var cpartition = argument.Split (new char [] {':'}, 2);
+				// A leading drive letter colon belongs to the PFX path and is not a separator.
+				int start = (1 < argument.Length && char.IsLetter (argument [0]) && ':' == argument [1]) ? 2 : 0;
+				int colon = argument.IndexOf (':', start);
+				var cpartition = (colon < 0) ? new string [] { argument } : new string [] { argument.Substring (0, colon), argument.Substring (colon + 1) };
 
 				if (1 < cpartition.Length)
 				{
