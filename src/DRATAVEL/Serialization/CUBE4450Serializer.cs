@@ -114,7 +114,7 @@ namespace DRATAVEL.Serialization
 			{
 				// Reads fill the buffer after any leftover bytes, so a key split across two reads
 				// is rebuilt whole.
-				var xread = stream.Read(buffer, offset, buffer.Length - offset);
+				var xread = stream.Read(buffer, offset, (int)System.Math.Min((long)buffer.Length - offset, ((long)count - keyset.StreamKeys.Count) * KeyLength - offset));
 
 				if (0 == xread)
 				{
