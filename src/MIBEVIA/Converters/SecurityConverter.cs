@@ -280,7 +280,7 @@ namespace MIBEVIA.Converters
             var copy = new Block()
                 {   Previous = block.Previous,
                     Sequence = block.Sequence,
-                    Records = block.Records, };
+                    Records = block.Records.ToList(), };
             copy.Records.AddRange(extrarecords);
             var content = BlockSerializerDER.SerializeToArray(copy);
             return content;
