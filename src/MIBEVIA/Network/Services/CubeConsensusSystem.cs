@@ -619,9 +619,15 @@ namespace MIBEVIA.Network.Services {
 
 			Trace(Verbose, $"M5062-16: VXCCS repository {Location.Quote()} connect ...");
 
-			// The status call doubles as a connectivity check. Its failure faults the cached
-			// repository task, and nothing here resets that task.
-			var response = await request.Status();
+			// The status call doubles as a connectivity check. Its failure faults the returned
+			// task, and the cached repository task is replaced so that a later call retries.
+			StatusResponse response;
+			try {
+				response = await request.Status();
+			} catch {
+				_repository = new Lazy<Task<ICUBE4365Client>>(ValidateRepository);
+				throw;
+			}
 
 			// RepositoryStatus stays null until the first repository connection completes.
 			RepositoryStatus = response;
