@@ -415,6 +415,11 @@ namespace MIBEVIA.Network.Services
 
                     if (replay == false)
                     {
+                        if (saccount == null)
+                        {
+                            throw new ApplicationException("E2053-01: VXCM account not registered.");
+                        }
+
                         // Attach the coin receipt (COIN attachment)...
 
                         var receipt = new CoinReceipt();
@@ -498,7 +503,7 @@ namespace MIBEVIA.Network.Services
             {
                 // Installs the GMC for the service...
 
-                if (retry == 0 && !registered)
+                if (!registered)
                 {
                     Trace(true, "M5081-17: VX minter service-registration ...");
 
