@@ -33,6 +33,7 @@ namespace MIBEVIA.Network
         public static async Task<VxClientNode> CreateClient(ISchemeManager scheme, INetworkAdapter adapter = null, bool noconnect = false, bool nofailonwait = false)
         {
             int connectcount = 0;
+            bool ownsadapter = false;
             var manifest = await scheme.GetManifest();
 
             var servicename = manifest.CubeNetServiceName;
@@ -44,6 +45,7 @@ namespace MIBEVIA.Network
             if (adapter == null)
             {
                 adapter = new InternetNetworkAdapter();
+                ownsadapter = true;
                 adapter.Start();
             }
 
@@ -79,7 +81,11 @@ namespace MIBEVIA.Network
                 catch (Exception exc)
                 {
                     if (nofailonwait == false)
+                    {
+                        if (ownsadapter)
+                            (adapter as IDisposable)?.Dispose();
                         throw exc.PreserveStackTrace();
+                    }
                     // else ignore, no connections.
                 }
             }
@@ -95,13 +101,18 @@ namespace MIBEVIA.Network
                 // initiate connection...
                 var task = result.Connect();
 
-                // Connect is raced against a 7000 ms delay. On timeout the connect task is left
-                // running and is not cancelled.
-                await Task.WhenAny(Task.Delay(7000), task);
-                // A Connect task that completed with a fault counts as completed here, so that
-                // error is not rethrown at this point.
-                if (task.IsCompleted == false)
-                    throw new ApplicationException("E5070-14: MIBEVIA client connection timeout.");
+                // Connect is raced against a 7000 ms delay. On timeout the node is disposed
+                // before the timeout is reported.
+                var completed = (await Task.WhenAny(Task.Delay(7000), task)) == task;
+                // A Connect task that completed with a fault counts as completed here; that
+                // error is rethrown by awaiting the task below, after the node is disposed.
+                if (completed == false || task.Status != TaskStatus.RanToCompletion)
+                {
+                    (result as IDisposable)?.Dispose();
+                    if (completed == false)
+                        throw new ApplicationException("E5070-14: MIBEVIA client connection timeout.");
+                }
+                await task;
             }
 
             Trace(Verbose, "M5066-11: client [" + result + "] ready.");
