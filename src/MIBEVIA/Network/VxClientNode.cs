@@ -390,10 +390,14 @@ namespace MIBEVIA.Network
                     }
                     break;
 
-                // During a refresh the status is not stored; the node returns to Ready and keeps
-                // the old _status.
+                // During a refresh the new status is stored; the node returns to Ready if the
+                // services are available and fails otherwise.
                 case Refreshing f:
-                    this.SetState(new Ready()); // update...
+                    this._status = e.BS;
+                    if (e.BS.IsAvailable)
+                        this.SetState(new Ready()); // update...
+                    else
+                        this.SetState(new Failed(new ApplicationException("E5061-25: scheme services unavailable.")));
                     break;
 
                 default:
