@@ -156,6 +156,8 @@ namespace MIBEVIA.Services.Abstract
                 // A failure during loading or creation completes every pending open with that
                 // error.
                 _openwaiters.Complete(failed.Error, null);
+                // Parked transaction triggers will not see Ready again, so they get the same error.
+                _readywaiters.Complete(failed.Error, null);
             }
             else if (snew is Final)
             {
