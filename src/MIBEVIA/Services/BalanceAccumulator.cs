@@ -59,7 +59,9 @@ namespace MIBEVIA.Services
     public bool AreFundsAvailable(IEnumerable<Amount> vouchers)
     {
       if (null != vouchers){
-        return !vouchers.Any(v => !AreFundsAvailable(v));
+        if (vouchers.Any(v => !AreFundsAvailable(v))) { return false; }
+        var requested = new BalanceAccumulator(vouchers);
+        return requested._sums.All(e => e.Value <= (_sums.TryGetValue(e.Key, out RationalNumber sum) ? sum : new RationalNumber(0)));
       }
       return !_sums.Values.Any(v => v < 0);      
     }
