@@ -147,9 +147,9 @@ namespace MIF.Logging
                     .Select(this.ConvertMessage)
                     .ToList();
 
-                // The total counts all stored messages, not only those that pass the severity
-                // filter, so Warnings pages show the full count.
-                count = this._messages.Count;
+                // The total counts only the stored messages that pass the severity filter, so
+                // Warnings pages show the filtered count.
+                count = Enumerable.Count(this._messages, e => level <= e.Severity);
             }
 
             return (results, count);
