@@ -100,8 +100,7 @@ public class MIManager : MISourceBase
             }
 
             // Runs for both new and existing entries so re-registering can change the key or tags.
-            // ApplyParameters reports a tag change, but a key-only change leaves recompute false
-            // for an existing entry, so the index keeps the old key.
+            // ApplyParameters reports a key or tag change, so the index follows either.
             recompute |= entry.ApplyParameters(parameters);
 
             if (recompute)
@@ -201,9 +200,16 @@ public class MIManager : MISourceBase
 
                 default:
                 {        
-                    // Read without the lock, while Register and UnRegister rebuild this dictionary
+                    // Read under the lock, as Register and UnRegister rebuild this dictionary
                     // under it.
-                    if (_sources.TryGetValue(firstname, out var entry))
+                    SourceEntry entry;
+
+                    lock (_syncroot)
+                    {
+                        _sources.TryGetValue(firstname, out entry);
+                    }
+
+                    if (entry != null)
                     {
                         // Completion happens later on the continuation, so this returns true at
                         // once and ProcessQuery does not complete the event a second time.
@@ -366,6 +372,7 @@ public class MIManager : MISourceBase
                 if (_givenkey != parameters?.Key)
                 {
                     _givenkey = parameters.Key;
+                    result = true;
                 }
 
                 var incomingtags = parameters?.Tags;
@@ -384,7 +391,7 @@ public class MIManager : MISourceBase
                 }
                 else
                 {
-                    result = Tags != null;
+                    result |= Tags != null;
 
                     Tags = null;
                 }

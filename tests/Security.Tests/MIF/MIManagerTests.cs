@@ -58,6 +58,23 @@ namespace Security.Tests.MIF
         }
 
         [Fact]
+        public void ASourceRegisteredAgainUnderANewKeyIsRoutedByThatKey()
+        {
+            var source = new EchoSource();
+            MIManager.Instance.Register(source, new MISourceParameters { Key = "echo-old" });
+            MIManager.Instance.Register(source, new MISourceParameters { Key = "echo-new" });
+            try
+            {
+                Assert.Equal("Echo", Query("echo-new", "Items").Results.Single().Origin);
+                Assert.DoesNotContain("echo-old", MIManager.Instance.Sources);
+            }
+            finally
+            {
+                MIManager.Instance.UnRegister(source);
+            }
+        }
+
+        [Fact]
         public void OnlySourcesAreRegisteredAndUnknownPathsFail()
         {
             Assert.Throws<ArgumentNullException>(() => MIManager.Instance.Register(null));
