@@ -296,6 +296,7 @@ namespace MIF.Provider
             catch (Exception error)
             {
                 this.Warning($"W4093-06: MIF pipe server error [{error.GetType().Name}]: {error.Message}", error);
+                this.QueueEvent(new PipeInitiateEvent());
             }
             finally
             {
@@ -396,9 +397,8 @@ namespace MIF.Provider
         {
             PipeContext pc = e.PC;
             this.Warning("W4095-08: MI provider pipe error:\n" + e.Error.ToSummaryString(), e.Error);
-            // The context stays in the pipe table here; it leaves the table only through
-            // ContextClose.
-            pc.Pipe.Close();
+            // The context leaves the pipe table through ContextClose, which also closes the pipe.
+            this.ContextClose(pc);
         }
 
         private void ProcessDispose(MIStatefulObject.DisposeEvent e)
@@ -486,8 +486,11 @@ namespace MIF.Provider
                     | PipeAccessRights.WriteAttributes
                     | PipeAccessRights.ReadExtendedAttributes
                     | PipeAccessRights.WriteExtendedAttributes
-                    | PipeAccessRights.CreateNewInstance
                     | PipeAccessRights.ReadPermissions,
+                AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(
+                WindowsIdentity.GetCurrent().User,
+                PipeAccessRights.FullControl,
                 AccessControlType.Allow));
             return security;
         }
