@@ -230,14 +230,17 @@ namespace Presentation.PHTML
             else 
             if (node.NodeType == HtmlNodeType.Text)
             {
-                writer.WriteString(node.InnerText);
+                writer.WriteString(HtmlEntity.DeEntitize(node.InnerText));
             }
         }
 
         void EmitContentAttributes(XmlWriter writer, HtmlNode node)
         {
+            var written = new HashSet<string>();
             foreach(var attribute in node.Attributes)
             {
+                if (attribute.Name == "xmlns" || attribute.Name.Contains(":") || !written.Add(attribute.Name))
+                    continue;
                 writer.WriteAttributeString(attribute.Name, attribute.Value);
             }
         }
@@ -282,7 +285,7 @@ namespace Presentation.PHTML
                 case HtmlAgilityPack.HtmlNodeType.Document: RecurseChildren(writer, argument); break;
                 case HtmlAgilityPack.HtmlNodeType.Element: RecurseElement(writer, argument); break;
                 case HtmlAgilityPack.HtmlNodeType.Text: 
-                    string s = argument.InnerText;
+                    string s = HtmlEntity.DeEntitize(argument.InnerText);
                     if(null != s)
                     {
                         // only print decent texts

@@ -33,6 +33,19 @@ namespace Security.Tests.Common
         }
 
         [Fact]
+        public void TheContentCopyKeepsEntityTextAndPagesWithNamespaceAttributes()
+        {
+            var output = new MemoryStream();
+            new PhtmlConverter().ConvertToPHTML(
+                Html("<html xmlns=\"http://www.w3.org/1999/xhtml\" xml:lang=\"en\"><body><p>Fish &amp; Chips</p></body></html>"), output);
+
+            output.Position = 0;
+            var doc = new System.Xml.XmlDocument();
+            doc.Load(output);
+            Assert.Equal("Fish & Chips", doc.SelectSingleNode("//p").InnerText);
+        }
+
+        [Fact]
         public async Task ReadsSiteInfoFromTheMetaElementsOfTheHead()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
