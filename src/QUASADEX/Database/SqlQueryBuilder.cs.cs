@@ -231,14 +231,16 @@ namespace QUASADEX.Database
         Q_WHERE + Condition +
         (GroupBy==null ? null : Q_GROUPBY + GroupBy) +
         (OrderBy==null ? null : Q_ORDERBY + OrderBy) +
-        (DefaultSortingKey==null || Offset==null ? null : Q_OFFSET + Offset);
+        (OrderBy==null || Offset==null ? null : Q_OFFSET + Offset);
 
       return z;
       }
 
     protected virtual string BuildSqlCountText()
       {
-      var z = Q_SELECT_COUNT + From + Q_WHERE + Condition;
+      var z = GroupBy==null
+        ? Q_SELECT_COUNT + From + Q_WHERE + Condition
+        : Q_SELECT_COUNT + "(" + Q_SELECT + "1" + Q_FROM + From + Q_WHERE + Condition + Q_GROUPBY + GroupBy + ") g";
       return z;
       }
 
