@@ -153,7 +153,7 @@ namespace SOLDATRA.BlockDevices.Protection
 				}
 			}
 
-			this.Trace(true, $"M4249-21: using file encryption key (FEK) {result.FileEncryptionKey.ToSHA256().To20String()}.");
+			this.Trace(null != result, $"M4249-21: using file encryption key (FEK) {result?.FileEncryptionKey.ToSHA256().To20String()}.");
 			return (result);
 		}
 		
