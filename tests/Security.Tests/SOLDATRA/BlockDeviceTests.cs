@@ -6,6 +6,7 @@ using global::Security.P4363;
 using SOLDATRA.BlockDevices;
 using SOLDATRA.BlockDevices.Abstract;
 using SOLDATRA.BlockDevices.Protection;
+using SOLDATRA.BlockDevices.Protection.P4248;
 using SOLDATRA.BlockDevices.Serialization;
 
 using Xunit;
@@ -55,6 +56,20 @@ namespace Security.Tests.SOLDATRA
             Assert.Contains("E4225-13", ex.ToString());
             file.Close();
             container.Dispose();
+        }
+
+        [Fact]
+        public void AProtectedStreamIsReadFromAPositionInsideABlock()
+        {
+            var text = Encoding.ASCII.GetBytes("secret page 0001secret page 0002");
+            using (var stream = new ProtectedFileStream(new MemoryStream(), 0, new P4248ProtectionProvider(new byte[16])))
+            {
+                stream.Write(text, 0, text.Length);
+                stream.Seek(-29, SeekOrigin.End);
+                var part = new byte[5];
+                Assert.Equal(5, stream.Read(part, 0, 5));
+                Assert.Equal("ret p", Encoding.ASCII.GetString(part));
+            }
         }
 
         private static ProtectionParameters Key(string keyid, string password)

@@ -57,15 +57,25 @@ namespace SOLDATRA.BlockDevices.Protection
 		// NOTE for AES, input block size is 128 bit embedded - so expect null padding at block overhang.
 		public override int Read(byte[] buffer, int offset, int count)
 		{
-			this.PhysicalFile.Position = this.PhysicalOffset + this.Position;
-			using(var transform = this.Protection.CreateDecryptor(this.Position))
+			var aligned = this.AlignLeft(this.Position);
+			var skip = (int)(this.Position - aligned);
+			var block = new byte[this.AlignLeft(skip + (long)count + 15)];
+			var total = 0;
+			this.PhysicalFile.Position = this.PhysicalOffset + aligned;
+			using(var transform = this.Protection.CreateDecryptor(aligned))
 			{
 				using(var crypted = new CryptoStream(this.PhysicalFile, transform, CryptoStreamMode.Read, true))
 				{
-					count = crypted.Read(buffer, offset, count);
+					int read;
+					while(total < block.Length && (read = crypted.Read(block, total, block.Length - total)) > 0)
+					{
+						total += read;
+					}
 				}
 			}
 
+			count = Math.Max(0, Math.Min(count, total - skip));
+			Array.Copy(block, skip, buffer, offset, count);
 			this.Position += count;
 			return (count);
 		}
@@ -81,7 +91,7 @@ namespace SOLDATRA.BlockDevices.Protection
 					break;
 
 				case SeekOrigin.End:
-					relative = (this.Length - offset);
+					relative = (this.Length + offset);
 					break;
 
 				case SeekOrigin.Current:
