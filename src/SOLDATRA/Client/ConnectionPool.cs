@@ -83,7 +83,23 @@ namespace SOLDATRA.Client
                 }
             }
 
-            return adap.Adapter;
+            try
+            {
+                return adap.Adapter;
+            }
+            catch
+            {
+                // A failed creation drops the entry so a later request with equal parameters tries again.
+                lock (_adaptermap)
+                {
+                    AdapterEntry cur;
+                    if (_adaptermap.TryGetValue(key, out cur) && ReferenceEquals(cur, adap))
+                    {
+                        _adaptermap.Remove(key);
+                    }
+                }
+                throw;
+            }
         } // GetAdapter
 
 

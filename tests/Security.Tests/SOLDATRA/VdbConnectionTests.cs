@@ -4,6 +4,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 
+using global::Security.P4363;
 using SOLDATRA.BlockDevices;
 using SOLDATRA.Client;
 using SOLDATRA.Exceptions;
@@ -224,6 +225,26 @@ namespace Security.Tests.SOLDATRA
                 Run(connection, "CREATE PROCEDURE count_to @id INT AS BEGIN DECLARE @n INT SET @n = 0 IF @id = 1 BEGIN " + body + " END RETURN @n END");
                 Assert.Equal(new[] { "500" }, Rows(connection, "DECLARE @r INT EXECUTE @r = count_to 1 SELECT @r"));
                 Assert.Equal(new[] { "0" }, Rows(connection, "DECLARE @r INT EXECUTE @r = count_to 2 SELECT @r"));
+            }
+        }
+
+        [Fact]
+        public void AConnectionRefusedForAMissingCredentialIsMadeOnceItIsThere()
+        {
+            var keyid = "CP-" + Guid.NewGuid().ToString("N").ToUpper();
+            var parameters = new ConnectionParameters { DirectoryPath = _dir, InitialCatalog = "TEST", SecurityMethod = "password", SecurityKeyIdentifier = keyid };
+            var service = ProtectionManager.Instance.GetService("password");
+            Assert.Throws<ArgumentException>(() => ConnectionPool.Instance.GetAdapter(parameters));
+            var credential = new PasswordCredential { KeyIdentifier = keyid, Password = "right" };
+            service.AddCredential(credential);
+            try
+            {
+                Assert.NotNull(ConnectionPool.Instance.GetAdapter(parameters));
+            }
+            finally
+            {
+                ConnectionPool.Instance.Clear();
+                service.RemoveCredential(credential);
             }
         }
 
