@@ -171,6 +171,8 @@ namespace SOLDATRA.Client
             // reach.
             int ip = (int)fieldOffset;
             byte[] bytes = ValidateRecordValue<byte[]>(i);
+            if (buffer == null)
+                return bytes.Length;
             // Copies up to length bytes starting at the offset and returns how many were copied.
             int cb = bytes.Length - ip;
             if (cb > length)
