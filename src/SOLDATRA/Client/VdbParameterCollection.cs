@@ -50,7 +50,9 @@ namespace SOLDATRA.Client
                     // Swaps the parameter in place and keeps the same dictionary key, even when
                     // the new parameter has a different name. A value that is not a VdbParameter
                     // throws InvalidCastException.
-                    _list[index].Update((VdbParameter)value);
+                    var p = (VdbParameter)value;
+                    if (p != _list[index].Parameter) p?.SetParent(this);
+                    _list[index].Update(p);
                 }
             }
         }
@@ -244,6 +246,7 @@ namespace SOLDATRA.Client
                 {
                     if (_dictionary.TryGetValue(name, out var entry))
                     {
+                        if (p != entry.Parameter) p.SetParent(this);
                         entry.Update(p);
                     }
                     else
