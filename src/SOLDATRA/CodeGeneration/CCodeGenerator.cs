@@ -81,6 +81,7 @@ namespace SOLDATRA.CodeGeneration
 
                 // Reset so that descriptor names carry no prefix for this run.
                 _prefix = string.Empty;
+                _records.Clear();
                 _output = new StreamWriter(SourceFileName);
                 _listing = new StreamWriter(ListingFileName);
 
