@@ -17,7 +17,7 @@ namespace SOLDATRA.DataTypes
 
         public override Type GetRuntimeType()
         {
-            return typeof(int);
+            return typeof(string);
         }
 
         protected override DataTypeIdentifier GetSerializationDataType()
