@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 
 using SOLDATRA.BlockDevices;
 using SOLDATRA.BlockDevices.Data;
@@ -49,7 +50,7 @@ namespace SOLDATRA.Engine.Implementation
         {
             if (State is ClosingNotMounted)
             {
-                CloseIdleConnections(); SetState(new Closed());
+                try { CloseIdleConnections(); } finally { SetState(new Closed()); }
             }
             else
             {
@@ -149,10 +150,19 @@ namespace SOLDATRA.Engine.Implementation
                 handles = _idleconnections.ToArray();
                 _idleconnections.Clear();
             }
+            Exception? first = null;
             foreach (var h in handles)
             {
-                VirtualMachine.VdbClose(h); // Might throw when VDB connection closed ...
+                try
+                {
+                    VirtualMachine.VdbClose(h); // Might throw when VDB connection closed ...
+                }
+                catch (Exception ex)
+                {
+                    first ??= ex;
+                }
             }
+            if (first != null) ExceptionDispatchInfo.Capture(first).Throw();
         }
 
         protected sealed override void UseCatalog(LogicalConnection lc)
