@@ -40,6 +40,7 @@ namespace SOLDATRA.Interop
 		private Lazy<MemoryStream> _databuffer;
 		private MemoryStream DataBuffer => _databuffer.Value;
 		private MemoryStream _schemabuffer;
+		private int _schemaeof;
 		private string _warning;
 
 		public bool ShowInstructions { get; set; }
@@ -79,6 +80,8 @@ namespace SOLDATRA.Interop
 			// may span two reads.
 			while (0 < (count = input.Read(buf, 0, buf.Length)))
 			{
+				int more;
+				while (count < buf.Length && 0 < (more = input.Read(buf, count, buf.Length - count))) count += more;
 				Decode(buf, 0, count);
 			}
 		}
@@ -97,8 +100,8 @@ namespace SOLDATRA.Interop
 				{
 				case ContentState.normal:
 					{
-						// Assumes at least four bytes remain at offset; a header word split across
-						// chunks is not buffered.
+						// Assumes at least four bytes remain at offset; Decode(Stream) passes whole
+						// chunks of 4096 bytes, so a header word is not split across them.
 						_iw0 = BitConverter.ToUInt32(input, offset);
 						offset += sizeof(uint);
 
@@ -110,9 +113,9 @@ namespace SOLDATRA.Interop
 						var octets = 0;
 						int idx;
 						// scan ahead in buffer for some amount of EOF sentinels
-						for (idx = offset; idx < limit && octets < 4; idx++)
+						for (idx = offset; idx < limit && _schemaeof < 4; idx++)
 						{
-							if (input[idx] == 0x03) octets++;
+							if (input[idx] == 0x03) { octets++; _schemaeof++; }
 						}
 
 						// process content until matching: <eof>*4
@@ -120,8 +123,9 @@ namespace SOLDATRA.Interop
 						offset = idx;
 
 						// final <eof> sequence found, return to normal IW0 processing
-						if (0 < octets)
+						if (4 <= _schemaeof)
 						{
+							_schemaeof = 0;
 							ProcessSchemaFinal();
 							SetContentState(ContentState.normal);
 						}
