@@ -126,6 +126,7 @@ namespace SOLDATRA.Interop
 				throw new InvalidOperationException($"E4238-10: variable length instruction required.");
 			}
 
+			if (!_header) EmitHeader();
 			_stream.Write(data, 0, data.Length);
 
 			/* pad out double-words to 4-byte boundaries accordingly */
