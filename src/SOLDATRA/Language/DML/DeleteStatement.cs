@@ -35,8 +35,13 @@ namespace SOLDATRA.Language.DML
             if( tables.Skip(1).Any() )
             {
                 sb.Append(" FROM ");
+                var separator = "";
                 foreach (var item in tables.Skip(1))
+                {
+                    sb.Append(separator);
                     sb.Write(item);
+                    separator = ", ";
+                }
             }
 
             if (!Condition.IsEmpty)
