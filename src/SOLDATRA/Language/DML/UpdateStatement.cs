@@ -47,8 +47,13 @@ namespace SOLDATRA.Language.DML
             if (tables.Skip(1).Any())
             {
                 sb.Append(" FROM ");
+                delim = string.Empty;
                 foreach (var item in tables.Skip(1))
+                {
+                    sb.Append(delim);
                     ((ISQLRewriteElement)item).GetReparseableString(sb);
+                    delim = ", ";
+                }
             }
 
             // WHERE is written whenever a condition object exists.
