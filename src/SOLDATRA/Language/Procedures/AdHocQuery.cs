@@ -36,6 +36,7 @@ namespace SOLDATRA.Language.Procedures
                 if (Statements.Any())
                     throw new InvalidOperationException("E4218-06: CREATE SCHEMA must be the first statement.");
 
+                SchemaResult = isc;
                 base.AddObject(new SchemaModificationStatement(argument));
             }
             else
