@@ -170,6 +170,16 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AWhileWithASubqueryInItsConditionLoopsUntilTheConditionFails()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Assert.Equal(new[] { "3" }, Rows(connection,
+                    "DECLARE @n INT SET @n = 0 WHILE EXISTS (SELECT id FROM note WHERE id > @n) SET @n = @n + 1 SELECT @n"));
+            }
+        }
+
+        [Fact]
         public void AProcedureThatExecutesAnotherIsReadBackFromTheCatalog()
         {
             using (var connection = Open(InDirectory))

@@ -25,6 +25,7 @@ namespace SOLDATRA.Language.Statements.Flow
 
 		public override void AllocateVariables(StatementContext context)
 		{
+			(Condition as IAllocateVariables)?.AllocateVariables(context);
 			(InnerStatement as IAllocateVariables)?.AllocateVariables(context);
 		}
 
