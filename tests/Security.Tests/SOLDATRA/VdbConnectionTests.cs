@@ -117,6 +117,16 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void IsNotNullSelectsTheRowsWithAValue()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Run(connection, "INSERT INTO person (name, city) VALUES ('dan', NULL)");
+                Assert.Equal(new[] { "ann", "bob", "cid" }, Rows(connection, "SELECT name FROM person WHERE city IS NOT NULL"));
+            }
+        }
+
+        [Fact]
         public void JoinGroupByOrderByAndTopSelectTheirRows()
         {
             using (var connection = Open(InDirectory))

@@ -525,8 +525,13 @@ namespace SOLDATRA.Language.Syntax
 				}
 				else if (reader.Read<IS>())
 				{
+					bool negated = reader.Read<NOT>();
 					reader.ReadExpect<NULL>();
 					result = new Relations.UnaryRelation(left, new IsNullOperator());
+					if (negated)
+					{
+						result = new Relations.UnaryRelation(result, new LogicalNOTOperator());
+					}
 				}
 				else if (reader.Read<IN>())
 				{
