@@ -44,6 +44,8 @@ namespace Security.Tests.SOLDATRA
         [Theory]
         [InlineData("SELECT p.name, n.body FROM person p JOIN note n ON n.person = p.id WHERE p.id = 3 ORDER BY n.id",
             "SELECT [p].[name], [n].[body] FROM [person] AS [p] JOIN [note] AS [n] ON [n].[person] = [p].[id] WHERE [p].[id] = 3 ORDER BY [n].[id]")]
+        [InlineData("SELECT id FROM person WITH (INDEX(pk)) WHERE id = 3",
+            "SELECT [person].[id] FROM [person] WHERE [person].[id] = 3")]
         [InlineData("INSERT INTO note (id, person, body) VALUES (1, 3, 'it''s')",
             "INSERT [note] (id, person, body) VALUES (1, 3, 'it''s')")]
         [InlineData("UPDATE person SET name = 'x' WHERE id = 3",

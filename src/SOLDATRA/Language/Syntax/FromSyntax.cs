@@ -55,8 +55,15 @@ namespace SOLDATRA.Language.Syntax
 			if (hintsOnLocation)
 			{
 				reader.ReadBracketOpen();
-				while (!reader.Match<BracketClose>())
+				int depth = 0;
+				while (depth > 0 || !reader.Match<BracketClose>())
+				{
+					if (reader.Current is BracketOpen)
+						depth++;
+					else if (reader.Current is BracketClose)
+						depth--;
 					reader.Read();
+				}
 				reader.ReadBracketClose();
 			}
 			return new SingleTableSource(alias);
