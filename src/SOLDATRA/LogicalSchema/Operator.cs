@@ -66,6 +66,7 @@ namespace SOLDATRA.LogicalSchema
 
                 // SQL uses a single = for equality.
                 case OperatorIdentifier.CompareEquality: return "=";
+                case OperatorIdentifier.CompareInequality: return "<>";
                 case OperatorIdentifier.CompareLess: return "<";
                 case OperatorIdentifier.CompareLessEqual: return "<=";
                 case OperatorIdentifier.CompareGreaterEqual: return ">=";
@@ -80,7 +81,7 @@ namespace SOLDATRA.LogicalSchema
                 case OperatorIdentifier.BitwiseOR: return "|";
 
                 case OperatorIdentifier.IsNull: return "IS NULL";
-                // Inequality has no case here and falls through to ToString.
+                // Inequality uses the SQL spelling <> with the other comparisons above.
                 case OperatorIdentifier.Like: return "LIKE";
             }
 
