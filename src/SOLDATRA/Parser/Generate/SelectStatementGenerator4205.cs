@@ -554,7 +554,7 @@ namespace SOLDATRA.Parser.Generate {
 			// rewritten by this stage's map.
 			Context.SetBucketMap(null);
 			if(stage.IsQuantified) {
-				SetLabel(StopLabel);
+				SetLabel(stage.StopLabel);
 			} else if(stage is IterationStage) {
 				if(ContinueLabel != StopLabel) {
 					ContinueLoop();
