@@ -144,7 +144,7 @@
           /// last so any other single character is reported. Number precedes nothing that starts
           /// with 0x, so BinaryValue must stay ahead of Number.
           /// </summary>
-          private static string _splitpattern = @"(?<BuiltInVariable>@@[a-z][a-z\d]*)|(?<VariableOrParameter>@[a-z][a-z\d]*)|(?<QuotedString>\'(?<qs>[^\']*(\'\'[^\']*)*)\')|(?<QuotedIdentifier>\[(?<qi>[^\]]*)\])|(?<Identifier>[a-z][a-z0-9_]*)|(?<BinaryValue>0x[0-9A-Fa-f]+)|(?<Number>[0-9]+)|(?<CommentBegin>\/\*)|(?<CommentEnd>\*\/)|(?<CommentSingle>\-\-.*)|(?<Inequality>\<\>)|(?<Divide>\/)|(?<BracketOpen>\()|(?<BracketClose>\))|(?<Multiply>\*)|(?<Plus>\+)|(?<Minus>\-)|(?<Modulo>\%)|(?<Dot>\.)|(?<Equality>=)|(?<LessEqual>\<\=)|(?<Less>\<)|(?<GreaterEqual>\>\=)|(?<Greater>\>)|(?<BitwiseOR>\|)|(?<BitwiseAND>\&)|(?<BitwiseNOT>\~)|(?<EndOfStatement>\;)|(?<Comma>,)|(?<Colon>:)|(?<HashSymbol>#)|(?<LineBreak>\n|\r\n)|(?<Space>\s+)|(?<Unexpected>.)";
+          private static string _splitpattern = @"(?<BuiltInVariable>@@[a-z][a-z\d_]*)|(?<VariableOrParameter>@[a-z][a-z\d_]*)|(?<QuotedString>\'(?<qs>[^\']*(\'\'[^\']*)*)\')|(?<QuotedIdentifier>\[(?<qi>[^\]]*)\])|(?<Identifier>[a-z][a-z0-9_]*)|(?<BinaryValue>0x[0-9A-Fa-f]+)|(?<Number>[0-9]+)|(?<CommentBegin>\/\*(?:(?!\*\/)[\s\S])*)|(?<CommentEnd>\*\/)|(?<CommentSingle>\-\-.*)|(?<Inequality>\<\>)|(?<Divide>\/)|(?<BracketOpen>\()|(?<BracketClose>\))|(?<Multiply>\*)|(?<Plus>\+)|(?<Minus>\-)|(?<Modulo>\%)|(?<Dot>\.)|(?<Equality>=)|(?<LessEqual>\<\=)|(?<Less>\<)|(?<GreaterEqual>\>\=)|(?<Greater>\>)|(?<BitwiseOR>\|)|(?<BitwiseAND>\&)|(?<BitwiseNOT>\~)|(?<EndOfStatement>\;)|(?<Comma>,)|(?<Colon>:)|(?<HashSymbol>#)|(?<LineBreak>\n|\r\n)|(?<Space>\s+)|(?<Unexpected>.)";
           private static RegexOptions _rxoptions = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
           private string _text;
@@ -346,6 +346,12 @@
                                   if (t == typeof(CommentBegin))
                                   {
                                       inblockcomment = true;
+                                      int nl = m.Value.LastIndexOf('\n');
+                                      if (nl >= 0)
+                                      {
+                                          _linenumber += m.Value.Count(c => c == '\n');
+                                          _columnnumber = m.Length - nl;
+                                      }
                                   }
                                   else
                                   {

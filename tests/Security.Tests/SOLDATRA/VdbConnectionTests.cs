@@ -190,6 +190,15 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AVariableWithAnUnderscoreAndABlockCommentWithAQuoteAndDashesAreRead()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Assert.Equal(new[] { "2" }, Rows(connection, "DECLARE @my_n INT /* it's -- n */ SET @my_n = 2 SELECT @my_n"));
+            }
+        }
+
+        [Fact]
         public void AProcedureThatExecutesAnotherIsReadBackFromTheCatalog()
         {
             using (var connection = Open(InDirectory))
