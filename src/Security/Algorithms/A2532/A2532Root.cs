@@ -32,7 +32,10 @@ namespace Security.Algorithms.A2532
         {
             Trace("compute tag ...");
             _hash.TransformFinalBlock(new byte[0], 0, 0);
-            return _hash.Hash;
+            using (var hmac = new HMACSHA256(ktag))
+            {
+                return hmac.ComputeHash(_hash.Hash);
+            }
         }
         public IGHASHChild CreateChild()
         {
