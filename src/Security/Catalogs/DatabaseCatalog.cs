@@ -63,14 +63,21 @@ internal class SqlDatabaseCatalog: DatabaseCatalog
                         // Column 0 holds the key ID as Base32 text, column 1 the serialized
                         // record.
                         byte[] keyid = Base32Encoding.GetBytes(reader.GetString(0));
-                        KeyEntry entry = MakeEntry(keyid);
-                        // Rows read from the database are marked loaded, so Commit will not write
-                        // them back.
-                        entry.State = new LoadedKeyState();
-                        entry.Data = reader.ReadBinary(1);
+                        byte[] data = reader.ReadBinary(1);
+                        lock (_syncroot)
+                        {
+                            KeyEntry entry = MakeEntry(keyid);
+                            // Rows read from the database are marked loaded, so Commit will not write
+                            // them back; entries with pending modifications are kept as they are.
+                            if (!(entry.State is ModifiedKeyState))
+                            {
+                                entry.State = new LoadedKeyState();
+                                entry.Data = data;
+                            }
+                        }
                         try
                         {
-                            records.Add(ParseRecord(entry));
+                            records.Add(ParseRecord(new KeyEntry(keyid) { Data = data }));
                         }
                         catch (Exception ex)
                         {
@@ -115,6 +122,7 @@ internal class SqlDatabaseCatalog: DatabaseCatalog
             KeyEntry entry = MakeEntry(keyid);
             entry.State = new DeleteKeyState();
             entry.Disposition = KeyDisposition.None;
+            entry.Data = null;
         }
     }
 
