@@ -58,7 +58,7 @@ namespace Security.Foundation
             var source = b.ToByteArray().Reverse().ToArray();
             // Skips leading zero bytes, including the sign byte ToByteArray may add.
             var i = 0;
-            while (source[i] == 0) i++;
+            while (i < source.Length && source[i] == 0) i++;
             var r = new byte[LBytes];
             var offset = LBytes - (source.Length - i);
             Array.Copy(source, i, r, offset, source.Length - i);
