@@ -18,7 +18,7 @@ namespace Security.Foundation
         {
             var range = max - min;
             // The bit count is rounded up to whole bytes, so the ceiling is 2^(8*nbytes) - 1.
-            var nbits = (int)Math.Floor(BigInteger.Log(range, 2));
+            var nbits = (int)Math.Floor(BigInteger.Log(range, 2)) + 1;
             var nbytes = (nbits + 7) / 8;
             nbits = 8 * nbytes;
             var ceiling = BigInteger.Pow(2, nbits) - 1;
