@@ -29,7 +29,7 @@ namespace Security
         {
             // Trusted names stand alone; untrusted names append the key ID so names that look
             // alike stay distinct.
-            if (principal.IsTrustedName) return principal.Name + "/" + principal.KeyID;
+            if (!principal.IsTrustedName) return principal.Name + "/" + principal.KeyID;
             else return principal.Name;
         }
         /// <summary>
