@@ -1,4 +1,5 @@
 using Common;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,7 +8,7 @@ namespace Security.KeyStores.Managed
 {
     /// <summary>
     /// Remembers whether a given list of key blobs validated, keyed by the SHA-256 of their
-    /// concatenation.
+    /// length-prefixed concatenation.
     /// </summary>
     internal class SignatureCache
     {
@@ -29,9 +30,13 @@ namespace Security.KeyStores.Managed
         private byte[] DigestKeyList(IEnumerable<byte[]> keylist)
         {
             var m = new MemoryStream();
-            // Keys are concatenated without separators, so different splits of the same bytes map
-            // to one entry.
-            foreach (var b in keylist) m.Write(b);
+            // Each key is prefixed with its length, so different splits of the same bytes map
+            // to different entries.
+            foreach (var b in keylist)
+            {
+                m.Write(BitConverter.GetBytes(b.Length));
+                m.Write(b);
+            }
             return m.ToArray().ToSHA256();
         }
     }
