@@ -174,7 +174,6 @@ namespace Security.OAuth
             WaitableEventQueue<AcquireTokenEvent> _waiters;
             CredentialFactory _credentialfactory;
 
-            readonly
             Lazy<object> _credential;
 
             Task<AccessToken> _acquiretoken;
@@ -208,7 +207,11 @@ namespace Security.OAuth
             public
             AccessTokenEntry WithCredential(CredentialFactory credential)
             {
-                _credentialfactory = credential;
+                if (credential is not null && credential != _credentialfactory)
+                {
+                    _credentialfactory = credential;
+                    _credential = new Lazy<object>(() => ValidateCredential());
+                }
                 return this;
             }
 
