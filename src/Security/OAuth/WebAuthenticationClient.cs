@@ -193,8 +193,12 @@ namespace Security.OAuth
                     }
                     else if (step == 3)
                     {
-                        // Step 3's status is not checked; the body is read directly as a
+                        // Step 3 must answer a success status; the body is then read directly as a
                         // serialized token.
+                        if (!response.IsSuccessStatusCode)
+                        {
+                            this.CheckStatus(response.StatusCode, HttpStatusCode.OK);
+                        }
                         using (var s = await response.Content.ReadAsStreamAsync())
                         {
                             token = new WebAuthenticationSerializer().DeserializeToken(s);
