@@ -36,6 +36,27 @@ namespace Security.Tests.Security
         }
 
         [Fact]
+        public void AWildcardCredentialSealsAndOpensAKeyForAnyKeyIdentifier()
+        {
+            var service = ProtectionManager.Instance.GetService("password");
+            var credential = new PasswordCredential { KeyIdentifier = "*" };
+            credential.Password = "open:sesame";
+            service.AddCredential(credential);
+            try
+            {
+                var key = service.CreateKey();
+                var cryptogram = service.GenerateKeyCryptogram(key, "PW-ANY");
+                var secret = service.Protect(key, new byte[] { 1, 2, 3 });
+
+                Assert.Equal(new byte[] { 1, 2, 3 }, service.UnProtect(service.OpenKeyCryptogram("PW-ANY", cryptogram), secret));
+            }
+            finally
+            {
+                service.RemoveCredential(credential);
+            }
+        }
+
+        [Fact]
         public void AnUnknownPasswordSchemeIsRefused()
         {
             var ex = Assert.Throws<NotSupportedException>(() => PasswordFactory.Parse("pin:1234"));

@@ -85,7 +85,7 @@ namespace Security.P4363.Abstract
 
             lock (SyncRoot)
             {
-                if (_credentials.TryGetValue(keyid, out var c))
+                if (_credentials.TryGetValue(keyid, out var c) || _credentials.TryGetValue("*", out c))
                 {
                     if (IsApplicableCredential(c, keyid))
                     {
@@ -113,7 +113,7 @@ namespace Security.P4363.Abstract
 
             lock (SyncRoot)
             {
-                if (_credentials.TryGetValue(keyid, out var c))
+                if (_credentials.TryGetValue(keyid, out var c) || _credentials.TryGetValue("*", out c))
                 {
                     if (IsApplicableCredential(c, keyid))
                     {
