@@ -116,11 +116,7 @@ namespace Security.Protection
 			offset = buffer.Length - TagSize;
 			for ( length = 0 ; length < TagSize ; length++ )
 			{
-				if ( !(buffer[offset + length] == ctag[length]) )
-				{
-					equal = false;
-					break;
-				}
+				equal &= (buffer[offset + length] == ctag[length]);
             }
 
 			if ( !equal )
