@@ -16,7 +16,7 @@ namespace Security
         {
             // Each distinct message is logged once per process, so repeated failures do not flood
             // the log; the set is never cleared.
-            if (Verbose) if (_already.Add(message)) // This no-reemit feature is due to some components trying to connect with nothing sensible to say, what we're looking for is causes (and there's usually a single/rather few causes to unauthorized misbehavior).
+            if (Verbose) lock (_already) if (_already.Add(message)) // This no-reemit feature is due to some components trying to connect with nothing sensible to say, what we're looking for is causes (and there's usually a single/rather few causes to unauthorized misbehavior).
             Log.Network("{0}", message);
         }
         /// <summary>
