@@ -93,6 +93,7 @@ namespace Security.Serialization.Proxies
         public Key ComputePasswordVerificationKey(Key c, byte[] ph1)
         {
             var request = CreateRequest(typeof(IPasswordStore), "ComputePasswordVerificationKey");
+            request.Set(c);
             request.Set(ph1);
             var response = Transact(request);
             Key retv = response.Get<Key>();
