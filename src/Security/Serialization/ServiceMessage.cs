@@ -63,8 +63,8 @@ namespace Security.Serialization
 
 			foreach (var o in collection)
 			{
-				// A null element in the collection throws here because GetType is called on it.
-				if (etype.IsAssignableFrom(o.GetType()))
+				// A null element in the collection is added as it is.
+				if (o == null || etype.IsAssignableFrom(o.GetType()))
 				{
 					ilist.Add(o);
 				}
