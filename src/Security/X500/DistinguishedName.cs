@@ -58,9 +58,9 @@ namespace Security.X500
 				if (fragment.Length < 2) { throw new Exception(string.Format("distinguished name '{0}' is malformed.", text)); }
 				// look up the OID for the name:
 				var name = fragment[0].Trim();
-				var oid = AttributeNameRFC2253.GetOID(fragment[0]);
+				var oid = AttributeNameRFC2253.GetOID(name);
 				if (null == oid)
-					throw new Exception(string.Format("distinguished name tag '{0}' is unknown.", fragment[0]));
+					throw new Exception(string.Format("distinguished name tag '{0}' is unknown.", name));
 				// create a new RDN
 				RelativeDistinguishedName rdn = new RelativeDistinguishedName();
 				rdn.Add(new AttributeTypeAndValue(oid, fragment[1]));
