@@ -98,6 +98,7 @@ namespace Security.X509
 		public CapiCertificate(Byte[] rawdata, String password)
 		{
 			_cert = new X509Certificate2(rawdata, password);
+			rawdata = _cert.RawData;
 			_certid = rawdata.ToSHA256();
 			Initialize(rawdata);
 		}
@@ -134,12 +135,14 @@ namespace Security.X509
 			BERNode node = BERNode.Parse(rawdata);
 			BERNode root = node.Nodes[0]; // TBSCert SEQUENCE
 
-			if (root.Nodes.Count < 7)
+			Int32 keyinfoindex = _cert.Version == 1 ? 5 : 6;
+
+			if (root.Nodes.Count < keyinfoindex + 1)
 			{
 				throw new CertificateFormatException("E2553-01: CAPI missing [PublicKeyInfo] in X.509 certificate data.");
 			}
 
-			this.KeyInfo = PublicKeyInfo.Load(root.Nodes[6]);
+			this.KeyInfo = PublicKeyInfo.Load(root.Nodes[keyinfoindex]);
 
 			//
 			// Obtain Serial Number from TBSCertificate.

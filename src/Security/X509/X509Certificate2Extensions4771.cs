@@ -21,7 +21,7 @@ namespace Security.X509
 		{
 			Byte[] identifier;
 			BERNode certnode = BERNode.Parse(cert.RawData);
-			BERNode spkinode = certnode.Nodes[0].Nodes[6];
+			BERNode spkinode = certnode.Nodes[0].Nodes[cert.Version == 1 ? 5 : 6];
 			identifier = spkinode.GetOuterBytes().ToSHA1();
 			return identifier;
 		}
@@ -89,7 +89,7 @@ namespace Security.X509
 		public static Byte[] GetSubjectPublicKey(this X509Certificate2 cert)
 		{
 			BERNode certnode = BERNode.Parse(cert.RawData);
-			BERNode spkinode = certnode.Nodes[0].Nodes[6];
+			BERNode spkinode = certnode.Nodes[0].Nodes[cert.Version == 1 ? 5 : 6];
 			Byte[] identifier = spkinode.GetOuterBytes();
 			return identifier;
 		}
@@ -102,7 +102,7 @@ namespace Security.X509
 		public static Byte[] GetSubjectKeyIdentifier(this X509Certificate2 cert)
 		{
 			BERNode certnode = BERNode.Parse(cert.RawData);
-			BERNode spkinode = certnode.Nodes[0].Nodes[6];
+			BERNode spkinode = certnode.Nodes[0].Nodes[cert.Version == 1 ? 5 : 6];
 			Byte[] identifier = spkinode.Nodes[1].GetBitString().ToSHA1();
 			return identifier;
 		}
@@ -116,7 +116,7 @@ namespace Security.X509
 		public static BERNode GetCertificateName(this X509Certificate2 cert, Boolean issuer)
 		{
 			BERNode certnode = BERNode.Parse(cert.RawData);
-			BERNode namenode = certnode.Nodes[0].Nodes[issuer ? 3 : 5];
+			BERNode namenode = certnode.Nodes[0].Nodes[(issuer ? 3 : 5) - (cert.Version == 1 ? 1 : 0)];
 			return namenode;
 		}
 	}

@@ -4,6 +4,8 @@ using Security.Exceptions;
 using Security.Interfaces.Certificates;
 using Security.Interfaces.KeyStores;
 using Security.KeyStores;
+using Security.X509;
+using System.Security.Cryptography.X509Certificates;
 
 using Xunit;
 
@@ -54,6 +56,14 @@ namespace Security.Tests.Security
                 System.Array.Copy(encoded, truncated, truncated.Length);
                 Assert.Throws<CertificateFormatException>(() => CertificateFactory.LoadCertificate(truncated));
             }
+        }
+
+        [Fact]
+        public void AVersion1X509CertificateIsLoadedWithItsPublicKey()
+        {
+            var cert = X50XCertificate.Create(new X509Certificate2(System.Convert.FromBase64String(
+                "MIIBGDCBwwIUIT6/UHLL4JDLZavsdoQreodLYKgwDQYJKoZIhvcNAQELBQAwDTELMAkGA1UEAwwCdjEwIBcNMjYxMjE0MTUwOTM2WhgPMjEyNjExMjAxNTA5MzZaMA0xCzAJBgNVBAMMAnYxMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBAL0pY1rt7fZpa5qHfcyvDUiFQ42GwWXGegofkHLdDmhr6Lpxb+nYA8ohnVIMbKiL8Axlrzb9HgeTwDSbpvvBz+ECAwEAATANBgkqhkiG9w0BAQsFAANBAEh4NL0nIlLELz9S1XmOIwrqEt2a4xOYQ85KnBni9DrrXA9eqblaWxk8IDmu4rd5zhg7AQiM51pHP2PQYQlV+k4=")));
+            Assert.IsType<RSAPublicKeyInfo>(cert.KeyInfo);
         }
     }
 }
