@@ -57,6 +57,10 @@ namespace Serialization.MIME.Abstract
         /// so trailing empty lines never reach the hash.
         /// </summary>
         int _linecount;
+        /// <summary>
+        /// True once any body content has been written.
+        /// </summary>
+        bool _hasContent;
 
         protected RelaxedDigestor(string key)
             : base(key)
@@ -202,10 +206,10 @@ namespace Serialization.MIME.Abstract
 
         protected override void OnBeforeGetValue()
         {
-            if (WantBody)
+            if (WantBody && _hasContent)
             {
-                // Adds one closing CRLF; pending empty lines are never written, so the body always
-                // ends with exactly one CRLF.
+                // Adds one closing CRLF; pending empty lines are never written, so a non-empty body
+                // always ends with exactly one CRLF.
                 WriteToBeDigested(CRLF, 0, CRLF.Length);
             }
         }
@@ -236,6 +240,7 @@ namespace Serialization.MIME.Abstract
             }
 
             WriteToBeDigested(buffer, offset, length);
+            _hasContent |= 0 < length;
         }
     }
 }
