@@ -58,5 +58,24 @@ namespace Security.Tests.Serialization
             Assert.IsType<SomeInternetHeader>(InternetStream.ParseHeader("X-Other", "x"));
             Assert.Equal("Thu, 02 Jan 2025 03:04:05 +0000", new Rfc822DateTimeConverter().FormatDateTime(new System.DateTime(2025, 1, 2, 3, 4, 5, System.DateTimeKind.Utc)));
         }
+
+        [Fact]
+        public void AQuotedPrintableEscapeAcrossTheReadBufferIsDecoded()
+        {
+            var body = "--XyZ\r\n" +
+                "Content-Disposition: form-data; name=\"a\"; filename=\"a.txt\"\r\n" +
+                "Content-Transfer-Encoding: quoted-printable\r\n\r\n" +
+                "caf=E9 ok\r\n" +
+                "--XyZ--\r\n";
+            var content = new MemoryStream();
+            using (var stream = new FormDataReadStream(new MemoryStream(Encoding.ASCII.GetBytes(body)), new ContentTypeHeader("multipart/form-data; boundary=XyZ")))
+            {
+                stream.BufferSize = 7;
+                Assert.True(stream.MoveNext());
+                stream.CopyTo(content);
+            }
+
+            Assert.Equal("caf\u00e9 ok", Encoding.GetEncoding("iso-8859-1").GetString(content.ToArray()));
+        }
     }
 }

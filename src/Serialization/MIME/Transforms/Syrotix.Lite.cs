@@ -8,12 +8,13 @@ namespace Serialization.MIME.Transforms
     internal class QuotedPrintableDecodeTransform : IMimeTransferEncodingTransform
     {
         int _state;
+        int _hexValue;
 
         public void Transform(byte[] ibuffer, int ioffset, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
             int num1;
             var num2 = 0;
-            var hexValue = 0;
+            var hexValue = _hexValue;
             for (num1 = num2; num1 < icount && num2 < ocount; ++num1)
             {
                 int index1 = ibuffer[ioffset + num1];
@@ -91,6 +92,7 @@ namespace Serialization.MIME.Transforms
                 }
             }
 
+            _hexValue = hexValue;
             icount = num1;
             ocount = num2;
         }
