@@ -87,6 +87,8 @@ namespace Serialization.NBCompact
         {
             while(true)
             {
+                if (this.Input.Position >= this.Input.Length)
+                    return null;
                 var ident = this.Input.ReadVarInteger();
                 if(ident == 0x1)
                 {
