@@ -90,6 +90,9 @@ namespace Serialization.NBCompact
             {
                 Data = this._names.ToArray()
             });
+
+            this._digests.SetLength(0);
+            this._names.SetLength(0);
         }
 
         private void WriteField(NBCompactRecord record,FieldInfo field)
