@@ -315,8 +315,10 @@ namespace Tools.Build
                 Common.Log.Debug("> {0}", data);
             // _logbuffer is never cleared, so repeated Compile calls accumulate output; e.Data is
             // null at end of stream.
-            _logbuffer.AppendLine(data);
-            _logfile.WriteLine(data);
+            lock(_logbuffer) {
+                _logbuffer.AppendLine(data);
+                _logfile.WriteLine(data);
+            }
         }
 
         void DeleteTemporaryFiles()
@@ -347,7 +349,7 @@ namespace Tools.Build
             nsmgr.AddNamespace("z", MsBuildNamespaceURI);
 
             // load source file list
-            SourceDirectory = Path.GetDirectoryName(projectfile);
+            SourceDirectory = Path.GetDirectoryName(Path.GetFullPath(projectfile));
             var sources = from XmlElement e
                             in doc.SelectNodes("/z:Project/z:ItemGroup/z:ClCompile", nsmgr)
                           select e.GetAttribute("Include");
