@@ -60,9 +60,9 @@ namespace Tools.Build
 		{
 			using (Stream file = File.OpenRead(filename))
 			{
-				if (SearchMagic(file))
+				IsVersionPresent = SearchMagic(file);
+				if (IsVersionPresent)
 				{
-					IsVersionPresent = true;
 					_data.Position = 0;
 					BinaryReader r = new BinaryReader(_data);
 
@@ -97,6 +97,7 @@ namespace Tools.Build
 			byte[] m = new byte[MagicLength];
 
 			_searchstate = 0;
+			_data = null;
 			int r;
 
 			while (0 < (r = file.Read(buff, 0, buff.Length)))
@@ -120,9 +121,15 @@ namespace Tools.Build
 						}
 						else
 						{
-							// A mismatching byte restarts the search without re-examining it as a
+							// A mismatching byte restarts the search and is re-examined as a
 							// possible first byte.
 							_searchstate = 0;
+
+							if (b == _searchsequence[0])
+							{
+								m[0] = b;
+								_searchstate = 1;
+							}
 						}
 					}
 					else if (_searchstate < MagicLength)

@@ -79,6 +79,21 @@ namespace Security.Tests.Tools
         }
 
         [Fact]
+        public void AnInstalledLibraryIsAcceptedWhenItsMarkerFollowsAByteLikeItsFirst()
+        {
+            var detector = CreateDetector(null, new Version(1, 0));
+            var data = new MemoryStream();
+            data.WriteByte(0x0F);
+            data.Write(Guid.Parse("5427DD0F-152F-4419-BC89-BCE2A9E12BD1").ToByteArray(), 0, 16);
+            foreach (int d in new[] { 1, 2, 3, 4, 2, IntPtr.Size * 8, 0, 0, 0, 0, 0, 0 })
+                data.Write(BitConverter.GetBytes(d), 0, 4);
+            File.WriteAllBytes(Path.Combine(_root, "install", "libtest.so"), data.ToArray());
+
+            Assert.True(detector.Detect());
+            Assert.Equal(new Version(1, 2, 3, 4), detector.AcceptedVersion);
+        }
+
+        [Fact]
         public void ABuiltLibraryOfATooOldVersionIsRejected()
         {
             var detector = CreateDetector(WriteProject(1), new Version(2, 0));
