@@ -249,14 +249,15 @@ namespace Tools.Build
 
 				foreach (string l in dd)
 				{
-					// Only relative entries containing a slash are fetched; plain names like
+					// Only relative entries containing a slash or backslash are fetched; plain names like
 					// "kernel32.lib" are left to the linker.
-					if (l.Contains("/") && !Path.IsPathRooted(l))
+					string lib = l.Replace('\\', '/');
+					if (lib.Contains("/") && !Path.IsPathRooted(lib))
 					{
-						if (_libraries.Add(l))
+						if (_libraries.Add(lib))
 						{
-							Trace("R3341-03: including library {0}.", l.Quote());
-							GetFile(new Uri(Source, l));
+							Trace("R3341-03: including library {0}.", lib.Quote());
+							GetFile(new Uri(Source, lib));
 						}
 					}
 				}
