@@ -48,7 +48,7 @@ public class MicrosoftDotNetFrameworkDetector : WindowsSoftwareDetector
 	/// <summary>
 	/// Only meaningful after Detect has returned true; before that the path is null.
 	/// </summary>
-	public string GetExecutable()
+	public override string GetExecutable(object argument)
 	{
 		return Path.Combine(_path, "msbuild.exe");
 	}
