@@ -16,7 +16,7 @@ namespace DORLERIA.Shell.Model
         /// </summary>
         public static ArchiveInstruction Parse(IEnumerable<string> tokens)
         {
-            var rs = default(bool);
+            var isLocal = false;
             var instruction = new ArchiveInstruction();
 
             var state = 1; // expect key
@@ -35,7 +35,7 @@ namespace DORLERIA.Shell.Model
                                 case "-l":
                                     // "-l" marks the next -o path as local. The flag is cleared
                                     // once it is used, so it applies to that one output only.
-                                    rs = true;
+                                    isLocal = true;
                                     break;
 
                                 case "-o":
@@ -63,8 +63,8 @@ namespace DORLERIA.Shell.Model
                     case 2:
                         // If "-o" is the last token, the loop ends in state 2 and Output stays
                         // null.
-                        instruction.Output = new PathSpecModel(t, rs);
-                        rs = false;
+                        instruction.Output = new PathSpecModel(t, isLocal);
+                        isLocal = false;
                         state = 1;
                         break;
 
