@@ -136,8 +136,7 @@ namespace DORLERIA.Security.Abstract
 			}
 			else 
 			{
-				var text1 = $"W4988-12: DIGID service {this.Location?.ToString().Quote()} client may need access-token.";
-				Warning(true, text1);
+				Warning(true, $"W4988-12: DIGID service {this.Location?.ToString().Quote()} client may need access-token.");
 			}
 			return httpcli;
 		}
