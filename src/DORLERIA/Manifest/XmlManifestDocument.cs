@@ -501,15 +501,15 @@ namespace DORLERIA.Manifest
 
         public void SetPermissions(PublicationACL acl, bool replace = false)
         {
-            var container1 = AccessControl;
+            var stored = AccessControl;
             // When replace is true the given ACL is normalised and written as it is. Otherwise it
             // is merged into the entries already stored.
-            var container2 = replace ? acl.Normalize() : container1.Merge(acl);
+            var updated = replace ? acl.Normalize() : stored.Merge(acl);
             var container = GetContainer("AccessControl");
             // The old permission elements are removed before the grouped ones are written, so each
             // permission appears once.
             container.RemoveAll();
-            foreach (var e in WriteAclToElements(container2))
+            foreach (var e in WriteAclToElements(updated))
                 container.AppendChild(e);
             InvalidateAccessControl();
         }
@@ -602,9 +602,9 @@ namespace DORLERIA.Manifest
             if (!Repositories.Any(u => u.Equals(location, StringComparison.InvariantCultureIgnoreCase)))
             {
                 XmlElement container = GetContainer("Repositories");
-                XmlElement e1 = CreateElement("Repository", DocumentElement.NamespaceURI);
-                e1.InnerText = location;
-                container.AppendChild(e1);
+                XmlElement element = CreateElement("Repository", DocumentElement.NamespaceURI);
+                element.InnerText = location;
+                container.AppendChild(element);
                 InvalidateRepositories();
             }
         }
@@ -618,12 +618,12 @@ namespace DORLERIA.Manifest
             if (addendum.Any())
             {
                 XmlElement container = GetContainer("Repositories");
-                XmlElement e2;
+                XmlElement element;
                 foreach (var u in addendum)
                 {
-                    e2 = CreateElement("Repository", DocumentElement.NamespaceURI);
-                    e2.InnerText = u;
-                    container.AppendChild(e2);
+                    element = CreateElement("Repository", DocumentElement.NamespaceURI);
+                    element.InnerText = u;
+                    container.AppendChild(element);
                 }
                 InvalidateRepositories();
             }
@@ -768,9 +768,9 @@ namespace DORLERIA.Manifest
             // spaces. ReadAclFromElement reads this same form.
             return acl.Entries.GroupBy(e => e.Permission).Select(e =>
             {
-                XmlElement e1 = CreateElement(e.Key.ToString(), DocumentElement.NamespaceURI);
-                e1.InnerText = e.Select(u => u.UPN).ToSeparatorList(" ");
-                return e1;
+                XmlElement element = CreateElement(e.Key.ToString(), DocumentElement.NamespaceURI);
+                element.InnerText = e.Select(u => u.UPN).ToSeparatorList(" ");
+                return element;
             });
         }
 
