@@ -101,16 +101,15 @@ namespace DORLERIA.Security
                     e.Result = entry;
                 }
             }
-            catch (Exception ex1)
+            catch (Exception thrown)
             {
-                ex = ex1;
+                ex = thrown;
             }
             e.Complete(ex);
         }
         private bool AddToCache(X509Certificate2 cert)
         {
-            var addedsomething = GetEntry(cert.SubjectName, true).AddCertificate(cert);
-            return addedsomething;
+            return GetEntry(cert.SubjectName, true).AddCertificate(cert);
         }
         private SubjectEntry GetEntry(X500DistinguishedName dn, bool createif)
         {
