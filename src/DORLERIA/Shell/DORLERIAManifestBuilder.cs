@@ -1318,16 +1318,16 @@ namespace DORLERIA.Shell
 
          foreach(var include in this.IncludeFiles.Files) {
             switch(include) {
-               case ProjectorIncludeFile p1:
+               case ProjectorIncludeFile projectorFile:
                   // Files that come from the working projector itself are already in the folder
                   // and are not copied. Files from other projectors must be user-visible,
                   // otherwise the save throws.
-                  if(p1.Projector != this.Projector) {
-                     var element = p1.Element;
+                  if(projectorFile.Projector != this.Projector) {
+                     var element = projectorFile.Element;
                      if(element.IsUserVisible()) {
                         result.AddElement(element);
                      } else {
-                        throw new FileNotFoundException("E4966-10: projector include " + p1.URI.Quote() + " was not found.");
+                        throw new FileNotFoundException("E4966-10: projector include " + projectorFile.URI.Quote() + " was not found.");
                      }
 
                   } else {
@@ -1335,8 +1335,8 @@ namespace DORLERIA.Shell
                   }
                   break;
 
-               case StaticIncludeFile p2:
-                  result.AddElement(p2.Element);
+               case StaticIncludeFile staticFile:
+                  result.AddElement(staticFile.Element);
                   break;
 
                // Include types other than projector and static files are left out of the saved
