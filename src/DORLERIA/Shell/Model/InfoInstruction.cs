@@ -91,9 +91,9 @@ namespace DORLERIA.Shell.Model
 						var locenm = new Streams.LocatorEnumerator()
 							.WithLocator(locator);
 
-						foreach (var loc1 in locenm.GetRepositoryStreams())
+						foreach (var stream in locenm.GetRepositoryStreams())
 						{
-							ic.Print(loc1.ToDebugString());
+							ic.Print(stream.ToDebugString());
 						}
 					}
 				}

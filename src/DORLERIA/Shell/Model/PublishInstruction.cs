@@ -311,9 +311,9 @@ namespace DORLERIA.Shell.Model
                 {
                     // Enum.TryParse is case-sensitive here and also accepts numeric strings, so
                     // "3" is taken as a kind even when no member has that value.
-                    if (Enum.TryParse<ManifestKind>(token, out var v1))
+                    if (Enum.TryParse<ManifestKind>(token, out var kind))
                     {
-                        instruction.Kind = v1;
+                        instruction.Kind = kind;
                     }
                     else
                     {

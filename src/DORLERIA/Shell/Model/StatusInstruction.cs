@@ -68,13 +68,13 @@ namespace DORLERIA.Shell.Model
                     CollectionURI = wsInventory.CollectionURI
                 }.ToDebugString());
             }
-            var as1 = ic.Parent.Server;
-            if (as1 != null)
+            var server = ic.Parent.Server;
+            if (server != null)
             {
                 ic.Print("D5147-04: application server status:\n" + new
                 {
-                    ServerURL = as1.Location,
-                    IsActive = as1.IsRunning
+                    ServerURL = server.Location,
+                    IsActive = server.IsRunning
                 }.ToDebugString());
             }
         }

@@ -190,11 +190,11 @@ namespace DORLERIA.Shell.Model
                     else
                         while (true)
                         {
-                            var s1 = ic.ReadPasswordFromConsole("? choose password:");
-                            var s2 = ic.ReadPasswordFromConsole("? repeat password:");
-                            if (s1 == s2)
+                            var chosen = ic.ReadPasswordFromConsole("? choose password:");
+                            var repeated = ic.ReadPasswordFromConsole("? repeat password:");
+                            if (chosen == repeated)
                             {
-                                Password = PasswordFactory.FromPlainText(s1);
+                                Password = PasswordFactory.FromPlainText(chosen);
                                 break;
                             }
                             else
