@@ -43,7 +43,6 @@ namespace DORLERIA.Shell.Model
             {
                 if (1 == phase)
                 {
-                    var t1 = token;
                     if (token.StartsWith("-"))
                     {
                         switch (token)
@@ -63,7 +62,7 @@ namespace DORLERIA.Shell.Model
                             break;
                         default:
                             throw new ArgumentException("E4504-10: login option " +
-                            t1.Quote() + " unsupported.");
+                            token.Quote() + " unsupported.");
                         }
                     }
                     else if (result.UserName != null)
