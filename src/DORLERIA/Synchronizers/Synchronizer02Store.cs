@@ -124,9 +124,9 @@ namespace DORLERIA.Synchronizers
                 // ToList runs the iterator now, so the aggregate is updated inside this event even
                 // when nothing is returned.
                 var csets = this.AggregateChange(cset).ToList();
-                foreach (var cset1 in csets)
+                foreach (var ready in csets)
                 {
-                    this.StoreChangeSet(cset1);
+                    this.StoreChangeSet(ready);
                 }// foreach
             }
             catch (Exception x)
@@ -149,19 +149,19 @@ namespace DORLERIA.Synchronizers
             try 
             {
                 // check aggregate ready
-                if (this._aggregatecs is ChangeSet cs1)
+                if (this._aggregatecs is ChangeSet aggregate)
                 {
                         // clear the cell
                         this._aggregatecs = null;
 
                         // change is starting here
-                        cs1.Freeze();
+                        aggregate.Freeze();
 
                         // clear event
                         this.Scheduler.CancelTimeout(this);
 
                         // store the change-set
-                        this.StoreChangeSet(cs1);
+                        this.StoreChangeSet(aggregate);
                 }// if
 
                 // Only the flush queued on the way to shutdown moves on to disposal; timer flushes
@@ -327,11 +327,11 @@ namespace DORLERIA.Synchronizers
                     );
 
                 // special case -- no aggregate is needed
-                var cs0 = this._aggregatecs;
+                var combined = this._aggregatecs;
                 // A non-aggregatable change also carries any pending aggregate, so earlier changes
                 // are published with it in order.
                 this._aggregatecs = null;
-                yield return cs0;
+                yield return combined;
 
             }// else
 
