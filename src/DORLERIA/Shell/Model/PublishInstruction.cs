@@ -824,7 +824,7 @@ namespace DORLERIA.Shell.Model
             qm.Content = s.SerializeToArray(qp);
             qm.Action = "register";
             // Round-trips the request through the serializer; the result is not used further.
-            var zz = s.DeserializeFromBuffer<DRATAVEL.Data.PublisherRequest>(qm.Content);
+            var roundTripped = s.DeserializeFromBuffer<DRATAVEL.Data.PublisherRequest>(qm.Content);
             var rm = await client.Manifest(qm);
             var rp = s.DeserializeFromBuffer<DRATAVEL.Data.PublisherResponse>(rm.Content);
             // A non-null ErrorMessage in the reply is turned into a thrown exception that wraps
