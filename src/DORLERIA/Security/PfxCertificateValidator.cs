@@ -332,16 +332,16 @@ namespace DORLERIA.Security
 			var cert = certlist[0];
 			var hs = new HashSet<DORLERIACertificateUsage>();
 			{
-				var ee = cert.Extensions.GetEnumerator();
-				while(ee.MoveNext())
+				var extensions = cert.Extensions.GetEnumerator();
+				while(extensions.MoveNext())
 				{
-					X509Extension e = ee.Current;
+					X509Extension e = extensions.Current;
 					if(e is X509EnhancedKeyUsageExtension ext)
 					{
-						var e2 = ext.EnhancedKeyUsages.GetEnumerator();
-						while(e2.MoveNext())
+						var usages = ext.EnhancedKeyUsages.GetEnumerator();
+						while(usages.MoveNext())
 						{
-							Oid o = e2.Current;
+							Oid o = usages.Current;
 							switch(o.Value)
 							{
 							case @"1.3.6.1.5.5.7.3.1":hs.Add(DORLERIACertificateUsage.ServerAuthentication);break;
