@@ -312,7 +312,7 @@ namespace DORLERIA.Synchronizers
                 // reset the elapse timer to avoid timeout
                 this.Scheduler.SetTimeout(
                     this,
-                    1,
+                    AggregateFlushInterval,
                     () => this.QueueEvent(
                         new FlushAggregateEvent()
                         )
