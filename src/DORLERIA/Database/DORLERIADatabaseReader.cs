@@ -403,10 +403,10 @@ namespace DORLERIA.Database
             public readonly string Name;
 
             /// <summary>
-            /// True when the container is a Change whose Kind has the value 3. The root ChangeSet
+            /// True when the container is a Change whose Kind is Template.delete. The root ChangeSet
             /// falls back to Template.any.
             /// </summary>
-            public bool IsDeleted => (int)((Container as Change)?.Kind ?? Template.any) == 3;
+            public bool IsDeleted => ((Container as Change)?.Kind ?? Template.any) == Template.delete;
 
             public StackEntry(IChangeContainer cset, string name)
             {
