@@ -169,11 +169,11 @@ namespace DORLERIA.Shell.Model
             var result = new ChecksumResult();
             // The digest stream is built with a null argument and serves only as a sink; the
             // digest is read before it is disposed.
-            using (var uffer = new global::Security.Streams.SHA256DigestWriteStream(null))
+            using (var digester = new global::Security.Streams.SHA256DigestWriteStream(null))
             {
-                argument.CopyTo(uffer);
+                argument.CopyTo(digester);
                 result.Format = "SHA-256";
-                result.Digest = uffer.GetDigest();
+                result.Digest = digester.GetDigest();
                 result.NumberOfBytes = argument.Length;
                 result.NumberOfFiles = 1;
             }
