@@ -173,8 +173,8 @@ namespace DORLERIA.Security
         {
             if (argument is IDatabaseKeyHandleExport extract && extract.GetKeyMaterial() is var keymaterial && keymaterial != default)
             {
-                var plainte = ProtectionKeySerializer.SerializeKeyMaterial(keymaterial);
-                var contentinfo = new ContentInfo(plainte);
+                var plaintext = ProtectionKeySerializer.SerializeKeyMaterial(keymaterial);
+                var contentinfo = new ContentInfo(plaintext);
                 var recipient = new CmsRecipient(SubjectIdentifierType.SubjectKeyIdentifier, this.EndCertificate);
                 var ecms = new EnvelopedCms(contentinfo);
                 ecms.Encrypt(recipient);
