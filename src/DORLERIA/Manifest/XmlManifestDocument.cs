@@ -163,8 +163,7 @@ namespace DORLERIA.Manifest
         private XmlSchema ValidateXmlSchema()
         {
             // The namespace is fixed here, while NM uses the namespace of the root element.
-            var schema = Schemas.Schemas("quasadex:schema:manifest").OfType<XmlSchema>().FirstOrDefault();
-            return schema;
+            return Schemas.Schemas("quasadex:schema:manifest").OfType<XmlSchema>().FirstOrDefault();
         }
 
         private XmlNamespaceManager ValidateNamespaceManager()
@@ -247,8 +246,7 @@ namespace DORLERIA.Manifest
 
         private HashSet<string> ReadKeywords(string xpath)
         {
-            var kwset = DocumentElement.SelectNodes(xpath, NM).OfType<XmlElement>().Select(e => e.InnerText).Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()).ToHashSet();
-            return kwset;
+            return DocumentElement.SelectNodes(xpath, NM).OfType<XmlElement>().Select(e => e.InnerText).Where(e => !string.IsNullOrWhiteSpace(e)).Select(e => e.Trim()).ToHashSet();
         }
 
         private string[] ReadRepositories(string xpath)
