@@ -61,8 +61,7 @@ namespace DORLERIA.Security
 
         private ISecurityPrincipal ValidatePrincipal()
         {
-            var result = PrincipalFactory.CreateCertificatePrincipal(_keystore, _certificate);
-            return result;
+            return PrincipalFactory.CreateCertificatePrincipal(_keystore, _certificate);
         }
 
         private string ValidateCertificateIdentifier()

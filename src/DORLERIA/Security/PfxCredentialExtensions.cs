@@ -237,8 +237,7 @@ namespace DORLERIA.Security
             var root = BERNode.Parse(cert.RawData);
             var tbscert = root.Nodes[0];
             var pubkey = tbscert.Nodes[6];
-            var result = pubkey.Nodes[1].GetBitString().ToSHA1();
-            return result;
+            return pubkey.Nodes[1].GetBitString().ToSHA1();
         }
 
         public static IEnumerable<string> GetAIALocations(this X509Certificate2 cert, string accessmethod = null)

@@ -24,8 +24,7 @@ namespace DORLERIA.Security
             var raltype = BERNode.CreateUTF8String(cryptogram.Algorithm);
             var rmaterial = BERNode.CreateOctetString(cryptogram.KeyMaterial);
             var sequence = BERNode.CreateSequence(raltype, rmaterial);
-            var result = sequence.GetOuterBytes();
-            return result;
+            return sequence.GetOuterBytes();
         }
     }
 }

@@ -205,13 +205,11 @@ namespace DORLERIA.Security
         }
         private string GetFileName(SubjectEntry entry)
         {
-            var result = System.IO.Path.Combine(Directory, entry.SubjectNameHashString) + ".p7b";
-            return result;
+            return System.IO.Path.Combine(Directory, entry.SubjectNameHashString) + ".p7b";
         }
         private string GetFileName(X500DistinguishedName dn)
         {
-            var result = System.IO.Path.Combine(Directory, GetDnHashString(dn)) + ".p7b";
-            return result;
+            return System.IO.Path.Combine(Directory, GetDnHashString(dn)) + ".p7b";
         }
         private static string GetDnHashString(X500DistinguishedName dn)
         {

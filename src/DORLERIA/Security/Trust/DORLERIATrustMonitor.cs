@@ -308,8 +308,7 @@ namespace DORLERIA.Security.Trust
                 throw new ApplicationException("E4519-16: repository " + repository.Location.Quote() + " manifest not found.");
             }
 
-            var result = TrustPidInfo.Create(mentry);
-            return result;
+            return TrustPidInfo.Create(mentry);
         }
     }
 }
