@@ -15,8 +15,7 @@ namespace DORLERIA.Shell.Model
         public static CollectionLocksInstruction Parse(IEnumerable<string> tokens)
         {
             // Tokens are ignored, so extra arguments never fail here.
-            var instance = new CollectionLocksInstruction();
-            return instance;
+            return new CollectionLocksInstruction();
         }
 
         /// <param name="ic">  Managed/protected command-context-abstraction.  </param>

@@ -14,8 +14,7 @@ namespace DORLERIA.Shell.Model
     {
 		public static MonitorInstruction Parse(IEnumerable<string> tokens)
 		{
-			var rt = new MonitorInstruction();
-			return rt;
+			return new MonitorInstruction();
 		}
 
 		public override void Execute(IInstructionContext ic)
