@@ -327,7 +327,7 @@ namespace DORLERIA.Database
                 ContainerTime = reader.ReadDateTime(10, allowzero: true),
                 RTS = reader.ReadDateTime(11),
                 Depth = reader.ReadInt32(12, allowzero: true),
-                IsAggregated = (reader.ReadInt32(13, allowzero: true) == 0) ? false : true,
+                IsAggregated = reader.ReadInt32(13, allowzero: true) != 0,
             };
 
             return change;
