@@ -384,12 +384,12 @@ namespace DORLERIA.Messages
                               where !this.IsMessagePresent(h)
                               select h;
 
-                var list = headers.ToList();
-                if (0 < list.Count)
+                var newHeaders = headers.ToList();
+                if (0 < newHeaders.Count)
                 {
                     // Completion is deferred until conversion finishes, so the caller's task
                     // reflects conversion failures through t.Exception.
-                    this.PopulateMessages(list, e.Entry).ContinueWith(t => e.Complete(t.Exception));
+                    this.PopulateMessages(newHeaders, e.Entry).ContinueWith(t => e.Complete(t.Exception));
                     shouldDefer = true;
                 }
 
@@ -522,12 +522,12 @@ namespace DORLERIA.Messages
             try
             {
                 var result = await this.ConvertHeaders(entry, headers);
-                var array = result.ToArray();
+                var messages = result.ToArray();
 
                 // Captured rows are written by the state machine through CaptureEvent, not from
                 // this async continuation.
-                this.QueueEvent(new CaptureEvent(array));
-                return array;
+                this.QueueEvent(new CaptureEvent(messages));
+                return messages;
             }
             catch (Exception ex)
             {
@@ -633,18 +633,18 @@ namespace DORLERIA.Messages
         /// <returns>The list of recipeients.</returns>
         private string GetRecipients(IPublicationManifest manifest, MessageDisposition disposition)
         {
-            List<string> list = null;
+            List<string> recipients = null;
 
             switch(disposition)
             {
                 default:
-                    list = manifest.Participants?.Where(p => p.Role == SharingRole.Recipient).Select(p => p.UserName).ToList();
+                    recipients = manifest.Participants?.Where(p => p.Role == SharingRole.Recipient).Select(p => p.UserName).ToList();
                     break;
             }
 
             // This gives null when the manifest has no participants, and an empty list when none
             // hold the recipient role.
-            return list?.ToSeparatorList(";");
+            return recipients?.ToSeparatorList(";");
         }
 
         /// <summary>
