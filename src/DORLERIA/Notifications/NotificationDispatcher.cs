@@ -289,7 +289,7 @@ namespace DORLERIA.Notifications
        
         private List<AcquirerEntry> GetMatchingEntries(string kind)
         {
-            var list = new List<AcquirerEntry>();
+            var matching = new List<AcquirerEntry>();
 
             lock (_syncroot)
             {
@@ -312,7 +312,7 @@ namespace DORLERIA.Notifications
                             {
                                 if (int.Parse(grp.Name.Substring(1)) is int index && _rxindex.TryGetValue(index, out AcquirerEntry entry))
                                 {
-                                    list.Add(entry);
+                                    matching.Add(entry);
                                 }
                             }
                         }
@@ -320,7 +320,7 @@ namespace DORLERIA.Notifications
                 }
             }
 
-            return list;
+            return matching;
         }
 
         private void ProcessAcquired(AcquiredEvent e)
