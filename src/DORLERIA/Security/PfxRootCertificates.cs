@@ -308,8 +308,8 @@ namespace DORLERIA.Security
                 {
                     // GetEntry creates an empty entry for an unknown subject, so trust checks can
                     // grow the map by one entry per subject seen.
-                    CertificateEntry list = GetEntry(c.SubjectName);
-                    e.Result = list.Contains(c);
+                    CertificateEntry entry = GetEntry(c.SubjectName);
+                    e.Result = entry.Contains(c);
                     if (!e.Result)
                     {
                         // A self-signed root found in the Windows Root store is trusted and added
@@ -317,7 +317,7 @@ namespace DORLERIA.Security
                         // answered from the map.
                         if (IsRootTrustedByPlatform(c))
                         {
-                            list.AddCertificate(c, "(certificate-store)");
+                            entry.AddCertificate(c, "(certificate-store)");
                             e.Result = true;
                         }
                     }
@@ -528,16 +528,16 @@ namespace DORLERIA.Security
 
         private CertificateEntry GetEntry(X500DistinguishedName dn)
         {
-            CertificateEntry list;
+            CertificateEntry entry;
 
-            if (!_map.TryGetValue(dn,out list))
+            if (!_map.TryGetValue(dn,out entry))
             {
-                list = new CertificateEntry(dn);
-                _map.Add(dn,list);
+                entry = new CertificateEntry(dn);
+                _map.Add(dn,entry);
                 Trace(Verbose,$"M4993-10: certificate {dn.Name.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)} entry created.");
             }
 
-            return list;
+            return entry;
         }
 
         #endregion
@@ -647,11 +647,11 @@ namespace DORLERIA.Security
         private X509Certificate2[] SearchBySubjectDN(X500DistinguishedName argument)
         {
             X509Certificate2[] ret;
-            CertificateEntry list;
+            CertificateEntry entry;
 
-            if (_map.TryGetValue(argument,out list))
+            if (_map.TryGetValue(argument,out entry))
             {
-                ret = list.ActiveCertificates;
+                ret = entry.ActiveCertificates;
             }
             else
             {
