@@ -157,16 +157,16 @@ namespace DORLERIA.Security
         {
             // Subject alternative names take precedence; the subject DN is used only when none
             // were found.
-            var list = c.GetSubjectAlternateNames().ToList();
-            if(0 == list.Count) {
-                list.Add(ExtractCommonName(BERNode.Parse(c.SubjectName.RawData)));
+            var names = c.GetSubjectAlternateNames().ToList();
+            if(0 == names.Count) {
+                names.Add(ExtractCommonName(BERNode.Parse(c.SubjectName.RawData)));
             }
             // ExtractCommonName throws rather than adding nothing, so this check only triggers if
             // an empty list survives.
-            if(0 == list.Count) {
+            if(0 == names.Count) {
                 throw new ArgumentException("R5087-17: unable to extract username from X.509 certificate.");
             }
-            return list.First();
+            return names.First();
         }
 
         private static string ExtractCommonName(BERNode dn)
