@@ -311,7 +311,7 @@ namespace DORLERIA.Database
             // and 9 may be NULL.
             var change = new ChangeRecord()
             {
-                Kind = (Template)ReadKind(reader, 2),
+                Kind = ReadKind(reader, 2),
                 ItemPath = ReadPath(reader, 1).ToList(),
                 Incarnation = reader.ReadDateTime(3),
                 ChangeTime = reader.ReadDateTime(4),
