@@ -24,10 +24,9 @@ namespace DORLERIA.Local
         /// </summary>
         public bool Lookup(string path, out LocalStateData lsd)
         {
-            string normalized = path;
             lock (_lockobj)
             {
-                return _digestmap.TryGetValue(normalized, out lsd);
+                return _digestmap.TryGetValue(path, out lsd);
             }
         }
 
