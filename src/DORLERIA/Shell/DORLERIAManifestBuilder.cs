@@ -32,7 +32,7 @@ namespace DORLERIA.Shell
       private global::Security.Context.ISecurityContext _givenauthor = null;
       private Lazy<WorkingContext> _workingcontext;
       private Lazy<IPublicationManifestTemplate> _template;
-      private Lazy<IPublicationManifest> _manifestopublish;
+      private Lazy<IPublicationManifest> _manifesttopublish;
       private Lazy<ChangeSet> _changeset;
       private Lazy<string> _contenttype;
       private string _givenworkingdirectory;
@@ -132,7 +132,7 @@ namespace DORLERIA.Shell
       }
 
       public IPublicationManifest ManifestToPublish {
-         get { return _manifestopublish.Value; }
+         get { return _manifesttopublish.Value; }
       }
 
       public IPublicationManifest ManifestToCapture {
@@ -308,7 +308,7 @@ namespace DORLERIA.Shell
          // read.
          _manifestoriginaldigest = null;
          _template = new Lazy<IPublicationManifestTemplate>(ValidateTemplate);
-         _manifestopublish = new Lazy<IPublicationManifest>(ValidateManifestToPublish);
+         _manifesttopublish = new Lazy<IPublicationManifest>(ValidateManifestToPublish);
          // Resolving the logo adds it to IncludeFiles as a side effect, so this happens on the
          // first read of LogoURI, not when the value is set.
          _logouri = new Lazy<string>(() => ValidateIncludeFile(_givenlogouri));
