@@ -573,10 +573,10 @@ namespace DORLERIA.Security
                 try
                 {
                     using (Stream strm = GetType().Assembly.GetResourceStream(cert))
-                    using (Stream memory = new MemoryStream())
+                    using (MemoryStream memory = new MemoryStream())
                     {
                         strm.CopyTo(memory);
-                        X509Certificate2 c = new X509Certificate2(((MemoryStream)memory).ToArray());
+                        X509Certificate2 c = new X509Certificate2(memory.ToArray());
                         RegisterCertificate(c,$"resource:{cert}");
                     }
                 }
