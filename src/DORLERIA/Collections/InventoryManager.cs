@@ -786,11 +786,11 @@ namespace DORLERIA.Collections
                 var records = await MountManager.ReadMountRecords(query);
                 result = new MountTable(records); // copy.
             }
-            catch(Exception ex1)
+            catch(Exception x)
             {
-                var ex2 = ex1.PruneToSignificant();
+                var error = x.PruneToSignificant();
 
-                Warning(true, "E4935-11: mount manager request failed: " + ex2.Message, ex2);
+                Warning(true, "E4935-11: mount manager request failed: " + error.Message, error);
 
                 // Cannot use mount manager to get the current mount table.
                 result = new MountTable();
@@ -997,11 +997,11 @@ namespace DORLERIA.Collections
                     Warning(true, "W5110-03: inventory could not unmount all collections.");
                 }
             }
-            catch(Exception x1)
+            catch(Exception x)
             {
-                var x2 = x1.PruneToSignificant();
+                var error = x.PruneToSignificant();
                     
-                Warning(true, "W4842-21: inventory unmount failed: " + x2.Message, x2);
+                Warning(true, "W4842-21: inventory unmount failed: " + error.Message, error);
             }
 
             // The inventory itself is unmounted last, after its dependent collections, and
@@ -1011,11 +1011,11 @@ namespace DORLERIA.Collections
                 Trace(ShowMount, "M4946-06: unmounting inventory ...");
                 await Workspace.UnMount(entry);
             }
-            catch(Exception x1)
+            catch(Exception x)
             {
-                var x2 = x1.PruneToSignificant();
+                var error = x.PruneToSignificant();
 
-                Warning(true, "W4946-05: inventory unmount failed: " + x2.Message, x2);
+                Warning(true, "W4946-05: inventory unmount failed: " + error.Message, error);
             }
             
             // Always queued, even after failures, so the machine leaves Closing.
