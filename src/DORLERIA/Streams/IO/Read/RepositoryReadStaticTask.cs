@@ -11,10 +11,10 @@ namespace DORLERIA.Streams.IO.Read
     /// </summary>
     internal class RepositoryReadStaticTask : RepositoryReadBufferBaseTask
     {
-        public RepositoryReadStaticTask(StaticSegment mssg, long contentoffset, byte[] buffer, long offset, long length)
+        public RepositoryReadStaticTask(StaticSegment segment, long contentoffset, byte[] buffer, long offset, long length)
             : base(contentoffset, buffer, offset, length)
         {
-            this.Segment = mssg;
+            this.Segment = segment;
         }
 
         protected StaticSegment Segment { get; }
