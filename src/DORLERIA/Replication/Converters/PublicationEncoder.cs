@@ -104,15 +104,15 @@ namespace DORLERIA.Replication.Converters
             {
                 // The fixed protection wins over the source, so the key identifier is only used
                 // when no fixed protection was given.
-                ISecurityProtocolProtection cppp = Protection ?? ProtectionSource?.Invoke(ppc.KeyIdentifier);
+                ISecurityProtocolProtection protection = Protection ?? ProtectionSource?.Invoke(ppc.KeyIdentifier);
 
-                if (cppp is null)
+                if (protection is null)
                 {
                     throw new ProtectionKeyUnavailableException(
                         "E4539-07: protection key " + ppc.KeyIdentifier + "  unavailable.");
                 }
 
-                content = cppp.UnProtect(ppc.ProtectedContent);
+                content = protection.UnProtect(ppc.ProtectedContent);
             }
 
             // The fixed protection is applied only to content that was not wrapped, since a
