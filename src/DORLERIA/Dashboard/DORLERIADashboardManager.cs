@@ -39,9 +39,7 @@ namespace DORLERIA.Dashboard
         public override IFileAccessor Accessor { get { return _accessor.Value; } }
         private IFileAccessor ValidateAccessor()
         {
-            var result = new SynchronizedFileAccessor(Collections, FileName, LockDomain.Local);
-
-            return result;
+            return new SynchronizedFileAccessor(Collections, FileName, LockDomain.Local);
         }
         protected override DashboardDataSet CreateDataSet()
         {
