@@ -230,8 +230,7 @@ namespace DORLERIA.Collections
         private string ValidateFileName(string argument)
         {
             argument = argument ?? throw new ArgumentNullException(nameof(argument));
-            string str = PathBuilder.Parse(argument).ToPath();
-            return str;
+            return PathBuilder.Parse(argument).ToPath();
         }
 
         // ---- Internal Stateful Methods -------------
