@@ -181,8 +181,7 @@ namespace DORLERIA.FileSystems
         /// <returns>the stream</returns>
         public override Stream GetContent(IStreamContent argument)
         {
-            Stream s = argument.GetContent();
-            return s;
+            return argument.GetContent();
         }
 
         protected override object ResolveRepository(string uri)
@@ -305,8 +304,7 @@ namespace DORLERIA.FileSystems
             };
 
             InstallSecurity(attrs);
-            string cnstr = attrs.ToAttributeList();
-            return cnstr;
+            return attrs.ToAttributeList();
         }
 
         /// <summary>
