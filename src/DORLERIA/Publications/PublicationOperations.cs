@@ -175,8 +175,7 @@ namespace DORLERIA.Publications
             var a = new byte[16];
             RandomNumberGenerator.Create().GetBytes(a);
 
-            var s = a.ToBase32();
-            return s;
+            return a.ToBase32();
         }
 
         /// <summary>
@@ -227,8 +226,7 @@ namespace DORLERIA.Publications
             var members = upnlist.Distinct().OrderBy(e => e, StringComparer.InvariantCulture).ToSeparatorList(":");
             var digest = new[] { discriminator, members }.ToSeparatorList(":").ToSHA256().ToBase32();
 
-            var s = "quasadex:conversation:" + digest;
-            return s;
+            return "quasadex:conversation:" + digest;
         }
 
         /// <summary>
@@ -246,8 +244,7 @@ namespace DORLERIA.Publications
 
         public static String CreateCollectionURI()
         {
-            var s = $"quasadex:collection:{Guid.NewGuid():D}";
-            return s;
+            return $"quasadex:collection:{Guid.NewGuid():D}";
         }
 
         /// <summary>
