@@ -200,9 +200,7 @@ namespace DORLERIA.Replication
             pp.ProtectedContent = Protection.Protect(plaincontent);
             pp.KeyIdentifier = KeyIdentifier;
 
-            byte[] r = Serializer.SerializeToArray(pp);
-
-            return r;
+            return Serializer.SerializeToArray(pp);
             }
         }
     }
