@@ -70,8 +70,7 @@ namespace DORLERIA.Validation
                 // set drops duplicates that are identical after normalizing.
                 list.AddRange(token.Split(';', ',', ' ').Select(e => e.Trim()).Where(e => 0 < e.Length).Select(e => NormalizeRepositoryURI(e)).ToArray());
             }
-            var r = list.ToArray();
-            return r;
+            return list.ToArray();
         }
     }
 }
