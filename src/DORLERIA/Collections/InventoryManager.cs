@@ -948,8 +948,7 @@ namespace DORLERIA.Collections
         private async Task<IRepositoryLocator[]> LookupRepositoryLocators()
         {
             var all = await RepositoryPreferences.GetSettings((RepositoryQuery)null);
-            var ll = all.Select(r => (IRepositoryLocator)RepositoryManager.Lookup(r.Location)).ToArray();
-            return ll;
+            return all.Select(r => (IRepositoryLocator)RepositoryManager.Lookup(r.Location)).ToArray();
         }
 
         private async Task InstallPublicationCache()
