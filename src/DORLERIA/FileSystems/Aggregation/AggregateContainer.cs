@@ -59,8 +59,7 @@ namespace DORLERIA.FileSystems.Aggregation
             // Rewinds so installation reads the whole container, since appending leaves the
             // position at the end.
             Stream.Position = 0;
-            var r = LSR.InstallStreamAsync(Stream).Result;
-            return r;
+            return LSR.InstallStreamAsync(Stream).Result;
         }
 
         public void Dispose()
