@@ -226,8 +226,7 @@ namespace DORLERIA.Collections.Abstract
 
         ITrustMonitor ValidateTrust()
         {
-            ITrustMonitor etrust = _giventrust ?? new Security.Trust.DORLERIATrustMonitor(this);
-            return etrust;
+            return _giventrust ?? new Security.Trust.DORLERIATrustMonitor(this);
         }
 
         IRepositoryMonitor ValidateRepositoryMonitor()
