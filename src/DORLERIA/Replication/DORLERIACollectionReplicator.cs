@@ -821,7 +821,7 @@ namespace DORLERIA.Replication
                     case BindEvent bind:
                         // The second continuation runs even when bind fails; BindCompleted then
                         // throws on task.Result and its exception completes the action.
-                        new ReplicationBindTask(this).Start().ContinueWith(t2 => BindCompleted(t2, bind)).ContinueWith(h => this.ActionComplete(h));
+                        new ReplicationBindTask(this).Start().ContinueWith(task => BindCompleted(task, bind)).ContinueWith(h => this.ActionComplete(h));
                         break;
 
                     case PushEvent p:
@@ -838,9 +838,9 @@ namespace DORLERIA.Replication
 
                     // SetupEvent only reports the status cached at bind time; no repository call
                     // is made.
-                    case SetupEvent e2:
+                    case SetupEvent setup:
                         {
-                            StatusInquire(e2);
+                            StatusInquire(setup);
                             break;
                         }
 
