@@ -48,12 +48,12 @@ namespace CUBE4744.Monitoring
 
             switch (snew)
             {
-                case Starting t1:
+                case Starting _:
                     // The task is not awaited; StartWork reports its outcome by queueing
                     // StartedEvent or ErrorEvent.
                     StartWork();
                     break;
-                case Running t2:
+                case Running _:
                     _startwaiters.Complete();
                     break;
                 case Failed f:

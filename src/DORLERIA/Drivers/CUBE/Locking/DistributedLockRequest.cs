@@ -293,7 +293,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
         {
             switch (State)
             {
-                case Subscribing s1:
+                case Subscribing _:
                     if (e.Error == null)
                     {
                         SetState(new Inquiry());
@@ -306,7 +306,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
 
                 // Detach errors are ignored; the lock is considered released whatever the
                 // repository answered.
-                case Releasing s2:
+                case Releasing _:
                     if (!WasDisposed) {
                         SetState(new Released());
                     }
@@ -337,7 +337,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
         {
             switch (State)
             {
-                case Waiting w1: SetState(new Inquiry()); break;
+                case Waiting _: SetState(new Inquiry()); break;
             }
         }
 
@@ -345,7 +345,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
         {
             switch (State)
             {
-                case Waiting w1:
+                case Waiting _:
                     SetState(new Inquiry());
                     break;
 
@@ -362,7 +362,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
         {
             switch (State)
             {
-                case Inquiry s1:
+                case Inquiry _:
                     if (e.Error == null)
                     {
                         if (e.Granted)
