@@ -208,8 +208,8 @@ namespace DORLERIA.Replication
             }
             // A well-formed record of the wrong type is rejected here only after the whole record
             // has been read.
-            if (result is T result1)
-                return result1;
+            if (result is T typed)
+                return typed;
             else
                 throw new ArgumentException($"E4270-06: serializer expected [{typeof(T).Name}], got [{result}].");
         }
