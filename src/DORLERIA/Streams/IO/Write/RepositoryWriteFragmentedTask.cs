@@ -78,17 +78,17 @@ namespace DORLERIA.Streams.IO.Write
                     StreamSegmentMap map = new StreamSegmentMap(SourceMap, offset, section.Length);
 
                     RepositoryWriteResult result;
-                    using (DORLERIAStream saon = new DORLERIAStream(map,true, bs))
+                    using (DORLERIAStream fragment = new DORLERIAStream(map,true, bs))
                     {
-                        saon.Position = 0;
+                        fragment.Position = 0;
                         // The shared Digestor accumulates the whole content across fragments, so
                         // fragments must be digested in offset order.
-                        await saon.CopyToAsync(Digestor); // compute digest
+                        await fragment.CopyToAsync(Digestor); // compute digest
 
                         // Rewind after the digest pass so the write task reads the fragment from
                         // its start.
-                        saon.Position = 0;
-                        result = await CreateWriteStreamTask(saon, section, SegmentFormat.Content).Start();
+                        fragment.Position = 0;
+                        result = await CreateWriteStreamTask(fragment, section, SegmentFormat.Content).Start();
                     }
 
                     await FragmentPush(stack, result);
