@@ -87,16 +87,16 @@ namespace DORLERIA.Changes
             if (Locator != null) writer.WriteAttributeString("l", Locator);
             if (Heads != null)
             {
-                foreach (Head foo in Heads)
+                foreach (Head head in Heads)
                 {
                     writer.WriteStartElement("head");
-                    writer.WriteAttributeBinary("id", foo.SourceID, false);
-                    writer.WriteAttributeBinary("start", foo.Start);
-                    writer.WriteAttributeBinary("current", foo.Current, true);
+                    writer.WriteAttributeBinary("id", head.SourceID, false);
+                    writer.WriteAttributeBinary("start", head.Start);
+                    writer.WriteAttributeBinary("current", head.Current, true);
                     // The attribute is written only when true, which matches the reader treating
                     // anything other than "1" as false.
-                    if (foo.IsTerminated) writer.WriteAttributeString("terminated", "1");
-                    writer.WriteAttributeString("tlast", DateTimeEncoding.EncodeU10(foo.LastUpdate));
+                    if (head.IsTerminated) writer.WriteAttributeString("terminated", "1");
+                    writer.WriteAttributeString("tlast", DateTimeEncoding.EncodeU10(head.LastUpdate));
                     writer.WriteEndElement();
                 }
             }
