@@ -819,15 +819,15 @@ namespace DORLERIA.Collections
 
         private void RegisterMount(string colluri, string mountpath)
         {
-            var xst = false;
+            var added = false;
             lock(_syncroot)
             {
                 // The ordered set ignores duplicates, so a path is unmounted once and stays in the
                 // position where it was first registered.
-                xst = _unmountlist.Add(mountpath);
+                added = _unmountlist.Add(mountpath);
             }
 
-            if(xst)
+            if(added)
             {
                 Trace(ShowMount, "M4946-03: collection " + Quote(colluri) + 
                     " scheduled for unmounting.");
