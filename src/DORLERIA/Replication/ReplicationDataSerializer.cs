@@ -244,14 +244,14 @@ namespace DORLERIA.Replication
         /// <returns>the operation</returns>
         public T DeserializeFromBuffer<T>(byte[] buffer)
         {
-            T szo;
+            T result;
             // The MemoryStream wraps the caller's array without copying; the buffer must hold the
             // complete record.
             using (MemoryStream ms = new MemoryStream(buffer))
             {
-                szo = DeserializeFromStream<T>(ms);
+                result = DeserializeFromStream<T>(ms);
             }
-            return szo;
+            return result;
         }
 
         /// <summary>
