@@ -421,12 +421,12 @@ namespace DORLERIA.Repositories
 
 			// A locator with no repository is checked against the limits of the repository named
 			// ".".
-			IRepositoryLocator reposco = locator.Repository ?? Manager.GetRepositoryLocator(".");
+			IRepositoryLocator repository = locator.Repository ?? Manager.GetRepositoryLocator(".");
 			//This is not removing the segmentation and cache overhead on the Locator data.
 			//This is merely performing the check against the max str length.
 			Int64 ldataLen = locator.EncodedData.Length;
 
-			if (reposco.MaximumInlineContentLength < ldataLen)
+			if (repository.MaximumInlineContentLength < ldataLen)
 			{
 				result = true;
 			}
