@@ -30,8 +30,8 @@ namespace DORLERIA.Dashboard
             _accessor = new System.Lazy<IFileAccessor>(ValidateAccessor);
             // Both handlers run through ProcessUserRequest on the event queue, so DS is never
             // changed concurrently by them.
-            AddHandler<UsageReportEvent>(e => ProcessUserRequest(e, urver => ProcessUsageReport(urver)));
-            AddHandler<ReadEvent>(e => ProcessUserRequest(e, urver => ProcessRead(urver)));
+            AddHandler<UsageReportEvent>(e => ProcessUserRequest(e, request => ProcessUsageReport(request)));
+            AddHandler<ReadEvent>(e => ProcessUserRequest(e, request => ProcessRead(request)));
         }
         protected bool Verbose { get { return false;} }
         
