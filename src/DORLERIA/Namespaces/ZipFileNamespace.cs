@@ -91,20 +91,20 @@ namespace DORLERIA.Namespaces
 		}
 		private ZipArchive ValidateArchive()
 		{
-			ZipArchive niuroot;
+			ZipArchive archive;
 			// A string source must be an absolute URI with the file scheme; a plain path fails
 			// TryCreate and throws as malformed.
 			if(Source is string sourcepath)
 			{
-				if(Uri.TryCreate(sourcepath, UriKind.Absolute, out var niuuri))
+				if(Uri.TryCreate(sourcepath, UriKind.Absolute, out var sourceuri))
 				{
-					switch(niuuri.Scheme.ToLower())
+					switch(sourceuri.Scheme.ToLower())
 					{
 					case "file":
-						niuroot = OpenZipFile(niuuri.LocalPath);
+						archive = OpenZipFile(sourceuri.LocalPath);
 					break;
 						default:
-						throw new NotSupportedException("E4476-08: ZIP source URI scheme " + niuuri.Scheme.Quote() +  " was not supported.");
+						throw new NotSupportedException("E4476-08: ZIP source URI scheme " + sourceuri.Scheme.Quote() +  " was not supported.");
 					}
 				}
 				else
@@ -116,7 +116,7 @@ namespace DORLERIA.Namespaces
 			{
 				// Opened without leaveOpen, so disposing the archive also closes the caller's
 				// stream.
-				niuroot = new ZipArchive(streamsource, ZipArchiveMode.Read);
+				archive = new ZipArchive(streamsource, ZipArchiveMode.Read);
 			}
 			else if(Source == null)
 			{
@@ -126,14 +126,14 @@ namespace DORLERIA.Namespaces
 			{
 				throw new NotSupportedException("E4475-11: argument source [" + (Source?.ToString()) + "] was not supported.");
 			}
-			return niuroot;
+			return archive;
 		}
 
 		private ZipArchive OpenZipFile(string localpath)
 		{
-			var niufile = File.OpenRead(localpath);
-			var niuroot = new ZipArchive(niufile, ZipArchiveMode.Read, leaveOpen:false);
-			return niuroot;
+			var stream = File.OpenRead(localpath);
+			var archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen:false);
+			return archive;
 		}
 
 		public ChangeSet Read(ReadOptions query = null)
