@@ -132,8 +132,7 @@ namespace DORLERIA.Namespaces
 		private ZipArchive OpenZipFile(string localpath)
 		{
 			var stream = File.OpenRead(localpath);
-			var archive = new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen:false);
-			return archive;
+			return new ZipArchive(stream, ZipArchiveMode.Read, leaveOpen:false);
 		}
 
 		public ChangeSet Read(ReadOptions query = null)
