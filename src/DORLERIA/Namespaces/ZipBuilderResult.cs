@@ -49,9 +49,9 @@ namespace DORLERIA.Namespaces
 					{
 						var path = c.Path.ToPath();
 						Trace(Verbose, LogSeverity.debug, "M4833-17: ZIP builder including " + path.Quote() + " ...");
-						var niuentry = archive.CreateEntry(path);
+						var entry = archive.CreateEntry(path);
 						using(var inputstream  = c.Change.OpenFile())
-						using(var outputstream = niuentry.Open())
+						using(var outputstream = entry.Open())
 						{
 							inputstream.CopyTo(outputstream);
 							result.NumberOfFiles++;
