@@ -72,7 +72,7 @@ namespace DORLERIA.Namespaces
         {
             INamespaceNode container = _container;
 
-            List<string> remarray = new List<string>();
+            List<string> remainder = new List<string>();
 
             int state = 0;
 
@@ -104,11 +104,11 @@ namespace DORLERIA.Namespaces
                 }
                 if (1 == state)
                 {
-                    remarray.Add(j);
+                    remainder.Add(j);
                 }
             }
 
-            remaining = remarray.ToArray();
+            remaining = remainder.ToArray();
 
             return container;
         }
