@@ -454,9 +454,9 @@ namespace DORLERIA.Collections
                 return;
             }
 
-            if(snew is Closing ynew)
+            if(snew is Closing closing)
             {
-                CloseWork(ynew.Previous.Entry);
+                CloseWork(closing.Previous.Entry);
                 return;
             }
 
