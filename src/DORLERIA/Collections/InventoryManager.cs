@@ -948,7 +948,7 @@ namespace DORLERIA.Collections
         private async Task<IRepositoryLocator[]> LookupRepositoryLocators()
         {
             var all = await RepositoryPreferences.GetSettings((RepositoryQuery)null);
-            return all.Select(r => (IRepositoryLocator)RepositoryManager.Lookup(r.Location)).ToArray();
+            return all.Select(r => RepositoryManager.Lookup(r.Location)).ToArray();
         }
 
         private async Task InstallPublicationCache()
