@@ -72,7 +72,7 @@ namespace DORLERIA.Streams.IO.Read
 
         private void DownloadSynchronous()
         {
-            IStreamRepository repository = (IStreamRepository)Manager.GetStreamRepository(Repository);
+            IStreamRepository repository = Manager.GetStreamRepository(Repository);
             repository.Get(StreamKey);
         }
     }
