@@ -47,7 +47,7 @@ namespace DORLERIA.Streams.IO.Read
             try
             {
                 // A cache miss starts a download, and reading begins once it completes.
-                if (!((IStreamRepository)Manager.LocalStreamCache).Head(StreamKey))
+                if (!Manager.LocalStreamCache.Head(StreamKey))
                 {
                     DownloadRequestTrigger();
                 }
@@ -138,7 +138,7 @@ namespace DORLERIA.Streams.IO.Read
                 Check(null == Source);
 
                 Stream cascade =
-                Source = ((IStreamRepository)Manager.LocalStreamCache).Get(Segment.StreamKey);
+                Source = Manager.LocalStreamCache.Get(Segment.StreamKey);
 
                 // Decryption is limited to this segment's byte range within the stored stream.
                 if (null != Segment.Protection)
