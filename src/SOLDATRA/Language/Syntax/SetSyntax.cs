@@ -54,9 +54,9 @@ namespace SOLDATRA.Language.Syntax
         reader.Read();
         // The option value is taken from whatever token follows the name, with no check on its
         // type.
-        string value2 = reader.Current.Value;
+        string optionValue = reader.Current.Value;
         reader.Read();
-        return new SetOptionStatement(name, value2);
+        return new SetOptionStatement(name, optionValue);
       }
       else if (reader.Current is Identifier t)
       {
