@@ -28,7 +28,7 @@ namespace SOLDATRA.BlockDevices.Serialization
 
 			curpos = this.BaseStream.Position;
 			btype = (BlockType) this.ReadByte();
-			flags = (byte) this.ReadByte();
+			flags = this.ReadByte();
 			hlen = this.ReadUInt16();
 			switch(btype)
 			{
@@ -61,9 +61,8 @@ namespace SOLDATRA.BlockDevices.Serialization
 		public byte[] ReadBuffer()
 		{
 			var length = this.Read7BitEncodedInt();
-			var action = this.ReadBytes(length);
 
-			return (action);
+			return (this.ReadBytes(length));
 		}
 		
 		private ProtectionKeyHeader ReadProtectionKey()
