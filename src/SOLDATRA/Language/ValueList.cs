@@ -77,8 +77,7 @@ namespace SOLDATRA.Language
 		/// </summary>
 		public static ValueList CombineWith(this ValueList left, ValueList right)
 		{
-			var lv = new ValueList(left.Union(right));
-			return lv;
+			return new ValueList(left.Union(right));
 		}
 	}
 }
