@@ -75,8 +75,8 @@ namespace SOLDATRA.Language.Procedures
                         + " and ProcedureID = " + this.ID.ToString();
 
             // retrieve the results from the engine
-            var dere = ((IDataEngineAdapter)this.Engine).Execute(sql, null);
-            string sqltext = (string)dere.RecordSets.First().First()[0];
+            var result = ((IDataEngineAdapter)this.Engine).Execute(sql, null);
+            string sqltext = (string)result.RecordSets.First().First()[0];
 
             return sqltext;
         }
