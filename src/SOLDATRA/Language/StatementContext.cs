@@ -133,9 +133,9 @@ namespace SOLDATRA.Language
 
 		internal IBucketMap SetBucketMap(IBucketMap map)
 		{
-			var resolv = this.BucketMap;
+			var previous = this.BucketMap;
 			this.BucketMap = map;
-			return resolv;
+			return previous;
 		}
 		
 		public Label CreateLabel()
