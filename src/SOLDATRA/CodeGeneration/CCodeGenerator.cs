@@ -383,10 +383,10 @@ namespace SOLDATRA.CodeGeneration
                 // nullable descending column gets 3.
                 int flags = (field.Column.IsNullable ? 1 : 0);
 
-                var termns = colnames.Where(n => n.MatchName(field.Name));
+                var matchingTerms = colnames.Where(n => n.MatchName(field.Name));
                 // First throws if no column name matches the field, so every field must come from
                 // one of colnames.
-                var term = termns.First();
+                var term = matchingTerms.First();
 
                 if (term.Order == SortOrder.Descending)
                 {
