@@ -54,15 +54,15 @@ namespace SOLDATRA.Language.Converters
         {
             if ('0' <= c && c <= '9')
             {
-                return (int)(c - '0');            
+                return c - '0';            
             }
             if ('a' <= c && c <= 'f')
             {
-                return (int)(c - 'a') + 10;
+                return c - 'a' + 10;
             }
             if ('A' <= c && c <= 'F')
             {
-                return (int)(c - 'A') + 10;
+                return c - 'A' + 10;
             }
 
             throw new ArgumentException("string data contains non-hexadecimal symbols.");
