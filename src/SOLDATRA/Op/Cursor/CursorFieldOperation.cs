@@ -54,7 +54,7 @@ namespace SOLDATRA.Op.Cursor
 
                 // Only the low byte of the type ID is kept; byte 3 always stays zero.
                 byte dtid = (byte)(UInt16)Column.DataType.TypeID;
-                wrc[2] = (byte)dtid;
+                wrc[2] = dtid;
 
                 writer.WriteData(wrc);
             }
