@@ -169,7 +169,7 @@ namespace SOLDATRA.BlockDevices.Protection
 		
 		public void Add(ProtectionKeyHeader keyheader)
 		{
-			if(null == (object) keyheader.KeyIdentifier)
+			if(null == keyheader.KeyIdentifier)
 			{
 				throw new ArgumentNullException("E4249-20: missing key-identifier.");
 			}
