@@ -30,14 +30,14 @@ namespace SOLDATRA.Op.Load
             writer.WriteType(DataTypeIdentifier.DATETIME, false);
 
             // Times whose ticks fall below the threshold are written as 0.
-            var r = (Int64)0;
+            var ticks = 0L;
             if (_time.Ticks >= DATETIME.EpochTicks)
             {
                 // Example: a time 10 ticks past the threshold is written as 10.
-                r = (_time.Ticks - DATETIME.EpochTicks);
+                ticks = (_time.Ticks - DATETIME.EpochTicks);
             }
 
-            WriteInt64(writer, r);
+            WriteInt64(writer, ticks);
         }
     }
 } // eof SOLDATRA.Op.Load
