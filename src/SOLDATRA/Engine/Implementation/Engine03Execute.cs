@@ -349,8 +349,8 @@ internal abstract class Engine03Execute : Engine02OpenClose
         {
             if (ShowExecute)
             {
-                var d = error is null ? LogSeverity.Debug : LogSeverity.Error;
-                Log.Create(d).WithHeader("[{0,-30}] {1}", this,
+                var severity = error is null ? LogSeverity.Debug : LogSeverity.Error;
+                Log.Create(severity).WithHeader("[{0,-30}] {1}", this,
                     $"M4222-23: command [{e.Command}] " + (error != null ? ("failed: " + error.Message) : "succeeded."))
                     .WithData((e.Command as IDataEngineCodelet)?.Listing)
                         .WithData((e.Command as Instruction[])?.ToSeparatorList("\n"))
