@@ -93,10 +93,10 @@ namespace SOLDATRA.Language.Procedures
         /// </summary>
         private IProcedure ValidateProcedure()
         {
-            AdHocQuery sql2k = this.ParseResult.SyntaxObject as AdHocQuery
+            AdHocQuery query = this.ParseResult.SyntaxObject as AdHocQuery
                                     ?? throw new SchemaException(PhysicalSchema.DB_STATUS.E_BAD_SCHEMA, "E2125-18: expected [AdHocQuery].");
 
-            SchemaModificationStatement schemastmt = sql2k.Statements.TheOneAndOnly() as SchemaModificationStatement
+            SchemaModificationStatement schemastmt = query.Statements.TheOneAndOnly() as SchemaModificationStatement
                                                     ?? throw new SchemaException(PhysicalSchema.DB_STATUS.E_BAD_SCHEMA, "E2125-19: expected [SchemaModificationStatement].");
 
             var procedure = schemastmt.SchemaObject as IProcedure
