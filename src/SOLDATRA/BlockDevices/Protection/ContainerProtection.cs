@@ -212,7 +212,7 @@ namespace SOLDATRA.BlockDevices.Protection
 
 			if(true == this.IsEnabled)
 			{
-				var cpk = this.SelectedEntry?.CPK ?? null;
+				var cpk = this.SelectedEntry?.CPK;
 			
 				if(null == cpk)
 				{
