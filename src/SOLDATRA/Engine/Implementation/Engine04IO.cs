@@ -50,11 +50,11 @@ namespace SOLDATRA.Engine.Implementation
 
             // Each read gets its own ResultReader bound to this connection, so print and schema
             // callbacks are reported against the connection that produced them.
-            var read = ReadLowLevel(lc); var r = new ResultReader(this, lc);
+            var read = ReadLowLevel(lc); var reader = new ResultReader(this, lc);
 
-            r.Decode(read);
+            reader.Decode(read);
 
-            result.RecordSets = r.GetResults();
+            result.RecordSets = reader.GetResults();
             // Messages are copied into an array, so the result no longer depends on the
             // connection's list after it is released.
             result.Messages = lc.Messages.ToArray();
