@@ -102,43 +102,43 @@ public class MicrosoftCppCompilerSoftwareDetector : WindowsSoftwareDetector
 	private bool ValidateDetect()
 	{
 		Log.Debug("M2067-04: detecting VisualStudio installation (VCINSTALLDIR) ...");
-		string text = VisualStudioDirectory;
-		text = Path.Combine(text, "Tools\\MSVC");
-		bool flag = false;
+		string directory = VisualStudioDirectory;
+		directory = Path.Combine(directory, "Tools\\MSVC");
+		bool found = false;
 		// Ordering the names descending tries the newest-looking toolset first; the comparison is
 		// by string, so "9.x" sorts above "14.x".
-		string[] array = Enumerable.OrderByDescending(Directory.GetDirectories(text), (string v) => v).ToArray();
-		foreach (string text2 in array)
+		string[] versionDirectories = Enumerable.OrderByDescending(Directory.GetDirectories(directory), (string v) => v).ToArray();
+		foreach (string versionDirectory in versionDirectories)
 		{
-			string fileName = Path.GetFileName(text2);
+			string fileName = Path.GetFileName(versionDirectory);
 			if (new Regex("(\\d+)\\.(\\d+)\\..*").IsMatch(fileName))
 			{
-				text = text2;
+				directory = versionDirectory;
 				_version = fileName;
-				flag = true;
+				found = true;
 				break;
 			}
 		}
-		if (!flag)
+		if (!found)
 		{
-			throw new NotSupportedException("E2241-06: MSVC compiler was not found in " + text.Quote() + ".");
+			throw new NotSupportedException("E2241-06: MSVC compiler was not found in " + directory.Quote() + ".");
 		}
-		flag = false;
+		found = false;
 		if ("x64".Equals(_kindrequested))
 		{
-			_toolpath = Path.Combine(text, "bin\\HostX64\\x64\\cl.exe");
+			_toolpath = Path.Combine(directory, "bin\\HostX64\\x64\\cl.exe");
 			// Combining with an absolute path keeps the second part as it is, so the check looks
 			// at the full path under the toolset directory.
-			flag = File.Exists(Path.Combine(VisualStudioDirectory, _toolpath));
+			found = File.Exists(Path.Combine(VisualStudioDirectory, _toolpath));
 		}
 		else
 		{
-			_toolpath = Path.Combine(text, "bin\\HostX86\\x86\\cl.exe");
-			flag = File.Exists(Path.Combine(VisualStudioDirectory, _toolpath));
+			_toolpath = Path.Combine(directory, "bin\\HostX86\\x86\\cl.exe");
+			found = File.Exists(Path.Combine(VisualStudioDirectory, _toolpath));
 		}
 		// Records which kind this result belongs to so that GetExecutable can tell when detection
 		// must run again.
 		_kinddetected = _kindrequested;
-		return flag;
+		return found;
 	}
 }
