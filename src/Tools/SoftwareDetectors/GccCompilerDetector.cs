@@ -19,7 +19,7 @@ public class GccCompilerDetector : SoftwareDetector
 	/// </summary>
 	public override bool Detect()
 	{
-		bool flag = false;
+		bool found = false;
 		ILogMessageTemplate logMessageTemplate = Log.CreateDebug().WithHeader("M2261-08: GCC detect ...");
 		try
 		{
@@ -29,21 +29,21 @@ public class GccCompilerDetector : SoftwareDetector
 				redirectingProcessRunner.Arguments = "--version";
 				redirectingProcessRunner.Start();
 				StreamReader streamReader = new StreamReader(redirectingProcessRunner.Output);
-				string text = streamReader.ReadLine();
+				string firstLine = streamReader.ReadLine();
 				// The rest of the output is read to the end so the child process is not left
 				// blocked on a full pipe.
 				streamReader.ReadToEnd();
 				// Matches a first line such as "gcc (Ubuntu 9.4.0-1ubuntu1) 9.4.0", capturing
 				// "9.4.0" as the version.
-				Match match = new Regex("^(real)?gcc(\\.exe)?\\s+\\([^\\)]*\\)\\s+(?<v>[^\\s]+)\\s*$", RegexOptions.IgnoreCase).Match(text);
+				Match match = new Regex("^(real)?gcc(\\.exe)?\\s+\\([^\\)]*\\)\\s+(?<v>[^\\s]+)\\s*$", RegexOptions.IgnoreCase).Match(firstLine);
 				if (match.Success)
 				{
 					_version = match.Groups["v"].Value;
-					flag = true;
+					found = true;
 				}
 				// An unmatched header is kept at warning severity so an unexpected compiler banner
 				// shows up in the log.
-				logMessageTemplate = logMessageTemplate.WithSeverity(flag ? LogSeverity.debug : LogSeverity.warning).WithHeader("M2261-08: GCC detect header {0} {1}.", text.Quote(), flag ? "found" : "not found");
+				logMessageTemplate = logMessageTemplate.WithSeverity(found ? LogSeverity.debug : LogSeverity.warning).WithHeader("M2261-08: GCC detect header {0} {1}.", firstLine.Quote(), found ? "found" : "not found");
 			}
 		}
 		catch (Exception innerException)
@@ -56,7 +56,7 @@ public class GccCompilerDetector : SoftwareDetector
 			// The log message is submitted on every path, including the error path that rethrows.
 			logMessageTemplate.Submit();
 		}
-		return flag;
+		return found;
 	}
 
 	public override string GetExecutable(object spec)
