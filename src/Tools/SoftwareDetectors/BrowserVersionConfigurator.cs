@@ -23,9 +23,9 @@ public static class BrowserVersionConfigurator
 			// The value name is the file name only, not the full path, so every copy of the
 			// executable with that name shares one setting.
 			string fileName = Path.GetFileName(processFile);
-			string text = "Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION";
-			RegistryKey registryKey2 = registryKey.CreateSubKey(text) ?? throw new Exception("[BrowserVersionConfigurator] is unable to modify registry key " + text.Quote() + ".");
-			registryKey2.SetValue(fileName, version);
+			string emulationKeyName = "Software\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION";
+			RegistryKey emulationKey = registryKey.CreateSubKey(emulationKeyName) ?? throw new Exception("[BrowserVersionConfigurator] is unable to modify registry key " + emulationKeyName.Quote() + ".");
+			emulationKey.SetValue(fileName, version);
 		}
 		catch (Exception ex)
 		{
