@@ -35,12 +35,12 @@ public class MicrosoftDotNetFrameworkDetector : WindowsSoftwareDetector
 				return false;
 			}
 			string path = (string)key.GetValue("InstallRoot");
-			string text = "v4.0.30319";
+			string version = "v4.0.30319";
 			// The result of opening the version subkey is not used, so a missing v4 key still
 			// counts as detected.
-			key.OpenSubKey(text);
-			_version = text;
-			_path = Path.Combine(path, text);
+			key.OpenSubKey(version);
+			_version = version;
+			_path = Path.Combine(path, version);
 		}
 		return true;
 	}
@@ -62,24 +62,24 @@ public class MicrosoftDotNetFrameworkDetector : WindowsSoftwareDetector
 				Trace("visual-studio is not installed.");
 				return false;
 			}
-			Dictionary<int, string> dictionary = new Dictionary<int, string>();
+			Dictionary<int, string> installations = new Dictionary<int, string>();
 			// Probes the value names "1.0" to "99.0" in the registry key.
 			for (int i = 1; i < 100; i++)
 			{
 				if (key.GetValue(i + ".0") is string value)
 				{
-					dictionary[i] = value;
+					installations[i] = value;
 				}
 			}
-			if (!dictionary.Any())
+			if (!installations.Any())
 			{
 				throw new NotSupportedException("[" + this + "] VisualStudio installation was not found.");
 			}
 			// Keys were inserted in ascending order, so the last one is the highest version found.
-			int num = dictionary.Keys.Last();
-			_version = $"{num}.0";
+			int latestVersion = installations.Keys.Last();
+			_version = $"{latestVersion}.0";
 			string path = $"MSBuild\\{_version}\\Bin";
-			_path = Path.Combine(dictionary[num], path);
+			_path = Path.Combine(installations[latestVersion], path);
 			return true;
 		}
 	}
