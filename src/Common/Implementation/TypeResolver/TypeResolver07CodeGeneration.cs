@@ -42,27 +42,27 @@ namespace Common.Implementation.TypeResolver {
         string GenerateGetTypeCall(Type type) => @"TypeCacheBase.GetType(" + type.FullName.CQuote() + @", " + type.Assembly.GetName().Name.CQuote() + @")";
         byte[] GenerateTable(HashSet<string> assemblies) {
             byte[] rs;
-            var en=new List<KeyValuePair<string,string>>();
-            var ms=new SortedList<string,HashSet<Type>>();
-            var g0=new StringTrieGenerator();
+            var entries=new List<KeyValuePair<string,string>>();
+            var typesByName=new SortedList<string,HashSet<Type>>();
+            var generator=new StringTrieGenerator();
             // Each type is indexed under both its full and simple name, so "C" and "A.B.C" both
             // match.
-            foreach(var te in this.Tree.All(null)) {
-                var tr=te.RuntimeType; if(null==tr) continue;
-                foreach(var nm in GetNamesOfType(tr)) {
-                    en.Add(new KeyValuePair<string,string>(nm,tr.AssemblyQualifiedName));
-                    if(!ms.TryGetValue(nm,out var l0)) {
-                        l0=new HashSet<Type>();
-                        ms.Add(nm,l0);
+            foreach(var entry in this.Tree.All(null)) {
+                var type=entry.RuntimeType; if(null==type) continue;
+                foreach(var name in GetNamesOfType(type)) {
+                    entries.Add(new KeyValuePair<string,string>(name,type.AssemblyQualifiedName));
+                    if(!typesByName.TryGetValue(name,out var types)) {
+                        types=new HashSet<Type>();
+                        typesByName.Add(name,types);
                     }
-                    l0.Add(tr);
+                    types.Add(type);
                     // Every assembly containing an indexed type becomes a compiler reference,
                     // since the generated code resolves types from them.
-                    assemblies.Add(tr.Assembly.Location);
+                    assemblies.Add(type.Assembly.Location);
                 }
             }
-            g0.PopulateStates(en);
-            rs=g0.GenerateTable();
+            generator.PopulateStates(entries);
+            rs=generator.GenerateTable();
             return rs;
         }
         string GenerateCode() {
