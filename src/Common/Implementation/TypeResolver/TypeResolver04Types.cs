@@ -89,8 +89,8 @@ namespace Common.Implementation.TypeResolver {
             // Fallback: with a candidate set and no tree hit, a candidate whose simple name equals
             // the last segment is taken.
             if(null==x&&null!=st) {
-                var fa0=fx[0];
-                x=(from t in st where t.Name==fa0 select t).FirstOrDefault();
+                var simpleName=fx[0];
+                x=(from t in st where t.Name==simpleName select t).FirstOrDefault();
             }
             e.Result=x;
             var rs=null!=x;
