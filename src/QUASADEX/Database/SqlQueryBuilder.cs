@@ -134,12 +134,12 @@ namespace QUASADEX.Database
 
     protected virtual string BuildSelectColumn(ColumnDescriptor c)
       {
-      var text=c.Name;
+      var name=c.Name;
 
-      if(text.Contains('.') || IsKeyword(text))
-        text=text.SQLIDQuote();
+      if(name.Contains('.') || IsKeyword(name))
+        name=name.SQLIDQuote();
 
-      return (c.DataPrefix==null ? null : c.DataPrefix + ".") + (c.DataName ?? text);
+      return (c.DataPrefix==null ? null : c.DataPrefix + ".") + (c.DataName ?? name);
       }
 
     protected virtual string BuildSelectList() => 
