@@ -13,7 +13,7 @@ namespace Common {
         /// what the buffer holds.</summary>
         public static string ToHex(this byte[] buffer, int offset, int length) {
             if (null == buffer) { throw new ArgumentNullException(nameof(buffer)); }
-            return HexEncoding.GetString(buffer, offset, (int)Math.Min((long)length, buffer.Length - offset));
+            return HexEncoding.GetString(buffer, offset, Math.Min(length, buffer.Length - offset));
         }
 
         public static byte[] ToSHA256(this byte[] buffer) {
