@@ -26,13 +26,13 @@ namespace Common.Tokenization.Rules
                     i--;
                     if (s.TryGet(i, out XmlNode node))
                     {
-                        if ((object)node is XmlEndElement)
+                        if (node is XmlEndElement)
                         {
                             emptycount += 1;
                         }
                         else if (node is XmlElement)
                         {
-                            XmlElement n = (XmlElement)(object)node;
+                            XmlElement n = (XmlElement)node;
                             // Empty elements have no end element, so they leave the count
                             // unchanged.
                             if (!n.IsEmptyElement)
