@@ -81,7 +81,7 @@ public sealed class TimerScheduler : IDisposable
             diff = 0;
           // A period of -1 makes the timer one-shot, and OnTimeout re-arms it. For example, 25,000
           // ticks truncate to 2 ms.
-          _timer.Change((int)(diff / 10000), -1); // convert from Ticks(100ns) to milliseconds
+          _timer.Change((int)(diff / TimeSpan.TicksPerMillisecond), -1); // convert from Ticks(100ns) to milliseconds
         }
       else
         {
