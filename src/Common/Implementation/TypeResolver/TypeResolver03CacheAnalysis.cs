@@ -40,9 +40,8 @@ namespace Common.Implementation.TypeResolver {
         }
         private Type ValidateTypeCacheType() {
             var ca=System.Reflection.Assembly.Load(TypeCacheAssemblyName);
-            var ct=ca.GetType(TypeCacheClassFullName);
 
-            return ct;
+            return ca.GetType(TypeCacheClassFullName);
         }
         private bool TryInstallTypeCache() {
             var rs=false;
@@ -77,9 +76,7 @@ namespace Common.Implementation.TypeResolver {
 
             // Short-circuits, so ReadAll runs only when a cache is installed; with no cache the
             // caller falls back to the tree.
-            var rs=null!=TypeCache&&PickAll();
-
-            return rs;
+            return null!=TypeCache&&PickAll();
         }
         protected bool TrySearchCache(TryResolveEvent e) {
             var rs=false;

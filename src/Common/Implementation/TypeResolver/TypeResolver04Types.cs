@@ -93,9 +93,8 @@ namespace Common.Implementation.TypeResolver {
                 x=(from t in st where t.Name==simpleName select t).FirstOrDefault();
             }
             e.Result=x;
-            var rs=null!=x;
 
-            return rs;
+            return null!=x;
         }
         protected override void TryPreloadScript() {
             try {

@@ -41,7 +41,6 @@ namespace Common.Implementation.TypeResolver {
         }
         string GenerateGetTypeCall(Type type) => @"TypeCacheBase.GetType(" + type.FullName.CQuote() + @", " + type.Assembly.GetName().Name.CQuote() + @")";
         byte[] GenerateTable(HashSet<string> assemblies) {
-            byte[] rs;
             var entries=new List<KeyValuePair<string,string>>();
             var typesByName=new SortedList<string,HashSet<Type>>();
             var generator=new StringTrieGenerator();
@@ -62,8 +61,7 @@ namespace Common.Implementation.TypeResolver {
                 }
             }
             generator.PopulateStates(entries);
-            rs=generator.GenerateTable();
-            return rs;
+            return generator.GenerateTable();
         }
         string GenerateCode() {
             var sb=new StringBuilder();
