@@ -63,7 +63,7 @@ namespace Common {
         public static IEnumerable<FieldOrPropertyMember> GetDataMembersInDeclaredOrder(this Type argtype) {
             Type t;
             var hierarchy = new Stack<Type>();
-            var srtdmbrs = new List<FieldOrPropertyMember>();
+            var sortedMembers = new List<FieldOrPropertyMember>();
             // DeclaredOnly makes each level of the hierarchy contribute only its own members.
             // Without it, inherited members would be added again for every derived level.
             var bindingFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly;
@@ -81,17 +81,17 @@ namespace Common {
                 // compared across levels of the hierarchy.
                 foreach (var mbr in type.GetMembers(bindingFlags).OrderBy(m => m.MetadataToken)) {
                     if (mbr is PropertyInfo pinfo) {
-                        srtdmbrs.Add(new PropertyMember(pinfo));
+                        sortedMembers.Add(new PropertyMember(pinfo));
                     }
                     else if (mbr is FieldInfo finfo) {
-                        srtdmbrs.Add(new FieldMember(finfo));
+                        sortedMembers.Add(new FieldMember(finfo));
                     }
                 }
             }
 
             // The list is fully built before returning, so this walk runs eagerly, unlike the lazy
             // iterator in GetDataMembers.
-            return srtdmbrs;
+            return sortedMembers;
         }
 
         /// <summary>
