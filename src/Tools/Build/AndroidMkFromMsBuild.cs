@@ -63,12 +63,12 @@ namespace Tools.Build
                 }
             });
 
-            var o = project.Destination;
-            o = Path.Combine(o, "jni");
-            Directory.CreateDirectory(o);
-            o = Path.Combine(o, "android.mk");
-            File.WriteAllText(o, template);
-            Log.Information("M4472-01: generated {0}.", o.Quote(QuoteFormat.SingleQuoteEscapeDuplicate));
+            var path = project.Destination;
+            path = Path.Combine(path, "jni");
+            Directory.CreateDirectory(path);
+            path = Path.Combine(path, "android.mk");
+            File.WriteAllText(path, template);
+            Log.Information("M4472-01: generated {0}.", path.Quote(QuoteFormat.SingleQuoteEscapeDuplicate));
         }
 
         static string TranslateIncludePath(string path)
