@@ -170,16 +170,16 @@ namespace Common.Keywords
 			{
 				switch (child)
 				{
-					case XmlElement e2:
+					case XmlElement childElement:
 						{
-							if (this.ShouldElementBeIncluded(e2))
+							if (this.ShouldElementBeIncluded(childElement))
 							{
-								var isboosted = this.ShouldElementBeBoosted(e2, out var factor);
+								var isboosted = this.ShouldElementBeBoosted(childElement, out var factor);
 								if (isboosted)
 								{
 									this.PushBoost(factor);
 								}
-								this.ExtractRecurse(e2);
+								this.ExtractRecurse(childElement);
 								if (isboosted)
 								{
 									this.PopBoost();
@@ -271,10 +271,10 @@ namespace Common.Keywords
 				case Identifier i:
 					{
 						this.AddKeyword(token.Value, divisor);
-						var e2 = new CamlNameConverter().ToCamlElements(token.Value);
-						if (e2.Length > 1)
+						var nameParts = new CamlNameConverter().ToCamlElements(token.Value);
+						if (nameParts.Length > 1)
 						{
-							foreach (var value in e2)
+							foreach (var value in nameParts)
 							{
 								// Parts of a compound name score half as much as the whole name.
 								this.ProcessToken(e, new Identifier(value), 2 * divisor);
