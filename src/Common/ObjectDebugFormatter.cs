@@ -45,11 +45,11 @@ namespace Common
 
 				if ( entry is ObjectEntry )
 				{
-					var entryx = entry as ObjectEntry;
+					var objectEntry = entry as ObjectEntry;
 
-					if ( entryx.Enumerator.MoveNext() )
+					if ( objectEntry.Enumerator.MoveNext() )
 					{
-						var member = entryx.Enumerator.Current;
+						var member = objectEntry.Enumerator.Current;
 
 						// the following filtering is necessary to prevent infinite recursion in referential
 						// loops. as an additional benefit, drilling down into complex framework objects, such
@@ -71,24 +71,24 @@ namespace Common
 						object value;
 						try
 						{
-							value = member.GetValue(entryx.Argument);
+							value = member.GetValue(objectEntry.Argument);
 						}
-						catch( Exception e0 )
+						catch( Exception error )
 						{
 							// Reflection wraps getter exceptions in TargetInvocationException, so
 							// the inner message is shown. The failure becomes one output line, so
 							// a throwing getter does not abort the dump.
-							Exception e1 = e0 as TargetInvocationException;
-							if( e1 != null && (e1 = e1.InnerException) != null )
+							Exception inner = error as TargetInvocationException;
+							if( inner != null && (inner = inner.InnerException) != null )
 							{
-								e0 = e1;
+								error = inner;
 							}
 
 							// Indent is two spaces per stack entry, e.g. three entries give six
 							// spaces.
 							result.Append((new string(' ', 2 * stack.Count) + member.Name).PadRight(ENTRY_WIDTH));
 							result.AppendFormat(" {0,-" + ENTRY_WIDTH.ToString() + "}", member.Type.Name);
-							result.Append("# " + e0.Message);
+							result.Append("# " + error.Message);
 							result.AppendLine();
 							continue;
 						}
@@ -119,8 +119,8 @@ namespace Common
 				}
 				else if ( entry is ValueEntry )
 				{
-					var entryx = entry as ValueEntry;
-					object value = entryx.Value;
+					var valueEntry = entry as ValueEntry;
+					object value = valueEntry.Value;
 
 					// Popped before any child is pushed, so the child sits directly above the
 					// owning object or list entry.
@@ -243,10 +243,10 @@ namespace Common
 				}
 				else if ( entry is ListEntry )
 				{
-					ListEntry entryx = entry as ListEntry;
-					if ( entryx.Enumerator.MoveNext() )
+					ListEntry listEntry = entry as ListEntry;
+					if ( listEntry.Enumerator.MoveNext() )
 					{
-						object value = entryx.Enumerator.Current;
+						object value = listEntry.Enumerator.Current;
 						// List items have no member name, so the type name fills both columns.
 						// Null items get an empty name and "(null)".
 						result.Append((new string(' ', 2 * stack.Count) + value?.GetType()?.Name).PadRight(ENTRY_WIDTH));
