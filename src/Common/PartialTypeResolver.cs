@@ -28,9 +28,9 @@ namespace Common
 			// exact nested type names, public or not.
 			string suffix = argument ?? throw new ArgumentNullException(nameof(argument));
 			var elements = suffix.Split('+');
-			var suffixPart0 = elements.First();
+			var outerSuffix = elements.First();
 
-			if( TryResolve(suffixPart0, types, out type) == false )
+			if( TryResolve(outerSuffix, types, out type) == false )
 			{
 				throw new TypeResolverException("E2059-08: PTR suffix " + argument.Quote(QuoteFormat.SingleQuoteEscapeDuplicate) + " was not matched with a type.");
 			}
