@@ -12,58 +12,58 @@ namespace Serialization.MIME.Transforms
 
         public void Transform(byte[] ibuffer, int ioffset, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
-            int num1;
-            var num2 = 0;
+            int consumed;
+            var produced = 0;
             var hexValue = _hexValue;
-            for (num1 = num2; num1 < icount && num2 < ocount; ++num1)
+            for (consumed = 0; consumed < icount && produced < ocount; ++consumed)
             {
-                int index1 = ibuffer[ioffset + num1];
+                int b = ibuffer[ioffset + consumed];
                 switch (_state)
                 {
                     case 0:
-                        if (index1 == 61)
+                        if (b == 61)
                         {
                             _state = 1;
                         }
 
                         break;
                     case 1:
-                        var num3 = MimeCharacterSets.HexIndex(index1);
-                        if (0 > num3)
+                        var highDigit = MimeCharacterSets.HexIndex(b);
+                        if (0 > highDigit)
                         {
-                            if (index1 == 13)
+                            if (b == 13)
                             {
                                 _state = 7;
                             }
                             else
                             {
                                 var local1 = ToString();
-                                throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-16: [" + (local1 != null ? local1 : null) + "] unexpected character code " + index1 + ".");
+                                throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-16: [" + (local1 != null ? local1 : null) + "] unexpected character code " + b + ".");
                             }
                         }
                         else
                         {
-                            hexValue = num3;
+                            hexValue = highDigit;
                             _state = 2;
                         }
 
                         break;
                     case 2:
-                        var num4 = MimeCharacterSets.HexIndex(index1);
-                        if (0 > num4)
+                        var lowDigit = MimeCharacterSets.HexIndex(b);
+                        if (0 > lowDigit)
                         {
                             var local2 = ToString();
-                            throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-15: [" + (local2 != null ? local2 : null) + "] unexpected character code " + index1 + ".");
+                            throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-15: [" + (local2 != null ? local2 : null) + "] unexpected character code " + b + ".");
                         }
                         else
                         {
-                            hexValue = (hexValue << 4) + num4;
+                            hexValue = (hexValue << 4) + lowDigit;
                             _state = 3;
                         }
 
                         break;
                     case 7:
-                        if (index1 == 10)
+                        if (b == 10)
                         {
                             _state = 8;
                         }
@@ -78,10 +78,10 @@ namespace Serialization.MIME.Transforms
                 switch (_state)
                 {
                     case 0:
-                        obuffer[ooffset + num2++] = (byte)index1;
+                        obuffer[ooffset + produced++] = (byte)b;
                         continue;
                     case 3:
-                        obuffer[ooffset + num2++] = (byte)hexValue;
+                        obuffer[ooffset + produced++] = (byte)hexValue;
                         _state = 0;
                         continue;
                     case 8:
@@ -93,8 +93,8 @@ namespace Serialization.MIME.Transforms
             }
 
             _hexValue = hexValue;
-            icount = num1;
-            ocount = num2;
+            icount = consumed;
+            ocount = produced;
         }
     }
 }
@@ -109,22 +109,22 @@ namespace Serialization.MIME.Transforms
 
         public void Transform(byte[] ib, int io, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
-            int num;
+            int consumed;
             var position = ooffset;
-            var num2 = ooffset + ocount;
-            for (num = 0; num < icount && position < num2; ++num)
+            var end = ooffset + ocount;
+            for (consumed = 0; consumed < icount && position < end; ++consumed)
             {
-                var index1 = ib[io + num];
-                if (_column + (ShouldEncode(index1) ? 3 : 1) > 64)
+                var b = ib[io + consumed];
+                if (_column + (ShouldEncode(b) ? 3 : 1) > 64)
                 {
-                    if (position + 3 <= num2)
+                    if (position + 3 <= end)
                     {
                         obuffer[position++] = (byte)61;
                         obuffer[position++] = (byte)13;
                         obuffer[position++] = (byte)10;
                         _column = 0;
                         _whitespace = false;
-                        --num;
+                        --consumed;
                         continue;
                     }
                     else
@@ -134,13 +134,13 @@ namespace Serialization.MIME.Transforms
                 }
                 else
                 {
-                    if (ShouldEncode(index1))
+                    if (ShouldEncode(b))
                     {
-                        if (position + 3 <= num2)
+                        if (position + 3 <= end)
                         {
                             obuffer[position++] = (byte)61;
-                            obuffer[position++] = MimeCharacterSets.HexCharacter(index1 >> 4);
-                            obuffer[position++] = MimeCharacterSets.HexCharacter(index1 & 15);
+                            obuffer[position++] = MimeCharacterSets.HexCharacter(b >> 4);
+                            obuffer[position++] = MimeCharacterSets.HexCharacter(b & 15);
                             _column += 3;
                             _whitespace = false;
                         }
@@ -149,10 +149,10 @@ namespace Serialization.MIME.Transforms
                             break;
                         }
                     }
-                    else if (position < num2)
+                    else if (position < end)
                     {
-                        obuffer[position++] = (byte)index1;
-                        switch (index1)
+                        obuffer[position++] = (byte)b;
+                        switch (b)
                         {
                             case 10:
                             case 13:
@@ -161,7 +161,7 @@ namespace Serialization.MIME.Transforms
                                 break;
                             default:
                                 ++_column;
-                                _whitespace = MimeCharacterSets.IsSpace(index1);
+                                _whitespace = MimeCharacterSets.IsSpace(b);
                                 break;
                         }
                     }
@@ -172,7 +172,7 @@ namespace Serialization.MIME.Transforms
                 }
             }
 
-            icount = num;
+            icount = consumed;
             ocount = position - ooffset;
         }
 
@@ -202,22 +202,22 @@ namespace Serialization.MIME.Transforms
     {
         public void Transform(byte[] ibuffer, int i0, ref int icount, byte[] obuffer, int o0, ref int ocount, bool final)
         {
-            int num1;
-            var num2 = 0;
-            for (num1 = num2; num1 < icount && num2 < ocount; ++num1)
+            int consumed;
+            var produced = 0;
+            for (consumed = 0; consumed < icount && produced < ocount; ++consumed)
             {
-                var v = ibuffer[i0 + num1];
+                var v = ibuffer[i0 + consumed];
                 if (!MimeCharacterSets.IsSevenBitCharacter(v))
                 {
                     var local1 = ToString();
                     throw new Serialization.MIME.Exceptions.MimeCharacterSetException("[" + (local1 != null ? local1 : null) + "] unexpected character " + v.ToString("X2") + ".");
                 }
 
-                obuffer[o0 + num2++] = v;
+                obuffer[o0 + produced++] = v;
             }
 
-            icount = num1;
-            ocount = num2;
+            icount = consumed;
+            ocount = produced;
         }
     }
 }
@@ -231,14 +231,14 @@ namespace Serialization.MIME.Parsers
         public bool Parse(byte[] buffer, int offset, ref int count)
         {
             int index;
-            var num1 = 0;
+            var bomLength = 0;
             for (index = 0; index < count; ++index)
             {
-                int num2 = buffer[offset + index];
+                int b = buffer[offset + index];
                 switch (_state)
                 {
                     case BomContentParser.BomState.Initial:
-                        if (num2 == 239)
+                        if (b == 239)
                         {
                             _state = BomContentParser.BomState.First;
                             break;
@@ -247,7 +247,7 @@ namespace Serialization.MIME.Parsers
                         _state = BomContentParser.BomState.Final;
                         break;
                     case BomContentParser.BomState.First:
-                        if (num2 == 187)
+                        if (b == 187)
                         {
                             _state = BomContentParser.BomState.Second;
                             break;
@@ -256,7 +256,7 @@ namespace Serialization.MIME.Parsers
                         _state = BomContentParser.BomState.Final;
                         break;
                     case BomContentParser.BomState.Second:
-                        if (num2 == 191)
+                        if (b == 191)
                         {
                             _state = BomContentParser.BomState.Match;
                             break;
@@ -270,7 +270,7 @@ namespace Serialization.MIME.Parsers
                 {
                     if (_state == BomContentParser.BomState.Match)
                     {
-                        num1 = index + 1;
+                        bomLength = index + 1;
                         _state = BomContentParser.BomState.Final;
                         break;
                     }
@@ -281,7 +281,7 @@ namespace Serialization.MIME.Parsers
                 }
             }
 
-            count = num1;
+            count = bomLength;
             return _state == BomContentParser.BomState.Final;
         }
 
@@ -318,22 +318,22 @@ namespace Serialization.MIME.Parsers
         public bool Parse(byte[] buffer, int offset, ref int count)
         {
             int index;
-            var num1 = 0;
+            var contentEnd = 0;
             for (index = 0; index < count; ++index)
             {
-                int num2 = buffer[offset + index];
+                int b = buffer[offset + index];
                 switch (_state)
                 {
                     case BoundaryParser.BoundaryState.Initial:
                     case BoundaryParser.BoundaryState.NewLine:
                     case BoundaryParser.BoundaryState.Complete:
-                        if (num2 == 45)
+                        if (b == 45)
                         {
                             SetState(BoundaryParser.BoundaryState.DashOne);
                             break;
                         }
 
-                        if (num2 == 13)
+                        if (b == 13)
                         {
                             SetState(BoundaryParser.BoundaryState.EndOfLine);
                             break;
@@ -342,7 +342,7 @@ namespace Serialization.MIME.Parsers
                         SetState(BoundaryParser.BoundaryState.Content);
                         break;
                     case BoundaryParser.BoundaryState.DashOne:
-                        if (num2 == 45)
+                        if (b == 45)
                         {
                             SetState(BoundaryParser.BoundaryState.Value);
                             break;
@@ -351,11 +351,11 @@ namespace Serialization.MIME.Parsers
                         SetState(BoundaryParser.BoundaryState.Content);
                         break;
                     case BoundaryParser.BoundaryState.Value:
-                        if (MimeCharacterSets.IsBoundaryCharacter(num2))
+                        if (MimeCharacterSets.IsBoundaryCharacter(b))
                         {
                             if (_position < _boundary.Length)
                             {
-                                _boundary[_position++] = (byte)num2;
+                                _boundary[_position++] = (byte)b;
                                 break;
                             }
 
@@ -363,18 +363,18 @@ namespace Serialization.MIME.Parsers
                             break;
                         }
 
-                        if (num2 == 13)
+                        if (b == 13)
                         {
                             SetState(BoundaryParser.BoundaryState.EndOfBoundaryLine);
                             break;
                         }
 
-                        if (MimeCharacterSets.IsSpace(num2))
+                        if (MimeCharacterSets.IsSpace(b))
                             break;
                         SetState(BoundaryParser.BoundaryState.Content);
                         break;
                     case BoundaryParser.BoundaryState.Content:
-                        if (num2 == 13)
+                        if (b == 13)
                         {
                             SetState(BoundaryParser.BoundaryState.EndOfLine);
                             break;
@@ -383,7 +383,7 @@ namespace Serialization.MIME.Parsers
                         break;
                     case BoundaryParser.BoundaryState.EndOfLine:
                     case BoundaryParser.BoundaryState.EndOfBoundaryLine:
-                        if (num2 == 10)
+                        if (b == 10)
                         {
                             if (_state == BoundaryParser.BoundaryState.EndOfBoundaryLine)
                             {
@@ -419,22 +419,22 @@ namespace Serialization.MIME.Parsers
 
                 if (_state == BoundaryParser.BoundaryState.Content)
                 {
-                    num1 = index + 1;
+                    contentEnd = index + 1;
                 }
             }
 
-            var flag = _state == BoundaryParser.BoundaryState.Complete;
+            var complete = _state == BoundaryParser.BoundaryState.Complete;
             if (Left)
             {
                 count = index;
             }
             else
             {
-                count = num1;
+                count = contentEnd;
                 SetState(BoundaryParser.BoundaryState.NewLine);
             }
 
-            return flag;
+            return complete;
         }
 
         public void Clear()
@@ -496,13 +496,13 @@ namespace Serialization.MIME.Parsers
 
         protected override bool OnBoundaryFound(string boundary)
         {
-            var flag = _mpc.CheckBoundary(boundary, _index == 0);
-            if (flag)
+            var matches = _mpc.CheckBoundary(boundary, _index == 0);
+            if (matches)
             {
                 ++_index;
             }
 
-            return flag;
+            return matches;
         }
     }
 }
@@ -534,10 +534,10 @@ namespace Serialization.MIME.Parsers
 
         public bool Read(byte[] ibuffer, int ioffset, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
-            var flag = Parse(ibuffer, ioffset, ref icount);
+            var complete = Parse(ibuffer, ioffset, ref icount);
             icount = Math.Min(icount, ocount);
             Transform.Transform(ibuffer, ioffset, ref icount, obuffer, ooffset, ref ocount, final);
-            return flag;
+            return complete;
         }
 
         protected override bool OnBoundaryFound(string boundary)
@@ -612,9 +612,9 @@ namespace Serialization.MIME.Parsers
         {
             if (next == HeaderContentParser.HeaderState.None || _state == next)
                 return;
-            var state = _state;
+            var previous = _state;
             _state = next;
-            if (state == HeaderContentParser.HeaderState.StartOfLine && next != HeaderContentParser.HeaderState.FieldValue && _fieldname != null)
+            if (previous == HeaderContentParser.HeaderState.StartOfLine && next != HeaderContentParser.HeaderState.FieldValue && _fieldname != null)
             {
                 _mpc.AddHeader(_fieldname, ConvertBuffer());
                 _fieldname = null;
@@ -712,8 +712,8 @@ namespace Serialization.MIME.Parsers
 
         HeaderContentParser.HeaderState Unexpected(int b)
         {
-            string str = b < 32 || b > 126 ? "0x" + b.ToString("X2") : ((char)b).ToString().Quote(Common.QuoteFormat.SingleQuoteEscapeDuplicate);
-            Exception ex = new Serialization.MIME.Exceptions.MimeHeaderParsingException("E2349-03: MIME unexpected character " + str + " in state [" + _state.ToString() + "] position 0x" + _position.ToString("X") + ".");
+            string character = b < 32 || b > 126 ? "0x" + b.ToString("X2") : ((char)b).ToString().Quote(Common.QuoteFormat.SingleQuoteEscapeDuplicate);
+            Exception ex = new Serialization.MIME.Exceptions.MimeHeaderParsingException("E2349-03: MIME unexpected character " + character + " in state [" + _state.ToString() + "] position 0x" + _position.ToString("X") + ".");
             _mpc.ParsingError(this, ex);
             return HeaderContentParser.HeaderState.Failed;
         }
@@ -727,9 +727,9 @@ namespace Serialization.MIME.Parsers
         string ConvertBuffer()
         {
             var encoding = EnableUTF8 ? System.Text.Encoding.UTF8 : System.Text.Encoding.ASCII;
-            var str = encoding.GetString(_buffer.ToArray());
+            var value = encoding.GetString(_buffer.ToArray());
             _buffer.SetLength(0L);
-            return str;
+            return value;
         }
 
         enum HeaderState
@@ -804,20 +804,20 @@ namespace Serialization.MIME.Implementation.ReadStream
 
         public override byte[] GetDigest(string algorithm, string method)
         {
-            byte[] numArray;
+            byte[] digest;
             var digestor = GetDigestor(algorithm, method);
             if (digestor != null)
             {
-                numArray = digestor.Value;
+                digest = digestor.Value;
             }
             else
             {
                 var local1 = ToString();
                 Warning("W3101-11: MIME stream [" + (local1 != null ? local1 : null) + "] digest " + algorithm + ":" + method + " unavailable.");
-                numArray = null;
+                digest = null;
             }
 
-            return numArray;
+            return digest;
         }
 
         Serialization.MIME.Abstract.Digestor GetDigestor(string algorithm, string method, bool create = false)
@@ -948,10 +948,10 @@ namespace Serialization.MIME.Headers
             : base(key, value)
         {
             var headerParser = new HeaderParser(value, true);
-            string str1;
-            var str2 = string.Empty;
-            while (headerParser.TryRead<Common.Tokens.GeneralString>(out str1)) str2 += str1;
-            Mechanism = str2.ToLower();
+            string token;
+            var mechanism = string.Empty;
+            while (headerParser.TryRead<Common.Tokens.GeneralString>(out token)) mechanism += token;
+            Mechanism = mechanism.ToLower();
         }
 
         public static ContentTransferEncodingHeader Base64TransferEncodingHeader => new ContentTransferEncodingHeader(Tag, "base64");
@@ -1055,8 +1055,8 @@ namespace Serialization.MIME.Headers
 
         string[] ValidateSeparated(string attribute, char separator)
         {
-            var attribute1 = Attributes[attribute];
-            var strArray = attribute1 == null ? new string[0] : attribute1.Split(separator);
+            var attributeValue = Attributes[attribute];
+            var strArray = attributeValue == null ? new string[0] : attributeValue.Split(separator);
             return strArray;
         }
     }
