@@ -37,8 +37,7 @@ namespace Serialization.MIME.Transforms
                             }
                             else
                             {
-                                var local1 = ToString();
-                                throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-16: [" + (local1 != null ? local1 : null) + "] unexpected character code " + b + ".");
+                                throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-16: [" + ToString() + "] unexpected character code " + b + ".");
                             }
                         }
                         else
@@ -52,8 +51,7 @@ namespace Serialization.MIME.Transforms
                         var lowDigit = MimeCharacterSets.HexIndex(b);
                         if (0 > lowDigit)
                         {
-                            var local2 = ToString();
-                            throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-15: [" + (local2 != null ? local2 : null) + "] unexpected character code " + b + ".");
+                            throw new Serialization.MIME.Exceptions.MimeEncodingException("E2590-15: [" + ToString() + "] unexpected character code " + b + ".");
                         }
                         else
                         {
@@ -209,8 +207,7 @@ namespace Serialization.MIME.Transforms
                 var v = ibuffer[i0 + consumed];
                 if (!MimeCharacterSets.IsSevenBitCharacter(v))
                 {
-                    var local1 = ToString();
-                    throw new Serialization.MIME.Exceptions.MimeCharacterSetException("[" + (local1 != null ? local1 : null) + "] unexpected character " + v.ToString("X2") + ".");
+                    throw new Serialization.MIME.Exceptions.MimeCharacterSetException("[" + ToString() + "] unexpected character " + v.ToString("X2") + ".");
                 }
 
                 obuffer[o0 + produced++] = v;
@@ -812,8 +809,7 @@ namespace Serialization.MIME.Implementation.ReadStream
             }
             else
             {
-                var local1 = ToString();
-                Warning("W3101-11: MIME stream [" + (local1 != null ? local1 : null) + "] digest " + algorithm + ":" + method + " unavailable.");
+                Warning("W3101-11: MIME stream [" + ToString() + "] digest " + algorithm + ":" + method + " unavailable.");
                 digest = null;
             }
 
@@ -1056,8 +1052,7 @@ namespace Serialization.MIME.Headers
         string[] ValidateSeparated(string attribute, char separator)
         {
             var attributeValue = Attributes[attribute];
-            var strArray = attributeValue == null ? new string[0] : attributeValue.Split(separator);
-            return strArray;
+            return attributeValue == null ? new string[0] : attributeValue.Split(separator);
         }
     }
 }
