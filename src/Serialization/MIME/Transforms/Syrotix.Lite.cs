@@ -113,7 +113,7 @@ namespace Serialization.MIME.Transforms
             for (consumed = 0; consumed < icount && position < end; ++consumed)
             {
                 var b = ib[io + consumed];
-                if (_column + (ShouldEncode(b) ? 3 : 1) > 64)
+                if (_column + (ShouldEncode(b) ? 3 : 1) > MaximumLineLength)
                 {
                     if (position + 3 <= end)
                     {
