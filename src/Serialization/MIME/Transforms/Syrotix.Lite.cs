@@ -105,14 +105,14 @@ namespace Serialization.MIME.Transforms
         bool _whitespace;
         public const int MaximumLineLength = 64;
 
-        public void Transform(byte[] ib, int io, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
+        public void Transform(byte[] ibuffer, int ioffset, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
             int consumed;
             var position = ooffset;
             var end = ooffset + ocount;
             for (consumed = 0; consumed < icount && position < end; ++consumed)
             {
-                var b = ib[io + consumed];
+                var b = ibuffer[ioffset + consumed];
                 if (_column + (ShouldEncode(b) ? 3 : 1) > MaximumLineLength)
                 {
                     if (position + 3 <= end)
@@ -198,19 +198,19 @@ namespace Serialization.MIME.Transforms
 {
     internal class SevenBitEncodeTransform : IMimeTransferEncodingTransform
     {
-        public void Transform(byte[] ibuffer, int i0, ref int icount, byte[] obuffer, int o0, ref int ocount, bool final)
+        public void Transform(byte[] ibuffer, int ioffset, ref int icount, byte[] obuffer, int ooffset, ref int ocount, bool final)
         {
             int consumed;
             var produced = 0;
             for (consumed = 0; consumed < icount && produced < ocount; ++consumed)
             {
-                var v = ibuffer[i0 + consumed];
+                var v = ibuffer[ioffset + consumed];
                 if (!MimeCharacterSets.IsSevenBitCharacter(v))
                 {
                     throw new Serialization.MIME.Exceptions.MimeCharacterSetException("[" + ToString() + "] unexpected character " + v.ToString("X2") + ".");
                 }
 
-                obuffer[o0 + produced++] = v;
+                obuffer[ooffset + produced++] = v;
             }
 
             icount = consumed;
