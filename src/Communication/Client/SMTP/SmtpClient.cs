@@ -369,9 +369,9 @@ namespace Communication.Client.SMTP {
       // (2 - not at the begining of a line)
 
       int i, j;
-      int lenght1 = offset + length;
+      int end = offset + length;
       i = j = offset;
-      for (; i < lenght1; ++i) {
+      for (; i < end; ++i) {
         char c = (char)buffer[i];
 
         if (state == 0) { // empty line
