@@ -76,7 +76,7 @@ namespace Communication.Server.HTTP
                 {
                     // Providers are tried in the order added; type bindings are consulted only
                     // when none answers.
-                    foreach (IServiceProvider provider in _services2)
+                    foreach (IServiceProvider provider in _serviceproviders)
                     {
                         service = provider.GetService(stype);
 
@@ -87,7 +87,7 @@ namespace Communication.Server.HTTP
                     }
 
                     if (service == null)
-                    { _services1.TryGetValue(stype, out service); }
+                    { _servicebindings.TryGetValue(stype, out service); }
                 }
             }
 
@@ -102,14 +102,14 @@ namespace Communication.Server.HTTP
             { throw new System.ArgumentException(); }
         }
 
-        private readonly Dictionary<Type, Object> _services1 = new Dictionary<Type, object>();
-        private readonly List<IServiceProvider> _services2 = new List<IServiceProvider>();
+        private readonly Dictionary<Type, Object> _servicebindings = new Dictionary<Type, object>();
+        private readonly List<IServiceProvider> _serviceproviders = new List<IServiceProvider>();
 
         public void AddService(IServiceProvider service)
         {
             lock (_syncroot)
             {
-                _services2.Add(service);
+                _serviceproviders.Add(service);
             }
         }
 
@@ -266,12 +266,12 @@ namespace Communication.Server.HTTP
         {
             lock (_syncroot)
             {
-                if (_services1.ContainsKey(serviceType))
+                if (_servicebindings.ContainsKey(serviceType))
                 {
                     Common.Log.Warning("[BasicWebSessionManager] overwriting service binding [{0}].", serviceType.FullName);
                 }
 
-                _services1[serviceType] = obj;
+                _servicebindings[serviceType] = obj;
             }
         }
 
