@@ -66,7 +66,7 @@ namespace Communication.Client.WebSocket {
                             long limit = currentframe.PayloadOffset + currentframe.PayloadLength;
                             // Example: a 2-byte header and a 10-byte payload give a limit of 12;
                             // at position 5 at most 7 bytes are returned.
-                            long remaining = limit - (long)Position;
+                            long remaining = limit - Position;
                             count = (int)Math.Min(remaining, (long)count);
                             // Index into the payload, so the masking key stays aligned when a
                             // frame is read in several calls.
@@ -136,7 +136,7 @@ namespace Communication.Client.WebSocket {
                                     byte[] bytes = Buffer.GetBuffer();
                                     // Any bytes of the following frame are shifted to offset 0 in
                                     // the same backing array, without a new allocation.
-                                    Array.Copy(bytes, (long)Position, bytes, 0, framesize);
+                                    Array.Copy(bytes, Position, bytes, 0, framesize);
                                     Buffer.SetLength(framesize);
                                 }
                             else

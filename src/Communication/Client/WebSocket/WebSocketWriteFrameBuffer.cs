@@ -107,7 +107,7 @@ namespace Communication.Client.WebSocket {
                         }
                     else
                         {
-                            WriteByte((byte)(payloadlengthcode));
+                            WriteByte(payloadlengthcode);
                         }
                     if (0 < lengthbytecount)
                         {
@@ -130,7 +130,7 @@ namespace Communication.Client.WebSocket {
                             // bytes unmasked.
                             for (int count = 0; count < payloadlength; count++, index++)
                                 {
-                                    array[index] ^= (byte)(maskingkey[count & 3]);
+                                    array[index] ^= maskingkey[count & 3];
                                 }
                         }
                     // Clear the buffer for the next frame.
