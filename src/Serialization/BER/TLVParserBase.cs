@@ -29,7 +29,7 @@ namespace Serialization.BER
                 var b = _stack.Peek();
                 if (b.Tag.IsConstructed)
                 {
-                    if (b.Limit <= _p1)
+                    if (b.Limit <= _position)
                     {
                         Tag = b.Tag;
                         _stack.Pop();
@@ -39,28 +39,28 @@ namespace Serialization.BER
                 }
                 else
                 {
-                    _p1 = b.Limit;
+                    _position = b.Limit;
                     _stack.Pop();
                 }
             }
-            for (; (_p1 < _data.Length)
+            for (; (_position < _data.Length)
                  && (TLVParseEvent.READ == Event)
-                 ; _p1++)
+                 ; _position++)
             {
                 var step = 0;
-                var b = _data[_p1];
+                var b = _data[_position];
                 switch (_state)
                 {
                     case State.Initial:
                         {
-                            _p0 = _p1;
+                            _tagStart = _position;
                             if (0x1f == (0x1f & b))
                             {
                                 _state = State.AdditionalTagBytes;
                             }
                             else
                             {
-                                Tag = Tag.Parse(Mode, _data, _p0, 1);
+                                Tag = Tag.Parse(Mode, _data, _tagStart, 1);
                                 _state = State.LengthField0;
                             }
                             break;
@@ -69,7 +69,7 @@ namespace Serialization.BER
                         {
                             if (0 == (0x80 & b))
                             {
-                                Tag = Tag.Parse(Mode, _data, _p0, _p1 - _p0 + 1);
+                                Tag = Tag.Parse(Mode, _data, _tagStart, _position - _tagStart + 1);
                                 _state = State.LengthField0;
                             }
                             break;
@@ -104,14 +104,14 @@ namespace Serialization.BER
                 {
                     case 1:
                         {
-                            _stack.Push(new Bucket(Tag, _p1 + 1, _length));
+                            _stack.Push(new Bucket(Tag, _position + 1, _length));
                             _state = State.Initial;
                             Event = Tag.IsConstructed ? TLVParseEvent.ENTER : TLVParseEvent.EMIT;
                             break;
                         }
                 }
             }
-            if (TLVParseEvent.READ == Event && _p1 == _data.Length && State.Initial == _state && 0 == _stack.Count)
+            if (TLVParseEvent.READ == Event && _position == _data.Length && State.Initial == _state && 0 == _stack.Count)
             {
                 Event = TLVParseEvent.EOF;
             }
@@ -146,7 +146,7 @@ namespace Serialization.BER
         {
             _state = State.Initial;
             _data = value;
-            _p1 = 0;
+            _position = 0;
         }
 
         private byte[] GetValue()
@@ -180,7 +180,7 @@ namespace Serialization.BER
         #endregion
         #region PrivateFields
         byte[] _data;
-        int _p0, _p1;
+        int _tagStart, _position;
         int _lengthBytes, _length;
         State _state;
         Stack<Bucket> _stack;
