@@ -790,7 +790,7 @@ namespace Security.KeyStores.Managed
 		{
 			using (new MethodContext(this))
 			{
-				var céci = ImportKey(sephin);
+				var sephi = ImportKey(sephin);
 				var cui = ImportKey(cin);
 				var G = Domain.G;
 
@@ -802,7 +802,7 @@ namespace Security.KeyStores.Managed
 
 				var yP = y * G;
 
-				var szpoint = (céci.Private * y) * q;
+				var szpoint = (sephi.Private * y) * q;
 
 				var szvalue = szpoint.X.ToBigInteger() * alpha;
 
@@ -818,11 +818,11 @@ namespace Security.KeyStores.Managed
 			using (new MethodContext(this))
 			{
 				var cui = ImportKey(cin);
-				var céci = ImportKey(sephin);
+				var sephi = ImportKey(sephin);
 
 				var mv = ECPoint.Uncompress(Domain, rin);
 
-				var x = (cui.Private * céci.Private) * mv;
+				var x = (cui.Private * sephi.Private) * mv;
 
 				var casit = BigIntegerEncoding.DecodeOctetString(sin);
 				var c = (new FieldElement(cui.Domain.Group, x.X.ToBigInteger()).modularInverse()) * casit;
@@ -865,14 +865,14 @@ namespace Security.KeyStores.Managed
 			using (new MethodContext(this))
 			{
 				var cui = ImportKey(cin);
-				var céci = ImportKey(sephin);
+				var sephi = ImportKey(sephin);
 
 				var g = DeriveAC(ac);
 				var alpha = DeriveVerificationValue(ph1);
 
 				var G = Domain.G;
 
-				var nvckpoint = ((g + céci.Private) * alpha) * G;
+				var nvckpoint = ((g + sephi.Private) * alpha) * G;
 
 				rout = nvckpoint.Compress(false);
 			}
