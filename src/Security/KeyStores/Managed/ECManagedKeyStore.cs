@@ -711,12 +711,12 @@ namespace Security.KeyStores.Managed
 
 		#endregion
 
-		private byte[] CalculatePasswordSalt(string upn, byte[] a1, int n)
+		private byte[] CalculatePasswordSalt(string upn, byte[] salt, int n)
 		{
 			var x = new byte[n];
 
 			for (var i = 0; i < n; i++)
-				x[i] = a1[i];
+				x[i] = salt[i];
 
 			var bufin = Encoding.UTF8.GetBytes(upn);
 
@@ -741,21 +741,21 @@ namespace Security.KeyStores.Managed
 			{
 				var l = Domain.LBytes;
 
-				var a1 = a.Extract(0, l);
+				var salt = a.Extract(0, l);
 
 				var ba = a.Extract(l, l);
 
-				var kd = CalculatePasswordSalt(upn, a1, l);
+				var kd = CalculatePasswordSalt(upn, salt, l);
 
 				var qd = DigestFactory.DeriveBytesRfc2898(password, kd, 1000);
 
-				var a0 =qd.GetBytes(l);
+				var mask =qd.GetBytes(l);
 
 				var bb = new byte[l];
 
 				for (var i = 0; i < l; i++)
 				{
-					bb[i] = (byte)(ba[i] ^ a0[i]);
+					bb[i] = (byte)(ba[i] ^ mask[i]);
 				}
 
 				var keyout = new ECKeyObject(this, BigIntegerEncoding.DecodeOctetString(bb));
