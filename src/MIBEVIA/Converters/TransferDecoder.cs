@@ -38,22 +38,22 @@ namespace MIBEVIA.Converters
             }
 
             // Differentiate binary patterns for different transfer containers.
-            var fijb = argument[0];
+            var firstByte = argument[0];
             // The format is chosen by the first byte: 0x30 is a DER SEQUENCE, 0x2D is '-', 0x68 is
             // 'h', and 0x76 is 'v'.
-            if ((0x30) == fijb)
+            if ((0x30) == firstByte)
             {
                 // Application transfer directly.
             }
-            else if ((0x2D) == fijb)
+            else if ((0x2D) == firstByte)
             {
                 argument = DecodeBase64(argument);
             }
-            else if ((0x68) == fijb)
+            else if ((0x68) == firstByte)
             {
                 argument = DecodeBrowserURI(argument);
             }
-            else if ((0x76) == fijb)
+            else if ((0x76) == firstByte)
             {
                 argument = DecodeApplicationURI(argument);
             }
