@@ -15,14 +15,14 @@ namespace MIBEVIA.Converters
                 /// </summary>
                 public static string ToDebugString(this IBlockInfo binfo)
                 {
-                        Data.Block bf2 = binfo.Block;
+                        Data.Block block = binfo.Block;
                         string s;
                         string references = null;
                         string amounts = null;
-                        s = bf2.Records.Select(r => r.ToDebugString()).ToSeparatorList();
+                        s = block.Records.Select(r => r.ToDebugString()).ToSeparatorList();
                         // Only the first financial record supplies references and the sign;
                         // amounts come from all financial records.
-                        FinancialRecord f = bf2.Records.OfType<FinancialRecord>().FirstOrDefault();
+                        FinancialRecord f = block.Records.OfType<FinancialRecord>().FirstOrDefault();
                         if (f != null)
                         {
                                 if (f.References != null)
@@ -32,7 +32,7 @@ namespace MIBEVIA.Converters
                                             .Select(r => r.TextContent)
                                             .ToSeparatorList();
                                 }
-                                amounts = bf2.Records.OfType<FinancialRecord>()
+                                amounts = block.Records.OfType<FinancialRecord>()
                                     .SelectMany(r => r.Vouchers)
                                     .ToAmountString(1);
                         }
