@@ -47,8 +47,8 @@ namespace Security
         /// </summary>
         private ISecurityPrincipal GetPrincipal()
         {
-            if (!_sp.TryGetService<ISecurityPrincipal>(out var pxl)) throw new SecurityServiceUnavailableException($"E2033-01: service provider [{_sp}] does not support [{nameof(ISecurityPrincipal)}].");
-            return pxl;
+            if (!_sp.TryGetService<ISecurityPrincipal>(out var principal)) throw new SecurityServiceUnavailableException($"E2033-01: service provider [{_sp}] does not support [{nameof(ISecurityPrincipal)}].");
+            return principal;
         }
     }
 }

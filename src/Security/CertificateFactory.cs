@@ -21,9 +21,9 @@ namespace Security
             key = key ?? throw new ArgumentNullException();
             upn = upn ?? throw new ArgumentNullException();
 
-            var pxl = new ECICertificateFactory().CreateNew();
-            pxl.AddChainEntry(new ECIC.Elements.ImplicitCertificate { UPN = upn, Gamma = key.RawData });
-            var cer = pxl.Accept(store, key);
+            var certificate = new ECICertificateFactory().CreateNew();
+            certificate.AddChainEntry(new ECIC.Elements.ImplicitCertificate { UPN = upn, Gamma = key.RawData });
+            var cer = certificate.Accept(store, key);
 
             // ++++++++++++++++++++ NOTE ++++++++++++++++++++
             // We have to self-validate the pre-certificate just in the case it contains no self-entry in its certification chain and would break fingerprint calculations.

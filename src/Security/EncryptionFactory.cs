@@ -18,14 +18,14 @@ namespace Security
         {
             MemoryStream ms = new MemoryStream(data);
             var method = (SecuritySerializationIdentifier)(Int32)ms.ReadVarInteger();
-            IEncryptionKeyHandle pxl;
+            IEncryptionKeyHandle key;
             switch (method)
             {
-                case SecuritySerializationIdentifier.KeyCryptogram1675: pxl = new KeyCryptogram2(sp); break;
+                case SecuritySerializationIdentifier.KeyCryptogram1675: key = new KeyCryptogram2(sp); break;
                 default: throw new NotSupportedException($"E2405-16: cryptogram type {method} was not supported.");
             }
-            pxl.ImportCryptogram(data);
-            return pxl;
+            key.ImportCryptogram(data);
+            return key;
         }
         public ISymmetricKeyHandle CreateOriginalDigestSymmetricKey(byte[] originaldigest) => new OriginalDigestSymmetricKey(originaldigest);
     }

@@ -34,8 +34,8 @@ namespace Security
                 lock (_syncroot) types = _types.ToList();
                 // Each registered type needs a public parameterless constructor or Activator
                 // throws during enumeration.
-                var pxl = types.Select(t => Activator.CreateInstance(t)).OfType<KeyStoreConfiguration>();
-                return pxl;
+                var configurations = types.Select(t => Activator.CreateInstance(t)).OfType<KeyStoreConfiguration>();
+                return configurations;
             }
         }
         public static KeyStoreConfiguration Default => new DefaultLocalFileKeyStoreConfiguration();

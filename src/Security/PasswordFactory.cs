@@ -16,15 +16,15 @@ namespace Security
         {
             // Argument: <scheme>:<contents>
             var parts = argument.Split(new Char[] { ':' }, 2, StringSplitOptions.RemoveEmptyEntries);
-            IPasswordHandle pxl;
+            IPasswordHandle password;
             switch (parts[0])
             {
                 // "password" or "password:" give an empty password because empty entries are
                 // dropped.
-                case "password": pxl = new PlainTextPassword(parts.Skip(1).FirstOrDefault() ?? String.Empty); break;
+                case "password": password = new PlainTextPassword(parts.Skip(1).FirstOrDefault() ?? String.Empty); break;
                 default: throw new NotSupportedException($"E4661-08: password scheme {parts[0].Quote()} was not supported.");
             }
-            return pxl;
+            return password;
         }
         /// <summary>
         ///  Create a plain-text password.
