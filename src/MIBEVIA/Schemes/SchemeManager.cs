@@ -275,10 +275,8 @@ namespace MIBEVIA.Schemes
 
         public async Task<bool> IsBailmentAccount(byte[] accountidentifier)
         {
-            bool yay = false;
             var manifest = await GetManifest();
-            yay = manifest.IsBailmentAccount(accountidentifier);
-            return yay;
+            return manifest.IsBailmentAccount(accountidentifier);
         }
 
         public Task<string[]> GetEndpoints()
@@ -634,11 +632,9 @@ namespace MIBEVIA.Schemes
 
         public bool IsBailmentAccount(byte[] accountidentifier)
         {
-            var yay = false;
             var hex = accountidentifier.ToHex(0, int.MaxValue);
             var xpath = $"/u:SchemeManifest/u:BailmentAccount[@ID={hex.Quote()}]";
-            yay = SelectSingleNode(xpath, NM) != null;
-            return yay;
+            return SelectSingleNode(xpath, NM) != null;
         }
 
         private string NormalizeString(string s)
