@@ -512,7 +512,7 @@ namespace MIBEVIA.Schemes
 
         public bool AddCredential(ICredential credential)
         {
-            bool yay = false;
+            bool added = false;
             if (DocumentElement.LocalName != "ServiceDirectory")
             {
                 throw new InvalidOperationException("E5063-18: not a service-directory.");
@@ -537,9 +537,9 @@ namespace MIBEVIA.Schemes
                 e.SetAttribute("ServiceKind", credential.ServiceKind.ToString());
                 e.InnerText = $"\n{credential.ToBase64()}\n";
                 DocumentElement.AppendChild(e);
-                yay = true;
+                added = true;
             }
-            return yay;
+            return added;
         }
 
         public void AddCredentials(IEnumerable<ICredential> credentials)
