@@ -26,66 +26,66 @@ namespace Security.Serialization.Stubs
 				case "BeginPasswordActivation":
 					{
 						byte[] data = request.Get<byte[]>();
-						// The discard keys are still read so the elements after them line up with
+						// The keys are read in order so the elements after them line up with
 						// their positions.
-						Key discard0 = request.Get<Key>();
-						Key discard1 = request.Get<Key>();
+						Key c = request.Get<Key>();
+						Key seph = request.Get<Key>();
 						byte[] v, r2;
 						// v before r2, matching the order the proxy is expected to read them.
-						target.BeginPasswordActivation(data, discard0, discard1, out v, out r2);
+						target.BeginPasswordActivation(data, c, seph, out v, out r2);
 						response.Set(v);
 						response.Set(r2);
 						break;
 					}
 				case "DecryptPasswordActivation":
 					{
-						Key R1 = request.Get<Key>();
-						Key discard0 = request.Get<Key>();
+						Key c = request.Get<Key>();
+						Key seph = request.Get<Key>();
 						byte[] s2 = request.Get<byte[]>();
 						byte[] encrypted = request.Get<byte[]>();
-						Key key = target.DecryptPasswordActivation(R1, discard0, s2, encrypted);
+						Key key = target.DecryptPasswordActivation(c, seph, s2, encrypted);
 						response.Set(key);
 						break;
 					}
 				case "ContinuePasswordActivation":
 					{
 						byte[] data = request.Get<byte[]>();
-						Key S1 = request.Get<Key>();
-						Key discard1 = request.Get<Key>();
-						string password = request.Get<string>();
+						Key c = request.Get<Key>();
+						Key seph = request.Get<Key>();
+						string ac = request.Get<string>();
 						byte[] encrypted;
 						// The out value is the only result sent back.
-						target.ContinuePasswordActivation(data, S1, discard1, password, out encrypted);
+						target.ContinuePasswordActivation(data, c, seph, ac, out encrypted);
 						response.Set(encrypted);
 						break;
 					}
 				case "VerifyPasswordActivation":
 					{
-						Key Rout1 = request.Get<Key>();
-						Key Se1 = request.Get<Key>();
-						Key discard1 = request.Get<Key>();
-						string password = request.Get<string>();
-						byte[] Su1 = request.Get<byte[]>();
-						bool rvalue = target.VerifyPasswordActivation(Rout1, Se1, discard1, password, Su1);
+						Key c = request.Get<Key>();
+						Key key = request.Get<Key>();
+						Key seph = request.Get<Key>();
+						string ac = request.Get<string>();
+						byte[] ver = request.Get<byte[]>();
+						bool rvalue = target.VerifyPasswordActivation(c, key, seph, ac, ver);
 						response.Set(rvalue);
 						break;
 					}
 				case "Decrypt":
 					{
-						Key discard0 = request.Get<Key>();
+						Key keyin = request.Get<Key>();
 						byte[] b = request.Get<byte[]>();
 						byte[] c = request.Get<byte[]>();
-						Key key = target.Decrypt(discard0, b, c);
+						Key key = target.Decrypt(keyin, b, c);
 						response.Set(key);
 						break;
 					}
 				case "CreatePasswordVerifier":
 					{
 						byte[] data = request.Get<byte[]>();
-						Key M1 = request.Get<Key>();
-						Key discard1 = request.Get<Key>();
+						Key c = request.Get<Key>();
+						Key seph = request.Get<Key>();
 						byte[] x2, v;
-						target.CreatePasswordVerifier(data, M1, discard1, out x2, out v);
+						target.CreatePasswordVerifier(data, c, seph, out x2, out v);
 						// x2 before v, in the call's output order.
 						response.Set(x2);
 						response.Set(v);
@@ -103,9 +103,9 @@ namespace Security.Serialization.Stubs
 					}
 				case "ComputePasswordVerificationKey":
 					{
-						Key discard0 = request.Get<Key>();
+						Key c = request.Get<Key>();
 						byte[] v = request.Get<byte[]>();
-						Key rvalue = target.ComputePasswordVerificationKey(discard0, v);
+						Key rvalue = target.ComputePasswordVerificationKey(c, v);
 						response.Set(rvalue);
 						break;
 					}
