@@ -25,15 +25,15 @@ namespace Security.Serialization.Stubs
 			{
 				case "Open":
 					{
-						byte[] authorization = request.Get<byte[]>();
-						Key cvcert = target.Open(authorization);
-						response.Set(cvcert);
+						byte[] keyid = request.Get<byte[]>();
+						Key key = target.Open(keyid);
+						response.Set(key);
 						break;
 					}
 				case "OpenStatic":
 					{
-						string password = request.Get<string>();
-						Key rootkey = target.OpenStatic(password);
+						string label = request.Get<string>();
+						Key rootkey = target.OpenStatic(label);
 						response.Set(rootkey);
 						break;
 					}
@@ -71,16 +71,16 @@ namespace Security.Serialization.Stubs
 				case "Save":
 					{
 						Key key = request.Get<Key>();
-						string password = request.Get<string>();
-						target.Save(key, password);
+						string label = request.Get<string>();
+						target.Save(key, label);
 						break;
 					}
 				case "SetExportable":
 					{
 						Key key = request.Get<Key>();
 						// A BOOLEAN element decodes as bool, so it matches directly.
-						bool yesno = request.Get<bool>();
-						target.SetExportable(key, yesno);
+						bool exportable = request.Get<bool>();
+						target.SetExportable(key, exportable);
 						break;
 					}
 				case "IsExportable":

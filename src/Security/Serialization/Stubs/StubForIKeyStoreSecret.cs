@@ -32,8 +32,8 @@ namespace Security.Serialization.Stubs
 					}
 				case "CreateStatic":
 					{
-						string password = request.Get<string>();
-						Key key = target.CreateStatic(password);
+						string label = request.Get<string>();
+						Key key = target.CreateStatic(label);
 						response.Set(key);
 						break;
 					}
