@@ -176,7 +176,7 @@ namespace MIBEVIA.Security {
 
 			// WhenAll keeps input order, so validv[j] belongs to signatures[j].
 			var validv = await System.Threading.Tasks.Task.WhenAll(
-				signatures.Select(async s => await VerfiySignature(s))
+				signatures.Select(async s => await VerifySignature(s))
 				);
 
 			for (int j=0; j<signatures.Count; ++j) {
@@ -325,7 +325,7 @@ namespace MIBEVIA.Security {
 
 		}
 
-		async Task<SignatureStatus> VerfiySignature(Signature s) {
+		async Task<SignatureStatus> VerifySignature(Signature s) {
 
 			var result = new SignatureStatus();
 
