@@ -30,20 +30,20 @@ namespace Security.Serialization.Stubs
 						// their positions.
 						Key c = request.Get<Key>();
 						Key seph = request.Get<Key>();
-						byte[] v, r2;
-						// v before r2, matching the order the proxy is expected to read them.
-						target.BeginPasswordActivation(data, c, seph, out v, out r2);
-						response.Set(v);
-						response.Set(r2);
+						byte[] r, s;
+						// r before s, matching the order the proxy is expected to read them.
+						target.BeginPasswordActivation(data, c, seph, out r, out s);
+						response.Set(r);
+						response.Set(s);
 						break;
 					}
 				case "DecryptPasswordActivation":
 					{
 						Key c = request.Get<Key>();
 						Key seph = request.Get<Key>();
-						byte[] s2 = request.Get<byte[]>();
-						byte[] encrypted = request.Get<byte[]>();
-						Key key = target.DecryptPasswordActivation(c, seph, s2, encrypted);
+						byte[] c1 = request.Get<byte[]>();
+						byte[] c2 = request.Get<byte[]>();
+						Key key = target.DecryptPasswordActivation(c, seph, c1, c2);
 						response.Set(key);
 						break;
 					}
@@ -53,10 +53,10 @@ namespace Security.Serialization.Stubs
 						Key c = request.Get<Key>();
 						Key seph = request.Get<Key>();
 						string ac = request.Get<string>();
-						byte[] encrypted;
+						byte[] r;
 						// The out value is the only result sent back.
-						target.ContinuePasswordActivation(data, c, seph, ac, out encrypted);
-						response.Set(encrypted);
+						target.ContinuePasswordActivation(data, c, seph, ac, out r);
+						response.Set(r);
 						break;
 					}
 				case "VerifyPasswordActivation":
@@ -84,28 +84,28 @@ namespace Security.Serialization.Stubs
 						byte[] data = request.Get<byte[]>();
 						Key c = request.Get<Key>();
 						Key seph = request.Get<Key>();
-						byte[] x2, v;
-						target.CreatePasswordVerifier(data, c, seph, out x2, out v);
-						// x2 before v, in the call's output order.
-						response.Set(x2);
-						response.Set(v);
+						byte[] r, s;
+						target.CreatePasswordVerifier(data, c, seph, out r, out s);
+						// r before s, in the call's output order.
+						response.Set(r);
+						response.Set(s);
 						break;
 					}
 				case "VerifyPasswordLogin":
 					{
-						Key R1 = request.Get<Key>();
-						Key R2 = request.Get<Key>();
-						byte[] M = request.Get<byte[]>();
-						byte[] S = request.Get<byte[]>();
-						bool rvalue = target.VerifyPasswordLogin(R1, R2, M, S);
+						Key c = request.Get<Key>();
+						Key key = request.Get<Key>();
+						byte[] r = request.Get<byte[]>();
+						byte[] s = request.Get<byte[]>();
+						bool rvalue = target.VerifyPasswordLogin(c, key, r, s);
 						response.Set(rvalue);
 						break;
 					}
 				case "ComputePasswordVerificationKey":
 					{
 						Key c = request.Get<Key>();
-						byte[] v = request.Get<byte[]>();
-						Key rvalue = target.ComputePasswordVerificationKey(c, v);
+						byte[] ph1 = request.Get<byte[]>();
+						Key rvalue = target.ComputePasswordVerificationKey(c, ph1);
 						response.Set(rvalue);
 						break;
 					}
