@@ -131,17 +131,17 @@ namespace MIBEVIA.Converters
 
             var nvmap = UriConverter.DecodeQueryString(uri.Query);
             // When both query parameters are present, coin is used in preference to transfer.
-            string transfer = nvmap["coin"];
-            if (transfer != null)
+            string coin = nvmap["coin"];
+            if (coin != null)
             {
-                code = transfer;
+                code = coin;
             }
             else
             {
-                string coin = nvmap["transfer"];
-                if (coin != null)
+                string transfer = nvmap["transfer"];
+                if (transfer != null)
                 {
-                    code = coin;
+                    code = transfer;
                 }
             }
 
