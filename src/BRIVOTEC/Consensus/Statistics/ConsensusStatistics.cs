@@ -302,10 +302,10 @@ namespace BRIVOTEC.Consensus.Statistics
 
             double affinityaverage = 0;
 
-            double f, l;
+            double firstslot, lastslot;
             int intervalquotient = 0;
-            f = double.MaxValue;
-            l = double.MinValue;
+            firstslot = double.MaxValue;
+            lastslot = double.MinValue;
 
             // Nodes are ordered by address so that the row IDs and the N<id> columns are stable
             // across runs.
@@ -313,65 +313,65 @@ namespace BRIVOTEC.Consensus.Statistics
             int n = dss.Length;
 
             result = new ConsensusStatisticsDataSet();
-            var t1 = result.Nodes;
+            var nodetable = result.Nodes;
             int nx = 0;
             foreach (var ds in dss)
             {
-                var row = t1.NewRow();
+                var row = nodetable.NewRow();
                 // Starts at 1. Distribution column N<ID> matches this ID.
-                row[t1.ID] = ++nx; // unique row id
-                row[t1.Address] = ds.Address.ToBase32().Substring(0, 8);
+                row[nodetable.ID] = ++nx; // unique row id
+                row[nodetable.Address] = ds.Address.ToBase32().Substring(0, 8);
                 row["AffinityAverage"] = ds.AffinityAverage;
                 row["NumberOfKeys"] = ds.TotalNumberOfKeys;
                 affinityaverage += ds.AffinityAverage;
-                t1.Rows.Add(row);
+                nodetable.Rows.Add(row);
             }
             // With no summaries, n is 0 and the average is NaN.
             affinityaverage /= n;
 
-            var t2 = result.Distribution;
+            var disttable = result.Distribution;
             nx = 0;
             foreach (var ds in dss)
             {
                 nx++;
                 string columnname = "N" + nx.ToString(); // N<nx>
-                var col = t2.Columns.Add(columnname, typeof(int));
+                var col = disttable.Columns.Add(columnname, typeof(int));
                 if (intervalquotient < ds.IntervalQuotient) intervalquotient = ds.IntervalQuotient;
                 foreach (var bucket in ds.Buckets)
                 {
                     double k = bucket.Affinity;
-                    if (k < f) f = k;
-                    if (l < k) l = k;
+                    if (k < firstslot) firstslot = k;
+                    if (lastslot < k) lastslot = k;
 
                     // Slots are matched by exact double value. This works because every slot is a
                     // multiple of 1/1024, which doubles hold exactly.
-                    var row = t2.Rows.Find(k);
+                    var row = disttable.Rows.Find(k);
                     if (row != null)
                     {
                         row[col] = bucket.NumberOfKeys;
                     }
                     else
                     {
-                        var r = t2.NewRow();
-                        r[t2.Slot] = k;
+                        var r = disttable.NewRow();
+                        r[disttable.Slot] = k;
                         r[col] = bucket.NumberOfKeys;
-                        t2.Rows.Add(r);
+                        disttable.Rows.Add(r);
                     }
                 }
             }
 
             // FirstSlot and LastSlot stay at the MaxValue/MinValue sentinels if no node had any
             // buckets.
-            t2.AcceptChanges();
+            disttable.AcceptChanges();
 
             // one row
-            var r1 = result.Summary.NewRow();
-            r1["NumberOfNodes"] = n;
-            r1["AffinityAverage"] = affinityaverage;
-            r1["FirstSlot"] = f;
-            r1["LastSlot"] = l;
-            r1["IntervalQuotient"] = intervalquotient;
-            result.Summary.Rows.Add(r1);
+            var summaryrow = result.Summary.NewRow();
+            summaryrow["NumberOfNodes"] = n;
+            summaryrow["AffinityAverage"] = affinityaverage;
+            summaryrow["FirstSlot"] = firstslot;
+            summaryrow["LastSlot"] = lastslot;
+            summaryrow["IntervalQuotient"] = intervalquotient;
+            result.Summary.Rows.Add(summaryrow);
 
             return result;
         }
@@ -391,13 +391,13 @@ namespace BRIVOTEC.Consensus.Statistics
         {
             DataSet result;
             DataTable nodetable, disttable, summarytable;
-            DataColumn nodeid, address, c;
+            DataColumn nodeid, address, slotcolumn;
             double affinityaverage = 0;
 
-            double f, l;
+            double firstslot, lastslot;
             int intervalquotient = 0;
-            f = double.MaxValue;
-            l = double.MinValue;
+            firstslot = double.MaxValue;
+            lastslot = double.MinValue;
 
             var dss = argument.OrderBy(a => a.Address.ToBase32()).ToArray();
             int n = dss.Length;
@@ -439,10 +439,10 @@ namespace BRIVOTEC.Consensus.Statistics
             }
             affinityaverage /= n;
 
-            c = disttable.Columns.Add("Slot", typeof(double));
+            slotcolumn = disttable.Columns.Add("Slot", typeof(double));
 
             // The primary key must be set before Rows.Find is called below, otherwise Find throws.
-            disttable.PrimaryKey = new DataColumn[] { c };
+            disttable.PrimaryKey = new DataColumn[] { slotcolumn };
 
             // share n distinct columns
             nx = 0;
@@ -455,8 +455,8 @@ namespace BRIVOTEC.Consensus.Statistics
                 foreach (var bucket in ds.Buckets)
                 {
                     double k = bucket.Affinity;
-                    if(k < f) f = k;
-                    if (l < k) l = k;
+                    if(k < firstslot) firstslot = k;
+                    if (lastslot < k) lastslot = k;
 
                     var row = disttable.Rows.Find(k);
                     if (row != null)
@@ -466,7 +466,7 @@ namespace BRIVOTEC.Consensus.Statistics
                     else
                     {
                         var r = disttable.NewRow();
-                        r[c] = k;
+                        r[slotcolumn] = k;
                         r[col] = bucket.NumberOfKeys;
                         disttable.Rows.Add(r);
                     }
@@ -476,13 +476,13 @@ namespace BRIVOTEC.Consensus.Statistics
             disttable.AcceptChanges();
 
             // one row
-            var row1 = summarytable.NewRow();
-            row1["NumberOfNodes"] = n;
-            row1["AffinityAverage"] = affinityaverage;
-            row1["FirstSlot"] = f;
-            row1["LastSlot"] = l;
-            row1["IntervalQuotient"] = intervalquotient;
-            summarytable.Rows.Add(row1);
+            var summaryrow = summarytable.NewRow();
+            summaryrow["NumberOfNodes"] = n;
+            summaryrow["AffinityAverage"] = affinityaverage;
+            summaryrow["FirstSlot"] = firstslot;
+            summaryrow["LastSlot"] = lastslot;
+            summaryrow["IntervalQuotient"] = intervalquotient;
+            summarytable.Rows.Add(summaryrow);
 
             return result;
         }
