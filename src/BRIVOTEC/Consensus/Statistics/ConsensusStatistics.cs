@@ -106,10 +106,9 @@ namespace BRIVOTEC.Consensus.Statistics
             double max = 50; // max R
             double min = 10; // min R
 
-            var ds = XmlWriter.Create(result, new XmlWriterSettings { Indent = true });
-            using (ds)
+            var w = XmlWriter.Create(result, new XmlWriterSettings { Indent = true });
+            using (w)
             {
-                var w = ds;
 
                 // If the total is 0, d becomes NaN, and so does every coordinate.
                 int total = Nodes.OfType<DataRow>().Sum(r => (int)r["NumberOfKeys"]);
@@ -210,7 +209,7 @@ namespace BRIVOTEC.Consensus.Statistics
                     double arm = m * min;
                     double arx = m * max;
                     double arc = arm + ((arx - arm) / 2);
-                    double heightk = ((double)4 * arx) / k;
+                    double heightk = (4 * arx) / k;
 
                     w.WriteStartElement("g");
                     w.WriteAttributeString("transform", FormattableString.Invariant($" translate({ax}, {ay}) rotate({rad2deg(a)})"));
