@@ -181,7 +181,7 @@ namespace BRIVOTEC.Consensus.Client
 					// that key, and each one's output is prepared and protected separately.
 					foreach( var op in oe.Operations )
 					{
-						Transact7(ctx, op, op.Transact(mm));
+						AddOperationOutput(ctx, op, op.Transact(mm));
 					}
 				}
 			}
@@ -192,7 +192,7 @@ namespace BRIVOTEC.Consensus.Client
 				this._operationrequests.Remove(message.RequestTimestamp);
 
 				// Deliver the message to the operation...
-				Transact7(ctx, op, op.Transact(message));
+				AddOperationOutput(ctx, op, op.Transact(message));
 			}
 			else if( message is ContingentMessage cm )
 			{
@@ -204,7 +204,7 @@ namespace BRIVOTEC.Consensus.Client
 					this._operationrequests.Remove(cm.RequestTimestamp);
 
 					// Deliver the message to the operation...
-					Transact7(ctx, op2, op2.Transact(message));
+					AddOperationOutput(ctx, op2, op2.Transact(message));
 				}
 				else { this.Warning(true, $@"W4070-04: message [{cm}] was not used."); }
 			}
@@ -225,7 +225,7 @@ namespace BRIVOTEC.Consensus.Client
 		/// With an operation, each output message is addressed, tracked and given a token; a
 		/// message whose token is pending is left out here and sent later by the token callback.
 		/// </summary>
-		private void Transact7(TransactContext context, Operation operation, IEnumerable<Message> output)
+		private void AddOperationOutput(TransactContext context, Operation operation, IEnumerable<Message> output)
 		{
 			if( operation != null )
 			{
