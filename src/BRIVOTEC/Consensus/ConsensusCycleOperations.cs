@@ -117,12 +117,12 @@ namespace BRIVOTEC.Consensus
 
                 // The first half of the indices adds to X and the second half subtracts. Integer
                 // division sets the bounds: for n = 6, j 0–2 give +1.
-                int dx2 = ((j < (n / 2)) ? 1 : -1);
-                saxisanglevalue[1] += dx2 * wk;
+                int xsign = ((j < (n / 2)) ? 1 : -1);
+                saxisanglevalue[1] += xsign * wk;
                 // The middle half subtracts from Y and the outer quarters add. For n = 8, the Y
                 // signs are + + − − − − + +.
-                int dy2 = (((n / 4 <= j) & (j < 3 * n / 4)) ? -1 : 1);
-                saxisanglevalue[2] += dy2 * wk;
+                int ysign = (((n / 4 <= j) & (j < 3 * n / 4)) ? -1 : 1);
+                saxisanglevalue[2] += ysign * wk;
             }
             retval.Score = ((double)(1) * saxisanglevalue[0] / qn);
             retval.X = ((double)(1) * saxisanglevalue[1] / qn);
