@@ -124,9 +124,9 @@ namespace BRIVOTEC.Consensus
                 int ysign = (((n / 4 <= j) & (j < 3 * n / 4)) ? -1 : 1);
                 saxisanglevalue[2] += ysign * wk;
             }
-            retval.Score = ((double)(1) * saxisanglevalue[0] / qn);
-            retval.X = ((double)(1) * saxisanglevalue[1] / qn);
-            retval.Y = ((double)(1) * saxisanglevalue[2] / qn);
+            retval.Score = ((double)saxisanglevalue[0] / qn);
+            retval.X = ((double)saxisanglevalue[1] / qn);
+            retval.Y = ((double)saxisanglevalue[2] / qn);
             retval.Angle = ComputeAngle(retval.X, retval.Y);
             return retval;
         }
@@ -142,7 +142,7 @@ namespace BRIVOTEC.Consensus
             // Atan2 is in (−π, π]. Shifting by π and scaling gives degrees in (0, 360]. For
             // example, (1, 0) gives 180, (0, 1) gives 270, (−1, 0) gives 360, and (0, 0) gives
             // 180.
-            return 360 * (Math.PI + Math.Atan2(1d * y, 1d * x)) / (2 * Math.PI);
+            return 360 * (Math.PI + Math.Atan2(y, x)) / (2 * Math.PI);
         }
     }
 }
