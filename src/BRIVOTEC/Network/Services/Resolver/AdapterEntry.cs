@@ -30,14 +30,14 @@ namespace BRIVOTEC.Network.Services.Resolver
 
         public bool Apply(AdapterData ad)
         {
-            var m = false;
+            var modified = false;
 
             // Modified is true when at least one endpoint was new; re-applying the same data
             // returns false.
             foreach (var endpoint in ad.PhysicalEndpoints)
-                m |= AddEndpoint(endpoint);
+                modified |= AddEndpoint(endpoint);
 
-            return m;
+            return modified;
         }
 
         // conversions

@@ -32,7 +32,7 @@ namespace BRIVOTEC.Network.Services.Resolver
 
         public bool SetExpirationTime(DateTime argument)
         {
-            var m = false;
+            var modified = false;
 
             // default(DateTime) means "no expiry given" and becomes now plus 60 seconds.
             if (default == argument)
@@ -42,10 +42,10 @@ namespace BRIVOTEC.Network.Services.Resolver
             if (ExpirationTime < argument)
             {
                 ExpirationTime = argument;
-                m = true;
+                modified = true;
             }
 
-            return m;
+            return modified;
         }
     }
 }
