@@ -76,13 +76,13 @@ namespace BRIVOTEC.Consensus.Client
             }
             // Throws if there are no usable addresses and no known nodes, because the random range
             // would be empty.
-            int r;
+            int index;
             lock (_nodes)
             {
-                r = Random.Next(0, addresses.Length);
+                index = Random.Next(0, addresses.Length);
             }
 
-            NetworkAddress selected = addresses[r];
+            NetworkAddress selected = addresses[index];
             return selected;
         }
     }
