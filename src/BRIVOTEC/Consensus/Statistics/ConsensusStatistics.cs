@@ -253,9 +253,9 @@ namespace BRIVOTEC.Consensus.Statistics
         public static StatisticsSummary ComputeStatistics(this ConsensusNode node)
         {
             StatisticsSummary result;
-            SortedList<double, long> s = new SortedList<double, long>();
+            SortedList<double, long> buckets = new SortedList<double, long>();
 
-            double a = 0;
+            double affinityaverage = 0;
             long n = 0;
 
             const int interval = 1024; // static for all
@@ -272,22 +272,22 @@ namespace BRIVOTEC.Consensus.Statistics
                 // Rounds the score down to a 1/1024 bucket. Example: 0.7503 becomes 768/1024 =
                 // 0.75.
                 var d = Math.Floor(candidate.Score * interval) / interval;
-                s.TryGetValue(d, out var v);
-                s[d] = v + 1;
-                // Running mean, so no sum has to be kept. Example: a = 0.5, n = 1, score 0.7 gives
-                // 0.6.
-                a = (n * a + candidate.Score) / (n + 1);
+                buckets.TryGetValue(d, out var v);
+                buckets[d] = v + 1;
+                // Running mean, so no sum has to be kept. Example: affinityaverage = 0.5, n = 1, score 0.7
+                // gives 0.6.
+                affinityaverage = (n * affinityaverage + candidate.Score) / (n + 1);
                 n += 1;
             }
 
             result.IsDisabled = node.IsDisabled;
             // A node with no keys reports a maximum of 0.
-            result.MaximumNumberOfKeys = s.Values.DefaultIfEmpty().Max();
+            result.MaximumNumberOfKeys = buckets.Values.DefaultIfEmpty().Max();
             result.TotalNumberOfKeys = node.Urn.Count;
-            result.AffinityAverage = a;
+            result.AffinityAverage = affinityaverage;
             result.IntervalQuotient = interval;
 
-            result.Buckets = s.Select(pair => new StatisticsBucket { Affinity = pair.Key, NumberOfKeys = pair.Value }).ToArray();
+            result.Buckets = buckets.Select(pair => new StatisticsBucket { Affinity = pair.Key, NumberOfKeys = pair.Value }).ToArray();
 
             return result;
         }
