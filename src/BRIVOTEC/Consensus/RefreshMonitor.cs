@@ -43,8 +43,8 @@ namespace BRIVOTEC.Consensus
         }
 
         /// <summary>
-        /// With a limit of 1, GetNextConsensusKeysToRefresh001 yields only while nothing is pending
-        /// and the computed count is at most 1.
+        /// With a limit of 1, GetNextConsensusKeysToRefreshByLastChecked yields only while nothing
+        /// is pending and the computed count is at most 1.
         /// </summary>
         public int RefreshLimit => 1;
 
@@ -134,7 +134,7 @@ namespace BRIVOTEC.Consensus
             }
         }
 
-        public IEnumerable<ConsensusKey> GetNextConsensusKeysToRefresh001()
+        public IEnumerable<ConsensusKey> GetNextConsensusKeysToRefreshByLastChecked()
         {
             // Counts keys by elapsed time, with dt clamped to [0.1, 5] seconds. Example: at rate 2
             // and 0.3 s, ceil(0.6) = 1 key; with a 10 s gap, ceil(5 * 2) = 10 keys.
