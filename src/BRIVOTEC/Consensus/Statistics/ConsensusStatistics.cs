@@ -386,7 +386,7 @@ namespace BRIVOTEC.Consensus.Statistics
 
         // tables: node, distribution, summary
 
-        public static DataSet MergeConsensusStatistics001(IEnumerable<StatisticsSummary> argument)
+        public static DataSet MergeConsensusStatisticsUntyped(IEnumerable<StatisticsSummary> argument)
         {
             DataSet result;
             DataTable nodetable, disttable, summarytable;
