@@ -153,7 +153,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
             int bytes;
             // The pooled buffer rides in AsyncState, so it can be returned to the pool whether
             // EndRead succeeds or throws.
-            var tuple = e.AR.AsyncState as byte[];
+            var buffer = e.AR.AsyncState as byte[];
             EnsureIsProcessing();
 
             try
@@ -164,7 +164,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
                 bytes = IO.EndRead(e.AR);
                 // Zero bytes means the peer closed the stream in an orderly way.
                 if (0 < bytes)
-                    ReadCapture(tuple, 0, bytes);
+                    ReadCapture(buffer, 0, bytes);
                 else
                     QueueEvent(new CloseEvent());
             }
@@ -174,7 +174,7 @@ namespace BRIVOTEC.Network.Sockets.Abstract
             { QueueEvent(new ErrorEvent(ex)); }
             finally
             {
-                BP.Release(tuple);
+                BP.Release(buffer);
             }
         }
 
@@ -212,9 +212,9 @@ namespace BRIVOTEC.Network.Sockets.Abstract
                 IO.EndWrite(ar);
                 // The write callback checks the state is the same byte array passed in;
                 // BytesWritten is that array's whole length.
-                var tuple = ar.AsyncState as byte[];
-                if (tuple != null)
-                    QueueEvent(new WriteCompleteEvent(tuple.Length));
+                var buffer = ar.AsyncState as byte[];
+                if (buffer != null)
+                    QueueEvent(new WriteCompleteEvent(buffer.Length));
                 else
                     throw new InvalidOperationException("E3965-14: unexpected async-state [" + ar.AsyncState + "].");
             }
