@@ -6,6 +6,7 @@ using Common;
 using Common.Stateful;
 using BRIVOTEC.Consensus.Abstract;
 using BRIVOTEC.Consensus.Data;
+using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Messages.Abstract;
 using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Network;
@@ -35,7 +36,7 @@ namespace BRIVOTEC.Consensus.Replication
         /// Opens the certificates of the signature records the writer imports.
         /// </summary>
         private readonly DRATAVEL.Security.ClientCertificateManager _certificates = new DRATAVEL.Security.ClientCertificateManager { Protection = new DORLERIA.Security.PfxProtectionService() };
-        public static readonly MessageType ReplicationMessageType = new MessageType(84);
+        public static readonly MessageType ReplicationMessageType = new MessageType((ushort)MessageKind.ReplicationMessage);
         protected Func<IDbConnection> ConnectionFactory { get; }
 
         /// <summary>
@@ -88,7 +89,7 @@ namespace BRIVOTEC.Consensus.Replication
             {
                 Recipient = request.Sender,
                 Sender = request.Recipient,
-                Type = new MessageType(84),  // special message
+                Type = new MessageType((ushort)MessageKind.ReplicationMessage),  // special message
                 RequestTimestamp = request.Timestamp
             };
         }

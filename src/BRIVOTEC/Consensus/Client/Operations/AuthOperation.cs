@@ -27,7 +27,7 @@ namespace BRIVOTEC.Consensus.Client.Operations;
 public class AuthOperation
 	: Operation, IAuthenticationProtocolHost, ICertificateKeyMap
 {
-	private static readonly MessageType MT = new MessageType(85);
+	private static readonly MessageType MT = new MessageType((ushort)MessageKind.AuthenticationMessage);
 	protected static readonly byte[] NoData = new byte[0];
 
 	private readonly System.Lazy<IAuthenticationProtocol> _protocol;

@@ -144,7 +144,7 @@ public class GetOperation
 	private void GetInitiate(StorageContentLocator locator)
 	{
 		var relay = new RelayMessage();
-		relay.Type = new MessageType(83);
+		relay.Type = new MessageType((ushort)MessageKind.StorageMessage);
 		relay.Timestamp = TimestampFactory.GetNextTimestamp();
 		relay.Recipient = locator.Location;
 

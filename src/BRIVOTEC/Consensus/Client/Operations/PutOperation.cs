@@ -310,7 +310,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
             {
                 RelayMessage putmsg = new RelayMessage(null);
                 // Message type 83 is the relay type for a put request.
-                putmsg.Type = new MessageType(83);
+                putmsg.Type = new MessageType((ushort)MessageKind.StorageMessage);
                 putmsg.Timestamp = TimestampFactory.GetNextTimestamp();
 
                 PutRelayParameters parameters = new PutRelayParameters

@@ -1,6 +1,7 @@
 namespace BRIVOTEC.Consensus.Client.Operations
 {
     using BRIVOTEC.Consensus.Client.Operations.Abstract;
+    using BRIVOTEC.Consensus.Messages;
     using BRIVOTEC.Network;
     using BRIVOTEC.Network.Logical.Data;
     using BRIVOTEC.Network.Physical;
@@ -29,7 +30,7 @@ namespace BRIVOTEC.Consensus.Client.Operations
         /// <summary>
         /// The message type used for this operation.
         /// </summary>
-        protected static MessageType MT = new MessageType(86);
+        protected static MessageType MT = new MessageType((ushort)MessageKind.ClientStatus);
 
         /// <summary>
         /// An optional, specified list of actions for which status is requested.

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using BRIVOTEC.Consensus.Data;
+using BRIVOTEC.Consensus.Messages;
 using BRIVOTEC.Consensus.Serialization;
 using BRIVOTEC.Consensus.Statistics;
 using BRIVOTEC.Network;
@@ -95,7 +96,7 @@ namespace BRIVOTEC.Consensus.Client.Operations.Abstract
                 RelayMessage message = new RelayMessage();
 
                 // Message type 87 marks the relay body as a control frame.
-                message.Type = new MessageType(87);
+                message.Type = new MessageType((ushort)MessageKind.ControlInterface);
                 message.Recipient = recipient;
 
                 ControlRequestHeader header = new ControlRequestHeader();
