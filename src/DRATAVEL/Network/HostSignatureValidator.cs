@@ -89,14 +89,14 @@ namespace DRATAVEL.Network
 			}
 			finally
 			{
-				var xx = result.Error;
-				if (xx != null)
+				var error = result.Error;
+				if (error != null)
 				{
 					if (ShowWarnings)
 					{
 						Log.Create(LogSeverity.warning)
-							.WithHeader("W4510-09: CUBE attachment signature was NOT accepted: " + xx.Message)
-							.WithExceptionData(xx)
+							.WithHeader("W4510-09: CUBE attachment signature was NOT accepted: " + error.Message)
+							.WithExceptionData(error)
 							.Submit();
 					}
 				}
@@ -138,8 +138,8 @@ namespace DRATAVEL.Network
 		{
 			try
 			{
-				X509Certificate2 cert2 = new X509Certificate2(encoded);
-				result = new X509AttachmentSigner(cert2);
+				X509Certificate2 certificate = new X509Certificate2(encoded);
+				result = new X509AttachmentSigner(certificate);
 				return true;
 			}
 			catch (Exception e)
