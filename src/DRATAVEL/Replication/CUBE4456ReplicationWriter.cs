@@ -211,7 +211,7 @@ namespace DRATAVEL.Replication
         /// </summary>
         private void WriteSignature(DbCommandContext db, State state, DRATAVEL.Replication.Data.SignatureReplicationRecord signature)
         {
-            Exception? xxx = null;
+            Exception? error = null;
 
             CertificateStatus csts = WriteCertificate(db, signature.CertificateContentKey);
 
@@ -238,7 +238,7 @@ namespace DRATAVEL.Replication
             }
             catch (Exception x)
             {
-                xxx = x;
+                error = x;
 
                 throw;
             }
@@ -246,7 +246,7 @@ namespace DRATAVEL.Replication
             {
                 // Runs on both paths so the SQL trace also records a failing execution together
                 // with its exception.
-                TraceSQL(db, "M4460-11: CUBE replication [CUBE_P_RW_Signature]:", xxx);
+                TraceSQL(db, "M4460-11: CUBE replication [CUBE_P_RW_Signature]:", error);
             }
         }
 
