@@ -100,7 +100,7 @@ namespace DRATAVEL.Network.Services
         /// A <see cref="IFunctionCallContext"/> that represents
         /// the CUBE function call context.
         /// </param>
-        /// <param name="qq">
+        /// <param name="request">
         /// A <see cref="QuotaRequest"/> that represents the request parameters.
         /// </param>
         /// <returns>
@@ -108,14 +108,14 @@ namespace DRATAVEL.Network.Services
         /// </returns>
         /// <status>Tested</status>
         private static QuotaResponse Setup(
-            IFunctionCallContext fcc, QuotaRequest qq)
+            IFunctionCallContext fcc, QuotaRequest request)
         {
             // Setup needs full permission and uses the dispatcher's database accessor. Inquiry and
             // Push run on the caller's own accessor with no check here.
             CUBEFunctionDriver.CheckAccess(fcc, PermissionLevel.All);
             QuotaResponse result;
             var da = fcc.Dispatcher.GetDatabaseAccessor(null);
-            result = da.Quota(qq);
+            result = da.Quota(request);
             return result;
         }
 
@@ -126,7 +126,7 @@ namespace DRATAVEL.Network.Services
         /// A <see cref="IFunctionCallContext"/> that represents
         /// the CUBE function call context.
         /// </param>
-        /// <param name="qq">
+        /// <param name="request">
         /// A <see cref="QuotaRequest"/> that represents the request parameters.
         /// </param>
         /// <returns>
@@ -134,12 +134,12 @@ namespace DRATAVEL.Network.Services
         /// </returns>
         /// <status>Tested</status>
         private static QuotaResponse Transact(
-            IFunctionCallContext fcc, QuotaRequest qq)
+            IFunctionCallContext fcc, QuotaRequest request)
         {
-            var result = fcc.DA.Quota(qq);
+            var result = fcc.DA.Quota(request);
             // Cached access for the user is invalidated after a push, because the quota may have
             // changed.
-            fcc.Dispatcher.InvalidateAccess(new string[] { qq.AffectedUserName });
+            fcc.Dispatcher.InvalidateAccess(new string[] { request.AffectedUserName });
             return result;
         }
 
@@ -150,7 +150,7 @@ namespace DRATAVEL.Network.Services
         /// A <see cref="IFunctionCallContext"/> that represents
         /// the CUBE function call context.
         /// </param>
-        /// <param name="qq">
+        /// <param name="request">
         /// A <see cref="QuotaRequest"/> that represents the request parameters.
         /// </param>
         /// <returns>
@@ -158,9 +158,9 @@ namespace DRATAVEL.Network.Services
         /// </returns>
         /// <status>Tested</status>
         private static QuotaResponse Inquiry(
-            IFunctionCallContext fcc, QuotaRequest qq)
+            IFunctionCallContext fcc, QuotaRequest request)
         {
-            return fcc.DA.Quota(qq);
+            return fcc.DA.Quota(request);
         }
 
         /// <summary>
