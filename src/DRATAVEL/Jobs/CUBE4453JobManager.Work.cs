@@ -209,11 +209,11 @@ namespace DRATAVEL.Jobs
             // construction can also throw, so let the
             // exception pass up the caller's stack
 
-            var obj = Activator.CreateInstance(type);
+            var instance = Activator.CreateInstance(type);
 
             // A resolved type that does not implement ICUBE4453Job fails this cast with
             // InvalidCastException.
-            return (ICUBE4453Job)obj;
+            return (ICUBE4453Job)instance;
         }
 
         /// <summary>
