@@ -81,14 +81,14 @@ namespace DRATAVEL.Converters
 			XmlDocument dom;
 			try
 			{
-				using (MemoryStream str = new MemoryStream(content))
+				using (MemoryStream stream = new MemoryStream(content))
 				{
 					dom = new XmlDocument();
 					// With no resolver, external entities and DTDs are not fetched while the
 					// content is loaded.
 					dom.XmlResolver = null;
 					dom.PreserveWhitespace = true;
-					dom.Load(str);
+					dom.Load(stream);
 				}
 			}
 			catch (Exception e)
