@@ -22,17 +22,17 @@ class KeywordConverter
     /// </summary>
     public static List<byte[]> ParseSearchText(string text)
 	{
-        List<byte[]> list;
+        List<byte[]> digests;
 		if (string.IsNullOrWhiteSpace(text))
 		{
-			list = new List<byte[]>();
+			digests = new List<byte[]>();
 		}
         else
         {
-            var s2 = text.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
-            list = s2.Select((string s) => s.ToSHA256()).ToList();
+            var words = text.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries);
+            digests = words.Select((string s) => s.ToSHA256()).ToList();
         }
-        return list;
+        return digests;
 	}
 
     /// <summary>
