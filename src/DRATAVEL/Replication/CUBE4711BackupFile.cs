@@ -407,7 +407,7 @@ namespace DRATAVEL.Replication
 
                     while (stream.Position < stream.Length)
                     {
-                        var p0 = stream.Position;
+                        var position = stream.Position;
 
                         o = Serializer.DeserializeFromReader (reader);
                         if (o is ReplicationHeader hf)
@@ -434,7 +434,7 @@ namespace DRATAVEL.Replication
                             // put the next frame at 5200.
                             var pstart = stream.Position + hf.FrameContentLength;
 
-                            f = new ReplicationFrameFromFile (hf, p0, pstart, headers);
+                            f = new ReplicationFrameFromFile (hf, position, pstart, headers);
                             // Frames must chain with no gap: each frame's AfterRTS has to equal
                             // the LastRTS of the frame before it.
                             LoadCheckPrevious (ref p, f);
@@ -611,10 +611,10 @@ namespace DRATAVEL.Replication
                 {
                     foreach (var r in trigger.ReadResult.Records)
                     {
-                        var r2 = this.PopulateRecord (r);
-                        if (r2 != null)
+                        var populated = this.PopulateRecord (r);
+                        if (populated != null)
                         {
-                            count += this.WriteRecord (w, r2);
+                            count += this.WriteRecord (w, populated);
                         }
                     }
                     // Only an effective trailer closes the frame. Without one the records stay
