@@ -192,15 +192,15 @@ namespace DRATAVEL.Network
 			{
 				// Splits at the first space, so "Bearer abc def" yields the token "abc def". The
 				// scheme match ignores case, and "Bearer" alone yields null.
-				string[] tempa = argument.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
-				if (tempa.Length > 0)
+				string[] parts = argument.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+				if (parts.Length > 0)
 				{
-					string authmethod = tempa[0].ToLower();
+					string authmethod = parts[0].ToLower();
 					if ("bearer" == authmethod)
 					{
-						if (1 < tempa.Length)
+						if (1 < parts.Length)
 						{
-							result = tempa[1];
+							result = parts[1];
 						}
 					}
 				}
