@@ -33,14 +33,14 @@ class ContactPresentation : PublicationPresentation
         ISecurityContext result = null;
         // The security context is resolved only for user manifests when the parent offers a
         // collection manager; load failures leave it null with a warning.
-        var cmananger = this.Entry.Parent.TryGetService<DORLERIA.ICollectionManager>();
-        if(null != cmananger && this.Manifest.Template == DORLERIA.Manifest.ManifestKind.UserManifest)
+        var manager = this.Entry.Parent.TryGetService<DORLERIA.ICollectionManager>();
+        if(null != manager && this.Manifest.Template == DORLERIA.Manifest.ManifestKind.UserManifest)
         {
             try
             {
                 // Blocks on the asynchronous load via Result; exceptions arrive wrapped and are
                 // caught below.
-                result = DORLERIACertificateLoader.LoadCertificate(cmananger, this.Entry, null).Result;
+                result = DORLERIACertificateLoader.LoadCertificate(manager, this.Entry, null).Result;
             }
             catch(Exception e)
             {
