@@ -391,10 +391,10 @@ namespace Applications.Chat.Services.Wallet.VX
             // The key is hex text; it is compared byte by byte against each block ID.
             var key = HexEncoding.GetBytes(sblockkey);
             AccountHistoryRecord result;
-            var binfoy = VA.GetBlocks(j => ByteArrayComparer.CompareS(key, j.ID) == 0).FirstOrDefault();
-            if (binfoy != null)
+            var binfo = VA.GetBlocks(j => ByteArrayComparer.CompareS(key, j.ID) == 0).FirstOrDefault();
+            if (binfo != null)
             {
-                result = VxBlock2History(binfoy);
+                result = VxBlock2History(binfo);
             }
             else
             {
