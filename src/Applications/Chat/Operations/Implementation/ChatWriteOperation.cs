@@ -216,9 +216,9 @@ namespace Applications.Chat.Operations.Implementation
 
            (string name, string content) = (relpath.Last(), Command.Content);
          
-           Change chstring = CreateAdHocFile(name, content);
+           Change change = CreateAdHocFile(name, content);
 
-           ChangeSet cset = ChangeSetFactory.CreateChangeSet().WithElement(chstring);
+           ChangeSet cset = ChangeSetFactory.CreateChangeSet().WithElement(change);
     
            // Only the segments before the file name are prepended. For example, ["a", "b",
            // "note.txt"] writes note.txt under a/b, while a single segment writes the file at the
@@ -408,11 +408,11 @@ namespace Applications.Chat.Operations.Implementation
 
             cset = cset.PrependPath(davo.RelativePath);
 
-            ActionResult resultput      = new ActionResult(cset);
+            ActionResult result      = new ActionResult(cset);
 
-            resultput.NameGenerated     = generator.ItemName;
+            result.NameGenerated     = generator.ItemName;
 
-            return resultput;
+            return result;
         }
         
         private async Task PostingPublish(IPublicationManifest manifest, IPublicationManifest smanifest, ChangeSet cset)
