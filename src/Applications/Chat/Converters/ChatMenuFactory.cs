@@ -493,7 +493,7 @@ namespace Applications.Chat.Converters
 
         private static object CreateActionCommand(ChatCommandID cmdid)
         {
-            return ChatActionCommandFactory.CreateActionCommand(cmdid, (string)null);
+            return ChatActionCommandFactory.CreateActionCommand(cmdid, null);
         }
 
         private static ActionCommandIDList CreateActionCommandIDList(IEnumerable<ChatCommandID> list)
