@@ -68,7 +68,7 @@ namespace Applications.Chat
 
                     try
                     {
-                        var wallet = WalletFactory.GetWalletManager((ICollectionManager)ws);
+                        var wallet = WalletFactory.GetWalletManager(ws);
                         wallet.Initialize();
                     }
                     catch (Exception ex)

@@ -175,7 +175,7 @@ namespace Applications.Chat.Converters
 				Indent           = true,
 			}))
 			{
-				compiledTransform.Transform(doc, (XsltArgumentList)null, writer);
+				compiledTransform.Transform(doc, null, writer);
 			}
 
 			outStream.Position               = 0;

@@ -149,7 +149,7 @@ namespace Applications.Chat.Manifest {
          // A depth of 2 reads the children of the folder together with their contents, which is
          // where the manifest.xml check looks.
          readoptions.MaximumDepth = 2;                
-         cset = ((INamespaceIO)workspace).Read(readoptions);
+         cset = workspace.Read(readoptions);
 
          return cset;
       }

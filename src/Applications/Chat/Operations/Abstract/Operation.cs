@@ -187,7 +187,7 @@ namespace Applications.Chat.Operations.Abstract {
 
       IAONDAVObject ValidateInfo() {
          // Path is resolved first, so a bad URI scheme throws here before any file-system lookup.
-         var info = (IAONDAVObject)((IDAVFileSystemBinding)Server.FileSystem).GetSingle(Path);
+         var info = (IAONDAVObject)Server.FileSystem.GetSingle(Path);
 
          Trace(ShowValidation, "M4383-71: using info [" + info + "].");
 

@@ -474,7 +474,7 @@ namespace Applications.Chat.Operations.Implementation
 
     private ChangeSet AcquirePublicationContent(ChangeSetFilter filter = null)
     {
-      var input = ((INamespaceIO)Collections).Read(new ReadOptions(Path));
+      var input = Collections.Read(new ReadOptions(Path));
       input = input.Filter(filter);
       return input;
     }

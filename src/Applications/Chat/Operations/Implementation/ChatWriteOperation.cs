@@ -367,7 +367,7 @@ namespace Applications.Chat.Operations.Implementation
 
             IPublicationManifest smanifest = cmentry.Manifest;
 
-            ManifestKind skind  = (ManifestKind)(smanifest?.Template ?? 0);
+            ManifestKind skind  = smanifest?.Template ?? 0;
 
             IPublicationManifest manifest; IManifestEntry mentry;
 
@@ -469,7 +469,7 @@ namespace Applications.Chat.Operations.Implementation
 
         private (ChangeSet, string) GetIncludeChangeSet(string[] rpath, string wsuri)
         {
-            Change stats = ((INamespaceIO)Collections).GetStats(wsuri);
+            Change stats = Collections.GetStats(wsuri);
 
             // Only sources visible to the user may be attached. Anything else is reported as not
             // found.
