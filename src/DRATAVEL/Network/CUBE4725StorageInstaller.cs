@@ -266,7 +266,7 @@ namespace DRATAVEL.Network
 			if(this.State is Preparing)
 				SetState(new ContentSetup());
 			else if(this.State is ContentSetup)
-				SetState(this.EnableContentChecking ? (StateBase)new ContentChecking() : new Ready());
+				SetState(this.EnableContentChecking ? new ContentChecking() : new Ready());
 			else if(this.State is ContentChecking)
 				SetState(new Ready());
 			else

@@ -281,7 +281,7 @@ namespace DRATAVEL.Network
             // and so fixes the security context before the dispatcher is handed that same context
             // through WithSecurity.
             InstallServerCertificate();
-            dispatcher = (DRATAVELWebDispatcher)new DRATAVELWebDispatcher()
+            dispatcher = new DRATAVELWebDispatcher()
                 .WithLocalCacheDirectory(LocalCacheDirectory)
                 .WithConnectionString(ConnectionString)
                 .WithRepositoryLocation(Location)

@@ -86,7 +86,7 @@ namespace DRATAVEL.Security
 		{
 			// With no expected method given, a default time selects Ubiquitous and any real time
 			// selects Extended.
-			mout = (SignatureMethod)(mexpected ?? ((default(DateTime) == tsig) ? SignatureMethod.Ubiquitous : SignatureMethod.Extended));
+			mout = mexpected ?? ((default(DateTime) == tsig) ? SignatureMethod.Ubiquitous : SignatureMethod.Extended);
 
 			return new AttachmentSerializer().SerializeAttachmentToBeSigned (p, mout, tsig, keyid);
 		}
