@@ -49,12 +49,12 @@ namespace DRATAVEL.SQL
                 db.AddParameter ("ContentKey", p.ContentKey);
                 db.AddParameter ("ContentIndex", p.Index);
                 db.AddParameter ("Content", p.Content);
-                db.AddDateTimeParameter ("Expires", p.Expires == default (DateTime) ? (DateTime?)null : p.Expires);
+                db.AddDateTimeParameter ("Expires", p.Expires == default (DateTime) ? null : p.Expires);
                 db.AddParameter ("SignerName", p.Signature?.UserName);
                 db.AddParameter ("SignerKeyID", p.Signature?.KeyIdentifier);
                 db.AddParameter ("SignatureMethod", (int?)p.Signature?.Method);
                 // An untimed signature keeps no time (the engine has no year 1), so it reads back untimed and verifies.
-                db.AddDateTimeParameter ("SignatureTime", p.Signature?.SignatureTime == default (DateTime) ? (DateTime?)null : p.Signature?.SignatureTime);
+                db.AddDateTimeParameter ("SignatureTime", p.Signature?.SignatureTime == default (DateTime) ? null : p.Signature?.SignatureTime);
                 db.AddParameter ("VerifyData", p.Signature?.VerifyData);
                 db.AddParameter ("SignatureValid", signature == null ? (int?)null : signature.IsValid ? 1 : 0);
                 db.AddParameter ("AccessControl", p.AccessControl?.Entries?.Select (e => e.UserName + "=" + (int)e.Privilege).ToSeparatorList (";"));
@@ -93,8 +93,8 @@ namespace DRATAVEL.SQL
             var records = Call ("CUBE_P_Query", db =>
             {
                 db.AddParameter ("AnchorKey", anchorkey);
-                db.AddDateTimeParameter ("After", parameters.After == default (DateTime) ? (DateTime?)null : parameters.After);
-                db.AddDateTimeParameter ("Before", parameters.Before == default (DateTime) ? (DateTime?)null : parameters.Before);
+                db.AddDateTimeParameter ("After", parameters.After == default (DateTime) ? null : parameters.After);
+                db.AddDateTimeParameter ("Before", parameters.Before == default (DateTime) ? null : parameters.Before);
                 db.AddParameter ("ContentType", parameters.ContentType);
                 db.AddParameter ("ContentIndex", parameters.ContentIndex);
                 db.AddParameter ("Direction", (int)parameters.Direction);
@@ -253,8 +253,8 @@ namespace DRATAVEL.SQL
                     db.AddParameter ("GroupURI", r.GroupURI);
                     db.AddParameter ("MemberName", r.MemberName);
                     db.AddParameter ("RoleName", r.RoleName);
-                    db.AddDateTimeParameter ("NotBefore", r.NotBefore == default (DateTime) ? (DateTime?)null : r.NotBefore);
-                    db.AddDateTimeParameter ("NotAfter", r.NotAfter == default (DateTime) ? (DateTime?)null : r.NotAfter);
+                    db.AddDateTimeParameter ("NotBefore", r.NotBefore == default (DateTime) ? null : r.NotBefore);
+                    db.AddDateTimeParameter ("NotAfter", r.NotAfter == default (DateTime) ? null : r.NotAfter);
                     db.AddParameter ("SignerName", r.SignerName);
                     db.AddParameter ("SignerKeyID", r.SignerKeyID);
                     db.AddParameter ("Evidence", r.Evidence);

@@ -325,8 +325,8 @@ namespace DRATAVEL.SQL.Abstract
                             GeneralAccess = (AccessPrivilege)reader.ReadInt32 (3),
                             AssertedQuota = reader.ReadInt64 (4),
                             ActiveQuota = reader.ReadInt64 (5, true),
-                            BSUsed = (Decimal)reader.ReadInt64 (6, true),
-                            BSPurchased = (Decimal)reader.ReadInt64 (7, true),
+                            BSUsed = reader.ReadInt64 (6, true),
+                            BSPurchased = reader.ReadInt64 (7, true),
                         };
                         break;
                     case RecordTypeID.CertificateStatus:
