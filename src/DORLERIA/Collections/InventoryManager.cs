@@ -929,7 +929,7 @@ namespace DORLERIA.Collections
                 if(settings.SearchPriority < 1)
                 {
                     // Let default search priority be lower when entering:
-                    await RepositoryPreferences.SetSearchPriority(Repository, 999);
+                    await RepositoryPreferences.SetSearchPriority(Repository, DORLERIAWorkspace.DefaultHomeSearchPriority);
 
                     Trace(Verbose, "M4935-20: search priority adjusted for " + 
                         Quote(Repository.Location) + ".");
