@@ -79,13 +79,13 @@ public sealed class TimerScheduler : IDisposable
           var diff = key - DateTime.UtcNow.Ticks;
           if (diff < 0)
             diff = 0;
-          // A period of -1 makes the timer one-shot, and OnTimeout re-arms it. For example, 25,000
+          // A period of Timeout.Infinite makes the timer one-shot, and OnTimeout re-arms it. For example, 25,000
           // ticks truncate to 2 ms.
-          _timer.Change((int)(diff / TimeSpan.TicksPerMillisecond), -1); // convert from Ticks(100ns) to milliseconds
+          _timer.Change((int)(diff / TimeSpan.TicksPerMillisecond), Timeout.Infinite); // convert from Ticks(100ns) to milliseconds
         }
       else
         {
-          _timer.Change(-1, -1);
+          _timer.Change(Timeout.Infinite, Timeout.Infinite);
         }
     }
   private void OnTimeout(object? state)

@@ -485,7 +485,7 @@ namespace Common.Logging
         private void EnableTimer(int timems)
         {
             this._timerenabled = true;
-            this._timer.Change(timems, -1);
+            this._timer.Change(timems, System.Threading.Timeout.Infinite);
         }
 
         private async Task SendDiscoverRequest()
