@@ -138,36 +138,31 @@ namespace Security.Tests.Chat
         }
 
         /// <summary>
-        /// An image whose server did not answer at first is fetched once it answers: the failed fetch is not kept.
+        /// An image on this machine is not fetched through the image cache: the request naming it is refused and its
+        /// server is not asked.
         /// </summary>
         [Fact]
-        public void AnImageIsFetchedThroughTheImageCacheOnceItsServerAnswersAfterAFailedFetch()
+        public void AnImageOnThisMachineIsNotFetchedThroughTheImageCache()
         {
             var port = global::Security.Tests.BRIVOTEC.AdapterTests.FreePort();
             var image = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
             using (var workspace = new DORLERIAWorkspace())
             using (var server = new ChatServer(workspace) { Address = IPAddress.Loopback, Port = 0 })
+            using (var listener = new HttpListener())
             {
                 server.Start();
+                listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+                listener.Start();
+                var served = System.Threading.Tasks.Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    context.Response.OutputStream.Write(image, 0, image.Length);
+                    context.Response.Close();
+                });
                 var get = $"http://127.0.0.1:{server.Port}/__imagecache?uri=" + Uri.EscapeDataString($"http://127.0.0.1:{port}/a.png");
 
-                // nothing listens there yet
                 Assert.ThrowsAny<WebException>(() => new WebClient().DownloadData(get));
-
-                using (var listener = new HttpListener())
-                {
-                    listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-                    listener.Start();
-                    var served = System.Threading.Tasks.Task.Run(() =>
-                    {
-                        var context = listener.GetContext();
-                        context.Response.OutputStream.Write(image, 0, image.Length);
-                        context.Response.Close();
-                    });
-
-                    Assert.Equal(image, new WebClient().DownloadData(get));
-                    served.Wait();
-                }
+                Assert.False(served.IsCompleted);
             }
         }
     }

@@ -4,7 +4,10 @@ using Common;
 using Common.Stateful;
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using System.Web;
@@ -55,6 +58,13 @@ namespace Applications.Chat.Services
             if (!Uri.TryCreate(request.QueryString["uri"], UriKind.Absolute, out Uri externaluri))
             {
                 throw new ArgumentException("E4872-12: image-cache was missing URI parameter.");
+            }
+
+            // Only images of outside web servers are fetched, never of this machine or its local network.
+            if ((externaluri.Scheme != Uri.UriSchemeHttp && externaluri.Scheme != Uri.UriSchemeHttps) ||
+                !(await Dns.GetHostAddressesAsync(externaluri.DnsSafeHost)).All(IsOutsideAddress))
+            {
+                throw new ArgumentException("E4872-13: image-cache URI " + Common.UriConverter.GetDisplayUrl(externaluri).Quote() + " was not an outside web address.");
             }
 
             this.Trace(true, "M4872-12: IC-GET " + Common.UriConverter.GetDisplayUrl(externaluri).Quote() + " ...");
@@ -112,6 +122,8 @@ namespace Applications.Chat.Services
             HttpClientHandler handler = new HttpClientHandler();
 
             handler.ServerCertificateCustomValidationCallback = ValidateServerCertificate;
+            // A redirect could lead to an address that was not checked.
+            handler.AllowAutoRedirect = false;
 
             using (handler)
             using (var client = new HttpClient(handler))
@@ -120,6 +132,25 @@ namespace Applications.Chat.Services
                 var result = await LSR.InstallStreamAsync(content);
                 return result;
             }
+        }
+
+        private static bool IsOutsideAddress(IPAddress address)
+        {
+            if (address.IsIPv4MappedToIPv6)
+            {
+                address = address.MapToIPv4();
+            }
+
+            var b = address.GetAddressBytes();
+
+            if (address.AddressFamily == AddressFamily.InterNetworkV6)
+            {
+                return !IPAddress.IsLoopback(address) && !address.Equals(IPAddress.IPv6Any) && !address.IsIPv6LinkLocal && !address.IsIPv6SiteLocal && !address.IsIPv6Multicast && (b[0] & 0xFE) != 0xFC;
+            }
+
+            // 0/8, 10/8, 100.64/10, 127/8, 169.254/16, 172.16/12, 192.168/16 and from 224 on (multicast, reserved)
+            return b[0] != 0 && b[0] != 10 && !(b[0] == 100 && (b[1] & 0xC0) == 64) && b[0] != 127 && !(b[0] == 169 && b[1] == 254) &&
+                   !(b[0] == 172 && (b[1] & 0xF0) == 16) && !(b[0] == 192 && b[1] == 168) && b[0] < 224;
         }
 
         private static bool ValidateServerCertificate(HttpRequestMessage message, X509Certificate2 certificate, X509Chain chain, System.Net.Security.SslPolicyErrors errors)
