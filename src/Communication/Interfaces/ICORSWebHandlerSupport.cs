@@ -1,7 +1,7 @@
 namespace Communication.Interfaces
 {
 	/// <summary>
-	/// Adds the CORS headers a cross-origin request needs to its response.
+	/// Adds the CORS headers a cross-origin request from the server's own host needs to its response.
 	/// </summary>
 	public interface ICORSWebHandlerSupport
 	{

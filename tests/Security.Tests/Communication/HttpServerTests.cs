@@ -243,6 +243,34 @@ namespace Security.Tests.Communication
             }
         }
 
+        /// <summary>
+        /// Answers with the origin the CORS support allows, or "none".
+        /// </summary>
+        private class CorsHandler : global::Communication.Interfaces.IHttpHandler
+        {
+            public bool IsReusable => true;
+
+            public void ProcessRequest(HttpContextBase context)
+            {
+                new CORSWebHandlerSupport().SetCORSResponseHeaders(null, context);
+                context.Response.Write(context.Response.Headers["Access-Control-Allow-Origin"] ?? "none");
+            }
+        }
+
+        [Fact]
+        public void CorsAllowsAnOriginOnTheServersHostButNoOtherSite()
+        {
+            _server.AddHandlerMapping("/cors", new CorsHandler());
+            using (var client = Connect())
+            {
+                Send(client, "GET /cors HTTP/1.1\r\nHost: 127.0.0.1:11901\r\nOrigin: http://127.0.0.1:42104\r\n\r\n");
+                Assert.Equal((200, "http://127.0.0.1:42104"), Receive(client));
+
+                Send(client, "GET /cors HTTP/1.1\r\nHost: 127.0.0.1:11901\r\nOrigin: http://example.com\r\n\r\n");
+                Assert.Equal((200, "none"), Receive(client));
+            }
+        }
+
         [Fact]
         public void UnmappedPathIs404()
         {

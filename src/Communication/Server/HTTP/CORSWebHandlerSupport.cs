@@ -23,9 +23,14 @@ namespace Communication.Server.HTTP
 					// same origin, nothing to allow
 					crossorigin = false;
 				}
-				else
+				else if (origin.Host == url.Host)
 				{
 					response.Headers.Add("Access-Control-Allow-Origin", origin.GetLeftPart(UriPartial.Authority));
+				}
+				else
+				{
+					// foreign origin, nothing to allow
+					crossorigin = false;
 				}
 			}
 			else
