@@ -36,8 +36,8 @@ namespace Common.Logging
         private bool _timerenabled = false;
 
         /// <summary>
-        /// Once set, Submit ignores new messages, and an emptied queue leads to Disposing instead
-        /// of Connected.
+        /// Once set, Submit ignores new messages, and an emptied queue or an error leads to
+        /// Disposing instead of Connected or Failed.
         /// </summary>
         private bool _wasdisposed;
 
@@ -247,7 +247,7 @@ namespace Common.Logging
                 // Messages that arrived while connecting are sent after the usual delay.
                 if (0 == this._submitqueue.Count)
                 {
-                    SetState(new Connected());
+                    SetState(this._wasdisposed ? (StateBase)new Disposing() : new Connected());
                 }
                 else
                 {
@@ -375,7 +375,7 @@ namespace Common.Logging
                         .Submit();
                 }
 
-                SetState(new Failed());
+                SetState(this._wasdisposed ? (StateBase)new Disposing() : new Failed());
             }
         }
 
@@ -417,7 +417,8 @@ namespace Common.Logging
                 }
 
                 // The event completes when Cleanup releases the waiters. This happens only once
-                // the queue is empty and the state has passed through Disposing.
+                // the queue is empty or a request has failed, and the state has passed through
+                // Disposing.
                 pending = this._disposewaiters.Enqueue(e);
 
                 if (this.State is Connected)

@@ -135,6 +135,36 @@ namespace Security.Tests.Common
             }
         }
 
+        [Fact]
+        public void ADisposeWhileConnectingWithNothingQueuedReturns()
+        {
+            var prefix = FreePrefix();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(prefix);
+                listener.Start();
+                // The "setup" answer is held, so the dispose arrives while the forwarder connects.
+                var server = Task.Run(() =>
+                {
+                    var context = listener.GetContext();
+                    System.Threading.Thread.Sleep(1000);
+                    context.Response.Close();
+                });
+                var forwarder = new HttpLogMessageForwarder();
+                forwarder.Connect(prefix);
+                Assert.True(Task.Run(() => forwarder.Dispose()).Wait(20000), "the dispose did not return");
+                server.Wait(20000);
+            }
+        }
+
+        [Fact]
+        public void ADisposeWhileConnectingToAServerThatIsDownReturns()
+        {
+            var forwarder = new HttpLogMessageForwarder();
+            forwarder.Connect(FreePrefix());
+            Assert.True(Task.Run(() => forwarder.Dispose()).Wait(20000), "the dispose did not return");
+        }
+
         /// <summary>
         /// A log server address on a free loopback port.
         /// </summary>
