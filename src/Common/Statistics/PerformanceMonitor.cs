@@ -20,7 +20,7 @@ namespace Common.Statistics
         }
 
         /// <summary>
-        /// Duration is read as a per-event time, weighted by Count in the average.
+        /// Duration is read as the total time of the Count events it reports.
         /// </summary>
         public void ReportEvent( PerformanceData pdata )
         {
@@ -38,7 +38,7 @@ namespace Common.Statistics
                 // events, plus duration 4 with count 1, gives (6+4)/4 = 2.5.
                 if( 0 < pdata.Count )
                 {
-                    status.AverageDuration = ( status.AverageDuration * status.Count + pdata.Duration * pdata.Count ) / ( status.Count + pdata.Count );
+                    status.AverageDuration = ( status.AverageDuration * status.Count + pdata.Duration ) / ( status.Count + pdata.Count );
                 }
 
                 // Duration accumulates even when Count is zero.

@@ -31,7 +31,7 @@ namespace Security.Tests.MIF
                 var counter = Query("PerformanceMonitor", "Counters").RecordSets.Single().Items
                     .Cast<PerformanceStatusMI>().Single(c => c.EventKey == "mif-test-event");
                 Assert.Equal(4, counter.Count);
-                // The average weighs each report by its count: (3 x ~0 + 1 x 4) / 4.
+                // The average is the reports' total duration over their count: (~0 + 4) / 4.
                 Assert.InRange(counter.Duration, 1.0, 1.1);
 
                 // Unlike the log collector, this source throws, and the manager's query fails.
@@ -42,6 +42,14 @@ namespace Security.Tests.MIF
             {
                 MIManager.Instance.UnRegister(source);
             }
+        }
+
+        [Fact]
+        public void TheDurationOfABlockOfEventsIsSharedByTheEvents()
+        {
+            var monitor = new PerformanceMonitor();
+            monitor.ReportEvent(new PerformanceData { EventKey = "block", Count = 4, Duration = 2 });
+            Assert.Equal(0.5, monitor.GetStatus("block").AverageDuration);
         }
     }
 }
