@@ -80,5 +80,14 @@ namespace Security.Tests.Chat
                 Run(shell, "push");
             }
         }
+
+        /// <summary>A credential made here is self-signed, and its certificate status says so.</summary>
+        [Fact]
+        public void ASelfSignedCredentialsCertificateStatusIsToldApartFromAnUnspecifiedOne()
+        {
+            var status = Applications.Chat.Converters.ChatCertificateConverter.GetCertificateStatus(WalletManagerTests.Owner(_dir, _host.Server.Location));
+            Assert.NotEqual(Applications.Chat.Data.CertificateDisposition.Unspecified, status.Disposition);
+            Assert.Equal(Applications.Chat.Data.CertificateDisposition.SelfSigned, status.Disposition);
+        }
     }
 }
