@@ -515,6 +515,8 @@ namespace DRATAVEL.Network
 
             try
             {
+                CheckAccess(fcc, PermissionLevel.AttachmentRead);
+
                 response = fcc.DA.Subscribe(request);
             }
             catch (Exception ex)

@@ -51,8 +51,9 @@ namespace Security.Tests.DRATAVEL
             public void Initialize() { }
             public IDbConnection GetConnection() => Db;
             public IDRATAVELDA GetDatabaseAccessor(IAuthorizationTicket ticket = null) => new DRATAVELDatabaseAccessor(() => Db, ticket, Notifications);
+            public bool AnonymousReads = true;
             public bool CheckAccess(IAuthorizationTicket ticket, PermissionLevel level) =>
-                ticket.IsAuthenticated || level == PermissionLevel.ContentRead || level == PermissionLevel.AttachmentRead;
+                ticket.IsAuthenticated || AnonymousReads && (level == PermissionLevel.ContentRead || level == PermissionLevel.AttachmentRead);
             public bool CheckAccess(IAuthorizationTicket ticket, PermissionLevel level, SignerReference signer) => CheckAccess(ticket, level);
             public void InvalidateAccess(string[] usernames) { }
             public void SetSupervisorAccess(IEnumerable<string> names) { }
@@ -158,6 +159,26 @@ namespace Security.Tests.DRATAVEL
                         Assert.Equal(anchor, heard.Task.Result);
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// Subscribing to an anchor takes the right to read its attachments.
+        /// </summary>
+        [Fact]
+        public async Task ASubscriptionTakesReadAccess()
+        {
+            var dispatcher = new Dispatcher { LSR = new LocalStreamRepository(Path.GetTempPath()), AnonymousReads = false };
+            var anchor = Enumerable.Repeat((byte)7, 32).ToArray();
+
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DRATAVELWebHandler(dispatcher));
+                var anonymous = new CubeHttpClient { Location = "http://127.0.0.1:" + server.Port + "/" };
+
+                await Assert.ThrowsAsync<CubeAuthenticationException>(() => anonymous.Subscribe(new SubscribeRequest().WithKeyToAdd(anchor)));
+                Assert.DoesNotContain(dispatcher.Db.Calls, c => c.StartsWith("CUBE_P_Subscribe"));
             }
         }
 
