@@ -96,7 +96,7 @@ namespace Security.Protection
 			Byte[] result;
 
 			var iv1 = _iv ?? GenerateRandomIV();
-			var sec = DeriveSecretIV(iv1);
+			var sec = ComputeAuthenticationTag(DeriveSecretIV(iv1), plain);
 
 			var output = new MemoryStream();
 			using ( output )
@@ -141,7 +141,7 @@ namespace Security.Protection
 				output.SetLength(output.Length - 16);
 				
 				// Check authentication tag.
-				if ( ByteArrayComparer.CompareS(sec, atag) != 0 )
+				if ( ByteArrayComparer.CompareS(ComputeAuthenticationTag(sec, output.ToArray()), atag) != 0 )
 					throw new ProtectionException("E3056-01: protection authentication-tag mismatch.");
 			} // Close streams before accessing output contents.
 
@@ -153,6 +153,15 @@ namespace Security.Protection
 		private Byte[] DeriveSecretIV(Byte[] iv0)
 		{
 			return EncryptBlock(iv0);
+		}
+
+		private Byte[] ComputeAuthenticationTag(Byte[] secret, Byte[] plain)
+		{
+			using ( var encryptor = CBC.CreateEncryptor(_key, secret) )
+			{
+				var chain = encryptor.TransformFinalBlock(plain, 0, plain.Length);
+				return chain.Extract(chain.Length - BlockSize, BlockSize);
+			}
 		}
     }
 }

@@ -118,5 +118,17 @@ namespace Security.Tests.Security
             protectedbytes[20] ^= 1;
             Assert.Throws<ProtectionException>(() => p.UnProtect(protectedbytes));
         }
+
+        [Fact]
+        public void Aes3056RefusesATamperedMessage()
+        {
+            var p = new Aes3056Protection();
+            p.SetKey(Key(4));
+            var protectedbytes = p.Protect(Data(50));
+
+            Assert.Equal(Data(50), p.UnProtect(protectedbytes));
+            protectedbytes[20] ^= 1;
+            Assert.Throws<ProtectionException>(() => p.UnProtect(protectedbytes));
+        }
     }
 }
