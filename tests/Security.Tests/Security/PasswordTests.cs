@@ -1,5 +1,8 @@
 using System;
 
+using Common;
+
+using Security.Methods.Passwords;
 using Security.P4363;
 
 using Xunit;
@@ -54,6 +57,15 @@ namespace Security.Tests.Security
             {
                 service.RemoveCredential(credential);
             }
+        }
+
+        [Fact]
+        public void AKeyFromAPasswordIsDerivedTheSameEachTimeAndIsNotItsPlainHash()
+        {
+            var key = new PlainTextPasswordDerivedKey("open:sesame").GetSymmetricKey();
+
+            Assert.Equal(key, new PlainTextPasswordDerivedKey("open:sesame").GetSymmetricKey());
+            Assert.NotEqual("open:sesame".ToSHA256(), key);
         }
 
         [Fact]

@@ -12,11 +12,10 @@ namespace Security.Methods.Passwords
         public PlainTextPasswordDerivedKey(string password)
         {
             _password = password;
-            _keymaterial = password.ToSHA256();
         }
         public byte[] GetSymmetricKey()
         {
-            return _keymaterial;
+            return _keymaterial ?? (_keymaterial = DeriveKey(null, 32));
         }
         public ISecurityProtocolProtection CreateProtocolProtection(object tweak, object kind)
         {
