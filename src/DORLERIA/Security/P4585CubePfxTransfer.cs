@@ -211,6 +211,56 @@ namespace DORLERIA.Security
             return result;
         }
 
+
+        /// <summary>
+        /// Encrypts the content with a key derived from the transfer code and the password, which
+        /// both sides of the transfer know; the salt and IV lead the result.
+        /// </summary>
+
+        private byte[] ProtectContent(string tc, byte[] content)
+        {
+            using (var aes = Aes.Create())
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                var salt = new byte[16];
+
+                rng.GetBytes(salt);
+                aes.Key = DeriveContentKey(tc, salt);
+                aes.GenerateIV();
+
+                using (var encryptor = aes.CreateEncryptor())
+                {
+                    return salt.Concat(aes.IV).Concat(encryptor.TransformFinalBlock(content, 0, content.Length)).ToArray();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Decrypts content made by ProtectContent with the same transfer code and password.
+        /// </summary>
+
+        private byte[] UnprotectContent(string tc, byte[] content)
+        {
+            using (var aes = Aes.Create())
+            {
+                aes.Key = DeriveContentKey(tc, content.Take(16).ToArray());
+                aes.IV = content.Skip(16).Take(16).ToArray();
+
+                using (var decryptor = aes.CreateDecryptor())
+                {
+                    return decryptor.TransformFinalBlock(content, 32, content.Length - 32);
+                }
+            }
+        }
+
+        private byte[] DeriveContentKey(string tc, byte[] salt)
+        {
+            using (var kdf = new Rfc2898DeriveBytes(tc + ":" + this.Password, salt, 10_000, HashAlgorithmName.SHA256))
+            {
+                return kdf.GetBytes(32);
+            }
+        }
+
         #endregion
 
         /// <summary>
@@ -230,17 +280,17 @@ namespace DORLERIA.Security
             result.Expires = DateTime.UtcNow.AddSeconds(600.0);
             result.TransferCode = AllocateTransferCode();
 
-            var protectedcontent = pfxcontent;
+            var protectedcontent = ProtectContent(result.TransferCode, pfxcontent);
             var ag = new AnchorGenerator(result.TransferCode);
             var access = this.BuildAccessControl();
 
             var client = ValidateClient(); // the repository driver's own client, which its other users go on using: not disposed here
             {
-                using (var s = new MemoryStream(pfxcontent))
+                using (var s = new MemoryStream(protectedcontent))
                 {
                     while (s.Position < s.Length)
                     {
-                        // Splits the PFX into 512-byte chunks; for example a 1300-byte PFX gives
+                        // Splits the encrypted PFX into 512-byte chunks; for example 1300 bytes give
                         // chunks of 512, 512 and 276 bytes on three successive anchors.
                         var bytes = Math.Min(s.Length - s.Position, AttachmentChunkSize);
                         var chunk = s.ReadBuffer(bytes);
@@ -337,6 +387,8 @@ namespace DORLERIA.Security
             }
 
             // import:
+
+            pimport.Content = UnprotectContent(argument.TransferCode!, pimport.Content);
 
             var result = await this.Provider!.Import(pimport);
 
