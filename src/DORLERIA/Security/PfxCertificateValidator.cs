@@ -294,8 +294,9 @@ namespace DORLERIA.Security
 				// it, and the chain passed in is not used.
 				if(!e.HasCertificate) e.SetCertificate(new[] { certificate });
 				e.Report(sslPolicyErrors);
-				// AcceptAll overrides the result even when the chain was rejected.
-				accept = e.ShouldAccept(purpose) || AcceptAll;
+				// A certificate issued for another host name is rejected. AcceptAll overrides the
+				// result even when the chain was rejected.
+				accept = (e.ShouldAccept(purpose) && (sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) == 0) || AcceptAll;
 			}
 			// A rejection is always logged, while an acceptance is logged only when verbose
 			// tracing is on.

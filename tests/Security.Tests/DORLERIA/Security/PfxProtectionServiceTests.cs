@@ -54,6 +54,17 @@ namespace Security.Tests.DORLERIA.Security
         }
 
         [Fact]
+        public void AServerCertificateIssuedForAnotherHostNameIsRejected()
+        {
+            var cert = Communication.HttpsServerTests.Certificate();
+            var validator = new PfxCertificateValidator(new PfxProtectionService());
+            validator.SetAccept(cert.GetCertHash());
+
+            Assert.True(validator.ShouldAccept(DORLERIACertificateUsage.ServerAuthentication, cert, null, System.Net.Security.SslPolicyErrors.None));
+            Assert.False(validator.ShouldAccept(DORLERIACertificateUsage.ServerAuthentication, cert, null, System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch));
+        }
+
+        [Fact]
         public void ExistingFileIsNotOverwrittenAndWrongPasswordIsRefused()
         {
             var service = new PfxProtectionService();
