@@ -304,6 +304,20 @@ namespace DORLERIA.Security
 
         private X509Certificate2 CheckCertificate(X509Certificate2 argument)
         {
+            // Each certificate must be within its validity period, an issuer must be an authority
+            // that may sign certificates, and the chain must end in a trusted root.
+            var now = DateTime.Now;
+            if (now < argument.NotBefore || now > argument.NotAfter)
+                throw new ApplicationException($"E5042-02: certificate {argument.Subject.Quote()} is not within its validity period.");
+            if (this.SignedBy.Any(p => p.Value == argument && p.Key != argument))
+            {
+                var constraints = argument.Extensions.OfType<X509BasicConstraintsExtension>().FirstOrDefault();
+                var usage = argument.Extensions.OfType<X509KeyUsageExtension>().FirstOrDefault();
+                if ((constraints == null ? 3 <= argument.Version : !constraints.CertificateAuthority) || (usage != null && (usage.KeyUsages & X509KeyUsageFlags.KeyCertSign) == 0))
+                    throw new ApplicationException($"E5042-04: certificate {argument.Subject.Quote()} is not valid for signing certificates.");
+            }
+            if (this.CertificateIsSelfSigned(argument) && !PfxRootCertificates.Instance.IsRootCertificate(argument))
+                throw new Exceptions.CertificateTrustException($"E5050-06: certificate {argument.Subject.Quote()} is not a trusted root.", null);
             return argument;
         }
 
