@@ -46,9 +46,9 @@ namespace DORLERIA.Collections.Abstract {
         public bool IsInventory => "@" == this.FileName;
         public bool IsReady => this.State is Ready;
         /// <summary>
-        /// True for any Mounted state, so Ready entries also count.
+        /// True while the entry mounts; a mounted or Ready entry no longer counts.
         /// </summary>
-        public bool IsMounting => this.State is Mounted;
+        public bool IsMounting => this.State is Mounting;
         /// <summary>
         /// True once the entry unmounts (Disposing or Final); it cannot be acquired again.
         /// </summary>

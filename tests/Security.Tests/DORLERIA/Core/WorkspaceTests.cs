@@ -87,6 +87,19 @@ namespace Security.Tests.DORLERIA.Core
         }
 
         [Fact]
+        public async Task AMountedCollectionIsReadyAndNoLongerMounting()
+        {
+            using (var ws = new DORLERIAWorkspace())
+            {
+                var uri = $"res4476:{typeof(DORLERIAWorkspace).Assembly.GetName().Name}:application.chat.ui.zip";
+                var entry = await ws.Mount(uri, new CollectionMountParameters { MountPath = "applications/chat" });
+
+                Assert.True(entry.IsReady);
+                Assert.False(entry.IsMounting);
+            }
+        }
+
+        [Fact]
         public async Task FileAccessorClosedWhileOpeningEndsClosedAndReleasesItsLock()
         {
             var dir = Path.Combine(Path.GetTempPath(), "core-fa-" + Guid.NewGuid().ToString("N"));
