@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -79,6 +80,79 @@ namespace Security.Tests.BRIVOTEC
             }
         }
     
+        static byte[] ReadFrame(Stream input)
+        {
+            var frame = new byte[4];
+            for (int read = 0; read < frame.Length; )
+            {
+                int count = input.Read(frame, read, frame.Length - read);
+                if (count == 0) throw new EndOfStreamException();
+                read += count;
+                if (read == 4) Array.Resize(ref frame, 4 + BitConverter.ToInt32(frame, 0));
+            }
+            return frame;
+        }
+
+        [Fact]
+        public void AFrameThatCameWithTheLastHandshakeFrameIsRead()
+        {
+            var ep = new IPEndPoint(IPAddress.Loopback, FreePort());
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            var done = new ManualResetEventSlim();
+            // passes the caller's bytes on, its last handshake frame and the frame after it in one
+            // write; the listener's bytes after its handshake frame are held until the test is done
+            new Thread(() =>
+            {
+                try
+                {
+                    using (var caller = relay.AcceptTcpClient())
+                    using (var callee = new TcpClient())
+                    {
+                        for (int i = 0; !callee.Connected; i++)
+                        {
+                            try { callee.Connect(ep); }
+                            catch (SocketException) when (i < 50) { Thread.Sleep(100); }
+                        }
+                        var down = caller.GetStream();
+                        var up = callee.GetStream();
+                        new Thread(() =>
+                        {
+                            try
+                            {
+                                var answer = ReadFrame(up);
+                                down.Write(answer, 0, answer.Length);
+                                done.Wait();
+                                up.CopyTo(down);
+                            }
+                            catch (Exception) { }
+                        }) { IsBackground = true }.Start();
+                        var hello = ReadFrame(down);
+                        up.Write(hello, 0, hello.Length);
+                        var last = ReadFrame(down).Concat(ReadFrame(down)).ToArray();
+                        up.Write(last, 0, last.Length);
+                        down.CopyTo(up);
+                    }
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            using (var server = new InternetNetworkAdapter())
+            using (var client = new InternetNetworkAdapter())
+            {
+                server.Start();
+                client.Start();
+                server.Bind(ep, BindAction.Bind);
+                client.Bind((IPEndPoint)relay.LocalEndpoint, BindAction.Connect);
+
+                // the listener learns the caller's adapter from the caller's first frame
+                Func<bool> known = () => server.Connections.Any(c => c.RemoteAddress == client.LocalAddress);
+                for (int i = 0; i < 100 && !known(); i++) Thread.Sleep(100);
+                Assert.True(known());
+                done.Set();
+            }
+            relay.Stop();
+        }
+
         [Fact]
         public void AConnectionTheListenerCannotServeIsClosed()
         {

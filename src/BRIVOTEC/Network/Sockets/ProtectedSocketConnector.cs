@@ -199,6 +199,14 @@ namespace BRIVOTEC.Network.Sockets
             {
                 SetState(s.Previous);
                 LinkStart();
+                try
+                {
+                    ReadDisassemble();
+                }
+                catch (Exception x)
+                {
+                    QueueEvent(new SSA.Connector.ErrorEvent(x));
+                }
             }
             else ReportUnhandledEvent(e);
         }
