@@ -318,7 +318,8 @@ namespace BRIVOTEC.Security {
                     break;
                 case "contingent-client":
                     CUBESecurityMonitor.Report(SecurityEventCode.ClientCertCheck, cert);
-                    isvalid = true;
+                    // a self-signed client is known by its key, an issued one by its chain to a trusted root
+                    isvalid = global::DORLERIA.Security.X509ValidatorFactory.CreateChainValidator(cert).Build();
                     break;
             }
             return isvalid;

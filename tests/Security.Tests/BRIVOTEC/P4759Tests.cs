@@ -123,6 +123,17 @@ namespace Security.Tests.BRIVOTEC
             + "9h5ORt7v/Y82js//4s9qNSHEQBeyOh/g7Y7aMSUwIwYJKoZIhvcNAQkVMRYEFJEcubuKZrXBIdufwwmJ5qgN6+7CMDEwITAJ"
             + "BgUrDgMCGgUABBQdKg+RqwdXC3/5dqFR0RdrX5uB5AQIci3V/OUBfuQCAggA";
 
+        // A certificate CN=bob, O=contingent1 issued by CN=Unknown Authority, which no one trusts.
+        const string IssuedCer =
+            "MIICFjCCAX+gAwIBAgIUH0pTUUwGjWumNbUOBugXeaSDywAwDQYJKoZIhvcNAQELBQAwHDEaMBgGA1UEAwwRVW5rbm93biBB"
+            + "dXRob3JpdHkwHhcNMjYxMjE3MTEzOTEwWhcNMzYxMjE0MTEzOTEwWjAkMQwwCgYDVQQDDANib2IxFDASBgNVBAoMC2NvbnRp"
+            + "bmdlbnQxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDNtDe323xQ8GCBdAdwykalZJG0kZWj74wPcVkfnncq9xhJENLm"
+            + "0UJoFUQhzOPTALPpkC0qggesNDmrqgkauAqheyvRfBTOnXBae/IUnNaR8TB962XcysWeknBQNCo5P6a6rv4bsysU2xJhnON7"
+            + "aF13HrZ2a16vGwkq/LEeRfgk8QIDAQABo00wSzAJBgNVHRMEAjAAMB0GA1UdDgQWBBQlDYJegWrKpz5N0Qwhu8J+eZXvoDAf"
+            + "BgNVHSMEGDAWgBRU5/d9Dh3M8/oYJwPupCHNh+AOqjANBgkqhkiG9w0BAQsFAAOBgQAbt6Ckd64HZJj/eYCyz34h3IB1YscM"
+            + "nt7TL9xkqqBAXGL4d9H1C0qeMya2vlG9qreJsB2WKwiBQEXs1VImXL6LGgN0YQICbu4WUhkxpt4I3Mzzn+IW9OvNxMaeTImb"
+            + "HNyC2gLk5MtvRV3Ag7JcxgHkqji79ryNYTZTRsZXWbOecw==";
+
         internal static X509Certificate2 Load(string pfx) => new X509Certificate2(Convert.FromBase64String(pfx), "test", X509KeyStorageFlags.Exportable);
 
         /// <summary>
@@ -199,6 +210,14 @@ namespace Security.Tests.BRIVOTEC
             Assert.ThrowsAny<CryptographicException>(() => Run(client, server));
             Assert.False(server.IsCompleted);
             Assert.Null(serverhost.Ticket);
+        }
+
+        [Fact]
+        public void ANodeAcceptsASelfSignedClientButNotOneIssuedByAnUnknownAuthority()
+        {
+            IAuthenticationProtocolHost host = new AuthenticationHost(null);
+            Assert.True(host.Validate(Load(ClientPfx), "contingent-client"));
+            Assert.False(host.Validate(new X509Certificate2(Convert.FromBase64String(IssuedCer)), "contingent-client"));
         }
 
         [Fact]
