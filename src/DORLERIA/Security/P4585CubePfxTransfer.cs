@@ -236,7 +236,8 @@ namespace DORLERIA.Security
         }
 
         /// <summary>
-        /// Decrypts content made by ProtectContent with the same transfer code and password.
+        /// Decrypts content made by ProtectContent with the same transfer code and password; with
+        /// another password it fails as the import of the content would (E4422-04).
         /// </summary>
 
         private byte[] UnprotectContent(string tc, byte[] content)
@@ -248,7 +249,14 @@ namespace DORLERIA.Security
 
                 using (var decryptor = aes.CreateDecryptor())
                 {
-                    return decryptor.TransformFinalBlock(content, 32, content.Length - 32);
+                    try
+                    {
+                        return decryptor.TransformFinalBlock(content, 32, content.Length - 32);
+                    }
+                    catch (CryptographicException xc)
+                    {
+                        throw new ApplicationException("E4422-04: failed to load credential from PKCS#12 content.", xc);
+                    }
                 }
             }
         }

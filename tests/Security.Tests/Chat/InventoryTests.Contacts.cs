@@ -73,6 +73,8 @@ namespace Security.Tests.Chat
                 // the recipient reads the transfer without a credential: a supervisor lets anonymous read
                 Run(shell, "rc -gr anonymous");
                 var export = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-export\",\"Password\":\"transfer\"}", "CredentialExportResult")["Items"].First();
+                var wrong = Post("{\"$type\":\"SecurityCommand\",\"Action\":\"user-import\",\"TransferCode\":\"" + (string)export["TransferCode"] + "\",\"UserName\":\"ctcora\",\"Password\":\"other\"}");
+                Assert.Contains("E4422-04", wrong.ToString());
                 var import = Done("{\"$type\":\"SecurityCommand\",\"Action\":\"user-import\",\"TransferCode\":\"" + (string)export["TransferCode"] + "\",\"UserName\":\"ctcora\",\"Password\":\"transfer\"}", "CredentialStatus");
                 Assert.StartsWith("ctcora", (string)import["Items"].First()["UPN"]);
                 // the transfer leaves the repository driver's client open: the inventory still pushes to the host
