@@ -13,6 +13,8 @@
     using DORLERIA.Security.Data;
 
     using Security.Context;
+    using Security.Exceptions;
+    using Security.Methods.Passwords;
 
     using DRATAVEL;
     using DRATAVEL.Data;
@@ -213,26 +215,13 @@ namespace DORLERIA.Security
 
 
         /// <summary>
-        /// Encrypts the content with a key derived from the transfer code and the password, which
-        /// both sides of the transfer know; the salt and IV lead the result.
+        /// Encrypts the content as a key store protects its records: with a key derived from the
+        /// password, tweaked by the transfer code, which both sides of the transfer know.
         /// </summary>
 
         private byte[] ProtectContent(string tc, byte[] content)
         {
-            using (var aes = Aes.Create())
-            using (var rng = RandomNumberGenerator.Create())
-            {
-                var salt = new byte[16];
-
-                rng.GetBytes(salt);
-                aes.Key = DeriveContentKey(tc, salt);
-                aes.GenerateIV();
-
-                using (var encryptor = aes.CreateEncryptor())
-                {
-                    return salt.Concat(aes.IV).Concat(encryptor.TransformFinalBlock(content, 0, content.Length)).ToArray();
-                }
-            }
+            return new PlainTextPasswordDerivedKey(this.Password!).CreateProtocolProtection(("pfx-transfer:" + tc).ToUTF8(), null).Protect(content);
         }
 
         /// <summary>
@@ -242,30 +231,13 @@ namespace DORLERIA.Security
 
         private byte[] UnprotectContent(string tc, byte[] content)
         {
-            using (var aes = Aes.Create())
+            try
             {
-                aes.Key = DeriveContentKey(tc, content.Take(16).ToArray());
-                aes.IV = content.Skip(16).Take(16).ToArray();
-
-                using (var decryptor = aes.CreateDecryptor())
-                {
-                    try
-                    {
-                        return decryptor.TransformFinalBlock(content, 32, content.Length - 32);
-                    }
-                    catch (CryptographicException xc)
-                    {
-                        throw new ApplicationException("E4422-04: failed to load credential from PKCS#12 content.", xc);
-                    }
-                }
+                return new PlainTextPasswordDerivedKey(this.Password!).CreateProtocolProtection(("pfx-transfer:" + tc).ToUTF8(), null).UnProtect(content);
             }
-        }
-
-        private byte[] DeriveContentKey(string tc, byte[] salt)
-        {
-            using (var kdf = new Rfc2898DeriveBytes(tc + ":" + this.Password, salt, 10_000, HashAlgorithmName.SHA256))
+            catch (SecuritySerializationException xc)
             {
-                return kdf.GetBytes(32);
+                throw new ApplicationException("E4422-04: failed to load credential from PKCS#12 content.", xc);
             }
         }
 
