@@ -57,7 +57,9 @@ namespace Security.Tests.BRIVOTEC
             }
             finally
             {
-                await driver.Stop();
+                // as the host stops them, not on the worker that completed the client's last call
+                // (a connector's dispose there waits on what that worker has yet to run)
+                await Task.Run(() => driver.Stop());
                 ContingentManifestCache.Instance.SearchPath.Remove(directory);
                 Directory.Delete(directory, true);
             }
