@@ -141,12 +141,12 @@ namespace DORLERIA.Manifest
 			IManifestEntry? result = null;
 			ISecurityContext ownersc = vc.Owner;
 			string[] spath = new string[] { "~", ph.ContentKey.ToBase32() };
-			IManifestEntry mentry = await Cache.GetEntry(spath);
 
 			// Any failed check or read becomes a warning and a null result, so one bad header
 			// never aborts the search.
 			try
 			{
+				IManifestEntry mentry = await Cache.GetEntry(spath);
 				IPublicationManifest? manifest = mentry.Manifest;
 				Check(manifest is not null, "E4508-14: manifest unavailable.");
 
