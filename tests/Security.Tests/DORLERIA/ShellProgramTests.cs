@@ -209,6 +209,34 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void ChecksumWithContentCheckFailsWhenAFilesContentNoLongerMatchesItsDigest()
+        {
+            var file = Path.Combine(_f.Directory, "checked", "a.txt");
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, "first");
+            var checksum = new ShellCommandParameters { CommandText = "checksum -l checked -cc", NoThrow = true, WantOutput = true };
+            // A local path is taken from the current directory.
+            var cwd = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = _f.Directory;
+            try
+            {
+                var r = _f.Shell.Execute(checksum);
+                Assert.Null(r.Error);
+                Assert.Contains("D5053-08: checked 1 stream(s).", r.Content);
+
+                // The content changes while its write time stays, so the digest stored for it is stale.
+                var written = File.GetLastWriteTimeUtc(file);
+                File.WriteAllText(file, "other");
+                File.SetLastWriteTimeUtc(file, written);
+                Assert.Contains("E5053-09", _f.Shell.Execute(checksum).Error?.Message);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = cwd;
+            }
+        }
+
+        [Fact]
         public void RemoteShellLineIsAnsweredWithTheCommandOutput()
         {
             var port = ((IPEndPoint)_f.Shell.RemoteShell.Listener.LocalEndpoint).Port;

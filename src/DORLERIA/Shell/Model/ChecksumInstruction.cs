@@ -288,12 +288,16 @@ namespace DORLERIA.Shell.Model
         /// <summary> calculate file-stream-check </summary>
         private Task<ChecksumResult> ChecksumContent(IStreamContent content)
         {
-            // Runs synchronously and wraps the result in a finished task; the digest is computed
-            // but not compared with the stored one.
+            // Runs synchronously and wraps the result in a finished task; a digest that differs
+            // from the stored one fails the command.
             var result = default(ChecksumResult);
             using (var stream = content.GetContent())
             {
                 result = this.ChecksumStream(stream);
+            }
+            if (ByteArrayComparer.CompareS(content.OriginalDigest, result.Digest) != 0)
+            {
+                throw new InvalidDataException($"E5053-09: stream {content.OriginalDigest.To7String()} content does not match its digest.");
             }
             return Task.FromResult(result);
         }
