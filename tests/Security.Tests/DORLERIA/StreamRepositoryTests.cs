@@ -1,8 +1,11 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Common;
 using DORLERIA.Repositories;
+using DORLERIA.Streams.IO.Read;
+using DORLERIA.Streams.Segments;
 using Xunit;
 
 namespace Security.Tests.DORLERIA
@@ -27,6 +30,45 @@ namespace Security.Tests.DORLERIA
                 Assert.Equal(bytes, copy.ToArray());
             }
             Assert.False(repository.Head(Encoding.UTF8.GetBytes("other").ToSHA256()));
+        }
+
+        [Fact]
+        public void AStaticSectionIsReadAtAnOffsetBeyondTwoGiB()
+        {
+            var segment = new StaticSegment(new PositionStream(3L << 30), 0, 3L << 30);
+            var buffer = new byte[4];
+
+            var read = new RepositoryReadStaticTask(segment, 0x80000010L, buffer, 0, 4).Start().Result;
+
+            Assert.Equal(4, read.Bytes);
+            Assert.Equal(new byte[] { 0x80, 0x80, 0x80, 0x80 }, buffer);
+        }
+
+        /// <summary>A read-only stream whose every byte is the top byte of its own position.</summary>
+        private class PositionStream : Stream
+        {
+            private readonly long _length;
+
+            public PositionStream(long length) { _length = length; }
+
+            public override bool CanRead => true;
+            public override bool CanSeek => true;
+            public override bool CanWrite => false;
+            public override long Length => _length;
+            public override long Position { get; set; }
+
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                var n = (int)Math.Max(0, Math.Min(count, _length - Position));
+                for (var i = 0; i < n; i++) buffer[offset + i] = (byte)((Position + i) >> 24);
+                Position += n;
+                return n;
+            }
+
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override void Flush() { }
         }
     }
 }

@@ -10,18 +10,18 @@ namespace DORLERIA.Streams.Abstract
     {
         protected byte[] Buffer { get; }
         protected int BufferOffset { get; }
-        protected int ContentOffset { get; }
+        protected long ContentOffset { get; }
         protected int Length { get; }
 
         /// <summary>
-        /// Offsets and count are narrowed to int without a range check. Values above int.MaxValue
-        /// wrap around when cast.
+        /// The buffer offset and count are narrowed to int without a range check; the content
+        /// offset stays long, so a section beyond 2 GiB is read at its own position.
         /// </summary>
         public RepositoryReadBufferBaseTask(long contentoffset, byte[] buffer, long bufferoffset, long count)
         {
             Buffer = buffer;
             BufferOffset = (int) bufferoffset;
-            ContentOffset = (int) contentoffset;
+            ContentOffset = contentoffset;
             Length = (int) count;
         }
     }
