@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Common;
 using DORLERIA.Repositories;
+using DORLERIA.Streams.Caching;
 using DORLERIA.Streams.IO.Read;
 using DORLERIA.Streams.Segments;
 using Xunit;
@@ -30,6 +31,34 @@ namespace Security.Tests.DORLERIA
                 Assert.Equal(bytes, copy.ToArray());
             }
             Assert.False(repository.Head(Encoding.UTF8.GetBytes("other").ToSHA256()));
+        }
+
+        [Fact]
+        public void AnInstallOfAFileThatDoesNotMatchItsKeyFailsAndALaterInstallOfTheKeySucceeds()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "lsr" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            try
+            {
+                var repository = new LocalStreamRepository(directory);
+                var bytes = Encoding.UTF8.GetBytes("hello, cache");
+                var other = Path.GetTempFileName();
+                var right = Path.GetTempFileName();
+                File.WriteAllText(other, "other");
+                File.WriteAllBytes(right, bytes);
+
+                var install = repository.InstallFileAsync(bytes.ToSHA256(), other);
+                var error = Assert.Throws<AggregateException>(() => install.Wait(30000));
+                Assert.Contains("E4291-11", error.InnerException.Message);
+
+                Assert.True(repository.InstallFile(bytes.ToSHA256(), right).WasInstalled);
+                Assert.True(repository.Head(bytes.ToSHA256()));
+                File.Delete(other);
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
         }
 
         [Fact]

@@ -452,10 +452,18 @@ namespace DORLERIA.Streams.Caching
 
         private void ProcessError(ErrorEvent e)
         {
-            // Only logs; the state is left unchanged.
+            // A failed install ends in Failed, which completes its waiters with the error; any
+            // other state is left unchanged.
             var error = e.Error.PruneToSignificant();
             Warning(true, "E4539-10: local stream error: " + error.Message, error);
-            ReportUnhandledEvent(e);
+            if (State is Installing)
+            {
+                SetState(new Failed(error));
+            }
+            else
+            {
+                ReportUnhandledEvent(e);
+            }
         }
 
         private CacheInstallResult GetInstallResult(bool wasinstalled)
