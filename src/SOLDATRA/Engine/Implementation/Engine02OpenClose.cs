@@ -95,7 +95,7 @@ namespace SOLDATRA.Engine.Implementation
             this.QueueEvent(new InstallationResultEvent()
             {
                 Status = e.Status,
-                IsInstalled = true,
+                IsInstalled = e.Status != null,
             });
         }
 
