@@ -81,6 +81,7 @@ namespace SOLDATRA.Interop
 				// only one attribute supported, by current design, for all supported instructions
 				if (!_attributes.TryGetValue(instype, out attribute) && (null != (attribute = instype.GetCustomAttributes(false).OfType<OpcodeAttribute>().FirstOrDefault())))
 				{
+					attribute.InstructionType = instype;
 					_attributes.Add(instype, attribute);
 				}
 				if (null == attribute) throw new ArgumentException($"E2446-07: type [{instype}] has no [{nameof(OpcodeAttribute)}].");

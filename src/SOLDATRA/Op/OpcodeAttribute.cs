@@ -12,8 +12,13 @@ namespace SOLDATRA.Op
 
         public InstructionCode ID
         {
-            get { return InstructionFactory.GetInstructionCode(GetType()); }
+            get { return InstructionFactory.GetInstructionCode(InstructionType); }
         }
+
+        /// <summary>
+        /// The instruction class this attribute marks, recorded when InstructionFactory reads it.
+        /// </summary>
+        internal Type InstructionType { get; set; }
 
         public bool HasData
         {
