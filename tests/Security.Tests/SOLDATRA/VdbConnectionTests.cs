@@ -278,6 +278,16 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void AnOpenOnAMissingFolderFails()
+        {
+            using (var connection = new VdbConnection("Provider=VDB;Data Source=" + Path.Combine(_dir, "missing") + ";Initial Catalog=TEST"))
+            {
+                var ex = Assert.Throws<DirectoryNotFoundException>(() => connection.Open());
+                Assert.StartsWith("E4630-16", ex.Message);
+            }
+        }
+
+        [Fact]
         public void ARolledBackTransactionLeavesNoChange()
         {
             using (var connection = Open(InDirectory))

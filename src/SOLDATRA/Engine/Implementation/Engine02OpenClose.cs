@@ -51,8 +51,9 @@ namespace SOLDATRA.Engine.Implementation
 
         void OnEnterTransitionComplete(StateBase snew)
         {
-            // Wakes every open or close call that was parked while the engine was transitioning.
-            _transitionwaiters.Complete(null, null);
+            // Wakes every open or close call that was parked while the engine was transitioning;
+            // on failure they get its error.
+            _transitionwaiters.Complete((snew as Failed)?.Error, null);
 
             // these are just bridges from the external waiters to the internal event machine.
             this._executewaiters.Requeue(e => this.QueueEvent(e));
