@@ -74,6 +74,16 @@ namespace Security.Tests.SOLDATRA
         }
 
         [Fact]
+        public void UniqueKeyIndexFollowsThePrimaryKey()
+        {
+            var compiler = CreateCompiler();
+            compiler.ParseSchema(Schema + "CREATE TABLE 3 user.tag (id INT NOT NULL, label VARCHAR(10) NOT NULL, "
+                + "CONSTRAINT pk PRIMARY KEY (id), CONSTRAINT label_uq UNIQUE (label))\n");
+            var table = (global::SOLDATRA.Language.Schemas.Table)compiler.Catalog.Tables.Single(t => t.Name == "tag");
+            Assert.Equal(new[] { 0, 1 }, table.Indexes.Select(table.IndexOf));
+        }
+
+        [Fact]
         public void CreateProcedureIsParsedWithItsParameters()
         {
             var compiler = CreateCompiler();

@@ -166,12 +166,12 @@ namespace SOLDATRA.Language.Schemas
 
         public int IndexOf(object c)
         {
-            // For a unique key the result is its list position, starting at 0, so it differs by
-            // one from the number given in AddConstraint.
+            // For a unique key the result is the number given in AddConstraint, its list position
+            // plus one; a key not in this table gives -1.
             if (c == this.PrimaryKey)
               { return 0; }
             else
-              { return _uniquekeys.IndexOf((UniqueKeyConstraint)c); }
+              { var i = _uniquekeys.IndexOf((UniqueKeyConstraint)c); return i < 0 ? i : i + 1; }
         }
 
         IEnumerable<IColumnDefinition> ITableDefinition.Columns
