@@ -52,6 +52,8 @@ namespace Security.Tests.SOLDATRA
             "UPDATE [person] SET [person].[name] = 'x' WHERE [person].[id] = 3")]
         [InlineData("DELETE note WHERE person = 3",
             "DELETE [note] WHERE [note].[person] = 3")]
+        [InlineData("SELECT id FROM person WHERE (id + 1) * 2 = 4 AND (id) = 1",
+            "SELECT [person].[id] FROM [person] WHERE ([person].[id] + 1) * 2 = 4 AND ([person].[id]) = 1")]
         public void StatementIsParsedAndWrittenBack(string sql, string expected)
         {
             Assert.Equal(expected, Reparse(sql));

@@ -501,13 +501,40 @@ namespace SOLDATRA.Language.Syntax
 			return result;
 		}
 
+		/// <summary>
+		/// Reads from the opening bracket to its closing bracket, looks at the token after it and
+		/// puts every token read back: an arithmetic or relation operator, IS, IN, LIKE or BETWEEN
+		/// there shows the bracket holds an operand, not a condition.
+		/// </summary>
+		private static bool IsBracketedOperand(ISQLParserContext reader)
+		{
+			var read = new System.Collections.Generic.List<Token>();
+			int depth = 0;
+			do
+			{
+				Token token = reader.Read();
+				read.Add(token);
+				depth += token is BracketOpen ? 1 : token is BracketClose ? -1 : 0;
+			} while (depth > 0 && !(reader.Current is EndOfFile));
+
+			Token next = reader.Current;
+			bool operand = next is IArithmeticOperator || next is IRelationOperator || next is IS || next is IN || next is LIKE || next is BETWEEN;
+
+			for (int i = read.Count - 1; i >= 0; i--)
+			{
+				reader.PutBack(read[i]);
+			}
+			return operand;
+		}
+
 		private static Bucket ParseRelation(ISQLParserContext reader)
 		{
 			Bucket result;
 
-			// A leading bracket here is read as a bracketed condition, so "(a + 1) = b" is not
-			// parsed as an arithmetic operand at this point.
-			if (reader.Read<BracketOpen>())
+			// A leading bracket here is read as a bracketed condition, unless the token after its
+			// closing bracket goes on with an operand, as in "(a + 1) = b": that bracket is
+			// parsed as an arithmetic operand below.
+			if (reader.Match<BracketOpen>() && !IsBracketedOperand(reader) && reader.Read<BracketOpen>())
 			{
 				result = ParseCondition(reader);
 				reader.ReadExpect<BracketClose>();
