@@ -33,10 +33,13 @@ namespace Security.X500
 			_tag = node.Tag;
 			switch (node.Tag.Number)
 			{
+				case 1: //RFC822Name = 1,
 				case 2: //DNSName = 2,
-				case 3:
 				case 6: //URI = 6,
 					_value = node.GetUTF8String();
+					break;
+				case 3: //X400Address = 3, an ORAddress structure, kept as read
+					_value = node;
 					break;
 				case 4: //DirectoryName = 4,
 					_value = new DistinguishedName(node.Nodes[0]);
@@ -51,6 +54,8 @@ namespace Security.X500
 				return new BERNode(_tag, StringExtensions.ToUTF8(_value as string));
 			if (_value is DistinguishedName)
 				return BERNode.CreateContextSpecific(4, (_value as DistinguishedName).ToNode());
+			if (_value is BERNode)
+				return _value as BERNode;
 			throw new ArgumentException("E2109-02: cannot convert [" + _value + "].");
 		}
 	}

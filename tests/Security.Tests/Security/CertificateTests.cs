@@ -5,6 +5,8 @@ using Security.Interfaces.Certificates;
 using Security.Interfaces.KeyStores;
 using Security.KeyStores;
 using Security.X509;
+using Security.X509.Extensions;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 
 using Xunit;
@@ -64,6 +66,17 @@ namespace Security.Tests.Security
             var cert = X50XCertificate.Create(new X509Certificate2(System.Convert.FromBase64String(
                 "MIIBGDCBwwIUIT6/UHLL4JDLZavsdoQreodLYKgwDQYJKoZIhvcNAQELBQAwDTELMAkGA1UEAwwCdjEwIBcNMjYxMjE0MTUwOTM2WhgPMjEyNjExMjAxNTA5MzZaMA0xCzAJBgNVBAMMAnYxMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBAL0pY1rt7fZpa5qHfcyvDUiFQ42GwWXGegofkHLdDmhr6Lpxb+nYA8ohnVIMbKiL8Axlrzb9HgeTwDSbpvvBz+ECAwEAATANBgkqhkiG9w0BAQsFAANBAEh4NL0nIlLELz9S1XmOIwrqEt2a4xOYQ85KnBni9DrrXA9eqblaWxk8IDmu4rd5zhg7AQiM51pHP2PQYQlV+k4=")));
             Assert.IsType<RSAPublicKeyInfo>(cert.KeyInfo);
+        }
+
+        [Fact]
+        public void CrlDistributionPointsNamingAnEmailOrAnX400AddressAreRead()
+        {
+            var native = new X509Certificate2(System.Convert.FromBase64String(
+                "MIIBczCCAR2gAwIBAgIUbx/YMz8gujaPqbIK2sT0n0mjzGcwDQYJKoZIhvcNAQELBQAwDTELMAkGA1UEAwwCZTEwIBcNMjYxMjE3MTczMTQ0WhgPMjEyNjExMjMxNzMxNDRaMA0xCzAJBgNVBAMMAmUxMFwwDQYJKoZIhvcNAQEBBQADSwAwSAJBANI6Q/quemuVmG/UFNhffqK4OLNVso4+0PhLgDPIdv4rFfO7Qs5n9M1SplzgdQWz6q/Qo2w5IZ9P8grBOCdLlkUCAwEAAaNTMFEwMAYDVR0fBCkwJzAVoBOgEYEPY3JsQGV4YW1wbGUuY29tMA6gDKAKowgwBmEEEwJOTDAdBgNVHQ4EFgQUBvWMo+JVblE9qPQZ31RZXC4YY48wDQYJKoZIhvcNAQELBQADQQA1tyRpE0ifLLyGwlAd9j/N6xBo967jNPclEEr/8yRzJhUplQjAYJ6UIhQxGAh5HO5eAtktmqmLz2bf1YAnocxE"));
+            var points = X50XCertificate.Create(native).Extensions.OfType<CRLDistributionPointsExtension>().Single();
+            Assert.Equal("crl@example.com", points.Points[0].Name.ToString());
+            // The X.400 address of the second point is kept as read, so the extension writes back its own bytes.
+            Assert.Equal(native.Extensions["2.5.29.31"].RawData, points.RawData);
         }
     }
 }
