@@ -13,6 +13,7 @@ namespace Security.Tickets
         public IEnumerable<Type> GetTypes()
         {
             yield return typeof(AuthenticatedName);
+            yield return typeof(AnonymousName);
             yield return typeof(AuthenticatedAnonymousName);
             yield return typeof(AuthenticatedTrustedName);
             yield return typeof(GroupMembership);

@@ -34,5 +34,15 @@ namespace Security.Tests.Security
             ticket.Signatures = new TicketSignature[0];
             Assert.Throws<SecurityValidationException>(() => validator.Validate(ticket));
         }
+
+        [Fact]
+        public void ATicketForTheAnonymousNameIsSignedAndValidated()
+        {
+            var signer = Principal("issuer");
+            var ticket = new ServiceTicket { Unique = new byte[] { 1, 2, 3 }, Realm = "realm", AuthenticatedNames = new[] { AuthenticatedNameFactory.GetFirstName() } };
+            ticket.Signatures = new[] { new TicketSigner(signer).Sign(ticket) };
+
+            new TicketValidator(null) { Resolve = keyid => signer }.Validate(ticket);
+        }
     }
 }

@@ -41,8 +41,8 @@ namespace Security.Tests.Serialization
         public void UnknownTypesAndTagsAreRefused()
         {
             var serializer = new TicketSerializer();
-            // AnonymousName is not one of the ticket types
-            Assert.Throws<System.NotSupportedException>(() => serializer.Serialize(new AnonymousName { Name = "x" }));
+            // InvalidCredentialReason is not one of the ticket types
+            Assert.Throws<System.NotSupportedException>(() => serializer.Serialize(new global::Security.Reason.InvalidCredentialReason()));
             Assert.Throws<BERException>(() => serializer.Deserialize(BERNode.CreateContextSpecific(999).GetOuterBytes()));
         }
     }
