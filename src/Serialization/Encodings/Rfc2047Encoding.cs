@@ -16,19 +16,20 @@ namespace Serialization.Encodings
     public class Rfc2047Encoding
     {
         /// <summary>
-        /// Matches an encoded word, a whitespace run or a word; any other character is in no group
-        /// and is dropped from decoded output.
+        /// Matches an encoded word, a whitespace run, or a word or any other single character, which
+        /// is kept as plain text.
         /// </summary>
-        static readonly Regex _ex = new Regex(@"(?<qsection>\=\?(?<charset>[^\?]+)\?(?<enc>[qQbB])\?(?<body>[^\?]*)\?\=)|(?<space>[\s]+)|(?<plain>[\w]+)");
+        static readonly Regex _ex = new Regex(@"(?<qsection>\=\?(?<charset>[^\?]+)\?(?<enc>[qQbB])\?(?<body>[^\?]*)\?\=)|(?<space>[\s]+)|(?<plain>[\w]+|\S)");
         static readonly Regex _reqseq = new Regex(@"[^A-Za-z0-9 ]+");
 
         /// <summary>
-        /// Input with no encoded word is returned unchanged; otherwise whitespace between parts is
-        /// dropped and punctuation outside encoded words is lost.
+        /// Input with no encoded word is returned unchanged; otherwise only whitespace between two
+        /// encoded words is dropped.
         /// </summary>
         public string Decode(string encoded)
         {
             var count = 0;
+            var afterword = -1;
             Group qsection, plain, space;
             string charset, enc, body;
             var buffer = new StringBuilder();
@@ -45,6 +46,12 @@ namespace Serialization.Encodings
                     enc = m.Groups["enc"].Value;
                     body = m.Groups["body"].Value;
 
+                    // Whitespace between two encoded words is not part of the text.
+                    if (0 <= afterword)
+                    {
+                        buffer.Length = afterword;
+                    }
+
                     // RFC says ASCII or Quoted-Printable, not space, so 
                     // avoid taking hex 20 for space to get '=20' whe converting 
                     // literal space to '_'
@@ -52,6 +59,7 @@ namespace Serialization.Encodings
 
                     bool isbin = enc.ToLower() == "b";
                     buffer.Append(GetText(body, charset, isbin));
+                    afterword = buffer.Length;
                     count++;
                     continue;
                 }
@@ -59,11 +67,13 @@ namespace Serialization.Encodings
                 if (plain.Success)
                 {
                     buffer.Append(m.Groups["plain"].Value);
+                    afterword = -1;
                     continue;
                 }
 
                 if (space.Success)
                 {
+                    buffer.Append(space.Value);
                     continue;
                 }
             }

@@ -60,6 +60,15 @@ namespace Security.Tests.Serialization
         }
 
         [Fact]
+        public void AnEncodedFileNameKeepsThePlainTextAroundItsEncodedWords()
+        {
+            var disposition = (ContentDispositionHeader)InternetStream.ParseHeader("Content-Disposition", "attachment; filename=\"Offer =?utf-8?Q?M=C3=BCller?= (2).pdf\"");
+            Assert.Equal("Offer M\u00fcller (2).pdf", disposition.FileName);
+            // Whitespace between two encoded words is not part of the text.
+            Assert.Equal("ab", new global::Serialization.Encodings.Rfc2047Encoding().Decode("=?utf-8?Q?a?= =?utf-8?Q?b?="));
+        }
+
+        [Fact]
         public void AQuotedPrintableEscapeAcrossTheReadBufferIsDecoded()
         {
             var body = "--XyZ\r\n" +
