@@ -51,7 +51,8 @@ internal class SyroTixApplicationContext : ApplicationContext {
       Host = host;
       ContextMenu = ValidateContextMenuStrip();
       Status = new StatusForm();
-      ConsoleThread = new Thread(ConsoleThreadBase);
+      // Background, so the shell waiting on console input does not outlive Quit.
+      ConsoleThread = new Thread(ConsoleThreadBase) { IsBackground = true };
       TrayIcon = new NotifyIcon() {
          Icon = LoadIcon(),
          ContextMenuStrip = ContextMenu,
