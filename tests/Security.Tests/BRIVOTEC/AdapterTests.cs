@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -198,6 +199,53 @@ namespace Security.Tests.BRIVOTEC
                 var refused = Assert.IsType<SocketException>(error is SocketException ? error : error?.GetBaseException());
                 Assert.Equal(SocketError.ConnectionRefused, refused.SocketErrorCode);
                 Assert.False(client.IsRouteAvailable(NetworkAddressManager.AllocateAddress("X")));
+            }
+        }
+
+        /// <summary>AES with a zero key and IV, enough for the buffering under test.</summary>
+        private class PlainProtectedStream : global::BRIVOTEC.Security.Abstract.ProtectedStream
+        {
+            protected override SymmetricAlgorithm CreateProtectionAlgorithm() => new AesManaged { Key = new byte[16] };
+            protected override byte[] CreateNextIV() => new byte[16];
+            protected override byte[] ValidateIV(byte[] argument) => argument;
+        }
+
+        /// <summary>A transport whose writes wait until the test lets them go.</summary>
+        private class HeldTransport : MemoryStream
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            public override void Write(byte[] buffer, int offset, int count)
+            {
+                Entered.Set();
+                Release.Wait();
+                base.Write(buffer, offset, count);
+            }
+        }
+
+        [Fact]
+        public void AWriteWhileTheBufferIsSentRaisesDataAvailableAgain()
+        {
+            using (var pio = new PlainProtectedStream())
+            {
+                int raised = 0;
+                pio.DataAvailable += (sender, args) => Interlocked.Increment(ref raised);
+                pio.EndWrite(pio.BeginWrite(new byte[] { 1 }, 0, 1, null, null));
+                Assert.Equal(1, raised);
+
+                // the connector sends the buffered byte while the user writes the next one
+                var transport = new HeldTransport();
+                var send = System.Threading.Tasks.Task.Run(() => pio.ProtectedRead(transport));
+                Assert.True(transport.Entered.Wait(10000));
+                var write = System.Threading.Tasks.Task.Run(() => pio.EndWrite(pio.BeginWrite(new byte[] { 2 }, 0, 1, null, null)));
+                Thread.Sleep(500);
+                transport.Release.Set();
+                Assert.True(send.Wait(10000));
+                Assert.True(write.Wait(10000));
+
+                Assert.True(pio.IsDataAvailable);
+                Assert.Equal(2, raised);
             }
         }
     }

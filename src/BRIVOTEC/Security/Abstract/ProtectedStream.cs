@@ -165,11 +165,12 @@ namespace BRIVOTEC.Security.Abstract
             try
             {
                 Initialize();
-                // DataAvailable is raised only on the change from empty to non-empty, so it fires
-                // once per batch rather than on every write.
-                dataready = _writebuffer.Length == 0;
                 lock (_writebuffer)
                 {
+                    // DataAvailable is raised only on the change from empty to non-empty, so it fires
+                    // once per batch rather than on every write; checked under the lock, so a
+                    // ProtectedRead emptying the buffer meanwhile is seen.
+                    dataready = _writebuffer.Length == 0;
                     _writebuffer.Seek(0, SeekOrigin.End);
                     _writebuffer.Write(e.Buffer, e.Offset, e.Count);
                 }
