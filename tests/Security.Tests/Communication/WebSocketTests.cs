@@ -334,6 +334,48 @@ namespace Security.Tests.Communication
             }
         }
 
+        /// <summary>Reads one frame, then closes with status 1000 and a reason.</summary>
+        private class ClosingService : IRawSocketService
+        {
+            public event EventHandler Closed;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var ws = new WebSocketProtocol(context);
+                    var frame = await ws.WaitForFrame();
+                    await ws.ReadAsync(new byte[frame.PayloadLength], 0, (int)frame.PayloadLength);
+                    ws.Close(1000, "bye");
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        [Fact]
+        public void ClientWebSocketReturnsTheServersClosePayload()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => new ClosingService()));
+
+                using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + server.Port + "/" }))
+                {
+                    Assert.True(ws.ConnectAsync().Wait(15000));
+                    Assert.True(ws.SendAsync(new ArraySegment<byte>(new byte[] { 1 }), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(30000));
+
+                    var buffer = new byte[64];
+                    var receive = ws.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+                    Assert.True(receive.Wait(30000));
+                    Assert.Equal(System.Net.WebSockets.WebSocketMessageType.Close, receive.Result.MessageType);
+                    Assert.Equal(new byte[] { 0x03, 0xe8 }.Concat(Encoding.UTF8.GetBytes("bye")), buffer.Take(receive.Result.Count));
+                    Assert.Equal(System.Net.WebSockets.WebSocketState.Closed, ws.State);
+                }
+            }
+        }
+
         [Fact]
         public void ClientWebSocketTalksToTheServer()
         {

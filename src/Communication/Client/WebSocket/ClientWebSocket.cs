@@ -436,9 +436,8 @@ namespace Communication.Client.WebSocket
                             break;
                         case WebSocketCode.Close:
                             Warning(ShowLowIO, "W4556-13: WS close received.");
-                            // After the close transition the frame still falls through to the read
-                            // below, which returns its payload with MessageType Close.
-                            SetState(WebSocketState.Closed);
+                            // The frame falls through to the read below, which returns its payload
+                            // with MessageType Close; the socket is closed after that read.
                             break;
                     }
                 }
@@ -453,6 +452,10 @@ namespace Communication.Client.WebSocket
                     if (ReadBuffer.IsAtEof)
                     {
                         ReadBuffer.ClearFrame();
+                    }
+                    if (frame.Code == WebSocketCode.Close)
+                    {
+                        SetState(WebSocketState.Closed);
                     }
 
                     Trace(ShowLowIO, LogSeverity.debug, "M4556-15: < RECV  {0}/{1} eof[{2}] {3}", result.Count, buffer.Count, result.EndOfMessage, result.MessageType);
