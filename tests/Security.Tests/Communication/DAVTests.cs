@@ -178,6 +178,20 @@ namespace Security.Tests.Communication
         }
 
         [Fact]
+        public void APutOfANewFileWithAFailedPreconditionCreatesNoFile()
+        {
+            var fs = new MemoryFileSystem();
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new DAVHandler4330 { FileSystem = fs });
+
+                Assert.Equal(412, Send(server, "PUT /b.txt HTTP/1.1\r\nHost: h\r\nIf: ([\"v9\"])\r\nContent-Length: 3\r\nConnection: close\r\n\r\nnew").Item1);
+                Assert.False(fs.Files.ContainsKey("b.txt"));
+            }
+        }
+
+        [Fact]
         public void CopyOntoAnExistingFileWithoutOverwriteHeaderReplacesIt()
         {
             var fs = new MemoryFileSystem().With("a.txt", "first").With("b.txt", "second");

@@ -14,6 +14,8 @@ namespace Communication.Server.DAV.Actions
             /* get and check the resource */
             var dbinding = Info;
 
+            // Runs before creation, so a refused request leaves no new file behind.
+            CheckPreconditionsAndLocks ( dbinding, true );
             if (!dbinding.IsExisting)
             {
                 dbinding = FileSystem.CreateFile(dbinding);
@@ -26,8 +28,6 @@ namespace Communication.Server.DAV.Actions
                     throw new DAVException(405, "M4423-06: object is a collection.");
             }
             
-            // Runs after creation, so a new file is also checked for conditions and locks.
-            CheckPreconditionsAndLocks ( dbinding, true );
             // The lock taken during the check is passed on so the write can go ahead under it.
             var stream = FileSystem.GetStreamBinding ( dbinding, AcquiredLock );
             stream.Write ( Request.InputStream );
