@@ -297,7 +297,7 @@ namespace DORLERIA.Shell.Model
             }
             if (ByteArrayComparer.CompareS(content.OriginalDigest, result.Digest) != 0)
             {
-                throw new InvalidDataException($"E5053-09: stream {content.OriginalDigest.To7String()} content does not match its digest.");
+                throw new Exceptions.DigestMismatchException($"E5053-09: stream {content.OriginalDigest.To7String()} content does not match its digest.");
             }
             return Task.FromResult(result);
         }
