@@ -345,6 +345,15 @@ namespace Security.Tests.SOLDATRA
             }
         }
 
+        [Fact]
+        public void AFloatParameterIsSelected()
+        {
+            using (var connection = Open(InDirectory))
+            {
+                Assert.Equal(new[] { "2.5" }, Rows(connection, "SELECT @limit", ("@limit", 2.5)));
+            }
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

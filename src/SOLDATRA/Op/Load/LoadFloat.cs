@@ -20,6 +20,7 @@ namespace SOLDATRA.Op.Load
 
         public LoadFloat(double f)
         {
+            _dt = new FLOAT();
             this.FloatValue = f;
         }
 
