@@ -20,8 +20,7 @@ namespace SOLDATRA.Client
         public object SyncRoot { get; }
 
         /// <summary>
-        /// Keyed by the name the parameter had when it was added or inserted. Replacing an entry's
-        /// parameter does not re-key this dictionary.
+        /// Keyed by the name of the entry's parameter; replacing the parameter re-keys its entry.
         /// </summary>
         private readonly Dictionary<string, Entry> _dictionary;
         private readonly List<Entry> _list;
@@ -47,12 +46,21 @@ namespace SOLDATRA.Client
             {
                 lock (SyncRoot)
                 {
-                    // Swaps the parameter in place and keeps the same dictionary key, even when
-                    // the new parameter has a different name. A value that is not a VdbParameter
-                    // throws InvalidCastException.
+                    // Swaps the parameter in place and re-keys the entry under the new parameter's
+                    // name. A value that is not a VdbParameter throws InvalidCastException.
                     var p = (VdbParameter)value;
-                    if (p != _list[index].Parameter) p?.SetParent(this);
-                    _list[index].Update(p);
+                    var entry = _list[index];
+                    if (p != null && p != entry.Parameter)
+                    {
+                        if (p.ParameterName != entry.Parameter.ParameterName && _dictionary.ContainsKey(p.ParameterName))
+                        {
+                            throw new VdbParameterException(DB_STATUS.E_PARAMETER_NAME_ALREADY, $"E4221-46: collection already contains parameter {p.ParameterName.Quote(QuoteFormat.SingleQuoteEscapeDuplicate)}.");
+                        }
+                        p.SetParent(this);
+                        _dictionary.Remove(entry.Parameter.ParameterName);
+                        _dictionary.Add(p.ParameterName, entry);
+                    }
+                    entry.Update(p);
                 }
             }
         }
@@ -84,8 +92,7 @@ namespace SOLDATRA.Client
         {
             lock (SyncRoot)
             {
-                // Compares the current parameter names in list order, so it can disagree with
-                // Contains(string), which goes by the dictionary keys.
+                // Compares the current parameter names in list order.
                 return _list.FindIndex(e => e.Parameter.ParameterName == parameterName);
             }
         }
@@ -207,8 +214,7 @@ namespace SOLDATRA.Client
             {
                 var entry = _list[index];
                 _list.RemoveAt(index);
-                // Removes by the parameter's current name. If an entry was replaced with a
-                // differently named parameter, the original key stays in the dictionary.
+                // Removes by the parameter's current name, the entry's key.
                 _dictionary.Remove(entry.Parameter.ParameterName);
             }
         }
@@ -246,8 +252,7 @@ namespace SOLDATRA.Client
                 {
                     if (_dictionary.TryGetValue(name, out var entry))
                     {
-                        if (p != entry.Parameter) p.SetParent(this);
-                        entry.Update(p);
+                        this[_list.IndexOf(entry)] = p;
                     }
                     else
                     {

@@ -354,6 +354,18 @@ namespace Security.Tests.SOLDATRA
             }
         }
 
+        [Fact]
+        public void AParameterPutInPlaceOfAnotherIsFoundByItsOwnName()
+        {
+            var parameters = Command(new VdbConnection(InDirectory), "SELECT @id", ("@old", 1)).Parameters;
+            var p = new VdbParameter("@id");
+            parameters[0] = p;
+            Assert.True(parameters.Contains("@id"));
+            Assert.Same(p, parameters["@id"]);
+            Assert.False(parameters.Contains("@old"));
+            Assert.Equal(-1, parameters.IndexOf("@old"));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
