@@ -66,6 +66,34 @@ namespace Security.Tests.Communication
         }
 
         /// <summary>
+        /// Reads a message of a known length in reads of three bytes, and answers it in upper case.
+        /// </summary>
+        private class PieceReadingService : IRawSocketService
+        {
+            private readonly int _length;
+
+            public PieceReadingService(int length) { _length = length; }
+
+            public event EventHandler Closed;
+
+            public void Start(IRawSocketContext context, object rsparam)
+            {
+                Task.Run(async () =>
+                {
+                    var ws = new WebSocketProtocol(context);
+                    await ws.WaitForFrame();
+                    var buffer = new byte[_length];
+                    for (int n = 0; n < _length;) n += await ws.ReadAsync(buffer, n, Math.Min(3, _length - n));
+                    var answer = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(buffer).ToUpperInvariant());
+                    await ws.WriteAsync(answer, 0, answer.Length);
+                    await ws.FlushAsync();
+                });
+            }
+
+            public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
         /// Waits for a frame as the chat's notification service does, and ends when the wait fails.
         /// </summary>
         private class FrameWaitService : IRawSocketService
@@ -210,6 +238,42 @@ namespace Security.Tests.Communication
                     var answer = new byte[length];
                     for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
                     Assert.Equal("HELLO", Encoding.ASCII.GetString(answer));
+                }
+            }
+        }
+
+        /// <summary>A masked client frame: final or not, text or continuation (RFC 6455 5.2).</summary>
+        private static byte[] ClientFrame(byte first, string text)
+        {
+            var mask = new byte[] { 0x37, 0xfa, 0x21, 0x3d };
+            var payload = Encoding.ASCII.GetBytes(text).Select((b, i) => (byte)(b ^ mask[i % 4]));
+            return new byte[] { first, (byte)(0x80 | text.Length) }.Concat(mask).Concat(payload).ToArray();
+        }
+
+        [Fact]
+        public void AFragmentLargerThanTheReadIsReadInPieces()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => new PieceReadingService(11)));
+
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 15000;
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var s = client.GetStream();
+                    Upgrade(s, "/");
+
+                    // "hello" in a non-final text frame, " world" in the final continuation
+                    var frames = ClientFrame(0x01, "hello").Concat(ClientFrame(0x80, " world")).ToArray();
+                    s.Write(frames, 0, frames.Length);
+
+                    Assert.Equal(0x81, s.ReadByte());
+                    var length = s.ReadByte();
+                    var answer = new byte[length];
+                    for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
+                    Assert.Equal("HELLO WORLD", Encoding.ASCII.GetString(answer));
                 }
             }
         }

@@ -630,8 +630,8 @@ namespace Communication.Server.HTTP.WebSockets
         #region higher level actions
 
         /// <summary>
-        /// Copies as much of the current frame as fits, and completes the read only once a final
-        /// frame has been read or used up.
+        /// Copies as much of the current frame as fits, and completes the read once a final
+        /// frame has been read or used up, or the read's buffer is full.
         /// </summary>
         private bool TrySatisfyRead()
         {
@@ -654,8 +654,9 @@ namespace Communication.Server.HTTP.WebSockets
                 e.Result += count;
 
                 // Completing on the final frame means a read returns at most one message, possibly
-                // with fewer bytes than requested.
-                k = f;
+                // with fewer bytes than requested; a full buffer leaves the rest of the frame for
+                // the next read.
+                k = f || e.Remaining == 0;
             }
             else
             {
