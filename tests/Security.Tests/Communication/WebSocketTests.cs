@@ -278,6 +278,36 @@ namespace Security.Tests.Communication
             }
         }
 
+        [Fact]
+        public void AContinuationThatArrivesLaterCompletesTheMessage()
+        {
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", new UpgradeHandler(() => new PieceReadingService(11)));
+
+                using (var client = new TcpClient())
+                {
+                    client.ReceiveTimeout = 15000;
+                    client.Connect(IPAddress.Loopback, server.Port);
+                    var s = client.GetStream();
+                    Upgrade(s, "/");
+
+                    var first = ClientFrame(0x01, "hello");
+                    s.Write(first, 0, first.Length);
+                    Thread.Sleep(500);
+                    var last = ClientFrame(0x80, " world");
+                    s.Write(last, 0, last.Length);
+
+                    Assert.Equal(0x81, s.ReadByte());
+                    var length = s.ReadByte();
+                    var answer = new byte[length];
+                    for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
+                    Assert.Equal("HELLO WORLD", Encoding.ASCII.GetString(answer));
+                }
+            }
+        }
+
         /// <summary>
         /// A connection whose stream refuses a write while another one is under way, as Mono's TLS
         /// stream does ("Invalid nested call"); its first write lasts until the test ends it, and the

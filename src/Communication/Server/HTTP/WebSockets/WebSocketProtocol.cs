@@ -591,6 +591,7 @@ namespace Communication.Server.HTTP.WebSockets
                     CloseIf(true, BR.ReadContent());
                     break;
 
+                case WebSocketCode.Continuation:
                 case WebSocketCode.Text:
                 case WebSocketCode.Binary:
                     // Data frames stay in the buffer for the pending read and the waiters, so they
