@@ -86,8 +86,8 @@ internal class SyroTixApplicationContext : ApplicationContext {
       if (enable) {
          if (AllocConsole()) {
             // A Thread can be started only once, so after FreeConsole and a later enable the
-            // existing interactive thread keeps running and is not started again.
-            if (!ConsoleThread.IsAlive) {
+            // interactive thread, still running or with its shell finished, is not started again.
+            if ((ConsoleThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0) {
                ConsoleThread.Start();
                }
             }
