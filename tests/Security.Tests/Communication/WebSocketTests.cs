@@ -493,5 +493,53 @@ namespace Security.Tests.Communication
                 }
             }
         }
+
+        /// <summary>
+        /// Answers the client's upgrade request on a plain socket and gives the request's header;
+        /// after that the peer reads only what the test reads.
+        /// </summary>
+        private static TcpClient AcceptUpgrade(TcpListener listener, out string request)
+        {
+            var peer = listener.AcceptTcpClient();
+            peer.ReceiveTimeout = 30000;
+            var s = peer.GetStream();
+            var header = new StringBuilder();
+            for (int c; !header.ToString().EndsWith("\r\n\r\n") && (c = s.ReadByte()) >= 0;) header.Append((char)c);
+            request = header.ToString();
+            var key = request.Split(new[] { "\r\n" }, StringSplitOptions.None).First(l => l.StartsWith("Sec-WebSocket-Key: ")).Substring(19);
+            var accept = Convert.ToBase64String(SHA1.Create().ComputeHash(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+            var answer = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n");
+            s.Write(answer, 0, answer.Length);
+            return peer;
+        }
+
+        [Fact]
+        public void ClientWebSocketFailsTheSendsStillPendingWhenItIsClosed()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/" }))
+                {
+                    var connect = ws.ConnectAsync();
+                    using (AcceptUpgrade(listener, out _))
+                    {
+                        Assert.True(connect.Wait(15000));
+                        // the peer reads nothing, so the large frame is still being written when the small one is queued
+                        var large = ws.SendAsync(new ArraySegment<byte>(new byte[64 << 20]), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                        var small = ws.SendAsync(new ArraySegment<byte>(new byte[] { 1 }), System.Net.WebSockets.WebSocketMessageType.Binary, true, CancellationToken.None);
+                        ws.Dispose();
+
+                        Assert.True(SpinWait.SpinUntil(() => large.IsCompleted && small.IsCompleted, 30000));
+                        Assert.True(small.IsFaulted);
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
     }
 }

@@ -161,9 +161,15 @@ namespace Communication.Client.WebSocket
                         OnEnterOpen();
                         break;
                     case WebSocketState.Closed:
-                        // Pending frames are dropped on close. Their Delivered tasks are never
-                        // completed, so senders already waiting on them do not resume.
-                        _sendqueue.Clear();
+                        // Pending frames are dropped on close. Their Delivered tasks fail, so
+                        // senders already waiting on them resume with the error.
+                        lock (_sendqueue)
+                        {
+                            while (0 < _sendqueue.Count)
+                            {
+                                _sendqueue.Dequeue().SetFailed(new WebSocketException("E4557-03: web-socket client is closed."));
+                            }
+                        }
                         OnEnterClosed();
                         break;
                 }
