@@ -476,7 +476,7 @@ namespace Security.Tests.Communication
             using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
             {
                 server.Start();
-                // The client always asks for "/".
+                // The client asks for its location's path, here "/".
                 server.AddHandlerMapping("/", new UpgradeHandler());
 
                 using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + server.Port + "/" }))
@@ -533,6 +533,32 @@ namespace Security.Tests.Communication
 
                         Assert.True(SpinWait.SpinUntil(() => large.IsCompleted && small.IsCompleted, 30000));
                         Assert.True(small.IsFaulted);
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ClientWebSocketAsksForItsLocationsPathWithHostAndVersion()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + port + "/cube/ws?d=1" }))
+                {
+                    var connect = ws.ConnectAsync();
+                    using (AcceptUpgrade(listener, out var request))
+                    {
+                        Assert.True(connect.Wait(15000));
+                        Assert.StartsWith("GET /cube/ws?d=1 HTTP/1.1\r\n", request);
+                        Assert.Contains("\r\nHost: 127.0.0.1:" + port + "\r\n", request);
+                        Assert.Contains("\r\nSec-WebSocket-Version: 13\r\n", request);
                     }
                 }
             }

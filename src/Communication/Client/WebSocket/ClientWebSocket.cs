@@ -495,9 +495,11 @@ namespace Communication.Client.WebSocket
 
             NameValueCollection headers = new NameValueCollection()
             {
+                ["Host"]                = URI.Authority,
                 ["Connection"]          = "Upgrade",
                 ["Upgrade"]             = "websocket",
-                ["Sec-WebSocket-Key"]   = SecKey
+                ["Sec-WebSocket-Key"]   = SecKey,
+                ["Sec-WebSocket-Version"] = "13"
             };
 
             // Precedence: a fixed AccessToken wins. Otherwise the TokenFactory is used only when
@@ -541,7 +543,7 @@ namespace Communication.Client.WebSocket
             {
                 writer.NewLine = "\r\n";
 
-                writer.WriteLine("GET / HTTP/1.1");
+                writer.WriteLine("GET " + URI.PathAndQuery + " HTTP/1.1");
 
                 foreach (string key in headers.Keys)
                 {
