@@ -567,5 +567,46 @@ namespace Security.Tests.Communication
                 listener.Stop();
             }
         }
+
+        /// <summary>Reads the next short client frame that is no heartbeat pong: its first byte and its unmasked text.</summary>
+        private static Tuple<byte, string> ReadFrame(Stream s)
+        {
+            while (true)
+            {
+                var first = (byte)s.ReadByte();
+                var data = new byte[4 + (s.ReadByte() & 0x7f)];
+                for (int n = 0, r; n < data.Length; n += r) if ((r = s.Read(data, n, data.Length - n)) <= 0) throw new EndOfStreamException();
+                if ((first & 0x0f) != 0x0a) return Tuple.Create(first, Encoding.ASCII.GetString(data.Skip(4).Select((b, i) => (byte)(b ^ data[i % 4])).ToArray()));
+            }
+        }
+
+        [Fact]
+        public void ClientWebSocketSendsAMessageInPartsAsFragments()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            try
+            {
+                using (var ws = new ClientWebSocket(new WebSocketConnectParameters { Location = "ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/" }))
+                {
+                    var connect = ws.ConnectAsync();
+                    using (var peer = AcceptUpgrade(listener, out _))
+                    {
+                        Assert.True(connect.Wait(15000));
+                        Assert.True(ws.SendAsync(new ArraySegment<byte>(Encoding.ASCII.GetBytes("hel")), System.Net.WebSockets.WebSocketMessageType.Text, false, CancellationToken.None).Wait(30000));
+                        Assert.True(ws.SendAsync(new ArraySegment<byte>(Encoding.ASCII.GetBytes("lo")), System.Net.WebSockets.WebSocketMessageType.Text, true, CancellationToken.None).Wait(30000));
+
+                        // the first part has FIN clear and the text code, the last FIN and the continuation code (RFC 6455 5.4)
+                        var s = peer.GetStream();
+                        Assert.Equal(Tuple.Create((byte)0x01, "hel"), ReadFrame(s));
+                        Assert.Equal(Tuple.Create((byte)0x80, "lo"), ReadFrame(s));
+                    }
+                }
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
     }
 }

@@ -359,7 +359,9 @@ namespace Communication.Client.WebSocket
             {
                 CheckConnected();
 
-                var frame = new Frame(content, messagetype == WebSocketMessageType.Binary ? WebSocketCode.Binary : messagetype == WebSocketMessageType.Close ? WebSocketCode.Close : WebSocketCode.Text, endofmessage);
+                // A part that follows one sent with end-of-message false continues its message.
+                var frame = new Frame(content, _continued ? WebSocketCode.Continuation : messagetype == WebSocketMessageType.Binary ? WebSocketCode.Binary : messagetype == WebSocketMessageType.Close ? WebSocketCode.Close : WebSocketCode.Text, endofmessage);
+                _continued = !endofmessage;
                       
                 // Sending is asynchronous: the frame is queued, and the caller resumes only once
                 // SendFlush has written it or recorded its failure.
@@ -793,6 +795,7 @@ namespace Communication.Client.WebSocket
 
         private readonly Queue<Frame> _sendqueue;
         private bool _sending;
+        private bool _continued;
 
         private void SendEnqueue(Frame frame)
         {
@@ -847,7 +850,7 @@ namespace Communication.Client.WebSocket
                     {
                         var content = frame.Content;
                         WriteBuffer.Write(content.Array, content.Offset, content.Count);
-                        ArraySegment<byte> pdu = WriteBuffer.PrepareToSend(frame.MessageType);
+                        ArraySegment<byte> pdu = WriteBuffer.PrepareToSend(frame.MessageType, frame.EndOfMessage);
                         await WriteIO(pdu);
                         frame.SetDelivered();
                     }

@@ -48,7 +48,7 @@ namespace Communication.Client.WebSocket {
             /// Prepares the buffer to be send over the web socket.
             /// Adds the frame header before the current buffer content received from the client and/or payload bytes.
             /// </summary>
-            public ArraySegment<byte> PrepareToSend(WebSocketCode code)
+            public ArraySegment<byte> PrepareToSend(WebSocketCode code, bool endofmessage = true)
                 {
                     ArraySegment<byte> result;
 
@@ -62,6 +62,7 @@ namespace Communication.Client.WebSocket {
 
                     WebSocketFrameHeader frameheader = new WebSocketFrameHeader();
                     frameheader.Code = code;
+                    frameheader.IsFinal = endofmessage;
 
                     /// The reserved region can accommodate the longest possible frame header. Once we work out
                     /// the payload length we will use the exact number of bytes required for the frame header.
@@ -91,8 +92,8 @@ namespace Communication.Client.WebSocket {
                     frameheaderlength = 2 + lengthbytecount + ((IsClient) ? 4 : 0);
                     // Write the frame header into the reserved region of the buffer ending immediately before the payload.
                     Position = Reserve - frameheaderlength;
-                    // First frame header byte is the FIN bit 1 RSV3 RSV2 RSV1 and frame type code
-                    byte b0 = (byte)(0x80 | (int)frameheader.Code);
+                    // First frame header byte is the FIN bit (1 on a message's last frame) RSV3 RSV2 RSV1 and frame type code
+                    byte b0 = (byte)((frameheader.IsFinal ? 0x80 : 0) | (int)frameheader.Code);
                     WriteByte(b0);
                     // Second frame header byte is the MASK bit and the payload length code [or embedded payload length].
                     if (IsClient)
