@@ -587,7 +587,7 @@ namespace DORLERIA.Collections.Abstract
             lock (_tree)
             {
                 var cresult = _tree.GetResultsAlong(query.Path)
-                    .Where(e=>e.Value != null).FirstOrDefault();
+                    .Where(e=>e.Value != null).LastOrDefault();
                 if (cresult != null)
                     method = () => ReadCollectionEntry(cresult.Path, query, cresult.Value);
                 else if (_tree.AllResults(query.Path).Any())

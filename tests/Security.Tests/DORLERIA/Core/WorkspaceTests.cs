@@ -87,6 +87,31 @@ namespace Security.Tests.DORLERIA.Core
         }
 
         [Fact]
+        public async Task ReadBelowACollectionMountedInsideAnotherListsTheInnerCollection()
+        {
+            var outer = Path.Combine(Path.GetTempPath(), "core-outer-" + Guid.NewGuid().ToString("N"));
+            var inner = Path.Combine(Path.GetTempPath(), "core-inner-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(outer);
+            Directory.CreateDirectory(inner);
+            File.WriteAllText(Path.Combine(inner, "inner.txt"), "inner");
+            try
+            {
+                using (var ws = new DORLERIAWorkspace())
+                {
+                    await ws.Mount(new Uri(outer).AbsoluteUri, new CollectionMountParameters { MountPath = "docs" });
+                    await ws.Mount(new Uri(inner).AbsoluteUri, new CollectionMountParameters { MountPath = "docs/sub" });
+
+                    Assert.Contains(ws.Read(new ReadOptions(new[] { "docs", "sub" })).Elements, c => c.Name == "inner.txt");
+                }
+            }
+            finally
+            {
+                Directory.Delete(outer, true);
+                Directory.Delete(inner, true);
+            }
+        }
+
+        [Fact]
         public async Task AMountedCollectionIsReadyAndNoLongerMounting()
         {
             using (var ws = new DORLERIAWorkspace())
