@@ -469,7 +469,7 @@ namespace DORLERIA.Collections.Abstract
 
                 // UNREGISTER
                 await entry.UnMount().ContinueWith((t) =>
-                        CollectionUnMounted(t, entry));
+                        CollectionUnMounted(t, entry)).Unwrap();
             }
             return true;
         }
@@ -867,6 +867,9 @@ namespace DORLERIA.Collections.Abstract
                     _collections.Remove(fileurl);
                 else ReportUnhandledEvent(e);
             }
+            // Releases UnMount, which returns only once the entry is unregistered; completed off
+            // the event loop so the caller's continuation does not run inside it.
+            Task.Factory.StartNew(() => e.Complete());
 
             // NOTIFY
             ManifestCache.Invalidate(entry.PresentationPath, true);
