@@ -343,9 +343,11 @@ namespace DORLERIA.Collections
             ID = ObjectNumberFactory.GetNextID();
             _entries = new Dictionary<string, MountEntry>();
             _pendingmodifications = new WaitableEventQueue<MountEntryModifiedEvent>();
-            // Only reads are wired here; Register, Delete and Save events rely on handlers not in
-            // this class.
+            // Reads, registrations and deletions run once the data set is loaded; Save events are
+            // handled by the base class.
             AddHandler<ReadRecordsEvent>(e => ProcessUserRequest(e, ReadRecords));
+            AddHandler<RegisterEvent>(e => ProcessUserRequest(e, RegisterRecord));
+            AddHandler<DeleteEvent>(e => ProcessUserRequest(e, DeleteRecord));
             AddHandler<MountEntryModifiedEvent>(ProcessMountEntryModified);
         }
 
@@ -519,6 +521,52 @@ namespace DORLERIA.Collections
             {
                 e.Result = _entries.Values.Where(r => MatchQuery(r, e.Parameters)).Select(r => ConvertEntry(r)).ToArray();
             }
+            return true;
+        }
+
+        private bool RegisterRecord(RegisterEvent e)
+        {
+            // The record is applied as a stored row is at load, to a fresh entry that then writes
+            // it to the table; it replaces the collection's earlier entry.
+            var record = e.Parameters;
+            var row = DS.Mount.NewRow();
+            row[nameof(MountTableRecord.CollectionURI)] = record.CollectionURI;
+            row[nameof(MountTableRecord.MountPath)] = record.MountPath;
+            row[nameof(MountTableRecord.Repositories)] = (record.Repositories ?? new List<string>()).ToSeparatorList(";");
+            row[nameof(MountTableRecord.MountMode)] = record.MountMode;
+            row[nameof(MountTableRecord.DisplayName)] = record.DisplayName;
+            row[nameof(MountTableRecord.Description)] = record.Description;
+            row[nameof(MountTableRecord.ManifestKind)] = record.ManifestKind;
+            // A default time is left null, so the first mount still records its time.
+            row[nameof(MountTableRecord.FirstMounted)] = default(DateTime) != record.FirstMounted ? (object)record.FirstMounted : DBNull.Value;
+            var mentry = new MountEntry(this, record.CollectionURI);
+            // A fresh entry is idle, so the record is applied before this returns; a bad record
+            // fails the request.
+            mentry.ApplyTableRecord(row).Wait();
+            lock (_entries)
+            {
+                _entries[record.CollectionURI] = mentry;
+            }
+            e.Result = new MountTableResult() { CollectionURI = record.CollectionURI, MountPath = mentry.MountPath };
+            return true;
+        }
+
+        private bool DeleteRecord(DeleteEvent e)
+        {
+            var colluri = e.Parameters;
+            lock (_entries)
+            {
+                _entries.Remove(colluri);
+            }
+            if (DS.Mount.Rows.Find(colluri) is DataRow row)
+            {
+                DS.Mount.Rows.Remove(row);
+                DS.Mount.AcceptChanges();
+                QueueEvent(new DataSetModifiedEvent());
+                DORLERIA.Notifications.NotificationDispatcher.Raise(
+                    "chat:notification:mount-table-changed", colluri, null);
+            }
+            e.Result = new MountTableResult() { CollectionURI = colluri };
             return true;
         }
 

@@ -152,6 +152,35 @@ namespace Security.Tests.DORLERIA.Core
             }
         }
 
+        [Fact]
+        public async Task MountRecordRegisteredIsReadBackAndGoneOnceDeleted()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "core-mm-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                using (var ws = new DORLERIAWorkspace())
+                {
+                    await ws.Mount(new Uri(dir).AbsoluteUri, new CollectionMountParameters { MountPath = "docs" });
+                    var manager = new MountManager(new SynchronizedFileAccessor(ws, "docs/mount.xml"));
+                    // waited, not awaited: a continuation would run on the manager's own thread, where Dispose waits on it
+                    Assert.True(manager.Register(new MountTableRecord { CollectionURI = "file:///srv/shared/", MountPath = "shared", MountMode = MountMode.Automatic }).Wait(10000), "register not completed");
+                    var record = manager.ReadMountRecords().Result.Single();
+                    Assert.Equal("file:///srv/shared/", record.CollectionURI);
+                    Assert.Equal("/shared", record.MountPath);
+                    Assert.Equal(MountMode.Automatic, record.MountMode);
+
+                    Assert.True(manager.Delete("file:///srv/shared/").Wait(10000), "delete not completed");
+                    Assert.Empty(manager.ReadMountRecords().Result);
+                    manager.Dispose();
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Theory]
         [InlineData("unknown:nothing", "E4339-31")]
         [InlineData("res4476:Security:no-such-resource.zip", "E4339-35")]
