@@ -460,9 +460,11 @@ namespace DORLERIA.Collections
                 return;
             }
 
-            // Only close Events on these states.
+            // Only close Events on these states; notifications are followed again once Available.
             if(snew is Initial || snew is Final)
             {
+                NotificationDispatcher.RawEvent -= OnRawEvent;
+                NotificationDispatcher.AppEvent -= OnAppEvent;
                 _closewaiters.Complete(null);
                 return;
             }

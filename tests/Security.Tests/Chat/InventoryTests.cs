@@ -340,6 +340,28 @@ namespace Security.Tests.Chat
             }
         }
 
+        /// <summary>The inventories that follow the notification dispatcher's app events.</summary>
+        private static object[] Following()
+        {
+            var type = typeof(global::DORLERIA.Notifications.NotificationDispatcher);
+            var dispatcher = type.GetProperty("Instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var handlers = (Delegate)type.GetField("_appevent", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(dispatcher);
+            return handlers?.GetInvocationList().Select(d => d.Target).OfType<global::DORLERIA.Collections.InventoryManager>().ToArray<object>() ?? new object[0];
+        }
+
+        [Fact]
+        public void AnInventoryClosedAtTheSignOutNoLongerFollowsNotifications()
+        {
+            var before = Following();
+            using (var shell = Start())
+            {
+                CreateAndSignIn(shell, "gina");
+                Done("{\"$type\":\"ChatStatusCommand\",\"Action\":\"user-logout\"}", "SessionStatusResult");
+                SignIn(shell, "gina");
+                Assert.Single(Following().Except(before));
+            }
+        }
+
         [Fact]
         public void TwoMessagesPostedOnTheRecipientsChannelAreBothListed()
         {
