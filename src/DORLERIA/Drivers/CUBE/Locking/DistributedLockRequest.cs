@@ -77,6 +77,11 @@ namespace DORLERIA.Drivers.CUBE.Locking
         /// </summary>
         AcquireEvent Trigger { get; set; }
         /// <summary>
+        /// Set from the acquire's time-out; once past it, the request fails instead of waiting
+        /// again.
+        /// </summary>
+        DateTime? Deadline { get; set; }
+        /// <summary>
         /// Set by Dispose so the Releasing path continues to Disposing and Final instead of
         /// stopping at Released.
         /// </summary>
@@ -212,7 +217,12 @@ namespace DORLERIA.Drivers.CUBE.Locking
 
                 case Waiting _:
                     // A timer is armed on every entry to Waiting, so polling continues until
-                    // granted, released or failed.
+                    // granted, released, failed or past the time-out.
+                    if (DateTime.UtcNow >= Deadline)
+                    {
+                        QueueEvent(new ErrorEvent(new TimeoutException("E4609-44: lock not acquired within the time-out.")));
+                        break;
+                    }
                     ScheduleTimer();
                     if (!WasSubscribed)
                     {
@@ -256,7 +266,9 @@ namespace DORLERIA.Drivers.CUBE.Locking
 
         void ScheduleTimer()
         {
-            TimerScheduler.Instance.SetTimeout(this, InquiryInterval, () => QueueEvent(new InquiryStartEvent()));
+            // The last inquiry runs at the deadline when that comes before the next poll.
+            var interval = Math.Min(InquiryInterval, (Deadline - DateTime.UtcNow)?.TotalSeconds ?? InquiryInterval);
+            TimerScheduler.Instance.SetTimeout(this, interval, () => QueueEvent(new InquiryStartEvent()));
         }
         #endregion
 
@@ -272,6 +284,7 @@ namespace DORLERIA.Drivers.CUBE.Locking
                 if (State is Initial)
                 {
                     Trigger = e;
+                    Deadline = DateTime.UtcNow + e.Timeout;
                     SetState(new Subscribing());
                     submitted = true;
                 }
