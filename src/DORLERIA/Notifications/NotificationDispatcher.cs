@@ -293,10 +293,9 @@ namespace DORLERIA.Notifications
 
             lock (_syncroot)
             {
-                // The regex is one anchored alternation, so it matches only when some acquirer's
-                // whole filter matches the whole kind. Inside the alternation only the first
-                // matching branch succeeds, so a kind matching several filters yields the earliest
-                // one in the map.
+                // The regex is a sequence of optional lookaheads, one per acquirer, each anchored to
+                // the whole kind, so every acquirer whose whole filter matches the whole kind has its
+                // group succeed.
                 var match = _acquirermap.Match(kind);
 
                 // visit the named "quotient" groups:
@@ -424,9 +423,8 @@ namespace DORLERIA.Notifications
             // match.
             var quotients = _acquirers.Values.Select(MakeRegex).OfType<string>();
 
-            // With no filters the pattern is ^()$, which matches only the empty kind and has no
-            // named groups, so nothing is selected.
-            _acquirermap = new Regex($"^({quotients.ToSeparatorList("|")})$");
+            // With no filters the pattern is ^, which has no named groups, so nothing is selected.
+            _acquirermap = new Regex($"^{quotients.StringConcat()}");
 
             Trace(Verbose, $"M5094-06: BuildAcquirerMap with {_acquirers.Count} entries:", _acquirermap.ToString());
         }
@@ -449,7 +447,7 @@ namespace DORLERIA.Notifications
                     }
                 });
 
-                quotient = $"(?<Q{entry.Index}>{quotient})";
+                quotient = $"(?:(?=(?<Q{entry.Index}>{quotient})$)|)";
             }
 
             return quotient;

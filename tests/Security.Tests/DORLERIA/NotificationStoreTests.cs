@@ -35,6 +35,36 @@ namespace Security.Tests.DORLERIA
             public bool ShouldCapture => true;
         }
 
+        class Acquirer : INotificationAcquirer
+        {
+            public int Calls;
+            public Task<INotificationInfo[]> GetInfo(NotificationEventArgs args)
+            {
+                System.Threading.Interlocked.Increment(ref Calls);
+                return Task.FromResult(new INotificationInfo[0]);
+            }
+        }
+
+        [Fact]
+        public async Task ARaisedKindReachesEveryAcquirerWhoseFilterMatchesIt()
+        {
+            Acquirer any = new Acquirer(), ping = new Acquirer();
+            _ = NotificationDispatcher.RegisterAcquirer(any, "storetest:*", false);
+            _ = NotificationDispatcher.RegisterAcquirer(ping, "storetest:ping", false);
+            try
+            {
+                await NotificationDispatcher.Raise("storetest:ping");
+
+                Assert.Equal(1, any.Calls);
+                Assert.Equal(1, ping.Calls);
+            }
+            finally
+            {
+                _ = NotificationDispatcher.UnRegisterAcquirer(any);
+                _ = NotificationDispatcher.UnRegisterAcquirer(ping);
+            }
+        }
+
         [Fact]
         public async Task NewNotificationsStartUnseenAndAreFoundByTheirReceiptStatusOnceSeen()
         {
