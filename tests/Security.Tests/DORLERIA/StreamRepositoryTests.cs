@@ -62,6 +62,34 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public void AnInstallThatTheStreamIsDeletedDuringStillCompletes()
+        {
+            var directory = Path.Combine(Path.GetTempPath(), "lsr" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(directory);
+            try
+            {
+                var repository = new LocalStreamRepository(directory);
+                var bytes = new byte[8 << 20];
+                new Random(7).NextBytes(bytes);
+                var key = bytes.ToSHA256();
+                var file = Path.GetTempFileName();
+                File.WriteAllBytes(file, bytes);
+
+                // the delete is queued while the install still hashes the file
+                var install = repository.InstallFileAsync(key, file);
+                var delete = repository.Delete(key);
+
+                Assert.True(delete.Wait(30000));
+                Assert.True(((IAsyncResult)install).AsyncWaitHandle.WaitOne(30000));
+                for (var i = 0; i < 300 && File.Exists(file); ++i) System.Threading.Thread.Sleep(100);
+            }
+            finally
+            {
+                Directory.Delete(directory, true);
+            }
+        }
+
+        [Fact]
         public void AStaticSectionIsReadAtAnOffsetBeyondTwoGiB()
         {
             var segment = new StaticSegment(new PositionStream(3L << 30), 0, 3L << 30);

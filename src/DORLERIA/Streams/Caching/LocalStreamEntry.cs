@@ -75,9 +75,10 @@ namespace DORLERIA.Streams.Caching
                 case Closed closed:
                     OnEnterClosed(closed.WasInstalled);
                     break;
-                case Failed failed:
-                    // Every install waiter queued so far completes with this error.
-                    _installwaiters.Complete(failed.Error);
+                case ErrorStateBase errored:
+                    // Every install waiter queued so far completes with this error, also when an
+                    // unload ends the install (NotFound).
+                    _installwaiters.Complete(errored.Error);
                     break;
             }
         }
