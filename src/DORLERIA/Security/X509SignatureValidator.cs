@@ -18,8 +18,8 @@ namespace DORLERIA.Security {
             Boolean result;
             Byte[] x509bytes = cert.RawData;
             HashAlgorithmName algo;
-            // RSA and ECDSA OIDs are both mapped to a hash, but verification below always uses the
-            // issuer's RSA key with PKCS#1 padding.
+            // RSA and ECDSA OIDs are both mapped to a hash; verification below uses the issuer's
+            // EC key for ECDSA and its RSA key with PKCS#1 padding otherwise.
             switch(cert.SignatureAlgorithm.Value) {
                 case "1.2.840.113549.1.1.5":
                 case "1.2.840.10045.4.1":
@@ -47,8 +47,24 @@ namespace DORLERIA.Security {
             Byte[] signature = sigbn.GetBitString();
             var tbscertbn = outerbn.Nodes[0];
             var tbscertbytes = tbscertbn.GetOuterBytes();
-            using(var issuerkey = issuer.GetRSAPublicKey()) {
-                result = issuerkey.VerifyData(tbscertbytes, signature, algo, RSASignaturePadding.Pkcs1);
+            if(cert.SignatureAlgorithm.Value.StartsWith("1.2.840.10045.")) {
+                // ECDSA: the value is SEQUENCE { r, s }, which the issuer's EC key takes as r and s,
+                // each left-padded to the key's size.
+                using(var issuerkey = issuer.GetECDsaPublicKey()) {
+                    var size = (issuerkey.KeySize + 7) / 8;
+                    var rs = BERNode.Parse(signature).Nodes;
+                    var rsbytes = new Byte[2 * size];
+                    for(var i = 0; i < 2; ++i) {
+                        var v = rs[i].GetUnsignedInteger();
+                        Array.Copy(v, 0, rsbytes, (i + 1) * size - v.Length, v.Length);
+                    }
+                    result = issuerkey.VerifyData(tbscertbytes, rsbytes, algo);
+                }
+            }
+            else {
+                using(var issuerkey = issuer.GetRSAPublicKey()) {
+                    result = issuerkey.VerifyData(tbscertbytes, signature, algo, RSASignaturePadding.Pkcs1);
+                }
             }
             if(!result) {
                 // A rejected signature is logged and reported as false; only an unknown algorithm
