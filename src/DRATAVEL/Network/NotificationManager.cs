@@ -80,7 +80,8 @@ namespace DRATAVEL.Network
 				var ue = GetEntry(receiver.UserName, false);
 				if (ue != null)
 				{
-					if (ue.Receivers.Remove(receiver.Instance))
+					// Only the receiver itself is removed, not one that replaced it under its instance.
+					if (ue.Receivers.TryGetValue(receiver.Instance, out INotificationReceiver current) && current == receiver && ue.Receivers.Remove(receiver.Instance))
 					{
 						Trace(Verbose, "M4552-11: CUBE notification receiver removed.");
 					}

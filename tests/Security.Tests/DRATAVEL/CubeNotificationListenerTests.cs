@@ -61,6 +61,53 @@ namespace Security.Tests.DRATAVEL
             public void Stop(IRawSocketContext context) => Closed?.Invoke(this, EventArgs.Empty);
         }
 
+        /// <summary>
+        /// The host's notification hub as the CUBE web socket service sees it: records the receiver
+        /// registered and the one closed.
+        /// </summary>
+        private class Receivers : INotificationManager, global::DRATAVEL.Network.Abstract.IFunctionCallContext, global::Communication.Interfaces.IHttpHandler
+        {
+            public readonly TaskCompletionSource<INotificationReceiver> Registered = new TaskCompletionSource<INotificationReceiver>(), Closed = new TaskCompletionSource<INotificationReceiver>();
+            public void RegisterReceiver(INotificationReceiver receiver) => Registered.TrySetResult(receiver);
+            public void CloseReceiver(INotificationReceiver receiver) => Closed.TrySetResult(receiver);
+            public void SendNotification(NotificationIndication indication) { }
+
+            public global::DRATAVEL.IDRATAVELDA DA => null;
+            public global::DORLERIA.Streams.Abstract.ILocalStreamRepository LSR => null;
+            public global::DRATAVEL.Security.IAuthorizationTicket Ticket => null;
+            public INotificationManager Notifications => this;
+            public object HC => null;
+            public global::DRATAVEL.Network.Abstract.IWebDispatcher Dispatcher => null;
+
+            public bool IsReusable => true;
+            public void ProcessRequest(HttpContextBase context)
+            {
+                var connect = context.ConnectExtract();
+                ((IRawSocketContext)context).SwitchToRawMode(new global::DRATAVEL.Network.WS.CUBEWebSocketService(this));
+                context.ConnectConfirm(connect);
+            }
+        }
+
+        [Fact]
+        public async Task AClosedConnectionUnregistersTheReceiverItsNotificationControlRegistered()
+        {
+            var receivers = new Receivers();
+            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            {
+                server.Start();
+                server.AddHandlerMapping("/", receivers);
+
+                var client = new CubeHttpClient { Location = "http://127.0.0.1:" + server.Port + "/" };
+                using (await client.CreateNotificationListener("i-2"))
+                {
+                    Assert.Same(receivers.Registered.Task, await Task.WhenAny(receivers.Registered.Task, Task.Delay(30000)));
+                }
+
+                Assert.Same(receivers.Closed.Task, await Task.WhenAny(receivers.Closed.Task, Task.Delay(30000)));
+                Assert.Same(receivers.Registered.Task.Result, receivers.Closed.Task.Result);
+            }
+        }
+
         [Fact]
         public async Task ListenerRegistersItsInstanceAndRaisesEachIndication()
         {

@@ -195,6 +195,9 @@ namespace DRATAVEL.Network.WS
         {
             // The Closed subscribers are told before the protocol is disposed.
             _closetrigger?.Invoke(this, null);
+            // A receiver that a NotificationControl registered is removed with the connection.
+            if (_instance != null)
+                FCC.Notifications.CloseReceiver(this);
             Protocol?.Dispose();
             return;
         }
@@ -386,7 +389,8 @@ namespace DRATAVEL.Network.WS
             _instance = request.Instance;
             var result = new NotificationControl();
             result.Instance = _instance;
-            // A false Enable only updates the instance; the receiver is not unregistered here.
+            // A false Enable only updates the instance; the receiver is not unregistered here but
+            // when the connection closes.
             if (request.Enable)
                 FCC.Notifications.RegisterReceiver(this);
             return result;
