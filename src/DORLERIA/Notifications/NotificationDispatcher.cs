@@ -154,6 +154,7 @@ namespace DORLERIA.Notifications
                     BuildAcquirerMap();
                 }
             }
+            e.Complete();
         }
 
         private void ProcessUnRegisterAcquirer(UnRegisterAcquirerEvent e)
@@ -168,6 +169,7 @@ namespace DORLERIA.Notifications
                     BuildAcquirerMap();
                 }
             }
+            e.Complete();
         }
         #endregion
 
@@ -350,6 +352,7 @@ namespace DORLERIA.Notifications
 
         private void ProcessClear(ClearEvent e)
         {
+            e.Complete();
         }
 
         private void InvokeGeneralHandler(RaiseEvent e)

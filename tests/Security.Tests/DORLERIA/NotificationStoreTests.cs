@@ -66,6 +66,17 @@ namespace Security.Tests.DORLERIA
         }
 
         [Fact]
+        public async Task RegisteringAndUnregisteringAnAcquirerComplete()
+        {
+            var acquirer = new Acquirer();
+
+            var register = NotificationDispatcher.RegisterAcquirer(acquirer, "storetest:once", false);
+            Assert.Same(register, await Task.WhenAny(register, Task.Delay(30000)));
+            var unregister = NotificationDispatcher.UnRegisterAcquirer(acquirer);
+            Assert.Same(unregister, await Task.WhenAny(unregister, Task.Delay(30000)));
+        }
+
+        [Fact]
         public async Task NewNotificationsStartUnseenAndAreFoundByTheirReceiptStatusOnceSeen()
         {
             var store = new DORLERIANotificationStore(new MemoryFileAccessor());
