@@ -284,8 +284,6 @@ namespace Serialization.BER
 		LEAVE,
 		VALUE,
         EOF,
-        /// <summary>A primitive element was read; the same event as VALUE.</summary>
-        EMIT = VALUE,
 	}
 
 	public enum TagClass

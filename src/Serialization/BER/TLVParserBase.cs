@@ -106,7 +106,7 @@ namespace Serialization.BER
                         {
                             _stack.Push(new Bucket(Tag, _position + 1, _length));
                             _state = State.Initial;
-                            Event = Tag.IsConstructed ? TLVParseEvent.ENTER : TLVParseEvent.EMIT;
+                            Event = Tag.IsConstructed ? TLVParseEvent.ENTER : TLVParseEvent.VALUE;
                             break;
                         }
                 }
@@ -119,7 +119,7 @@ namespace Serialization.BER
             {
                 case TLVParseEvent.ENTER: break;
                 case TLVParseEvent.LEAVE: break;
-                case TLVParseEvent.EMIT: break;
+                case TLVParseEvent.VALUE: break;
                 default:
                     return false;
             }

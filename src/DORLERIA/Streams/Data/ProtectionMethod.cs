@@ -6,8 +6,6 @@ namespace DORLERIA.Streams.Data
     public enum ProtectionMethod
     {
         None,
-        SP4253,
-        /// <summary>Alias of <see cref="None"/>.</summary>
-        none = None,
+        SP4253
     }
 }

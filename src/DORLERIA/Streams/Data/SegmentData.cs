@@ -26,8 +26,8 @@ namespace DORLERIA.Streams.Data
             this.FileOffset = section.Offset;
             this.FileLength = section.Length;
             this.Format = segment.Format;
-            // A segment without protection maps to ProtectionMethod.none.
-            this.Protection = segment.Protection?.Method ?? ProtectionMethod.none;
+            // A segment without protection maps to ProtectionMethod.None.
+            this.Protection = segment.Protection?.Method ?? ProtectionMethod.None;
             this.Compression = segment.Compression;
             // Shifted by segmentoffset; for example, a segment content offset of 100 with a
             // segmentoffset of 40 gives 140.
