@@ -228,9 +228,7 @@ namespace Security.Tests.Communication
                     Assert.Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=", header);
 
                     // A masked client text frame "hello" (RFC 6455 5.7).
-                    var mask = new byte[] { 0x37, 0xfa, 0x21, 0x3d };
-                    var payload = Encoding.ASCII.GetBytes("hello").Select((b, i) => (byte)(b ^ mask[i % 4]));
-                    var frame = new byte[] { 0x81, 0x85 }.Concat(mask).Concat(payload).ToArray();
+                    var frame = ClientFrame(0x81, "hello");
                     s.Write(frame, 0, frame.Length);
 
                     Assert.Equal(0x81, s.ReadByte());
@@ -250,8 +248,11 @@ namespace Security.Tests.Communication
             return new byte[] { first, (byte)(0x80 | text.Length) }.Concat(mask).Concat(payload).ToArray();
         }
 
-        [Fact]
-        public void AFragmentLargerThanTheReadIsReadInPieces()
+        /// <summary>
+        /// Sends through send, to a service that reads an 11-byte message in pieces, and gives its
+        /// answer.
+        /// </summary>
+        private static string AnswerOfPieceReader(Action<Stream> send)
         {
             using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
             {
@@ -264,48 +265,36 @@ namespace Security.Tests.Communication
                     client.Connect(IPAddress.Loopback, server.Port);
                     var s = client.GetStream();
                     Upgrade(s, "/");
-
-                    // "hello" in a non-final text frame, " world" in the final continuation
-                    var frames = ClientFrame(0x01, "hello").Concat(ClientFrame(0x80, " world")).ToArray();
-                    s.Write(frames, 0, frames.Length);
+                    send(s);
 
                     Assert.Equal(0x81, s.ReadByte());
                     var length = s.ReadByte();
                     var answer = new byte[length];
                     for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
-                    Assert.Equal("HELLO WORLD", Encoding.ASCII.GetString(answer));
+                    return Encoding.ASCII.GetString(answer);
                 }
             }
         }
 
         [Fact]
+        public void AFragmentLargerThanTheReadIsReadInPieces()
+        {
+            // "hello" in a non-final text frame, " world" in the final continuation
+            var frames = ClientFrame(0x01, "hello").Concat(ClientFrame(0x80, " world")).ToArray();
+            Assert.Equal("HELLO WORLD", AnswerOfPieceReader(s => s.Write(frames, 0, frames.Length)));
+        }
+
+        [Fact]
         public void AContinuationThatArrivesLaterCompletesTheMessage()
         {
-            using (var server = new HttpServer { Address = IPAddress.Loopback, Port = 0 })
+            var first = ClientFrame(0x01, "hello");
+            var last = ClientFrame(0x80, " world");
+            Assert.Equal("HELLO WORLD", AnswerOfPieceReader(s =>
             {
-                server.Start();
-                server.AddHandlerMapping("/", new UpgradeHandler(() => new PieceReadingService(11)));
-
-                using (var client = new TcpClient())
-                {
-                    client.ReceiveTimeout = 15000;
-                    client.Connect(IPAddress.Loopback, server.Port);
-                    var s = client.GetStream();
-                    Upgrade(s, "/");
-
-                    var first = ClientFrame(0x01, "hello");
-                    s.Write(first, 0, first.Length);
-                    Thread.Sleep(500);
-                    var last = ClientFrame(0x80, " world");
-                    s.Write(last, 0, last.Length);
-
-                    Assert.Equal(0x81, s.ReadByte());
-                    var length = s.ReadByte();
-                    var answer = new byte[length];
-                    for (int n = 0; n < length;) n += s.Read(answer, n, length - n);
-                    Assert.Equal("HELLO WORLD", Encoding.ASCII.GetString(answer));
-                }
-            }
+                s.Write(first, 0, first.Length);
+                Thread.Sleep(500);
+                s.Write(last, 0, last.Length);
+            }));
         }
 
         /// <summary>
